@@ -1,0 +1,14 @@
+using System.Xml;
+using LORVINOR.VsxProtocolDriver.VsxFactory;
+
+namespace LORVINOR.VsxProtocolDriver
+{
+    /// <summary>
+    /// ParameterNode and Modifier start null until the reply fills them in.
+    /// </summary>
+    internal class TcsParameterDataReceived : TcsDataReceived
+    {
+        public XmlNode ParameterNode { get; set; }
+        public DataModifier Modifier { get; set; }
+    }
+}

@@ -1,0 +1,5 @@
+using System.Collections.Concurrent;
+
+namespace LORVINOR.VsxProtocolDriver.Communication.Vsx
+{
+}

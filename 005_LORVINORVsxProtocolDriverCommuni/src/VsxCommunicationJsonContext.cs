@@ -1,0 +1,8 @@
+using LORVINOR.Types;
+using System.Text.Json.Serialization;
+
+[JsonSourceGenerationOptions(WriteIndented = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+[JsonSerializable(typeof(FirmwareState))]
+public partial class VsxCommunicationJsonContext : JsonSerializerContext
+{
+}

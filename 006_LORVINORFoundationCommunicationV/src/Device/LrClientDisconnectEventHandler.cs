@@ -1,0 +1,4 @@
+namespace LORVINOR.Foundation.Communication.Vsx.Device
+{
+    public delegate void LrClientDisconnectEventHandler(string errorString);
+}

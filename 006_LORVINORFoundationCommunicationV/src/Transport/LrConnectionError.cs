@@ -1,0 +1,4 @@
+namespace LORVINOR.Foundation.Communication.Vsx.Transport
+{
+    public delegate void LrConnectionError(string errorString);
+}
