@@ -39,7 +39,10 @@ namespace LORVINOR.Foundation.Protocol.Xml {
 
         public enum Elements {
             FUNCTION, SENSOR, SETTINGS, CONFIGURATION, CATEGORY, PARAMETER, STRUCTURE, NETWORK, LOG,
-            ELEMENT, ITEM, VSX, FEATURE, RESULT, ERROR, TEST, IMAGETYPE, STATUS,  MEASUREMENT, DATA, DRAW, UNKNOWN
+            ELEMENT, ITEM, VSX, FEATURE, RESULT, ERROR, TEST, IMAGETYPE, STATUS,  MEASUREMENT, DATA, DRAW, UNKNOWN,
+            // Used by the driver and device-side parts; names are wire text.
+            Command, Config, Device, Error, Item, LogData, NetworkData, Page, Parameter, Parameters, Position, StatusData,
+            StatusItem, Vsx, app, banner, cmd, command, content, param
         };
 
         /// <summary>
@@ -52,7 +55,11 @@ namespace LORVINOR.Foundation.Protocol.Xml {
             TypeMask, Mask, Version, StartupCommand, MessageIndex, Gateway, VCVersion, FrameCounter, Command,
             InputValue, OutputValue, Status, Identifier, Image, LinkSpeed, Time, FillColor, Number, Position,
             Orientation, IncompleteParameterset, Port, Baudrate, HeadAddress, ConstrainGE, ConstrainLE, ConstrainGT,
-            ConstrainLT, ConstrainIN, ConstrainOUT, SubId, Unknown
+            ConstrainLT, ConstrainIN, ConstrainOUT, SubId, Unknown,
+            // Used by the driver and device-side parts; names are wire text.
+            Access, BackgroundColor, BaudRate, Category, Class, ColorCode, ControlState, DefaultValue, Description,
+            Device, Distance, Format, Interval, IsValidDefaultValue, LineColor, LogLevel, Marks, NUMBER, ParameterAccess,
+            Product, Speedometer, State, Timestamp, VisualValue
         }
 
         /// <summary>
@@ -64,7 +71,9 @@ namespace LORVINOR.Foundation.Protocol.Xml {
             /// Names are compared as exact, case-sensitive strings against the protocol text, so
             /// renaming a member changes the wire format.
             /// </summary>
-            On, Off, lin, log, Ok, OkCancel, YesNo, Information, Error, Question, CONF_NAME, AlwaysVisible, Update, Yes, No, Cancel, Safe, Measurement, Unknown
+            On, Off, lin, log, Ok, OkCancel, YesNo, Information, Error, Question, CONF_NAME, AlwaysVisible, Update, Yes, No, Cancel, Safe, Measurement, Unknown,
+            // Used by the driver and device-side parts; names are wire text.
+            Get, None, Xml
         };
 
         /// <summary>
@@ -74,7 +83,17 @@ namespace LORVINOR.Foundation.Protocol.Xml {
         {
             SetSingleData, GetSingleData, GetSpecificSingleData, SetConfigData, GetConfigData, SetAllData, GetAllData,
             SaveData, LoadData, LoadDefaultData, Echo, SetNetwork, GetNetwork, SetLog, GetLog, Error,
-            SetUserData, GetUserData, Version, Disconnected, AcceptData, TestSystem, Discovery, RestartNetwork, Unknown
+            SetUserData, GetUserData, Version, Disconnected, AcceptData, TestSystem, Discovery, RestartNetwork, Unknown,
+            // Used by the driver and device-side parts; names are wire text.
+            Accept, Adjust, AllData, AllDataReply, Begin, ChangeToParameterMode, Command, ConfigDataReply, ConfigurationData,
+            DeviceStatus, End, FactoryReset, GetCurrentSettingsState, GetData, GetDataNoReply, GetParametersFromSensor,
+            GetReply, GetSensorStatus, ID, LoadDefaultParameters, LoadDefaultState, LoadSensorSettings, LoadSensorSettingsState,
+            LogConfigGet, LogConfigSet, LogDialog, LogReply, LogRequest, NAME, NetworkData, NetworkSetting, None, NotHandled,
+            PARAMETERSET, Place, Power, SaveSensorSettingsState, SendSensorStatus, SensorInformation, SetData, SetDataAsync,
+            SetDataNoReply, SetLogDialog, SetNetworkSetting, SetParameters, SetRawValue, Status, SubscribeSensorStatus,
+            Success, TaughtInFactory, TaughtInOriginal, Undefined, UnsubscribeSensorStatus, UploadRequest, VALUE, VersionData,
+            WhitebalanceStart, Write, busyInformationSoftwareUpdate, error, fileSucessfulWritten, jwtToken, pingAnswerMessage,
+            pingMessage, pingSuccessMessage, starting, tryPingMessage, updateCompleted
         };
 
         /// <summary>
@@ -82,7 +101,9 @@ namespace LORVINOR.Foundation.Protocol.Xml {
         /// </summary>
         public enum FunctionAttributes
         {
-            Modifier, Reply, Check, Unknown
+            Modifier, Reply, Check, Unknown,
+            // Used by the driver and device-side parts; names are wire text.
+            Direction, Function, Response, framework
         };
 
         
@@ -93,7 +114,9 @@ namespace LORVINOR.Foundation.Protocol.Xml {
         {
             Checkbox, Signal, Slider, Label, Spinbox, Combobox, RadiobuttonGroup, Textbox, TextboxButton, 
             FunctionCall, MessageBox, Rectangle, FillRectangle, Text, Output, Toolbar, Image, Menu, Graph, Radiobuttons, Bar, Data, Group, Select, Table, Tab, Subtab,
-            PolyLine, Triangle, Result, RoiShape, Circle, Clear, MarkCross, Position, Sharpness, Pixel, Line, Quad, PositionView, RoiDiagram, QuadDiagram, Diagram, Multiprofile, Unknown
+            PolyLine, Triangle, Result, RoiShape, Circle, Clear, MarkCross, Position, Sharpness, Pixel, Line, Quad, PositionView, RoiDiagram, QuadDiagram, Diagram, Multiprofile, Unknown,
+            // Used by the driver and device-side parts; names are wire text.
+            BitField, ComboBox, Edit, General, Measurement, PolygonArray, RadioButton
         };
 
         /// <summary>
@@ -103,7 +126,10 @@ namespace LORVINOR.Foundation.Protocol.Xml {
         {
             ImageView, ResultView, DiagramView, XmlView, ParameterView, LogView, FirmwareUpdateDsp, FirmwareUpdateCommon, FirmwareUpdate,
             NetworkConfiguration, SaveToPC, LoadFromPC, LoadDefaultData, SaveToSensor, LoadFromSensor, ImageUpload, ImageSave, Calibration, UserData, GetSpecificData,
-            PositionView, SharpnessView, ParameterCommands, Whitebalance, DacValueDebug, DacValueDpmDebug, DeltaNearAdjust, ErrorLog, Adjust, UseMultiprofile, Reboot, Unknown
+            PositionView, SharpnessView, ParameterCommands, Whitebalance, DacValueDebug, DacValueDpmDebug, DeltaNearAdjust, ErrorLog, Adjust, UseMultiprofile, Reboot, Unknown,
+            // Used by the driver and device-side parts; names are wire text.
+            LoadWavelengthCorrectionMask, SaveMeasurement, SavePCVBandMasks, SavePCVSILBandMasks, SavePGVBandMasks,
+            SaveSharpness, SecureFirmwareUpdate, SelectMultiprofile, SetStandardConditions
         };
 
          /// <summary>
@@ -121,7 +147,9 @@ namespace LORVINOR.Foundation.Protocol.Xml {
         public enum SensorErrors
         {
             Timelock, ChangeSensorState, Measurement, SensorDistanceAdjustNear, SensorDistanceAdjustFar,
-            Unknown
+            Unknown,
+            // Used by the driver and device-side parts; names are wire text.
+            Busy, CalibrationStatus1, CommunicationProblem, IMG_RES_ERR, MeasurementFailed, Uninitialized
         };
         /// <summary>
         /// These are the values which are used to identify data of the pgv function in a string
@@ -130,7 +158,12 @@ namespace LORVINOR.Foundation.Protocol.Xml {
         {
             XData, YData, YLeftData, YRightData, Angle, AngleLeft, AngleRight, ControlCode1, SideOffset1, Orientation1,
             ControlCode2, SideOffset2, Orientation2, NoLane, LeftLane, RightLane, RelativePosition, LaneCount, Error,
-            NoPos, Warning, WarningDesc, ErrorDesc, Cc, Tag, Unknown
+            NoPos, Warning, WarningDesc, ErrorDesc, Cc, Tag, Unknown,
+            // Used by the driver and device-side parts; names are wire text.
+            PgvAngleData, PgvAngleDataDegrees, PgvAngleDataLeft, PgvAngleDataRight, PgvErrorCode, PgvExtendedTag, PgvExtendedTagLength,
+            PgvInformationSValue, PgvInformationSValue2, PgvPositionProcessingFlags, PgvQualityValue, PgvRelativeRepairStripCode,
+            PgvStatusFlag4, PgvStatusFlag5, PgvStatusFlag6, PgvTag, PgvTagValue, PgvTimestamp, PgvWarningData, PgvXData,
+            PgvXPosition, PgvYData, PgvYLeftData, PgvYRightData
         };
 
         /// <summary>
@@ -140,7 +173,11 @@ namespace LORVINOR.Foundation.Protocol.Xml {
         {
             HeadlineSil, NoOfTransmissionsSil, FailedTransmissionsSil, FailureValueSil, XPositionSil, YPositionSil,
             PositionValid, Timestamp, Valid, ReedSolomon, Color, ColorValid, DataValid, Headline, EventBit, NoPositionBit,
-            ErrorBit, WarningBit, XPosition, Speed, YPosition, ZData, Warning, Angle, DiagnosisLow, DiagnosisHigh, XFinePosition, Unknown
+            ErrorBit, WarningBit, XPosition, Speed, YPosition, ZData, Warning, Angle, DiagnosisLow, DiagnosisHigh, XFinePosition, Unknown,
+            // Used by the driver and device-side parts; names are wire text.
+            AngleDefine, Error, Event, FailureCounter, FailureRate, NoPosition, PcvMeasurement, PcvSilMeasurement,
+            PgvMeasurement, PositionCodeCounter, QualityValue, SpeedDefine, TotalCounter, WarningDefine, XFineDefine,
+            XPositionDefine, YPositionDefine, ZDataDefine
         };
 
         /// <summary>
@@ -150,7 +187,10 @@ namespace LORVINOR.Foundation.Protocol.Xml {
         {
             Address, Result, Counter, EventBit, NoMatch, ErrorBit, WarningBit, Checksum, QualityGood, QualityVariation,
             QualityOutliers, XPosition, ZPosition, ResultSignal, ObjectSignal, BackgroundSignal, Result1, Result2, Result3, Result4, Result5,
-            QualityGood1, QualityGood2, QualityGood3, QualityGood4, QualityGood5, EvaluationTime, Unknown
+            QualityGood1, QualityGood2, QualityGood3, QualityGood4, QualityGood5, EvaluationTime, Unknown,
+            // Used by the driver and device-side parts; names are wire text.
+            DetectLineBroken, DetectNoObject, DetectObjectInRoi, Error, Match, Match1, Match2, Match3, Match4, Match5,
+            MatchCount, PositionX, PositionY
         };
 
         /// <summary>
@@ -159,7 +199,11 @@ namespace LORVINOR.Foundation.Protocol.Xml {
         public enum PcvMeasurement
         {
             NoOfTransmissions, FailedTransmissions, FailureValue, XPosition, Speed, YPosition, DiagMessage, EventNo,
-            WarningNo, EventBit, NoPositionBit, ErrorBit, WarningBit, Unknown
+            WarningNo, EventBit, NoPositionBit, ErrorBit, WarningBit, Unknown,
+            // Used by the driver and device-side parts; names are wire text.
+            Count, Error, MarkerNo, MeasuredSpeed, MeasuringResult, NoPosition, PcvError, PcvErrorBit, PcvEvent, PcvEventBit,
+            PcvInvalidRate, PcvInvalidResults, PcvMaker, PcvMeasurementsCounted, PcvNoPosition, PcvNoPositionBit, PcvProtocol,
+            PcvVelocity, PcvWarning, PcvWarningBit, PcvWarningNo, PcvX, PcvY, RatioError
         };
 
         /// <summary>
@@ -167,7 +211,9 @@ namespace LORVINOR.Foundation.Protocol.Xml {
         /// </summary>
         public enum Results
         {
-            TriggerCounter
+            TriggerCounter,
+            // Used by the driver and device-side parts; names are wire text.
+            Single
         }
 
         /// <summary>
@@ -177,13 +223,85 @@ namespace LORVINOR.Foundation.Protocol.Xml {
         {
             MaximumSharpness, ValueCenterRegion, Trend, MeanBrightness, MeanDeviation, MeanValue, LowerMeanDeviation, UpperHalfMeanValue,
             UpperMeanValue, TopLeftBrightness, LeftBrightness, BottomLeftBrightness, TopBrightness, CenterBrightness, 
-            BottomBrightness, TopRightBrightness, RightBrightness, BottomRightBrightness, CodeEdgeLength, DistanceInformation
+            BottomBrightness, TopRightBrightness, RightBrightness, BottomRightBrightness, CodeEdgeLength, DistanceInformation,
+            // Used by the driver and device-side parts; names are wire text.
+            Maximum, MinValueCenterRegion
         }
 
         public enum LogMessageTypes
         {
-            DEBUG, INFO, RESULT_OK, RESULT_NOT_OK, WARNING, ERROR, CRITICAL, ASSERT
+            DEBUG, INFO, RESULT_OK, RESULT_NOT_OK, WARNING, ERROR, CRITICAL, ASSERT,
+            // Used by the driver and device-side parts; names are wire text.
+            Error, Failed, FinishAction, HostError, Info, StartAction, Success
         }
+
+        /// <summary>
+        /// These are the values which are used to identify value types in a string.
+        /// BOOL .. ENUM carry the numbers of the C type VsxStatusItemValueType, which the wrapper
+        /// passes on as (int); the other spellings are those the parameter and status XML use.
+        /// </summary>
+        public enum ValueTypes
+        {
+            BOOL = 0, INT = 1, LONG = 2, UINT = 3, INT16 = 4, FLOAT = 5, DOUBLE = 6, STRING = 7, ENUM = 10,
+            Boolean = 16, Int, Long, Uint, Ulong, Float, Double, Combo,
+            Int8, Uint8, Int16, Uint16, Float32, Float64, String, Enum
+        };
+
+        /// <summary>
+        /// These are the values which are used to identify session messages in a string
+        /// </summary>
+        public enum SessionTypes
+        {
+            Login, Logout, KeepAlive, Initialize, SetPassword, Busy, Timeout, NoCredential, AlreadyInitialized, InvalidSession
+        };
+
+        /// <summary>
+        /// These are the values which are used to identify the status of a session reply in a string
+        /// </summary>
+        public enum SessionStatus
+        {
+            Ok
+        };
+
+        /// <summary>
+        /// The desired authentication mode on device; numbers as in the C type VsxDeviceAuthenticationMode.
+        /// </summary>
+        public enum DeviceAuthenticationMode
+        {
+            None = 0, ConfigurationOnly = 1, Full = 2
+        };
+
+        /// <summary>
+        /// These are the values which are used to identify node names in a string
+        /// </summary>
+        public enum NodeNames
+        {
+            PcvStartRequest
+        };
+
+        /// <summary>
+        /// These are the values of the State attribute of status data
+        /// </summary>
+        public enum VSXStateEnum
+        {
+            BUSY, ERROR, OK
+        };
+
+        /// <summary>
+        /// These are the attribute names of status data
+        /// </summary>
+        public enum StatusDataStatusAttributeEnum
+        {
+            Type, Device, Product, Version, Category, State
+        };
+
+        /// <summary>
+        /// These are the attribute names of log data
+        /// </summary>
+        public enum LogDataStatusAttributeEnum
+        {
+            Type, Category, File, Line, UserLevel, Time
+        };
 
         #region finals, methods
         /// <summary>
@@ -349,6 +467,21 @@ namespace LORVINOR.Foundation.Protocol.Xml {
                 }
             }
             return result;
+        }
+
+        /// <summary>
+        /// Convert an enum string into its associated type, without a fallback
+        /// </summary>
+        /// <typeparam name="T">The enum type of the enum spec</typeparam>
+        /// <param name="value">The string we want to convert into the enum</param>
+        /// <returns>The enum from the string; a string that names no member of T (or null) throws</returns>
+        public static T GetEnumFromStringWithException<T>(String value)
+        {
+            if (value == null || !Enum.IsDefined(typeof(T), value))
+            {
+                throw new ArgumentException("'" + value + "' is not a value of " + typeof(T).Name);
+            }
+            return (T)Enum.Parse(typeof(T), value);
         }
 
         /// <summary>
