@@ -1,7 +1,7 @@
 using DNNE;
 using System.Runtime.InteropServices;
 using System;
-using LORVINOR.VsxProtocolDriver.Types.Vsx;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 using LORVINOR.VsxProtocolDriver.Types;
 
 namespace LORVINOR.VsxProtocolDriver.Wrapper
@@ -48,7 +48,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
             // any argument is looked at.
             var (vsxError, vsxProtocol) = Helper.GetVsxProtocol(vsx);
 
-            if (vsxError != VsxStatusCode.OK)
+            if (vsxError != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)vsxError;
             }
@@ -87,7 +87,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
                 {
                     return (int)VsxStatusCode.DEVICE_ALREADY_ALLOCATED;
                 }
-                return (int)VsxStatusCode.OK;
+                return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
             }
             else
             {
@@ -131,7 +131,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
             // The caller's slot is reset to null. A second release then returns
             // PTR_POINTER_DEVICE, and vsx_GetDeviceInformation can fill the slot again.
             Marshal.WriteIntPtr(pDevice, nint.Zero);
-            return (int)VsxStatusCode.OK;
+            return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
         }
 
 
@@ -187,7 +187,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
         {
             var (vsxError, vsxProtocol) = Helper.GetVsxProtocol(vsx);
 
-            if (vsxError != VsxStatusCode.OK)
+            if (vsxError != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)vsxError;
             }
@@ -197,14 +197,14 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
             // Strategy.
             if (!Enum.IsDefined(typeof(Strategy), strategy))
             {
-                return (int)VsxStatusCode.INVALID_ENUM_VALUE;
+                return (int)VsxStatusCode.VSX_STATUS_ERROR_BAD_STRATEGY;
             }
 
             // No result is checked here. The call always reports OK once the handle and strategy
             // are valid.
             vsxProtocol!.ResetLogMessageGrabber(bufferSize, typeMask, (Strategy)strategy);
 
-            return (int)VsxStatusCode.OK;
+            return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
         }
 
         /// <summary>
@@ -220,19 +220,19 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
         {
             var (vsxError, vsxProtocol) = Helper.GetVsxProtocol(vsx);
 
-            if (vsxError != VsxStatusCode.OK)
+            if (vsxError != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)vsxError;
             }
 
             if (result == nint.Zero)
             {
-                return (int)VsxStatusCode.NULL_POINTER;
+                return (int)VsxStatusCode.VSX_STATUS_ERROR_MISSING_PARAM_RESULT;
             }
             // The value is written as a 32-bit int to match the int32_t* declared for C.
             Marshal.WriteInt32(result, vsxProtocol!.LogMessageQueueSize);
 
-            return (int)VsxStatusCode.OK;
+            return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
         }
 
         /// <summary>
@@ -248,19 +248,19 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
         {
             var (vsxError, vsxProtocol) = Helper.GetVsxProtocol(vsx);
 
-            if (vsxError != VsxStatusCode.OK)
+            if (vsxError != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)vsxError;
             }
 
             if (result == nint.Zero)
             {
-                return (int)VsxStatusCode.NULL_POINTER;
+                return (int)VsxStatusCode.VSX_STATUS_ERROR_MISSING_PARAM_RESULT;
             }
             // The count is copied out once per call, so it is a snapshot taken when the call runs.
             Marshal.WriteInt32(result, vsxProtocol!.MissingLogMessagesCounter);
 
-            return (int)VsxStatusCode.OK;
+            return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
         }
     }
 
@@ -372,7 +372,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
         {
             var (vsxError, vsxProtocol) = Helper.GetVsxProtocol(vsx);
 
-            if (vsxError != VsxStatusCode.OK)
+            if (vsxError != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)vsxError;
             }
@@ -437,20 +437,20 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
             double[] doubleArray = new double[] { 0 };
             // NumberStyles.Number allows a sign, a decimal point and thousands separators, but not
             // exponents. For example, "1,234.5" parses, while "1e3" returns
-            // DOUBLE_CONVERSION_FAULT.
+            // VSX_WARNING_UNABLE_TO_CONVERT_DATA.
             if (!double.TryParse(valueData, 
                 System.Globalization.NumberStyles.Number,  
                 System.Globalization.CultureInfo.InvariantCulture, 
                 out doubleArray[0]))
             {
-                return (int)VsxStatusCode.DOUBLE_CONVERSION_FAULT;
+                return (int)VsxStatusCode.VSX_WARNING_UNABLE_TO_CONVERT_DATA;
             }
 
             // The caller's memory is written only after parsing succeeds. On any failure the
             // target keeps its earlier content.
             Marshal.Copy(doubleArray, 0, value, 1);
 
-            return (int)VsxStatusCode.OK;
+            return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
         }
 
         /// <summary>
@@ -492,14 +492,14 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
             {
                 if (!bool.TryParse(valueData, out var boolValue))
                 {
-                    return (int)VsxStatusCode.DOUBLE_CONVERSION_FAULT;
+                    return (int)VsxStatusCode.VSX_WARNING_UNABLE_TO_CONVERT_DATA;
                 }
                 intValue = boolValue ? 1 : 0;
             }
 
             Marshal.WriteInt32(value, intValue);
 
-            return (int)VsxStatusCode.OK;
+            return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
         }
 
         /// <summary>
@@ -525,7 +525,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
 
             var (vsxError, vsxProtocol) = Helper.GetVsxProtocol(vsx);
 
-            if (vsxError != VsxStatusCode.OK)
+            if (vsxError != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)vsxError;
             }
@@ -551,7 +551,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
                 // The invariant culture makes the string form match the parsing in the typed
                 // getters. For example, a double 0.5 becomes "0.5".
                 valueString = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
-                return (int)VsxStatusCode.OK;
+                return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
             }
             else
             {
@@ -574,7 +574,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
         {
             var (vsxError, vsxProtocol) = Helper.GetVsxProtocol(vsx);
 
-            if (vsxError != VsxStatusCode.OK)
+            if (vsxError != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)vsxError;
             }
@@ -594,7 +594,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
         {
             var (vsxError, vsxProtocol) = Helper.GetVsxProtocol(vsx);
 
-            if (vsxError != VsxStatusCode.OK)
+            if (vsxError != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)vsxError;
             }
@@ -614,7 +614,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
         {
             var (vsxError, vsxProtocol) = Helper.GetVsxProtocol(vsx);
 
-            if (vsxError != VsxStatusCode.OK)
+            if (vsxError != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)vsxError;
             }
@@ -637,14 +637,14 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
         {
             var (vsxError, vsxProtocol) = Helper.GetVsxProtocol(vsx);
 
-            if (vsxError != VsxStatusCode.OK)
+            if (vsxError != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)vsxError;
             }
 
             if (fileName == nint.Zero)
             {
-                return (int)VsxStatusCode.NULL_POINTER_FILENAME;
+                return (int)VsxStatusCode.VSX_STATUS_ERROR_MISSING_PARAM_FILENAME;
             }
 
             // The path is read as UTF-8 and passed on without any check on the file itself.
@@ -667,14 +667,14 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
         {
             var (vsxError, vsxProtocol) = Helper.GetVsxProtocol(vsx);
 
-            if (vsxError != VsxStatusCode.OK)
+            if (vsxError != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)vsxError;
             }
 
             if (fileName == nint.Zero)
             {
-                return (int)VsxStatusCode.NULL_POINTER_FILENAME;
+                return (int)VsxStatusCode.VSX_STATUS_ERROR_MISSING_PARAM_FILENAME;
             }
 
             // The path is decoded the same way as for uploads before it is passed on.
@@ -706,7 +706,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
         {
             var (vsxError, vsxProtocol) = Helper.GetVsxProtocol(vsx);
 
-            if (vsxError != VsxStatusCode.OK)
+            if (vsxError != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)vsxError;
             }
@@ -750,7 +750,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
         {
             var (vsxError, vsxProtocol) = Helper.GetVsxProtocol(vsx);
 
-            if (vsxError != VsxStatusCode.OK)
+            if (vsxError != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)vsxError;
             }
@@ -786,7 +786,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
         {
             var (vsxError, vsxProtocol) = Helper.GetVsxProtocol(vsx);
 
-            if (vsxError != VsxStatusCode.OK)
+            if (vsxError != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)vsxError;
             }
@@ -821,7 +821,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
         {
             var (vsxError, vsxProtocol) = Helper.GetVsxProtocol(vsx);
 
-            if (vsxError != VsxStatusCode.OK)
+            if (vsxError != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)vsxError;
             }
@@ -864,7 +864,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
                 {
                     return (int)VsxStatusCode.PARAMETER_ALREADY_ALLOCATED;
                 }
-                return (int)VsxStatusCode.OK;
+                return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
             }
             else
             {
@@ -1015,7 +1015,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
             // Resetting the slot to null lets the same pointer be passed to vsx_GetSingleParameter
             // again. A repeat release then returns NULL_POINTER_PARAMETER.
             Marshal.WriteIntPtr(pParameter, nint.Zero);
-            return (int)VsxStatusCode.OK;
+            return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
         }
     }
 }

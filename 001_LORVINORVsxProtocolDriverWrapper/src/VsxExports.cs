@@ -3,7 +3,7 @@ using LORVINOR.VsxProtocolDriver;
 using LORVINOR.VsxProtocolDriver.Types;
 using System;
 using System.Runtime.InteropServices;
-using LORVINOR.VsxProtocolDriver.Types.Vsx;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 using System.Collections.Generic;
 using LoginInfo = System.ValueTuple<LORVINOR.VsxProtocolDriver.Wrapper.VsxStatusCode, string?, string?>;
 /// <summary>
@@ -15,7 +15,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
 /// <summary>
     /// Collection of all exported functions of this plug-in.
     /// </summary>
-    public class VsxExports
+    public partial class VsxExports
     {        
         /// <summary>
         /// Releases a string allocated by the plug-in.

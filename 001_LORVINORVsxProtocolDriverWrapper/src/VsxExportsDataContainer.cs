@@ -509,9 +509,10 @@ typedef struct _VsxImage{
                 vsxImage.coordinateScale = mImg.CoordinateScale;
                 vsxImage.invalidDataValue = mImg.InvalidDataValue;
 
-                if (mImg.Format == VsxImageData2Format.COORD3D_A32F || 
+                if (mImg.ImageDataFloats.Length > 0 &&
+                    (mImg.Format == VsxImageData2Format.COORD3D_A32F || 
                     mImg.Format == VsxImageData2Format.COORD3D_B32F || 
-                    mImg.Format == VsxImageData2Format.COORD3D_C32F)
+                    mImg.Format == VsxImageData2Format.COORD3D_C32F))
                 {
                     // Size is in bytes: for the 32-bit float coordinate formats each element takes
                     // sizeof(float) = 4 bytes, so a 640x480 float map with 307200 values needs
@@ -522,8 +523,9 @@ typedef struct _VsxImage{
                 }
                 else
                 {
-                    // All other formats come as a byte array, so its length is already the byte
-                    // count of the unmanaged buffer.
+                    // All other formats, and float maps received as a frame (their floats are in
+                    // ImageData), come as a byte array, so its length is already the byte count of
+                    // the unmanaged buffer.
                     vsxImage.rawdata = Marshal.AllocHGlobal(mImg.ImageData.Length);
                     Marshal.Copy(mImg.ImageData, 0, vsxImage.rawdata, mImg.ImageData.Length);
                 }            

@@ -20,7 +20,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
             var xPathString = Marshal.PtrToStringUTF8(xPath);
 
             int retVal = GetResultXmlData(dch, resultId, out var resultXmlData);
-            if(retVal != VsxStatusCode.VSX_STATUS_SUCCESS) { 
+            if(retVal != (int)VsxStatusCode.VSX_STATUS_SUCCESS) { 
                 return retVal;
             }
             XmlDocument xmlDocument = new XmlDocument();
@@ -29,11 +29,11 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
 
             if (node == null)
             {
-                return VsxStatusCode.VSX_WARNING_XPATH_NOT_FOUND;
+                return (int)VsxStatusCode.VSX_WARNING_XPATH_NOT_FOUND;
             }
 
             result = node.Value;
-            return VsxStatusCode.VSX_STATUS_SUCCESS;
+            return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
         }
 
         private static int GetResultXmlData(nint dch, nint resultId, out string result)
@@ -42,7 +42,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
 
             if (dch == IntPtr.Zero)
             {
-                return VsxStatusCode.VSX_ERROR_DATACONTAINER_NULL;
+                return (int)VsxStatusCode.VSX_ERROR_DATACONTAINER_NULL;
             }
             if (resultId == IntPtr.Zero)
             {
@@ -54,14 +54,14 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
 
             if(dataContainer == null)
             {
-                return VsxStatusCode.VSX_ERROR_INVALID_HANDLE;
+                return (int)VsxStatusCode.VSX_ERROR_INVALID_HANDLE;
             }
 
             var resultString = Marshal.PtrToStringUTF8(resultId);
             var message = dataContainer.GetMessage(resultString);
             if(message == null)
             {
-                return VsxStatusCode.VSX_ERROR_INVALID_CALL; 
+                return (int)VsxStatusCode.VSX_ERROR_INVALID_CALL; 
             }
 
             if (message is Communication.Vsx.Message.VsxResultDataMessage)
@@ -78,10 +78,10 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
             }
             else
             {
-                return VsxStatusCode.VSX_ERROR_UNEXPECTED;
+                return (int)VsxStatusCode.VSX_ERROR_UNEXPECTED;
             }
 
-            return VsxStatusCode.VSX_STATUS_SUCCESS;
+            return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
         }
 
 
@@ -92,22 +92,22 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
         {
             if (result == IntPtr.Zero)
             {
-                return VsxStatusCode.VSX_ERROR_INVALID_RESULT;
+                return (int)VsxStatusCode.VSX_ERROR_INVALID_RESULT;
             }
 
             int retVal = GetResultElementData(dch, resultId, xPath, out var valueStr);
-            if( retVal != VsxStatusCode.VSX_STATUS_SUCCESS)
+            if( retVal != (int)VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return retVal;
             }
 
             if (!int.TryParse(valueStr, out var resultVal))
             {
-                return VsxStatusCode.VSX_WARNING_UNABLE_TO_CONVERT_DATA;
+                return (int)VsxStatusCode.VSX_WARNING_UNABLE_TO_CONVERT_DATA;
             }
 
             Marshal.WriteInt32(result, resultVal);
-            return VsxStatusCode.VSX_STATUS_SUCCESS;
+            return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
         }
 
         [UnmanagedCallersOnly(EntryPoint = "vsx_GetResultElementInt64")]
@@ -117,22 +117,22 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
             
             if (result == IntPtr.Zero)
             {
-                return VsxStatusCode.VSX_ERROR_INVALID_RESULT;
+                return (int)VsxStatusCode.VSX_ERROR_INVALID_RESULT;
             }
 
             int retVal = GetResultElementData(dch, resultId, xPath, out var valueStr);
-            if (retVal != VsxStatusCode.VSX_STATUS_SUCCESS)
+            if (retVal != (int)VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return retVal;
             }
 
             if (!long.TryParse(valueStr, out var resultVal))
             {
-                return VsxStatusCode.VSX_WARNING_UNABLE_TO_CONVERT_DATA;
+                return (int)VsxStatusCode.VSX_WARNING_UNABLE_TO_CONVERT_DATA;
             }
 
             Marshal.WriteInt64(result, resultVal);
-            return VsxStatusCode.VSX_STATUS_SUCCESS;
+            return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
         }
 
         [UnmanagedCallersOnly(EntryPoint = "vsx_GetResultElementDouble")]
@@ -144,11 +144,11 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
         {
             if (result == IntPtr.Zero)
             {
-                return VsxStatusCode.VSX_ERROR_INVALID_RESULT;
+                return (int)VsxStatusCode.VSX_ERROR_INVALID_RESULT;
             }
 
             int retVal = GetResultElementData(dch, resultId, xPath, out var valueStr);
-            if (retVal != VsxStatusCode.VSX_STATUS_SUCCESS)
+            if (retVal != (int)VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return retVal;
             }
@@ -156,11 +156,11 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
             var resultVal = new double[1];
             if (!double.TryParse(valueStr, NumberStyles.Number, CultureInfo.InvariantCulture, out resultVal[0]))
             {
-                return VsxStatusCode.VSX_WARNING_UNABLE_TO_CONVERT_DATA;
+                return (int)VsxStatusCode.VSX_WARNING_UNABLE_TO_CONVERT_DATA;
             }
 
             Marshal.Copy(resultVal, 0, result, 1);
-            return VsxStatusCode.VSX_STATUS_SUCCESS;
+            return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
         }
 
 #endif

@@ -71,7 +71,7 @@ typedef struct _VsxStatusItemList{
             (validateResult, httpDemo) = Helper.GetVsxProtocol(vsx);
             if (validateResult != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
-                return validateResult;
+                return (int)validateResult;
             }
 
             // The system handle is validated before the output pointer, so a bad handle reports
@@ -97,11 +97,11 @@ typedef struct _VsxStatusItemList{
                     // still costs a full device query.
                     var allocatedPtr = AllocateFromStatusItemList(statusItems);
                     Marshal.WriteIntPtr(statusItemListData, allocatedPtr);
-                    return VsxStatusCode.VSX_STATUS_SUCCESS;
+                    return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
                 }
                 else
                 {
-                    return VsxStatusCode.VSX_ERROR_NOT_EMPTY;
+                    return (int)VsxStatusCode.VSX_ERROR_NOT_EMPTY;
                 }
             }
             else
@@ -109,7 +109,7 @@ typedef struct _VsxStatusItemList{
                 // The message is kept in a shared static slot, and only the numeric id goes back
                 // to C. A later failure replaces it.
                 ErrorMessage.last = error.Message;
-                return error.Id;
+                return (int)error.Id;
             }
         }
 
@@ -126,8 +126,8 @@ typedef struct _VsxStatusItemList{
             csVsxStatusItem.valueString = IntPtr.Zero;          
             csVsxStatusItem.valueDouble = double.NaN;
 
-            // Each cast unboxes Value, so Value must box exactly the CLR type named by the case. A
-            // mismatch throws InvalidCastException inside an unmanaged entry point.
+            // Each cast first unboxes Value as the type the driver stores: long for every integer
+            // kind, double for FLOAT and DOUBLE.
             switch (currentStatusItem.ValueType) {                                 
                 case Types.Vsx.ValueTypes.BOOL:
                     {
@@ -136,12 +136,12 @@ typedef struct _VsxStatusItemList{
                     }
                 case Types.Vsx.ValueTypes.INT:
                     {
-                        csVsxStatusItem.valueInt = (int)currentStatusItem.Value;
+                        csVsxStatusItem.valueInt = (int)(long)currentStatusItem.Value;
                         break;
                     }
                 case Types.Vsx.ValueTypes.INT16:
                     {
-                        csVsxStatusItem.valueInt = (short)currentStatusItem.Value;
+                        csVsxStatusItem.valueInt = (short)(long)currentStatusItem.Value;
                         break;
                     }
                 case Types.Vsx.ValueTypes.LONG:
@@ -155,7 +155,7 @@ typedef struct _VsxStatusItemList{
                     {
                         // UINT is reinterpreted, not converted. For example, 4294967295 is stored
                         // as -1.
-                        csVsxStatusItem.valueInt = (int)(uint)currentStatusItem.Value;
+                        csVsxStatusItem.valueInt = (int)(uint)(long)currentStatusItem.Value;
                         break;
                     }
                 case Types.Vsx.ValueTypes.DOUBLE:
@@ -165,7 +165,7 @@ typedef struct _VsxStatusItemList{
                     }
                 case Types.Vsx.ValueTypes.FLOAT:
                     {
-                        csVsxStatusItem.valueDouble = (float)currentStatusItem.Value;
+                        csVsxStatusItem.valueDouble = (double)currentStatusItem.Value;
                         break;
                     }
                 case Types.Vsx.ValueTypes.STRING:
@@ -209,7 +209,7 @@ typedef struct _VsxStatusItemList{
             // Releasing an already-cleared pointer returns an error instead of freeing twice.
             if (pStatusItemListData == IntPtr.Zero)
             {
-                return VsxStatusCode.VSX_ERROR_INVALID_ARGUMENT;
+                return (int)VsxStatusCode.VSX_ERROR_INVALID_ARGUMENT;
             }
 
 
@@ -219,7 +219,7 @@ typedef struct _VsxStatusItemList{
             // vsx_GetAllDeviceStatusData.
             Marshal.WriteIntPtr(pStatusItemList, IntPtr.Zero);
 
-            return VsxStatusCode.VSX_STATUS_SUCCESS;
+            return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
         }
 
         /// <summary>
@@ -236,7 +236,7 @@ typedef struct _VsxStatusItemList{
             (validateResult, httpDemo) = Helper.GetVsxProtocol(vsx);
             if (validateResult != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
-                return validateResult;
+                return (int)validateResult;
             }
 
             if (fptr == IntPtr.Zero)
@@ -252,7 +252,7 @@ typedef struct _VsxStatusItemList{
             // delegate stays subscribed to the event, and Deregister can no longer reach it.
             httpDemo.OnDeviceStatusReceived += CallbackHelperDeviceStatus.Register(handle.handle,fptr);
 
-            return VsxStatusCode.VSX_STATUS_SUCCESS;
+            return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
         }
 
         [UnmanagedCallersOnly(EntryPoint = "vsx_DeregisterOnDeviceStatusReceived")]
@@ -264,7 +264,7 @@ typedef struct _VsxStatusItemList{
             (validateResult, httpDemo) = Helper.GetVsxProtocol(vsx);
             if (validateResult != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
-                return validateResult;
+                return (int)validateResult;
             }
 
             // If no callback is registered, Deregister returns null. Removing null from an event
@@ -273,7 +273,7 @@ typedef struct _VsxStatusItemList{
 
             httpDemo.OnDeviceStatusReceived -= CallbackHelperDeviceStatus.Deregister(handle.handle);
 
-            return VsxStatusCode.VSX_STATUS_SUCCESS;
+            return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
         }
 
         [UnmanagedCallersOnly(EntryPoint = "vsx_SubscribeToDeviceStatusData")]
@@ -286,7 +286,7 @@ typedef struct _VsxStatusItemList{
             (validateResult, httpDemo) = Helper.GetVsxProtocol(vsx);
             if (validateResult != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
-                return validateResult;
+                return (int)validateResult;
             }
 
             Types.IError error;
@@ -307,7 +307,7 @@ typedef struct _VsxStatusItemList{
             (validateResult, httpDemo) = Helper.GetVsxProtocol(vsx);
             if (validateResult != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
-                return validateResult;
+                return (int)validateResult;
             }
 
             Types.IError error;

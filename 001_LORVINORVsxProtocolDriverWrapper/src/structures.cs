@@ -207,4 +207,56 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
 
     }
 
+    /// <summary>
+    /// Uses the same value-union scheme as VsxParameter. valueType is a VsxStatusItemValueType.
+    /// </summary>
+    internal struct VsxStatusItem
+    {
+        public IntPtr valueString;
+        public int valueInt;
+        public double valueDouble;
+        public int valueType;
+        public IntPtr name;
+        public IntPtr statusItemId;
+        public IntPtr configurationClass;
+        public int configVersion;
+        public int settingsVersion;
+        public ulong time;
+        public ulong sensorTime;
+    }
+
+    /// <summary>
+    /// statusItems holds length consecutive VsxStatusItem entries.
+    /// </summary>
+    internal struct VsxStatusItemList
+    {
+        public int length;
+        public IntPtr statusItems;
+    }
+
+    internal struct VsxSystemHandle
+    {
+        public int handle;
+    }
+
+    /// <summary>
+    /// tags holds length pointers to unmanaged UTF-8 strings.
+    /// </summary>
+    internal struct VsxTagList
+    {
+        public int length;
+        public IntPtr tags;
+    }
+
+    internal struct VsxTransformation
+    {
+        public double translationTX;
+        public double translationTY;
+        public double translationTZ;
+        public double quaternionQ0;
+        public double quaternionQ1;
+        public double quaternionQ2;
+        public double quaternionQ3;
+    }
+
 }

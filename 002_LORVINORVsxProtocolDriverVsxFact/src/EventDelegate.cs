@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Xml;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 
 #pragma warning disable CS1591, CS0108
 
@@ -83,6 +84,16 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
         /// Data file are transfered from the sensor.
         /// </summary>
         LoadMultiprofile = 10,
+
+        /// <summary>
+        /// Image data are transfered from the sensor (a serial client reports "image").
+        /// </summary>
+        ImageData = 11,
+
+        /// <summary>
+        /// Any other data a serial client reports.
+        /// </summary>
+        SystemTime = 12,
     }
 
     #endregion
@@ -158,8 +169,8 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
     /// modifier and reply share the Modifiers type; keep the argument order, as swapping them
     /// compiles without error.
     /// </summary>
-    public delegate void DeviceStatusDataReceivedEventHandler(XmlNode settingsNode, Types.Vsx.Modifiers modifier,
-        Types.Vsx.Modifiers reply, ulong sensorTime, ushort packageId);
+    public delegate void DeviceStatusDataReceivedEventHandler(XmlNode settingsNode, Modifiers modifier,
+        Modifiers reply, ulong sensorTime, ushort packageId);
 
     /// <summary>
     /// Hashtable is untyped, so keys and values arrive as object and handlers must cast them.
@@ -194,7 +205,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
     /// <summary>
     /// timeoutS is a uint and so never negative; a handler still has to expect zero.
     /// </summary>
-    public delegate void SessionDataReceivedEventHandler(Types.Vsx.SessionTypes type, Types.Vsx.SessionStatus status, string message, uint timeoutS, ushort packageId);
+    public delegate void SessionDataReceivedEventHandler(SessionTypes type, SessionStatus status, string message, uint timeoutS, ushort packageId);
 
     #endregion
 
@@ -264,15 +275,15 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
     }
 
     /// <summary>
-    /// NONE is 0, so an unassigned DataModifier field or default(DataModifier) reads as NONE.
+    /// Undefined is 0, so an unassigned DataModifier field or default(DataModifier) reads as Undefined.
     /// </summary>
     public enum DataModifier
     {
-        NONE = 0,
-        LOAD_DATA = 1,
-        LOAD_DEFAULT_DATA = 2,
+        Undefined = 0,
+        Settings = 1,
+        FactorySettingsFile = 2,
         SET_ALL_DATA = 3,
-        GET_ALL_DATA = 4,
+        DisplayParameterFile = 4,
     }
 
     #endregion

@@ -82,16 +82,16 @@ internal static class ReaderFunctions
 
                         switch (item.MessageType)
                         {
-                            case VsxMessageType.ImageData:
+                            case VsxMessageType.IMAGE_DATA:
                                 var bitmap = SKBitmap.Decode(fstream);
                                 returnValue.AddMessage(fname, new VsxImageMessage(packageId, true) { Image = bitmap });
                                 break;
-                            case VsxMessageType.ImageDataRegion:
+                            case VsxMessageType.IMAGE_DATA_REGION:
                                 var dataRegionBitmap = SKBitmap.Decode(fstream);
                                 returnValue.AddMessage(fname,
                                     new VsxImageDataRegionMessage(packageId, true) { Image = dataRegionBitmap });
                                 break;
-                            case VsxMessageType.ImageData2:
+                            case VsxMessageType.IMAGE_DATA_2:
                                 switch (fext)
                                 {
                                     case ".bmp":
@@ -113,7 +113,7 @@ internal static class ReaderFunctions
                                 }
 
                                 break;
-                            case VsxMessageType.DisparityDescriptor:
+                            case VsxMessageType.DISPARITY_DESCRIPTOR_DATA:
                                 using (var sr = new StreamReader(fstream))
                                 {
                                     var descriptor = ReadSingleJson<VsxDisparityDescriptorMessage>(
@@ -125,7 +125,7 @@ internal static class ReaderFunctions
 
                                     break;
                                 }
-                            case VsxMessageType.CaptureInformation:
+                            case VsxMessageType.CAPTURE_INFORMATION_DATA:
                                 using (var sr = new StreamReader(fstream))
                                 {
                                     var captureInformation = ReadSingleJson<VsxCaptureInformationMessage>(
@@ -138,7 +138,7 @@ internal static class ReaderFunctions
 
                                     break;
                                 }
-                            case VsxMessageType.DisparityDescriptor2:
+                            case VsxMessageType.DISPARITY_DESCRIPTOR_DATA_2:
                                 using (var sr = new StreamReader(fstream))
                                 {
                                     var descriptor2 = ReadSingleJson<VsxDisparityDescriptor2Message>(
@@ -151,7 +151,7 @@ internal static class ReaderFunctions
 
                                     break;
                                 }
-                            case VsxMessageType.Transformation:
+                            case VsxMessageType.TRANSFORMATION_DATA:
                                 using (var sr = new StreamReader(fstream))
                                 {
                                     var transformation = ReadSingleJson<VsxTransformationMessage>(
@@ -164,7 +164,7 @@ internal static class ReaderFunctions
 
                                     break;
                                 }
-                            case VsxMessageType.Olr2ModbusData:
+                            case VsxMessageType.OLR2_MODBUS_DATA:
                                 using (var sr = new StreamReader(fstream))
                                 {
                                     var olr2ModbusData = ReadSingleJson<VsxOlr2ModbusDataMessage>(
@@ -177,7 +177,7 @@ internal static class ReaderFunctions
 
                                     break;
                                 }
-                            case VsxMessageType.Olr2CaptureInformation:
+                            case VsxMessageType.OLR2_CAPTURE_INFORMATION:
                                 using (var sr = new StreamReader(fstream))
                                 {
                                     var olr2CaptureInformation = ReadSingleJson<VsxOlr2CaptureInformationMessage>(

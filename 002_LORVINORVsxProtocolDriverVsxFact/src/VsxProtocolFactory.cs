@@ -10,7 +10,7 @@ using LORVINOR.VsxProtocolDriver.Communication.Vsx.Device;
 using LORVINOR.VsxProtocolDriver.Communication.Vsx.Message;
 using LORVINOR.VsxProtocolDriver.Communication.Vsx.Transport;
 using LORVINOR.VsxProtocolDriver.Types;
-using LORVINOR.VsxProtocolDriver.Types.Vsx;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 using LORVINOR.Types;
 using System.IO.Ports;
 
@@ -358,8 +358,8 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
           case DeviceConnection.Type.Recipe_Editor:
             // Both lists are recreated on each connect and replace the instances from any earlier
             // connect.
-            ContainerMessageList = new BlockingList<IVsxDynamicContainer>(1, Strategy.Ignore);
-            LogMessageList = new BlockingList<VsxLogMessage>(100, Strategy.Ignore);
+            ContainerMessageList = new BlockingList<IVsxDynamicContainer>(1, Strategy.Buffer);
+            LogMessageList = new BlockingList<VsxLogMessage>(100, Strategy.Buffer);
 
             // Only the first transport security type of the connection decides between the plain
             // and the encrypted client.
@@ -370,8 +370,8 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
 
           case DeviceConnection.Type.Parameter_Transmission_Protocol:
             vsxClient = ClientFactory.CreateDorbeVexClient(CurrentDeviceInformation.DeviceConnectionsList[deviceConnectionId].ConnectionType, CurrentDeviceInformation.SensorType, client);
-            ContainerMessageList = new BlockingList<IVsxDynamicContainer>(1, Strategy.Ignore);
-            LogMessageList = new BlockingList<VsxLogMessage>(100, Strategy.Ignore);
+            ContainerMessageList = new BlockingList<IVsxDynamicContainer>(1, Strategy.Buffer);
+            LogMessageList = new BlockingList<VsxLogMessage>(100, Strategy.Buffer);
             break;
         }
 
@@ -506,8 +506,8 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
               , CurrentDeviceInformation.SensorType, CurrentDeviceInformation.ComPort!,
               CurrentDeviceInformation.Baudrate, CurrentDeviceInformation.Headaddress!);
 
-          ContainerMessageList = new BlockingList<IVsxDynamicContainer>(1, Strategy.Ignore);
-          LogMessageList = new BlockingList<VsxLogMessage>(100, Strategy.Ignore);
+          ContainerMessageList = new BlockingList<IVsxDynamicContainer>(1, Strategy.Buffer);
+          LogMessageList = new BlockingList<VsxLogMessage>(100, Strategy.Buffer);
 
           vsxClient.Connect(CurrentDeviceInformation.DeviceVsxVersionMajor >= 4);
           break;
@@ -777,7 +777,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
     /// <returns>Result of sending</returns>
     public (bool, Error) GetAllParametersFromSensor(ushort packageId = 0, int connectionId = 0)
     {
-      string message = VsxSendDataFunctions.CreateGetMessage(Modifiers.AllData);
+      string message = VsxSendDataFunctions.CreateGetMessage(Modifiers.GetAllData);
       return SendXmlCommand(message, packageId, connectionId);
     }
 
@@ -799,7 +799,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
     /// <returns>Result of sending</returns>
     public (bool, Error) SendFactoryReset(ushort packageId = 0, int connectionId = 0)
     {
-      string message = VsxSendDataFunctions.CreateGetMessage(Modifiers.FactoryReset);
+      string message = VsxSendDataFunctions.CreateGetMessage(Modifiers.TaughtInOriginal);
       return SendXmlCommand(message, packageId, connectionId);
     }
 
@@ -1424,7 +1424,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
     /// <module>VsxProtocolFactory</module>
     public (bool, Error) GetLogMessage(ushort packageId = 0, int connectionId = 0)
     {
-      string message = VsxSendDataFunctions.CreateGetMessage(Modifiers.LogDialog);
+      string message = VsxSendDataFunctions.CreateGetMessage(Modifiers.LogConfigGet);
       return SendXmlCommand(message, packageId, connectionId);
     }
 
@@ -2113,7 +2113,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
         // reply is then written to disk and GetAllDataReceived is not raised. The state is shared
         // across all connections, so an AllData reply from any connection is captured while a
         // filename is pending.
-        case Modifiers.AllData:
+        case Modifiers.AllDataReply:
           //we want to save this file on hdd, stop event
           if (_filename != string.Empty)
           {
@@ -2143,7 +2143,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
             // one is missing, the reply is reported as invalid.
             if (Ok1 && SettingsNode != null && StructureNode != null)
             {
-              GetAllDataReceived?.Invoke(SettingsNode, StructureNode, DataModifier, packageId);
+              GetAllDataReceived?.Invoke(StructureNode, SettingsNode, DataModifier, packageId);
             }
             else
             {
@@ -2153,15 +2153,15 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
 
           break;
 
-        case Modifiers.GetSingleData:
+        case Modifiers.GetData:
         case Modifiers.GetCurrentSettingsState:
-        case Modifiers.ConfigurationData:
+        case Modifiers.ConfigDataReply:
           (bool Ok2, XmlNode? node, string error) = VsxReceiveDataFunctions.LoadGetSingleOrConfigDataNode(xmlData);
           if (Ok2 && node != null)
           {
-            // The three modifiers share one parser. Only ConfigurationData raises
+            // The three modifiers share one parser. Only ConfigDataReply raises
             // GetConfigDataReceived, and the other two raise GetSingleDataReceived.
-            if (Modifier == Modifiers.ConfigurationData)
+            if (Modifier == Modifiers.ConfigDataReply)
             {
               GetConfigDataReceived?.Invoke(node, packageId);
             }
@@ -2200,15 +2200,15 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
           EchoReceived?.Invoke(packageId);
           break;
 
-        case Modifiers.Version:
-          (bool BoolVersion, Hashtable? hashtable, float LinkSpeed, uint FirmwareVersionNumber, string ErrorVersion) = VsxReceiveDataFunctions.LoadVersionSettings(xmlData);
+        case Modifiers.VersionData:
+          (bool BoolVersion, Hashtable? hashtable, float XmlVersion, uint LinkSpeed, string ErrorVersion) = VsxReceiveDataFunctions.LoadVersionSettings(xmlData);
           if (BoolVersion && hashtable != null)
           {
-            VersionReceived?.Invoke(LinkSpeed, hashtable, packageId);
+            VersionReceived?.Invoke(XmlVersion, hashtable, packageId);
 
             foreach (VsxDevice vsxClient in _vsxClientList.Values)
             {
-              vsxClient.LinkSpeed = FirmwareVersionNumber;
+              vsxClient.LinkSpeed = LinkSpeed;
             }
           }
           else
@@ -2244,10 +2244,10 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
           }
           break;
 
-        case Modifiers.LogDialog:
-          // As with network settings, the reply to SetLogDialog is passed over, and only a get
-          // reply raises GetLogReceived.
-          if (LastModifier != Modifiers.SetLogDialog)
+        case Modifiers.LogRequest:
+          // As with network settings, the reply to a set (Reply LogReply) is passed over, and only
+          // a get reply raises GetLogReceived.
+          if (LastModifier != Modifiers.LogReply)
           {
             (bool Ok6, int MessageValue, string ErrorLog) = VsxReceiveDataFunctions.LoadGetLog(xmlData);
             if (Ok6)
@@ -2274,6 +2274,8 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
           break;
 
         case Modifiers.Accept:
+        // The device acknowledges a SetData that changed nothing with ChangeToParameterMode.
+        case Modifiers.ChangeToParameterMode:
           AcceptDataReceived?.Invoke(packageId);
           break;
 
@@ -2289,7 +2291,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
           }
           break;
 
-        case Modifiers.FactoryReset:
+        case Modifiers.TaughtInOriginal:
           FactoryResetReceived?.Invoke(packageId);
           break;
 

@@ -48,13 +48,13 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                 string extension = Path.GetExtension(filename);
                 switch (message.MessageType)
                 {
-                    case VsxMessageType.Image:
-                    case VsxMessageType.ImageDataRegion:
-                    case VsxMessageType.ImageData2:
+                    case VsxMessageType.IMAGE_DATA:
+                    case VsxMessageType.IMAGE_DATA_REGION:
+                    case VsxMessageType.IMAGE_DATA_2:
                         // For ImageData2, the pixel format decides the file type and the matching
                         // extension is appended when missing. A name like "scan.jpg" for Mono12
                         // becomes "scan.jpg.pgm".
-                        if (message.MessageType == VsxMessageType.ImageData2)
+                        if (message.MessageType == VsxMessageType.IMAGE_DATA_2)
                         {
                             switch (((VsxImageData2Message)message).Format)
                             {
@@ -119,7 +119,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                         { File.Delete(filename); }
 
                         return result;
-                    case VsxMessageType.Line:
+                    case VsxMessageType.LINE_DATA:
                         // The comparison is case-sensitive. Anything but ".VsxLine" or ".pcd" gets
                         // ".VsxLine" appended and is written as XML, so "scan.txt" becomes
                         // "scan.txt.VsxLine".
@@ -138,8 +138,8 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                         { File.Delete(filename); }
 
                         return lineResult;
-                    case VsxMessageType.ResultData:
-                    case VsxMessageType.ApplicationResultData:
+                    case VsxMessageType.RESULT_DATA:
+                    case VsxMessageType.APPLICATION_RESULT_DATA:
                         // The check is case-sensitive, so "a.XML" becomes "a.XML.xml".
                         if (extension != ".xml")
                         { filename += ".xml"; }
@@ -154,13 +154,11 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
 
                         return resultXml;
 
-                    case VsxMessageType.Olr2ModbusData:
-                    case VsxMessageType.ObjectPosition:
-                    case VsxMessageType.ObjectList:
-                    case VsxMessageType.TransformationData:
-                    case VsxMessageType.DisparityDescriptor:
-                    case VsxMessageType.DisparityDescriptor2:
-                    case VsxMessageType.Olr2CaptureInformation:
+                    case VsxMessageType.OLR2_MODBUS_DATA:
+                    case VsxMessageType.TRANSFORMATION_DATA:
+                    case VsxMessageType.DISPARITY_DESCRIPTOR_DATA:
+                    case VsxMessageType.DISPARITY_DESCRIPTOR_DATA_2:
+                    case VsxMessageType.OLR2_CAPTURE_INFORMATION:
                         if (extension != ".json")
                         { filename += ".json"; }
 
@@ -221,7 +219,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
 
         private static (bool, Error) SaveImageDataDefaultFormat(Stream fileStream, IVsxMessageBase imageMessage, SKEncodedImageFormat imageFormat)
         {
-            if (imageMessage.MessageType == VsxMessageType.Image)
+            if (imageMessage.MessageType == VsxMessageType.IMAGE_DATA)
             {
                 try
                 {
@@ -235,7 +233,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                 catch (Exception ex)
                 { return (false, new Error(ErrorId.SaveCreatingFailure, "Saving file failed: " + ex.Message)); }
             }
-            else if (imageMessage.MessageType == VsxMessageType.ImageDataRegion)
+            else if (imageMessage.MessageType == VsxMessageType.IMAGE_DATA_REGION)
             {
                 try
                 {
@@ -244,7 +242,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                 catch (Exception ex)
                 { return (false, new Error(ErrorId.SaveCreatingFailure, "Saving file failed: " + ex.Message)); }
             }
-            else if (imageMessage.MessageType == VsxMessageType.ImageData2)
+            else if (imageMessage.MessageType == VsxMessageType.IMAGE_DATA_2)
             {
                 try
                 {
@@ -268,7 +266,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
         {
             // Only ImageData2 carries the width, height, pitch and AxisMax that the PGM header
             // needs.
-            if (imageMessage.MessageType != VsxMessageType.ImageData2)
+            if (imageMessage.MessageType != VsxMessageType.IMAGE_DATA_2)
             { return (false, new Error(ErrorId.SaveCreatingFailure, "Filename has no valid file type extension.")); }
 
             byte imageDepth;
@@ -355,7 +353,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
         /// </summary>
         private static (bool, Error) SaveImageDataBinFormat(Stream fileStream, IVsxMessageBase imageMessage)
         {
-            if (imageMessage.MessageType == VsxMessageType.Image)
+            if (imageMessage.MessageType == VsxMessageType.IMAGE_DATA)
             {
                 try
                 {
@@ -368,7 +366,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                 catch (Exception ex)
                 { return (false, new Error(ErrorId.SaveCreatingFailure, "Saving file failed: " + ex.Message)); }
             }
-            else if (imageMessage.MessageType == VsxMessageType.ImageDataRegion)
+            else if (imageMessage.MessageType == VsxMessageType.IMAGE_DATA_REGION)
             {
                 try
                 {
@@ -381,7 +379,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                 catch (Exception ex)
                 { return (false, new Error(ErrorId.SaveCreatingFailure, "Saving file failed: " + ex.Message)); }
             }
-            else if (imageMessage.MessageType == VsxMessageType.ImageData2)
+            else if (imageMessage.MessageType == VsxMessageType.IMAGE_DATA_2)
             {
                 try
                 {
@@ -747,8 +745,8 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
 
                                 switch (msg.Value.Item2.MessageType)
                                 {
-                                    case VsxMessageType.Image:
-                                    case VsxMessageType.ImageDataRegion:
+                                    case VsxMessageType.IMAGE_DATA:
+                                    case VsxMessageType.IMAGE_DATA_REGION:
                                         msgEntryName = msg.Key + ".png";
                                         ZipArchiveEntry readmeEntryImage = archive.CreateEntry(msgEntryName);
                                         (bool, Error) saveImage;
@@ -768,7 +766,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                                         }
 
                                         break;
-                                    case VsxMessageType.Line:
+                                    case VsxMessageType.LINE_DATA:
                                         msgEntryName = msg.Key + ".VsxLine";
                                         ZipArchiveEntry readmeEntryLine = archive.CreateEntry(msgEntryName);
                                         (bool, Error) saveLine;
@@ -785,7 +783,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                                         }
 
                                         break;
-                                    case VsxMessageType.ImageData2:
+                                    case VsxMessageType.IMAGE_DATA_2:
                                         {
                                             string imageExtension = string.Empty;
                                             switch ((msg.Value.Item2 as VsxImageData2Message)?.Format)
@@ -834,8 +832,8 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                                             break;
                                         }
 
-                                    case VsxMessageType.ResultData:
-                                    case VsxMessageType.ApplicationResultData:
+                                    case VsxMessageType.RESULT_DATA:
+                                    case VsxMessageType.APPLICATION_RESULT_DATA:
                                         msgEntryName = msg.Key + ".xml";
                                         ZipArchiveEntry readmeEntryResultXml = archive.CreateEntry(msgEntryName);
                                         (bool, Error) saveXml;
@@ -855,12 +853,10 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
 
                                     // Olr2CaptureInformation is not in this list, so in a
                                     // container such messages get no entry and no index record.
-                                    case VsxMessageType.Olr2ModbusData:
-                                    case VsxMessageType.ObjectPosition:
-                                    case VsxMessageType.ObjectList:
-                                    case VsxMessageType.TransformationData:
-                                    case VsxMessageType.DisparityDescriptor:
-                                    case VsxMessageType.DisparityDescriptor2:
+                                    case VsxMessageType.OLR2_MODBUS_DATA:
+                                    case VsxMessageType.TRANSFORMATION_DATA:
+                                    case VsxMessageType.DISPARITY_DESCRIPTOR_DATA:
+                                    case VsxMessageType.DISPARITY_DESCRIPTOR_DATA_2:
                                         msgEntryName = msg.Key + ".json";
                                         ZipArchiveEntry readmeEntryResultJson = archive.CreateEntry(msgEntryName);
                                         (bool, Error) saveJson;
@@ -883,7 +879,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                                     MessageSerializer msgSerializer;
                                     // ImageData2 records also carry the pixel format, so a reader
                                     // can interpret the .pgm or .bin entry.
-                                    if (msg.Value.Item2.MessageType == VsxMessageType.ImageData2)
+                                    if (msg.Value.Item2.MessageType == VsxMessageType.IMAGE_DATA_2)
                                     {
                                         var imageData2 = msg.Value.Item2 as VsxImageData2Message;
                                         if (imageData2 != null)
@@ -1007,7 +1003,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
         {
             try
             {
-                if (msg.MessageType == VsxMessageType.ResultData)
+                if (msg.MessageType == VsxMessageType.RESULT_DATA)
                 {
                     if (msg is VsxResultDataMessage resultMsg)
                     {
@@ -1017,7 +1013,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                     }
                 }
 
-                if (msg.MessageType == VsxMessageType.ApplicationResultData)
+                if (msg.MessageType == VsxMessageType.APPLICATION_RESULT_DATA)
                 {
                     if (msg is VsxApplicationResultDataMessage resultMsg)
                     {

@@ -1,7 +1,6 @@
 using System;
-using LORVINOR.VsxProtocolDriver.DorbeVex.Communication;
 
-namespace LORVINOR.VsxProtocolDriver.DorbeVex
+namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
 {
     abstract class Request
     {

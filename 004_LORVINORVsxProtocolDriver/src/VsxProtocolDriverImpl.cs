@@ -22,6 +22,7 @@ using LORVINOR.VsxProtocolDriver.SensorEvents;
 using LORVINOR.VsxProtocolDriver.Types;
 using LORVINOR.VsxProtocolDriver.VsxFactory;
 using DeviceConnection = LORVINOR.Types.DeviceConnection;
+using Vsx = LORVINOR.Foundation.Protocol.Xml.Vsx;
 
 // ReSharper disable once CheckNamespace
 namespace LORVINOR.VsxProtocolDriver
@@ -226,7 +227,7 @@ namespace LORVINOR.VsxProtocolDriver
                     // This block runs only when discovery did not open the command connection. The
                     // parameter list is fetched only on this path and on the serial path, not when
                     // discovery succeeded.
-                    var (connResult, error) = await Task.Run(() => _vsxFactory.ConnectEthernetDevice(CurrentIpAddress, _port, string.Empty, DeviceConnection.Type.Ethernet, DefaultConnId, timeout)).ConfigureAwait(false);
+                    var (connResult, error) = await Task.Run(() => _vsxFactory.ConnectEthernetDevice(CurrentIpAddress, _port, string.Empty, DeviceConnection.Type.Recipe_Editor, DefaultConnId, timeout)).ConfigureAwait(false);
                     if (!connResult)
                     {
                         return (connResult, error);
@@ -280,7 +281,7 @@ namespace LORVINOR.VsxProtocolDriver
             }
 
             var loginRes = await Login(username, password);
-            if (!loginRes.success)
+            if (!loginRes.result)
             {
                 // On a failed login the driver disconnects, but the login error is what gets
                 // returned.
@@ -292,8 +293,8 @@ namespace LORVINOR.VsxProtocolDriver
 
         public async Task<(bool result, IError error)> Disconnect()
         {
-            var res = await Task.Run(() => _vsxFactory.DisconnectAll()).ConfigureAwait(false);
-            return (res.result, res.error);
+            var (result, error) = await Task.Run(() => _vsxFactory.DisconnectAll()).ConfigureAwait(false);
+            return (result, error);
         }
 
         /// <summary>
@@ -895,12 +896,14 @@ namespace LORVINOR.VsxProtocolDriver
                     continue;
                 }
 
-                // Connections other than Command and Answer also count as needing a login, but no
-                // login message is sent on them.
+                // Connections other than Command and Answer (or Ethernet_First, the command
+                // connection of a direct connect) also count as needing a login, but no login
+                // message is sent on them.
                 isLoginNeeded = true;
                 int connectionId;
                 switch (connection.Key)
                 {
+                    case DeviceConnection.Id.Ethernet_First:
                     case DeviceConnection.Id.Command:
                         connectionId = DefaultConnId;
                         break;
@@ -1140,15 +1143,15 @@ namespace LORVINOR.VsxProtocolDriver
             switch (command)
             {
                 case Vsx.Modifiers.GetParametersFromSensor:
-                    expectedModifier = DataModifier.DisplayParameterFile;
+                    expectedModifier = DataModifier.GET_ALL_DATA;
                     _vsxFactory.GetAllParametersFromSensor(packageId);
                     break;
                 case Vsx.Modifiers.LoadSensorSettings:
-                    expectedModifier = DataModifier.Settings;
+                    expectedModifier = DataModifier.LOAD_DATA;
                     _vsxFactory.LoadSensorSettings(packageId);
                     break;
                 case Vsx.Modifiers.LoadDefaultParameters:
-                    expectedModifier = DataModifier.FactorySettingsFile;
+                    expectedModifier = DataModifier.LOAD_DEFAULT_DATA;
                     _vsxFactory.LoadDefaultParameters(packageId);
                     break;
                 default:
@@ -1162,7 +1165,7 @@ namespace LORVINOR.VsxProtocolDriver
             }
 
             // The modifier must match the command that was sent. For example, a
-            // DisplayParameterFile reply is rejected when LoadSensorSettings was requested. A
+            // GET_ALL_DATA reply is rejected when LoadSensorSettings was requested. A
             // mismatch is reported as "No device data received", not as a parse error.
             if (getAllDataTcs.TaskCompletionSource.Task.Result && getAllDataTcs.Modifier == expectedModifier)
             {
@@ -1676,10 +1679,10 @@ namespace LORVINOR.VsxProtocolDriver
 
         private void _vsxFactory_GetSingleOrConfigDataReceived(XmlNode singleNode, ushort packageId)
         {
-            // Single and config replies carry no structure node and use DataModifier.Undefined. A
+            // Single and config replies carry no structure node and use DataModifier.NONE. A
             // caller waiting in GetParameterSet would therefore reject them, because it checks for
             // a specific modifier.
-            _vsxFactory_GetAllDataReceived(null, singleNode, DataModifier.Undefined, packageId);
+            _vsxFactory_GetAllDataReceived(null, singleNode, DataModifier.NONE, packageId);
         }
 
         private void _vsxFactory_GetAllDataReceived(XmlNode structureNode, XmlNode settingsNode, DataModifier modifier, ushort packageId)
@@ -1804,10 +1807,11 @@ namespace LORVINOR.VsxProtocolDriver
             var statusItemList = new List<IStatusItem>(0);
             try
             {
-                // Status items are parsed only for GetSensorStatus and SendSensorStatus. For any
-                // other modifier except UnsubscribeSensorStatus no pending request is completed,
-                // so its caller runs into the timeout.
-                if (modifier == Vsx.Modifiers.GetSensorStatus || modifier == Vsx.Modifiers.SendSensorStatus)
+                // Status items are parsed only for GetSensorStatus and DeviceStatus, the two status
+                // modifiers the factory raises this event with. For any other modifier except
+                // UnsubscribeSensorStatus no pending request is completed, so its caller runs into
+                // the timeout.
+                if (modifier == Vsx.Modifiers.GetSensorStatus || modifier == Vsx.Modifiers.DeviceStatus)
                 {
                     // Execute this only for device status update events.
                     if (settingsNode != null)

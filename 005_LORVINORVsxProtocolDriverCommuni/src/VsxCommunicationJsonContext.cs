@@ -1,4 +1,5 @@
 using LORVINOR.Types;
+using LORVINOR.VsxProtocolDriver.Communication.Vsx.Message;
 using System.Text.Json.Serialization;
 
 [JsonSourceGenerationOptions(WriteIndented = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]

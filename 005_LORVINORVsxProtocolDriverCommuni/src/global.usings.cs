@@ -9,8 +9,6 @@ global using System.Collections.Concurrent;
 global using LORVINOR.VsxProtocolDriver.Types;
 global using System.Text.Json;
 global using System.Text.Json.Serialization;
-global using LORVINOR.Commons.Extensions;
-global using LORVINOR.Commons.Utils;
 global using System.Net;
 global using System.Net.Sockets;
 global using System.Linq;

@@ -42,7 +42,9 @@ namespace LORVINOR.Foundation.Protocol.Xml {
             ELEMENT, ITEM, VSX, FEATURE, RESULT, ERROR, TEST, IMAGETYPE, STATUS,  MEASUREMENT, DATA, DRAW, UNKNOWN,
             // Used by the driver and device-side parts; names are wire text.
             Command, Config, Device, Error, Item, LogData, NetworkData, Page, Parameter, Parameters, Position, StatusData,
-            StatusItem, Vsx, app, banner, cmd, command, content, param
+            StatusItem, Vsx, app, banner, cmd, command, content, param,
+            // Requests and replies built and read by the factory (part 002).
+            VERSION, SESSION, CONNECTION
         };
 
         /// <summary>
@@ -59,7 +61,9 @@ namespace LORVINOR.Foundation.Protocol.Xml {
             // Used by the driver and device-side parts; names are wire text.
             Access, BackgroundColor, BaudRate, Category, Class, ColorCode, ControlState, DefaultValue, Description,
             Device, Distance, Format, Interval, IsValidDefaultValue, LineColor, LogLevel, Marks, NUMBER, ParameterAccess,
-            Product, Speedometer, State, Timestamp, VisualValue
+            Product, Speedometer, State, Timestamp, VisualValue,
+            // Requests and replies built and read by the factory (part 002).
+            User, Password, ForUser, NewPassword, Mode, TransportSecurity, Authentication, Protocol, Transport
         }
 
         /// <summary>
@@ -260,7 +264,9 @@ namespace LORVINOR.Foundation.Protocol.Xml {
         /// </summary>
         public enum SessionStatus
         {
-            Ok
+            Ok,
+            // Any other status text of a session reply (part 002).
+            Error
         };
 
         /// <summary>

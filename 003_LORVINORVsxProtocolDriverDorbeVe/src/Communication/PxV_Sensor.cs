@@ -1,6 +1,6 @@
 using LORVINOR.VsxProtocolDriver.DorbeVex.Utility;
 using LORVINOR.VsxProtocolDriver.DorbeVex.Vsx;
-using LORVINOR.VsxProtocolDriver.Types.Vsx;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;
@@ -1660,7 +1660,6 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
         public bool GetRawValue(string parameterString, out string value)
         {
             value = string.Empty;
-            parameterString = "3;232;23";
             this.ChangeSensorStatus(SensorStatus.requestModus);
             string[] strList = parameterString.Split(new char[] { ';' });
             // The first field is the expected response length. The remaining fields are the

@@ -1,6 +1,5 @@
 using LORVINOR.VsxProtocolDriver.DorbeVex.Communication;
-using LORVINOR.VsxProtocolDriver.DorbeVex.Threads;
-using LORVINOR.VsxProtocolDriver.Types.Vsx;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 using System;
 
 namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx

@@ -1,9 +1,7 @@
 #pragma warning restore 169
 using LORVINOR.Types;
 using LORVINOR.VsxProtocolDriver.DorbeVex.Communication;
-using LORVINOR.VsxProtocolDriver.DorbeVex.Vsx.Parameter;
-using LORVINOR.VsxProtocolDriver.Types.Vsx;
-using PxVAPL.Device;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;

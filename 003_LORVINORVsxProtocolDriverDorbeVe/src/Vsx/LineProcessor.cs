@@ -1,10 +1,7 @@
 using LORVINOR.Types;
-using LORVINOR.VsxProtocolDriver.DorbeVex.Vsx.Parameter;
 using LORVINOR.VsxProtocolDriver.DorbeVex.Communication;
-using LORVINOR.VsxProtocolDriver.Types.Vsx;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 using System.Net.Sockets;
-using PxVAPL.Device;
-using PxV_SCS_EnumsMessages;
 
 namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Xml;
-using LORVINOR.VsxProtocolDriver.Types.Vsx;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 using LORVINOR.VsxProtocolDriver.DorbeVex.Communication;
 
 namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
@@ -54,7 +54,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 		    token.LoadXml(System.Text. Encoding.Default.GetString(data));
 
 			XmlNode paramNode = token.SelectSingleNode("//PARAMETER");
-            string requestedParam = paramNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.Name.ToString()].Value;
+            string requestedParam = paramNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Name.ToString()].Value;
 			int laneValue = 0, colorValue = 0;
 	
 			switch (requestedParam)
@@ -65,9 +65,9 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                     // PgvLaneSelection and PgvColorSelection cases. Int32.Parse throws if a value
                     // is missing or not numeric.
                     laneValue = Int32.Parse(mVsxDoc.GetParameterAttributeValue("Measurement", 
-                        "PgvLaneSelection", global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.Value.ToString()));
+                        "PgvLaneSelection", global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()));
                     colorValue = Int32.Parse(mVsxDoc.GetParameterAttributeValue("Measurement", 
-                        "PgvColorSelection", global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.Value.ToString()));
+                        "PgvColorSelection", global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()));
 
                     selectLane(laneValue);
                     selectColor(colorValue);
@@ -248,21 +248,21 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                     XmlNode measurementConfigNode = mDAO.GetMeasurementConfiguration().CloneNode(false);
 
                     // A measurement that mDAO does not provide is left out of the message.
-                    if (mDAO.GetMeasurement(global::LORVINOR.VsxProtocolDriver.Types.Vsx.PxvSilMeasurement.PcvMeasurement.ToString())?.CloneNode(false) is XmlElement reflectanceMeasurementNode)
+                    if (mDAO.GetMeasurement(global::LORVINOR.Foundation.Protocol.Xml.Vsx.PxvSilMeasurement.PcvMeasurement.ToString())?.CloneNode(false) is XmlElement reflectanceMeasurementNode)
 					{
-						reflectanceMeasurementNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.Value.ToString()].Value = "0";
+						reflectanceMeasurementNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = "0";
 						measurementConfigNode.AppendChild(reflectanceMeasurementNode);
 					}
 					
-					if (mDAO.GetMeasurement(global::LORVINOR.VsxProtocolDriver.Types.Vsx.PxvSilMeasurement.PcvSilMeasurement.ToString())?.CloneNode(false) is XmlElement pcvSilMeasurementNode)
+					if (mDAO.GetMeasurement(global::LORVINOR.Foundation.Protocol.Xml.Vsx.PxvSilMeasurement.PcvSilMeasurement.ToString())?.CloneNode(false) is XmlElement pcvSilMeasurementNode)
 					{
-						pcvSilMeasurementNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.Value.ToString()].Value = "0";
+						pcvSilMeasurementNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = "0";
 						measurementConfigNode.AppendChild(pcvSilMeasurementNode);
 					}
 
-					if (mDAO.GetMeasurement(global::LORVINOR.VsxProtocolDriver.Types.Vsx.PxvSilMeasurement.PgvMeasurement.ToString())?.CloneNode(false) is XmlElement pgvMeasurementNode)
+					if (mDAO.GetMeasurement(global::LORVINOR.Foundation.Protocol.Xml.Vsx.PxvSilMeasurement.PgvMeasurement.ToString())?.CloneNode(false) is XmlElement pgvMeasurementNode)
 					{
-						pgvMeasurementNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.Value.ToString()].Value = "0";
+						pgvMeasurementNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = "0";
 						measurementConfigNode.AppendChild(pgvMeasurementNode);
 					}
 
@@ -279,15 +279,15 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 
 				case "PgvLaneSelection":
                     // The new lane is stored so that the next PgvStartRequest uses it.
-                    laneValue = Int32.Parse(paramNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.Value.ToString()].Value);
+                    laneValue = Int32.Parse(paramNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value);
                     mVsxDoc.SetParameterAttributeValue("Measurement",
-                        "PgvLaneSelection", global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.Value.ToString(), 
-                        paramNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.Value.ToString()].Value);
+                        "PgvLaneSelection", global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString(), 
+                        paramNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value);
                     selectLane(laneValue);
                     break;
 
 				case "PgvColorSelection":
-                    colorValue = Int32.Parse(paramNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.Value.ToString()].Value);
+                    colorValue = Int32.Parse(paramNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value);
 				
 					//Determine if quality values should be read
 					bool hasDataMatrixQualityValue = false;
@@ -310,8 +310,8 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                     // check as the start path, so a running PGV loop can pick up the new color.
                     PgvMeasurementWorker.Parse(requestedParam, data, mVsxDoc, colorValue, hasDataMatrixQualityValue);
                     mVsxDoc.SetParameterAttributeValue("Measurement",
-                        "PgvColorSelection", global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.Value.ToString(), 
-                        paramNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.Value.ToString()].Value);
+                        "PgvColorSelection", global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString(), 
+                        paramNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value);
                     selectColor(colorValue);
                     break;
 
@@ -322,10 +322,10 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                     XmlNode sharpnessConfigNode = mDAO.GetSharpnessConfiguration().CloneNode(false);
 
                     //Change the value of the maximum to 0 
-                    XmlElement maximumNode = mDAO.GetSharpness(global::LORVINOR.VsxProtocolDriver.Types.Vsx.Sharpness.Maximum.ToString()).CloneNode(false) as XmlElement ; 
-                    maximumNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.DefaultValue.ToString()].Value = "0";
-                    maximumNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.IsValidDefaultValue.ToString()].Value = "1";
-                    maximumNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.Value.ToString()].Value = "0";
+                    XmlElement maximumNode = mDAO.GetSharpness(global::LORVINOR.Foundation.Protocol.Xml.Vsx.Sharpness.Maximum.ToString()).CloneNode(false) as XmlElement ; 
+                    maximumNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.DefaultValue.ToString()].Value = "0";
+                    maximumNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.IsValidDefaultValue.ToString()].Value = "1";
+                    maximumNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = "0";
 
                     //Append the maximum node to the sharpness config node
                     sharpnessConfigNode.AppendChild(maximumNode);
@@ -470,30 +470,30 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 
             foreach (XmlNode parameterNode in measurementDocument.SelectNodes("//PARAMETER"))
             {
-                if(parameterNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.Name.ToString()].Value.Contains("Stop"))   // if type stop
+                if(parameterNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Name.ToString()].Value.Contains("Stop"))   // if type stop
                 {
                     if(enableStart)
                     {
-                        parameterNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value = 
-                            parameterNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('W', 'R');                                                
+                        parameterNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value = 
+                            parameterNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('W', 'R');                                                
                     }
                     else
                     {
-                        parameterNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value =
-                            parameterNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('R', 'W');
+                        parameterNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value =
+                            parameterNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('R', 'W');
                     }
                 }
                 else
                 {
                     if (enableStart)
                     {
-                        parameterNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value =
-                            parameterNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('R', 'W');
+                        parameterNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value =
+                            parameterNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('R', 'W');
                     }
                     else
                     {
-                        parameterNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value =
-                            parameterNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('W', 'R');
+                        parameterNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value =
+                            parameterNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('W', 'R');
                     }
                 }
             }
@@ -507,30 +507,30 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
             {               
                 // Each of these features must exist in the version XML. SelectSingleNode returns
                 // null for a missing Id, and the next line would then throw.
-                XmlNode node = version.SelectSingleNode("//FEATURE[@Id='" + global::LORVINOR.VsxProtocolDriver.Types.Vsx.Features.SetStandardConditions.ToString() + "']");
-                node.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value = 
-                    node.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('W', 'R');
-                node = version.SelectSingleNode("//FEATURE[@Id='" + global::LORVINOR.VsxProtocolDriver.Types.Vsx.Features.SaveMeasurement.ToString() + "']");
-                node.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value =
-                    node.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('W', 'R');
-                node = version.SelectSingleNode("//FEATURE[@Id='" + global::LORVINOR.VsxProtocolDriver.Types.Vsx.Features.SelectMultiprofile.ToString() + "']");
-                node.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value =
-                    node.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('W', 'R');
-                node = version.SelectSingleNode("//FEATURE[@Id='" + global::LORVINOR.VsxProtocolDriver.Types.Vsx.Features.SavePGVBandMasks.ToString() + "']");    
-                node.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value =
-                    node.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('W', 'R');
-                node = version.SelectSingleNode("//FEATURE[@Id='" + global::LORVINOR.VsxProtocolDriver.Types.Vsx.Features.SavePCVBandMasks.ToString() + "']");
-                node.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value =
-                    node.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('W', 'R');
-                node = version.SelectSingleNode("//FEATURE[@Id='" + global::LORVINOR.VsxProtocolDriver.Types.Vsx.Features.SavePCVSILBandMasks.ToString() + "']");
-                node.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value =
-                    node.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('W', 'R');
-                node = version.SelectSingleNode("//FEATURE[@Id='" + global::LORVINOR.VsxProtocolDriver.Types.Vsx.Features.LoadWavelengthCorrectionMask.ToString() + "']");
-                node.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value =
-                    node.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('W', 'R');
-                node = version.SelectSingleNode("//FEATURE[@Id='" + global::LORVINOR.VsxProtocolDriver.Types.Vsx.Features.SaveSharpness.ToString() + "']");
-                node.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value =
-                    node.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('W', 'R');
+                XmlNode node = version.SelectSingleNode("//FEATURE[@Id='" + global::LORVINOR.Foundation.Protocol.Xml.Vsx.Features.SetStandardConditions.ToString() + "']");
+                node.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value = 
+                    node.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('W', 'R');
+                node = version.SelectSingleNode("//FEATURE[@Id='" + global::LORVINOR.Foundation.Protocol.Xml.Vsx.Features.SaveMeasurement.ToString() + "']");
+                node.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value =
+                    node.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('W', 'R');
+                node = version.SelectSingleNode("//FEATURE[@Id='" + global::LORVINOR.Foundation.Protocol.Xml.Vsx.Features.SelectMultiprofile.ToString() + "']");
+                node.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value =
+                    node.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('W', 'R');
+                node = version.SelectSingleNode("//FEATURE[@Id='" + global::LORVINOR.Foundation.Protocol.Xml.Vsx.Features.SavePGVBandMasks.ToString() + "']");    
+                node.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value =
+                    node.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('W', 'R');
+                node = version.SelectSingleNode("//FEATURE[@Id='" + global::LORVINOR.Foundation.Protocol.Xml.Vsx.Features.SavePCVBandMasks.ToString() + "']");
+                node.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value =
+                    node.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('W', 'R');
+                node = version.SelectSingleNode("//FEATURE[@Id='" + global::LORVINOR.Foundation.Protocol.Xml.Vsx.Features.SavePCVSILBandMasks.ToString() + "']");
+                node.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value =
+                    node.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('W', 'R');
+                node = version.SelectSingleNode("//FEATURE[@Id='" + global::LORVINOR.Foundation.Protocol.Xml.Vsx.Features.LoadWavelengthCorrectionMask.ToString() + "']");
+                node.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value =
+                    node.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('W', 'R');
+                node = version.SelectSingleNode("//FEATURE[@Id='" + global::LORVINOR.Foundation.Protocol.Xml.Vsx.Features.SaveSharpness.ToString() + "']");
+                node.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value =
+                    node.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value.Replace('W', 'R');
             }
 
             // Toolbar access is changed only when locking. Parameters without an access attribute
@@ -541,11 +541,11 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
             {
                 foreach (XmlNode parameterNode in toolbarDocument.SelectNodes("//PARAMETER"))
                 {
-                    if(parameterNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()] != null)
+                    if(parameterNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()] != null)
                     {
-                        string value = parameterNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value;
+                        string value = parameterNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value;
                         value = value.Replace('W', 'R');
-                        parameterNode.Attributes[global::LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.ParameterAccess.ToString()].Value = value;
+                        parameterNode.Attributes[global::LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.ParameterAccess.ToString()].Value = value;
                     }
                 }
             }

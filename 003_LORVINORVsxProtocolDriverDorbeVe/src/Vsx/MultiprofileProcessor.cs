@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Xml.XPath;
-using LORVINOR.VsxProtocolDriver.Types.Vsx;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 
 namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 {

@@ -5,7 +5,7 @@ using System.Threading;
 
 using LORVINOR.VsxProtocolDriver.DorbeVex.Communication;
 using LORVINOR.VsxProtocolDriver.DorbeVex.Data;
-using LORVINOR.VsxProtocolDriver.Types.Vsx;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 
 namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 {

@@ -1,6 +1,6 @@
 using LORVINOR.VsxProtocolDriver.DorbeVex.Communication;
 using LORVINOR.VsxProtocolDriver.DorbeVex.Data;
-using LORVINOR.VsxProtocolDriver.Types.Vsx;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -86,7 +86,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                             // ((1*128+0)*128+0)*128+5 = 2097157.
                             _xPosition =
                                  (((data[(int)DataPositions.XData] & 0x7F) * 128 + data[(int)DataPositions.XData + 1]) * 128 + data[(int)DataPositions.XData + 2]) * 128 + data[(int)DataPositions.XData + 3];
-                            _checksumError = ChecksumValid(data);
+                            _checksumError = !ChecksumValid(data);
                         }
                         break;
 

@@ -1,14 +1,14 @@
 using LORVINOR.VsxProtocolDriver.DorbeVex.Data;
 
-using LORVINOR.VsxProtocolDriver.Types.Vsx;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 
 using System;
 using System.Collections.Generic;
 using System.Xml;
 
-using Attributes = LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes;
-using ParameterTypes = LORVINOR.VsxProtocolDriver.Types.Vsx.ParameterTypes;
-using Elements = LORVINOR.VsxProtocolDriver.Types.Vsx.Elements;
+using Attributes = LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes;
+using ParameterTypes = LORVINOR.Foundation.Protocol.Xml.Vsx.ParameterTypes;
+using Elements = LORVINOR.Foundation.Protocol.Xml.Vsx.Elements;
 using Communication = LORVINOR.VsxProtocolDriver.DorbeVex.Communication;
 using Math = System.Math;
 
@@ -871,10 +871,10 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
             var colorItem3 = 3 + colorItem;
             var colorItem4 = 4 + colorItem;
 
-            var hueMin = int.Parse(mVsxDoc.GetParameterAttributeValue("General", $"0x{colorItem1:X2}", LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.Value.ToString()));
-            var hueMax = int.Parse(mVsxDoc.GetParameterAttributeValue("General", $"0x{colorItem2:X2}", LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.Value.ToString()));
-            var satMin = int.Parse(mVsxDoc.GetParameterAttributeValue("General", $"0x{colorItem3:X2}", LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.Value.ToString()));
-            var satMax = int.Parse(mVsxDoc.GetParameterAttributeValue("General", $"0x{colorItem4:X2}", LORVINOR.VsxProtocolDriver.Types.Vsx.Attributes.Value.ToString()));
+            var hueMin = int.Parse(mVsxDoc.GetParameterAttributeValue("General", $"0x{colorItem1:X2}", LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()));
+            var hueMax = int.Parse(mVsxDoc.GetParameterAttributeValue("General", $"0x{colorItem2:X2}", LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()));
+            var satMin = int.Parse(mVsxDoc.GetParameterAttributeValue("General", $"0x{colorItem3:X2}", LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()));
+            var satMax = int.Parse(mVsxDoc.GetParameterAttributeValue("General", $"0x{colorItem4:X2}", LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()));
 
             return ColorFromHSV(hueMin, hueMax, satMin, satMax);
         }

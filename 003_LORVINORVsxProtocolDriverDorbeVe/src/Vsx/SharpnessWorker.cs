@@ -4,7 +4,7 @@ using System.Threading;
 using System.Xml;
 using LORVINOR.VsxProtocolDriver.DorbeVex.Communication;
 using LORVINOR.VsxProtocolDriver.DorbeVex.Data;
-using LORVINOR.VsxProtocolDriver.Types.Vsx;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 
 namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 {
@@ -80,87 +80,87 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
             XmlElement item;
 
             item = mDAO.GetSharpness(Sharpness.ValueCenterRegion.ToString()).CloneNode(false) as XmlElement;
-            item.Attributes[Types.Vsx.Attributes.Value.ToString()].Value = dataMessage.ValueCenterRegion.ToString();
+            item.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = dataMessage.ValueCenterRegion.ToString();
             sharpnessNode.AppendChild(item);
 
             item = mDAO.GetSharpness(Sharpness.MinValueCenterRegion.ToString()).CloneNode(false) as XmlElement;
             // This is filled from ValueCenterRegion, so it shows the same number as the item
             // above.
-            item.Attributes[Types.Vsx.Attributes.Value.ToString()].Value = dataMessage.ValueCenterRegion.ToString();
+            item.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = dataMessage.ValueCenterRegion.ToString();
             sharpnessNode.AppendChild(item);
 
             item = mDAO.GetSharpness(Sharpness.Trend.ToString()).CloneNode(false) as XmlElement;
-            item.Attributes[Types.Vsx.Attributes.Value.ToString()].Value = dataMessage.Trend.ToString();
+            item.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = dataMessage.Trend.ToString();
             sharpnessNode.AppendChild(item);
 
             item = mDAO.GetSharpness(Sharpness.MeanBrightness.ToString()).CloneNode(false) as XmlElement;
-            item.Attributes[Types.Vsx.Attributes.Value.ToString()].Value = dataMessage.MeanBrightness.ToString();
+            item.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = dataMessage.MeanBrightness.ToString();
             sharpnessNode.AppendChild(item);
 
             item = mDAO.GetSharpness(Sharpness.MeanDeviation.ToString()).CloneNode(false) as XmlElement;
-            item.Attributes[Types.Vsx.Attributes.Value.ToString()].Value = dataMessage.MeanDeviation.ToString();
+            item.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = dataMessage.MeanDeviation.ToString();
             sharpnessNode.AppendChild(item);
 
             item = mDAO.GetSharpness(Sharpness.MeanValue.ToString()).CloneNode(false) as XmlElement;
-            item.Attributes[Types.Vsx.Attributes.Value.ToString()].Value = dataMessage.MeanValue.ToString();
+            item.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = dataMessage.MeanValue.ToString();
             sharpnessNode.AppendChild(item);
 
             item = mDAO.GetSharpness(Sharpness.LowerMeanDeviation.ToString()).CloneNode(false) as XmlElement;
-            item.Attributes[Types.Vsx.Attributes.Value.ToString()].Value = dataMessage.LowerMeanDeviation.ToString();
+            item.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = dataMessage.LowerMeanDeviation.ToString();
             sharpnessNode.AppendChild(item);
 
             item = mDAO.GetSharpness(Sharpness.UpperHalfMeanValue.ToString()).CloneNode(false) as XmlElement;
-            item.Attributes[Types.Vsx.Attributes.Value.ToString()].Value = dataMessage.UpperHalfMeanValue.ToString();
+            item.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = dataMessage.UpperHalfMeanValue.ToString();
             sharpnessNode.AppendChild(item);
 
             item = mDAO.GetSharpness(Sharpness.UpperMeanValue.ToString()).CloneNode(false) as XmlElement;
-            item.Attributes[Types.Vsx.Attributes.Value.ToString()].Value = dataMessage.UpperMeanValue.ToString();
+            item.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = dataMessage.UpperMeanValue.ToString();
             sharpnessNode.AppendChild(item);
 
             item = mDAO.GetSharpness(Sharpness.CodeEdgeLength.ToString()).CloneNode(false) as XmlElement;
             // The format uses the current culture, so the decimal separator can be a comma. 1.5
             // shows as "1.50" or "1,50".
-            item.Attributes[Types.Vsx.Attributes.Value.ToString()].Value = string.Format("{0:0.00}", dataMessage.CodeEdgeLength);
+            item.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = string.Format("{0:0.00}", dataMessage.CodeEdgeLength);
             sharpnessNode.AppendChild(item);
 
             item = mDAO.GetSharpness(Sharpness.DistanceInformation.ToString()).CloneNode(false) as XmlElement;
-            item.Attributes[Types.Vsx.Attributes.Value.ToString()].Value = string.Format("{0:0.00}", dataMessage.DistanceInformation);
+            item.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = string.Format("{0:0.00}", dataMessage.DistanceInformation);
             sharpnessNode.AppendChild(item);
 
             item = mDAO.GetSharpness(Sharpness.TopLeftBrightness.ToString()).CloneNode(false) as XmlElement;
-            item.Attributes[Types.Vsx.Attributes.Value.ToString()].Value = dataMessage.TopLeftBrightness.ToString();
+            item.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = dataMessage.TopLeftBrightness.ToString();
             sharpnessNode.AppendChild(item);
 
             item = mDAO.GetSharpness(Sharpness.LeftBrightness.ToString()).CloneNode(false) as XmlElement;
-            item.Attributes[Types.Vsx.Attributes.Value.ToString()].Value = dataMessage.LeftBrightness.ToString();
+            item.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = dataMessage.LeftBrightness.ToString();
             sharpnessNode.AppendChild(item);
 
             item = mDAO.GetSharpness(Sharpness.BottomLeftBrightness.ToString()).CloneNode(false) as XmlElement;
-            item.Attributes[Types.Vsx.Attributes.Value.ToString()].Value = dataMessage.BottomLeftBrightness.ToString();
+            item.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = dataMessage.BottomLeftBrightness.ToString();
             sharpnessNode.AppendChild(item);
 
             item = mDAO.GetSharpness(Sharpness.TopBrightness.ToString()).CloneNode(false) as XmlElement;
-            item.Attributes[Types.Vsx.Attributes.Value.ToString()].Value = dataMessage.TopBrightness.ToString();
+            item.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = dataMessage.TopBrightness.ToString();
             sharpnessNode.AppendChild(item);
 
             item = mDAO.GetSharpness(Sharpness.CenterBrightness.ToString()).CloneNode(false) as XmlElement;
-            item.Attributes[Types.Vsx.Attributes.Value.ToString()].Value = dataMessage.CenterBrightness.ToString();
+            item.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = dataMessage.CenterBrightness.ToString();
             sharpnessNode.AppendChild(item);
 
             item = mDAO.GetSharpness(Sharpness.BottomBrightness.ToString()).CloneNode(false) as XmlElement;
-            item.Attributes[Types.Vsx.Attributes.Value.ToString()].Value = dataMessage.BottomBrightness.ToString();
+            item.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = dataMessage.BottomBrightness.ToString();
             sharpnessNode.AppendChild(item);
 
             item = mDAO.GetSharpness(Sharpness.TopRightBrightness.ToString()).CloneNode(false) as XmlElement;
-            item.Attributes[Types.Vsx.Attributes.Value.ToString()].Value = dataMessage.TopRightBrightness.ToString();
+            item.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = dataMessage.TopRightBrightness.ToString();
             sharpnessNode.AppendChild(item);
 
             item = mDAO.GetSharpness(Sharpness.RightBrightness.ToString()).CloneNode(false) as XmlElement;
-            item.Attributes[Types.Vsx.Attributes.Value.ToString()].Value = dataMessage.RightBrightness.ToString();
+            item.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = dataMessage.RightBrightness.ToString();
             sharpnessNode.AppendChild(item);
 
             item = mDAO.GetSharpness(Sharpness.BottomRightBrightness.ToString()).CloneNode(false) as XmlElement;
-            item.Attributes[Types.Vsx.Attributes.Value.ToString()].Value = dataMessage.BottomRightBrightness.ToString();
+            item.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = dataMessage.BottomRightBrightness.ToString();
             sharpnessNode.AppendChild(item);
 
             return true;

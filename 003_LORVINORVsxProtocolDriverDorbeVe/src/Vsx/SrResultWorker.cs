@@ -1,6 +1,6 @@
 using LORVINOR.VsxProtocolDriver.DorbeVex.Communication;
 using LORVINOR.VsxProtocolDriver.DorbeVex.Data;
-using LORVINOR.VsxProtocolDriver.Types.Vsx;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 using System;
 using System.Collections.Generic;
 using System.Threading;

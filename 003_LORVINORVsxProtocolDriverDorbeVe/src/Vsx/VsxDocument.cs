@@ -18,6 +18,11 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 	/// </summary>
 	class VsxDocument
 	{
+        /// <summary>
+        /// Name of the attribute that holds a control's value.
+        /// </summary>
+        public const string ValueString = "Value";
+
         #region private member variables
 
         XmlDocument mDoc = new XmlDocument();

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using LORVINOR.VsxProtocolDriver.DorbeVex.Communication;
-using LORVINOR.VsxProtocolDriver.Types.Vsx;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 
 namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 {

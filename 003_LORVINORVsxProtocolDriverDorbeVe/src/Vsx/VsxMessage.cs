@@ -27,6 +27,17 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
             MultiLineData = 15,
             RawData = 16,
 
+            VsxClear = XmlData,
+            VsxLog = LogData,
+            VsxResult = ResultData,
+            VsxStatus = StatusData,
+            VsxMeasurement = PositionData,
+            VsxDraw = DrawData,
+            GENERAL_REPLY = DrawData,  // DRAW elements
+            DO_IMAGE = ImageData,
+            XMLGRAPHIC = LineData,
+            PARAMCONTROLREPLY = ResultData,
+            DRIVERPARAMREPLY = RawData, // parameter set bytes
         }
 
         /// <summary>
@@ -60,7 +71,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
         }
 
         public const ushort HeaderIdLength = 2;
-        public static readonly string pf_id = "LORVINOR";
+        public static readonly string pf_id = "PF";
         public ushort mVersion;         // version number
         public VSX_MSG_TYPE mMsgType;  // type of message
         public ushort mStatus;          // status

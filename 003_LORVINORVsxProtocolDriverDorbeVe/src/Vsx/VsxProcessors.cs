@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using System.Xml.XPath;
-using LORVINOR.VsxProtocolDriver.Types.Vsx;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 using LORVINOR.VsxProtocolDriver.DorbeVex.Communication;
 using LORVINOR.VsxProtocolDriver.DorbeVex.Data;
 using System.Threading;
@@ -69,7 +69,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                     SendMessageToLayer(XmlMessageFactory.GetGenericReply(Modifiers.Adjust.ToString(), Modifiers.Success.ToString()));
 
                     // sending informative message
-                    SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Info, "Sensor calibration", string.Empty, (uint)0, "Starting sensor calibration..."));
+                    SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Info, "Sensor calibration", string.Empty, 0, "Starting sensor calibration..."));
 
                     // first run sets the flag to false
                     _firstRunDone = false;
@@ -80,7 +80,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                 else if (docParamsTMP["0xF80001"].EndsWith("2"))
                 {
                     // sending informative message
-                    SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Info, "Sensor calibration", string.Empty, (uint)0, "Reading " + (_firstRunDone ? "second" : "first") + " distance..."));
+                    SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Info, "Sensor calibration", string.Empty, 0, "Reading " + (_firstRunDone ? "second" : "first") + " distance..."));
 
                     // first measurement
                     docParams["0xF80001"] = "3";
@@ -98,7 +98,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 
                     if (timeout < 30)
                     {
-                        SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Success, "Sensor calibration", string.Empty, (uint)0, "...successful"));
+                        SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Success, "Sensor calibration", string.Empty, 0, "...successful"));
 
                         if (!_firstRunDone)
                         {
@@ -111,7 +111,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                         }
 
                         // sending message to test if calibration is valid
-                        SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Info, "Sensor calibration", string.Empty, (uint)0, "Check both distances..."));
+                        SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Info, "Sensor calibration", string.Empty, 0, "Check both distances..."));
                         // Order matters: 5 checks both distances, then 4 calculates. Calculation
                         // runs only if the check write succeeded.
                         docParams["0xF80001"] = "5";
@@ -121,18 +121,18 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 
                         if (failed.Count == 0)
                         {
-                            SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Success, "Sensor calibration", string.Empty, (uint)0, "...successful"));
+                            SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Success, "Sensor calibration", string.Empty, 0, "...successful"));
 
-                            SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Info, "Sensor calibration", string.Empty, (uint)0, "Calculate calibration..."));
+                            SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Info, "Sensor calibration", string.Empty, 0, "Calculate calibration..."));
                             docParams["0xF80001"] = "4";
                             mVsxDoc.UpdateParameterFromDocument(docParams, out recvIds, out recvIdsFB);
                             mSensor.SetParameters(recvIds, ParameterType.Default, out failed, out dataTmp);
 
                             if (failed.Count == 0)
                             {
-                                SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Success, "Sensor calibration", string.Empty, (uint)0, "...successful"));
+                                SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Success, "Sensor calibration", string.Empty, 0, "...successful"));
 
-                                SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Info, "Sensor calibration", string.Empty, (uint)0, "Refreshing parameters..."));
+                                SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Info, "Sensor calibration", string.Empty, 0, "Refreshing parameters..."));
                                 // All parameters are reloaded, because calibration changes values
                                 // beyond 0xF800. The tool receives the full document before the
                                 // data is saved.
@@ -143,25 +143,25 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                                 SendFailedParameters(failed);
                                 mVsxDoc.UpdateDocumentFromParameter(recvIds, new UInt32[] { });
                                 SendMessageToLayer(XmlMessageFactory.GetAllDataReply(Modifiers.GetAllData.ToString(), mVsxDoc.InnerXml));
-                                SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Info, "Sensor calibration", string.Empty, (uint)0, "...done"));
-                                SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Info, "Sensor calibration", string.Empty, (uint)0, "Saving new data on device..."));
+                                SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Info, "Sensor calibration", string.Empty, 0, "...done"));
+                                SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Info, "Sensor calibration", string.Empty, 0, "Saving new data on device..."));
                                 SaveData();
-                                SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Info, "Sensor calibration", string.Empty, (uint)0, "...done"));
-                                SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Success, "Sensor calibration", string.Empty, (uint)0, "Sensor calibration finished successfully"));
+                                SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Info, "Sensor calibration", string.Empty, 0, "...done"));
+                                SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Success, "Sensor calibration", string.Empty, 0, "Sensor calibration finished successfully"));
                             }
                             else
                             {
-                                SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Failed, "Sensor calibration", string.Empty, (uint)0, "...failed"));
+                                SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Failed, "Sensor calibration", string.Empty, 0, "...failed"));
                             }
                         }
                         else
                         {
-                            SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Failed, "Sensor calibration", string.Empty, (uint)0, "...failed"));
+                            SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Failed, "Sensor calibration", string.Empty, 0, "...failed"));
                         }
                     }
                     else
                     {
-                        SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Failed, "Sensor calibration", string.Empty, (uint)0, "...failed"));
+                        SendMessageToLayer(XmlMessageFactory.GetLogDataMsg(LogMessageTypes.Failed, "Sensor calibration", string.Empty, 0, "...failed"));
                     }
                 }
             }

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using LORVINOR.VsxProtocolDriver.DorbeVex.Communication;
-using LORVINOR.VsxProtocolDriver.Types.Vsx;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 
 namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 {

@@ -5,12 +5,12 @@ using System.Text;
 using System.Xml;
 using System.Xml.XPath;
 
-using static LORVINOR.VsxProtocolDriver.Types.Vsx;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 
 #pragma warning disable CS8602, CS8604, CS8600, CS8625
 namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 {
-    using Vsx = LORVINOR.VsxProtocolDriver.Types.Vsx;
+    using Vsx = LORVINOR.Foundation.Protocol.Xml.Vsx;
 
     /// <summary>
     /// Handles one XML request per Parse call, using the sensor, document and DAO state from

@@ -8,7 +8,7 @@ using System.Xml;
 using System.Xml.XPath;
 using LORVINOR.VsxProtocolDriver.DorbeVex.Communication;
 using LORVINOR.VsxProtocolDriver.DorbeVex.Data;
-using LORVINOR.VsxProtocolDriver.Types.Vsx;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 using ZstdSharp;
 
 namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx

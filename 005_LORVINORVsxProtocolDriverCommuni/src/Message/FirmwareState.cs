@@ -1,8 +1,6 @@
-using Newtonsoft.Json;
-
 namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
 {
-    public class FirmwareState
+    public class FirmwareState : IFirmwareState
     {
         public int Status { get; internal set; }
 
@@ -17,9 +15,13 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
 
         }
 
+        public FirmwareState(int status, string msg) : this(status, msg, 0, 0)
+        {
+        }
+
        
         /// <summary>
-        /// Newtonsoft.Json uses this constructor to deserialize, matching JSON properties to
+        /// System.Text.Json uses this constructor to deserialize, matching JSON properties to
         /// parameters by name, since the setters are internal.
         /// </summary>
         [JsonConstructor()]

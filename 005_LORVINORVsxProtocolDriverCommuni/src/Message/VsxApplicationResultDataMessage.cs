@@ -21,7 +21,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
         public override void GenerateData(out byte[] data, out ushort typeCode)
         {
             data = Encoding.Default.GetBytes(ApplicationResultString);
-            typeCode = 8;  // text
+            typeCode = (ushort)VsxMessageType.APPLICATION_RESULT_DATA;
         }
 
         public override object Clone()

@@ -37,9 +37,9 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
         {
             base.Initialize(frame);
 
-            // Decodes Size bytes starting at byte 12. Encoding.Default is UTF-8 on .NET 8. A frame
-            // shorter than 12 plus Size throws.
-            Xml = Encoding.Default.GetString(frame, 12, Size);
+            // Decodes Size bytes starting at HeaderOffset. Encoding.Default is UTF-8 on .NET 8. A
+            // frame shorter than HeaderOffset plus Size throws.
+            Xml = Encoding.Default.GetString(frame, HeaderOffset, Size);
         }
 
         public override void GenerateData(out Byte[] data, out UInt16 typeCode)

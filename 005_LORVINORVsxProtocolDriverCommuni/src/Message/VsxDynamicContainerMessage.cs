@@ -71,6 +71,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
             DATA_3D_TOF = 2,
             DATA_2D = 3,
             DATA_OLR2 = 4,
+            Full,
         }
 
         private enum Compression
@@ -129,6 +130,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
                     (bool, IVsxMessageBase, bool) value = IncludedMessages[tag];
                     value.Item1 = true;
                     value.Item3 = false;
+                    IncludedMessages[tag] = value;
                     value.Item2.Initialize(Decompress(temp, frame, VsxMessageHeader.HeaderLength + temp.Offset));
                 }
                 else
@@ -289,10 +291,11 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
         //other objects. Only unmanaged resources can be disposed.
         protected virtual void Dispose(bool disposing)
         {
-            foreach (var key in IncludedMessages.Keys)
+            foreach (var key in IncludedMessages.Keys.ToList())
             {
                 var value = IncludedMessages[key];
                 value.Item1 = false;
+                IncludedMessages[key] = value;
 
                 if (disposing)
                 {

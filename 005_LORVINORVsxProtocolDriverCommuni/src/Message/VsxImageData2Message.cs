@@ -1,4 +1,3 @@
-using Newtonsoft.Json;
 using LORVINOR.VsxProtocolDriver.Types;
 using System;
 using System.Drawing;

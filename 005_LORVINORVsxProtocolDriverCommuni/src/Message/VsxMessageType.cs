@@ -148,5 +148,30 @@ public enum VsxMessageType : ushort
     /// <summary>
     /// The unknown message type.
     /// </summary>
-    UNKNOWN = 255
+    UNKNOWN = 255,
+
+    /// <summary>
+    /// Names the VsxFactory reader and writer use for the types above.
+    /// </summary>
+    Image = IMAGE_DATA,
+    ImageData = IMAGE_DATA,
+    Line = LINE_DATA,
+    ResultData = RESULT_DATA,
+    ImageDataRegion = IMAGE_DATA_REGION,
+    ImageData2 = IMAGE_DATA_2,
+    DisparityDescriptor = DISPARITY_DESCRIPTOR_DATA,
+    Transformation = TRANSFORMATION_DATA,
+    TransformationData = TRANSFORMATION_DATA,
+    CaptureInformation = CAPTURE_INFORMATION_DATA,
+    DisparityDescriptor2 = DISPARITY_DESCRIPTOR_DATA_2,
+    Olr2ModbusData = OLR2_MODBUS_DATA,
+    Olr2CaptureInformation = OLR2_CAPTURE_INFORMATION,
+    ApplicationResultData = APPLICATION_RESULT_DATA,
+
+    /// <summary>
+    /// Further names the VsxFactory writer handles; no message class has them and no type code
+    /// carries them.
+    /// </summary>
+    ObjectPosition = 29,
+    ObjectList = 30
 }

@@ -1,10 +1,9 @@
 using System;
 using System.IO;
 using System.IO.Ports;
-using Library.PF.Communication;
 
 
-namespace LORVINOR.VC_DorbeVex.Communication
+namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
 {
     class PxVFrameLayer
     {
@@ -159,7 +158,7 @@ namespace LORVINOR.VC_DorbeVex.Communication
 
             try
             {           
-                mComDevice.Read(headerBuffer, 0, 1);
+                if (mComDevice.Read(headerBuffer, 0, 1) == 0) throw new TimeoutException(); // a TCP link reports silence as 0 bytes
                 if ((headerBuffer[0] & 0x7F) == 0x7F)
                 {
                     mComDevice.Read(headerBuffer, 1, 5);
@@ -199,7 +198,7 @@ namespace LORVINOR.VC_DorbeVex.Communication
                 byte[] temp = new byte[req.mResponseData.Length - 1];
                 Array.Copy(req.mResponseData, temp, temp.Length);
                 req.mResponseData = temp;
-                req.responseLength = responseSize - 1;
+                req.responseLength = (uint)req.mResponseData.Length - (((headerBuffer[0] & 0x7F) == 0x7F) ? 6u : 2u); // payload length
             }
             catch (TimeoutException)
             {

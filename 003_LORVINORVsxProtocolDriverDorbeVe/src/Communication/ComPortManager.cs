@@ -1,10 +1,9 @@
-using Library.PF.Communication;
 using System;
 using System.IO;
 using System.IO.Ports;
 using System.Runtime.CompilerServices;
 
-namespace LORVINOR.VC_DorbeVex.Communication
+namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
 {
     public class ComPortManager : IComDevice
     {

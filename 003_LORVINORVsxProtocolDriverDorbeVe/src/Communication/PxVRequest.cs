@@ -1,6 +1,5 @@
-using Library.PF.Communication;
 
-namespace LORVINOR.VC_DorbeVex.Communication
+namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
 {
     class PxVRequest : Request
     {

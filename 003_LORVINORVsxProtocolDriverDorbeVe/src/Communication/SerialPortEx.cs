@@ -2,7 +2,7 @@ using System;
 using System.IO.Ports;
 using System.IO;
 
-namespace LORVINOR.VC_DorbeVex.Communication
+namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
 {
     public class SerialPortEx : SerialPort
     {

@@ -1,9 +1,8 @@
-using Library.PF.Communication;
 using System;
 using System.IO;
 using System.Net.Sockets;
 
-namespace LORVINOR.VC_DorbeVex.Communication
+namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
 {
     public class TcpManager : IComDevice
     {

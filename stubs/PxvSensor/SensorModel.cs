@@ -1,0 +1,563 @@
+// What the PxV sensor stand-in holds (parameters, mode, simulated code band position) and the
+// answers it computes from that state. Part of the stand-in, not of the sensor.
+using System.Diagnostics;
+using System.Globalization;
+using System.Text;
+using ZstdSharp;
+
+namespace PxvSensor
+{
+    internal sealed class Parameter
+    {
+        public uint Id;
+        public string Kind;
+        public int Size;
+        public bool ReadOnly;
+        public byte[] Factory;
+        public byte[] Value;
+    }
+
+    internal enum SensorMode { Request, Parameter, Fieldbus }
+
+    internal sealed class SensorModel
+    {
+        // Reject codes of the stand-in (byte 2 of 81 53 code chk).
+        public const byte NotInParameterMode = 1;
+        public const byte WrongLength = 4;
+        public const byte UnknownIndex = 6;
+        public const byte Refused = 30;
+
+        // Bytes whose parameter number is a sensor command; such frames never carry a sub-index.
+        private static readonly byte[] CommandNumbers = { 0xE0, 0xE1, 0xE5, 0xF0, 0xF2, 0xF3, 0xF5, 0xF6, 0xF7, 0xF8, 0xFB };
+
+        public readonly object Lock = new object();
+        private readonly Dictionary<uint, Parameter> mParameters = new Dictionary<uint, Parameter>();
+        private readonly Dictionary<string, int> mSettings = new Dictionary<string, int>();
+        private readonly bool mBadMeasurementChecksum;
+        private readonly Stopwatch mClock = Stopwatch.StartNew();
+
+        public SensorMode Mode = SensorMode.Request;
+
+        private long mXTenths;            // position along the code band in 0.1 mm
+        private int mLane;                // 0 undefined, 1 left, 2 right, 3 first
+        private int mColour;              // 1 blue, 2 green, 3 red
+        private int mCounter;             // position frames answered
+        private int mWhitebalancePolls = -1;
+        private byte mWhitebalanceStatus;
+        private int mAdjustDistances;
+        private bool mAdjustChecked;
+        private int mActiveProfile;
+        private int mPreviousSharpness;
+        private Dictionary<uint, byte[]> mFlash;
+
+        public SensorModel(string dataFile, int headAddress, bool badMeasurementChecksum)
+        {
+            mBadMeasurementChecksum = badMeasurementChecksum;
+            string folder = Path.GetDirectoryName(Path.GetFullPath(dataFile));
+            foreach (string rawLine in File.ReadAllLines(dataFile))
+            {
+                string line = rawLine.Trim();
+                if (line.Length == 0 || line.StartsWith("#"))
+                {
+                    continue;
+                }
+                string[] f = line.Split((char[])null, 5, StringSplitOptions.RemoveEmptyEntries);
+                if (line.StartsWith("@"))
+                {
+                    mSettings[f[0].Substring(1)] = int.Parse(f[1], CultureInfo.InvariantCulture);
+                    continue;
+                }
+                var p = new Parameter
+                {
+                    Id = Convert.ToUInt32(f[0], 16),
+                    Kind = f[1],
+                    Size = int.Parse(f[2], CultureInfo.InvariantCulture),
+                    ReadOnly = f[3] == "ro"
+                };
+                string text = f.Length > 4 ? f[4] : string.Empty;
+                p.Factory = Encode(p, text, folder);
+                p.Value = (byte[])p.Factory.Clone();
+                mParameters[p.Id] = p;
+            }
+            if (headAddress >= 0)
+            {
+                mParameters[0x2000].Value = new[] { (byte)headAddress };
+            }
+            mXTenths = Setting("sim.x0");
+            mColour = ColourFromMask(U(0x5F00));
+            mFlash = Snapshot();
+        }
+
+        private static byte[] Encode(Parameter p, string text, string folder)
+        {
+            switch (p.Kind)
+            {
+                case "u8":
+                    return new[] { byte.Parse(text, CultureInfo.InvariantCulture) };
+                case "u16":
+                    return BitConverter.GetBytes(ushort.Parse(text, CultureInfo.InvariantCulture));
+                case "u32":
+                    return BitConverter.GetBytes(uint.Parse(text, CultureInfo.InvariantCulture));
+                case "str":
+                    var s = new byte[p.Size];
+                    byte[] b = Encoding.UTF8.GetBytes(text);
+                    Array.Copy(b, s, Math.Min(b.Length, p.Size));
+                    return s;
+                case "hex":
+                    return text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(h => Convert.ToByte(h, 16)).ToArray();
+                case "zst":
+                    using (var compressor = new Compressor(19))
+                    {
+                        return compressor.Wrap(File.ReadAllBytes(Path.Combine(folder, text))).ToArray();
+                    }
+                default:
+                    return Array.Empty<byte>();
+            }
+        }
+
+        private int Setting(string name) => mSettings.TryGetValue(name, out int v) ? v : 0;
+
+        private uint U(uint id)
+        {
+            byte[] v = mParameters[id].Value;
+            uint r = 0;
+            for (int i = Math.Min(v.Length, 4) - 1; i >= 0; i--)
+            {
+                r = (r << 8) | v[i];
+            }
+            return r;
+        }
+
+        private static int ColourFromMask(uint mask) => mask == 4 ? 2 : mask == 8 ? 3 : 1;
+
+        private Dictionary<uint, byte[]> Snapshot() => mParameters.Values.Where(p => !p.ReadOnly).ToDictionary(p => p.Id, p => (byte[])p.Value.Clone());
+
+        public byte HeadAddress => mParameters[0x2000].Value[0];
+
+        public bool IsCommand(byte number) => Array.IndexOf(CommandNumbers, number) >= 0;
+
+        public bool HoldsWithoutSubIndex(byte number) => IsCommand(number) || mParameters.ContainsKey((uint)number << 8);
+
+        public bool HoldsSubIndexed(byte number) => mParameters.Keys.Any(id => (id >> 8) == number && (id & 0xFF) != 0);
+
+        // ---------------------------------------------------------------- frames
+
+        public static byte Xor(byte[] b, int count)
+        {
+            byte x = 0;
+            for (int i = 0; i < count; i++)
+            {
+                x ^= b[i];
+            }
+            return x;
+        }
+
+        /// <summary>[80|n] id payload chk, or FF id len32 payload chk for 127 bytes and more.</summary>
+        public static byte[] ParameterFrame(byte id, byte[] payload)
+        {
+            int header = payload.Length < 127 ? 2 : 6;
+            var f = new byte[header + payload.Length + 1];
+            if (header == 2)
+            {
+                f[0] = (byte)(0x80 | payload.Length);
+            }
+            else
+            {
+                f[0] = 0xFF;
+                Array.Copy(BitConverter.GetBytes(payload.Length), 0, f, 2, 4);
+            }
+            f[1] = id;
+            Array.Copy(payload, 0, f, header, payload.Length);
+            f[f.Length - 1] = Xor(f, f.Length - 1);
+            return f;
+        }
+
+        public static byte[] Ack() => ParameterFrame(0xAC, new byte[] { 0 });
+
+        public static byte[] Reject(byte code) => ParameterFrame(0x53, new[] { code });
+
+        // ---------------------------------------------------------------- parameters
+
+        public byte[] Read(byte number, byte subIndex)
+        {
+            if (!mParameters.TryGetValue(((uint)number << 8) | subIndex, out Parameter p) || p.Kind == "cmd")
+            {
+                return Reject(UnknownIndex);
+            }
+            byte[] value = p.Kind != "live" ? p.Value
+                : number == 0x70 ? WhitebalanceState()
+                : Sharpness();
+            return ParameterFrame(number, value);
+        }
+
+        public byte[] Write(byte number, byte subIndex, byte[] data)
+        {
+            switch (number)
+            {
+                case 0xF3:
+                    return FlashCommand(data);
+                case 0xF6:
+                    return data.Length == 1 && data[0] == 0x10 ? Ack() : Reject(Refused);
+                case 0xF8:
+                    return AdjustCommand(data);
+                case 0xFB:
+                    return SelectProfile(data);
+                case 0xE1:
+                    return Ack();
+                case 0xF0:
+                case 0xF5:
+                case 0xF7:
+                    return Reject(Refused);
+            }
+            if (!mParameters.TryGetValue(((uint)number << 8) | subIndex, out Parameter p))
+            {
+                return Reject(UnknownIndex);
+            }
+            if (p.ReadOnly)
+            {
+                return Reject(Refused);
+            }
+            if (p.Kind == "str" ? data.Length > p.Size : data.Length != p.Size)
+            {
+                return Reject(WrongLength);
+            }
+            var v = new byte[p.Kind == "str" ? p.Size : data.Length];
+            Array.Copy(data, v, data.Length);
+            p.Value = v;
+            if (p.Id == 0x5F00)
+            {
+                mColour = ColourFromMask(U(0x5F00));
+            }
+            return Ack();
+        }
+
+        /// <summary>0xF3: 0x10 factory values, 0x11 save to flash, 0x12 load from flash.</summary>
+        private byte[] FlashCommand(byte[] data)
+        {
+            if (data.Length != 1)
+            {
+                return Reject(WrongLength);
+            }
+            switch (data[0])
+            {
+                case 0x10:
+                    foreach (Parameter p in mParameters.Values.Where(p => !p.ReadOnly))
+                    {
+                        p.Value = (byte[])p.Factory.Clone();
+                    }
+                    mColour = ColourFromMask(U(0x5F00));
+                    return Ack();
+                case 0x11:
+                    mFlash = Snapshot();
+                    return Ack();
+                case 0x12:
+                    foreach (KeyValuePair<uint, byte[]> kv in mFlash)
+                    {
+                        mParameters[kv.Key].Value = (byte[])kv.Value.Clone();
+                    }
+                    return Ack();
+                default:
+                    return Reject(Refused);
+            }
+        }
+
+        /// <summary>0xF8: 1 start, 3 measure a distance, 5 check both distances, 4 calculate.</summary>
+        private byte[] AdjustCommand(byte[] data)
+        {
+            if (data.Length != 1)
+            {
+                return Reject(WrongLength);
+            }
+            switch (data[0])
+            {
+                case 1:
+                    mAdjustDistances = 0;
+                    mAdjustChecked = false;
+                    return Ack();
+                case 3:
+                    mAdjustDistances++;
+                    return Ack();
+                case 5:
+                    mAdjustChecked = mAdjustDistances >= 2;
+                    return mAdjustChecked ? Ack() : Reject(Refused);
+                case 4:
+                    if (!mAdjustChecked)
+                    {
+                        return Reject(Refused);
+                    }
+                    // the calculated near-distance delta: simulated distance times the distances measured
+                    mParameters[0xAD00].Value = BitConverter.GetBytes((ushort)(Setting("sim.distance") * mAdjustDistances));
+                    return Ack();
+                default:
+                    return Reject(Refused);
+            }
+        }
+
+        /// <summary>0xFB: selects a profile; answers [asked, active, error] (error 1 = no such profile).</summary>
+        private byte[] SelectProfile(byte[] data)
+        {
+            if (data.Length != 1)
+            {
+                return Reject(WrongLength);
+            }
+            byte error = 1;
+            if (data[0] < Setting("profiles"))
+            {
+                mActiveProfile = data[0];
+                error = 0;
+            }
+            return ParameterFrame(0xFB, new[] { data[0], (byte)mActiveProfile, error });
+        }
+
+        // ---------------------------------------------------------------- image, lines, sharpness
+
+        private int Brightness() => (int)Math.Clamp(U(0x2400) * U(0x3300) / 4000, 1, 255);
+
+        private int LaneShiftPixels() => mLane == 1 ? -Setting("sim.y") / 10 : mLane == 2 ? Setting("sim.y") / 10 : 0;
+
+        /// <summary>Full-resolution grey image: background from exposure and LED current, a striped code band that moves with X.</summary>
+        private byte[] FullImage(out int width, out int height)
+        {
+            width = Setting("image.width");
+            height = Setting("image.height");
+            int b = Brightness();
+            int top = height / 2 - height / 8 + LaneShiftPixels();
+            int bottom = height / 2 + height / 8 + LaneShiftPixels();
+            int phase = (int)(mXTenths / 10);
+            var img = new byte[width * height];
+            for (int r = 0; r < height; r++)
+            {
+                for (int c = 0; c < width; c++)
+                {
+                    int v = b;
+                    if (r >= top && r < bottom)
+                    {
+                        v = ((c + phase) / 6) % 2 == 0 ? b / 4 : Math.Min(255, b * 2);
+                    }
+                    img[r * width + c] = (byte)v;
+                }
+            }
+            return img;
+        }
+
+        /// <summary>08 E0 p0..p7: p0 &amp; 0x7F is the resolution (0 full, 1 half width, 2 half height, 3 half, 4 quarter).</summary>
+        public byte[] Image(byte[] imageParameters)
+        {
+            byte[] full = FullImage(out int w, out int h);
+            int res = imageParameters[0] & 0x7F;
+            int sx = res == 1 || res == 3 ? 2 : res == 4 ? 4 : 1;
+            int sy = res == 2 || res == 3 ? 2 : res == 4 ? 4 : 1;
+            int ow = w / sx;
+            int oh = h / sy;
+            var payload = new byte[6 + ow * oh];
+            Array.Copy(BitConverter.GetBytes((ushort)ow), 0, payload, 0, 2);
+            Array.Copy(BitConverter.GetBytes((ushort)oh), 0, payload, 2, 2);
+            Array.Copy(BitConverter.GetBytes((ushort)1), 0, payload, 4, 2); // 8-bit mono
+            int n = ow * oh;
+            for (int r = 0; r < oh; r++)
+            {
+                for (int c = 0; c < ow; c++)
+                {
+                    // pixels of an 8-bit mono image are sent last to first
+                    payload[6 + n - 1 - (r * ow + c)] = full[r * sy * w + c * sx];
+                }
+            }
+            return ParameterFrame(0xE0, payload);
+        }
+
+        /// <summary>00 E5: the code band edges of the current image as draw lines.</summary>
+        public byte[] Lines()
+        {
+            int w = Setting("image.width");
+            int h = Setting("image.height");
+            int top = h / 2 - h / 8 + LaneShiftPixels();
+            int bottom = h / 2 + h / 8 + LaneShiftPixels();
+            string colour = mColour == 2 ? "green" : mColour == 3 ? "red" : "blue";
+            string xml = $"<LINES Count=\"2\"><LINE Id=\"Edge0\" Value=\"0,{top};{w - 1},{top}\" Color=\"{colour}\" />" +
+                         $"<LINE Id=\"Edge1\" Value=\"0,{bottom - 1};{w - 1},{bottom - 1}\" Color=\"{colour}\" /></LINES>";
+            return ParameterFrame(0xE5, Encoding.UTF8.GetBytes(xml));
+        }
+
+        /// <summary>28 bytes: centre sharpness u32, trend, brightness statistics, 3x3 region means, edge length and distance (u32, 1/100).</summary>
+        private byte[] Sharpness()
+        {
+            byte[] img = FullImage(out int w, out int h);
+            var d = new byte[28];
+            int sharp = 0;
+            int edges = 0;
+            for (int r = h / 3; r < 2 * h / 3; r++)
+            {
+                for (int c = w / 3; c < 2 * w / 3 - 1; c++)
+                {
+                    int diff = Math.Abs(img[r * w + c + 1] - img[r * w + c]);
+                    sharp += diff;
+                    if (r == h / 2 && diff > 0)
+                    {
+                        edges++;
+                    }
+                }
+            }
+            double mean = img.Average(p => (double)p);
+            double dev = img.Average(p => Math.Abs(p - mean));
+            byte[] below = img.Where(p => p < mean).ToArray();
+            byte[] above = img.Where(p => p >= mean).ToArray();
+            Array.Copy(BitConverter.GetBytes(sharp), 0, d, 0, 4);
+            d[4] = (byte)(sbyte)Math.Sign(sharp - mPreviousSharpness);
+            mPreviousSharpness = sharp;
+            d[5] = (byte)mean;
+            d[6] = (byte)dev;
+            d[7] = (byte)img.Skip(h / 3 * w).Take(h / 3 * w).Average(p => (double)p);
+            d[8] = below.Length > 0 ? (byte)below.Average(p => Math.Abs(p - mean)) : (byte)0;
+            d[9] = above.Length > 0 ? (byte)above.Average(p => (double)p) : (byte)0;
+            d[10] = img.Max();
+            for (int col = 0; col < 3; col++)
+            {
+                for (int row = 0; row < 3; row++)
+                {
+                    double sum = 0;
+                    int count = 0;
+                    for (int r = row * h / 3; r < (row + 1) * h / 3; r++)
+                    {
+                        for (int c = col * w / 3; c < (col + 1) * w / 3; c++)
+                        {
+                            sum += img[r * w + c];
+                            count++;
+                        }
+                    }
+                    d[11 + col * 3 + row] = (byte)(sum / count);
+                }
+            }
+            Array.Copy(BitConverter.GetBytes(edges * 100), 0, d, 20, 4);
+            Array.Copy(BitConverter.GetBytes(Setting("sim.distance") * 100), 0, d, 24, 4);
+            return d;
+        }
+
+        // ---------------------------------------------------------------- white balance
+
+        public byte[] StartWhitebalance()
+        {
+            mWhitebalancePolls = 2;
+            mWhitebalanceStatus = 2;
+            return Ack();
+        }
+
+        /// <summary>0x7000: [status (0 idle, 2 running, 1 done), LED current u16, mean brightness, 0].</summary>
+        private byte[] WhitebalanceState()
+        {
+            if (mWhitebalancePolls > 0)
+            {
+                mWhitebalancePolls--;
+            }
+            else if (mWhitebalanceStatus == 2)
+            {
+                // aim the mean brightness at 128 by scaling the LED current
+                int led = (int)Math.Clamp(U(0x3300) * 128 / (uint)Brightness(), 1, 1000);
+                mParameters[0x3300].Value = BitConverter.GetBytes((ushort)led);
+                mWhitebalanceStatus = 1;
+            }
+            byte[] led2 = mParameters[0x3300].Value;
+            return new[] { mWhitebalanceStatus, led2[0], led2[1], (byte)Brightness(), (byte)0 };
+        }
+
+        // ---------------------------------------------------------------- request mode answers
+
+        private static int Scale(long tenths, uint resolutionCode)
+        {
+            switch (resolutionCode)
+            {
+                case 1: return (int)(tenths / 10);
+                case 2: return (int)(tenths / 100);
+                case 3: return (int)(tenths * 10);
+                default: return (int)tenths;
+            }
+        }
+
+        private static void Put14(byte[] f, int at, int value)
+        {
+            f[at] = (byte)((value >> 7) & 0x7F);
+            f[at + 1] = (byte)(value & 0x7F);
+        }
+
+        private void PutX(byte[] f, int x, int colourBits)
+        {
+            f[2] = (byte)(((x >> 21) & 7) | colourBits);
+            f[3] = (byte)((x >> 14) & 0x7F);
+            f[4] = (byte)((x >> 7) & 0x7F);
+            f[5] = (byte)(x & 0x7F);
+        }
+
+        private void CloseFrame(byte[] f)
+        {
+            byte check = Xor(f, f.Length - 1);
+            f[f.Length - 1] = mBadMeasurementChecksum ? (byte)(check ^ 0x2A) : check;
+        }
+
+        /// <summary>Position frames A (0xC8, 21 B), Q (0xA0, 24 B), B (0xD0, 61 B); each one moves X on by sim.step.</summary>
+        public byte[] Position(byte request)
+        {
+            mXTenths += Setting("sim.step");
+            mCounter++;
+            int x = Scale(mXTenths, U(0x2100)) & 0xFFFFFF;
+            int yOffset = Scale(Setting("sim.y"), U(0xA000));
+            int yLeft = yOffset & 0x3FFF;
+            int yRight = -yOffset & 0x3FFF;
+            int angle = (int)(Setting("sim.angle") * U(0xAB00) / 3600) & 0x3FFF;
+            uint exposure = U(0x2400);
+            int warning = exposure < 100 ? 0x1000 : exposure > 5000 ? 0x2000 : 0;
+            int laneBits = mLane == 1 || mLane == 3 ? 0x02 : mLane == 2 ? 0x01 : 0x03;
+
+            if (request == 0xD0)
+            {
+                var b = new byte[61];
+                b[0] = (byte)(warning != 0 ? 0x04 : 0);
+                PutX(b, x, 0);
+                Put14(b, 6, mLane == 2 ? yRight : yLeft);
+                Put14(b, 8, angle);
+                Put14(b, 53, warning);
+                uint ms = (uint)mClock.ElapsedMilliseconds;
+                b[55] = (byte)((ms >> 28) & 0x0F);
+                b[56] = (byte)((ms >> 21) & 0x7F);
+                b[57] = (byte)((ms >> 14) & 0x7F);
+                b[58] = (byte)((ms >> 7) & 0x7F);
+                b[59] = (byte)(ms & 0x7F);
+                CloseFrame(b);
+                return b;
+            }
+
+            var f = new byte[request == 0xA0 ? 24 : 21];
+            Put14(f, 0, laneBits | (2 << 4));                  // code band bits, two lanes seen
+            PutX(f, x, (mColour << 3) | (mColour << 5));
+            bool single = (U(0x3900) & 1) == 0;
+            Put14(f, 6, single && mLane == 2 ? yRight : yLeft);
+            Put14(f, 8, yRight);
+            Put14(f, 10, angle);
+            Put14(f, 12, angle);
+            Put14(f, 14, (int)(mXTenths / 10000) & 0x3FF);       // metres along the band
+            Put14(f, 16, mCounter & 0x3FF);
+            Put14(f, 18, warning);
+            if (request == 0xA0)
+            {
+                f[21] = (byte)(7 - Math.Min(7, (int)Math.Abs((long)exposure - 1000) / 200)); // quality 0..7
+            }
+            CloseFrame(f);
+            return f;
+        }
+
+        /// <summary>Colour selection (C4 blue, 88 green, 90 red): [colour index, check].</summary>
+        public byte[] SelectColour(byte request)
+        {
+            mColour = request == 0x88 ? 2 : request == 0x90 ? 3 : 1;
+            return new[] { (byte)mColour, (byte)mColour };
+        }
+
+        /// <summary>Lane selection (E8 left, E4 right, EC first, E0 undefined): [lane, lanes seen, check].</summary>
+        public byte[] SelectLane(byte request)
+        {
+            mLane = request == 0xE8 ? 1 : request == 0xE4 ? 2 : request == 0xEC ? 3 : 0;
+            return new[] { (byte)mLane, (byte)2, (byte)(mLane ^ 2) };
+        }
+
+        /// <summary>F4: the number of position frames answered, 4 bytes little endian.</summary>
+        public byte[] Counter() => BitConverter.GetBytes(mCounter);
+    }
+}

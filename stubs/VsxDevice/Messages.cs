@@ -1,0 +1,250 @@
+// Part of the VSX device stand-in (stubs/VsxDevice): reading requests and writing the XML replies.
+// Requests are read leniently (names compared without case): the modifier is the first "Modifier" attribute anywhere
+// (<FUNCTION Modifier="..."/> as part 003 reads it, <Command Modifier="..."> as part 004 writes parameter files), else
+// the root's "Function" attribute, else the root element's name. Parameters are Parameter/PARAMETER/Vector elements with
+// Id and Value (or VectorValue); their configuration is the Id of the nearest Config/CONFIGURATION/Configuration ancestor.
+// Replies use the vocabulary of part 003's writers and the shared Vsx enums: root <Vsx Function="<reply modifier>"
+// Reply="<request modifier>">, a <Device Type Name Firmware MacAddress/> child in every reply, no XML declaration,
+// ISO-8859-1 (ASCII in practice).
+using System.Globalization;
+using System.Text;
+using System.Xml.Linq;
+
+namespace VsxDeviceStandIn
+{
+    /// <summary>A request as the stand-in understood it.</summary>
+    public sealed class Request
+    {
+        public XDocument Doc;
+        public string Modifier = string.Empty;
+        public readonly List<(string ConfigId, string ParameterId, string Value)> Parameters = new List<(string, string, string)>();
+
+        /// <summary>Every attribute and leaf element text, by lower-case name; the first occurrence wins.</summary>
+        public readonly Dictionary<string, string> Fields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>The same, in document order, for requests that carry a name twice.</summary>
+        public readonly List<(string Name, string Value)> AllFields = new List<(string, string)>();
+
+        public static Request Parse(string xml)
+        {
+            var r = new Request { Doc = XDocument.Parse(xml) };
+            var root = r.Doc.Root;
+            foreach (var e in root.DescendantsAndSelf())
+            {
+                foreach (var a in e.Attributes())
+                {
+                    r.AllFields.Add((a.Name.LocalName, a.Value));
+                    r.Fields.TryAdd(a.Name.LocalName, a.Value);
+                }
+                if (!e.HasElements && !string.IsNullOrEmpty(e.Value))
+                {
+                    r.AllFields.Add((e.Name.LocalName, e.Value));
+                    r.Fields.TryAdd(e.Name.LocalName, e.Value);
+                }
+            }
+            var modifier = root.DescendantsAndSelf().SelectMany(e => e.Attributes())
+                .FirstOrDefault(a => a.Name.LocalName.Equals("Modifier", StringComparison.OrdinalIgnoreCase));
+            r.Modifier = modifier?.Value
+                ?? root.Attributes().FirstOrDefault(a => a.Name.LocalName.Equals("Function", StringComparison.OrdinalIgnoreCase))?.Value
+                ?? root.Name.LocalName;
+            foreach (var p in root.Descendants().Where(IsParameter))
+            {
+                string id = Attr(p, "Id") ?? Attr(p, "ParameterId");
+                if (id == null)
+                {
+                    continue;
+                }
+                var config = p.Ancestors().FirstOrDefault(IsConfig);
+                string configId = config != null ? Attr(config, "Id") : Attr(p, "ConfigId");
+                r.Parameters.Add((configId, id, Attr(p, "Value") ?? Attr(p, "VectorValue")));
+            }
+            if (r.Parameters.Count == 0 && r.Fields.TryGetValue("ParameterId", out var pid))
+            {
+                r.Parameters.Add((r.Get("ConfigId", "ConfigurationId"), pid, r.Get("Value", "VectorValue")));
+            }
+            return r;
+        }
+
+        private static bool IsParameter(XElement e) =>
+            e.Name.LocalName.Equals("Parameter", StringComparison.OrdinalIgnoreCase) || e.Name.LocalName.Equals("Vector", StringComparison.OrdinalIgnoreCase);
+
+        private static bool IsConfig(XElement e) =>
+            e.Name.LocalName.Equals("Config", StringComparison.OrdinalIgnoreCase) || e.Name.LocalName.Equals("Configuration", StringComparison.OrdinalIgnoreCase);
+
+        public static string Attr(XElement e, string name) =>
+            e.Attributes().FirstOrDefault(a => a.Name.LocalName.Equals(name, StringComparison.OrdinalIgnoreCase))?.Value;
+
+        /// <summary>The first field of any of the given names.</summary>
+        public string Get(params string[] names)
+        {
+            foreach (var n in names)
+            {
+                if (Fields.TryGetValue(n, out var v))
+                {
+                    return v;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>The first field whose name contains all the given parts (no case).</summary>
+        public string Find(params string[] parts)
+        {
+            foreach (var (name, value) in AllFields)
+            {
+                if (parts.All(p => name.Contains(p, StringComparison.OrdinalIgnoreCase)))
+                {
+                    return value;
+                }
+            }
+            return null;
+        }
+
+        public bool Is(params string[] names) => names.Any(n => Modifier.Equals(n, StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>Writers of the reply XML.</summary>
+    public static class Replies
+    {
+        public static readonly Encoding Latin1 = Encoding.Latin1;
+
+        public static byte[] Bytes(XElement e) => Latin1.GetBytes(e.ToString(SaveOptions.DisableFormatting));
+
+        public static string Text(XElement e) => e.ToString(SaveOptions.DisableFormatting);
+
+        private static XElement With(XElement e, params XAttribute[] attributes)
+        {
+            foreach (var a in attributes)
+            {
+                e.SetAttributeValue(a.Name, a.Value);
+            }
+            return e;
+        }
+
+        public static XElement Device(DeviceState s) =>
+            new XElement("Device",
+                new XAttribute("Type", s.SensorType),
+                new XAttribute("Name", s.SensorName),
+                new XAttribute("Firmware", s.Firmware),
+                new XAttribute("MacAddress", s.MacAddress));
+
+        /// <summary>&lt;Vsx Function="function" Reply="reply"&gt;&lt;Device .../&gt;content&lt;/Vsx&gt;</summary>
+        public static XElement Vsx(DeviceState s, string function, string reply, params object[] content)
+        {
+            var root = new XElement("Vsx", new XAttribute("Function", function), new XAttribute("Reply", string.IsNullOrEmpty(reply) ? function : reply), Device(s));
+            root.Add(content);
+            return root;
+        }
+
+        /// <summary>&lt;Vsx Function="Error" Reply="request"&gt;&lt;Device/&gt;&lt;Error Id Text/&gt;&lt;/Vsx&gt;</summary>
+        public static XElement Error(DeviceState s, string requestModifier, string id, string text) =>
+            Vsx(s, "Error", requestModifier, new XElement("Error", new XAttribute("Id", id), new XAttribute("Text", text)));
+
+        /// <summary>Answer of the UDP lookup: device, network and the list of connections.</summary>
+        public static XElement SensorInformation(DeviceState s, string requestModifier, StandInOptions o, int commandPort, int tlsPort, int firmwarePort)
+        {
+            var device = Device(s);
+            device.Add(new XAttribute("IPAddress", s.IpAddress), new XAttribute("Mask", s.NetworkMask), new XAttribute("Gateway", s.Gateway),
+                new XAttribute("Version", $"{s.VsxMajor}.{s.VsxMinor}"));
+            var connections = new XElement("Connections");
+            if (o.SecureCommand)
+            {
+                connections.Add(Connection("Command", tlsPort, "Complete"));
+            }
+            else
+            {
+                connections.Add(Connection("Command", commandPort, "Unencrypted"));
+                if (o.ListAnswer && tlsPort > 0)
+                {
+                    connections.Add(Connection("Answer", tlsPort, "Complete"));
+                }
+            }
+            if (firmwarePort > 0)
+            {
+                connections.Add(Connection("Firmware", firmwarePort, "Unencrypted"));
+            }
+            var root = new XElement("Vsx", new XAttribute("Function", "SensorInformation"), new XAttribute("Reply", requestModifier), device, connections);
+            return root;
+        }
+
+        private static XElement Connection(string id, int port, string security) =>
+            new XElement("Connection",
+                new XAttribute("Id", id),
+                new XAttribute("Port", port.ToString(CultureInfo.InvariantCulture)),
+                new XAttribute("TransportSecurity", security),
+                new XAttribute("Authentication", "Anonymous"),
+                new XAttribute("Protocol", "Xml"),
+                new XAttribute("Transport", "Ethernet"),
+                new XAttribute("Type", "Recipe_Editor"));
+
+        public static XElement Network(DeviceState s, string requestModifier) =>
+            Vsx(s, "NetworkSetting", requestModifier,
+                new XElement("NetworkData",
+                    new XAttribute("IPAddress", s.IpAddress),
+                    new XAttribute("Mask", s.NetworkMask),
+                    new XAttribute("Gateway", s.Gateway),
+                    new XAttribute("MacAddress", s.MacAddress)));
+
+        /// <summary>All data: SETTINGS (current values) and STRUCTURE; DataModifier says which set it is.</summary>
+        public static XElement AllData(DeviceState s, string requestModifier, string dataModifier) =>
+            With(Vsx(s, "AllData", requestModifier, new XElement(s.Settings), new XElement(s.Structure)),
+                new XAttribute("DataModifier", dataModifier));
+
+        /// <summary>Parameters (full attributes) under SETTINGS/Config, for single get and for sets.</summary>
+        public static XElement SingleData(DeviceState s, string function, string requestModifier, IEnumerable<(XElement config, XElement parameter)> parameters)
+        {
+            var settings = new XElement("SETTINGS", new XAttribute("Version", (string)s.Settings.Attribute("Version") ?? "1"));
+            foreach (var group in parameters.GroupBy(p => p.config))
+            {
+                var config = new XElement("Config", group.Key.Attributes());
+                foreach (var (_, p) in group)
+                {
+                    config.Add(new XElement(p));
+                }
+                settings.Add(config);
+            }
+            return Vsx(s, function, requestModifier, settings);
+        }
+
+        public static XElement Version(DeviceState s, string requestModifier)
+        {
+            var root = Vsx(s, "Version", requestModifier, s.Features.Elements("FEATURE").Select(f => new XElement(f)));
+            root.Add(new XAttribute("Version", s.XmlVersion), new XAttribute("LinkSpeed", s.LinkSpeed),
+                new XAttribute("FirmwareNumber", s.FirmwareNumber().ToString(CultureInfo.InvariantCulture)));
+            return root;
+        }
+
+        /// <summary>Status items: STATUS Version &gt; Config Class/Version &gt; StatusItem Id/Timestamp/Name/ValueType/Value.</summary>
+        public static XElement Status(DeviceState s, string function, string requestModifier) =>
+            With(Vsx(s, function, requestModifier, s.StatusNow()), new XAttribute("SensorTime", s.UpTimeMs.ToString(CultureInfo.InvariantCulture)));
+
+        /// <summary>Session answer (type 25): Type = session type, Status Ok or Refused, Text, Time = lifetime in seconds.</summary>
+        public static XElement Session(DeviceState s, string type, string requestModifier, bool ok, string text, int lifetimeS) =>
+            With(Vsx(s, type, requestModifier),
+                new XAttribute("Type", type),
+                new XAttribute("Status", ok ? "Ok" : "Refused"),
+                new XAttribute("Text", text ?? string.Empty),
+                new XAttribute("Time", lifetimeS.ToString(CultureInfo.InvariantCulture)));
+
+        public static XElement TestSystem(DeviceState s, string requestModifier, string command, string input, string output, string status) =>
+            Vsx(s, "TestSystem", requestModifier,
+                new XElement("TEST",
+                    new XAttribute("Command", command ?? string.Empty),
+                    new XAttribute("InputValue", input ?? string.Empty),
+                    new XAttribute("OutputValue", output),
+                    new XAttribute("Status", status)));
+
+        /// <summary>Firmware status (type 10), root first, no declaration, as part 003 writes it.</summary>
+        public static XElement StatusData(string type, string device, string product, string version, string category, string state, string text) =>
+            new XElement("StatusData",
+                new XAttribute("Type", type), new XAttribute("Device", device), new XAttribute("Product", product),
+                new XAttribute("Version", version), new XAttribute("Category", category), new XAttribute("State", state), text);
+
+        /// <summary>Log message (type 7), as part 003 writes it.</summary>
+        public static XElement LogData(string type, string category, int line, string text, ulong timeMs) =>
+            new XElement("LogData",
+                new XAttribute("Type", type), new XAttribute("Category", category), new XAttribute("File", "VsxDevice"),
+                new XAttribute("Line", line.ToString(CultureInfo.InvariantCulture)), new XAttribute("UserLevel", "WWWWW"),
+                new XAttribute("Time", timeMs.ToString(CultureInfo.InvariantCulture)), text);
+    }
+}

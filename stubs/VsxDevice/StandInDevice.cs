@@ -1,0 +1,1260 @@
+// Part of the VSX device stand-in (stubs/VsxDevice): the listeners (TCP command, TLS, firmware, UDP lookup and broadcast,
+// HTTP getstatus.json during a rescue update, plain-text control port) and the handling of every request.
+using System.Buffers.Binary;
+using System.Globalization;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Xml.Linq;
+
+namespace VsxDeviceStandIn
+{
+    /// <summary>One open TCP or TLS connection of a driver.</summary>
+    public sealed class Connection
+    {
+        public int Number;
+        /// <summary>"command" (plain command port), "tls" (TLS port) or "firmware".</summary>
+        public string Kind;
+        public TcpClient Client;
+        public Stream Stream;
+        public bool LoggedIn;
+        public string User;
+        public bool Subscribed;
+        public bool Closed;
+        private readonly SemaphoreSlim _write = new SemaphoreSlim(1, 1);
+
+        public async Task SendAsync(byte[] frame)
+        {
+            await _write.WaitAsync();
+            try
+            {
+                await Stream.WriteAsync(frame);
+                await Stream.FlushAsync();
+            }
+            finally
+            {
+                _write.Release();
+            }
+        }
+
+        public void Close()
+        {
+            Closed = true;
+            try
+            {
+                Client.Client.Shutdown(SocketShutdown.Both);
+            }
+            catch
+            {
+                // already closed
+            }
+            Client.Close();
+        }
+    }
+
+    public sealed class StandInDevice : IDisposable
+    {
+        public readonly StandInOptions Options;
+        public readonly DeviceState State;
+
+        public int CommandPort { get; private set; }
+        public int TlsPort { get; private set; }
+        public int FirmwarePort { get; private set; }
+        public int LookupPort { get; private set; }
+        public int BroadcastPort { get; private set; }
+        public int HttpPort { get; private set; }
+        public int ControlPort { get; private set; }
+
+        /// <summary>Every line the stand-in reports (stdout in the console program).</summary>
+        public event Action<string> Report;
+
+        private readonly CancellationTokenSource _cts = new CancellationTokenSource();
+        private readonly List<Connection> _connections = new List<Connection>();
+        private readonly List<IDisposable> _resources = new List<IDisposable>();
+        private IPAddress _address;
+        private TcpListener _command, _tls, _firmware, _control;
+        private UdpClient _lookup, _broadcast, _broadcastSender;
+        private X509Certificate2 _certificate;
+        private int _connectionNumber;
+        private int _logLine;
+        private volatile bool _silent;
+        private volatile bool _dropNext;
+        private volatile string _refuse;
+        private string _logTypeMask = "0xFF";
+        private volatile bool _rescueActive;
+        private int _rescueStep;
+        private TcpListener _http;
+        private Timer _intervalTimer, _statusTimer;
+
+        public StandInDevice(StandInOptions options)
+        {
+            Options = options;
+            State = DeviceState.Load(options.DataFile);
+            if (options.RescueFirmware)
+            {
+                SetFeature("SecureFirmwareUpdate", "WWWWW");
+            }
+        }
+
+        private void Say(string line) => Report?.Invoke(line);
+
+        private void SetFeature(string id, string value)
+        {
+            var f = State.Features.Elements("FEATURE").FirstOrDefault(e => (string)e.Attribute("Id") == id);
+            if (f == null)
+            {
+                State.Features.Add(f = new XElement("FEATURE", new XAttribute("Id", id)));
+            }
+            f.SetAttributeValue("Value", value);
+        }
+
+        public void Start()
+        {
+            _address = IPAddress.Parse(Options.Address);
+            _certificate = MakeCertificate(_address);
+            var ct = _cts.Token;
+
+            _command = Listen(Options.CommandPort);
+            CommandPort = ((IPEndPoint)_command.LocalEndpoint).Port;
+            _ = AcceptLoop(_command, "command", ct);
+            if (Options.TlsPort >= 0)
+            {
+                _tls = Listen(Options.TlsPort);
+                TlsPort = ((IPEndPoint)_tls.LocalEndpoint).Port;
+                _ = AcceptLoop(_tls, "tls", ct);
+            }
+            if (Options.FirmwarePort >= 0)
+            {
+                _firmware = Listen(Options.FirmwarePort);
+                FirmwarePort = ((IPEndPoint)_firmware.LocalEndpoint).Port;
+                _ = AcceptLoop(_firmware, "firmware", ct);
+            }
+            if (Options.ControlPort >= 0)
+            {
+                _control = Listen(Options.ControlPort);
+                ControlPort = ((IPEndPoint)_control.LocalEndpoint).Port;
+                _ = ControlLoop(_control, ct);
+            }
+            if (Options.LookupPort >= 0)
+            {
+                _lookup = new UdpClient(new IPEndPoint(_address, Options.LookupPort));
+                LookupPort = ((IPEndPoint)_lookup.Client.LocalEndPoint).Port;
+                _resources.Add(_lookup);
+                _ = UdpLoop(_lookup, false, ct);
+            }
+            if (Options.BroadcastPort >= 0)
+            {
+                var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                socket.EnableBroadcast = true;
+                socket.Bind(new IPEndPoint(IPAddress.Any, Options.BroadcastPort));
+                _broadcast = new UdpClient { Client = socket };
+                BroadcastPort = ((IPEndPoint)socket.LocalEndPoint).Port;
+                _broadcastSender = new UdpClient(new IPEndPoint(_address, 0)) { EnableBroadcast = true };
+                _resources.Add(_broadcast);
+                _resources.Add(_broadcastSender);
+                _ = UdpLoop(_broadcast, true, ct);
+            }
+            HttpPort = Options.HttpPort;
+            if (Options.IntervalMs > 0)
+            {
+                _intervalTimer = new Timer(_ => IntervalPush(), null, Options.IntervalMs, Options.IntervalMs);
+            }
+            _statusTimer = new Timer(_ => _ = PushStatusAsync("Status"), null, 1000, 1000);
+        }
+
+        public string ReadyLine() =>
+            $"READY address={Options.Address} command={CommandPort} lookup={LookupPort} broadcast={BroadcastPort} tls={TlsPort} " +
+            $"firmware={FirmwarePort} http={HttpPort} control={ControlPort} mac={State.MacAddress}";
+
+        private TcpListener Listen(int port)
+        {
+            var l = new TcpListener(_address, port);
+            l.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            l.Start();
+            return l;
+        }
+
+        private static X509Certificate2 MakeCertificate(IPAddress address)
+        {
+            using var key = RSA.Create(2048);
+            var request = new CertificateRequest("CN=VSX device stand-in", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, false));
+            request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, false));
+            var san = new SubjectAlternativeNameBuilder();
+            san.AddIpAddress(address);
+            request.CertificateExtensions.Add(san.Build());
+            using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+            return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
+        }
+
+        // ------------------------------------------------------------------ TCP / TLS connections
+
+        private async Task AcceptLoop(TcpListener listener, string kind, CancellationToken ct)
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                TcpClient client;
+                try
+                {
+                    client = await listener.AcceptTcpClientAsync(ct);
+                }
+                catch
+                {
+                    return;
+                }
+                _ = Task.Run(() => Serve(client, kind, ct));
+            }
+        }
+
+        private async Task Serve(TcpClient client, string kind, CancellationToken ct)
+        {
+            client.NoDelay = true;
+            var conn = new Connection { Number = Interlocked.Increment(ref _connectionNumber), Kind = kind, Client = client };
+            try
+            {
+                Stream stream = client.GetStream();
+                if (kind == "tls" || (kind == "firmware" && false))
+                {
+                    var ssl = new SslStream(stream, false);
+                    await ssl.AuthenticateAsServerAsync(new SslServerAuthenticationOptions
+                    {
+                        ServerCertificate = _certificate,
+                        ClientCertificateRequired = false,
+                        CertificateRevocationCheckMode = X509RevocationMode.NoCheck
+                    }, ct);
+                    Say($"connection {conn.Number} ({kind}) TLS {ssl.SslProtocol} established");
+                    stream = ssl;
+                }
+                conn.Stream = stream;
+                lock (_connections)
+                {
+                    _connections.Add(conn);
+                    State.Connections = _connections.Count;
+                }
+                Say($"connection {conn.Number} ({kind}) from {client.Client.RemoteEndPoint}");
+                while (!ct.IsCancellationRequested)
+                {
+                    var frame = await Frame.ReadAsync(stream, ct);
+                    if (frame == null)
+                    {
+                        break;
+                    }
+                    await HandleFrame(conn, frame);
+                    if (conn.Closed)
+                    {
+                        break;
+                    }
+                }
+            }
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is OperationCanceledException || e is SocketException)
+            {
+                // connection ended
+            }
+            catch (Exception e)
+            {
+                Say($"connection {conn.Number} ({kind}) error: {e.Message}");
+            }
+            finally
+            {
+                lock (_connections)
+                {
+                    _connections.Remove(conn);
+                    State.Connections = _connections.Count;
+                }
+                if (conn.LoggedIn)
+                {
+                    Interlocked.Decrement(ref State.LoggedInSessions);
+                }
+                conn.Close();
+                Say($"connection {conn.Number} ({kind}) closed");
+            }
+        }
+
+        private async Task SendAsync(Connection conn, ushort type, ushort id, byte[] payload)
+        {
+            await conn.SendAsync(Frame.Build(type, id, payload, State.VsxMajor, State.VsxMinor));
+        }
+
+        private async Task HandleFrame(Connection conn, Frame frame)
+        {
+            Interlocked.Increment(ref State.Requests);
+            if (_dropNext)
+            {
+                _dropNext = false;
+                Say($"connection {conn.Number}: dropped on request type {frame.Type} id {frame.Id}");
+                conn.Close();
+                return;
+            }
+            if (_silent)
+            {
+                Say($"connection {conn.Number}: silent, type {frame.Type} id {frame.Id} not answered");
+                return;
+            }
+            switch (frame.Type)
+            {
+                case TypeCode.Xml:
+                case TypeCode.DeviceStatus:
+                    await HandleXml(conn, frame);
+                    break;
+                case TypeCode.Session:
+                    await HandleSession(conn, frame);
+                    break;
+                case TypeCode.Image:
+                    await RecordUpload(Pushes.DescribeImage(frame.Payload));
+                    break;
+                case TypeCode.Container:
+                    await RecordUpload(Pushes.DescribeContainer(frame.Payload));
+                    break;
+                case TypeCode.Firmware:
+                    await HandleFirmware(conn, frame.Payload);
+                    break;
+                default:
+                    Say($"connection {conn.Number}: type {frame.Type} ({frame.Payload.Length} bytes) ignored");
+                    break;
+            }
+        }
+
+        private async Task RecordUpload(string description)
+        {
+            lock (State.Sync)
+            {
+                State.Uploads.Add(description);
+            }
+            Say("upload: " + description);
+            await PushAsync("log", "INFO", "Upload received: " + description);
+        }
+
+        // ------------------------------------------------------------------ XML requests (types 1 and 23)
+
+        private async Task HandleXml(Connection conn, Frame frame)
+        {
+            string xml = Encoding.UTF8.GetString(frame.Payload).TrimEnd('\0');
+            Request req;
+            try
+            {
+                req = Request.Parse(xml);
+            }
+            catch (Exception e)
+            {
+                if (frame.Id == 0)
+                {
+                    Record(xml);
+                }
+                else
+                {
+                    await SendAsync(conn, frame.Type, frame.Id, Replies.Bytes(Replies.Error(State, "Unknown", "InvalidXml", "Request is not XML: " + e.Message)));
+                }
+                return;
+            }
+            if (frame.Id == 0 && frame.Type == TypeCode.Xml)
+            {
+                // Package id 0 on TCP: SendXmlDataMessage (fire and forget). Recorded; a Push/Trigger request also pushes.
+                Record(xml);
+                if (req.Is("Push", "Trigger"))
+                {
+                    await PushAsync(req.Get("Kind", "Type") ?? "container", req.Get("Format", "Level"), req.Get("Text"));
+                }
+                return;
+            }
+            XElement reply;
+            lock (State.Sync)
+            {
+                reply = Dispatch(conn, req);
+            }
+            if (reply == null)
+            {
+                return;
+            }
+            Say($"connection {conn.Number}: {req.Modifier} (type {frame.Type}, id {frame.Id}) -> {(string)reply.Attribute("Function")}");
+            await SendAsync(conn, frame.Type, frame.Id, Replies.Bytes(reply));
+        }
+
+        private void Record(string xml)
+        {
+            lock (State.Sync)
+            {
+                State.RecordedXml.Add(xml);
+            }
+            Say("recorded xml: " + xml);
+        }
+
+        private XElement Dispatch(Connection conn, Request req)
+        {
+            string m = req.Modifier;
+            var s = State;
+            if (_refuse != null && m.Equals(_refuse, StringComparison.OrdinalIgnoreCase))
+            {
+                return Replies.Error(s, m, "Refused", $"The device refuses '{m}'");
+            }
+            if (Options.RequireLogin && !conn.LoggedIn && !req.Is("Echo", "KeepAlive", "SensorInformation", "Ping", "Discovery", "Version"))
+            {
+                return Replies.Error(s, m, "NotLoggedIn", "Login required");
+            }
+            if (req.Is("SensorInformation", "Ping", "Discovery"))
+            {
+                return Replies.SensorInformation(s, m, Options, CommandPort, TlsPort, FirmwarePort);
+            }
+            if (req.Is("AllData", "GetAllData", "GetAllParameters", "GetParametersFromSensor", "DisplayParameterFile", "GetAll"))
+            {
+                return Replies.AllData(s, m, "DisplayParameterFile");
+            }
+            if (req.Is("LoadSensorSettingsState", "LoadSensorSettings", "LoadData", "GetConfig"))
+            {
+                s.Settings = new XElement(s.SavedSettings);
+                return Replies.AllData(s, m, "Settings");
+            }
+            if (req.Is("LoadDefaultState", "LoadDefaultParameters", "LoadDefaultData", "ResetSensor"))
+            {
+                s.Settings = s.DefaultSettings();
+                return Replies.AllData(s, m, "FactorySettingsFile");
+            }
+            if (req.Is("SaveSensorSettingsState", "SaveSensorSettings", "SaveData"))
+            {
+                s.SavedSettings = new XElement(s.Settings);
+                return Replies.Vsx(s, "SaveSensorSettingsState", m);
+            }
+            if (req.Is("FactoryReset", "TaughtInOriginal"))
+            {
+                s.FactoryReset();
+                return Replies.Vsx(s, "FactoryReset", m);
+            }
+            if (req.Is("NetworkSetting", "GetNetworkSettings", "GetNetwork", "NetworkData"))
+            {
+                return Replies.Network(s, m);
+            }
+            if (req.Is("SetNetworkSetting", "SetNetworkSettings", "SetNetwork"))
+            {
+                var (ok, text) = ApplyNetwork(req);
+                return ok ? Replies.Vsx(s, "Accept", m) : Replies.Error(s, m, "InvalidValue", text);
+            }
+            if (req.Is("Version", "GetVersion", "VersionData"))
+            {
+                return Replies.Version(s, m);
+            }
+            if (req.Is("Echo", "KeepAlive"))
+            {
+                return Replies.Vsx(s, "Echo", m);
+            }
+            if (req.Is("GetSensorStatus", "Status", "GetStatus", "DeviceStatus"))
+            {
+                return Replies.Status(s, "GetSensorStatus", m);
+            }
+            if (req.Is("SubscribeSensorStatus", "SubscribeStatus"))
+            {
+                conn.Subscribed = true;
+                return Replies.Status(s, "DeviceStatus", m);
+            }
+            if (req.Is("UnsubscribeSensorStatus", "UnsubscribeStatus"))
+            {
+                conn.Subscribed = false;
+                return Replies.Vsx(s, "UnsubscribeSensorStatus", m);
+            }
+            if (req.Is("TestSystem"))
+            {
+                return TestSystem(req);
+            }
+            if (req.Is("LogDialog", "LogConfigGet"))
+            {
+                return Replies.Vsx(s, "LogDialog", m, new XElement("LOG", new XAttribute("TypeMask", _logTypeMask)));
+            }
+            if (req.Is("SetLogDialog", "LogConfigSet"))
+            {
+                _logTypeMask = req.Get("TypeMask", "Value", "Mask") ?? _logTypeMask;
+                return Replies.Vsx(s, "Accept", m);
+            }
+            if (req.Is("Push", "Trigger"))
+            {
+                string kind = req.Get("Kind") ?? "container";
+                _ = Task.Run(() => PushAsync(kind, req.Get("Format", "Level"), req.Get("Text")));
+                return Replies.Vsx(s, "Accept", m);
+            }
+            if (req.Is("ConfigurationData", "GetConfigData"))
+            {
+                string configId = req.Get("ConfigId", "Id") ?? req.Parameters.FirstOrDefault().ConfigId;
+                var config = configId == null ? null : s.FindConfig(s.Settings, configId);
+                if (config == null)
+                {
+                    return Replies.Error(s, m, "UnknownConfiguration", $"Configuration '{configId}' is unknown");
+                }
+                return Replies.SingleData(s, "ConfigurationData", m, config.Elements("Parameter").Select(p => (config, p)));
+            }
+            bool isGet = req.Is("GetSingleData", "GetSpecificSingleData", "GetCurrentSettingsState", "LoadSingleSetting", "GetData", "GetSingleParameter");
+            if (isGet || (req.Parameters.Count > 0 && req.Parameters.All(p => p.Value == null)))
+            {
+                return GetParameters(req);
+            }
+            if (req.Parameters.Count > 0 || req.Is("SetSingleData", "SetAllData", "SetParameters", "SetConfigData", "SetData", "SetMultipleParameters", "SetParameterList"))
+            {
+                return SetParameters(req);
+            }
+            return Replies.Error(s, m, "UnknownModifier", $"Modifier '{m}' is not supported by this device");
+        }
+
+        private XElement GetParameters(Request req)
+        {
+            if (req.Parameters.Count == 0)
+            {
+                return Replies.Error(State, req.Modifier, "UnknownParameter", "No parameter given");
+            }
+            var found = new List<(XElement, XElement)>();
+            foreach (var (configId, parameterId, _) in req.Parameters)
+            {
+                var (config, parameter, errorId, errorText) = State.FindParameter(configId, parameterId);
+                if (parameter == null)
+                {
+                    return Replies.Error(State, req.Modifier, errorId, errorText);
+                }
+                found.Add((config, parameter));
+            }
+            return Replies.SingleData(State, "GetSingleData", req.Modifier, found);
+        }
+
+        /// <summary>Applies all values or none: they are tried on a copy first; the first bad one gives the error.</summary>
+        private XElement SetParameters(Request req)
+        {
+            var work = new XElement(State.Settings);
+            var changed = new List<(XElement, XElement)>();
+            var saved = State.Settings;
+            State.Settings = work;
+            try
+            {
+                foreach (var (configId, parameterId, value) in req.Parameters.Where(p => p.Value != null))
+                {
+                    var (config, parameter, errorId, errorText) = State.FindParameter(configId, parameterId);
+                    if (parameter == null)
+                    {
+                        State.Settings = saved;
+                        return Replies.Error(State, req.Modifier, errorId, errorText);
+                    }
+                    var (ok, text) = State.TrySetValue(parameter, value);
+                    if (!ok)
+                    {
+                        State.Settings = saved;
+                        return Replies.Error(State, req.Modifier, "InvalidValue", text);
+                    }
+                    if (!changed.Any(c => c.Item2 == parameter))
+                    {
+                        changed.Add((config, parameter));
+                    }
+                }
+            }
+            catch
+            {
+                State.Settings = saved;
+                throw;
+            }
+            if (changed.Count == 0)
+            {
+                State.Settings = saved;
+                return Replies.Error(State, req.Modifier, "UnknownParameter", "No parameter value given");
+            }
+            return Replies.SingleData(State, "GetSingleData", req.Modifier, changed);
+        }
+
+        private (bool ok, string text) ApplyNetwork(Request req)
+        {
+            string ip = req.Get("IPAddress", "IpAddress", "Ip", "Address") ?? req.Find("ipaddress");
+            string mask = req.Get("Mask", "NetworkMask", "SubnetMask", "Netmask") ?? req.Find("mask");
+            string gw = req.Get("Gateway", "DefaultGateway") ?? req.Find("gateway");
+            foreach (var (name, value) in new[] { ("address", ip), ("network mask", mask), ("gateway", gw) })
+            {
+                if (value == null || !IPAddress.TryParse(value, out var parsed) || parsed.AddressFamily != AddressFamily.InterNetwork)
+                {
+                    return (false, $"Invalid {name} '{value}'");
+                }
+            }
+            State.IpAddress = ip;
+            State.NetworkMask = mask;
+            State.Gateway = gw;
+            Say($"network settings now {ip} {mask} {gw}");
+            return (true, null);
+        }
+
+        /// <summary>Test-system commands, computed from command and input.</summary>
+        private XElement TestSystem(Request req)
+        {
+            string command = req.Get("Command", "TestCommand") ?? string.Empty;
+            string input = req.Get("InputValue", "Input", "Value") ?? string.Empty;
+            string output, status = "Ok";
+            switch (command.ToUpperInvariant())
+            {
+                case "ECHO":
+                    output = input;
+                    break;
+                case "REVERSE":
+                    output = new string(input.Reverse().ToArray());
+                    break;
+                case "UPPER":
+                    output = input.ToUpperInvariant();
+                    break;
+                case "LENGTH":
+                    output = input.Length.ToString(CultureInfo.InvariantCulture);
+                    break;
+                case "SUM":
+                    {
+                        double sum = 0;
+                        output = null;
+                        foreach (var part in input.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                        {
+                            if (!double.TryParse(part, NumberStyles.Float, CultureInfo.InvariantCulture, out double d))
+                            {
+                                output = string.Empty;
+                                status = "InvalidInput";
+                                break;
+                            }
+                            sum += d;
+                        }
+                        output ??= sum.ToString(CultureInfo.InvariantCulture);
+                        break;
+                    }
+                case "GETPARAMETER":
+                    {
+                        var parts = input.Split('/');
+                        var (_, p, errorId, _) = parts.Length == 2 ? State.FindParameter(parts[0], parts[1]) : State.FindParameter(null, input);
+                        output = (string)p?.Attribute("Value") ?? string.Empty;
+                        status = p == null ? errorId : "Ok";
+                        break;
+                    }
+                default:
+                    output = string.Empty;
+                    status = "UnknownCommand";
+                    break;
+            }
+            return Replies.TestSystem(State, req.Modifier, command, input, output, status);
+        }
+
+        // ------------------------------------------------------------------ sessions (type 25)
+
+        private static readonly string[] SessionTypes = { "Login", "Logout", "KeepAlive", "Initialize", "SetPassword" };
+
+        private async Task HandleSession(Connection conn, Frame frame)
+        {
+            string xml = Encoding.UTF8.GetString(frame.Payload).TrimEnd('\0');
+            Request req;
+            try
+            {
+                req = Request.Parse(xml);
+            }
+            catch (Exception e)
+            {
+                await SendAsync(conn, TypeCode.Session, frame.Id, Replies.Bytes(Replies.Session(State, "InvalidSession", "Unknown", false, "Not XML: " + e.Message, 0)));
+                return;
+            }
+            string type = null;
+            foreach (var candidate in new[] { req.Get("Type", "SessionType"), req.Modifier, req.Doc.Root.Name.LocalName })
+            {
+                if (candidate == null)
+                {
+                    continue;
+                }
+                string c = candidate.Equals("InitializeDevice", StringComparison.OrdinalIgnoreCase) ? "Initialize" : candidate;
+                type = SessionTypes.FirstOrDefault(t => t.Equals(c, StringComparison.OrdinalIgnoreCase));
+                if (type != null)
+                {
+                    break;
+                }
+            }
+            XElement reply;
+            lock (State.Sync)
+            {
+                reply = Session(conn, req, type);
+            }
+            Say($"connection {conn.Number}: session {type ?? req.Modifier} -> {(string)reply.Attribute("Type")} {(string)reply.Attribute("Status")} {(string)reply.Attribute("Text")}");
+            await SendAsync(conn, TypeCode.Session, frame.Id, Replies.Bytes(reply));
+        }
+
+        private static string DecodePassword(string base64)
+        {
+            if (base64 == null)
+            {
+                return null;
+            }
+            try
+            {
+                return Encoding.ASCII.GetString(Convert.FromBase64String(base64));
+            }
+            catch (FormatException)
+            {
+                return null;
+            }
+        }
+
+        private XElement Session(Connection conn, Request req, string type)
+        {
+            var s = State;
+            int life = Options.SessionLifetimeS;
+            switch (type)
+            {
+                case "Login":
+                    {
+                        string user = req.Find("user") ?? req.Find("name");
+                        string password = DecodePassword(req.Find("password"));
+                        if (user == null || password == null || !s.Users.TryGetValue(user, out var stored) || stored != password)
+                        {
+                            return Replies.Session(s, "Login", req.Modifier, false, "Wrong user name or password", 0);
+                        }
+                        if (!conn.LoggedIn)
+                        {
+                            Interlocked.Increment(ref s.LoggedInSessions);
+                        }
+                        conn.LoggedIn = true;
+                        conn.User = user;
+                        return Replies.Session(s, "Login", req.Modifier, true, $"User {user} logged in", life);
+                    }
+                case "Logout":
+                    if (!conn.LoggedIn)
+                    {
+                        return Replies.Session(s, "InvalidSession", req.Modifier, false, "No session to log out", 0);
+                    }
+                    conn.LoggedIn = false;
+                    Interlocked.Decrement(ref s.LoggedInSessions);
+                    return Replies.Session(s, "Logout", req.Modifier, true, $"User {conn.User} logged out", 0);
+                case "KeepAlive":
+                    return conn.LoggedIn
+                        ? Replies.Session(s, "KeepAlive", req.Modifier, true, string.Empty, life)
+                        : Replies.Session(s, "InvalidSession", req.Modifier, false, "No session", 0);
+                case "Initialize":
+                    {
+                        if (s.Initialized)
+                        {
+                            return Replies.Session(s, "AlreadyInitialized", req.Modifier, false, "Device is already initialized", 0);
+                        }
+                        string password = DecodePassword(req.Find("password"));
+                        if (string.IsNullOrEmpty(password))
+                        {
+                            return Replies.Session(s, "NoCredential", req.Modifier, false, "Password missing or not Base64", 0);
+                        }
+                        s.Users["admin"] = password;
+                        s.Initialized = true;
+                        s.AuthenticationMode = req.Find("mode") ?? req.Find("authentication") ?? s.AuthenticationMode;
+                        return Replies.Session(s, "Initialize", req.Modifier, true, $"Initialized, authentication mode {s.AuthenticationMode}", life);
+                    }
+                case "SetPassword":
+                    {
+                        var users = req.AllFields.Where(f => f.Name.Contains("user", StringComparison.OrdinalIgnoreCase) || f.Name.Equals("name", StringComparison.OrdinalIgnoreCase)).ToList();
+                        var passwords = req.AllFields.Where(f => f.Name.Contains("password", StringComparison.OrdinalIgnoreCase)).ToList();
+                        string authUser = users.FirstOrDefault(f => !f.Name.Contains("for", StringComparison.OrdinalIgnoreCase)).Value;
+                        string forUser = users.FirstOrDefault(f => f.Name.Contains("for", StringComparison.OrdinalIgnoreCase)).Value ?? users.Skip(1).FirstOrDefault().Value;
+                        string authPassword = DecodePassword(passwords.FirstOrDefault(f => !f.Name.Contains("new", StringComparison.OrdinalIgnoreCase)).Value);
+                        string newPassword = DecodePassword(passwords.FirstOrDefault(f => f.Name.Contains("new", StringComparison.OrdinalIgnoreCase)).Value ?? passwords.Skip(1).FirstOrDefault().Value);
+                        if (authUser == null || authPassword == null || !s.Users.TryGetValue(authUser, out var stored) || stored != authPassword)
+                        {
+                            return Replies.Session(s, "NoCredential", req.Modifier, false, "Authorization failed", 0);
+                        }
+                        if (string.IsNullOrEmpty(forUser) || string.IsNullOrEmpty(newPassword))
+                        {
+                            return Replies.Session(s, "SetPassword", req.Modifier, false, "User or new password missing", 0);
+                        }
+                        s.Users[forUser] = newPassword;
+                        return Replies.Session(s, "SetPassword", req.Modifier, true, $"Password of {forUser} set", life);
+                    }
+                default:
+                    return Replies.Session(s, "InvalidSession", req.Modifier, false, $"Unknown session request '{req.Modifier}'", 0);
+            }
+        }
+
+        // ------------------------------------------------------------------ firmware (type 11) and HTTP status
+
+        /// <summary>Accepts a file of at least 34 bytes whose four int32 version fields (offsets 18, 22, 26, 30) lie in 0..9999, not all 0.</summary>
+        public static (bool ok, string reason, string version) CheckFirmware(byte[] file)
+        {
+            if (file.Length < 34)
+            {
+                return (false, $"File too short ({file.Length} bytes)", null);
+            }
+            var v = new int[4];
+            for (int i = 0; i < 4; i++)
+            {
+                v[i] = BinaryPrimitives.ReadInt32LittleEndian(file.AsSpan(18 + 4 * i));
+                if (v[i] < 0 || v[i] > 9999)
+                {
+                    return (false, $"Version field {i} out of range ({v[i]})", null);
+                }
+            }
+            if (v.All(x => x == 0))
+            {
+                return (false, "Version fields are empty", null);
+            }
+            return (true, null, string.Join(".", v));
+        }
+
+        private byte[] StatusFrame(string type, string version, string state, string text) =>
+            Frame.Build(TypeCode.Status, 0, Replies.Bytes(Replies.StatusData(type, State.SensorName, State.SensorType, version, "Firmware", state, text)), State.VsxMajor, State.VsxMinor);
+
+        private async Task HandleFirmware(Connection conn, byte[] file)
+        {
+            var (ok, reason, version) = CheckFirmware(file);
+            Say($"connection {conn.Number}: firmware file {file.Length} bytes -> {(ok ? "version " + version : "rejected: " + reason)}");
+            await conn.SendAsync(StatusFrame("UPDATE", version ?? State.Firmware, "BUSY", $"Received {file.Length} bytes"));
+            if (!ok)
+            {
+                await conn.SendAsync(StatusFrame("UPDATE_ALL", State.Firmware, "ERROR", "File rejected: " + reason));
+                return;
+            }
+            if (Options.RescueFirmware)
+            {
+                await conn.SendAsync(StatusFrame("UPDATE", version, "BUSY", "Restarting into the rescue system"));
+                _ = Task.Run(() => RescueAsync(version));
+                return;
+            }
+            int sum = 0;
+            foreach (byte b in file)
+            {
+                sum = (sum + b) & 0xFFFF;
+            }
+            await conn.SendAsync(StatusFrame("UPDATE", version, "BUSY", $"Checksum 0x{sum:X4}"));
+            await conn.SendAsync(StatusFrame("UPDATE", version, "OK", "Written"));
+            lock (State.Sync)
+            {
+                State.Firmware = version;
+            }
+            await conn.SendAsync(StatusFrame("UPDATE_ALL", version, "OK", $"Firmware {version} installed"));
+        }
+
+        /// <summary>Rescue path: drop every connection, serve getstatus.json (4 answers), stop serving, keep the MAC.</summary>
+        private async Task RescueAsync(string version)
+        {
+            await Task.Delay(300);
+            _rescueStep = 0;
+            _rescueActive = true;
+            DropAll();
+            if (Options.HttpPort >= 0)
+            {
+                try
+                {
+                    _http = new TcpListener(_address, Options.HttpPort);
+                    _http.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                    _http.Start();
+                    HttpPort = ((IPEndPoint)_http.LocalEndpoint).Port;
+                    Say($"rescue: serving getstatus.json on port {HttpPort}");
+                    await HttpLoop(_http, version);
+                }
+                catch (Exception e)
+                {
+                    Say("rescue: HTTP error " + e.Message);
+                }
+            }
+            lock (State.Sync)
+            {
+                State.Firmware = version;
+            }
+            _rescueActive = false;
+            Say($"rescue: firmware {version} installed, device back");
+        }
+
+        private async Task HttpLoop(TcpListener listener, string version)
+        {
+            const int answers = 4;
+            while (_rescueStep < answers && !_cts.IsCancellationRequested)
+            {
+                using var client = await listener.AcceptTcpClientAsync(_cts.Token);
+                var stream = client.GetStream();
+                var buffer = new byte[4096];
+                int n = 0;
+                using (var timeout = new CancellationTokenSource(2000))
+                {
+                    while (n < buffer.Length)
+                    {
+                        int r = await stream.ReadAsync(buffer.AsMemory(n), timeout.Token);
+                        if (r == 0)
+                        {
+                            break;
+                        }
+                        n += r;
+                        if (Encoding.ASCII.GetString(buffer, 0, n).Contains("\r\n\r\n"))
+                        {
+                            break;
+                        }
+                    }
+                }
+                string requestLine = Encoding.ASCII.GetString(buffer, 0, n).Split("\r\n")[0];
+                string body, status;
+                if (requestLine.StartsWith("GET ", StringComparison.Ordinal) && requestLine.Contains("/getstatus.json"))
+                {
+                    int step = ++_rescueStep;
+                    // Status 1 installing, 2 finished; LastResult counts the answers.
+                    body = step < answers
+                        ? $"{{\"Status\":1,\"Msg\":\"Installing firmware {version}: {step * 100 / answers}%\",\"Error\":0,\"LastResult\":{step}}}"
+                        : $"{{\"Status\":2,\"Msg\":\"Firmware {version} installed, restarting\",\"Error\":0,\"LastResult\":{step}}}";
+                    status = "200 OK";
+                }
+                else
+                {
+                    body = "{}";
+                    status = "404 Not Found";
+                }
+                byte[] bodyBytes = Encoding.ASCII.GetBytes(body);
+                string head = $"HTTP/1.1 {status}\r\nContent-Type: application/json\r\nContent-Length: {bodyBytes.Length}\r\nConnection: close\r\n\r\n";
+                await stream.WriteAsync(Encoding.ASCII.GetBytes(head));
+                await stream.WriteAsync(bodyBytes);
+                Say($"rescue: {requestLine} -> {body}");
+            }
+            listener.Stop();
+        }
+
+        // ------------------------------------------------------------------ UDP lookup and broadcast
+
+        private async Task UdpLoop(UdpClient udp, bool broadcast, CancellationToken ct)
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                UdpReceiveResult r;
+                try
+                {
+                    r = await udp.ReceiveAsync(ct);
+                }
+                catch (Exception e) when (e is OperationCanceledException || e is ObjectDisposedException)
+                {
+                    return;
+                }
+                catch (SocketException)
+                {
+                    continue;
+                }
+                try
+                {
+                    await HandleDatagram(udp, broadcast, r);
+                }
+                catch (Exception e)
+                {
+                    Say($"udp: {e.Message}");
+                }
+            }
+        }
+
+        private static string NormalizeMac(string mac) =>
+            new string((mac ?? string.Empty).Where(Uri.IsHexDigit).Select(char.ToUpperInvariant).ToArray());
+
+        private async Task HandleDatagram(UdpClient udp, bool broadcast, UdpReceiveResult r)
+        {
+            var frame = Frame.Parse(r.Buffer);
+            if (frame == null || frame.Type != TypeCode.Xml || _silent)
+            {
+                return;
+            }
+            var req = Request.Parse(Encoding.UTF8.GetString(frame.Payload).TrimEnd('\0'));
+            string mac = req.Get("MacAddress", "Mac") ?? req.Find("mac");
+            bool own = NormalizeMac(mac) == NormalizeMac(State.MacAddress);
+            if (req.Is("SetNetworkSetting", "SetNetworkSettings", "SetNetwork", "SetNetworkSettingsUdp", "SetNetworkSettingUdp"))
+            {
+                if (!own)
+                {
+                    Say($"udp: network settings for MAC {mac} ignored (own MAC {State.MacAddress})");
+                    return;
+                }
+                lock (State.Sync)
+                {
+                    var (ok, text) = ApplyNetwork(req);
+                    Say(ok ? "udp: network settings taken" : "udp: network settings refused: " + text);
+                }
+                return;
+            }
+            if (req.Is("RestartNetwork", "RestartNetworkUdp"))
+            {
+                Say(own ? "udp: network restart requested" : $"udp: network restart for MAC {mac} ignored");
+                return;
+            }
+            if (_rescueActive)
+            {
+                return;
+            }
+            XElement reply;
+            lock (State.Sync)
+            {
+                reply = Replies.SensorInformation(State, req.Modifier, Options, CommandPort, TlsPort, FirmwarePort);
+            }
+            byte[] answer = Frame.Build(TypeCode.Xml, frame.Id, Replies.Bytes(reply), State.VsxMajor, State.VsxMinor);
+            await udp.SendAsync(answer, answer.Length, r.RemoteEndPoint);
+            if (broadcast)
+            {
+                // The driver's broadcast receiver (bound to Any:<its sender port>) only sees broadcasts.
+                await _broadcastSender.SendAsync(answer, answer.Length, new IPEndPoint(IPAddress.Broadcast, r.RemoteEndPoint.Port));
+            }
+            Say($"udp: {(broadcast ? "broadcast" : "lookup")} {req.Modifier} from {r.RemoteEndPoint} answered");
+        }
+
+        // ------------------------------------------------------------------ pushes
+
+        private Connection PushTarget()
+        {
+            lock (_connections)
+            {
+                var open = _connections.Where(c => !c.Closed && c.Kind != "firmware").ToList();
+                if (Options.ListAnswer && !Options.SecureCommand)
+                {
+                    var answer = open.LastOrDefault(c => c.Kind == "tls");
+                    if (answer != null)
+                    {
+                        return answer;
+                    }
+                }
+                return open.LastOrDefault();
+            }
+        }
+
+        private void IntervalPush()
+        {
+            foreach (var kind in Options.IntervalKinds.Split(',', StringSplitOptions.RemoveEmptyEntries))
+            {
+                var parts = kind.Split(':');
+                _ = PushAsync(parts[0], parts.Length > 1 ? parts[1] : null, null);
+            }
+        }
+
+        /// <summary>Pushes one frame computed from the state; returns what was sent.</summary>
+        public async Task<string> PushAsync(string kind, string arg, string text)
+        {
+            if (kind.Equals("status", StringComparison.OrdinalIgnoreCase))
+            {
+                int n = await PushStatusAsync("Status");
+                return $"status pushed to {n} subscribed connection(s)";
+            }
+            var target = PushTarget();
+            if (target == null)
+            {
+                return "no connection";
+            }
+            ushort type;
+            byte[] payload;
+            string description;
+            lock (State.Sync)
+            {
+                int w = State.IntValue("Camera", "ImageWidth", 64), h = State.IntValue("Camera", "ImageHeight", 48);
+                long fc = kind.Equals("log", StringComparison.OrdinalIgnoreCase) ? State.FrameCounter : ++State.FrameCounter;
+                switch (kind.ToLowerInvariant())
+                {
+                    case "image":
+                        {
+                            string name = arg ?? "mono8";
+                            if (!Pushes.Image2Formats.TryGetValue(name, out int format))
+                            {
+                                return $"unknown image format {name}";
+                            }
+                            type = TypeCode.Image2;
+                            payload = Pushes.Image2(format, w, h, fc);
+                            description = $"image {name} ({format}) {w}x{h} frame {fc}";
+                            break;
+                        }
+                    case "region":
+                        {
+                            int format = string.Equals(arg, "mono16", StringComparison.OrdinalIgnoreCase) ? 2 : 1;
+                            type = TypeCode.ImageRegion;
+                            payload = Pushes.Region(format, w, h, fc);
+                            description = $"region {(format == 2 ? "mono16" : "mono8")} {w}x{h} frame {fc}";
+                            break;
+                        }
+                    case "result":
+                        type = TypeCode.Result;
+                        payload = Encoding.UTF8.GetBytes(Pushes.Result(State, fc));
+                        description = $"result frame {fc}";
+                        break;
+                    case "draw":
+                        type = TypeCode.Draw;
+                        payload = Encoding.UTF8.GetBytes(Pushes.Draw(State, fc));
+                        description = $"draw frame {fc}";
+                        break;
+                    case "log":
+                        {
+                            string level = arg ?? "INFO";
+                            int line = Interlocked.Increment(ref _logLine);
+                            string message = text ?? $"Log message {line} at frame {fc}";
+                            type = TypeCode.Log;
+                            payload = Encoding.UTF8.GetBytes(Replies.Text(Replies.LogData(level, "0", line, message, State.UpTimeMs)));
+                            description = $"log {level} {line}: {message}";
+                            break;
+                        }
+                    case "container":
+                        type = TypeCode.Container;
+                        payload = Pushes.Container(State, fc);
+                        description = $"container frame {fc} {w}x{h} ({payload.Length} bytes)";
+                        break;
+                    default:
+                        return $"unknown push kind {kind}";
+                }
+            }
+            try
+            {
+                await SendAsync(target, type, 0, payload);
+            }
+            catch (Exception e)
+            {
+                return $"push failed: {e.Message}";
+            }
+            Say($"pushed {description} on connection {target.Number}");
+            return description;
+        }
+
+        private async Task<int> PushStatusAsync(string reply)
+        {
+            List<Connection> subscribed;
+            lock (_connections)
+            {
+                subscribed = _connections.Where(c => c.Subscribed && !c.Closed).ToList();
+            }
+            if (subscribed.Count == 0 || _silent)
+            {
+                return 0;
+            }
+            byte[] payload;
+            lock (State.Sync)
+            {
+                payload = Replies.Bytes(Replies.Status(State, "DeviceStatus", reply));
+            }
+            foreach (var c in subscribed)
+            {
+                try
+                {
+                    await SendAsync(c, TypeCode.DeviceStatus, 0, payload);
+                }
+                catch
+                {
+                    // connection is going away
+                }
+            }
+            return subscribed.Count;
+        }
+
+        public int DropAll()
+        {
+            List<Connection> all;
+            lock (_connections)
+            {
+                all = _connections.ToList();
+            }
+            foreach (var c in all)
+            {
+                c.Close();
+            }
+            Say($"dropped {all.Count} connection(s)");
+            return all.Count;
+        }
+
+        // ------------------------------------------------------------------ control port
+
+        private async Task ControlLoop(TcpListener listener, CancellationToken ct)
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                TcpClient client;
+                try
+                {
+                    client = await listener.AcceptTcpClientAsync(ct);
+                }
+                catch
+                {
+                    return;
+                }
+                _ = Task.Run(async () =>
+                {
+                    using (client)
+                    {
+                        var stream = client.GetStream();
+                        using var reader = new StreamReader(stream, Encoding.UTF8);
+                        using var writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
+                        string line;
+                        try
+                        {
+                            while ((line = await reader.ReadLineAsync(ct)) != null)
+                            {
+                                await writer.WriteLineAsync(await ControlAsync(line));
+                            }
+                        }
+                        catch
+                        {
+                            // client went away
+                        }
+                    }
+                });
+            }
+        }
+
+        /// <summary>One control command (control port and stdin); the answer starts with OK or ERR.</summary>
+        public async Task<string> ControlAsync(string line)
+        {
+            var words = line.Trim().Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0)
+            {
+                return "ERR empty";
+            }
+            switch (words[0].ToLowerInvariant())
+            {
+                case "push":
+                    {
+                        if (words.Length < 2)
+                        {
+                            return "ERR push <image|region|result|draw|log|container|status> [format|level] [text]";
+                        }
+                        string result = await PushAsync(words[1], words.Length > 2 ? words[2] : null, words.Length > 3 ? words[3] : null);
+                        return (result.StartsWith("unknown") || result.StartsWith("no ") || result.StartsWith("push failed") ? "ERR " : "OK ") + result;
+                    }
+                case "recorded":
+                    lock (State.Sync)
+                    {
+                        return $"OK {State.RecordedXml.Count} {State.RecordedXml.LastOrDefault()?.Replace('\n', ' ').Replace('\r', ' ')}";
+                    }
+                case "uploads":
+                    lock (State.Sync)
+                    {
+                        return $"OK {State.Uploads.Count} {State.Uploads.LastOrDefault()}";
+                    }
+                case "state":
+                    lock (State.Sync)
+                    {
+                        return $"OK frame={State.FrameCounter} firmware={State.Firmware} ip={State.IpAddress} mask={State.NetworkMask} gw={State.Gateway} " +
+                               $"mac={State.MacAddress} connections={State.Connections} loggedin={State.LoggedInSessions} requests={State.Requests} rescue={_rescueActive}";
+                    }
+                case "param":
+                    lock (State.Sync)
+                    {
+                        if (words.Length < 3)
+                        {
+                            return "ERR param <configId> <parameterId>";
+                        }
+                        var (_, p, errorId, errorText) = State.FindParameter(words[1], words[2]);
+                        return p == null ? $"ERR {errorId} {errorText}" : $"OK {(string)p.Attribute("Value")}";
+                    }
+                case "drop":
+                    return $"OK dropped {DropAll()}";
+                case "drop-next":
+                    _dropNext = true;
+                    return "OK next request drops its connection";
+                case "silent":
+                    _silent = words.Length > 1 && words[1].Equals("on", StringComparison.OrdinalIgnoreCase);
+                    return $"OK silent {(_silent ? "on" : "off")}";
+                case "refuse":
+                    _refuse = words.Length > 1 && !words[1].Equals("off", StringComparison.OrdinalIgnoreCase) ? words[1] : null;
+                    return $"OK refuse {_refuse ?? "off"}";
+                default:
+                    return $"ERR unknown command {words[0]}";
+            }
+        }
+
+        public void Dispose()
+        {
+            _cts.Cancel();
+            _intervalTimer?.Dispose();
+            _statusTimer?.Dispose();
+            foreach (var l in new[] { _command, _tls, _firmware, _control, _http })
+            {
+                try
+                {
+                    l?.Stop();
+                }
+                catch
+                {
+                    // stopped
+                }
+            }
+            foreach (var r in _resources)
+            {
+                r.Dispose();
+            }
+            DropAll();
+            _certificate?.Dispose();
+        }
+    }
+}

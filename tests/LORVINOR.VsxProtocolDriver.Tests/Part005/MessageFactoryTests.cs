@@ -1,0 +1,109 @@
+using System;
+using System.Text;
+using System.Text.Json;
+using LORVINOR.VsxProtocolDriver.Communication.Vsx.Message;
+using Xunit;
+
+namespace LORVINOR.VsxProtocolDriver.Tests.Part005
+{
+    /// <summary>
+    /// VsxMessageFactory: the type code of a frame chooses the message class; header fields and
+    /// header-less payloads; the type code each message writes leads back to its own class; the
+    /// firmware status JSON.
+    /// </summary>
+    public class MessageFactoryTests
+    {
+        internal static byte[] Frame(ushort type, ushort id, byte[] payload)
+        {
+            var frame = new byte[12 + payload.Length];
+            frame[0] = 0x50;
+            frame[1] = 0x46;
+            frame[2] = 4;
+            frame[3] = 2;
+            BitConverter.GetBytes(type).CopyTo(frame, 4);
+            BitConverter.GetBytes(id).CopyTo(frame, 6);
+            BitConverter.GetBytes(payload.Length).CopyTo(frame, 8);
+            payload.CopyTo(frame, 12);
+            return frame;
+        }
+
+        [Theory]
+        [InlineData(1, typeof(VsxXmlMessage))]
+        [InlineData(7, typeof(VsxLogMessage))]
+        [InlineData(8, typeof(VsxResultDataMessage))]
+        [InlineData(10, typeof(VsxStatusMessage))]
+        [InlineData(13, typeof(VsxPositionDataMessage))]
+        [InlineData(14, typeof(VsxDrawDataMessage))]
+        [InlineData(16, typeof(VsxRawDataMessage))]
+        [InlineData(23, typeof(VsxDeviceStatusDataMessage))]
+        [InlineData(25, typeof(VsxSessionMessage))]
+        [InlineData(28, typeof(VsxApplicationResultDataMessage))]
+        [InlineData(99, typeof(VsxDebugMessage))]
+        public void TypeCode_ChoosesMessageClass(ushort type, Type expected)
+        {
+            var frame = Frame(type, 0x0102, Encoding.ASCII.GetBytes("<VSX a=\"1\"/>"));
+
+            IVsxMessageBase message = VsxMessageFactory.CreateVsxRequest(frame);
+
+            Assert.IsType(expected, message);
+            Assert.Equal(0x0102, message.Status);
+            Assert.Equal(4, message.VersionMajor);
+            Assert.Equal(2, message.VersionMinor);
+            Assert.Equal(type, message.Type);
+            Assert.Equal(12, message.Size);
+        }
+
+        [Theory]
+        [InlineData(1)]
+        [InlineData(7)]
+        [InlineData(8)]
+        [InlineData(13)]
+        [InlineData(14)]
+        [InlineData(23)]
+        [InlineData(25)]
+        [InlineData(28)]
+        public void HeaderlessPayload_IsDecodedWhole(int type)
+        {
+            // Container entries carry no header: the text starts at offset 0, not at 12.
+            var payload = Encoding.ASCII.GetBytes("<STATUS Type=\"UPDATE_ALL\"/>");
+
+            IVsxMessageBase message = VsxMessageFactory.CreateVsxRequest(type, payload, false);
+
+            message.GenerateData(out byte[] data, out _);
+            Assert.Equal(payload, data);
+        }
+
+        [Theory]
+        [InlineData(typeof(VsxXmlMessage))]
+        [InlineData(typeof(VsxLogMessage))]
+        [InlineData(typeof(VsxResultDataMessage))]
+        [InlineData(typeof(VsxApplicationResultDataMessage))]
+        [InlineData(typeof(VsxStatusMessage))]
+        [InlineData(typeof(VsxDrawDataMessage))]
+        [InlineData(typeof(VsxDeviceStatusDataMessage))]
+        [InlineData(typeof(VsxSessionMessage))]
+        public void GeneratedTypeCode_LeadsBackToTheSameClass(Type messageClass)
+        {
+            var sent = (IVsxMessageBase)Activator.CreateInstance(messageClass, (ushort)9, true);
+            sent.GenerateData(out byte[] data, out ushort typeCode);
+
+            IVsxMessageBase received = VsxMessageFactory.CreateVsxRequest(Frame(typeCode, 9, data));
+
+            Assert.IsType(messageClass, received);
+            Assert.Equal(sent.MessageType, received.MessageType);
+        }
+
+        [Fact]
+        public void FirmwareStateJson_IsReadThroughTheCommunicationContext()
+        {
+            const string json = "{\"Status\":2,\"Msg\":\"Flashing\",\"Error\":5,\"LastResult\":1}";
+
+            FirmwareState state = JsonSerializer.Deserialize(json, VsxCommunicationJsonContext.Default.FirmwareState);
+
+            Assert.Equal(2, state.Status);
+            Assert.Equal("Flashing", state.Msg);
+            Assert.Equal(5, state.Error);
+            Assert.Equal(1, state.LastResult);
+        }
+    }
+}
