@@ -43,9 +43,9 @@ namespace VsxHostExample
     {
         // The parameter the example reads and writes: settings version, configuration id and
         // version, parameter id.
-        const uint SettingsVersion = 1;
-        const string ConfigurationId = "Base";
-        const uint ConfigurationVersion = 1;
+        const uint SettingsVersion = 3;
+        const string ConfigurationId = "Camera";
+        const uint ConfigurationVersion = 2;
         const string ParameterId = "ExposureTime";
 
         static int Main(string[] args)

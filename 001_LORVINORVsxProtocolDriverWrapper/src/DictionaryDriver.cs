@@ -44,9 +44,10 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
             {
                 if (item.GetHashCode() == handle)
                 {
-                    // Unlike the container registry, the driver is not disposed here; it is only
-                    // dropped from the list.
+                    // As in the container registry, the driver is disposed once it has left the
+                    // list, which closes its connection.
                     list.Remove(item);
+                    item.Dispose();
                     return true;
                 }
             }

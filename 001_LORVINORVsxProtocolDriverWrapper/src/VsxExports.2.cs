@@ -895,6 +895,10 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
                     myValue = (currentParameter.valueInt == 0 ? false : true);
                     break;
                 case ValueTypes.Int8:
+                case ValueTypes.Int:
+                case ValueTypes.Long:
+                case ValueTypes.Uint:
+                case ValueTypes.Ulong:
                     myValue = (Int64)currentParameter.valueInt;
                     break;
                 case ValueTypes.Uint8:
@@ -951,7 +955,12 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
                 case ValueTypes.Int16:
                 case ValueTypes.Uint8:
                 case ValueTypes.Uint16:
-                    // Every integer width up to 16 bits fits in the 32-bit valueInt field.
+                case ValueTypes.Int:
+                case ValueTypes.Long:
+                case ValueTypes.Uint:
+                case ValueTypes.Ulong:
+                    // Every integer width up to 16 bits fits in the 32-bit valueInt field; the
+                    // driver's Int, Long, Uint and Ulong go there as well.
                     parameter.valueInt = Convert.ToInt32(currentParameter.Value);
                     break;
                 case ValueTypes.Float32:

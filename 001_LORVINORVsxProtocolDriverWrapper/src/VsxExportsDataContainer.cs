@@ -510,9 +510,9 @@ typedef struct _VsxImage{
                 vsxImage.invalidDataValue = mImg.InvalidDataValue;
 
                 if (mImg.ImageDataFloats.Length > 0 &&
-                    (mImg.Format == VsxImageData2Format.COORD3D_A32F || 
-                    mImg.Format == VsxImageData2Format.COORD3D_B32F || 
-                    mImg.Format == VsxImageData2Format.COORD3D_C32F))
+                    (mImg.Format == ImageData2Format.Coord3D_A32f || 
+                    mImg.Format == ImageData2Format.Coord3D_B32f || 
+                    mImg.Format == ImageData2Format.Coord3D_C32f))
                 {
                     // Size is in bytes: for the 32-bit float coordinate formats each element takes
                     // sizeof(float) = 4 bytes, so a 640x480 float map with 307200 values needs
@@ -575,7 +575,7 @@ typedef struct _VsxImage{
             destImage.axisMax = 255;
             // Bitmap-based messages are always reported as MONO8 with an axis range of 0 to 255,
             // scale 1 and offset 0.
-            destImage.format = (int)LORVINOR.VsxProtocolDriver.Types.VsxImageData2Format.MONO8;
+            destImage.format = (int)LORVINOR.VsxProtocolDriver.Types.ImageData2Format.Mono8;
             destImage.coordinateOffset = 0;
             destImage.coordinateScale = 1.0;
 

@@ -1,6 +1,6 @@
 using System.Xml;
 using System.Xml.Schema;
-using static LORVINOR.VsxProtocolDriver.Types.Vsx;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 
 namespace LORVINOR.VsxProtocolDriver.VsxFactory;
 

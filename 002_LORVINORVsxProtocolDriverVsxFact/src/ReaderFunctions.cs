@@ -20,7 +20,7 @@ internal static class ReaderFunctions
         try
         {
             var bitmap = SKBitmap.Decode(filename);
-            return (true, new VsxImageMessage(packageId, true) { Image = bitmap }, new Error());
+            return (true, new VsxImageMessage(packageId, true) { Image = bitmap?.ToBitmap() }, new Error());
         }
         catch (Exception ex)
         {
@@ -82,16 +82,16 @@ internal static class ReaderFunctions
 
                         switch (item.MessageType)
                         {
-                            case VsxMessageType.IMAGE_DATA:
+                            case VsxMessageType.ImageData:
                                 var bitmap = SKBitmap.Decode(fstream);
-                                returnValue.AddMessage(fname, new VsxImageMessage(packageId, true) { Image = bitmap });
+                                returnValue.AddMessage(fname, new VsxImageMessage(packageId, true) { Image = bitmap?.ToBitmap() });
                                 break;
-                            case VsxMessageType.IMAGE_DATA_REGION:
+                            case VsxMessageType.ImageDataRegion:
                                 var dataRegionBitmap = SKBitmap.Decode(fstream);
                                 returnValue.AddMessage(fname,
-                                    new VsxImageDataRegionMessage(packageId, true) { Image = dataRegionBitmap });
+                                    new VsxImageDataRegionMessage(packageId, true) { Image = dataRegionBitmap?.ToBitmap() });
                                 break;
-                            case VsxMessageType.IMAGE_DATA_2:
+                            case VsxMessageType.ImageData2:
                                 switch (fext)
                                 {
                                     case ".bmp":
@@ -113,7 +113,7 @@ internal static class ReaderFunctions
                                 }
 
                                 break;
-                            case VsxMessageType.DISPARITY_DESCRIPTOR_DATA:
+                            case VsxMessageType.DisparityDescriptor:
                                 using (var sr = new StreamReader(fstream))
                                 {
                                     var descriptor = ReadSingleJson<VsxDisparityDescriptorMessage>(
@@ -125,7 +125,7 @@ internal static class ReaderFunctions
 
                                     break;
                                 }
-                            case VsxMessageType.CAPTURE_INFORMATION_DATA:
+                            case VsxMessageType.CaptureInformation:
                                 using (var sr = new StreamReader(fstream))
                                 {
                                     var captureInformation = ReadSingleJson<VsxCaptureInformationMessage>(
@@ -138,7 +138,7 @@ internal static class ReaderFunctions
 
                                     break;
                                 }
-                            case VsxMessageType.DISPARITY_DESCRIPTOR_DATA_2:
+                            case VsxMessageType.DisparityDescriptor2:
                                 using (var sr = new StreamReader(fstream))
                                 {
                                     var descriptor2 = ReadSingleJson<VsxDisparityDescriptor2Message>(
@@ -151,7 +151,7 @@ internal static class ReaderFunctions
 
                                     break;
                                 }
-                            case VsxMessageType.TRANSFORMATION_DATA:
+                            case VsxMessageType.Transformation:
                                 using (var sr = new StreamReader(fstream))
                                 {
                                     var transformation = ReadSingleJson<VsxTransformationMessage>(
@@ -164,7 +164,7 @@ internal static class ReaderFunctions
 
                                     break;
                                 }
-                            case VsxMessageType.OLR2_MODBUS_DATA:
+                            case VsxMessageType.Olr2ModbusData:
                                 using (var sr = new StreamReader(fstream))
                                 {
                                     var olr2ModbusData = ReadSingleJson<VsxOlr2ModbusDataMessage>(
@@ -177,7 +177,7 @@ internal static class ReaderFunctions
 
                                     break;
                                 }
-                            case VsxMessageType.OLR2_CAPTURE_INFORMATION:
+                            case VsxMessageType.Olr2CaptureInformation:
                                 using (var sr = new StreamReader(fstream))
                                 {
                                     var olr2CaptureInformation = ReadSingleJson<VsxOlr2CaptureInformationMessage>(

@@ -48,13 +48,13 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                 string extension = Path.GetExtension(filename);
                 switch (message.MessageType)
                 {
-                    case VsxMessageType.IMAGE_DATA:
-                    case VsxMessageType.IMAGE_DATA_REGION:
-                    case VsxMessageType.IMAGE_DATA_2:
+                    case VsxMessageType.Image:
+                    case VsxMessageType.ImageDataRegion:
+                    case VsxMessageType.ImageData2:
                         // For ImageData2, the pixel format decides the file type and the matching
                         // extension is appended when missing. A name like "scan.jpg" for Mono12
                         // becomes "scan.jpg.pgm".
-                        if (message.MessageType == VsxMessageType.IMAGE_DATA_2)
+                        if (message.MessageType == VsxMessageType.ImageData2)
                         {
                             switch (((VsxImageData2Message)message).Format)
                             {
@@ -119,7 +119,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                         { File.Delete(filename); }
 
                         return result;
-                    case VsxMessageType.LINE_DATA:
+                    case VsxMessageType.Line:
                         // The comparison is case-sensitive. Anything but ".VsxLine" or ".pcd" gets
                         // ".VsxLine" appended and is written as XML, so "scan.txt" becomes
                         // "scan.txt.VsxLine".
@@ -138,8 +138,8 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                         { File.Delete(filename); }
 
                         return lineResult;
-                    case VsxMessageType.RESULT_DATA:
-                    case VsxMessageType.APPLICATION_RESULT_DATA:
+                    case VsxMessageType.ResultData:
+                    case VsxMessageType.ApplicationResultData:
                         // The check is case-sensitive, so "a.XML" becomes "a.XML.xml".
                         if (extension != ".xml")
                         { filename += ".xml"; }
@@ -154,11 +154,13 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
 
                         return resultXml;
 
-                    case VsxMessageType.OLR2_MODBUS_DATA:
-                    case VsxMessageType.TRANSFORMATION_DATA:
-                    case VsxMessageType.DISPARITY_DESCRIPTOR_DATA:
-                    case VsxMessageType.DISPARITY_DESCRIPTOR_DATA_2:
-                    case VsxMessageType.OLR2_CAPTURE_INFORMATION:
+                    case VsxMessageType.Olr2ModbusData:
+                    case VsxMessageType.ObjectPosition:
+                    case VsxMessageType.ObjectList:
+                    case VsxMessageType.TransformationData:
+                    case VsxMessageType.DisparityDescriptor:
+                    case VsxMessageType.DisparityDescriptor2:
+                    case VsxMessageType.Olr2CaptureInformation:
                         if (extension != ".json")
                         { filename += ".json"; }
 
@@ -219,7 +221,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
 
         private static (bool, Error) SaveImageDataDefaultFormat(Stream fileStream, IVsxMessageBase imageMessage, SKEncodedImageFormat imageFormat)
         {
-            if (imageMessage.MessageType == VsxMessageType.IMAGE_DATA)
+            if (imageMessage.MessageType == VsxMessageType.Image)
             {
                 try
                 {
@@ -233,7 +235,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                 catch (Exception ex)
                 { return (false, new Error(ErrorId.SaveCreatingFailure, "Saving file failed: " + ex.Message)); }
             }
-            else if (imageMessage.MessageType == VsxMessageType.IMAGE_DATA_REGION)
+            else if (imageMessage.MessageType == VsxMessageType.ImageDataRegion)
             {
                 try
                 {
@@ -242,7 +244,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                 catch (Exception ex)
                 { return (false, new Error(ErrorId.SaveCreatingFailure, "Saving file failed: " + ex.Message)); }
             }
-            else if (imageMessage.MessageType == VsxMessageType.IMAGE_DATA_2)
+            else if (imageMessage.MessageType == VsxMessageType.ImageData2)
             {
                 try
                 {
@@ -266,7 +268,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
         {
             // Only ImageData2 carries the width, height, pitch and AxisMax that the PGM header
             // needs.
-            if (imageMessage.MessageType != VsxMessageType.IMAGE_DATA_2)
+            if (imageMessage.MessageType != VsxMessageType.ImageData2)
             { return (false, new Error(ErrorId.SaveCreatingFailure, "Filename has no valid file type extension.")); }
 
             byte imageDepth;
@@ -353,7 +355,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
         /// </summary>
         private static (bool, Error) SaveImageDataBinFormat(Stream fileStream, IVsxMessageBase imageMessage)
         {
-            if (imageMessage.MessageType == VsxMessageType.IMAGE_DATA)
+            if (imageMessage.MessageType == VsxMessageType.Image)
             {
                 try
                 {
@@ -366,7 +368,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                 catch (Exception ex)
                 { return (false, new Error(ErrorId.SaveCreatingFailure, "Saving file failed: " + ex.Message)); }
             }
-            else if (imageMessage.MessageType == VsxMessageType.IMAGE_DATA_REGION)
+            else if (imageMessage.MessageType == VsxMessageType.ImageDataRegion)
             {
                 try
                 {
@@ -379,7 +381,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                 catch (Exception ex)
                 { return (false, new Error(ErrorId.SaveCreatingFailure, "Saving file failed: " + ex.Message)); }
             }
-            else if (imageMessage.MessageType == VsxMessageType.IMAGE_DATA_2)
+            else if (imageMessage.MessageType == VsxMessageType.ImageData2)
             {
                 try
                 {
@@ -745,8 +747,8 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
 
                                 switch (msg.Value.Item2.MessageType)
                                 {
-                                    case VsxMessageType.IMAGE_DATA:
-                                    case VsxMessageType.IMAGE_DATA_REGION:
+                                    case VsxMessageType.Image:
+                                    case VsxMessageType.ImageDataRegion:
                                         msgEntryName = msg.Key + ".png";
                                         ZipArchiveEntry readmeEntryImage = archive.CreateEntry(msgEntryName);
                                         (bool, Error) saveImage;
@@ -766,7 +768,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                                         }
 
                                         break;
-                                    case VsxMessageType.LINE_DATA:
+                                    case VsxMessageType.Line:
                                         msgEntryName = msg.Key + ".VsxLine";
                                         ZipArchiveEntry readmeEntryLine = archive.CreateEntry(msgEntryName);
                                         (bool, Error) saveLine;
@@ -783,7 +785,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                                         }
 
                                         break;
-                                    case VsxMessageType.IMAGE_DATA_2:
+                                    case VsxMessageType.ImageData2:
                                         {
                                             string imageExtension = string.Empty;
                                             switch ((msg.Value.Item2 as VsxImageData2Message)?.Format)
@@ -832,8 +834,8 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                                             break;
                                         }
 
-                                    case VsxMessageType.RESULT_DATA:
-                                    case VsxMessageType.APPLICATION_RESULT_DATA:
+                                    case VsxMessageType.ResultData:
+                                    case VsxMessageType.ApplicationResultData:
                                         msgEntryName = msg.Key + ".xml";
                                         ZipArchiveEntry readmeEntryResultXml = archive.CreateEntry(msgEntryName);
                                         (bool, Error) saveXml;
@@ -853,10 +855,12 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
 
                                     // Olr2CaptureInformation is not in this list, so in a
                                     // container such messages get no entry and no index record.
-                                    case VsxMessageType.OLR2_MODBUS_DATA:
-                                    case VsxMessageType.TRANSFORMATION_DATA:
-                                    case VsxMessageType.DISPARITY_DESCRIPTOR_DATA:
-                                    case VsxMessageType.DISPARITY_DESCRIPTOR_DATA_2:
+                                    case VsxMessageType.Olr2ModbusData:
+                                    case VsxMessageType.ObjectPosition:
+                                    case VsxMessageType.ObjectList:
+                                    case VsxMessageType.TransformationData:
+                                    case VsxMessageType.DisparityDescriptor:
+                                    case VsxMessageType.DisparityDescriptor2:
                                         msgEntryName = msg.Key + ".json";
                                         ZipArchiveEntry readmeEntryResultJson = archive.CreateEntry(msgEntryName);
                                         (bool, Error) saveJson;
@@ -879,7 +883,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                                     MessageSerializer msgSerializer;
                                     // ImageData2 records also carry the pixel format, so a reader
                                     // can interpret the .pgm or .bin entry.
-                                    if (msg.Value.Item2.MessageType == VsxMessageType.IMAGE_DATA_2)
+                                    if (msg.Value.Item2.MessageType == VsxMessageType.ImageData2)
                                     {
                                         var imageData2 = msg.Value.Item2 as VsxImageData2Message;
                                         if (imageData2 != null)
@@ -917,13 +921,9 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                         Stream writerIndex = archive.CreateEntry("Index.json").Open();
                         try
                         {
-                            string content = string.Empty;
-                            foreach (var item in outputMsgList)
-                            {
-                                // Records are concatenated back to back, with no separator or
-                                // enclosing array, for example {...}{...}.
-                                content += JsonSerializer.Serialize(item, VsxFactoryJsonContext.Default.MessageSerializer);
-                            }
+                            // The records are written as one JSON array, the list that
+                            // ReaderFunctions reads back, for example [{...},{...}].
+                            string content = JsonSerializer.Serialize(outputMsgList, VsxFactoryJsonContext.Default.ListMessageSerializer);
 
                             // ISO-8859-1 turns characters outside Latin-1 into '?'.
                             byte[] bytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(content);
@@ -1003,7 +1003,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
         {
             try
             {
-                if (msg.MessageType == VsxMessageType.RESULT_DATA)
+                if (msg.MessageType == VsxMessageType.ResultData)
                 {
                     if (msg is VsxResultDataMessage resultMsg)
                     {
@@ -1013,7 +1013,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                     }
                 }
 
-                if (msg.MessageType == VsxMessageType.APPLICATION_RESULT_DATA)
+                if (msg.MessageType == VsxMessageType.ApplicationResultData)
                 {
                     if (msg is VsxApplicationResultDataMessage resultMsg)
                     {

@@ -1143,15 +1143,15 @@ namespace LORVINOR.VsxProtocolDriver
             switch (command)
             {
                 case Vsx.Modifiers.GetParametersFromSensor:
-                    expectedModifier = DataModifier.GET_ALL_DATA;
+                    expectedModifier = DataModifier.DisplayParameterFile;
                     _vsxFactory.GetAllParametersFromSensor(packageId);
                     break;
                 case Vsx.Modifiers.LoadSensorSettings:
-                    expectedModifier = DataModifier.LOAD_DATA;
+                    expectedModifier = DataModifier.Settings;
                     _vsxFactory.LoadSensorSettings(packageId);
                     break;
                 case Vsx.Modifiers.LoadDefaultParameters:
-                    expectedModifier = DataModifier.LOAD_DEFAULT_DATA;
+                    expectedModifier = DataModifier.FactorySettingsFile;
                     _vsxFactory.LoadDefaultParameters(packageId);
                     break;
                 default:
@@ -1165,7 +1165,7 @@ namespace LORVINOR.VsxProtocolDriver
             }
 
             // The modifier must match the command that was sent. For example, a
-            // GET_ALL_DATA reply is rejected when LoadSensorSettings was requested. A
+            // DisplayParameterFile reply is rejected when LoadSensorSettings was requested. A
             // mismatch is reported as "No device data received", not as a parse error.
             if (getAllDataTcs.TaskCompletionSource.Task.Result && getAllDataTcs.Modifier == expectedModifier)
             {
@@ -1679,10 +1679,10 @@ namespace LORVINOR.VsxProtocolDriver
 
         private void _vsxFactory_GetSingleOrConfigDataReceived(XmlNode singleNode, ushort packageId)
         {
-            // Single and config replies carry no structure node and use DataModifier.NONE. A
+            // Single and config replies carry no structure node and use DataModifier.Undefined. A
             // caller waiting in GetParameterSet would therefore reject them, because it checks for
             // a specific modifier.
-            _vsxFactory_GetAllDataReceived(null, singleNode, DataModifier.NONE, packageId);
+            _vsxFactory_GetAllDataReceived(null, singleNode, DataModifier.Undefined, packageId);
         }
 
         private void _vsxFactory_GetAllDataReceived(XmlNode structureNode, XmlNode settingsNode, DataModifier modifier, ushort packageId)

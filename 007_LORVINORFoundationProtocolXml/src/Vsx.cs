@@ -243,12 +243,14 @@ namespace LORVINOR.Foundation.Protocol.Xml {
         /// These are the values which are used to identify value types in a string.
         /// BOOL .. ENUM carry the numbers of the C type VsxStatusItemValueType, which the wrapper
         /// passes on as (int); the other spellings are those the parameter and status XML use.
+        /// A spelling that names the same type as one of BOOL .. ENUM shares its number, so the
+        /// wrapper's switches and the C side see the type the XML names.
         /// </summary>
         public enum ValueTypes
         {
             BOOL = 0, INT = 1, LONG = 2, UINT = 3, INT16 = 4, FLOAT = 5, DOUBLE = 6, STRING = 7, ENUM = 10,
-            Boolean = 16, Int, Long, Uint, Ulong, Float, Double, Combo,
-            Int8, Uint8, Int16, Uint16, Float32, Float64, String, Enum
+            Boolean = BOOL, Int = INT, Long = LONG, Uint = UINT, Ulong = 16, Float = FLOAT, Double = DOUBLE, Combo = 17,
+            Int8, Uint8, Int16 = INT16, Uint16 = 20, Float32 = FLOAT, Float64 = DOUBLE, String = STRING, Enum = ENUM
         };
 
         /// <summary>

@@ -25,7 +25,7 @@ namespace LORVINOR.VsxProtocolDriver.Types
         Vsx.ValueTypes ValueType { get; }
         bool Enable { get; }
         bool Visible { get; }
-        object Value { get; }
+        object Value { get; set; }
         object Min { get; }
         object Max { get; }
         object Step { get; }

@@ -3,7 +3,7 @@
 // PxVFrameLayer / TcpManager) sends, computing each answer from the parameters it holds
 // (parameters.txt, description.xml) and from what it receives.
 //
-// Usage: PxvSensor <port> [--data <parameters file>] [--head <0..3>] [--bad-measurement-checksum] [--verbose]
+// Usage: PxvSensor <port> [--data <parameters file>] [--head <0..3>] [--bad-measurement-checksum] [--verbose] [--exit-on-stdin-close]
 //   <port>   TCP port on 127.0.0.1; 0 picks a free one. The first stdout line is
 //            "PxvSensor listening on 127.0.0.1:<port>".
 //   --data   parameter file (default: parameters.txt beside the program)
@@ -11,6 +11,7 @@
 //            carry it, other heads' bytes get no answer
 //   --bad-measurement-checksum  every position frame goes out with a wrong check byte
 //   --verbose  writes each frame received and answered to stderr
+//   --exit-on-stdin-close  ends the stand-in when its standard input closes (for a parent that starts it)
 //
 // Frames answered (h = head address, chk = XOR of the preceding bytes):
 //   00 FE FE probe, 00 FD FD, 00 FF FF, A8+h ~, A9+h ~            -> 4 bytes (81 AC 00 2D or 81 53 01 chk)
@@ -34,7 +35,7 @@ namespace PxvSensor
         {
             if (args.Length < 1 || !int.TryParse(args[0], out int port))
             {
-                Console.Error.WriteLine("usage: PxvSensor <port> [--data <file>] [--head <0..3>] [--bad-measurement-checksum] [--verbose]");
+                Console.Error.WriteLine("usage: PxvSensor <port> [--data <file>] [--head <0..3>] [--bad-measurement-checksum] [--verbose] [--exit-on-stdin-close]");
                 return 2;
             }
 
@@ -56,6 +57,15 @@ namespace PxvSensor
                         break;
                     case "--verbose":
                         Verbose = true;
+                        break;
+                    case "--exit-on-stdin-close":
+                        new Thread(() =>
+                        {
+                            while (Console.In.Read() >= 0)
+                            {
+                            }
+                            Environment.Exit(0);
+                        }) { IsBackground = true }.Start();
                         break;
                     default:
                         Console.Error.WriteLine("unknown argument " + args[i]);

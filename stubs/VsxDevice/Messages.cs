@@ -1,11 +1,12 @@
 // Part of the VSX device stand-in (stubs/VsxDevice): reading requests and writing the XML replies.
 // Requests are read leniently (names compared without case): the modifier is the first "Modifier" attribute anywhere
-// (<FUNCTION Modifier="..."/> as part 003 reads it, <Command Modifier="..."> as part 004 writes parameter files), else
-// the root's "Function" attribute, else the root element's name. Parameters are Parameter/PARAMETER/Vector elements with
-// Id and Value (or VectorValue); their configuration is the Id of the nearest Config/CONFIGURATION/Configuration ancestor.
-// Replies use the vocabulary of part 003's writers and the shared Vsx enums: root <Vsx Function="<reply modifier>"
-// Reply="<request modifier>">, a <Device Type Name Firmware MacAddress/> child in every reply, no XML declaration,
-// ISO-8859-1 (ASCII in practice).
+// (<Vsx><FUNCTION Modifier="..."/></Vsx> as the driver and part 003 use it), else the root's "Function" attribute, else
+// the root element's name (<SESSION Type=...>). Parameters are Parameter/PARAMETER/Vector elements with Id and Value (or
+// VectorValue); their configuration is the Id of the nearest Config/CONFIGURATION/Configuration ancestor.
+// Replies use the vocabulary of part 003's writers and the shared Vsx enums, in the shape the driver's reply reader takes:
+// root <Vsx Function="<reply modifier>" Reply="<request modifier>">, a <SENSOR Type Name Firmware MacAddress/> child in
+// every reply, no XML declaration, ISO-8859-1 (ASCII in practice). Session replies are one <SESSION/> element, firmware
+// status one <StatusData/>, logs one <LogData/>.
 using System.Globalization;
 using System.Text;
 using System.Xml.Linq;
@@ -122,13 +123,13 @@ namespace VsxDeviceStandIn
         }
 
         public static XElement Device(DeviceState s) =>
-            new XElement("Device",
+            new XElement("SENSOR",
                 new XAttribute("Type", s.SensorType),
                 new XAttribute("Name", s.SensorName),
                 new XAttribute("Firmware", s.Firmware),
                 new XAttribute("MacAddress", s.MacAddress));
 
-        /// <summary>&lt;Vsx Function="function" Reply="reply"&gt;&lt;Device .../&gt;content&lt;/Vsx&gt;</summary>
+        /// <summary>&lt;Vsx Function="function" Reply="reply"&gt;&lt;SENSOR .../&gt;content&lt;/Vsx&gt;</summary>
         public static XElement Vsx(DeviceState s, string function, string reply, params object[] content)
         {
             var root = new XElement("Vsx", new XAttribute("Function", function), new XAttribute("Reply", string.IsNullOrEmpty(reply) ? function : reply), Device(s));
@@ -136,39 +137,41 @@ namespace VsxDeviceStandIn
             return root;
         }
 
-        /// <summary>&lt;Vsx Function="Error" Reply="request"&gt;&lt;Device/&gt;&lt;Error Id Text/&gt;&lt;/Vsx&gt;</summary>
+        /// <summary>&lt;Vsx Function="Error" Reply="request"&gt;&lt;SENSOR/&gt;&lt;Error Id Text/&gt;&lt;/Vsx&gt;</summary>
         public static XElement Error(DeviceState s, string requestModifier, string id, string text) =>
             Vsx(s, "Error", requestModifier, new XElement("Error", new XAttribute("Id", id), new XAttribute("Text", text)));
 
-        /// <summary>Answer of the UDP lookup: device, network and the list of connections.</summary>
+        /// <summary>
+        /// Answer of the UDP lookup: &lt;Vsx Function="SensorInformation"&gt;&lt;NETWORK IPAddress Mask Gateway MacAddress Firmware Type
+        /// Name Version&gt;&lt;CONNECTION Id Port TransportSecurity Authentication Protocol Transport Type/&gt;...&lt;/NETWORK&gt;&lt;/Vsx&gt;.
+        /// </summary>
         public static XElement SensorInformation(DeviceState s, string requestModifier, StandInOptions o, int commandPort, int tlsPort, int firmwarePort)
         {
-            var device = Device(s);
-            device.Add(new XAttribute("IPAddress", s.IpAddress), new XAttribute("Mask", s.NetworkMask), new XAttribute("Gateway", s.Gateway),
-                new XAttribute("Version", $"{s.VsxMajor}.{s.VsxMinor}"));
-            var connections = new XElement("Connections");
+            var network = new XElement("NETWORK",
+                new XAttribute("IPAddress", s.IpAddress), new XAttribute("Mask", s.NetworkMask), new XAttribute("Gateway", s.Gateway),
+                new XAttribute("MacAddress", s.MacAddress), new XAttribute("Firmware", s.Firmware), new XAttribute("Type", s.SensorType),
+                new XAttribute("Name", s.SensorName), new XAttribute("Version", $"{s.VsxMajor}.{s.VsxMinor}"));
             if (o.SecureCommand)
             {
-                connections.Add(Connection("Command", tlsPort, "Complete"));
+                network.Add(Connection("Command", tlsPort, "Complete"));
             }
             else
             {
-                connections.Add(Connection("Command", commandPort, "Unencrypted"));
+                network.Add(Connection("Command", commandPort, "Unencrypted"));
                 if (o.ListAnswer && tlsPort > 0)
                 {
-                    connections.Add(Connection("Answer", tlsPort, "Complete"));
+                    network.Add(Connection("Answer", tlsPort, "Complete"));
                 }
             }
             if (firmwarePort > 0)
             {
-                connections.Add(Connection("Firmware", firmwarePort, "Unencrypted"));
+                network.Add(Connection("Firmware", firmwarePort, "Unencrypted"));
             }
-            var root = new XElement("Vsx", new XAttribute("Function", "SensorInformation"), new XAttribute("Reply", requestModifier), device, connections);
-            return root;
+            return Vsx(s, "SensorInformation", requestModifier, network);
         }
 
         private static XElement Connection(string id, int port, string security) =>
-            new XElement("Connection",
+            new XElement("CONNECTION",
                 new XAttribute("Id", id),
                 new XAttribute("Port", port.ToString(CultureInfo.InvariantCulture)),
                 new XAttribute("TransportSecurity", security),
@@ -179,21 +182,27 @@ namespace VsxDeviceStandIn
 
         public static XElement Network(DeviceState s, string requestModifier) =>
             Vsx(s, "NetworkSetting", requestModifier,
-                new XElement("NetworkData",
+                new XElement("NETWORK",
                     new XAttribute("IPAddress", s.IpAddress),
                     new XAttribute("Mask", s.NetworkMask),
                     new XAttribute("Gateway", s.Gateway),
                     new XAttribute("MacAddress", s.MacAddress)));
 
-        /// <summary>All data: SETTINGS (current values) and STRUCTURE; DataModifier says which set it is.</summary>
-        public static XElement AllData(DeviceState s, string requestModifier, string dataModifier) =>
-            With(Vsx(s, "AllData", requestModifier, new XElement(s.Settings), new XElement(s.Structure)),
-                new XAttribute("DataModifier", dataModifier));
+        /// <summary>
+        /// All data: SETTINGS (current values) and STRUCTURE. Reply names the set: GetAllData (displayed), LoadSensorSettingsState
+        /// (stored), LoadDefaultState (factory).
+        /// </summary>
+        public static XElement AllData(DeviceState s, string setName) =>
+            Vsx(s, "AllData", setName, new XElement(s.Settings), new XElement(s.Structure));
 
-        /// <summary>Parameters (full attributes) under SETTINGS/Config, for single get and for sets.</summary>
+        /// <summary>
+        /// Parameters (full attributes) for single get, configuration get and sets: the Config elements are children of the
+        /// root (Version = settings version), so the driver can read them as configurations of the reply.
+        /// </summary>
         public static XElement SingleData(DeviceState s, string function, string requestModifier, IEnumerable<(XElement config, XElement parameter)> parameters)
         {
-            var settings = new XElement("SETTINGS", new XAttribute("Version", (string)s.Settings.Attribute("Version") ?? "1"));
+            var root = Vsx(s, function, requestModifier);
+            root.SetAttributeValue("Version", (string)s.Settings.Attribute("Version") ?? "1");
             foreach (var group in parameters.GroupBy(p => p.config))
             {
                 var config = new XElement("Config", group.Key.Attributes());
@@ -201,26 +210,26 @@ namespace VsxDeviceStandIn
                 {
                     config.Add(new XElement(p));
                 }
-                settings.Add(config);
+                root.Add(config);
             }
-            return Vsx(s, function, requestModifier, settings);
-        }
-
-        public static XElement Version(DeviceState s, string requestModifier)
-        {
-            var root = Vsx(s, "Version", requestModifier, s.Features.Elements("FEATURE").Select(f => new XElement(f)));
-            root.Add(new XAttribute("Version", s.XmlVersion), new XAttribute("LinkSpeed", s.LinkSpeed),
-                new XAttribute("FirmwareNumber", s.FirmwareNumber().ToString(CultureInfo.InvariantCulture)));
             return root;
         }
 
-        /// <summary>Status items: STATUS Version &gt; Config Class/Version &gt; StatusItem Id/Timestamp/Name/ValueType/Value.</summary>
-        public static XElement Status(DeviceState s, string function, string requestModifier) =>
-            With(Vsx(s, function, requestModifier, s.StatusNow()), new XAttribute("SensorTime", s.UpTimeMs.ToString(CultureInfo.InvariantCulture)));
+        /// <summary>&lt;VERSION Version="xml version" LinkSpeed FirmwareNumber&gt;&lt;FEATURE Id ParameterAccess/&gt;...&lt;/VERSION&gt;</summary>
+        public static XElement Version(DeviceState s, string requestModifier) =>
+            Vsx(s, "Version", requestModifier,
+                new XElement("VERSION",
+                    new XAttribute("Version", s.XmlVersion), new XAttribute("LinkSpeed", s.LinkSpeed),
+                    new XAttribute("FirmwareNumber", s.FirmwareNumber().ToString(CultureInfo.InvariantCulture)),
+                    s.Features.Elements("FEATURE").Select(f => new XElement(f))));
 
-        /// <summary>Session answer (type 25): Type = session type, Status Ok or Refused, Text, Time = lifetime in seconds.</summary>
-        public static XElement Session(DeviceState s, string type, string requestModifier, bool ok, string text, int lifetimeS) =>
-            With(Vsx(s, type, requestModifier),
+        /// <summary>Status items: STATUS Version Time(sensor time, ms) &gt; Config Class/Version &gt; StatusItem Id/Timestamp/Name/ValueType/Value.</summary>
+        public static XElement Status(DeviceState s, string function, string requestModifier) =>
+            Vsx(s, function, requestModifier, With(s.StatusNow(), new XAttribute("Time", s.UpTimeMs.ToString(CultureInfo.InvariantCulture))));
+
+        /// <summary>Session answer (type 25): &lt;SESSION Type Status="Ok|Refused" Text Time="lifetime s"/&gt;.</summary>
+        public static XElement Session(string type, bool ok, string text, int lifetimeS) =>
+            new XElement("SESSION",
                 new XAttribute("Type", type),
                 new XAttribute("Status", ok ? "Ok" : "Refused"),
                 new XAttribute("Text", text ?? string.Empty),

@@ -108,7 +108,7 @@ namespace VsxDeviceStandIn
             {
                 State.Features.Add(f = new XElement("FEATURE", new XAttribute("Id", id)));
             }
-            f.SetAttributeValue("Value", value);
+            f.SetAttributeValue("ParameterAccess", value);
         }
 
         public void Start()
@@ -166,9 +166,13 @@ namespace VsxDeviceStandIn
             _statusTimer = new Timer(_ => _ = PushStatusAsync("Status"), null, 1000, 1000);
         }
 
-        public string ReadyLine() =>
-            $"READY address={Options.Address} command={CommandPort} lookup={LookupPort} broadcast={BroadcastPort} tls={TlsPort} " +
-            $"firmware={FirmwarePort} http={HttpPort} control={ControlPort} mac={State.MacAddress}";
+        public string ReadyLine()
+        {
+            static string P(int option, int port) => option < 0 ? "off" : port.ToString(CultureInfo.InvariantCulture);
+            return $"READY address={Options.Address} command={CommandPort} lookup={P(Options.LookupPort, LookupPort)} " +
+                   $"broadcast={P(Options.BroadcastPort, BroadcastPort)} tls={P(Options.TlsPort, TlsPort)} firmware={P(Options.FirmwarePort, FirmwarePort)} " +
+                   $"http={P(Options.HttpPort, HttpPort)} control={P(Options.ControlPort, ControlPort)} mac={State.MacAddress}";
+        }
 
         private TcpListener Listen(int port)
         {
@@ -217,7 +221,7 @@ namespace VsxDeviceStandIn
             try
             {
                 Stream stream = client.GetStream();
-                if (kind == "tls" || (kind == "firmware" && false))
+                if (kind == "tls")
                 {
                     var ssl = new SslStream(stream, false);
                     await ssl.AuthenticateAsServerAsync(new SslServerAuthenticationOptions
@@ -400,17 +404,17 @@ namespace VsxDeviceStandIn
             }
             if (req.Is("AllData", "GetAllData", "GetAllParameters", "GetParametersFromSensor", "DisplayParameterFile", "GetAll"))
             {
-                return Replies.AllData(s, m, "DisplayParameterFile");
+                return Replies.AllData(s, "GetAllData");
             }
             if (req.Is("LoadSensorSettingsState", "LoadSensorSettings", "LoadData", "GetConfig"))
             {
                 s.Settings = new XElement(s.SavedSettings);
-                return Replies.AllData(s, m, "Settings");
+                return Replies.AllData(s, "LoadSensorSettingsState");
             }
             if (req.Is("LoadDefaultState", "LoadDefaultParameters", "LoadDefaultData", "ResetSensor"))
             {
                 s.Settings = s.DefaultSettings();
-                return Replies.AllData(s, m, "FactorySettingsFile");
+                return Replies.AllData(s, "LoadDefaultState");
             }
             if (req.Is("SaveSensorSettingsState", "SaveSensorSettings", "SaveData"))
             {
@@ -459,7 +463,7 @@ namespace VsxDeviceStandIn
             }
             if (req.Is("LogDialog", "LogConfigGet"))
             {
-                return Replies.Vsx(s, "LogDialog", m, new XElement("LOG", new XAttribute("TypeMask", _logTypeMask)));
+                return Replies.Vsx(s, "LogDialog", m, new XElement("LogData", new XAttribute("Value", _logTypeMask)));
             }
             if (req.Is("SetLogDialog", "LogConfigSet"))
             {
@@ -472,9 +476,11 @@ namespace VsxDeviceStandIn
                 _ = Task.Run(() => PushAsync(kind, req.Get("Format", "Level"), req.Get("Text")));
                 return Replies.Vsx(s, "Accept", m);
             }
-            if (req.Is("ConfigurationData", "GetConfigData"))
+            if (req.Is("ConfigurationData", "GetConfigData", "GetDataNoReply") && req.Parameters.Count == 0)
             {
-                string configId = req.Get("ConfigId", "Id") ?? req.Parameters.FirstOrDefault().ConfigId;
+                var configElement = req.Doc.Root.DescendantsAndSelf().FirstOrDefault(e => e.Name.LocalName.Equals("CONFIGURATION", StringComparison.OrdinalIgnoreCase)
+                    || e.Name.LocalName.Equals("Config", StringComparison.OrdinalIgnoreCase));
+                string configId = (configElement != null ? Request.Attr(configElement, "Id") : null) ?? req.Get("ConfigId");
                 var config = configId == null ? null : s.FindConfig(s.Settings, configId);
                 if (config == null)
                 {
@@ -482,7 +488,7 @@ namespace VsxDeviceStandIn
                 }
                 return Replies.SingleData(s, "ConfigurationData", m, config.Elements("Parameter").Select(p => (config, p)));
             }
-            bool isGet = req.Is("GetSingleData", "GetSpecificSingleData", "GetCurrentSettingsState", "LoadSingleSetting", "GetData", "GetSingleParameter");
+            bool isGet = req.Is("GetSingleData", "GetSpecificSingleData", "GetCurrentSettingsState", "LoadSingleSetting", "GetData", "GetDataNoReply", "GetSingleParameter");
             if (isGet || (req.Parameters.Count > 0 && req.Parameters.All(p => p.Value == null)))
             {
                 return GetParameters(req);
@@ -641,7 +647,7 @@ namespace VsxDeviceStandIn
             }
             catch (Exception e)
             {
-                await SendAsync(conn, TypeCode.Session, frame.Id, Replies.Bytes(Replies.Session(State, "InvalidSession", "Unknown", false, "Not XML: " + e.Message, 0)));
+                await SendAsync(conn, TypeCode.Session, frame.Id, Replies.Bytes(Replies.Session("InvalidSession", false, "Not XML: " + e.Message, 0)));
                 return;
             }
             string type = null;
@@ -663,7 +669,7 @@ namespace VsxDeviceStandIn
             {
                 reply = Session(conn, req, type);
             }
-            Say($"connection {conn.Number}: session {type ?? req.Modifier} -> {(string)reply.Attribute("Type")} {(string)reply.Attribute("Status")} {(string)reply.Attribute("Text")}");
+            Say($"connection {conn.Number}: session {type ?? req.Modifier} (id {frame.Id}) -> {(string)reply.Attribute("Type")} {(string)reply.Attribute("Status")} {(string)reply.Attribute("Text")}");
             await SendAsync(conn, TypeCode.Session, frame.Id, Replies.Bytes(reply));
         }
 
@@ -695,7 +701,7 @@ namespace VsxDeviceStandIn
                         string password = DecodePassword(req.Find("password"));
                         if (user == null || password == null || !s.Users.TryGetValue(user, out var stored) || stored != password)
                         {
-                            return Replies.Session(s, "Login", req.Modifier, false, "Wrong user name or password", 0);
+                            return Replies.Session("Login", false, "Wrong user name or password", 0);
                         }
                         if (!conn.LoggedIn)
                         {
@@ -703,35 +709,35 @@ namespace VsxDeviceStandIn
                         }
                         conn.LoggedIn = true;
                         conn.User = user;
-                        return Replies.Session(s, "Login", req.Modifier, true, $"User {user} logged in", life);
+                        return Replies.Session("Login", true, $"User {user} logged in", life);
                     }
                 case "Logout":
                     if (!conn.LoggedIn)
                     {
-                        return Replies.Session(s, "InvalidSession", req.Modifier, false, "No session to log out", 0);
+                        return Replies.Session("InvalidSession", false, "No session to log out", 0);
                     }
                     conn.LoggedIn = false;
                     Interlocked.Decrement(ref s.LoggedInSessions);
-                    return Replies.Session(s, "Logout", req.Modifier, true, $"User {conn.User} logged out", 0);
+                    return Replies.Session("Logout", true, $"User {conn.User} logged out", 0);
                 case "KeepAlive":
                     return conn.LoggedIn
-                        ? Replies.Session(s, "KeepAlive", req.Modifier, true, string.Empty, life)
-                        : Replies.Session(s, "InvalidSession", req.Modifier, false, "No session", 0);
+                        ? Replies.Session("KeepAlive", true, string.Empty, life)
+                        : Replies.Session("InvalidSession", false, "No session", 0);
                 case "Initialize":
                     {
                         if (s.Initialized)
                         {
-                            return Replies.Session(s, "AlreadyInitialized", req.Modifier, false, "Device is already initialized", 0);
+                            return Replies.Session("AlreadyInitialized", false, "Device is already initialized", 0);
                         }
                         string password = DecodePassword(req.Find("password"));
                         if (string.IsNullOrEmpty(password))
                         {
-                            return Replies.Session(s, "NoCredential", req.Modifier, false, "Password missing or not Base64", 0);
+                            return Replies.Session("NoCredential", false, "Password missing or not Base64", 0);
                         }
                         s.Users["admin"] = password;
                         s.Initialized = true;
                         s.AuthenticationMode = req.Find("mode") ?? req.Find("authentication") ?? s.AuthenticationMode;
-                        return Replies.Session(s, "Initialize", req.Modifier, true, $"Initialized, authentication mode {s.AuthenticationMode}", life);
+                        return Replies.Session("Initialize", true, $"Initialized, authentication mode {s.AuthenticationMode}", life);
                     }
                 case "SetPassword":
                     {
@@ -743,17 +749,17 @@ namespace VsxDeviceStandIn
                         string newPassword = DecodePassword(passwords.FirstOrDefault(f => f.Name.Contains("new", StringComparison.OrdinalIgnoreCase)).Value ?? passwords.Skip(1).FirstOrDefault().Value);
                         if (authUser == null || authPassword == null || !s.Users.TryGetValue(authUser, out var stored) || stored != authPassword)
                         {
-                            return Replies.Session(s, "NoCredential", req.Modifier, false, "Authorization failed", 0);
+                            return Replies.Session("NoCredential", false, "Authorization failed", 0);
                         }
                         if (string.IsNullOrEmpty(forUser) || string.IsNullOrEmpty(newPassword))
                         {
-                            return Replies.Session(s, "SetPassword", req.Modifier, false, "User or new password missing", 0);
+                            return Replies.Session("SetPassword", false, "User or new password missing", 0);
                         }
                         s.Users[forUser] = newPassword;
-                        return Replies.Session(s, "SetPassword", req.Modifier, true, $"Password of {forUser} set", life);
+                        return Replies.Session("SetPassword", true, $"Password of {forUser} set", life);
                     }
                 default:
-                    return Replies.Session(s, "InvalidSession", req.Modifier, false, $"Unknown session request '{req.Modifier}'", 0);
+                    return Replies.Session("InvalidSession", false, $"Unknown session request '{req.Modifier}'", 0);
             }
         }
 

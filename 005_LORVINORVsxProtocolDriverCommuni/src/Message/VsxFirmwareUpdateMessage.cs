@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 
 namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
 {
-    public class VsxFirmwareUpdateMessage : VsxMessageBase
+    public class VsxFirmwareUpdateMessage : VsxMessageBase, IFirmwareVersion
     {
         //Position of Data relative to start of VSX Firmware Data Frame
         private static class FirmwareHeader

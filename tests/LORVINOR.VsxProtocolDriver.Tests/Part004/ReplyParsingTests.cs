@@ -41,7 +41,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part004
             var driver = NewDriver();
             var request = driver.GetParameterList(); // package id 16
 
-            Reply(driver, "_vsxFactory_GetAllDataReceived", Node(Structure), Node(Settings), DataModifier.GET_ALL_DATA, (ushort)16);
+            Reply(driver, "_vsxFactory_GetAllDataReceived", Node(Structure), Node(Settings), DataModifier.DisplayParameterFile, (ushort)16);
             var (ok, parameters, _) = await request;
 
             Assert.True(ok);
@@ -61,7 +61,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part004
             var driver = NewDriver();
             var request = driver.LoadParameterSetOnDevice(); // expects the stored settings
 
-            Reply(driver, "_vsxFactory_GetAllDataReceived", Node(Structure), Node(Settings), DataModifier.GET_ALL_DATA, (ushort)16);
+            Reply(driver, "_vsxFactory_GetAllDataReceived", Node(Structure), Node(Settings), DataModifier.DisplayParameterFile, (ushort)16);
             var (ok, parameters, error) = await request;
 
             Assert.False(ok);

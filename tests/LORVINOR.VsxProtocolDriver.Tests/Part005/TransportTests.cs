@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using LORVINOR.VsxProtocolDriver.Communication.Vsx.Device;
 using LORVINOR.VsxProtocolDriver.Communication.Vsx.IO;
 using LORVINOR.VsxProtocolDriver.Communication.Vsx.Message;
 using LORVINOR.VsxProtocolDriver.Communication.Vsx.Transport;
@@ -78,6 +79,32 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part005
 
             Assert.Equal(new byte[] { 0x50, 0x46, 1, 0, 1, 0, 0x34, 0x12, 6, 0, 0, 0 }, frame[..12]);
             Assert.Equal("<VSX/>", Encoding.ASCII.GetString(frame, 12, 6));
+        }
+
+        [Fact]
+        public async Task EthernetClient_SendsQueuedXmlAndRaisesReceivedMessages()
+        {
+            var device = ClientFactory.CreateEthernetClient(_client);
+            var received = new TaskCompletionSource<IVsxMessageBase>(TaskCreationOptions.RunContinuationsAsynchronously);
+            device.vsxDataReceived += data => received.TrySetResult(data.Message);
+            device.Connect(false);
+            try
+            {
+                Assert.True(device.SendXmlCommand("<VSX/>", 21));
+                byte[] request = await ReadExactly(_serverStream, 12 + 6, _cts.Token);
+                Assert.Equal(21, BitConverter.ToUInt16(request, 6));
+                Assert.Equal("<VSX/>", Encoding.ASCII.GetString(request, 12, 6));
+
+                await _serverStream.WriteAsync(Frame(0x50, 0x46, 1, 21, Encoding.ASCII.GetBytes("<REPLY/>")), _cts.Token);
+                var reply = Assert.IsType<VsxXmlMessage>(await received.Task.WaitAsync(_cts.Token));
+
+                Assert.Equal(21, reply.Status);
+                Assert.Equal("<REPLY/>", reply.Xml);
+            }
+            finally
+            {
+                device.Disconnect();
+            }
         }
 
         [Fact]

@@ -1,0 +1,223 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Text;
+using System.Xml;
+using LORVINOR.Types;
+using LORVINOR.VsxProtocolDriver.Communication.Vsx.Message;
+using LORVINOR.VsxProtocolDriver.DorbeVex.Vsx;
+using LORVINOR.VsxProtocolDriver.VsxFactory;
+using Xunit;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
+
+namespace LORVINOR.VsxProtocolDriver.Tests.Part002
+{
+    /// <summary>
+    /// The factory's reply readers on replies as part 003 writes them (its XmlMessageFactory), and
+    /// on the replies 003 never sends, in the shape the builders and the consuming code use.
+    /// </summary>
+    public class ReplyReaderTests
+    {
+        private const string SensorXml =
+            "<SENSOR Type=\"PXV\" Name=\"PXV-7\" Firmware=\"1.2\">" +
+            "<SETTINGS Version=\"3\"><CONFIGURATION Id=\"General\" Type=\"Default\">" +
+            "<PARAMETER Id=\"0x980001\" Value=\"2\" Type=\"Spinbox\" ValueType=\"uint\"/></CONFIGURATION></SETTINGS>" +
+            "<STRUCTURE><ELEMENT Id=\"Tab1\"/></STRUCTURE></SENSOR>";
+
+        private static string Payload(VsxMessage message) => Encoding.Latin1.GetString(message.mData);
+
+        [Fact]
+        public void ParameterReply_GivesDeviceInfoSettingsAndStructure()
+        {
+            string reply = Payload(XmlMessageFactory.GetAllDataReply(Modifiers.GetAllData.ToString(), SensorXml));
+
+            var (ok, modifier, lastModifier, type, name, firmware, mac, _) = VsxReceiveDataFunctions.LoadDeviceInfosAndModifier(reply);
+            Assert.True(ok);
+            Assert.Equal((Modifiers.AllDataReply, Modifiers.GetAllData), (modifier, lastModifier));   // the case the factory dispatches
+            Assert.Equal(("PXV", "PXV-7", "1.2", ""), (type, name, firmware, mac));
+
+            var (nodesOk, settings, structure, dataModifier, _) = VsxReceiveDataFunctions.LoadGetAllDataNode(reply);
+            Assert.True(nodesOk);
+            Assert.Equal("3", settings.Attributes["Version"].Value);
+            Assert.Equal("2", settings.SelectSingleNode("CONFIGURATION/PARAMETER[@Id='0x980001']/@Value").Value);
+            Assert.Equal("Tab1", structure.SelectSingleNode("ELEMENT/@Id").Value);
+            Assert.Equal(DataModifier.DisplayParameterFile, dataModifier);
+        }
+
+        [Theory]
+        [InlineData("GetAllData", DataModifier.DisplayParameterFile)]
+        [InlineData("LoadSensorSettingsState", DataModifier.Settings)]
+        [InlineData("LoadDefaultState", DataModifier.FactorySettingsFile)]
+        [InlineData("SetData", DataModifier.SET_ALL_DATA)]
+        [InlineData("TaughtInFactory", DataModifier.Undefined)]
+        public void ParameterReply_TheRequestItAnswersNamesTheParameterSet(string reply, DataModifier expected)
+        {
+            string xml = Payload(XmlMessageFactory.GetAllDataReply(reply, SensorXml));
+
+            Assert.Equal(expected, VsxReceiveDataFunctions.LoadGetAllDataNode(xml).Item4);
+        }
+
+        [Fact]
+        public void ParameterReply_WithoutStructure_IsRefused()
+        {
+            string xml = Payload(XmlMessageFactory.GetAllDataReply("GetAllData", "<SENSOR><SETTINGS/></SENSOR>"));
+
+            var (ok, settings, structure, _, error) = VsxReceiveDataFunctions.LoadGetAllDataNode(xml);
+
+            Assert.False(ok);
+            Assert.NotNull(settings);
+            Assert.Null(structure);
+            Assert.Contains("STRUCTURE", error);
+        }
+
+        [Fact]
+        public void SingleParameterReply_GivesTheParameter()
+        {
+            string reply = Payload(XmlMessageFactory.GetSingleDataReply("<PARAMETER Id=\"0x980002\" Value=\"3\" ValueType=\"uint\"/>"));
+
+            Assert.Equal(Modifiers.GetData, VsxReceiveDataFunctions.LoadDeviceInfosAndModifier(reply).Item2);
+            var (ok, node, _) = VsxReceiveDataFunctions.LoadGetSingleOrConfigDataNode(reply);
+            Assert.True(ok);
+            Assert.Equal("3", node.SelectSingleNode("//PARAMETER[@Id='0x980002']/@Value").Value);
+        }
+
+        [Fact]
+        public void VersionReply_GivesVersionLinkSpeedAndFeaturesKeyedByEnum()
+        {
+            string reply = Payload(XmlMessageFactory.GetVersionMsg(
+                "<VERSION Version=\"2.5\" LinkSpeed=\"230400\">" +
+                "<FEATURE Id=\"SecureFirmwareUpdate\" ParameterAccess=\"WWWWW\"/>" +
+                "<FEATURE Id=\"ParameterView\" ParameterAccess=\"NNWWW\"/>" +
+                "<FEATURE Id=\"NoSuchFeature\" ParameterAccess=\"WWWWW\"/>" +
+                "<FEATURE Id=\"ImageView\"/></VERSION>"));
+
+            Assert.Equal(Modifiers.VersionData, VsxReceiveDataFunctions.LoadDeviceInfosAndModifier(reply).Item2);
+            var (ok, features, xmlVersion, linkSpeed, _) = VsxReceiveDataFunctions.LoadVersionSettings(reply);
+            Assert.True(ok);
+            Assert.Equal(2.5f, xmlVersion);
+            Assert.Equal(230400u, linkSpeed);
+            Assert.Equal(2, features.Count);                               // unknown id and missing access passed over
+            Assert.Equal("WWWWW", features[Features.SecureFirmwareUpdate]); // the key the firmware update looks up
+            Assert.Equal("NNWWW", features[Features.ParameterView]);
+        }
+
+        [Fact]
+        public void VersionReply_WithoutValues_TakesTheDefaults()
+        {
+            string reply = Payload(XmlMessageFactory.GetVersionMsg("<VERSION/>"));
+
+            var (ok, features, xmlVersion, linkSpeed, _) = VsxReceiveDataFunctions.LoadVersionSettings(reply);
+
+            Assert.True(ok);
+            Assert.Empty(features);
+            Assert.Equal((1.0f, 100000u), (xmlVersion, linkSpeed));
+        }
+
+        [Fact]
+        public void ErrorReply_GivesIdTextAndTheFailedRequest()
+        {
+            string reply = Payload(XmlMessageFactory.GetErrorMsg(Modifiers.GetData, "7", "Parameter 0x990001 not found"));
+
+            var (_, modifier, lastModifier, _, _, _, _, _) = VsxReceiveDataFunctions.LoadDeviceInfosAndModifier(reply);
+            Assert.Equal((Modifiers.Error, Modifiers.GetData), (modifier, lastModifier));
+            Assert.Equal((true, "7", "Parameter 0x990001 not found", ""), VsxReceiveDataFunctions.LoadError(reply));
+        }
+
+        [Fact]
+        public void NetworkSettings_AreReadFromTheElementTheRequestAndTheDeviceUse()
+        {
+            string request = VsxSendDataFunctions.CreateSetNetworkSettingsMessage("10.1.2.3", "255.255.0.0", "10.1.0.1");
+            string fromDevice = Payload(XmlMessageFactory.GetNetworkDataMessage("50005", "115200", "1"));
+
+            Assert.Equal((true, "10.1.2.3", "255.255.0.0", "10.1.0.1", ""), VsxReceiveDataFunctions.LoadNetworkSettings(request));
+            Assert.Equal((true, "", "", "", ""), VsxReceiveDataFunctions.LoadNetworkSettings(fromDevice));
+            Assert.False(VsxReceiveDataFunctions.LoadNetworkSettings("<Vsx Function=\"NetworkSetting\"/>").Item1);
+        }
+
+        [Fact]
+        public void Reply_ThatIsNoXml_IsRefusedWithTheParserMessage()
+        {
+            var result = VsxReceiveDataFunctions.LoadDeviceInfosAndModifier("<Vsx Function=\"Echo\"");
+
+            Assert.False(result.Item1);
+            Assert.NotEmpty(result.Item8);
+        }
+
+        [Fact]
+        public void LookupAnswers_GiveEachDeviceOnceWithItsConnections()
+        {
+            string answer =
+                "<Vsx Function=\"SensorInformation\"><NetworkData IPAddress=\"127.0.0.1\" Mask=\"255.0.0.0\" Gateway=\"\" " +
+                "MacAddress=\"00:0d:81:aa:bb:cc\" Firmware=\"4.1\" Type=\"VSX\" Name=\"Cam\">" +
+                "<CONNECTION Id=\"Command\" Port=\"50005\" TransportSecurity=\"Unencrypted\" Authentication=\"Anonymous\" Protocol=\"Xml\" Transport=\"Ethernet\" Type=\"Recipe_Editor\"/>" +
+                "<CONNECTION Id=\"Answer\" Port=\"50006\" TransportSecurity=\"Complete,Unencrypted\" Authentication=\"Anonymous\" Protocol=\"Xml\" Transport=\"Ethernet\" Type=\"Recipe_Editor\"/>" +
+                "</NetworkData></Vsx>";
+            var sender = IPAddress.Loopback;
+            var data = new List<Tuple<IPAddress, int, IVsxMessageBase>>
+            {
+                Tuple.Create(sender, 50004, (IVsxMessageBase)new VsxXmlMessage { Xml = answer }),
+                Tuple.Create(sender, 50004, (IVsxMessageBase)new VsxXmlMessage { Xml = answer }),   // the second challenge's answer
+                Tuple.Create(sender, 50004, (IVsxMessageBase)new VsxXmlMessage { Xml = "<Vsx" }),
+                Tuple.Create(sender, 50004, (IVsxMessageBase)new VsxXmlMessage { Xml = answer.Replace("50006", "port").Replace("aa:bb:cc", "dd:ee:ff") }),   // a connection that does not parse
+            };
+
+            var (ok, devices, _) = VsxReceiveDataFunctions.ParseUdpDeviceList(data);
+
+            Assert.True(ok);
+            var device = (Device)Assert.Single(devices);
+            Assert.Equal(("127.0.0.1", "00:0D:81:AA:BB:CC", "4.1", "VSX"), (device.IpAddress, device.MacAddress, device.FirmwareVersion, device.SensorType));
+            Assert.Equal(50005, device.DeviceConnectionsList[DeviceConnection.Id.Command].PortNumber);
+            Assert.Equal(new[] { DeviceConnection.TransportSecurityType.Complete, DeviceConnection.TransportSecurityType.Unencrypted },
+                device.DeviceConnectionsList[DeviceConnection.Id.Answer].TransportSecurityTypes);
+        }
+
+        [Theory]
+        [InlineData("<SESSION Type=\"Login\" Status=\"Ok\" Time=\"300\" Text=\"\"/>", true, SessionTypes.Login, SessionStatus.Ok, 300u)]
+        [InlineData("<SESSION Type=\"SetPassword\" Status=\"Denied\" Text=\"wrong password\"/>", true, SessionTypes.SetPassword, SessionStatus.Error, 0u)]
+        [InlineData("<SESSION Type=\"Dance\" Status=\"Ok\"/>", false, SessionTypes.Login, SessionStatus.Error, 0u)]
+        public void SessionReply_StatusOtherThanOkIsAnError(string xml, bool ok, SessionTypes type, SessionStatus status, uint lifetime)
+        {
+            var result = VsxReceiveDataFunctions.LoadSessionMessageSettings(xml);
+
+            Assert.Equal((ok, type, status, lifetime), (result.Item1, result.Item2, result.Item3, result.Item5));
+        }
+
+        [Fact]
+        public void StatusReply_GivesTheStatusNodeAndTheSensorTime()
+        {
+            string reply = "<Vsx Function=\"DeviceStatus\" Reply=\"SubscribeSensorStatus\"><STATUS Time=\"123456789012\">" +
+                           "<CONFIGURATION Class=\"Power\" Version=\"1\"><StatusItem Id=\"1\" Name=\"U\" ValueType=\"Double\" Value=\"24.1\"/></CONFIGURATION>" +
+                           "</STATUS></Vsx>";
+
+            var (ok, status, sensorTime, _) = VsxReceiveDataFunctions.LoadGetSensorStatus(reply);
+
+            Assert.True(ok);
+            Assert.Equal(123456789012ul, sensorTime);
+            Assert.Equal("Power", status.FirstChild.Attributes["Class"].Value);
+            Assert.False(VsxReceiveDataFunctions.LoadGetSensorStatus("<Vsx Function=\"DeviceStatus\"/>").Item1);
+        }
+
+        [Theory]
+        [InlineData("<Vsx Function=\"LogRequest\"><LogData Value=\"0x1F\"/></Vsx>", true, 31)]
+        [InlineData("<Vsx Function=\"LogRequest\" Reply=\"LogReply\"><LogData Value=\"5\"/></Vsx>", true, 5)]
+        [InlineData("<Vsx Function=\"LogRequest\"><LogData/></Vsx>", false, 0)]
+        public void LogReply_ValueInDecimalOrHex(string xml, bool ok, int value)
+        {
+            var result = VsxReceiveDataFunctions.LoadGetLog(xml);
+
+            Assert.Equal((ok, value), (result.Item1, result.Item2));
+        }
+
+        [Fact]
+        public void TestSystemRequestAndReply_CarryCommandValueAndStatus()
+        {
+            XmlDocument request = new XmlDocument();
+            request.LoadXml(VsxSendDataFunctions.CreateSetTestSystemMessage("LedTest", "on"));
+            string reply = "<Vsx Function=\"TestSystem\"><TEST Command=\"LedTest\" OutputValue=\"42\" Status=\"OK\"/></Vsx>";
+
+            Assert.Equal("TestSystem", request.SelectSingleNode("//FUNCTION/@Modifier").Value);
+            Assert.Equal("on", request.SelectSingleNode("//TEST[@Command='LedTest']/@InputValue").Value);
+            Assert.Equal((true, "LedTest", "42", "OK", ""), VsxReceiveDataFunctions.LoadTestSystem(reply));
+        }
+    }
+}
