@@ -3,6 +3,7 @@
 
 using DNNE;
 using System.Runtime.InteropServices;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 
 namespace LORVINOR.VsxProtocolDriver.Wrapper
 {
@@ -129,47 +130,47 @@ typedef struct _VsxStatusItemList{
             // Each cast first unboxes Value as the type the driver stores: long for every integer
             // kind, double for FLOAT and DOUBLE.
             switch (currentStatusItem.ValueType) {                                 
-                case Types.Vsx.ValueTypes.BOOL:
+                case ValueTypes.BOOL:
                     {
                         csVsxStatusItem.valueInt = (bool)currentStatusItem.Value ? 1 : 0;
                         break;
                     }
-                case Types.Vsx.ValueTypes.INT:
+                case ValueTypes.INT:
                     {
                         csVsxStatusItem.valueInt = (int)(long)currentStatusItem.Value;
                         break;
                     }
-                case Types.Vsx.ValueTypes.INT16:
+                case ValueTypes.INT16:
                     {
                         csVsxStatusItem.valueInt = (short)(long)currentStatusItem.Value;
                         break;
                     }
-                case Types.Vsx.ValueTypes.LONG:
+                case ValueTypes.LONG:
                     {
                         // LONG is narrowed to 32 bits. For example, 4294967297 (2^32 + 1) is
                         // stored as 1.
                         csVsxStatusItem.valueInt = (int)(long)currentStatusItem.Value;
                         break;
                     }
-                case Types.Vsx.ValueTypes.UINT:
+                case ValueTypes.UINT:
                     {
                         // UINT is reinterpreted, not converted. For example, 4294967295 is stored
                         // as -1.
                         csVsxStatusItem.valueInt = (int)(uint)(long)currentStatusItem.Value;
                         break;
                     }
-                case Types.Vsx.ValueTypes.DOUBLE:
+                case ValueTypes.DOUBLE:
                     {
                         csVsxStatusItem.valueDouble = (double)currentStatusItem.Value;
                         break;
                     }
-                case Types.Vsx.ValueTypes.FLOAT:
+                case ValueTypes.FLOAT:
                     {
                         csVsxStatusItem.valueDouble = (double)currentStatusItem.Value;
                         break;
                     }
-                case Types.Vsx.ValueTypes.STRING:
-                case Types.Vsx.ValueTypes.ENUM:
+                case ValueTypes.STRING:
+                case ValueTypes.ENUM:
                     {
                         // Each string is a separate unmanaged UTF-8 allocation, and
                         // FreeStatusItemList has to release it.

@@ -3,13 +3,15 @@
 // PxVFrameLayer / TcpManager) sends, computing each answer from the parameters it holds
 // (parameters.txt, description.xml) and from what it receives.
 //
-// Usage: PxvSensor <port> [--data <parameters file>] [--head <0..3>] [--bad-measurement-checksum] [--verbose] [--exit-on-stdin-close]
+// Usage: PxvSensor <port> [--data <parameters file>] [--head <0..3>] [--bad-measurement-checksum] [--no-description] [--verbose] [--exit-on-stdin-close]
 //   <port>   TCP port on 127.0.0.1; 0 picks a free one. The first stdout line is
 //            "PxvSensor listening on 127.0.0.1:<port>".
 //   --data   parameter file (default: parameters.txt beside the program)
 //   --head   head address (sets parameter 0x2000); mode, measurement, colour and lane bytes
 //            carry it, other heads' bytes get no answer
 //   --bad-measurement-checksum  every position frame goes out with a wrong check byte
+//   --no-description  holds no parameter 0xE200 (reads of it are rejected as unknown index), as a sensor
+//            whose description the driver must take from elsewhere
 //   --verbose  writes each frame received and answered to stderr
 //   --exit-on-stdin-close  ends the stand-in when its standard input closes (for a parent that starts it)
 //
@@ -35,13 +37,14 @@ namespace PxvSensor
         {
             if (args.Length < 1 || !int.TryParse(args[0], out int port))
             {
-                Console.Error.WriteLine("usage: PxvSensor <port> [--data <file>] [--head <0..3>] [--bad-measurement-checksum] [--verbose] [--exit-on-stdin-close]");
+                Console.Error.WriteLine("usage: PxvSensor <port> [--data <file>] [--head <0..3>] [--bad-measurement-checksum] [--no-description] [--verbose] [--exit-on-stdin-close]");
                 return 2;
             }
 
             string dataFile = Path.Combine(AppContext.BaseDirectory, "parameters.txt");
             int head = -1;
             bool badChecksum = false;
+            bool noDescription = false;
             for (int i = 1; i < args.Length; i++)
             {
                 switch (args[i])
@@ -54,6 +57,9 @@ namespace PxvSensor
                         break;
                     case "--bad-measurement-checksum":
                         badChecksum = true;
+                        break;
+                    case "--no-description":
+                        noDescription = true;
                         break;
                     case "--verbose":
                         Verbose = true;
@@ -73,7 +79,7 @@ namespace PxvSensor
                 }
             }
 
-            var sensor = new SensorModel(dataFile, head, badChecksum);
+            var sensor = new SensorModel(dataFile, head, badChecksum, noDescription);
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Console.WriteLine("PxvSensor listening on 127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);

@@ -50,7 +50,7 @@ namespace PxvSensor
         private int mPreviousSharpness;
         private Dictionary<uint, byte[]> mFlash;
 
-        public SensorModel(string dataFile, int headAddress, bool badMeasurementChecksum)
+        public SensorModel(string dataFile, int headAddress, bool badMeasurementChecksum, bool noDescription)
         {
             mBadMeasurementChecksum = badMeasurementChecksum;
             string folder = Path.GetDirectoryName(Path.GetFullPath(dataFile));
@@ -78,6 +78,10 @@ namespace PxvSensor
                 p.Factory = Encode(p, text, folder);
                 p.Value = (byte[])p.Factory.Clone();
                 mParameters[p.Id] = p;
+            }
+            if (noDescription)
+            {
+                mParameters.Remove(0xE200);
             }
             if (headAddress >= 0)
             {

@@ -17,17 +17,16 @@ using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 namespace LORVINOR.VsxProtocolDriver.Tests.Part002
 {
     /// <summary>
-    /// Part 003's parser (a process-wide singleton) on a loopback link whose other end plays a PxV
-    /// sensor: a small parameter table, answering mode, read and write frames.
+    /// A PxV sensor on a loopback port: a small parameter table (with its compressed description in
+    /// 0xE200), answering the mode, read and write frames of one connection.
     /// </summary>
-    public sealed class DeviceSideFixture : IDisposable
+    public sealed class PxvSensorPeer : IDisposable
     {
         public readonly ConcurrentDictionary<uint, byte[]> Parameters = new ConcurrentDictionary<uint, byte[]>();
-        public readonly IParser Parser;
-        private readonly TcpClient _client;
-        private readonly TcpClient _server;
-        private readonly Task _sensor;
-        private readonly string _configHome = Path.Combine(Path.GetTempPath(), "part002-" + Guid.NewGuid().ToString("N"));
+        public readonly int Port;
+        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly Task _run;
+        private TcpClient _server;
 
         private const string Description =
             "<SENSOR Type=\"PXV\" Name=\"\" Firmware=\"\">" +
@@ -45,10 +44,8 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part002
             "<PARAMETER Id=\"0x2700\" Size=\"1\"><CONTROL Id=\"0x270001\"/></PARAMETER>" +
             "</MAPPINGS></SENSOR>";
 
-        public DeviceSideFixture()
+        public PxvSensorPeer()
         {
-            // The resource manager unpacks into the application data folder; keep it in a temp folder.
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _configHome);
             using (var compressor = new Compressor())
             {
                 Parameters[0xE200] = compressor.Wrap(Encoding.UTF8.GetBytes(Description)).ToArray();
@@ -57,63 +54,24 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part002
             Parameters[0x2700] = new byte[] { 0x01 };
             Parameters[0x0300] = Encoding.UTF8.GetBytes("PXV-7\0\0\0");
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            _client = new TcpClient();
-            _client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-            _server = listener.AcceptTcpClient();
-            listener.Stop();
-            _sensor = Task.Run(() => RunSensor(_server.GetStream()));
-
-            Parser = LORVINOR.VsxProtocolDriver.DorbeVex.Parser.create(TcpManager.Create(_client));
-            Assert.NotNull(Parser);
-            Parser.Sensor = SensorEnum.PXV;
-            Parser.ConnectionInterface = InterfaceEnum.RS485;
-            Parser.LoadParameterData();
+            _listener.Start();
+            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            _run = Task.Run(async () =>
+            {
+                _server = await _listener.AcceptTcpClientAsync();
+                _listener.Stop();
+                Run(_server.GetStream());
+            });
         }
 
         public void Dispose()
         {
-            Parser.Destroy();
-            _client.Dispose();
-            _server.Dispose();
-            _sensor.Wait(5000);
-            try
-            {
-                Directory.Delete(_configHome, true);
-            }
-            catch (IOException)
-            {
-            }
+            _listener.Stop();
+            _server?.Dispose();
+            _run.Wait(5000);
         }
 
-        /// <summary>
-        /// Sends one XML request (type 1) and returns the payload of the reply as text.
-        /// </summary>
-        public string Ask(string xml)
-        {
-            byte[] request = Encoding.UTF8.GetBytes(xml);
-            byte[] header = new byte[] { (byte)'P', (byte)'F', 1, 0, 1, 0, 0x11, 0x00 }.Concat(BitConverter.GetBytes(request.Length)).ToArray();
-            Parser.Write(header.Concat(request).ToArray(), 0, header.Length + request.Length);
-
-            var reply = Task.Run(() => Encoding.Latin1.GetString(Read(BitConverter.ToInt32(Read(12), 8))));
-            Assert.True(reply.Wait(10000), "no reply");
-            return reply.Result;
-        }
-
-        private byte[] Read(int count)
-        {
-            var buffer = new byte[count];
-            for (int read = 0; read < count;)
-            {
-                int n = Parser.Read(buffer, read, count - read);
-                Assert.True(n > 0, "parser closed");
-                read += n;
-            }
-            return buffer;
-        }
-
-        private void RunSensor(NetworkStream stream)
+        private void Run(NetworkStream stream)
         {
             bool parameterMode = false;
             byte[] Take(int count)
@@ -165,6 +123,71 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part002
             catch (ObjectDisposedException)
             {
             }
+        }
+    }
+
+    /// <summary>
+    /// Part 003's parser (a process-wide singleton) connected to a <see cref="PxvSensorPeer"/>.
+    /// </summary>
+    public sealed class DeviceSideFixture : IDisposable
+    {
+        public readonly PxvSensorPeer Sensor = new PxvSensorPeer();
+        public readonly IParser Parser;
+        private readonly TcpClient _client = new TcpClient();
+        private readonly string _configHome = Path.Combine(Path.GetTempPath(), "part002-" + Guid.NewGuid().ToString("N"));
+
+        public ConcurrentDictionary<uint, byte[]> Parameters => Sensor.Parameters;
+
+        public DeviceSideFixture()
+        {
+            // The resource manager unpacks into the application data folder; keep it in a temp folder.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _configHome);
+            _client.Connect(IPAddress.Loopback, Sensor.Port);
+            Parser = LORVINOR.VsxProtocolDriver.DorbeVex.Parser.create(TcpManager.Create(_client));
+            Assert.NotNull(Parser);
+            Parser.Sensor = SensorEnum.PXV;
+            Parser.ConnectionInterface = InterfaceEnum.RS485;
+            Parser.LoadParameterData();
+        }
+
+        public void Dispose()
+        {
+            Parser.Destroy();
+            _client.Dispose();
+            Sensor.Dispose();
+            try
+            {
+                Directory.Delete(_configHome, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Sends one XML request (type 1) and returns the payload of the reply as text.
+        /// </summary>
+        public string Ask(string xml)
+        {
+            byte[] request = Encoding.UTF8.GetBytes(xml);
+            byte[] header = new byte[] { (byte)'P', (byte)'F', 1, 0, 1, 0, 0x11, 0x00 }.Concat(BitConverter.GetBytes(request.Length)).ToArray();
+            Parser.Write(header.Concat(request).ToArray(), 0, header.Length + request.Length);
+
+            var reply = Task.Run(() => Encoding.Latin1.GetString(Read(BitConverter.ToInt32(Read(12), 8))));
+            Assert.True(reply.Wait(10000), "no reply");
+            return reply.Result;
+        }
+
+        private byte[] Read(int count)
+        {
+            var buffer = new byte[count];
+            for (int read = 0; read < count;)
+            {
+                int n = Parser.Read(buffer, read, count - read);
+                Assert.True(n > 0, "parser closed");
+                read += n;
+            }
+            return buffer;
         }
     }
 
@@ -259,7 +282,8 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part002
             string logGet = _device.Ask(VsxSendDataFunctions.CreateGetMessage(Modifiers.LogConfigGet));
 
             Assert.Equal(Modifiers.Echo, VsxReceiveDataFunctions.LoadDeviceInfosAndModifier(echo).Item2);
-            Assert.Equal((Modifiers.LogRequest, Modifiers.LogReply), VsxReceiveDataFunctions.LoadDeviceInfosAndModifier(logSet)[1..3]);
+            var (_, logModifier, logLastModifier, _, _, _, _, _) = VsxReceiveDataFunctions.LoadDeviceInfosAndModifier(logSet);
+            Assert.Equal((Modifiers.LogRequest, Modifiers.LogReply), (logModifier, logLastModifier));
             Assert.Equal(5, VsxReceiveDataFunctions.LoadGetLog(logSet).Item2);
             Assert.Equal((true, 0, ""), VsxReceiveDataFunctions.LoadGetLog(logGet));
         }
