@@ -6,6 +6,7 @@
 //   dotnet run --project example -- 127.0.0.1
 
 using System.Runtime.InteropServices;
+using LORVINOR.VsxProtocolDriver.Types;
 using LORVINOR.VsxProtocolDriver.Wrapper;
 
 namespace VsxHostExample
@@ -131,7 +132,8 @@ namespace VsxHostExample
 
         static void Print(string call, int status, string detail = null)
         {
-            string name = Enum.IsDefined(typeof(VsxStatusCode), status) ? ((VsxStatusCode)status).ToString() : "driver error";
+            // Codes that are no VsxStatusCode are the driver's ErrorId.
+            string name = Enum.IsDefined(typeof(VsxStatusCode), status) ? ((VsxStatusCode)status).ToString() : "driver error " + (ErrorId)status;
             Console.WriteLine($"{call}: {status} ({name}){(detail != null ? ": " + detail : "")}");
         }
 

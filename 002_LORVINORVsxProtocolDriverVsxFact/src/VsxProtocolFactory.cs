@@ -2113,6 +2113,9 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
         // reply is then written to disk and GetAllDataReceived is not raised. The state is shared
         // across all connections, so an AllData reply from any connection is captured while a
         // filename is pending.
+        // The device side in part 003 answers under its own names: AllDataReply, GetData,
+        // ConfigDataReply, VersionData, LogRequest (set: Reply LogReply), TaughtInOriginal.
+        case Modifiers.AllData:
         case Modifiers.AllDataReply:
           //we want to save this file on hdd, stop event
           if (_filename != string.Empty)
@@ -2153,15 +2156,17 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
 
           break;
 
+        case Modifiers.GetSingleData:
         case Modifiers.GetData:
         case Modifiers.GetCurrentSettingsState:
+        case Modifiers.ConfigurationData:
         case Modifiers.ConfigDataReply:
           (bool Ok2, XmlNode? node, string error) = VsxReceiveDataFunctions.LoadGetSingleOrConfigDataNode(xmlData);
           if (Ok2 && node != null)
           {
-            // The three modifiers share one parser. Only ConfigDataReply raises
+            // The three modifiers share one parser. Only ConfigurationData raises
             // GetConfigDataReceived, and the other two raise GetSingleDataReceived.
-            if (Modifier == Modifiers.ConfigDataReply)
+            if (Modifier == Modifiers.ConfigurationData || Modifier == Modifiers.ConfigDataReply)
             {
               GetConfigDataReceived?.Invoke(node, packageId);
             }
@@ -2200,6 +2205,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
           EchoReceived?.Invoke(packageId);
           break;
 
+        case Modifiers.Version:
         case Modifiers.VersionData:
           (bool BoolVersion, Hashtable? hashtable, float XmlVersion, uint LinkSpeed, string ErrorVersion) = VsxReceiveDataFunctions.LoadVersionSettings(xmlData);
           if (BoolVersion && hashtable != null)
@@ -2244,10 +2250,11 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
           }
           break;
 
+        case Modifiers.LogDialog:
         case Modifiers.LogRequest:
-          // As with network settings, the reply to a set (Reply LogReply) is passed over, and only
+          // As with network settings, the reply to SetLogDialog (LogReply) is passed over, and only
           // a get reply raises GetLogReceived.
-          if (LastModifier != Modifiers.LogReply)
+          if (LastModifier != Modifiers.SetLogDialog && LastModifier != Modifiers.LogReply)
           {
             (bool Ok6, int MessageValue, string ErrorLog) = VsxReceiveDataFunctions.LoadGetLog(xmlData);
             if (Ok6)
@@ -2274,7 +2281,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
           break;
 
         case Modifiers.Accept:
-        // The device acknowledges a SetData that changed nothing with ChangeToParameterMode.
+        // Part 003 acknowledges a SetData that changed nothing with ChangeToParameterMode.
         case Modifiers.ChangeToParameterMode:
           AcceptDataReceived?.Invoke(packageId);
           break;
@@ -2291,6 +2298,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
           }
           break;
 
+        case Modifiers.FactoryReset:
         case Modifiers.TaughtInOriginal:
           FactoryResetReceived?.Invoke(packageId);
           break;

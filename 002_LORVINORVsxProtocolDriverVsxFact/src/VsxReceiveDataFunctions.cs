@@ -61,11 +61,11 @@ internal static class VsxReceiveDataFunctions
     }
 
     /// <summary>
-    /// Turns the answers to a lookup into devices. Each answer holds a NetworkData element (IPAddress,
+    /// Turns the answers to a lookup into devices. Each answer holds a NETWORK element (IPAddress,
     /// Mask, Gateway, MacAddress, Firmware, Type, Name) with one CONNECTION element per connection
     /// (Id, Port, TransportSecurity and Authentication as comma separated lists, Protocol, Transport,
     /// Type). A device answering more than once (every request is sent twice) is listed once, by
-    /// MacAddress; answers that are no XML, have no NetworkData or a connection that does not parse are passed over.
+    /// MacAddress; answers that are no XML, have no NETWORK or a connection that does not parse are passed over.
     /// </summary>
     internal static (bool, List<IVsxDeviceInformation> deviceList, string error) ParseUdpDeviceList(List<Tuple<IPAddress, int, IVsxMessageBase>> data)
     {
@@ -83,7 +83,7 @@ internal static class VsxReceiveDataFunctions
             }
 
             (bool ok, XmlDocument doc, string _) = Load(xmlMessage.Xml);
-            if (!ok || doc.SelectSingleNode("//" + Elements.NetworkData) is not XmlElement network)
+            if (!ok || doc.SelectSingleNode("//" + Elements.NETWORK) is not XmlElement network)
             {
                 continue;
             }
@@ -372,7 +372,8 @@ internal static class VsxReceiveDataFunctions
     }
 
     /// <summary>
-    /// Reads IPAddress, Mask and Gateway of the NetworkData node; missing values are empty.
+    /// Reads IPAddress, Mask and Gateway of the NETWORK node (part 003 names it NetworkData); missing
+    /// values are empty.
     /// </summary>
     internal static (bool, string ipAddress, string networkMask, string gateway, string error) LoadNetworkSettings(string xmlData)
     {
@@ -382,9 +383,9 @@ internal static class VsxReceiveDataFunctions
             return (false, string.Empty, string.Empty, string.Empty, error);
         }
 
-        if (doc.SelectSingleNode("//" + Elements.NetworkData) is not XmlElement network)
+        if (doc.SelectSingleNode("//" + Elements.NETWORK + " | //" + Elements.NetworkData) is not XmlElement network)
         {
-            return (false, string.Empty, string.Empty, string.Empty, "No " + Elements.NetworkData + " node found.");
+            return (false, string.Empty, string.Empty, string.Empty, "No " + Elements.NETWORK + " node found.");
         }
 
         return (true, network.GetAttribute(Attributes.IPAddress.ToString()), network.GetAttribute(Attributes.Mask.ToString()),

@@ -7,7 +7,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory;
 /// <summary>
 /// Builds the XML requests that the factory sends. A request is a Vsx element holding one FUNCTION
 /// element; the device reads the Modifier (and Reply) attribute of FUNCTION and the SETTINGS,
-/// CONFIGURATION, PARAMETER, NetworkData, LOG and TEST elements below it. No XML declaration is written.
+/// CONFIGURATION, PARAMETER, NETWORK, LOG and TEST elements below it. No XML declaration is written.
 /// </summary>
 internal static class VsxSendDataFunctions
 {
@@ -20,7 +20,7 @@ internal static class VsxSendDataFunctions
     }
 
     /// <summary>
-    /// A SetNetworkSetting request with a NetworkData element holding the new address, mask and gateway.
+    /// A SetNetworkSetting request with a NETWORK element holding the new address, mask and gateway.
     /// </summary>
     internal static string CreateSetNetworkSettingsMessage(string ipAddress, string networkMask, string gateway)
     {
@@ -46,7 +46,7 @@ internal static class VsxSendDataFunctions
     internal static string CreateRestartNetworkUdpMessage(string macAddress)
     {
         XmlDocument doc = CreateRequest(Modifiers.RestartNetwork, out XmlElement function);
-        AddElement(function, Elements.NetworkData).SetAttribute(Attributes.MacAddress.ToString(), macAddress);
+        AddElement(function, Elements.NETWORK).SetAttribute(Attributes.MacAddress.ToString(), macAddress);
         return doc.OuterXml;
     }
 
@@ -351,7 +351,7 @@ internal static class VsxSendDataFunctions
 
     private static XmlElement AddNetwork(XmlElement function, string ipAddress, string networkMask, string gateway)
     {
-        XmlElement network = AddElement(function, Elements.NetworkData);
+        XmlElement network = AddElement(function, Elements.NETWORK);
         network.SetAttribute(Attributes.IPAddress.ToString(), ipAddress);
         network.SetAttribute(Attributes.Mask.ToString(), networkMask);
         network.SetAttribute(Attributes.Gateway.ToString(), gateway);

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using LORVINOR.VsxProtocolDriver.Communication.Vsx.Message;
 using LORVINOR.VsxProtocolDriver.Types;
 using Vsx = LORVINOR.Foundation.Protocol.Xml.Vsx;
 

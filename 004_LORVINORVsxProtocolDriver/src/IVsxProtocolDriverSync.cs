@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using LORVINOR.VsxProtocolDriver.Communication.Vsx.Message;
 using LORVINOR.VsxProtocolDriver.Types;
 using Vsx = LORVINOR.Foundation.Protocol.Xml.Vsx;
 

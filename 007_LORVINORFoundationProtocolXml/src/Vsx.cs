@@ -131,8 +131,9 @@ namespace LORVINOR.Foundation.Protocol.Xml {
             ImageView, ResultView, DiagramView, XmlView, ParameterView, LogView, FirmwareUpdateDsp, FirmwareUpdateCommon, FirmwareUpdate,
             NetworkConfiguration, SaveToPC, LoadFromPC, LoadDefaultData, SaveToSensor, LoadFromSensor, ImageUpload, ImageSave, Calibration, UserData, GetSpecificData,
             PositionView, SharpnessView, ParameterCommands, Whitebalance, DacValueDebug, DacValueDpmDebug, DeltaNearAdjust, ErrorLog, Adjust, UseMultiprofile, Reboot, Unknown,
-            // Used by the driver and device-side parts; names are wire text.
-            LoadWavelengthCorrectionMask, SaveMeasurement, SavePCVBandMasks, SavePCVSILBandMasks, SavePGVBandMasks,
+            // Used by the driver and device-side parts; names are wire text. They start at 35: 003 names
+            // features 33 and 34 only by number (XmlProcessor.cs:698, 703), and this list has no names for them.
+            LoadWavelengthCorrectionMask = 35, SaveMeasurement, SavePCVBandMasks, SavePCVSILBandMasks, SavePGVBandMasks,
             SaveSharpness, SecureFirmwareUpdate, SelectMultiprofile, SetStandardConditions
         };
 

@@ -369,17 +369,31 @@ namespace PxvSensor
             return ParameterFrame(0xE0, payload);
         }
 
-        /// <summary>00 E5: the code band edges of the current image as draw lines.</summary>
+        /// <summary>
+        /// 00 E5: the code band edges of the current image as two lines in the VSX line layout
+        /// (u16 format 0, width, line count, scale, 1, min/max column, min/max row, frame counter;
+        /// then per line width x 12 bytes, of which the first width i16 are the edge row x scale per column).
+        /// </summary>
         public byte[] Lines()
         {
+            const int scale = 16;
             int w = Setting("image.width");
             int h = Setting("image.height");
-            int top = h / 2 - h / 8 + LaneShiftPixels();
-            int bottom = h / 2 + h / 8 + LaneShiftPixels();
-            string colour = mColour == 2 ? "green" : mColour == 3 ? "red" : "blue";
-            string xml = $"<LINES Count=\"2\"><LINE Id=\"Edge0\" Value=\"0,{top};{w - 1},{top}\" Color=\"{colour}\" />" +
-                         $"<LINE Id=\"Edge1\" Value=\"0,{bottom - 1};{w - 1},{bottom - 1}\" Color=\"{colour}\" /></LINES>";
-            return ParameterFrame(0xE5, Encoding.UTF8.GetBytes(xml));
+            int[] edges = { h / 2 - h / 8 + LaneShiftPixels(), h / 2 + h / 8 + LaneShiftPixels() - 1 };
+            var payload = new byte[20 + edges.Length * w * 12];
+            ushort[] header = { 0, (ushort)w, (ushort)edges.Length, scale, 1, 0, (ushort)(w - 1), 0, (ushort)(h - 1), (ushort)mCounter };
+            for (int i = 0; i < header.Length; i++)
+            {
+                Array.Copy(BitConverter.GetBytes(header[i]), 0, payload, 2 * i, 2);
+            }
+            for (int line = 0; line < edges.Length; line++)
+            {
+                for (int c = 0; c < w; c++)
+                {
+                    Array.Copy(BitConverter.GetBytes((short)(edges[line] * scale)), 0, payload, 20 + line * w * 12 + 2 * c, 2);
+                }
+            }
+            return ParameterFrame(0xE5, payload);
         }
 
         /// <summary>28 bytes: centre sharpness u32, trend, brightness statistics, 3x3 region means, edge length and distance (u32, 1/100).</summary>

@@ -3,10 +3,26 @@
 // (<Vsx><FUNCTION Modifier="..."/></Vsx> as the driver and part 003 use it), else the root's "Function" attribute, else
 // the root element's name (<SESSION Type=...>). Parameters are Parameter/PARAMETER/Vector elements with Id and Value (or
 // VectorValue); their configuration is the Id of the nearest Config/CONFIGURATION/Configuration ancestor.
-// Replies use the vocabulary of part 003's writers and the shared Vsx enums, in the shape the driver's reply reader takes:
-// root <Vsx Function="<reply modifier>" Reply="<request modifier>">, a <SENSOR Type Name Firmware MacAddress/> child in
-// every reply, no XML declaration, ISO-8859-1 (ASCII in practice). Session replies are one <SESSION/> element, firmware
-// status one <StatusData/>, logs one <LogData/>.
+// Replies use part 003's reply names where 003 has them and the shared Vsx enums, in the shape the driver's reply reader
+// (VsxReceiveDataFunctions) takes: root <Vsx Function="<reply>" Reply="<request or set name>"> with a
+// <SENSOR Type Name Firmware MacAddress/> child, no XML declaration, ISO-8859-1 (ASCII in practice):
+//   lookup            Function=SensorInformation  <NetworkData IPAddress Mask Gateway MacAddress Firmware Type Name Version>
+//                                                 <CONNECTION Id Port TransportSecurity Authentication Protocol Transport Type/>
+//   all data / set    Function=AllDataReply Reply=GetAllData|LoadSensorSettingsState|LoadDefaultState|SetData
+//                                                 <SETTINGS Version><Config Id Type Version><Parameter .../></Config></SETTINGS><STRUCTURE/>
+//   single get        Function=GetData Version=<settings version>  <Config Id Type Version><Parameter .../></Config>
+//   configuration     Function=ConfigDataReply (same shape)
+//   network           Function=NetworkSetting <NetworkData IPAddress Mask Gateway MacAddress/>;  set: Function=Accept
+//   version           Function=VersionData <VERSION Version LinkSpeed FirmwareNumber><FEATURE Id ParameterAccess/></VERSION>
+//   save / reset      Function=SaveSensorSettingsState / TaughtInOriginal;   echo / keep-alive: Function=Echo
+//   status (type 23)  Function=GetSensorStatus | DeviceStatus (Reply=SubscribeSensorStatus, pushes Reply=Status)
+//                                                 <STATUS Version Time><Config Class Version><StatusItem Id Timestamp Name ValueType Value/>
+//   unsubscribe       Function=UnsubscribeSensorStatus;   log mask: Function=LogRequest <LogData Value/>
+//   test system       Function=TestSystem <TEST Command InputValue OutputValue Status/>
+//   error             Function=Error Reply=<request> <Error Id Text/>   (Id UnknownParameter, UnknownConfiguration,
+//                                                 UnknownModifier, InvalidValue, InvalidXml, Refused, NotLoggedIn)
+// Session replies (type 25) are one <SESSION Type Status="Ok|Refused" Text Time/>, firmware status (type 10) one
+// <StatusData Type Device Product Version Category State>text</StatusData>, logs (type 7) one <LogData ...>text</LogData>.
 using System.Globalization;
 using System.Text;
 using System.Xml.Linq;
@@ -142,12 +158,12 @@ namespace VsxDeviceStandIn
             Vsx(s, "Error", requestModifier, new XElement("Error", new XAttribute("Id", id), new XAttribute("Text", text)));
 
         /// <summary>
-        /// Answer of the UDP lookup: &lt;Vsx Function="SensorInformation"&gt;&lt;NETWORK IPAddress Mask Gateway MacAddress Firmware Type
-        /// Name Version&gt;&lt;CONNECTION Id Port TransportSecurity Authentication Protocol Transport Type/&gt;...&lt;/NETWORK&gt;&lt;/Vsx&gt;.
+        /// Answer of the UDP lookup: &lt;Vsx Function="SensorInformation"&gt;&lt;NetworkData IPAddress Mask Gateway MacAddress Firmware Type
+        /// Name Version&gt;&lt;CONNECTION Id Port TransportSecurity Authentication Protocol Transport Type/&gt;...&lt;/NetworkData&gt;&lt;/Vsx&gt;.
         /// </summary>
         public static XElement SensorInformation(DeviceState s, string requestModifier, StandInOptions o, int commandPort, int tlsPort, int firmwarePort)
         {
-            var network = new XElement("NETWORK",
+            var network = new XElement("NetworkData",
                 new XAttribute("IPAddress", s.IpAddress), new XAttribute("Mask", s.NetworkMask), new XAttribute("Gateway", s.Gateway),
                 new XAttribute("MacAddress", s.MacAddress), new XAttribute("Firmware", s.Firmware), new XAttribute("Type", s.SensorType),
                 new XAttribute("Name", s.SensorName), new XAttribute("Version", $"{s.VsxMajor}.{s.VsxMinor}"));
@@ -182,18 +198,18 @@ namespace VsxDeviceStandIn
 
         public static XElement Network(DeviceState s, string requestModifier) =>
             Vsx(s, "NetworkSetting", requestModifier,
-                new XElement("NETWORK",
+                new XElement("NetworkData",
                     new XAttribute("IPAddress", s.IpAddress),
                     new XAttribute("Mask", s.NetworkMask),
                     new XAttribute("Gateway", s.Gateway),
                     new XAttribute("MacAddress", s.MacAddress)));
 
         /// <summary>
-        /// All data: SETTINGS (current values) and STRUCTURE. Reply names the set: GetAllData (displayed), LoadSensorSettingsState
-        /// (stored), LoadDefaultState (factory).
+        /// All data (part 003's AllDataReply): SETTINGS (current values) and STRUCTURE. Reply names the set: GetAllData
+        /// (displayed), LoadSensorSettingsState (stored), LoadDefaultState (factory), SetData (just written).
         /// </summary>
         public static XElement AllData(DeviceState s, string setName) =>
-            Vsx(s, "AllData", setName, new XElement(s.Settings), new XElement(s.Structure));
+            Vsx(s, "AllDataReply", setName, new XElement(s.Settings), new XElement(s.Structure));
 
         /// <summary>
         /// Parameters (full attributes) for single get, configuration get and sets: the Config elements are children of the
@@ -217,7 +233,7 @@ namespace VsxDeviceStandIn
 
         /// <summary>&lt;VERSION Version="xml version" LinkSpeed FirmwareNumber&gt;&lt;FEATURE Id ParameterAccess/&gt;...&lt;/VERSION&gt;</summary>
         public static XElement Version(DeviceState s, string requestModifier) =>
-            Vsx(s, "Version", requestModifier,
+            Vsx(s, "VersionData", requestModifier,
                 new XElement("VERSION",
                     new XAttribute("Version", s.XmlVersion), new XAttribute("LinkSpeed", s.LinkSpeed),
                     new XAttribute("FirmwareNumber", s.FirmwareNumber().ToString(CultureInfo.InvariantCulture)),

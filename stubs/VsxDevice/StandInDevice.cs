@@ -424,7 +424,7 @@ namespace VsxDeviceStandIn
             if (req.Is("FactoryReset", "TaughtInOriginal"))
             {
                 s.FactoryReset();
-                return Replies.Vsx(s, "FactoryReset", m);
+                return Replies.Vsx(s, "TaughtInOriginal", m);
             }
             if (req.Is("NetworkSetting", "GetNetworkSettings", "GetNetwork", "NetworkData"))
             {
@@ -463,12 +463,12 @@ namespace VsxDeviceStandIn
             }
             if (req.Is("LogDialog", "LogConfigGet"))
             {
-                return Replies.Vsx(s, "LogDialog", m, new XElement("LogData", new XAttribute("Value", _logTypeMask)));
+                return Replies.Vsx(s, "LogRequest", m, new XElement("LogData", new XAttribute("Value", _logTypeMask)));
             }
             if (req.Is("SetLogDialog", "LogConfigSet"))
             {
                 _logTypeMask = req.Get("TypeMask", "Value", "Mask") ?? _logTypeMask;
-                return Replies.Vsx(s, "Accept", m);
+                return Replies.Vsx(s, "LogRequest", "LogReply", new XElement("LogData", new XAttribute("Value", _logTypeMask)));
             }
             if (req.Is("Push", "Trigger"))
             {
@@ -486,7 +486,7 @@ namespace VsxDeviceStandIn
                 {
                     return Replies.Error(s, m, "UnknownConfiguration", $"Configuration '{configId}' is unknown");
                 }
-                return Replies.SingleData(s, "ConfigurationData", m, config.Elements("Parameter").Select(p => (config, p)));
+                return Replies.SingleData(s, "ConfigDataReply", m, config.Elements("Parameter").Select(p => (config, p)));
             }
             bool isGet = req.Is("GetSingleData", "GetSpecificSingleData", "GetCurrentSettingsState", "LoadSingleSetting", "GetData", "GetDataNoReply", "GetSingleParameter");
             if (isGet || (req.Parameters.Count > 0 && req.Parameters.All(p => p.Value == null)))
@@ -516,7 +516,7 @@ namespace VsxDeviceStandIn
                 }
                 found.Add((config, parameter));
             }
-            return Replies.SingleData(State, "GetSingleData", req.Modifier, found);
+            return Replies.SingleData(State, "GetData", req.Modifier, found);
         }
 
         /// <summary>Applies all values or none: they are tried on a copy first; the first bad one gives the error.</summary>
@@ -558,7 +558,8 @@ namespace VsxDeviceStandIn
                 State.Settings = saved;
                 return Replies.Error(State, req.Modifier, "UnknownParameter", "No parameter value given");
             }
-            return Replies.SingleData(State, "GetSingleData", req.Modifier, changed);
+            // As part 003 answers SetData: the whole set, Reply SetData.
+            return Replies.AllData(State, "SetData");
         }
 
         private (bool ok, string text) ApplyNetwork(Request req)

@@ -16,6 +16,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part001
         public static int Connect(nint vsx) => ((delegate* unmanaged<nint, int>)&VsxExports.Connect)(vsx);
         public static int Disconnect(nint vsx) => ((delegate* unmanaged<nint, int>)&VsxExports.Disconnect)(vsx);
         public static int Login(nint vsx, nint user, nint pw) => ((delegate* unmanaged<nint, nint, nint, int>)&VsxExports.Login)(vsx, user, pw);
+        public static int Logout(nint vsx) => ((delegate* unmanaged<nint, int>)&VsxExports.Logout)(vsx);
         public static int GetWaitTimeout(nint vsx, nint result) => ((delegate* unmanaged<nint, nint, int>)&VsxExports.GetWaitTimeout)(vsx, result);
         public static int SetNetworkSettings(nint vsx, nint ip, nint mask, nint gw) => ((delegate* unmanaged<nint, nint, nint, nint, int>)&VsxExports.SetNetworkSettings)(vsx, ip, mask, gw);
         public static int TestSystem(nint vsx, nint cmd, nint input, nint output, nint status) => ((delegate* unmanaged<nint, nint, nint, nint, nint, int>)&VsxExports.TestSystem)(vsx, cmd, input, output, status);
@@ -32,6 +33,9 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part001
         public static int GetAllDeviceStatusData(nint vsx, nint pList) => ((delegate* unmanaged<nint, nint, int>)&VsxExportsStatusItemList.GetAllDeviceStatusData)(vsx, pList);
         public static int ReleaseStatusItemList(nint pList) => ((delegate* unmanaged<nint, int>)&VsxExportsStatusItemList.ReleaseStatusItemList)(pList);
         public static int RegisterOnDeviceStatusReceived(nint vsx, nint fptr) => ((delegate* unmanaged<nint, nint, int>)&VsxExportsStatusItemList.RegisterOnDeviceStatusReceived)(vsx, fptr);
+        public static int DeregisterOnDeviceStatusReceived(nint vsx) => ((delegate* unmanaged<nint, int>)&VsxExportsStatusItemList.DeregisterOnDeviceStatusReceived)(vsx);
+        public static int SubscribeToDeviceStatusData(nint vsx) => ((delegate* unmanaged<nint, int>)&VsxExportsStatusItemList.SubscribeToDeviceStatusData)(vsx);
+        public static int UnsubscribeToDeviceStatusData(nint vsx) => ((delegate* unmanaged<nint, int>)&VsxExportsStatusItemList.UnsubscribeToDeviceStatusData)(vsx);
         public static int ResetDynamicContainerGrabber(nint vsx, int size, int strategy) => ((delegate* unmanaged<nint, int, int, int>)&VsxExportsDataContainer.ResetDynamicContainerGrabber)(vsx, size, strategy);
         public static int GetDataContainer(nint vsx, nint pDch, int timeout) => ((delegate* unmanaged<nint, nint, int, int>)&VsxExportsDataContainer.GetDataContainer)(vsx, pDch, timeout);
         public static int ReleaseDataContainer(nint pDch) => ((delegate* unmanaged<nint, int>)&VsxExportsDataContainer.ReleaseDataContainer)(pDch);

@@ -147,11 +147,11 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part002
         public void LookupAnswers_GiveEachDeviceOnceWithItsConnections()
         {
             string answer =
-                "<Vsx Function=\"SensorInformation\"><NetworkData IPAddress=\"127.0.0.1\" Mask=\"255.0.0.0\" Gateway=\"\" " +
+                "<Vsx Function=\"SensorInformation\"><NETWORK IPAddress=\"127.0.0.1\" Mask=\"255.0.0.0\" Gateway=\"\" " +
                 "MacAddress=\"00:0d:81:aa:bb:cc\" Firmware=\"4.1\" Type=\"VSX\" Name=\"Cam\">" +
                 "<CONNECTION Id=\"Command\" Port=\"50005\" TransportSecurity=\"Unencrypted\" Authentication=\"Anonymous\" Protocol=\"Xml\" Transport=\"Ethernet\" Type=\"Recipe_Editor\"/>" +
                 "<CONNECTION Id=\"Answer\" Port=\"50006\" TransportSecurity=\"Complete,Unencrypted\" Authentication=\"Anonymous\" Protocol=\"Xml\" Transport=\"Ethernet\" Type=\"Recipe_Editor\"/>" +
-                "</NetworkData></Vsx>";
+                "</NETWORK></Vsx>";
             var sender = IPAddress.Loopback;
             var data = new List<Tuple<IPAddress, int, IVsxMessageBase>>
             {

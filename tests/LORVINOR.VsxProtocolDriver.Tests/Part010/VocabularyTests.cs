@@ -1,6 +1,7 @@
 using System;
 using LORVINOR.Foundation.Protocol.Xml;
 using LORVINOR.Types;
+using LORVINOR.VsxProtocolDriver.Types;
 using Xunit;
 
 namespace LORVINOR.VsxProtocolDriver.Tests.Part010
@@ -42,7 +43,8 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part010
         }
 
         /// <summary>
-        /// The wrapper hands (int)ValueType to C as VsxStatusItemValueType.
+        /// The wrapper hands these to C as (int): VsxStatusItemValueType, VsxDisconnectEvent,
+        /// VsxDeviceStatusScope, and back from C as VsxDeviceAuthenticationMode.
         /// </summary>
         [Theory]
         [InlineData(Vsx.ValueTypes.BOOL, 0)]
@@ -54,9 +56,14 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part010
         [InlineData(Vsx.ValueTypes.DOUBLE, 6)]
         [InlineData(Vsx.ValueTypes.STRING, 7)]
         [InlineData(Vsx.ValueTypes.ENUM, 10)]
-        public void StatusItemValueTypesKeepTheNumbersOfTheCHeader(Vsx.ValueTypes valueType, int cValue)
+        [InlineData(DisconnectEvent.ClientDisconnect, 0)]   // REMOTE_HOST_CONNECTION_CLOSED
+        [InlineData(DisconnectEvent.DeviceDisconnect, 1)]   // DISCONNECT_CALLED
+        [InlineData(DeviceStatusScope.All, 0)]
+        [InlineData(DeviceStatusScope.Subscribed, 1)]
+        [InlineData(Vsx.DeviceAuthenticationMode.Full, 2)]
+        public void EnumsPassedToCKeepTheNumbersOfTheCHeader(Enum value, int cValue)
         {
-            Assert.Equal(cValue, (int)valueType);
+            Assert.Equal(cValue, Convert.ToInt32(value));
         }
 
         /// <summary>

@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Threading.Tasks;
+using LORVINOR.Types;
+using LORVINOR.VsxProtocolDriver.VsxFactory;
+using Xunit;
+
+namespace LORVINOR.VsxProtocolDriver.Tests.Part012
+{
+    /// <summary>
+    /// The PxV sensor stand-in (stubs/PxvSensor) as a child process on a free loopback port, and a
+    /// VsxProtocolFactory connected to it over the PxV path (Parameter_Transmission_Protocol).
+    /// Everything the factory passes on from the sensor is collected in <see cref="Xml"/>.
+    /// </summary>
+    public sealed class PxvStandIn : IDisposable
+    {
+        private readonly Process _process;
+        private readonly string _configHome = Path.Combine(Path.GetTempPath(), "part012-" + Guid.NewGuid().ToString("N"));
+        public readonly int Port;
+        public readonly VsxProtocolFactory Factory = new VsxProtocolFactory();
+        public readonly BlockingCollection<string> Xml = new BlockingCollection<string>();
+        public readonly BlockingCollection<LORVINOR.VsxProtocolDriver.Types.ILineMulti> Lines = new BlockingCollection<LORVINOR.VsxProtocolDriver.Types.ILineMulti>();
+        public (bool Connected, Error Error) Connection;
+
+        public PxvStandIn(string sensorType = "PGV", params string[] options)
+        {
+            // The resource manager unpacks into the application data folder; keep it in a temp folder.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _configHome);
+            var start = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false
+            };
+            start.ArgumentList.Add(StandInPath());
+            start.ArgumentList.Add("0");
+            start.ArgumentList.Add("--exit-on-stdin-close");
+            foreach (string option in options)
+            {
+                start.ArgumentList.Add(option);
+            }
+            _process = Process.Start(start);
+            Task<string> firstLine = _process.StandardOutput.ReadLineAsync();
+            Assert.True(firstLine.Wait(20000), "the stand-in did not start");
+            Port = int.Parse(firstLine.Result.Substring(firstLine.Result.LastIndexOf(':') + 1));
+
+            Factory.XmlDataTransmit += (xml, fromSensor) =>
+            {
+                if (fromSensor)
+                {
+                    Xml.Add(xml);
+                }
+            };
+            Factory.PositionDataReceived += node => Xml.Add("position:" + node.OuterXml);
+            Factory.ResultDataReceived += (node, _, _) => Xml.Add("result:" + node.OuterXml);
+            Factory.InvalidVsxDataReceived += (error, xml, _) => Xml.Add("invalid:" + error + ":" + xml);
+            Factory.LineDataReceived += (version, _, frame, lines) => Lines.Add(lines);
+            Connection = Factory.ConnectEthernetDevice("127.0.0.1", Port, sensorType,
+                DeviceConnection.Type.Parameter_Transmission_Protocol, 0, 5000);
+        }
+
+        /// <summary>
+        /// stubs/PxvSensor/bin/&lt;configuration&gt;/net10.0/PxvSensor.dll beside this test build's
+        /// configuration, found upwards from the test assembly; built when missing.
+        /// </summary>
+        private static string StandInPath()
+        {
+            string baseDir = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+            string configuration = Path.GetFileName(Path.GetDirectoryName(baseDir));
+            DirectoryInfo dir = new DirectoryInfo(baseDir);
+            while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "stubs", "PxvSensor")))
+            {
+                dir = dir.Parent;
+            }
+            Assert.NotNull(dir);
+            string project = Path.Combine(dir.FullName, "stubs", "PxvSensor");
+            string dll = Path.Combine(project, "bin", configuration, "net10.0", "PxvSensor.dll");
+            if (!File.Exists(dll))
+            {
+                using Process build = Process.Start("dotnet", new[] { "build", project, "-c", configuration });
+                build.WaitForExit(180000);
+            }
+            return dll;
+        }
+
+        /// <summary>
+        /// The next XML from the sensor that holds the given text, within the time given.
+        /// </summary>
+        public string Next(string contains, int timeoutMs = 10000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (Xml.TryTake(out string xml, Math.Max(0, timeoutMs - (int)watch.ElapsedMilliseconds)))
+            {
+                if (xml.Contains(contains))
+                {
+                    return xml;
+                }
+            }
+            Assert.Fail("no reply holding " + contains);
+            return null;
+        }
+
+        public void Send(string xml)
+        {
+            Assert.True(Factory.SendXmlCommand(xml).Item1);
+        }
+
+        public void Dispose()
+        {
+            Factory.DisconnectAll();
+            try
+            {
+                _process.StandardInput.Close();
+                if (!_process.WaitForExit(2000))
+                {
+                    _process.Kill();
+                }
+            }
+            catch (InvalidOperationException)
+            {
+            }
+            _process.Dispose();
+            try
+            {
+                Directory.Delete(_configHome, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+}
