@@ -6,8 +6,9 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part001
 {
     /// <summary>
     /// The jobs a native host runs through the exports against a device (the stand-in): device
-    /// information, parameters by id and as struct, status items, streamed images, release. Checks
-    /// what comes back in the structs, strings and lists the plug-in allocates.
+    /// information, login, parameters by id and as struct, status items (fetched and by callback),
+    /// streamed images, release. Checks what comes back in the structs, strings and lists the
+    /// plug-in allocates.
     /// </summary>
     [Collection("Part001 exports")]
     public class HostFlowTests : IClassFixture<VsxDeviceStandIn>, IDisposable

@@ -17,6 +17,15 @@ using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 namespace LORVINOR.VsxProtocolDriver.Tests.Part002
 {
     /// <summary>
+    /// Part 003's parser, its processors and its PxV layer are process-wide singletons: tests that
+    /// use them share this collection, which runs on its own, after the tests that run in parallel.
+    /// </summary>
+    [CollectionDefinition("DorbeVex Parser", DisableParallelization = true)]
+    public class DorbeVexParserCollection
+    {
+    }
+
+    /// <summary>
     /// A PxV sensor on a loopback port: a small parameter table (with its compressed description in
     /// 0xE200), answering the mode, read and write frames of one connection.
     /// </summary>
@@ -193,10 +202,9 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part002
 
     /// <summary>
     /// The factory's requests read by part 003, the device side, and 003's replies read back by the
-    /// factory's readers. 003's parser and processors are process-wide singletons, so these tests run
-    /// in the collection of part 003's parser tests (xunit's name for a class's own collection).
+    /// factory's readers.
     /// </summary>
-    [Collection("Test collection for LORVINOR.VsxProtocolDriver.Tests.Part003.ParserTests")]
+    [Collection("DorbeVex Parser")]
     public class DeviceSideRequestTests : IClassFixture<DeviceSideFixture>
     {
         private readonly DeviceSideFixture _device;

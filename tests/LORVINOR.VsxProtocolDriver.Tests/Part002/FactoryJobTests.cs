@@ -10,10 +10,9 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part002
 {
     /// <summary>
     /// VsxProtocolFactory jobs over its PxV path (Parameter_Transmission_Protocol over TCP: part
-    /// 005's DorbeVex client, part 003's parser) against a <see cref="PxvSensorPeer"/>. 003's parser
-    /// is a process-wide singleton, hence the collection of part 003's parser tests.
+    /// 005's DorbeVex client, part 003's parser) against a <see cref="PxvSensorPeer"/>.
     /// </summary>
-    [Collection("Test collection for LORVINOR.VsxProtocolDriver.Tests.Part003.ParserTests")]
+    [Collection("DorbeVex Parser")]
     public sealed class FactoryJobTests : IDisposable
     {
         private readonly PxvSensorPeer _sensor = new PxvSensorPeer();

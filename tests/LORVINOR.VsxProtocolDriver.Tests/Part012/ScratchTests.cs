@@ -33,6 +33,10 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
                 _out.WriteLine(">> " + x.Substring(0, Math.Min(x.Length, 140)) + " " + s.Factory.SendXmlCommand(x).Item1);
                 System.Threading.Thread.Sleep(1500); while (s.Xml.TryTake(out var r, 10)) _out.WriteLine(r.Length > 600 ? r.Substring(0, 600) : r);
             }
+            var (ok, c, _) = s.Factory.ContainerMessageList.GetElement(100);
+            _out.WriteLine("container " + ok + " " + (ok ? string.Join(",", c.TagListOfContainedMessages) : ""));
+            if (ok) { var im = (LORVINOR.VsxProtocolDriver.Types.IVsxImage)c.GetMessage("Image"); _out.WriteLine($"img {im.Width}x{im.Height} {im.Format} {im.ImageData?.Length} {im.ImageData?[0]} {im.ImageData?[im.ImageData.Length-1]}"); }
+            while (s.Lines.TryTake(out var l, 10)) _out.WriteLine("lines " + l.Lines.Count + " " + l.Lines[0].Points[0].ImageCoordinate.X);
             while (s.Xml.TryTake(out var r, 500)) _out.WriteLine(r.Length > 3000 ? r.Substring(0, 3000) : r);
         }
     }
