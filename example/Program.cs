@@ -67,6 +67,16 @@ namespace VsxHostExample
             delegate* unmanaged<nint, nint, nint, int> getImage = &VsxExportsDataContainer.GetImage;
             delegate* unmanaged<nint, nint, nint, int> saveData = &VsxExportsDataContainer.SaveData;
             delegate* unmanaged<nint, int> releaseDataContainer = &VsxExportsDataContainer.ReleaseDataContainer;
+            delegate* unmanaged<nint, nint, int> downloadParameterSet = &VsxExportsParameter.DownloadParameterSet;
+            delegate* unmanaged<nint, nint, int> uploadParameterSet = &VsxExportsParameter.UploadParameterSet;
+            delegate* unmanaged<nint, int> saveParameterSet = &VsxExportsParameter.SaveParameterSetOnDevice;
+            delegate* unmanaged<nint, int> loadParameterSet = &VsxExportsParameter.LoadParameterSetOnDevice;
+            delegate* unmanaged<nint, int> loadDefaultParameterSet = &VsxExportsParameter.LoadDefaultParameterSetOnDevice;
+            delegate* unmanaged<nint, nint, nint, nint, int> setNetworkSettings = &VsxExports.SetNetworkSettings;
+            delegate* unmanaged<nint, nint, int> registerOnDisconnect = &VsxExports.RegisterOnDisconnect;
+            delegate* unmanaged<nint, int> deregisterOnDisconnect = &VsxExports.DeregisterOnDisconnect;
+            delegate* unmanaged<nint, nint, int> reConnectTcpDevice = &VsxExports.ReConnectTcpDevice;
+            delegate* unmanaged<nint, nint, int> getConnected = &VsxExports.GetConnected;
             delegate* unmanaged<nint, int> disconnect = &VsxExports.Disconnect;
             delegate* unmanaged<nint, int> releaseSensor = &VsxExports.ReleaseSensor;
 
@@ -104,6 +114,25 @@ namespace VsxHostExample
                     status = getParameterInt32((nint)vsx, SettingsVersion, configurationId, ConfigurationVersion, parameterId, (nint)(&value));
                     Print($"vsx_GetSingleParameterValueInt32 {ConfigurationId}/{ParameterId}", status, status == 0 ? $"value {value}" : null);
                 }
+                using var unknownId = new Utf8("NoSuchParameter");
+                Print($"vsx_GetSingleParameterValueInt32 {ConfigurationId}/NoSuchParameter (the device's error)",
+                    getParameterInt32((nint)vsx, SettingsVersion, configurationId, ConfigurationVersion, unknownId, (nint)(&value)));
+
+                // The parameter set: to a file and back, then saved, loaded and loaded with its defaults on the device.
+                string setFile = Path.Combine(Path.GetTempPath(), "vsx_host_example_parameters.xml");
+                using var setFileName = new Utf8(setFile);
+                Print($"vsx_DownloadParameterSet -> {setFile}", downloadParameterSet((nint)vsx, setFileName));
+                Print($"vsx_UploadParameterSet <- {setFile}", uploadParameterSet((nint)vsx, setFileName));
+                Print("vsx_SaveParameterSetOnDevice", saveParameterSet((nint)vsx));
+                Print("vsx_LoadParameterSetOnDevice", loadParameterSet((nint)vsx));
+                Print("vsx_LoadDefaultParameterSetOnDevice", loadDefaultParameterSet((nint)vsx));
+                status = getParameterInt32((nint)vsx, SettingsVersion, configurationId, ConfigurationVersion, parameterId, (nint)(&value));
+                Print($"vsx_GetSingleParameterValueInt32 {ConfigurationId}/{ParameterId}", status, status == 0 ? $"value {value}" : null);
+
+                // The device keeps its address here, so the reconnect below finds it again.
+                using var networkMask = new Utf8("255.0.0.0");
+                using var gateway = new Utf8("0.0.0.0");
+                Print($"vsx_SetNetworkSettings {args[0]} 255.0.0.0 0.0.0.0", setNetworkSettings((nint)vsx, address, networkMask, gateway));
 
                 Handle* dch = null;
                 status = getDataContainer((nint)vsx, (nint)(&dch), 5000);
@@ -123,10 +152,24 @@ namespace VsxHostExample
                     Print("vsx_ReleaseDataContainer", releaseDataContainer((nint)(&dch)));
                 }
 
+                Print("vsx_RegisterOnDisconnect", registerOnDisconnect((nint)vsx, (nint)(delegate* unmanaged<int, nint, int, nint, int>)&OnDisconnect));
+                Print("vsx_Disconnect", disconnect((nint)vsx));
+                Print("vsx_ReConnectTcpDevice", reConnectTcpDevice((nint)vsx, address));
+                int connected = 0;
+                Print("vsx_GetConnected", getConnected((nint)vsx, (nint)(&connected)), $"connected {connected}");
+                Print("vsx_DeregisterOnDisconnect", deregisterOnDisconnect((nint)vsx));
                 Print("vsx_Disconnect", disconnect((nint)vsx));
             }
 
             Print("vsx_ReleaseSensor", releaseSensor((nint)(&vsx)));
+            return 0;
+        }
+
+        /// <summary>C declaration vsx_OnDisconnect.</summary>
+        [UnmanagedCallersOnly]
+        static int OnDisconnect(int handle, nint ipAddress, int disconnectEvent, nint description)
+        {
+            Console.WriteLine($"  OnDisconnect: handle {handle}, {Str(ipAddress)}, event {disconnectEvent}, '{Str(description)}'");
             return 0;
         }
 

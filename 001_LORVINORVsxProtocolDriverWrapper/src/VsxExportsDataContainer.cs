@@ -162,7 +162,9 @@ typedef struct _VsxDataContainerHandle
 
             // A null result covers both an out-of-range position and a position that is not
             // cached. Both map to a single status code.
-            var dynamicContainer = socket.GetCachedContainer(position);
+            // A copy is handed out: vsx_ReleaseDataContainer disposes what it releases, and the cached
+            // container stays in the queue for vsx_GetDataContainer.
+            var dynamicContainer = socket.GetCachedContainer(position)?.Clone() as IVsxDynamicContainer;
 
             if (dynamicContainer != null)
             {

@@ -257,7 +257,8 @@ internal static class ReaderFunctions
             int h = int.Parse(line[1]);
             int imax = int.Parse(NextNonCommentLine(reader));
 
-            returnValue.ImageData = reader.ReadBytes(w * h);
+            // Two bytes per sample when the maximum value exceeds 255 (as WriterFunctions writes it).
+            returnValue.ImageData = reader.ReadBytes(w * h * (imax > 255 ? 2 : 1));
             returnValue.Width = w;
             returnValue.Height = h;
             returnValue.AxisMax = imax;

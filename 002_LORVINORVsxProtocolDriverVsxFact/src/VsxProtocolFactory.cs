@@ -1201,7 +1201,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
     /// <module>VsxProtocolFactory</module>
     public (bool, Error) SetMultipleParameters(string filename, ushort packageId = 0, int connectionId = 0)
     {
-      (bool ok, string message, string error) = VsxSendDataFunctions.CreateSetAllParametersMessage(filename, CurrentDeviceInformation.DeviceConnectionsList[0].ConnectionProtocolType, false);
+      (bool ok, string message, string error) = VsxSendDataFunctions.CreateSetAllParametersMessage(filename, CurrentDeviceInformation.DeviceConnectionsList.Values.First().ConnectionProtocolType, false);
       // The file variant passes false as the active parameterset flag. SetAllParameters passes
       // true, and that is the only difference between the two.
       if (ok)
@@ -1255,7 +1255,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
     /// <module>VsxProtocolFactory</module>
     public (bool, Error) SetAllParameters(XmlNode parameterXml, ushort packageId = 0, int connectionId = 0)
     {
-      (bool ok, string message, string error) = VsxSendDataFunctions.CreateSetAllParametersMessage(parameterXml, CurrentDeviceInformation.DeviceConnectionsList[0].ConnectionProtocolType, true);
+      (bool ok, string message, string error) = VsxSendDataFunctions.CreateSetAllParametersMessage(parameterXml, CurrentDeviceInformation.DeviceConnectionsList.Values.First().ConnectionProtocolType, true);
       if (ok)
       {
         return SendXmlCommand(message, packageId, connectionId);
@@ -1281,7 +1281,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
     /// <module>VsxProtocolFactory</module>
     public (bool, Error) SetAllParameters(string filename, ushort packageId = 0, int connectionId = 0)
     {
-      (bool ok, string message, string error) = VsxSendDataFunctions.CreateSetAllParametersMessage(filename, CurrentDeviceInformation.DeviceConnectionsList[0].ConnectionProtocolType, true);
+      (bool ok, string message, string error) = VsxSendDataFunctions.CreateSetAllParametersMessage(filename, CurrentDeviceInformation.DeviceConnectionsList.Values.First().ConnectionProtocolType, true);
       if (ok)
       {
         return SendXmlCommand(message, packageId, connectionId);
@@ -1842,7 +1842,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
     /// <returns>Success, settings, structure and optional an error string as tuple</returns>
     public (bool, XmlNode?, XmlNode?, Error) LoadNodesFromFile(string filename)
     {
-      (bool ok, XmlNode? settingsNode, XmlNode? structureNode, string error) = VsxSendDataFunctions.GetSettingsAndStructureFromFile(filename, CurrentDeviceInformation.DeviceConnectionsList[0].ConnectionProtocolType);
+      (bool ok, XmlNode? settingsNode, XmlNode? structureNode, string error) = VsxSendDataFunctions.GetSettingsAndStructureFromFile(filename, CurrentDeviceInformation.DeviceConnectionsList.Values.First().ConnectionProtocolType);
       if (ok)
       {
         return (true, settingsNode, structureNode, new Error());

@@ -61,7 +61,7 @@ internal static class VsxReceiveDataFunctions
     }
 
     /// <summary>
-    /// Turns the answers to a lookup into devices. Each answer holds a NETWORK element (IPAddress,
+    /// Turns the answers to a lookup into devices. Each answer holds a NETWORK element (part 003 names it NetworkData; IPAddress,
     /// Mask, Gateway, MacAddress, Firmware, Type, Name) with one CONNECTION element per connection
     /// (Id, Port, TransportSecurity and Authentication as comma separated lists, Protocol, Transport,
     /// Type). A device answering more than once (every request is sent twice) is listed once, by
@@ -83,7 +83,7 @@ internal static class VsxReceiveDataFunctions
             }
 
             (bool ok, XmlDocument doc, string _) = Load(xmlMessage.Xml);
-            if (!ok || doc.SelectSingleNode("//" + Elements.NETWORK) is not XmlElement network)
+            if (!ok || doc.SelectSingleNode("//" + Elements.NETWORK + " | //" + Elements.NetworkData) is not XmlElement network)
             {
                 continue;
             }

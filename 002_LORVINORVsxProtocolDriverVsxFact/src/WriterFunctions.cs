@@ -59,6 +59,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                             switch (((VsxImageData2Message)message).Format)
                             {
                                 case ImageData2Format.Mono8:
+                                case ImageData2Format.Confidence8:
                                 case ImageData2Format.RGB_888_packed:
                                     {
                                         if (extension != ".png")
@@ -69,6 +70,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                                         break;
                                     }
                                 case ImageData2Format.Mono12:
+                                case ImageData2Format.FORMAT_UINT_MONO_16:
                                 case ImageData2Format.Mono12_Packed:
                                 case ImageData2Format.Coord3D_A16:
                                 case ImageData2Format.Coord3D_B16:
@@ -160,6 +162,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                     case VsxMessageType.TransformationData:
                     case VsxMessageType.DisparityDescriptor:
                     case VsxMessageType.DisparityDescriptor2:
+                    case VsxMessageType.CaptureInformation:
                     case VsxMessageType.Olr2CaptureInformation:
                         if (extension != ".json")
                         { filename += ".json"; }
@@ -287,6 +290,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
 
                     break;
                 case ImageData2Format.Mono12:
+                case ImageData2Format.FORMAT_UINT_MONO_16:
                 case ImageData2Format.Mono12_Packed:
                 case ImageData2Format.Coord3D_A16:
                 case ImageData2Format.Coord3D_B16:
@@ -580,8 +584,8 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                                     if (image == null)
                                     { continue; }
                                     // ImageDataFloats is indexed as row * width + column, with no
-                                    // row padding.
-                                    writer.Write(image.ImageDataFloats[i]);
+                                    // row padding; a map received as a frame holds its floats in ImageData.
+                                    writer.Write(image.ImageDataFloats.Length > 0 ? image.ImageDataFloats[i] : BitConverter.ToSingle(image.ImageData, i * 4));
                                 }
                             }
                             break;
@@ -791,10 +795,12 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                                             switch ((msg.Value.Item2 as VsxImageData2Message)?.Format)
                                             {
                                                 case ImageData2Format.Mono8:
+                                                case ImageData2Format.Confidence8:
                                                 case ImageData2Format.RGB_888_packed:
                                                     imageExtension = ".png";
                                                     break;
                                                 case ImageData2Format.Mono12:
+                                                case ImageData2Format.FORMAT_UINT_MONO_16:
                                                 case ImageData2Format.Mono12_Packed:
                                                 case ImageData2Format.Coord3D_A16:
                                                 case ImageData2Format.Coord3D_B16:
@@ -861,6 +867,7 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                                     case VsxMessageType.TransformationData:
                                     case VsxMessageType.DisparityDescriptor:
                                     case VsxMessageType.DisparityDescriptor2:
+                                    case VsxMessageType.CaptureInformation:
                                         msgEntryName = msg.Key + ".json";
                                         ZipArchiveEntry readmeEntryResultJson = archive.CreateEntry(msgEntryName);
                                         (bool, Error) saveJson;

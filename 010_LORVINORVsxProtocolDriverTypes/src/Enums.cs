@@ -79,6 +79,7 @@ namespace LORVINOR.VsxProtocolDriver.Types
     public enum ImageData2Format
     {
         Mono8 = 17301505,
+        Confidence8 = 17301702,
         Mono12 = 17825797,
         Coord3D_A16 = 17825974,
         Coord3D_B16 = 17825975,

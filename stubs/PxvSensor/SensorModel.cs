@@ -265,7 +265,7 @@ namespace PxvSensor
             }
         }
 
-        /// <summary>0xF8: 1 start, 3 measure a distance, 5 check both distances, 4 calculate.</summary>
+        /// <summary>0xF8: 1 start, 2 next distance asked (the driver then writes 3), 3 measure a distance, 5 check both distances, 4 calculate.</summary>
         private byte[] AdjustCommand(byte[] data)
         {
             if (data.Length != 1)
@@ -277,6 +277,8 @@ namespace PxvSensor
                 case 1:
                     mAdjustDistances = 0;
                     mAdjustChecked = false;
+                    return Ack();
+                case 2:
                     return Ack();
                 case 3:
                     mAdjustDistances++;

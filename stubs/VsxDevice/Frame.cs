@@ -128,6 +128,8 @@ namespace VsxDeviceStandIn
         public const ushort CaptureInformation = 21;
         public const ushort DisparityDescriptor2 = 22;
         public const ushort DeviceStatus = 23;
+        public const ushort Olr2ModbusData = 26;
+        public const ushort Olr2CaptureInformation = 27;
         public const ushort Session = 25;
     }
 }

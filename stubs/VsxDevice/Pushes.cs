@@ -58,6 +58,11 @@ namespace VsxDeviceStandIn
                     offset = 0.0;
                 }
             }
+            else
+            {
+                // Plain images: the value range of the pixels (8, 12 or 16 bit).
+                axisMax = bpp == 1 ? 255.0 : format == 17825797 ? 4095.0 : 65535.0;
+            }
             BinaryPrimitives.WriteInt32LittleEndian(span.Slice(0), format);
             BinaryPrimitives.WriteInt32LittleEndian(span.Slice(4), width);
             BinaryPrimitives.WriteInt32LittleEndian(span.Slice(8), height);
@@ -187,7 +192,7 @@ namespace VsxDeviceStandIn
         /// Dynamic container (type 18, specific type 1 = 3D stereo): i16 specificType, i16 entryCount, 36-byte index entries
         /// (char[16] tag, i32 type, i32 compression, i32 offset from payload start, i32 stored length, i32 length), data.
         /// Entries: LeftRaw (mono8, LZ4 block), DisparityC (COORD3D_C16 disparities), DisparityDesc (type 22),
-        /// Transformation (type 20), CaptureInfo (type 21), Confidence (CONFIDENCE8), ResultData (type 8).
+        /// Transformation (type 20), CaptureInfo (type 21), Confidence (CONFIDENCE8, LZ4 frame), ResultData (type 8).
         /// </summary>
         public static byte[] Container(DeviceState s, long frameCounter)
         {
@@ -233,15 +238,78 @@ namespace VsxDeviceStandIn
             entries.Add(("CaptureInfo", TypeCode.CaptureInformation, 0, capture, capture.Length));
 
             byte[] confidence = Image2(17301702, w, h, frameCounter);
-            entries.Add(("Confidence", TypeCode.Image2, 0, confidence, confidence.Length));
+            entries.Add(("Confidence", TypeCode.Image2, 2, Lz4Frame(confidence), confidence.Length));
 
             byte[] result = Encoding.UTF8.GetBytes(Result(s, frameCounter));
             entries.Add(("ResultData", TypeCode.Result, 0, result, result.Length));
 
+            return Pack(1, entries);
+        }
+
+        /// <summary>
+        /// Dynamic container of an OLR2 device (specific type 4): Olr2CaptureInfo (type 27, 75 bytes: frame and trigger
+        /// counters, encoder position = frame * 0.5 mm, IO state, timestamp, exposure times from the parameter
+        /// Camera/ExposureTime, ROIs from the image size, trigger source from Camera/TriggerMode), Olr2ModbusData
+        /// (type 26, 32 bytes: activation timer, compare buffer, target position, 13 robot data words), Profile (mono16).
+        /// </summary>
+        public static byte[] Olr2Container(DeviceState s, long frameCounter)
+        {
+            int w = s.IntValue("Camera", "ImageWidth", 64), h = s.IntValue("Camera", "ImageHeight", 48);
+            uint exposure = (uint)s.IntValue("Camera", "ExposureTime", 0);
+            var capture = new byte[75];
+            var c = capture.AsSpan();
+            BinaryPrimitives.WriteUInt64LittleEndian(c.Slice(0x00), (ulong)frameCounter);
+            BinaryPrimitives.WriteUInt64LittleEndian(c.Slice(0x08), (ulong)frameCounter + 100);
+            BinaryPrimitives.WriteDoubleLittleEndian(c.Slice(0x10), frameCounter * 0.5);
+            BinaryPrimitives.WriteUInt64LittleEndian(c.Slice(0x18), (ulong)(frameCounter & 0xF));
+            BinaryPrimitives.WriteUInt64LittleEndian(c.Slice(0x20), s.UpTimeMs * 1000000);
+            BinaryPrimitives.WriteUInt32LittleEndian(c.Slice(0x28), exposure);
+            BinaryPrimitives.WriteUInt32LittleEndian(c.Slice(0x2C), exposure * 2);
+            BinaryPrimitives.WriteUInt32LittleEndian(c.Slice(0x30), exposure * 3);
+            BinaryPrimitives.WriteUInt32LittleEndian(c.Slice(0x34), exposure * 4);
+            ushort[] rois = { 0, (ushort)w, 0, (ushort)h, (ushort)(w / 2), (ushort)(w / 2), (ushort)(h / 2), (ushort)(h / 2), 50 };
+            for (int i = 0; i < rois.Length; i++)
+            {
+                BinaryPrimitives.WriteUInt16LittleEndian(c.Slice(0x38 + i * 2), rois[i]);
+            }
+            capture[0x4A] = (byte)s.IntValue("Camera", "TriggerMode", 0);
+
+            var modbus = new byte[32];
+            var m = modbus.AsSpan();
+            BinaryPrimitives.WriteUInt16LittleEndian(m.Slice(0), (ushort)(frameCounter * 10));
+            BinaryPrimitives.WriteUInt16LittleEndian(m.Slice(2), (ushort)(frameCounter % 2));
+            BinaryPrimitives.WriteUInt16LittleEndian(m.Slice(4), (ushort)(frameCounter * 5));
+            for (int i = 0; i < 13; i++)
+            {
+                BinaryPrimitives.WriteUInt16LittleEndian(m.Slice(6 + i * 2), (ushort)(frameCounter + i));
+            }
+
+            byte[] profile = Image2(17825799, w, h, frameCounter);
+            var entries = new List<(string tag, int type, int compression, byte[] stored, int length)>
+            {
+                ("Olr2CaptureInfo", TypeCode.Olr2CaptureInformation, 0, capture, capture.Length),
+                ("Olr2ModbusData", TypeCode.Olr2ModbusData, 0, modbus, modbus.Length),
+                ("Profile", TypeCode.Image2, 0, profile, profile.Length),
+            };
+            return Pack(4, entries);
+        }
+
+        private static byte[] Lz4Frame(byte[] data)
+        {
+            using var ms = new MemoryStream();
+            using (var lz4 = K4os.Compression.LZ4.Streams.LZ4Stream.Encode(ms))
+            {
+                lz4.Write(data, 0, data.Length);
+            }
+            return ms.ToArray();
+        }
+
+        private static byte[] Pack(short specificType, List<(string tag, int type, int compression, byte[] stored, int length)> entries)
+        {
             int dataStart = 4 + entries.Count * 36;
             var payload = new byte[dataStart + entries.Sum(e => e.stored.Length)];
             var span = payload.AsSpan();
-            BinaryPrimitives.WriteInt16LittleEndian(span.Slice(0), 1);
+            BinaryPrimitives.WriteInt16LittleEndian(span.Slice(0), specificType);
             BinaryPrimitives.WriteInt16LittleEndian(span.Slice(2), (short)entries.Count);
             int offset = dataStart;
             for (int i = 0; i < entries.Count; i++)

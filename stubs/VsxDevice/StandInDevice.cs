@@ -158,6 +158,15 @@ namespace VsxDeviceStandIn
                 _resources.Add(_broadcastSender);
                 _ = UdpLoop(_broadcast, true, ct);
             }
+            if (Options.LookupPort >= 0 || Options.BroadcastPort >= 0)
+            {
+                // The driver collects lookup answers for 200 ms only: build one answer now, so the first is not late.
+                lock (State.Sync)
+                {
+                    Frame.Build(TypeCode.Xml, 0, Replies.Bytes(Replies.SensorInformation(State, Request.Parse("<Vsx Function=\"Get\" Modifier=\"SensorInformation\" />").Modifier,
+                        Options, CommandPort, TlsPort, FirmwarePort)), State.VsxMajor, State.VsxMinor);
+                }
+            }
             HttpPort = Options.HttpPort;
             if (Options.IntervalMs > 0)
             {
@@ -581,13 +590,21 @@ namespace VsxDeviceStandIn
             return (true, null);
         }
 
-        /// <summary>Test-system commands, computed from command and input.</summary>
+        /// <summary>Test-system commands by name or number (1..6, as a C host passes the test command number).</summary>
+        private static readonly string[] TestCommands = { "ECHO", "REVERSE", "UPPER", "LENGTH", "SUM", "GETPARAMETER" };
+
+        /// <summary>
+        /// Test-system commands, computed from command and input. The status is a number, as vsx_TestSystem reads it:
+        /// 0 ok, 1 invalid input, 2 unknown command, 3 unknown parameter.
+        /// </summary>
         private XElement TestSystem(Request req)
         {
             string command = req.Get("Command", "TestCommand") ?? string.Empty;
             string input = req.Get("InputValue", "Input", "Value") ?? string.Empty;
-            string output, status = "Ok";
-            switch (command.ToUpperInvariant())
+            string output, status = "0";
+            string name = int.TryParse(command, NumberStyles.Integer, CultureInfo.InvariantCulture, out int number) && number >= 1 && number <= TestCommands.Length
+                ? TestCommands[number - 1] : command.ToUpperInvariant();
+            switch (name)
             {
                 case "ECHO":
                     output = input;
@@ -610,7 +627,7 @@ namespace VsxDeviceStandIn
                             if (!double.TryParse(part, NumberStyles.Float, CultureInfo.InvariantCulture, out double d))
                             {
                                 output = string.Empty;
-                                status = "InvalidInput";
+                                status = "1";
                                 break;
                             }
                             sum += d;
@@ -621,14 +638,14 @@ namespace VsxDeviceStandIn
                 case "GETPARAMETER":
                     {
                         var parts = input.Split('/');
-                        var (_, p, errorId, _) = parts.Length == 2 ? State.FindParameter(parts[0], parts[1]) : State.FindParameter(null, input);
+                        var (_, p, _, _) = parts.Length == 2 ? State.FindParameter(parts[0], parts[1]) : State.FindParameter(null, input);
                         output = (string)p?.Attribute("Value") ?? string.Empty;
-                        status = p == null ? errorId : "Ok";
+                        status = p == null ? "3" : "0";
                         break;
                     }
                 default:
                     output = string.Empty;
-                    status = "UnknownCommand";
+                    status = "2";
                     break;
             }
             return Replies.TestSystem(State, req.Modifier, command, input, output, status);
@@ -822,7 +839,7 @@ namespace VsxDeviceStandIn
             await conn.SendAsync(StatusFrame("UPDATE_ALL", version, "OK", $"Firmware {version} installed"));
         }
 
-        /// <summary>Rescue path: drop every connection, serve getstatus.json (4 answers), stop serving, keep the MAC.</summary>
+        /// <summary>Rescue path: drop every connection, serve getstatus.json (2 answers), stop serving, keep the MAC.</summary>
         private async Task RescueAsync(string version)
         {
             await Task.Delay(300);
@@ -855,7 +872,7 @@ namespace VsxDeviceStandIn
 
         private async Task HttpLoop(TcpListener listener, string version)
         {
-            const int answers = 4;
+            const int answers = 2;
             while (_rescueStep < answers && !_cts.IsCancellationRequested)
             {
                 using var client = await listener.AcceptTcpClientAsync(_cts.Token);
@@ -1075,10 +1092,13 @@ namespace VsxDeviceStandIn
                             break;
                         }
                     case "container":
-                        type = TypeCode.Container;
-                        payload = Pushes.Container(State, fc);
-                        description = $"container frame {fc} {w}x{h} ({payload.Length} bytes)";
-                        break;
+                        {
+                            bool olr2 = string.Equals(arg, "olr2", StringComparison.OrdinalIgnoreCase);
+                            type = TypeCode.Container;
+                            payload = olr2 ? Pushes.Olr2Container(State, fc) : Pushes.Container(State, fc);
+                            description = $"container{(olr2 ? " olr2" : "")} frame {fc} {w}x{h} ({payload.Length} bytes)";
+                            break;
+                        }
                     default:
                         return $"unknown push kind {kind}";
                 }
@@ -1193,7 +1213,7 @@ namespace VsxDeviceStandIn
                     {
                         if (words.Length < 2)
                         {
-                            return "ERR push <image|region|result|draw|log|container|status> [format|level] [text]";
+                            return "ERR push <image|region|result|draw|log|container|status> [format|level|olr2] [text]";
                         }
                         string result = await PushAsync(words[1], words.Length > 2 ? words[2] : null, words.Length > 3 ? words[3] : null);
                         return (result.StartsWith("unknown") || result.StartsWith("no ") || result.StartsWith("push failed") ? "ERR " : "OK ") + result;

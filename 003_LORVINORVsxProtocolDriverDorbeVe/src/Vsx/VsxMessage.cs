@@ -34,7 +34,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
             VsxMeasurement = PositionData,
             VsxDraw = DrawData,
             GENERAL_REPLY = DrawData,  // DRAW elements
-            DO_IMAGE = ImageData,
+            DO_IMAGE = ImageDataregion,  // 44-byte header with frame counter and transformation (ImageProcessor.CalculateImage)
             XMLGRAPHIC = LineData,
             PARAMCONTROLREPLY = ResultData,
             DRIVERPARAMREPLY = RawData, // parameter set bytes

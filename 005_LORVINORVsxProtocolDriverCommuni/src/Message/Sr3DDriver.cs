@@ -189,12 +189,6 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
                     }
                     index++;
                 }
-            newPointsY.FrameCounter = newPointsZ.FrameCounter = newPointsX.FrameCounter = imageData.FrameCounter;
-            newPointsY.CoordinateScale = newPointsZ.CoordinateScale = newPointsX.CoordinateScale = 1.0;
-            newPointsY.CoordinateOffset = newPointsZ.CoordinateOffset = newPointsX.CoordinateOffset = 0.0;
-            newPointsY.InvalidDataValue = newPointsZ.InvalidDataValue = newPointsX.InvalidDataValue = double.NaN;
-            newPointsY.AxisMin = newPointsZ.AxisMin = newPointsX.AxisMin = double.NaN;
-            newPointsY.AxisMax = newPointsZ.AxisMax = newPointsX.AxisMax = double.NaN;
 
             byte[] headerData = new byte[VsxImageData2Message.ImageData2Header.HeaderLength];
             Array.Copy(BitConverter.GetBytes(imageData.Width), 0, headerData, VsxImageData2Message.ImageData2Header.WidthPos, 4);
@@ -206,6 +200,13 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
             newPointsY.InitializeHeader(headerData);
             Array.Copy(BitConverter.GetBytes((uint)VsxDataTypeCode.Coord3D_C32f), 0, headerData, VsxImageData2Message.ImageData2Header.FormatPos, 4);
             newPointsZ.InitializeHeader(headerData);
+            // Set after InitializeHeader, which reads every header field (frame counter, scale, ...) from headerData.
+            newPointsY.FrameCounter = newPointsZ.FrameCounter = newPointsX.FrameCounter = imageData.FrameCounter;
+            newPointsY.CoordinateScale = newPointsZ.CoordinateScale = newPointsX.CoordinateScale = 1.0;
+            newPointsY.CoordinateOffset = newPointsZ.CoordinateOffset = newPointsX.CoordinateOffset = 0.0;
+            newPointsY.InvalidDataValue = newPointsZ.InvalidDataValue = newPointsX.InvalidDataValue = double.NaN;
+            newPointsY.AxisMin = newPointsZ.AxisMin = newPointsX.AxisMin = double.NaN;
+            newPointsY.AxisMax = newPointsZ.AxisMax = newPointsX.AxisMax = double.NaN;
 
             return true;
         }

@@ -271,6 +271,30 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part002
         }
 
         [Fact]
+        public void SavedParameterFile_IsWrittenBackToTheSensor()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "part002-set-" + Guid.NewGuid().ToString("N") + ".xml");
+            try
+            {
+                _device.Parameters[0x9800] = new byte[] { 0x52 };
+                string reply = _device.Ask(VsxSendDataFunctions.CreateGetMessage(Modifiers.GetAllData));
+                Assert.True(VsxReceiveDataFunctions.SaveFileData(reply, "PXV", file, false, 4).Item1);
+                _device.Parameters[0x9800] = new byte[] { 0x00 };
+                _device.Ask(VsxSendDataFunctions.CreateGetMessage(Modifiers.GetAllData));
+
+                var (ok, request, _) = VsxSendDataFunctions.CreateSetAllParametersMessage(file, LORVINOR.Types.DeviceConnection.ProtocolType.Binary, true);
+                Assert.True(ok);
+                _device.Ask(request);
+
+                Assert.Equal(new byte[] { 0x52 }, _device.Parameters[0x9800]);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void Version_IsAnsweredWithTheFeatureList()
         {
             string reply = _device.Ask(VsxSendDataFunctions.CreateGetMessage(Modifiers.Version));

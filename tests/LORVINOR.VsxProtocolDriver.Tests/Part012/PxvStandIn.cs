@@ -3,6 +3,9 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
+using System.Collections.Generic;
+using System.Xml;
+using LORVINOR.VsxProtocolDriver.Types;
 using LORVINOR.Types;
 using LORVINOR.VsxProtocolDriver.VsxFactory;
 using Xunit;
@@ -21,7 +24,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
         public readonly int Port;
         public readonly VsxProtocolFactory Factory = new VsxProtocolFactory();
         public readonly BlockingCollection<string> Xml = new BlockingCollection<string>();
-        public readonly BlockingCollection<LORVINOR.VsxProtocolDriver.Types.ILineMulti> Lines = new BlockingCollection<LORVINOR.VsxProtocolDriver.Types.ILineMulti>();
+        public readonly BlockingCollection<ILineMulti> Lines = new BlockingCollection<ILineMulti>();
         public (bool Connected, Error Error) Connection;
 
         public PxvStandIn(string sensorType = "PGV", params string[] options)
@@ -91,15 +94,47 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
         public string Next(string contains, int timeoutMs = 10000)
         {
             var watch = Stopwatch.StartNew();
+            var skipped = new List<string>();
             while (Xml.TryTake(out string xml, Math.Max(0, timeoutMs - (int)watch.ElapsedMilliseconds)))
             {
                 if (xml.Contains(contains))
                 {
                     return xml;
                 }
+                skipped.Add(xml.Length > 200 ? xml.Substring(0, 200) : xml);
             }
-            Assert.Fail("no reply holding " + contains);
+            Assert.Fail("no reply holding " + contains + "; received:\n" + string.Join("\n", skipped));
             return null;
+        }
+
+        /// <summary>The next XML from the sensor holding the given text, loaded (without its kind prefix).</summary>
+        public XmlDocument NextXml(string contains, int timeoutMs = 10000) => Load(Next(contains, timeoutMs));
+
+        public static XmlDocument Load(string xml)
+        {
+            var doc = new XmlDocument();
+            doc.LoadXml(xml.Substring(xml.IndexOf('<')));
+            return doc;
+        }
+
+        /// <summary>Everything from the sensor until it has been quiet for the time given.</summary>
+        public List<string> Drain(int quietMs)
+        {
+            var taken = new List<string>();
+            while (Xml.TryTake(out string xml, quietMs))
+            {
+                taken.Add(xml);
+            }
+            return taken;
+        }
+
+        /// <summary>The next image the factory queued.</summary>
+        public IVsxImage NextImage(int timeoutMs = 10000)
+        {
+            var (ok, container, _) = Factory.ContainerMessageList.GetElement(timeoutMs);
+            Assert.True(ok, "no image received");
+            Assert.True(container.ContainsMessage("Image"), string.Join(",", container.TagListOfContainedMessages));
+            return (IVsxImage)container.GetMessage("Image");
         }
 
         public void Send(string xml)

@@ -1,0 +1,83 @@
+using System.Diagnostics;
+using LORVINOR.VsxProtocolDriver.Types;
+using Xunit;
+
+namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
+{
+    /// <summary>Issue 9, the error paths the jobs rest on: the device refusing, a request timing out, the connection dropping.</summary>
+    public class ErrorPathTests : Issue09Base
+    {
+        [Theory]
+        [InlineData("SaveSensorSettingsState")]
+        [InlineData("SetNetworkSetting")]
+        [InlineData("TaughtInOriginal")]
+        public void DeviceRefusing_GivesTheDevicesErrorAndChangesNothing(string refused)
+        {
+            var driver = Connected();
+            Control("refuse " + refused);
+
+            var (result, error) = refused switch
+            {
+                "SaveSensorSettingsState" => Run(driver.SaveParameterSetOnDevice()),
+                "SetNetworkSetting" => Run(driver.SetNetworkSettings("127.0.0.3", "255.0.0.0", "0.0.0.0")),
+                _ => Run(driver.ResetDevice()),
+            };
+
+            Assert.False(result);
+            Assert.Equal(ErrorId.DeviceHasFailed, error.Id);
+            Assert.Contains("Refused", error.Message);
+            Assert.Contains("ip=127.0.0.1 ", Control("state"));
+        }
+
+        [Fact]
+        public void RequestNotAnswered_FailsAfterWaitTimeout_AndTheNextRequestIsAnswered()
+        {
+            var driver = Connected();
+            driver.WaitTimeout = 300;
+            Control("silent on");
+            var watch = Stopwatch.StartNew();
+
+            var (check, _, error) = Run(driver.GetSingleParameterValue(3, 2, "Camera", "Gain"));
+
+            watch.Stop();
+            Assert.False(check);
+            // The driver reports a request left unanswered as NotConnectedWithDevice.
+            Assert.Equal(ErrorId.NotConnectedWithDevice, error.Id);
+            Assert.Contains("no answer from device", error.Message);
+            Assert.InRange(watch.ElapsedMilliseconds, 250, 3000);
+            Control("silent off");
+            Assert.True(Run(driver.GetSingleParameterValue(3, 2, "Camera", "Gain")).check);
+        }
+
+        [Fact]
+        public void ConnectionDroppedMidRequest_RaisesOnDisconnect_FailsTheRequest_AndTheNextOneAtOnce()
+        {
+            var driver = Connected();
+            driver.WaitTimeout = 500;
+            var events = new List<DisconnectEvent>();
+            driver.OnDisconnect += (_, kind, _) =>
+            {
+                lock (events)
+                {
+                    events.Add(kind);
+                }
+            };
+            Control("drop-next");
+
+            var (check, _, error) = Run(driver.GetSingleParameterValue(3, 2, "Camera", "Gain"));
+
+            Assert.False(check);
+            Assert.Equal(ErrorId.NotConnectedWithDevice, error.Id);
+            Assert.True(WaitFor(() => !driver.Connected));
+            lock (events)
+            {
+                Assert.Equal(DisconnectEvent.ClientDisconnect, events.First());
+            }
+            var watch = Stopwatch.StartNew();
+            var (nextCheck, _, nextError) = Run(driver.GetSingleParameterValue(3, 2, "Camera", "Gain"));
+            Assert.False(nextCheck);
+            Assert.NotEqual(ErrorId.NoError, nextError.Id);
+            Assert.True(watch.ElapsedMilliseconds < driver.WaitTimeout, $"the next request failed only after {watch.ElapsedMilliseconds} ms");
+        }
+    }
+}

@@ -1,0 +1,175 @@
+using System.Xml.Linq;
+using LORVINOR.VsxProtocolDriver.Types;
+using Xunit;
+using Vsx = LORVINOR.Foundation.Protocol.Xml.Vsx;
+
+namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
+{
+    /// <summary>Issue 9, device and parameter jobs through IVsxProtocolDriver against the stand-in.</summary>
+    public class ParameterTests : Issue09Base
+    {
+        [Fact]
+        public void GetFeatureList_GivesTheXmlVersionAndTheDevicesFeatures()
+        {
+            var driver = Connected();
+
+            var (success, xmlVersion, features, error) = Run(driver.GetFeatureList());
+
+            Assert.True(success, error?.Message);
+            Assert.Equal(2f, xmlVersion);
+            Assert.Equal(6, features.Count);
+            Assert.Equal(("WWWWW", "NNNNN"), (features[Vsx.Features.ImageView], features[Vsx.Features.SecureFirmwareUpdate]));
+        }
+
+        [Fact]
+        public void GetParameterList_ListsEveryParameterWithItsValueAndVersions()
+        {
+            var driver = Connected();
+
+            var (check, list, error) = Run(driver.GetParameterList());
+
+            Assert.True(check, error?.Message);
+            Assert.Equal(9, list.Count);
+            var exposure = list.Single(p => p.ParameterId == "ExposureTime");
+            Assert.Equal(("Camera", (ushort)3, (ushort)2, 5000), (exposure.ConfigId, exposure.SettingsVersion, exposure.ConfigVersion, Convert.ToInt32(exposure.Value)));
+            Assert.Equal(1.5, Convert.ToDouble(list.Single(p => p.ParameterId == "Gain").Value));
+        }
+
+        [Fact]
+        public void SetAndGetSingleParameter_ById_ChangesTheDevicesValue()
+        {
+            var driver = Connected();
+
+            var (setOk, _, setError) = Run(driver.SetSingleParameterValue(3, 2, "Camera", "ExposureTime", 700));
+            var (getOk, value, getError) = Run(driver.GetSingleParameterValue(3, 2, "Camera", "ExposureTime"));
+
+            Assert.True(setOk, setError?.Message);
+            Assert.True(getOk, getError?.Message);
+            Assert.Equal("700", DeviceValue("Camera", "ExposureTime"));
+            Assert.Equal(700, Convert.ToInt32(value));
+        }
+
+        [Fact]
+        public void SetAndGetSingleParameter_ByIParameter_ChangesTheDevicesValue()
+        {
+            var driver = Connected();
+            var gain = Run(driver.GetParameterList()).parameterList.Single(p => p.ParameterId == "Gain");
+
+            var (setOk, _, setError) = Run(driver.SetSingleParameterValue(gain, 2.5));
+            var (getOk, value, getError) = Run(driver.GetSingleParameterValue(gain));
+
+            Assert.True(setOk, setError?.Message);
+            Assert.True(getOk, getError?.Message);
+            Assert.Equal("2.5", DeviceValue("Camera", "Gain"));
+            Assert.Equal(2.5, Convert.ToDouble(value));
+        }
+
+        [Theory]
+        [InlineData("Camera", "NoSuchParameter", "UnknownParameter")]
+        [InlineData("NoSuchConfig", "Gain", "UnknownConfig")]
+        public void WrongId_GivesTheDevicesError(string configId, string parameterId, string deviceError)
+        {
+            var driver = Connected();
+
+            var (getOk, _, getError) = Run(driver.GetSingleParameterValue(3, 2, configId, parameterId));
+            var (setOk, _, setError) = Run(driver.SetSingleParameterValue(3, 2, configId, parameterId, 1));
+
+            Assert.False(getOk);
+            Assert.False(setOk);
+            Assert.Equal(ErrorId.DeviceHasFailed, getError.Id);
+            Assert.Equal(ErrorId.DeviceHasFailed, setError.Id);
+            Assert.Contains(deviceError, getError.Message);
+            Assert.Contains(deviceError, setError.Message);
+        }
+
+        [Fact]
+        public void SetMultipleParameterValues_SetsEveryValueOfTheFile()
+        {
+            var driver = Connected();
+            string file = TempFile();
+            AssertOk(Run(driver.DownloadParameterSet(file)));
+            var doc = XDocument.Load(file);
+            Parameter(doc, "ExposureTime").SetAttributeValue("Value", "1230");
+            Parameter(doc, "OutputMask").SetAttributeValue("Value", "9");
+            doc.Save(file);
+
+            var (check, list, error) = Run(driver.SetMultipleParameterValues(file));
+
+            Assert.True(check, error?.Message);
+            Assert.Equal(("1230", "9"), (DeviceValue("Camera", "ExposureTime"), DeviceValue("Output", "OutputMask")));
+            Assert.Equal(1230, Convert.ToInt32(list.Single(p => p.ParameterId == "ExposureTime").Value));
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void UploadParameterSet_List_SetsTheValuesOfTheList()
+        {
+            var driver = Connected();
+            var list = Run(driver.GetParameterList()).parameterList;
+            list.Single(p => p.ParameterId == "ImageWidth").Value = 128;
+
+            var (result, _, error) = Run(driver.UploadParameterSet(list));
+
+            Assert.True(result, error?.Message);
+            Assert.Equal("128", DeviceValue("Camera", "ImageWidth"));
+        }
+
+        [Fact]
+        public void DownloadThenUploadParameterSetFile_BringsBackTheDownloadedValues()
+        {
+            var driver = Connected();
+            string file = TempFile();
+            AssertOk(Run(driver.DownloadParameterSet(file)));
+            Assert.Equal("5000", Parameter(XDocument.Load(file), "ExposureTime").Attribute("Value")?.Value);
+            Run(driver.SetSingleParameterValue(3, 2, "Camera", "ExposureTime", 20));
+
+            AssertOk(Run(driver.UploadParameterSet(file)));
+
+            Assert.Equal("5000", DeviceValue("Camera", "ExposureTime"));
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void SaveLoadAndLoadDefaultOnDevice_RestoreTheSavedAndTheFactoryValues()
+        {
+            var driver = Connected();
+            Run(driver.SetSingleParameterValue(3, 2, "Camera", "ExposureTime", 800));
+            AssertOk(Run(driver.SaveParameterSetOnDevice()));
+            Run(driver.SetSingleParameterValue(3, 2, "Camera", "ExposureTime", 900));
+
+            var (loaded, loadedList, loadError) = Run(driver.LoadParameterSetOnDevice());
+            Assert.True(loaded, loadError?.Message);
+            Assert.Equal("800", DeviceValue("Camera", "ExposureTime"));
+            Assert.Equal(800, Convert.ToInt32(loadedList.Single(p => p.ParameterId == "ExposureTime").Value));
+
+            var (defaulted, defaultList, defaultError) = Run(driver.LoadDefaultParameterSetOnDevice());
+            Assert.True(defaulted, defaultError?.Message);
+            Assert.Equal("5000", DeviceValue("Camera", "ExposureTime"));
+            Assert.Equal(5000, Convert.ToInt32(defaultList.Single(p => p.ParameterId == "ExposureTime").Value));
+        }
+
+        [Fact]
+        public void ResetDevice_PutsBackTheFactoryValues()
+        {
+            var driver = Connected();
+            Run(driver.SetSingleParameterValue(3, 2, "Camera", "Gain", 3.5));
+
+            AssertOk(Run(driver.ResetDevice()));
+
+            Assert.Equal("1.5", DeviceValue("Camera", "Gain"));
+        }
+
+        [Fact]
+        public void SetNetworkSettings_OverTcp_ChangesTheDevicesNetwork()
+        {
+            var driver = Connected();
+
+            AssertOk(Run(driver.SetNetworkSettings("127.0.0.2", "255.255.0.0", "127.0.0.254")));
+
+            Assert.Contains("ip=127.0.0.2 mask=255.255.0.0 gw=127.0.0.254", Control("state"));
+        }
+
+        private static XElement Parameter(XDocument doc, string id) =>
+            doc.Descendants().Single(e => e.Name.LocalName == "Parameter" && (string)e.Attribute("Id") == id);
+    }
+}

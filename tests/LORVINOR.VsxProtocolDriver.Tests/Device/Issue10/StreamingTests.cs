@@ -1,0 +1,183 @@
+using System.Diagnostics;
+using System.Xml.Linq;
+using LORVINOR.VsxProtocolDriver.Communication.Vsx.Message;
+using LORVINOR.VsxProtocolDriver.Types;
+using Xunit;
+
+namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue10
+{
+    /// <summary>
+    /// The container grabber (ResetDynamicContainerGrabber, GetDynamicContainer, GetCachedContainer) and the log grabber
+    /// of IVsxProtocolDriver on frames the stand-in pushes, and what the received containers hold.
+    /// </summary>
+    public class StreamingTests : Issue10Base
+    {
+        [Fact]
+        public void PushedContainerIsHandedOutWithEveryTaggedEntry()
+        {
+            var driver = ConnectDriver();
+            driver.ResetDynamicContainerGrabber(4, Strategy.Buffer);
+            long fc = Push("container");
+
+            var (ok, container, missing, _) = driver.GetDynamicContainer(3000).Result;
+
+            Assert.True(ok);
+            Assert.Equal(0, missing);
+            Assert.Equal(new[] { "LeftRaw", "DisparityC", "DisparityDesc", "Transformation", "CaptureInfo", "Confidence", "ResultData" },
+                container.TagListOfContainedMessages);
+            var disparity = Assert.IsType<VsxImageData2Message>(container.GetMessage("DisparityC"));
+            Assert.Equal((ImageData2Format.Coord3D_C16, Width, Height, fc), (disparity.Format, disparity.Width, disparity.Height, disparity.FrameCounter));
+            Assert.Equal(Disparity(Width - 1, fc), BitConverter.ToUInt16(disparity.ImageData, (Width - 1) * 2) * disparity.CoordinateScale);
+            var capture = Assert.IsType<VsxCaptureInformationMessage>(container.GetMessage("CaptureInfo"));
+            Assert.Equal(((ulong)fc, uint.Parse(Param("ExposureTime"))), (capture.FrameCounter, capture.ExposureTime));
+            var result = XElement.Parse(Assert.IsType<VsxResultDataMessage>(container.GetMessage("ResultData")).ResultString);
+            Assert.Equal(fc.ToString(), (string)result.Attribute("FrameCounter"));
+        }
+
+        /// <summary>The LZ4 block (LeftRaw) and LZ4 frame (Confidence) entries come out as the device's pixels.</summary>
+        [Theory]
+        [InlineData("LeftRaw", ImageData2Format.Mono8)]
+        [InlineData("Confidence", ImageData2Format.Confidence8)]
+        public void CompressedEntryIsDecompressedToTheDevicesPixels(string tag, ImageData2Format format)
+        {
+            var driver = ConnectDriver();
+            long fc = Push("container");
+
+            var image = Assert.IsType<VsxImageData2Message>(Next(driver).GetMessage(tag));
+
+            Assert.Equal((format, Width, Height, Width, fc), (image.Format, image.Width, image.Height, image.LinePitch, image.FrameCounter));
+            var expected = new byte[Width * Height];
+            for (int y = 0; y < Height; y++)
+                for (int x = 0; x < Width; x++)
+                    expected[y * Width + x] = (byte)(format == ImageData2Format.Mono8 ? Mono8(x, y, fc) : 255 - Mono8(x, y, fc));
+            Assert.Equal(expected, image.ImageData);
+        }
+
+        /// <summary>
+        /// A full queue: Buffer drops the oldest container and counts it as missing, Drop drops the newest.
+        /// </summary>
+        [Theory]
+        [InlineData(Strategy.Buffer, 1, 1)]
+        [InlineData(Strategy.Drop, 0, 0)]
+        public void FullQueueKeepsContainersByStrategy(Strategy strategy, int firstKept, int expectedMissing)
+        {
+            var driver = ConnectDriver();
+            driver.ResetDynamicContainerGrabber(2, strategy);
+            long[] frames = { Push("container"), Push("container"), Push("container") };
+            Settle(driver, () => Control("push log INFO settle"));
+
+            Assert.Equal((strategy, 2, 2, expectedMissing),
+                (driver.ContainerGrabberStrategy, driver.DynamicContainerQueueSize, driver.NumberOfCachedContainers, driver.MissingContainerFramesCounter));
+            var (ok, first, missing, _) = driver.GetDynamicContainer(3000).Result;
+            Assert.True(ok);
+            Assert.Equal(expectedMissing, missing);
+            Assert.Equal(frames[firstKept], ((VsxImageData2Message)first.GetMessage("LeftRaw")).FrameCounter);
+            Assert.Equal(frames[firstKept + 1], ((VsxImageData2Message)Next(driver).GetMessage("LeftRaw")).FrameCounter);
+        }
+
+        /// <summary>A wait without data ends at its timeout, or when the caller cancels it.</summary>
+        [Theory]
+        [InlineData(false, ErrorId.Timeout)]
+        [InlineData(true, ErrorId.WaitCancelled)]
+        public void WaitForContainerEndsWithoutData(bool cancel, ErrorId expected)
+        {
+            var driver = ConnectDriver();
+            using var cts = new CancellationTokenSource();
+            if (cancel)
+                cts.CancelAfter(150);
+            var watch = Stopwatch.StartNew();
+
+            var (ok, container, _, error) = driver.GetDynamicContainer(cancel ? -1 : 150, cts).Result;
+
+            Assert.False(ok);
+            Assert.Null(container);
+            Assert.Equal(expected, error.Id);
+            Assert.InRange(watch.ElapsedMilliseconds, 100, 2500);
+        }
+
+        [Fact]
+        public void CachedContainersAreReadOldestFirstWithoutTakingThem()
+        {
+            var driver = ConnectDriver();
+            driver.ResetDynamicContainerGrabber(3, Strategy.Buffer);
+            long first = Push("image mono8"), second = Push("result");
+            Settle(driver, () => Control("push log INFO settle"));
+
+            Assert.Equal(first, ((VsxImageData2Message)driver.GetCachedContainer(0).GetMessage("Image")).FrameCounter);
+            Assert.Contains($"FrameCounter=\"{second}\"", ((VsxResultDataMessage)driver.GetCachedContainer(1).GetMessage("ResultData")).ResultString);
+            Assert.Null(driver.GetCachedContainer(2));
+            Assert.Equal(2, driver.NumberOfCachedContainers);
+            Assert.Same(driver.GetCachedContainer(0), Next(driver));
+        }
+
+        /// <summary>
+        /// CalibratedA/B/C are computed from the disparity image, the disparity descriptor and the transformation of the
+        /// container, and carry the disparity image's frame counter.
+        /// </summary>
+        [Fact]
+        public void PointCloudIsComputedFromTheDisparityEntries()
+        {
+            var driver = ConnectDriver();
+            long fc = Push("container");
+            var container = Next(driver);
+
+            var axes = new[] { "CalibratedA", "CalibratedB", "CalibratedC" }.Select(t => Assert.IsType<VsxImageData2Message>(container.GetMessage(t))).ToArray();
+
+            Assert.Equal(new[] { ImageData2Format.Coord3D_A32f, ImageData2Format.Coord3D_B32f, ImageData2Format.Coord3D_C32f }, axes.Select(a => a.Format));
+            foreach (var axis in axes)
+            {
+                Assert.Equal((Width, Height, Width * 4, fc, 1.0), (axis.Width, axis.Height, axis.LinePitch, axis.FrameCounter, axis.CoordinateScale));
+            }
+            foreach (var (x, y) in new[] { (0, 0), (Width - 1, 0), (Width / 2, Height / 2), (3, Height - 1) })
+            {
+                var p = Point(x, y, fc);
+                int i = y * Width + x;
+                Assert.Equal(p.X, axes[0].ImageDataFloats[i], 4);
+                Assert.Equal(p.Y, axes[1].ImageDataFloats[i], 4);
+                Assert.Equal(p.Z, axes[2].ImageDataFloats[i], 4);
+            }
+        }
+
+        /// <summary>A tag the container does not hold, and a point cloud asked of a container without disparity data.</summary>
+        [Theory]
+        [InlineData("container", "Nothing")]
+        [InlineData("container", "leftraw")]
+        [InlineData("image mono8", "CalibratedA")]
+        public void UnknownTagGivesNoMessage(string push, string tag)
+        {
+            var driver = ConnectDriver();
+            Push(push);
+            var container = Next(driver);
+
+            Assert.Null(container.GetMessage(tag));
+            Assert.DoesNotContain(tag, container.TagListOfContainedMessages);
+        }
+
+        /// <summary>Log messages are queued as pushed; a full queue keeps them by strategy and counts the dropped.</summary>
+        [Theory]
+        [InlineData(Strategy.Buffer, 1, 1)]
+        [InlineData(Strategy.Drop, 0, 0)]
+        public void LogMessagesAreQueuedByStrategy(Strategy strategy, int firstKept, int expectedMissing)
+        {
+            var driver = ConnectDriver();
+            driver.ResetLogMessageGrabber(2, -1, strategy);
+            foreach (var text in new[] { "first", "second", "third" })
+                Push("log WARN " + text);
+            driver.ResetDynamicContainerGrabber(1, Strategy.Buffer);
+            Push("result");
+            Next(driver);
+
+            Assert.Equal((strategy, 2, expectedMissing), (driver.LogGrabberStrategy, driver.LogMessageQueueSize, driver.MissingLogMessagesCounter));
+            var (ok, log, missing, _) = driver.GetLogMessage(1000).Result;
+            Assert.True(ok);
+            Assert.Equal(expectedMissing, missing);
+            var entry = XElement.Parse(Assert.IsType<VsxLogMessage>(log).Log);
+            Assert.Equal(("WARN", new[] { "first", "second", "third" }[firstKept]), ((string)entry.Attribute("Type"), entry.Value));
+            var (okEmpty, _, _, error) = driver.GetLogMessage(1000).Result;
+            Assert.True(okEmpty);
+            (okEmpty, _, _, error) = driver.GetLogMessage(50).Result;
+            Assert.False(okEmpty);
+            Assert.Equal(ErrorId.Timeout, error.Id);
+        }
+    }
+}

@@ -1,0 +1,109 @@
+using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
+using LORVINOR.VsxProtocolDriver.Types;
+using Xunit;
+using Vsx = LORVINOR.Foundation.Protocol.Xml.Vsx;
+
+namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
+{
+    /// <summary>Sessions (type 25): the stand-in keeps users and Base64 passwords and answers with the session's lifetime.</summary>
+    public unsafe class SessionTests : Issue11Base
+    {
+        private static readonly ConcurrentQueue<(int type, int timeoutMs)> CallbackCalls = new ConcurrentQueue<(int, int)>();
+
+        [UnmanagedCallersOnly]
+        private static int OnSessionMessage(int handle, int sessionType, int timeoutMs)
+        {
+            CallbackCalls.Enqueue((sessionType, timeoutMs));
+            return 0;
+        }
+
+        [Fact]
+        public void ConnectAndLogin_KeepAlive_Logout_RaiseSessionMessagesWithTheDeviceLifetime()
+        {
+            StartDevice(o => o.SessionLifetimeS = 123);
+            var sensor = Track(VsxProtocolDriverSync.InitTcpDevice(Address, Device.CommandPort));
+            var messages = new ConcurrentQueue<IVsxSessionData>();
+            sensor.OnSessionMessageReceived += m => messages.Enqueue(m);
+
+            AssertOk(sensor.ConnectAndLogin("operator", "operator", 3000));
+            Assert.Contains("loggedin=1", Control("state"));
+            AssertOk(sensor.SendSessionKeepAlive());
+            AssertOk(sensor.Logout());
+
+            Assert.Contains("loggedin=0", Control("state"));
+            Assert.Equal(new[] { (Vsx.SessionTypes.Login, TimeSpan.FromSeconds(123)), (Vsx.SessionTypes.Logout, TimeSpan.Zero) },
+                messages.Select(m => (m.SessionType, m.Timeout)).ToArray());
+        }
+
+        [Fact]
+        public void InitializeDevice_SetPassword_Login_ThroughTheCExports()
+        {
+            StartDevice(o => o.SessionLifetimeS = 60);
+            nint vsx = CSensor();
+            while (CallbackCalls.TryDequeue(out _))
+            {
+            }
+            Assert.Equal(0, CConnect(vsx));
+            Assert.Equal(0, CRegisterOnSessionMessageReceived(vsx, (nint)(delegate* unmanaged<int, int, int, int>)&OnSessionMessage));
+
+            // The admin password the device takes from the initialization authorizes the new operator password.
+            Assert.Equal(0, CInitializeDevice(vsx, Utf8("Init-42"), 2));
+            Assert.Equal(0, CSetPassword(vsx, Utf8("admin"), Utf8("Init-42"), Utf8("operator"), Utf8("Op&7<")));
+            Assert.Equal(0, CLogin(vsx, Utf8("operator"), Utf8("Op&7<")));
+
+            Assert.Contains("loggedin=1", Control("state"));
+            Assert.Equal(new[] { 60000, 60000, 60000 }, CallbackCalls.Select(c => c.timeoutMs).ToArray());
+        }
+
+        public static TheoryData<string, string> Refusals => new TheoryData<string, string>
+        {
+            { "login", "Login: Wrong user name or password" },
+            { "set password", "NoCredential: Authorization failed" },
+            { "logout", "InvalidSession: No session to log out" },
+            { "initialize twice", "AlreadyInitialized: Device is already initialized" },
+        };
+
+        /// <summary>A session request the device refuses fails with VsxSessionError and the device's own answer.</summary>
+        [Theory]
+        [MemberData(nameof(Refusals))]
+        public void RefusedSessionRequest_FailsWithTheDevicesAnswer(string request, string answer)
+        {
+            StartDevice();
+            var sensor = Track(VsxProtocolDriverSync.InitTcpDevice(Address, Device.CommandPort));
+            AssertOk(sensor.Connect(3000));
+
+            var (ok, error) = request switch
+            {
+                "login" => sensor.Login("admin", "wrong"),
+                "set password" => sensor.SetPassword("admin", "wrong", "operator", "new"),
+                "logout" => sensor.Logout(),
+                _ => Twice(() => sensor.InitializeDevice("Init-42", Vsx.DeviceAuthenticationMode.Full)),
+            };
+
+            Assert.False(ok);
+            Assert.Equal(ErrorId.VsxSessionError, error.Id);
+            Assert.Equal(answer, error.Message);
+        }
+
+        private static (bool, IError) Twice(Func<(bool, IError)> request)
+        {
+            AssertOk(request());
+            return request();
+        }
+
+        [Fact]
+        public void ConnectAndLogin_WrongPassword_FailsWithTheDevicesAnswerAndDisconnects()
+        {
+            StartDevice();
+            var sensor = Track(VsxProtocolDriverSync.InitTcpDevice(Address, Device.CommandPort));
+
+            var (connected, error) = sensor.ConnectAndLogin("admin", "operator", 3000);
+
+            Assert.False(connected);
+            Assert.Equal("Login: Wrong user name or password", error.Message);
+            Assert.False(sensor.Connected);
+            Assert.True(WaitFor(() => Control("state").Contains("connections=0")));
+        }
+    }
+}

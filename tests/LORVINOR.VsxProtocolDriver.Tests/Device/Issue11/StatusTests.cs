@@ -1,0 +1,94 @@
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.Runtime.InteropServices;
+using LORVINOR.VsxProtocolDriver.Types;
+using LORVINOR.VsxProtocolDriver.Wrapper;
+using Xunit;
+
+namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
+{
+    /// <summary>Device status (type 23): the stand-in computes its status items from its state and pushes them to subscribers.</summary>
+    public unsafe class StatusTests : Issue11Base
+    {
+        private static readonly ConcurrentQueue<(int scope, string[] ids)> Callbacks = new ConcurrentQueue<(int, string[])>();
+
+        [UnmanagedCallersOnly]
+        private static int OnDeviceStatus(int handle, int scope, nint statusItems)
+        {
+            Callbacks.Enqueue((scope, Items(statusItems).Select(i => Marshal.PtrToStringUTF8(i.statusItemId)).ToArray()));
+            return 0;
+        }
+
+        private static VsxStatusItem[] Items(nint list)
+        {
+            var l = Marshal.PtrToStructure<VsxStatusItemList>(list);
+            return Enumerable.Range(0, l.length).Select(i => Marshal.PtrToStructure<VsxStatusItem>(l.statusItems + i * Marshal.SizeOf<VsxStatusItem>())).ToArray();
+        }
+
+        [Fact]
+        public void GetAllDeviceStatusData_CExportListsTheItemsTheDeviceComputes()
+        {
+            StartDevice();
+            nint vsx = CSensor();
+            Assert.Equal(0, CConnect(vsx));
+            // Three frames warm the stand-in up from 30 degrees by 0.01 each.
+            for (int i = 0; i < 3; i++)
+            {
+                Assert.StartsWith("OK ", Control("push result"));
+            }
+            nint pList = Slot();
+
+            Assert.Equal(0, CGetAllDeviceStatusData(vsx, pList));
+
+            var items = Items(Marshal.ReadIntPtr(pList)).ToDictionary(i => Marshal.PtrToStringUTF8(i.statusItemId));
+            Assert.Equal(new[] { "UpTime", "FrameCounter", "Requests", "Temperature", "ActiveConnections", "SessionState" }, items.Keys);
+            Assert.Equal("Device", Marshal.PtrToStringUTF8(items["ActiveConnections"].configurationClass));
+            Assert.Equal("Active connections", Marshal.PtrToStringUTF8(items["ActiveConnections"].name));
+            // Command and answer (TLS) connection of the driver.
+            Assert.Equal(2, items["ActiveConnections"].valueInt);
+            Assert.Equal(6, items["Temperature"].valueType);
+            Assert.Equal(30.03, items["Temperature"].valueDouble);
+            Assert.Equal(0, CReleaseStatusItemList(pList));
+            Assert.Equal(0, Marshal.ReadIntPtr(pList));
+        }
+
+        [Fact]
+        public void Subscribe_PushedStatusReachesTheCallbackUntilUnsubscribed()
+        {
+            StartDevice();
+            nint vsx = CSensor();
+            Assert.Equal(0, CConnect(vsx));
+            while (Callbacks.TryDequeue(out _))
+            {
+            }
+            Assert.Equal(0, CRegisterOnDeviceStatusReceived(vsx, (nint)(delegate* unmanaged<int, int, nint, int>)&OnDeviceStatus));
+
+            Assert.Equal(0, CSubscribeToDeviceStatusData(vsx));
+            Assert.StartsWith("OK status pushed to 1", Control("push status"));
+            Assert.True(WaitFor(() => Callbacks.Count == 2));
+            Assert.Equal(0, CUnsubscribeToDeviceStatusData(vsx));
+            Assert.StartsWith("OK status pushed to 0", Control("push status"));
+
+            // The subscribe answer and the push, each with every item.
+            Assert.All(Callbacks, c => Assert.Equal(6, c.ids.Length));
+            Assert.Equal(2, Callbacks.Count);
+        }
+
+        [Fact]
+        public void Subscribe_RefusedByTheDevice_FailsWithItsErrorAndRaisesNoEvent()
+        {
+            var driver = ConnectDriver();
+            int events = 0;
+            driver.OnDeviceStatusReceived += (_, _) => Interlocked.Increment(ref events);
+            Control("refuse SubscribeSensorStatus");
+
+            var (ok, error) = Run(driver.SubscribeToDeviceStatusData());
+
+            Assert.False(ok);
+            Assert.Equal(ErrorId.DeviceHasFailed, error.Id);
+            Assert.Equal("A device error occurred: Refused, The device refuses 'SubscribeSensorStatus'", error.Message);
+            Assert.StartsWith("OK status pushed to 0", Control("push status"));
+            Assert.Equal(0, events);
+        }
+    }
+}

@@ -1,0 +1,272 @@
+using System;
+using System.Collections;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Xml;
+using LORVINOR.VsxProtocolDriver.Communication.Vsx.Message;
+using LORVINOR.VsxProtocolDriver.Types;
+using LORVINOR.VsxProtocolDriver.VsxFactory;
+using Xunit;
+using static LORVINOR.Foundation.Protocol.Xml.Vsx;
+
+namespace LORVINOR.VsxProtocolDriver.Tests.Part012
+{
+    /// <summary>
+    /// The PxV (DorbeVex) jobs end to end: VsxProtocolFactory over Parameter_Transmission_Protocol
+    /// (part 005's DorbeVex client, part 003's parser and processors, TcpManager) against the
+    /// stand-in sensor stubs/PxvSensor. Values are computed by the stand-in from its parameters
+    /// (stubs/PxvSensor/parameters.txt: exposure 1000, LED current 400, image 160 x 120, X starting
+    /// at 10000 and moving on by 25 per position frame). 003's parser is a process-wide singleton.
+    /// </summary>
+    [Collection("DorbeVex Parser")]
+    public sealed class PxvSensorJobTests
+    {
+        private const string General = "General";
+
+        /// <summary>A request for one function parameter, with the Name the measurement worker reads.</summary>
+        internal static string Function(string configuration, string name, string value = "1") =>
+            $"<VSX><FUNCTION Modifier=\"SetData\"/><CONFIGURATION Id=\"{configuration}\"><PARAMETER Id=\"{name}\" Name=\"{name}\" Value=\"{value}\"/></CONFIGURATION></VSX>";
+
+        internal static string Value(XmlNode node, string id) =>
+            node.SelectSingleNode($"//PARAMETER[@Id='{id}']/@Value")?.Value;
+
+        internal static XmlNode AllData(PxvStandIn sensor)
+        {
+            var received = new TaskCompletionSource<XmlNode>();
+            GetAllDataReceivedEventHandler handler = (structure, settings, modifier, packageId) => received.TrySetResult(settings);
+            sensor.Factory.GetAllDataReceived += handler;
+            try
+            {
+                Assert.True(sensor.Factory.GetAllParametersFromSensor().Item1);
+                Assert.True(received.Task.Wait(10000), "no parameters received");
+                return received.Task.Result;
+            }
+            finally
+            {
+                sensor.Factory.GetAllDataReceived -= handler;
+            }
+        }
+
+        [Fact]
+        public void Connect_CreatesTheSensorFromItsDescription()
+        {
+            using var sensor = new PxvStandIn("PXV");
+            Assert.True(sensor.Connection.Connected, sensor.Connection.Error.Message);
+
+            // The description's type (PGV), not the type asked for (PXV), and its configurations.
+            sensor.Send("<VSX><FUNCTION Modifier=\"GetDataNoReply\"/><CONFIGURATION Id=\"Measurement\"/></VSX>");
+            XmlDocument reply = sensor.NextXml("ConfigDataReply");
+            Assert.Equal("PGV", reply.SelectSingleNode("//SENSOR/@Type").Value);
+            Assert.NotNull(reply.SelectSingleNode("//CONFIGURATION[@Id='Measurement']/PARAMETER[@Id='PgvStartRequest']"));
+        }
+
+        [Fact]
+        public void GetAllParameters_ReadsEveryMappedParameterFromTheSensor()
+        {
+            using var sensor = new PxvStandIn();
+
+            XmlNode settings = AllData(sensor);
+
+            Assert.Equal("PGV100-STANDIN", Value(settings, "0x030001"));   // 0x0300, a string
+            Assert.Equal("7.2.1", Value(settings, "0x070001"));
+            Assert.Equal("3600", Value(settings, "0xAB0001"));             // 0x AB00, 16 bit
+            Assert.Equal("101", Value(settings, "0x410002"));              // second byte of 0x4100 (55 65 40 7F)
+            Assert.Equal("127", Value(settings, "0x410004"));
+        }
+
+        [Fact]
+        public void SetSingleData_ReachesTheSensorAndComesBack()
+        {
+            using var sensor = new PxvStandIn();
+            AllData(sensor);
+
+            Assert.True(sensor.Factory.SetSingleData("1", "1", General, "0x240001", "2500").Item1);
+            sensor.NextXml("SetData");
+
+            // read again from the sensor
+            Assert.Equal("2500", Value(AllData(sensor), "0x240001"));
+        }
+
+        [Fact]
+        public void Version_GivesTheDescriptionsFeatures()
+        {
+            using var sensor = new PxvStandIn();
+            var received = new TaskCompletionSource<Hashtable>();
+            sensor.Factory.VersionReceived += (version, features, packageId) => received.TrySetResult(features);
+
+            Assert.True(sensor.Factory.GetSensorVersion().Item1);
+
+            Assert.True(received.Task.Wait(10000), "no version received");
+            Assert.Equal("WWWWW", received.Task.Result[Features.SaveSharpness]);
+            Assert.Equal("NNNNN", received.Task.Result[Features.SavePCVBandMasks]);
+        }
+
+        [Fact]
+        public void GetImage_GivesTheSensorsMonoImage()
+        {
+            using var sensor = new PxvStandIn();
+
+            // the first request after connect: 0xE000 is not read yet
+            Assert.True(sensor.Factory.SetSingleData("1", "1", General, "GetImage", "1").Item1);
+
+            // 003 sends the image with the 44-byte region header (VSX type 9)
+            var image = Assert.IsType<VsxImageDataRegionMessage>(sensor.NextImage());
+            Assert.Equal((160u, 120u, ImageFormat.MONO_8), (image.Width, image.Height, image.ImageType));
+            // background: exposure 1000 x LED current 400 / 4000; the code band's dark stripe in the middle
+            Assert.Equal(100, image.ImageData[0]);
+            Assert.Equal(25, image.ImageData[60 * 160]);
+        }
+
+        [Fact]
+        public void GetLines_GivesTheCodeBandEdges()
+        {
+            using var sensor = new PxvStandIn();
+
+            Assert.True(sensor.Factory.SetSingleData("1", "1", General, "GetLines", "1").Item1);
+
+            Assert.True(sensor.Lines.TryTake(out ILineMulti lines, 10000), "no lines received");
+            Assert.Equal(2, lines.Lines.Count);
+            Assert.Equal(160, lines.Lines[0].Points.Count);
+            Assert.Equal(45f, lines.Lines[0].Points[0].ImageCoordinate.X);     // 120 / 2 - 120 / 8
+            Assert.Equal(74f, lines.Lines[1].Points[159].ImageCoordinate.X);
+        }
+
+        [Fact]
+        public void PgvRun_PushesPositionsForTheSelectedLaneAndColourUntilStopped()
+        {
+            using var sensor = new PxvStandIn();
+            AllData(sensor);                                                     // the colour table
+            sensor.Send(Function("Measurement", "PgvLaneSelection", "1"));    // right
+            sensor.Send(Function("Measurement", "PgvColorSelection", "8"));   // red
+
+            sensor.Send(Function("Measurement", "PgvStartRequest"));
+            XmlDocument first = sensor.NextXml("position:");
+            XmlDocument second = sensor.NextXml("position:");
+            sensor.Send(Function("Measurement", "PgvStopRequest"));
+
+            int x1 = int.Parse(Value(first, "PgvXData"));
+            Assert.Equal(x1 + 25, int.Parse(Value(second, "PgvXData")));
+            Assert.Equal(0, (x1 - 10000) % 25);
+            Assert.Equal("-120", Value(first, "PgvYRightData"));
+            // the right lane is the code band; the lane colour is red
+            XmlDocument lane1 = sensor.NextXml("Name=\"Lane1\"");
+            Assert.Equal("Codeband", lane1.DocumentElement.GetAttribute("Description"));
+            Assert.Equal("#FFFF0100", lane1.DocumentElement.GetAttribute("LineColor"));
+
+            sensor.NextXml("PgvStartRequest");                                  // controls unlocked again
+            sensor.Drain(500);
+            Assert.False(sensor.Xml.TryTake(out _, 700), "positions after the stop");
+        }
+
+        [Fact]
+        public void Counter_GivesThePositionFramesTheSensorAnswered()
+        {
+            using var sensor = new PxvStandIn();
+            sensor.Send(Function("Measurement", "PgvStartRequest"));
+            sensor.NextXml("position:");
+            sensor.Send(Function("Measurement", "PgvStopRequest"));
+            sensor.NextXml("PgvStartRequest");
+            int lastX = sensor.Drain(500).Where(x => x.StartsWith("position:"))
+                .Select(x => int.Parse(Value(PxvStandIn.Load(x), "PgvXData"))).DefaultIfEmpty(0).Max();
+
+            sensor.Send(Function("Measurement", "StartGetCounter"));
+            XmlDocument result = sensor.NextXml("result:");
+            sensor.Send(Function("Measurement", "StopGetCounter"));
+
+            int frames = int.Parse(Value(result, "Single"));
+            Assert.True(frames >= 1);
+            Assert.True(lastX == 0 || frames == (lastX - 10000) / 25, $"{frames} frames, last X {lastX}");
+        }
+
+        [Fact]
+        public void Sharpness_GivesTheSensorsValues()
+        {
+            using var sensor = new PxvStandIn();
+
+            sensor.Send(Function("Measurement", "StartSharpness"));
+            XmlDocument sharpness = sensor.NextXml("\"ValueCenterRegion\"");
+            sensor.Send(Function("Measurement", "StopSharpness"));
+
+            Assert.True(int.Parse(Value(sharpness, "ValueCenterRegion")) > 0);
+            Assert.Equal("100", Value(sharpness, "TopLeftBrightness"));       // the image background
+            Assert.Equal("100.00", Value(sharpness, "DistanceInformation"));  // the simulated distance
+        }
+
+        [Fact]
+        public void Command_SavesAndLoadsTheSensorsParameters()
+        {
+            using var sensor = new PxvStandIn();
+            AllData(sensor);
+            Assert.True(sensor.Factory.SetSingleData("1", "1", General, "0x240001", "2500").Item1);
+            sensor.NextXml("SetData");
+
+            Assert.True(sensor.Factory.SetSingleData("1", "1", General, "0xF30001", "17").Item1);   // save
+            sensor.NextXml("Function=\"Command\"");
+            Assert.True(sensor.Factory.SetSingleData("1", "1", General, "0x240001", "3000").Item1);
+            sensor.NextXml("SetData");
+            Assert.True(sensor.Factory.SetSingleData("1", "1", General, "0xF30001", "18").Item1);   // load
+            sensor.NextXml("Function=\"Command\"");
+
+            Assert.Equal("2500", Value(AllData(sensor), "0x240001"));
+        }
+
+        [Fact]
+        public void Adjust_MeasuresTwoDistancesAndStoresTheCalculation()
+        {
+            using var sensor = new PxvStandIn("PGV", "--verbose");
+            AllData(sensor);
+
+            Assert.True(sensor.Factory.SetSingleData("1", "1", General, "0xF80001", "1").Item1);
+            sensor.NextXml("Function=\"Adjust\"");
+            sensor.NextXml("Busy");
+            Assert.True(sensor.Factory.SetSingleData("1", "1", General, "0xF80001", "2").Item1);
+            sensor.NextXml("CalibrationStatus1");
+            Assert.True(sensor.Factory.SetSingleData("1", "1", General, "0xF80001", "2").Item1);
+
+            // simulated distance 100 x two distances, reread after the calculation
+            Assert.Equal("200", Value(sensor.NextXml("AllDataReply"), "0xAD0001"));
+        }
+
+        [Fact]
+        public void Multiprofile_SelectsTheProfileAndRelaysTheSensorsAnswer()
+        {
+            using var sensor = new PxvStandIn();
+
+            Assert.True(sensor.Factory.SetSingleData("1", "1", General, "0xFB0001", "2").Item1);
+
+            // [asked, active, error] from the sensor
+            XmlDocument reply = sensor.NextXml("result:");
+            Assert.NotNull(reply);
+        }
+
+        [Fact]
+        public void FactoryReset_RestoresTheSensorsFactoryValues()
+        {
+            using var sensor = new PxvStandIn();
+            AllData(sensor);
+            Assert.True(sensor.Factory.SetSingleData("1", "1", General, "0x240001", "2500").Item1);
+            sensor.NextXml("SetData");
+            var reset = new TaskCompletionSource<bool>();
+            sensor.Factory.FactoryResetReceived += packageId => reset.TrySetResult(true);
+
+            Assert.True(sensor.Factory.SendFactoryReset().Item1);
+
+            Assert.True(reset.Task.Wait(15000), "no factory reset answer");
+            Assert.Equal("1000", Value(AllData(sensor), "0x240001"));
+        }
+
+        [Fact]
+        public void SensorWithoutDescription_FailsWithTheCodesOwnError()
+        {
+            // Without 0xE200 the descriptions would come from the encrypted resources, which are
+            // not in the repository.
+            using var sensor = new PxvStandIn("PGV", "--no-description");
+            Assert.True(sensor.Connection.Connected, sensor.Connection.Error.Message);
+
+            Assert.True(sensor.Factory.GetAllParametersFromSensor().Item1);
+
+            XmlDocument error = sensor.NextXml("Function=\"Error\"");
+            Assert.Equal("Object reference not set to an instance of an object.", error.SelectSingleNode("//Error/@Text").Value);
+        }
+    }
+}
