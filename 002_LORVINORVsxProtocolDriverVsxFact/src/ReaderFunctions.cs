@@ -19,7 +19,8 @@ internal static class ReaderFunctions
 
         try
         {
-            var bitmap = SKBitmap.Decode(filename);
+            // SKBitmap.Decode returns null (it does not throw) for a missing file or one that is no image.
+            var bitmap = SKBitmap.Decode(filename) ?? throw new InvalidDataException("no image in " + filename);
             return (true, new VsxImageMessage(packageId, true) { Image = bitmap?.ToBitmap() }, new Error());
         }
         catch (Exception ex)

@@ -31,6 +31,14 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E
 
         private readonly List<IDisposable> _tracked = new List<IDisposable>();
 
+        static DeviceTestBase()
+        {
+            // The stand-in answers on the thread pool, in the same process as the driver, whose synchronous members
+            // block pool threads: enough threads at once, so a lookup answer is not later than the driver's 200 ms.
+            ThreadPool.GetMinThreads(out int workers, out int ports);
+            ThreadPool.SetMinThreads(Math.Max(workers, 64), Math.Max(ports, 64));
+        }
+
         /// <summary>The stand-in started by <see cref="StartDevice"/> (null before).</summary>
         protected StandInDevice Device { get; private set; }
 

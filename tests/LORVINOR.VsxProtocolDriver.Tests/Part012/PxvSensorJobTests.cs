@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using System.Xml;
 using LORVINOR.VsxProtocolDriver.Communication.Vsx.Message;
@@ -213,7 +214,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
         [Fact]
         public void Adjust_MeasuresTwoDistancesAndStoresTheCalculation()
         {
-            using var sensor = new PxvStandIn("PGV", "--verbose");
+            using var sensor = new PxvStandIn();
             AllData(sensor);
 
             Assert.True(sensor.Factory.SetSingleData("1", "1", General, "0xF80001", "1").Item1);
@@ -234,9 +235,10 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
 
             Assert.True(sensor.Factory.SetSingleData("1", "1", General, "0xFB0001", "2").Item1);
 
-            // [asked, active, error] from the sensor
-            XmlDocument reply = sensor.NextXml("result:");
-            Assert.NotNull(reply);
+            // The sensor's answer [asked, active, error] is relayed as is (003 sends it as VSX type 8,
+            // which the driver reads as result XML and reports as invalid).
+            string reply = sensor.Next("invalid:");
+            Assert.EndsWith(":\u0002\u0002\u0000", reply);
         }
 
         [Fact]
@@ -259,11 +261,13 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
         public void SensorWithoutDescription_FailsWithTheCodesOwnError()
         {
             // Without 0xE200 the descriptions would come from the encrypted resources, which are
-            // not in the repository.
+            // not in the repository. 003's document is static and a failed load keeps the one of an
+            // earlier connection in this process; start without one, as a fresh process does.
+            typeof(LORVINOR.VsxProtocolDriver.DorbeVex.Vsx.XmlProcessor).GetField("mVsxDoc", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             using var sensor = new PxvStandIn("PGV", "--no-description");
             Assert.True(sensor.Connection.Connected, sensor.Connection.Error.Message);
 
-            Assert.True(sensor.Factory.GetAllParametersFromSensor().Item1);
+            Assert.True(sensor.Factory.GetSpecificSingleParameter(1, 1, General, "0x240001").Item1);
 
             XmlDocument error = sensor.NextXml("Function=\"Error\"");
             Assert.Equal("Object reference not set to an instance of an object.", error.SelectSingleNode("//Error/@Text").Value);

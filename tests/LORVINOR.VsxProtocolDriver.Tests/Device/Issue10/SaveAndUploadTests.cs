@@ -107,6 +107,31 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue10
             Assert.Contains($" DisparityC:17:{64 + Width * Height * 2} DisparityDesc:22:80 Transformation:20:56 CaptureInfo:21:58 Confidence:17:", report);
         }
 
+        /// <summary>A file that cannot be read is not sent: UploadData fails and the connection stays up.</summary>
+        [Theory]
+        [InlineData("missing.png", false)]
+        [InlineData("text.png", true)]
+        [InlineData("missing.zip", false)]
+        public void UploadOfAFileThatCannotBeReadFailsAndKeepsTheConnection(string name, bool create)
+        {
+            var driver = ConnectDriver();
+            string file = TempPath(name);
+            if (create)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
+                File.WriteAllText(file, "no image");
+            }
+
+            var (ok, error) = driver.UploadData(file).Result;
+
+            Assert.False(ok);
+            Assert.Equal(ErrorId.DataReadError, error.Id);
+            Push("result");
+            Next(driver);
+            Assert.True(driver.Connected);
+            Assert.Equal("OK 0 ", Control("uploads"));
+        }
+
         /// <summary>The computed point cloud is saved as interleaved x y z floats (".pcd" is added to another name).</summary>
         [Fact]
         public void PointCloudIsSavedAsXyzPoints()

@@ -12,6 +12,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
     public abstract unsafe class Issue11Base : DeviceTestBase
     {
         private readonly List<nint> _memory = new List<nint>();
+        private readonly List<int> _handles = new List<int>();
 
         /// <summary>The driver's result, waited for at most 15 s (a hung request fails the test instead of the suite).</summary>
         protected static T Run<T>(Task<T> task)
@@ -36,6 +37,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
         protected nint CSensor()
         {
             int handle = DictionaryDriver.AddTcpSensor(Address, Device.CommandPort, "");
+            _handles.Add(handle);
             Track(DictionaryDriver.Find(handle));
             nint pHandle = Marshal.AllocHGlobal(Marshal.SizeOf<VsxSystemHandle>());
             _memory.Add(pHandle);
@@ -80,6 +82,10 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
         public override void Dispose()
         {
             base.Dispose();
+            foreach (int handle in _handles)
+            {
+                DictionaryDriver.Remove(handle);
+            }
             foreach (var p in _memory)
             {
                 Marshal.FreeHGlobal(p);

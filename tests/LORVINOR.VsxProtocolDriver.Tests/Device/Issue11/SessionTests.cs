@@ -9,12 +9,13 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
     /// <summary>Sessions (type 25): the stand-in keeps users and Base64 passwords and answers with the session's lifetime.</summary>
     public unsafe class SessionTests : Issue11Base
     {
-        private static readonly ConcurrentQueue<(int type, int timeoutMs)> CallbackCalls = new ConcurrentQueue<(int, int)>();
+        /// <summary>Session lifetimes (ms) the C callback received.</summary>
+        private static readonly ConcurrentQueue<int> CallbackCalls = new ConcurrentQueue<int>();
 
         [UnmanagedCallersOnly]
         private static int OnSessionMessage(int handle, int sessionType, int timeoutMs)
         {
-            CallbackCalls.Enqueue((sessionType, timeoutMs));
+            CallbackCalls.Enqueue(timeoutMs);
             return 0;
         }
 
@@ -53,7 +54,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
             Assert.Equal(0, CLogin(vsx, Utf8("operator"), Utf8("Op&7<")));
 
             Assert.Contains("loggedin=1", Control("state"));
-            Assert.Equal(new[] { 60000, 60000, 60000 }, CallbackCalls.Select(c => c.timeoutMs).ToArray());
+            Assert.Equal(new[] { 60000, 60000, 60000 }, CallbackCalls.ToArray());
         }
 
         public static TheoryData<string, string> Refusals => new TheoryData<string, string>

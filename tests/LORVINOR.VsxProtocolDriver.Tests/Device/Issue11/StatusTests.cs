@@ -63,15 +63,19 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
             }
             Assert.Equal(0, CRegisterOnDeviceStatusReceived(vsx, (nint)(delegate* unmanaged<int, int, nint, int>)&OnDeviceStatus));
 
+            // The subscribe answer raises the callback, then every push (the stand-in also pushes once a second).
             Assert.Equal(0, CSubscribeToDeviceStatusData(vsx));
+            Assert.True(WaitFor(() => Callbacks.Count >= 1));
+            int subscribed = Callbacks.Count;
             Assert.StartsWith("OK status pushed to 1", Control("push status"));
-            Assert.True(WaitFor(() => Callbacks.Count == 2));
+            Assert.True(WaitFor(() => Callbacks.Count > subscribed));
             Assert.Equal(0, CUnsubscribeToDeviceStatusData(vsx));
+            int unsubscribed = Callbacks.Count;
             Assert.StartsWith("OK status pushed to 0", Control("push status"));
 
-            // The subscribe answer and the push, each with every item.
-            Assert.All(Callbacks, c => Assert.Equal(6, c.ids.Length));
-            Assert.Equal(2, Callbacks.Count);
+            Thread.Sleep(100);
+            Assert.Equal(unsubscribed, Callbacks.Count);
+            Assert.All(Callbacks, c => Assert.Equal(new[] { "UpTime", "FrameCounter", "Requests", "Temperature", "ActiveConnections", "SessionState" }, c.ids));
         }
 
         [Fact]
