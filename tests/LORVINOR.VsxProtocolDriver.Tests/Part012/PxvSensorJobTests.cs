@@ -164,19 +164,18 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
         {
             using var sensor = new PxvStandIn();
             sensor.Send(Function("Measurement", "PgvStartRequest"));
-            sensor.NextXml("position:");
+            XmlDocument first = sensor.NextXml("position:");
             sensor.Send(Function("Measurement", "PgvStopRequest"));
-            sensor.NextXml("PgvStartRequest");
-            int lastX = sensor.Drain(500).Where(x => x.StartsWith("position:"))
-                .Select(x => int.Parse(Value(PxvStandIn.Load(x), "PgvXData"))).DefaultIfEmpty(0).Max();
+            int lastX = sensor.Drain(700).Where(x => x.StartsWith("position:"))
+                .Select(x => int.Parse(Value(PxvStandIn.Load(x), "PgvXData")))
+                .Append(int.Parse(Value(first, "PgvXData"))).Max();
 
             sensor.Send(Function("Measurement", "StartGetCounter"));
             XmlDocument result = sensor.NextXml("result:");
             sensor.Send(Function("Measurement", "StopGetCounter"));
 
-            int frames = int.Parse(Value(result, "Single"));
-            Assert.True(frames >= 1);
-            Assert.True(lastX == 0 || frames == (lastX - 10000) / 25, $"{frames} frames, last X {lastX}");
+            // one position frame per position pushed, X moving on by 25 from 10000
+            Assert.Equal((lastX - 10000) / 25, int.Parse(Value(result, "Single")));
         }
 
         [Fact]

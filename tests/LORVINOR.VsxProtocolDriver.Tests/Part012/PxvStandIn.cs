@@ -15,7 +15,8 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
     /// <summary>
     /// The PxV sensor stand-in (stubs/PxvSensor) as a child process on a free loopback port, and a
     /// VsxProtocolFactory connected to it over the PxV path (Parameter_Transmission_Protocol).
-    /// Everything the factory passes on from the sensor is collected in <see cref="Xml"/>.
+    /// Everything the factory passes on from the sensor is collected in <see cref="Xml"/> (positions,
+    /// results and invalid data marked "position:", "result:", "invalid:"), lines in <see cref="Lines"/>.
     /// </summary>
     public sealed class PxvStandIn : IDisposable
     {
@@ -46,7 +47,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
             }
             _process = Process.Start(start);
             Task<string> firstLine = _process.StandardOutput.ReadLineAsync();
-            Assert.True(firstLine.Wait(20000), "the stand-in did not start");
+            Assert.True(firstLine.Wait(20000) && firstLine.Result != null, "the stand-in did not start");
             Port = int.Parse(firstLine.Result.Substring(firstLine.Result.LastIndexOf(':') + 1));
 
             Factory.XmlDataTransmit += (xml, fromSensor) =>

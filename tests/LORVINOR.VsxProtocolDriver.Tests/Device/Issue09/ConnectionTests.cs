@@ -45,6 +45,25 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
         }
 
         [Fact]
+        public void Connect_WhenNothingAnswersAndNothingListens_FailsWithTheFactorysConnectError()
+        {
+            StartDevice(o => o.LookupPort = -1);
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int closedPort = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var driver = Sync(closedPort);
+
+            var (connected, error) = driver.Connect(1000);
+
+            Assert.False(connected);
+            Assert.False(driver.Connected);
+            // The factory reports every failed connect as ClientTypeNotSupported, naming address and port.
+            Assert.Equal(ErrorId.ClientTypeNotSupported, error.Id);
+            Assert.Contains($"{Address}:{closedPort}", error.Message);
+        }
+
+        [Fact]
         public void Connect_CommandConnectionListedWithTls_RequestsGoOverTls()
         {
             StartDevice(o =>
