@@ -11,7 +11,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part001
     /// result elements) and the checks they make, on a container registered as vsx_GetDataContainer
     /// registers a received one.
     /// </summary>
-    [Collection("Part001 exports")]
+    [Collection("VsxDevice")]
     public class ContainerExportTests : IDisposable
     {
         private const string ResultXml = "<RESULT><Object Count=\"42\" Ratio=\"0.25\" Name=\"left\"/></RESULT>";

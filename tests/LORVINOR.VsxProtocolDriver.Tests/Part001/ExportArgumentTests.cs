@@ -9,7 +9,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part001
     /// the plug-in does not know), then null pointers and out-of-range values, each with its own
     /// status code. No connection is opened: creating a TCP sensor does not connect.
     /// </summary>
-    [Collection("Part001 exports")]
+    [Collection("VsxDevice")]
     public class ExportArgumentTests : IDisposable
     {
         private readonly Native.Memory mem = new Native.Memory();

@@ -10,7 +10,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part001
     /// streamed images, release. Checks what comes back in the structs, strings and lists the
     /// plug-in allocates.
     /// </summary>
-    [Collection("Part001 exports")]
+    [Collection("VsxDevice")]
     public class HostFlowTests : IClassFixture<VsxDeviceStandIn>, IDisposable
     {
         private readonly VsxDeviceStandIn device;

@@ -162,7 +162,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue10
             var driver = ConnectDriver();
             driver.ResetLogMessageGrabber(2, -1, strategy);
             foreach (var text in new[] { "first", "second", "third" })
-                Push("log WARN " + text);
+                Push("log WARNING " + text);
             driver.ResetDynamicContainerGrabber(1, Strategy.Buffer);
             Push("result");
             Next(driver);
@@ -172,7 +172,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue10
             Assert.True(ok);
             Assert.Equal(expectedMissing, missing);
             var entry = XElement.Parse(Assert.IsType<VsxLogMessage>(log).Log);
-            Assert.Equal(("WARN", new[] { "first", "second", "third" }[firstKept]), ((string)entry.Attribute("Type"), entry.Value));
+            Assert.Equal(("WARNING", new[] { "first", "second", "third" }[firstKept]), ((string)entry.Attribute("Type"), entry.Value));
             var (okEmpty, _, _, error) = driver.GetLogMessage(1000).Result;
             Assert.True(okEmpty);
             (okEmpty, _, _, error) = driver.GetLogMessage(50).Result;
