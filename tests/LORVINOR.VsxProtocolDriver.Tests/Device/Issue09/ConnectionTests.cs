@@ -23,11 +23,11 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
             var (connected, error) = driver.Connect(3000);
 
             Assert.True(connected, error?.Message);
+            Assert.True(driver.GetDeviceInformation().success);
             Assert.Contains(Reports, l => l.StartsWith("udp: lookup"));
             Assert.Contains(Reports, l => l.Contains("(command) from"));
-            // The answer connection is listed with TLS: it is opened over TLS.
-            Assert.Contains(Reports, l => l.Contains("(tls) TLS") && l.EndsWith("established"));
-            Assert.True(driver.GetDeviceInformation().success);
+            // The answer connection is listed with TLS: it is opened over TLS (the stand-in reports it when its side is done).
+            Assert.True(WaitFor(() => Reports.Any(l => l.Contains("(tls) TLS") && l.EndsWith("established"))));
         }
 
         [Fact]

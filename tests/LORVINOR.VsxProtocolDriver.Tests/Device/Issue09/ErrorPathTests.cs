@@ -68,11 +68,15 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
 
             Assert.False(check);
             Assert.Equal(ErrorId.NotConnectedWithDevice, error.Id);
-            Assert.True(WaitFor(() => !driver.Connected));
-            lock (events)
+            Assert.True(WaitFor(() =>
             {
-                Assert.Equal(DisconnectEvent.ClientDisconnect, events.First());
-            }
+                lock (events)
+                {
+                    return events.Count > 0;
+                }
+            }));
+            Assert.Equal(DisconnectEvent.ClientDisconnect, events[0]);
+            Assert.False(driver.Connected);
             var watch = Stopwatch.StartNew();
             var (nextCheck, _, nextError) = Run(driver.GetSingleParameterValue(3, 2, "Camera", "Gain"));
             Assert.False(nextCheck);
