@@ -46,7 +46,6 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx
                             }
                             break;
                         case global::LORVINOR.VsxProtocolDriver.Types.Strategy.Drop:
-                        default:
                             (obj as IDisposable)?.Dispose();
                             return;
                     }
@@ -124,7 +123,6 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx
                     _blockingCollection = capacity >= 0 ? new BlockingCollection<T>(new ConcurrentQueue<T>(), capacity) : new BlockingCollection<T>(new ConcurrentQueue<T>());
                     break;
                 case global::LORVINOR.VsxProtocolDriver.Types.Strategy.Drop:
-                default:
                     _blockingCollection = capacity >= 0 ? new BlockingCollection<T>(capacity) : new BlockingCollection<T>();
                     break;
             }

@@ -93,7 +93,7 @@ namespace LORVINOR.Foundation.Protocol.Xml {
             DeviceStatus, End, FactoryReset, GetCurrentSettingsState, GetData, GetDataNoReply, GetParametersFromSensor,
             GetReply, GetSensorStatus, ID, LoadDefaultParameters, LoadDefaultState, LoadSensorSettings, LoadSensorSettingsState,
             LogConfigGet, LogConfigSet, LogDialog, LogReply, LogRequest, NAME, NetworkData, NetworkSetting, None, NotHandled,
-            PARAMETERSET, Place, Power, SaveSensorSettingsState, SendSensorStatus, SensorInformation, SetData, SetDataAsync,
+            PARAMETERSET, Place, Power, SaveSensorSettingsState, SensorInformation, SetData, SetDataAsync,
             SetDataNoReply, SetLogDialog, SetNetworkSetting, SetParameters, SetRawValue, Status, SubscribeSensorStatus,
             Success, TaughtInFactory, TaughtInOriginal, Undefined, UnsubscribeSensorStatus, UploadRequest, VALUE, VersionData,
             WhitebalanceStart, Write, busyInformationSoftwareUpdate, error, fileSucessfulWritten, jwtToken, pingAnswerMessage,

@@ -8,8 +8,7 @@ namespace LORVINOR.VsxProtocolDriver.Types
     {
         Buffer = 0,
         Drop,
-        DropLatestValue,
-        Ignore
+        DropLatestValue
     }
 
     /// <summary>

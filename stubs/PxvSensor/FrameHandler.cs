@@ -1,5 +1,5 @@
-// Reads the PxV frames of one TCP connection, tells them apart by their first bytes and checksum,
-// and writes the stand-in's answers. Part of the PxV sensor stand-in, not of the sensor.
+// Part of the PxV sensor stand-in (stubs/PxvSensor), not of the sensor: reads the PxV frames of one
+// TCP connection, tells them apart by their first bytes and checksum, and writes the stand-in's answers.
 using System.Net.Sockets;
 
 namespace PxvSensor
@@ -41,10 +41,6 @@ namespace PxvSensor
                     lock (mSensor.Lock)
                     {
                         answer = Handle((byte)first);
-                    }
-                    if (Program.Verbose)
-                    {
-                        Console.Error.WriteLine($"frame {first:X2}.. -> {(answer == null ? "no answer" : BitConverter.ToString(answer, 0, Math.Min(answer.Length, 8)) + $" ({answer.Length} B)")}");
                     }
                     if (answer != null)
                     {
@@ -179,7 +175,7 @@ namespace PxvSensor
             }
             byte number = one[0];
             int n = b0;
-            if (n == 0 && (number == 0xFE || number == 0xFD || number == 0xFF || number == 0xE5 || number == 0xF2))
+            if (n == 0 && (number == 0xFE || number == 0xFD || number == 0xFF || number == 0xE5))
             {
                 var frame = new byte[] { b0, number, 0 };
                 if (!ReadMore(frame, 2, 1) || !ChecksumOk(frame))
@@ -239,7 +235,7 @@ namespace PxvSensor
             return mSensor.Write(number, subIndex, data);
         }
 
-        /// <summary>00 FE probe, 00 FD leave fieldbus, 00 FF quit to request mode, 00 E5 lines, 00 F2 white balance.</summary>
+        /// <summary>00 FE probe, 00 FD leave fieldbus, 00 FF quit to request mode, 00 E5 lines.</summary>
         private byte[] ControlFrame(byte number)
         {
             switch (number)
@@ -255,10 +251,8 @@ namespace PxvSensor
                 case 0xFF:
                     mSensor.Mode = SensorMode.Request;
                     return SensorModel.Ack();
-                case 0xE5:
-                    return mSensor.Mode == SensorMode.Request ? SensorModel.Reject(SensorModel.NotInParameterMode) : mSensor.Lines();
                 default:
-                    return mSensor.Mode == SensorMode.Request ? SensorModel.Reject(SensorModel.NotInParameterMode) : mSensor.StartWhitebalance();
+                    return mSensor.Mode == SensorMode.Request ? SensorModel.Reject(SensorModel.NotInParameterMode) : mSensor.Lines();
             }
         }
 

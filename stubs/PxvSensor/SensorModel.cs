@@ -1,5 +1,5 @@
-// What the PxV sensor stand-in holds (parameters, mode, simulated code band position) and the
-// answers it computes from that state. Part of the stand-in, not of the sensor.
+// Part of the PxV sensor stand-in (stubs/PxvSensor), not of the sensor: what it holds (parameters,
+// mode, simulated code band position) and the answers it computes from that state.
 using System.Diagnostics;
 using System.Globalization;
 using System.Text;
@@ -28,7 +28,7 @@ namespace PxvSensor
         public const byte Refused = 30;
 
         // Bytes whose parameter number is a sensor command; such frames never carry a sub-index.
-        private static readonly byte[] CommandNumbers = { 0xE0, 0xE1, 0xE5, 0xF0, 0xF2, 0xF3, 0xF5, 0xF6, 0xF7, 0xF8, 0xFB };
+        private static readonly byte[] CommandNumbers = { 0xE0, 0xF3, 0xF6, 0xF8, 0xFB };
 
         public readonly object Lock = new object();
         private readonly Dictionary<uint, Parameter> mParameters = new Dictionary<uint, Parameter>();
@@ -42,15 +42,13 @@ namespace PxvSensor
         private int mLane;                // 0 undefined, 1 left, 2 right, 3 first
         private int mColour;              // 1 blue, 2 green, 3 red
         private int mCounter;             // position frames answered
-        private int mWhitebalancePolls = -1;
-        private byte mWhitebalanceStatus;
         private int mAdjustDistances;
         private bool mAdjustChecked;
         private int mActiveProfile;
         private int mPreviousSharpness;
         private Dictionary<uint, byte[]> mFlash;
 
-        public SensorModel(string dataFile, int headAddress, bool badMeasurementChecksum, bool noDescription)
+        public SensorModel(string dataFile, bool badMeasurementChecksum, bool noDescription)
         {
             mBadMeasurementChecksum = badMeasurementChecksum;
             string folder = Path.GetDirectoryName(Path.GetFullPath(dataFile));
@@ -82,10 +80,6 @@ namespace PxvSensor
             if (noDescription)
             {
                 mParameters.Remove(0xE200);
-            }
-            if (headAddress >= 0)
-            {
-                mParameters[0x2000].Value = new[] { (byte)headAddress };
             }
             mXTenths = Setting("sim.x0");
             mColour = ColourFromMask(U(0x5F00));
@@ -188,9 +182,7 @@ namespace PxvSensor
             {
                 return Reject(UnknownIndex);
             }
-            byte[] value = p.Kind != "live" ? p.Value
-                : number == 0x70 ? WhitebalanceState()
-                : Sharpness();
+            byte[] value = p.Kind != "live" ? p.Value : Sharpness();
             return ParameterFrame(number, value);
         }
 
@@ -206,12 +198,6 @@ namespace PxvSensor
                     return AdjustCommand(data);
                 case 0xFB:
                     return SelectProfile(data);
-                case 0xE1:
-                    return Ack();
-                case 0xF0:
-                case 0xF5:
-                case 0xF7:
-                    return Reject(Refused);
             }
             if (!mParameters.TryGetValue(((uint)number << 8) | subIndex, out Parameter p))
             {
@@ -450,33 +436,6 @@ namespace PxvSensor
             Array.Copy(BitConverter.GetBytes(edges * 100), 0, d, 20, 4);
             Array.Copy(BitConverter.GetBytes(Setting("sim.distance") * 100), 0, d, 24, 4);
             return d;
-        }
-
-        // ---------------------------------------------------------------- white balance
-
-        public byte[] StartWhitebalance()
-        {
-            mWhitebalancePolls = 2;
-            mWhitebalanceStatus = 2;
-            return Ack();
-        }
-
-        /// <summary>0x7000: [status (0 idle, 2 running, 1 done), LED current u16, mean brightness, 0].</summary>
-        private byte[] WhitebalanceState()
-        {
-            if (mWhitebalancePolls > 0)
-            {
-                mWhitebalancePolls--;
-            }
-            else if (mWhitebalanceStatus == 2)
-            {
-                // aim the mean brightness at 128 by scaling the LED current
-                int led = (int)Math.Clamp(U(0x3300) * 128 / (uint)Brightness(), 1, 1000);
-                mParameters[0x3300].Value = BitConverter.GetBytes((ushort)led);
-                mWhitebalanceStatus = 1;
-            }
-            byte[] led2 = mParameters[0x3300].Value;
-            return new[] { mWhitebalanceStatus, led2[0], led2[1], (byte)Brightness(), (byte)0 };
         }
 
         // ---------------------------------------------------------------- request mode answers

@@ -1,26 +1,23 @@
 // Part of the VSX device stand-in (stubs/VsxDevice): reading requests and writing the XML replies.
-// Requests are read leniently (names compared without case): the modifier is the first "Modifier" attribute anywhere
-// (<Vsx><FUNCTION Modifier="..."/></Vsx> as the driver and part 003 use it), else the root's "Function" attribute, else
-// the root element's name (<SESSION Type=...>). Parameters are Parameter/PARAMETER/Vector elements with Id and Value (or
-// VectorValue); their configuration is the Id of the nearest Config/CONFIGURATION/Configuration ancestor.
-// Replies use part 003's reply names where 003 has them and the shared Vsx enums, in the shape the driver's reply reader
-// (VsxReceiveDataFunctions) takes: root <Vsx Function="<reply>" Reply="<request or set name>"> with a
-// <SENSOR Type Name Firmware MacAddress/> child, no XML declaration, ISO-8859-1 (ASCII in practice):
+// The modifier of a request is its first "Modifier" attribute (<Vsx><FUNCTION Modifier="..."/></Vsx>), else the root
+// element's name (<SESSION Type=...>). Parameters are Parameter/PARAMETER elements with Id and Value; their configuration
+// is the Id of the nearest Config/CONFIGURATION ancestor. Names are compared without case.
+// Replies: root <Vsx Function="<reply>" Reply="<request or set name>"> with a <SENSOR Type Name Firmware MacAddress/>
+// child, no XML declaration, ISO-8859-1 (ASCII in practice):
 //   lookup            Function=SensorInformation  <NetworkData IPAddress Mask Gateway MacAddress Firmware Type Name Version>
 //                                                 <CONNECTION Id Port TransportSecurity Authentication Protocol Transport Type/>
 //   all data / set    Function=AllDataReply Reply=GetAllData|LoadSensorSettingsState|LoadDefaultState|SetData
 //                                                 <SETTINGS Version><Config Id Type Version><Parameter .../></Config></SETTINGS><STRUCTURE/>
 //   single get        Function=GetData Version=<settings version>  <Config Id Type Version><Parameter .../></Config>
-//   configuration     Function=ConfigDataReply (same shape)
 //   network           Function=NetworkSetting <NetworkData IPAddress Mask Gateway MacAddress/>;  set: Function=Accept
 //   version           Function=VersionData <VERSION Version LinkSpeed FirmwareNumber><FEATURE Id ParameterAccess/></VERSION>
-//   save / reset      Function=SaveSensorSettingsState / TaughtInOriginal;   echo / keep-alive: Function=Echo
+//   save / reset      Function=SaveSensorSettingsState / TaughtInOriginal;   echo (keep-alive): Function=Echo
 //   status (type 23)  Function=GetSensorStatus | DeviceStatus (Reply=SubscribeSensorStatus, pushes Reply=Status)
 //                                                 <STATUS Version Time><Config Class Version><StatusItem Id Timestamp Name ValueType Value/>
-//   unsubscribe       Function=UnsubscribeSensorStatus;   log mask: Function=LogRequest <LogData Value/>
+//   unsubscribe       Function=UnsubscribeSensorStatus
 //   test system       Function=TestSystem <TEST Command InputValue OutputValue Status/>
 //   error             Function=Error Reply=<request> <Error Id Text/>   (Id UnknownParameter, UnknownConfiguration,
-//                                                 UnknownModifier, InvalidValue, InvalidXml, Refused, NotLoggedIn)
+//                                                 UnknownModifier, InvalidValue, InvalidXml, Refused)
 // Session replies (type 25) are one <SESSION Type Status="Ok|Refused" Text Time/>, firmware status (type 10) one
 // <StatusData Type Device Product Version Category State>text</StatusData>, logs (type 7) one <LogData ...>text</LogData>.
 using System.Globalization;
@@ -32,58 +29,44 @@ namespace VsxDeviceStandIn
     /// <summary>A request as the stand-in understood it.</summary>
     public sealed class Request
     {
-        public XDocument Doc;
         public string Modifier = string.Empty;
         public readonly List<(string ConfigId, string ParameterId, string Value)> Parameters = new List<(string, string, string)>();
 
-        /// <summary>Every attribute and leaf element text, by lower-case name; the first occurrence wins.</summary>
+        /// <summary>Every attribute and leaf element text, by name (no case); the first occurrence wins.</summary>
         public readonly Dictionary<string, string> Fields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-
-        /// <summary>The same, in document order, for requests that carry a name twice.</summary>
-        public readonly List<(string Name, string Value)> AllFields = new List<(string, string)>();
 
         public static Request Parse(string xml)
         {
-            var r = new Request { Doc = XDocument.Parse(xml) };
-            var root = r.Doc.Root;
+            var r = new Request();
+            var root = XDocument.Parse(xml).Root;
             foreach (var e in root.DescendantsAndSelf())
             {
                 foreach (var a in e.Attributes())
                 {
-                    r.AllFields.Add((a.Name.LocalName, a.Value));
                     r.Fields.TryAdd(a.Name.LocalName, a.Value);
                 }
                 if (!e.HasElements && !string.IsNullOrEmpty(e.Value))
                 {
-                    r.AllFields.Add((e.Name.LocalName, e.Value));
                     r.Fields.TryAdd(e.Name.LocalName, e.Value);
                 }
             }
             var modifier = root.DescendantsAndSelf().SelectMany(e => e.Attributes())
                 .FirstOrDefault(a => a.Name.LocalName.Equals("Modifier", StringComparison.OrdinalIgnoreCase));
-            r.Modifier = modifier?.Value
-                ?? root.Attributes().FirstOrDefault(a => a.Name.LocalName.Equals("Function", StringComparison.OrdinalIgnoreCase))?.Value
-                ?? root.Name.LocalName;
+            r.Modifier = modifier?.Value ?? root.Name.LocalName;
             foreach (var p in root.Descendants().Where(IsParameter))
             {
-                string id = Attr(p, "Id") ?? Attr(p, "ParameterId");
+                string id = Attr(p, "Id");
                 if (id == null)
                 {
                     continue;
                 }
                 var config = p.Ancestors().FirstOrDefault(IsConfig);
-                string configId = config != null ? Attr(config, "Id") : Attr(p, "ConfigId");
-                r.Parameters.Add((configId, id, Attr(p, "Value") ?? Attr(p, "VectorValue")));
-            }
-            if (r.Parameters.Count == 0 && r.Fields.TryGetValue("ParameterId", out var pid))
-            {
-                r.Parameters.Add((r.Get("ConfigId", "ConfigurationId"), pid, r.Get("Value", "VectorValue")));
+                r.Parameters.Add((config != null ? Attr(config, "Id") : null, id, Attr(p, "Value")));
             }
             return r;
         }
 
-        private static bool IsParameter(XElement e) =>
-            e.Name.LocalName.Equals("Parameter", StringComparison.OrdinalIgnoreCase) || e.Name.LocalName.Equals("Vector", StringComparison.OrdinalIgnoreCase);
+        private static bool IsParameter(XElement e) => e.Name.LocalName.Equals("Parameter", StringComparison.OrdinalIgnoreCase);
 
         private static bool IsConfig(XElement e) =>
             e.Name.LocalName.Equals("Config", StringComparison.OrdinalIgnoreCase) || e.Name.LocalName.Equals("Configuration", StringComparison.OrdinalIgnoreCase);
@@ -91,33 +74,10 @@ namespace VsxDeviceStandIn
         public static string Attr(XElement e, string name) =>
             e.Attributes().FirstOrDefault(a => a.Name.LocalName.Equals(name, StringComparison.OrdinalIgnoreCase))?.Value;
 
-        /// <summary>The first field of any of the given names.</summary>
-        public string Get(params string[] names)
-        {
-            foreach (var n in names)
-            {
-                if (Fields.TryGetValue(n, out var v))
-                {
-                    return v;
-                }
-            }
-            return null;
-        }
+        /// <summary>The first field of that name, or null.</summary>
+        public string Get(string name) => Fields.TryGetValue(name, out var v) ? v : null;
 
-        /// <summary>The first field whose name contains all the given parts (no case).</summary>
-        public string Find(params string[] parts)
-        {
-            foreach (var (name, value) in AllFields)
-            {
-                if (parts.All(p => name.Contains(p, StringComparison.OrdinalIgnoreCase)))
-                {
-                    return value;
-                }
-            }
-            return null;
-        }
-
-        public bool Is(params string[] names) => names.Any(n => Modifier.Equals(n, StringComparison.OrdinalIgnoreCase));
+        public bool Is(string name) => Modifier.Equals(name, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>Writers of the reply XML.</summary>
@@ -205,7 +165,7 @@ namespace VsxDeviceStandIn
                     new XAttribute("MacAddress", s.MacAddress)));
 
         /// <summary>
-        /// All data (part 003's AllDataReply): SETTINGS (current values) and STRUCTURE. Reply names the set: GetAllData
+        /// All data (AllDataReply): SETTINGS (current values) and STRUCTURE. Reply names the set: GetAllData
         /// (displayed), LoadSensorSettingsState (stored), LoadDefaultState (factory), SetData (just written).
         /// </summary>
         public static XElement AllData(DeviceState s, string setName) =>
@@ -259,13 +219,13 @@ namespace VsxDeviceStandIn
                     new XAttribute("OutputValue", output),
                     new XAttribute("Status", status)));
 
-        /// <summary>Firmware status (type 10), root first, no declaration, as part 003 writes it.</summary>
+        /// <summary>Firmware status (type 10), root first, no declaration.</summary>
         public static XElement StatusData(string type, string device, string product, string version, string category, string state, string text) =>
             new XElement("StatusData",
                 new XAttribute("Type", type), new XAttribute("Device", device), new XAttribute("Product", product),
                 new XAttribute("Version", version), new XAttribute("Category", category), new XAttribute("State", state), text);
 
-        /// <summary>Log message (type 7), as part 003 writes it.</summary>
+        /// <summary>Log message (type 7).</summary>
         public static XElement LogData(string type, string category, int line, string text, ulong timeMs) =>
             new XElement("LogData",
                 new XAttribute("Type", type), new XAttribute("Category", category), new XAttribute("File", "VsxDevice"),

@@ -1,6 +1,6 @@
-// VSX device stand-in: a small console program that plays a VSX sensor device on 127.0.0.1 (or another address) for the
-// driver's end-to-end runs. It is NOT the device and not written from the driver's code: it is the peer, written from
-// the wire format (shared/notes/wire-protocol.md) and speaking the XML vocabulary of part 003's writers.
+// VSX device stand-in: a small console program that stands in for a VSX sensor device on 127.0.0.1 (or another address)
+// for the driver's end-to-end runs. It is NOT the device: it is the peer, written from what the driver sends and reads
+// back (the 12-byte frames and the XML requests and replies).
 // It answers the UDP lookup (50004) and broadcasts (50005) with its connections list (command port, TLS port, firmware
 // port) and MAC, serves the TCP command connection (12-byte "PF" frames) and TLS on the listed port (self-signed
 // certificate made at start), holds a small parameter set loaded from device.xml and changes it on request, and pushes

@@ -83,11 +83,10 @@ namespace VsxDeviceStandIn
         private volatile bool _silent;
         private volatile bool _dropNext;
         private volatile string _refuse;
-        private string _logTypeMask = "0xFF";
         private volatile bool _rescueActive;
         private int _rescueStep;
         private TcpListener _http;
-        private Timer _intervalTimer, _statusTimer;
+        private Timer _intervalTimer;
 
         public StandInDevice(StandInOptions options)
         {
@@ -163,7 +162,7 @@ namespace VsxDeviceStandIn
                 // The driver collects lookup answers for 200 ms only: build one answer now, so the first is not late.
                 lock (State.Sync)
                 {
-                    Frame.Build(TypeCode.Xml, 0, Replies.Bytes(Replies.SensorInformation(State, Request.Parse("<Vsx Function=\"Get\" Modifier=\"SensorInformation\" />").Modifier,
+                    Frame.Build(TypeCode.Xml, 0, Replies.Bytes(Replies.SensorInformation(State, "SensorInformation",
                         Options, CommandPort, TlsPort, FirmwarePort)), State.VsxMajor, State.VsxMinor);
                 }
             }
@@ -172,7 +171,6 @@ namespace VsxDeviceStandIn
             {
                 _intervalTimer = new Timer(_ => IntervalPush(), null, Options.IntervalMs, Options.IntervalMs);
             }
-            _statusTimer = new Timer(_ => _ = PushStatusAsync("Status"), null, 1000, 1000);
         }
 
         public string ReadyLine()
@@ -365,12 +363,8 @@ namespace VsxDeviceStandIn
             }
             if (frame.Id == 0 && frame.Type == TypeCode.Xml)
             {
-                // Package id 0 on TCP: SendXmlDataMessage (fire and forget). Recorded; a Push/Trigger request also pushes.
+                // Package id 0 on TCP: SendXmlDataMessage (fire and forget), recorded.
                 Record(xml);
-                if (req.Is("Push", "Trigger"))
-                {
-                    await PushAsync(req.Get("Kind", "Type") ?? "container", req.Get("Format", "Level"), req.Get("Text"));
-                }
                 return;
             }
             XElement reply;
@@ -403,65 +397,57 @@ namespace VsxDeviceStandIn
             {
                 return Replies.Error(s, m, "Refused", $"The device refuses '{m}'");
             }
-            if (Options.RequireLogin && !conn.LoggedIn && !req.Is("Echo", "KeepAlive", "SensorInformation", "Ping", "Discovery", "Version"))
-            {
-                return Replies.Error(s, m, "NotLoggedIn", "Login required");
-            }
-            if (req.Is("SensorInformation", "Ping", "Discovery"))
-            {
-                return Replies.SensorInformation(s, m, Options, CommandPort, TlsPort, FirmwarePort);
-            }
-            if (req.Is("AllData", "GetAllData", "GetAllParameters", "GetParametersFromSensor", "DisplayParameterFile", "GetAll"))
+            if (req.Is("GetAllData"))
             {
                 return Replies.AllData(s, "GetAllData");
             }
-            if (req.Is("LoadSensorSettingsState", "LoadSensorSettings", "LoadData", "GetConfig"))
+            if (req.Is("LoadSensorSettingsState"))
             {
                 s.Settings = new XElement(s.SavedSettings);
                 return Replies.AllData(s, "LoadSensorSettingsState");
             }
-            if (req.Is("LoadDefaultState", "LoadDefaultParameters", "LoadDefaultData", "ResetSensor"))
+            if (req.Is("LoadDefaultState"))
             {
                 s.Settings = s.DefaultSettings();
                 return Replies.AllData(s, "LoadDefaultState");
             }
-            if (req.Is("SaveSensorSettingsState", "SaveSensorSettings", "SaveData"))
+            if (req.Is("SaveSensorSettingsState"))
             {
                 s.SavedSettings = new XElement(s.Settings);
                 return Replies.Vsx(s, "SaveSensorSettingsState", m);
             }
-            if (req.Is("FactoryReset", "TaughtInOriginal"))
+            if (req.Is("TaughtInOriginal"))
             {
                 s.FactoryReset();
                 return Replies.Vsx(s, "TaughtInOriginal", m);
             }
-            if (req.Is("NetworkSetting", "GetNetworkSettings", "GetNetwork", "NetworkData"))
+            if (req.Is("NetworkSetting"))
             {
                 return Replies.Network(s, m);
             }
-            if (req.Is("SetNetworkSetting", "SetNetworkSettings", "SetNetwork"))
+            if (req.Is("SetNetworkSetting"))
             {
                 var (ok, text) = ApplyNetwork(req);
                 return ok ? Replies.Vsx(s, "Accept", m) : Replies.Error(s, m, "InvalidValue", text);
             }
-            if (req.Is("Version", "GetVersion", "VersionData"))
+            if (req.Is("Version"))
             {
                 return Replies.Version(s, m);
             }
-            if (req.Is("Echo", "KeepAlive"))
+            if (req.Is("Echo"))
             {
                 return Replies.Vsx(s, "Echo", m);
             }
-            if (req.Is("GetSensorStatus", "Status", "GetStatus", "DeviceStatus"))
+            if (req.Is("GetSensorStatus"))
             {
                 return Replies.Status(s, "GetSensorStatus", m);
             }
-            if (req.Is("SubscribeSensorStatus", "SubscribeStatus"))
+            if (req.Is("SubscribeSensorStatus"))
             {
                 conn.Subscribed = true;
                 return Replies.Status(s, "DeviceStatus", m);
             }
-            if (req.Is("UnsubscribeSensorStatus", "UnsubscribeStatus"))
+            if (req.Is("UnsubscribeSensorStatus"))
             {
                 conn.Subscribed = false;
                 return Replies.Vsx(s, "UnsubscribeSensorStatus", m);
@@ -470,39 +456,11 @@ namespace VsxDeviceStandIn
             {
                 return TestSystem(req);
             }
-            if (req.Is("LogDialog", "LogConfigGet"))
-            {
-                return Replies.Vsx(s, "LogRequest", m, new XElement("LogData", new XAttribute("Value", _logTypeMask)));
-            }
-            if (req.Is("SetLogDialog", "LogConfigSet"))
-            {
-                _logTypeMask = req.Get("TypeMask", "Value", "Mask") ?? _logTypeMask;
-                return Replies.Vsx(s, "LogRequest", "LogReply", new XElement("LogData", new XAttribute("Value", _logTypeMask)));
-            }
-            if (req.Is("Push", "Trigger"))
-            {
-                string kind = req.Get("Kind") ?? "container";
-                _ = Task.Run(() => PushAsync(kind, req.Get("Format", "Level"), req.Get("Text")));
-                return Replies.Vsx(s, "Accept", m);
-            }
-            if (req.Is("ConfigurationData", "GetConfigData", "GetDataNoReply") && req.Parameters.Count == 0)
-            {
-                var configElement = req.Doc.Root.DescendantsAndSelf().FirstOrDefault(e => e.Name.LocalName.Equals("CONFIGURATION", StringComparison.OrdinalIgnoreCase)
-                    || e.Name.LocalName.Equals("Config", StringComparison.OrdinalIgnoreCase));
-                string configId = (configElement != null ? Request.Attr(configElement, "Id") : null) ?? req.Get("ConfigId");
-                var config = configId == null ? null : s.FindConfig(s.Settings, configId);
-                if (config == null)
-                {
-                    return Replies.Error(s, m, "UnknownConfiguration", $"Configuration '{configId}' is unknown");
-                }
-                return Replies.SingleData(s, "ConfigDataReply", m, config.Elements("Parameter").Select(p => (config, p)));
-            }
-            bool isGet = req.Is("GetSingleData", "GetSpecificSingleData", "GetCurrentSettingsState", "LoadSingleSetting", "GetData", "GetDataNoReply", "GetSingleParameter");
-            if (isGet || (req.Parameters.Count > 0 && req.Parameters.All(p => p.Value == null)))
+            if (req.Is("GetData"))
             {
                 return GetParameters(req);
             }
-            if (req.Parameters.Count > 0 || req.Is("SetSingleData", "SetAllData", "SetParameters", "SetConfigData", "SetData", "SetMultipleParameters", "SetParameterList"))
+            if (req.Is("SetData"))
             {
                 return SetParameters(req);
             }
@@ -567,15 +525,15 @@ namespace VsxDeviceStandIn
                 State.Settings = saved;
                 return Replies.Error(State, req.Modifier, "UnknownParameter", "No parameter value given");
             }
-            // As part 003 answers SetData: the whole set, Reply SetData.
+            // SetData is answered with the whole set, Reply SetData.
             return Replies.AllData(State, "SetData");
         }
 
         private (bool ok, string text) ApplyNetwork(Request req)
         {
-            string ip = req.Get("IPAddress", "IpAddress", "Ip", "Address") ?? req.Find("ipaddress");
-            string mask = req.Get("Mask", "NetworkMask", "SubnetMask", "Netmask") ?? req.Find("mask");
-            string gw = req.Get("Gateway", "DefaultGateway") ?? req.Find("gateway");
+            string ip = req.Get("IPAddress");
+            string mask = req.Get("Mask");
+            string gw = req.Get("Gateway");
             foreach (var (name, value) in new[] { ("address", ip), ("network mask", mask), ("gateway", gw) })
             {
                 if (value == null || !IPAddress.TryParse(value, out var parsed) || parsed.AddressFamily != AddressFamily.InterNetwork)
@@ -599,8 +557,8 @@ namespace VsxDeviceStandIn
         /// </summary>
         private XElement TestSystem(Request req)
         {
-            string command = req.Get("Command", "TestCommand") ?? string.Empty;
-            string input = req.Get("InputValue", "Input", "Value") ?? string.Empty;
+            string command = req.Get("Command") ?? string.Empty;
+            string input = req.Get("InputValue") ?? string.Empty;
             string output, status = "0";
             string name = int.TryParse(command, NumberStyles.Integer, CultureInfo.InvariantCulture, out int number) && number >= 1 && number <= TestCommands.Length
                 ? TestCommands[number - 1] : command.ToUpperInvariant();
@@ -653,8 +611,6 @@ namespace VsxDeviceStandIn
 
         // ------------------------------------------------------------------ sessions (type 25)
 
-        private static readonly string[] SessionTypes = { "Login", "Logout", "KeepAlive", "Initialize", "SetPassword" };
-
         private async Task HandleSession(Connection conn, Frame frame)
         {
             string xml = Encoding.UTF8.GetString(frame.Payload).TrimEnd('\0');
@@ -668,26 +624,13 @@ namespace VsxDeviceStandIn
                 await SendAsync(conn, TypeCode.Session, frame.Id, Replies.Bytes(Replies.Session("InvalidSession", false, "Not XML: " + e.Message, 0)));
                 return;
             }
-            string type = null;
-            foreach (var candidate in new[] { req.Get("Type", "SessionType"), req.Modifier, req.Doc.Root.Name.LocalName })
-            {
-                if (candidate == null)
-                {
-                    continue;
-                }
-                string c = candidate.Equals("InitializeDevice", StringComparison.OrdinalIgnoreCase) ? "Initialize" : candidate;
-                type = SessionTypes.FirstOrDefault(t => t.Equals(c, StringComparison.OrdinalIgnoreCase));
-                if (type != null)
-                {
-                    break;
-                }
-            }
+            string type = req.Get("Type");
             XElement reply;
             lock (State.Sync)
             {
                 reply = Session(conn, req, type);
             }
-            Say($"connection {conn.Number}: session {type ?? req.Modifier} (id {frame.Id}) -> {(string)reply.Attribute("Type")} {(string)reply.Attribute("Status")} {(string)reply.Attribute("Text")}");
+            Say($"connection {conn.Number}: session {type} (id {frame.Id}) -> {(string)reply.Attribute("Type")} {(string)reply.Attribute("Status")} {(string)reply.Attribute("Text")}");
             await SendAsync(conn, TypeCode.Session, frame.Id, Replies.Bytes(reply));
         }
 
@@ -715,8 +658,8 @@ namespace VsxDeviceStandIn
             {
                 case "Login":
                     {
-                        string user = req.Find("user") ?? req.Find("name");
-                        string password = DecodePassword(req.Find("password"));
+                        string user = req.Get("User");
+                        string password = DecodePassword(req.Get("Password"));
                         if (user == null || password == null || !s.Users.TryGetValue(user, out var stored) || stored != password)
                         {
                             return Replies.Session("Login", false, "Wrong user name or password", 0);
@@ -737,34 +680,28 @@ namespace VsxDeviceStandIn
                     conn.LoggedIn = false;
                     Interlocked.Decrement(ref s.LoggedInSessions);
                     return Replies.Session("Logout", true, $"User {conn.User} logged out", 0);
-                case "KeepAlive":
-                    return conn.LoggedIn
-                        ? Replies.Session("KeepAlive", true, string.Empty, life)
-                        : Replies.Session("InvalidSession", false, "No session", 0);
                 case "Initialize":
                     {
                         if (s.Initialized)
                         {
                             return Replies.Session("AlreadyInitialized", false, "Device is already initialized", 0);
                         }
-                        string password = DecodePassword(req.Find("password"));
+                        string password = DecodePassword(req.Get("Password"));
                         if (string.IsNullOrEmpty(password))
                         {
                             return Replies.Session("NoCredential", false, "Password missing or not Base64", 0);
                         }
                         s.Users["admin"] = password;
                         s.Initialized = true;
-                        s.AuthenticationMode = req.Find("mode") ?? req.Find("authentication") ?? s.AuthenticationMode;
+                        s.AuthenticationMode = req.Get("Mode") ?? s.AuthenticationMode;
                         return Replies.Session("Initialize", true, $"Initialized, authentication mode {s.AuthenticationMode}", life);
                     }
                 case "SetPassword":
                     {
-                        var users = req.AllFields.Where(f => f.Name.Contains("user", StringComparison.OrdinalIgnoreCase) || f.Name.Equals("name", StringComparison.OrdinalIgnoreCase)).ToList();
-                        var passwords = req.AllFields.Where(f => f.Name.Contains("password", StringComparison.OrdinalIgnoreCase)).ToList();
-                        string authUser = users.FirstOrDefault(f => !f.Name.Contains("for", StringComparison.OrdinalIgnoreCase)).Value;
-                        string forUser = users.FirstOrDefault(f => f.Name.Contains("for", StringComparison.OrdinalIgnoreCase)).Value ?? users.Skip(1).FirstOrDefault().Value;
-                        string authPassword = DecodePassword(passwords.FirstOrDefault(f => !f.Name.Contains("new", StringComparison.OrdinalIgnoreCase)).Value);
-                        string newPassword = DecodePassword(passwords.FirstOrDefault(f => f.Name.Contains("new", StringComparison.OrdinalIgnoreCase)).Value ?? passwords.Skip(1).FirstOrDefault().Value);
+                        string authUser = req.Get("User");
+                        string forUser = req.Get("ForUser");
+                        string authPassword = DecodePassword(req.Get("Password"));
+                        string newPassword = DecodePassword(req.Get("NewPassword"));
                         if (authUser == null || authPassword == null || !s.Users.TryGetValue(authUser, out var stored) || stored != authPassword)
                         {
                             return Replies.Session("NoCredential", false, "Authorization failed", 0);
@@ -777,7 +714,7 @@ namespace VsxDeviceStandIn
                         return Replies.Session("SetPassword", true, $"Password of {forUser} set", life);
                     }
                 default:
-                    return Replies.Session("InvalidSession", false, $"Unknown session request '{req.Modifier}'", 0);
+                    return Replies.Session("InvalidSession", false, $"Unknown session request '{type}'", 0);
             }
         }
 
@@ -961,9 +898,9 @@ namespace VsxDeviceStandIn
                 return;
             }
             var req = Request.Parse(Encoding.UTF8.GetString(frame.Payload).TrimEnd('\0'));
-            string mac = req.Get("MacAddress", "Mac") ?? req.Find("mac");
+            string mac = req.Get("MacAddress");
             bool own = NormalizeMac(mac) == NormalizeMac(State.MacAddress);
-            if (req.Is("SetNetworkSetting", "SetNetworkSettings", "SetNetwork", "SetNetworkSettingsUdp", "SetNetworkSettingUdp"))
+            if (req.Is("SetNetworkSetting"))
             {
                 if (!own)
                 {
@@ -975,11 +912,6 @@ namespace VsxDeviceStandIn
                     var (ok, text) = ApplyNetwork(req);
                     Say(ok ? "udp: network settings taken" : "udp: network settings refused: " + text);
                 }
-                return;
-            }
-            if (req.Is("RestartNetwork", "RestartNetworkUdp"))
-            {
-                Say(own ? "udp: network restart requested" : $"udp: network restart for MAC {mac} ignored");
                 return;
             }
             if (_rescueActive)
@@ -1024,8 +956,7 @@ namespace VsxDeviceStandIn
         {
             foreach (var kind in Options.IntervalKinds.Split(',', StringSplitOptions.RemoveEmptyEntries))
             {
-                var parts = kind.Split(':');
-                _ = PushAsync(parts[0], parts.Length > 1 ? parts[1] : null, null);
+                _ = PushAsync(kind, null, null);
             }
         }
 
@@ -1244,8 +1175,6 @@ namespace VsxDeviceStandIn
                         var (_, p, errorId, errorText) = State.FindParameter(words[1], words[2]);
                         return p == null ? $"ERR {errorId} {errorText}" : $"OK {(string)p.Attribute("Value")}";
                     }
-                case "drop":
-                    return $"OK dropped {DropAll()}";
                 case "drop-next":
                     _dropNext = true;
                     return "OK next request drops its connection";
@@ -1264,7 +1193,6 @@ namespace VsxDeviceStandIn
         {
             _cts.Cancel();
             _intervalTimer?.Dispose();
-            _statusTimer?.Dispose();
             foreach (var l in new[] { _command, _tls, _firmware, _control, _http })
             {
                 try

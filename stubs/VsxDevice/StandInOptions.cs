@@ -22,8 +22,6 @@ namespace VsxDeviceStandIn
         /// <summary>Interval of pushed frames in ms (0 = only on request) and the kinds pushed each time.</summary>
         public int IntervalMs;
         public string IntervalKinds = "container";
-        /// <summary>Requests other than session and lookup are refused until a login on that connection.</summary>
-        public bool RequireLogin;
         /// <summary>Firmware update takes the rescue path (feature SecureFirmwareUpdate = WWWWW).</summary>
         public bool RescueFirmware;
         /// <summary>Session lifetime reported in seconds.</summary>
@@ -31,9 +29,9 @@ namespace VsxDeviceStandIn
 
         public static string Usage =>
             "VsxDevice [--address 127.0.0.1] [--port 50005] [--lookup-port 50004] [--broadcast-port 50005] [--tls-port 50006]\n" +
-            "          [--firmware-port 50010] [--http-port 80] [--control-port 50020] [--data device.xml]\n" +
+            "          [--firmware-port 50010] [--http-port 80] [--control-port 50020]\n" +
             "          [--secure-command] [--no-answer] [--interval-ms 0] [--interval-kinds container,image,result,draw,log,region]\n" +
-            "          [--require-login] [--rescue-firmware] [--session-lifetime 300]\n" +
+            "          [--rescue-firmware] [--session-lifetime 300]\n" +
             "Ports given as 0 are chosen by the system; the line 'READY ...' on stdout lists the ports in use.\n" +
             "A port of -1 switches that service off (TLS, firmware, HTTP, control, lookup, broadcast).";
 
@@ -55,12 +53,10 @@ namespace VsxDeviceStandIn
                     case "--firmware-port": o.FirmwarePort = NextInt(); break;
                     case "--http-port": o.HttpPort = NextInt(); break;
                     case "--control-port": o.ControlPort = NextInt(); break;
-                    case "--data": o.DataFile = Next(); break;
                     case "--secure-command": o.SecureCommand = true; break;
                     case "--no-answer": o.ListAnswer = false; break;
                     case "--interval-ms": o.IntervalMs = NextInt(); break;
                     case "--interval-kinds": o.IntervalKinds = Next(); break;
-                    case "--require-login": o.RequireLogin = true; break;
                     case "--rescue-firmware": o.RescueFirmware = true; break;
                     case "--session-lifetime": o.SessionLifetimeS = NextInt(); break;
                     default: throw new ArgumentException($"unknown argument {a}");

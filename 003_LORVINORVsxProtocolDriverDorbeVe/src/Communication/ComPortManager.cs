@@ -17,8 +17,6 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
              
 
 
-        private object mReadLock = new object();
-
         private ComPortManager()
         {
             mSerialPort.ReadTimeout = 1000;

@@ -27,11 +27,6 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
             return mRef;
         }
 
-        public void delete()
-        {
-            mRef = null;
-        }
-
         public byte HeadAddress
         {
             get { return mHeadAddress; }

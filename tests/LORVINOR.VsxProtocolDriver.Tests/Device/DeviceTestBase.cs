@@ -1,5 +1,8 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
+using LORVINOR.VsxProtocolDriver.Types;
+using LORVINOR.VsxProtocolDriver.Wrapper;
 using VsxDeviceStandIn;
 using Xunit;
 
@@ -90,6 +93,61 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E
             return disposable;
         }
 
+        /// <summary>The driver's result, waited for at most 15 s (a hung request fails the test instead of the suite).</summary>
+        protected static T Run<T>(Task<T> task)
+        {
+            Assert.True(task.Wait(15000), "the driver did not answer within 15 s");
+            return task.Result;
+        }
+
+        protected static void AssertOk((bool ok, IError error) result)
+        {
+            Assert.True(result.ok, result.error?.Message);
+        }
+
+        /// <summary>Starts the stand-in and connects a driver to it (UDP lookup, then the listed connections).</summary>
+        protected IVsxProtocolDriver ConnectDriver(Action<StandInOptions> configure = null)
+        {
+            StartDevice(configure);
+            var driver = VsxProtocolDriver.InitTcpDevice(Address, Device.CommandPort);
+            Track((IDisposable)driver);
+            driver.WaitTimeout = 3000;
+            var (connected, error) = Run(driver.Connect(3000));
+            Assert.True(connected, error?.Message);
+            return driver;
+        }
+
+        /// <summary>The value the stand-in holds for a parameter.</summary>
+        protected string DeviceValue(string configId, string parameterId)
+        {
+            string answer = Control($"param {configId} {parameterId}");
+            Assert.StartsWith("OK ", answer);
+            return answer.Substring(3);
+        }
+
+        /// <summary>Unmanaged memory for the exports (strings, pointer slots, structs); freed at the end of the test.</summary>
+        protected readonly Native.Memory Mem = new Native.Memory();
+
+        /// <summary>
+        /// A sensor handle (VsxSystemHandle*) as vsx_InitTcpSensor makes it, only with the stand-in's port (the export
+        /// fixes 50005); its driver is disposed and removed from the plug-in's list at the end of the test.
+        /// </summary>
+        protected nint CSensor()
+        {
+            int handle = DictionaryDriver.AddTcpSensor(Address, Device.CommandPort, "");
+            Track(new Release(() => DictionaryDriver.Remove(handle)));
+            Track(DictionaryDriver.Find(handle));
+            return Mem.Struct(new VsxSystemHandle { handle = handle });
+        }
+
+        /// <summary>An action run when disposed, for <see cref="Track{T}"/>.</summary>
+        protected sealed class Release : IDisposable
+        {
+            private readonly Action _action;
+            public Release(Action action) => _action = action;
+            public void Dispose() => _action();
+        }
+
         /// <summary>Waits until <paramref name="condition"/> holds, at most <paramref name="timeoutMs"/>.</summary>
         protected static bool WaitFor(Func<bool> condition, int timeoutMs = 3000)
         {
@@ -127,6 +185,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E
             }
             Device?.Dispose();
             Device = null;
+            Mem.Dispose();
         }
     }
 }

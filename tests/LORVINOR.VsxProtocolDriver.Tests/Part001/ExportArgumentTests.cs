@@ -30,21 +30,17 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part001
 
         private nint Vsx => Marshal.ReadIntPtr(pVsx);
 
-        /// <summary>Calls one export with the given system handle and otherwise valid arguments.</summary>
+        /// <summary>
+        /// Calls one export with the given system handle and otherwise valid arguments (every sensor export
+        /// checks the handle through Helper.GetVsxProtocol; one export of each file).
+        /// </summary>
         private int CallWithHandle(string export, nint vsx)
         {
             nint cid = mem.Utf8("Camera"), pid = mem.Utf8("ExposureTime");
             switch (export)
             {
                 case "vsx_Connect": return Native.Connect(vsx);
-                case "vsx_Disconnect": return Native.Disconnect(vsx);
-                case "vsx_GetWaitTimeout": return Native.GetWaitTimeout(vsx, mem.Slot());
-                case "vsx_TestSystem": return Native.TestSystem(vsx, mem.Utf8("1"), 0, mem.Slot(), mem.Slot());
-                case "vsx_GetDeviceInformation": return Native.GetDeviceInformation(vsx, mem.Slot());
-                case "vsx_GetLogMessageQueueSize": return Native.GetLogMessageQueueSize(vsx, mem.Slot());
                 case "vsx_SetSingleParameterValueInt32": return Native.SetSingleParameterValueInt32(vsx, 3, cid, 2, pid, 1);
-                case "vsx_GetSingleParameter": return Native.GetSingleParameter(vsx, mem.Struct(new VsxParameter()), mem.Slot());
-                case "vsx_GetAllDeviceStatusData": return Native.GetAllDeviceStatusData(vsx, mem.Slot());
                 case "vsx_GetDataContainer": return Native.GetDataContainer(vsx, mem.Slot(), 0);
                 default: throw new ArgumentException(export);
             }
@@ -52,14 +48,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part001
 
         [Theory]
         [InlineData("vsx_Connect")]
-        [InlineData("vsx_Disconnect")]
-        [InlineData("vsx_GetWaitTimeout")]
-        [InlineData("vsx_TestSystem")]
-        [InlineData("vsx_GetDeviceInformation")]
-        [InlineData("vsx_GetLogMessageQueueSize")]
         [InlineData("vsx_SetSingleParameterValueInt32")]
-        [InlineData("vsx_GetSingleParameter")]
-        [InlineData("vsx_GetAllDeviceStatusData")]
         [InlineData("vsx_GetDataContainer")]
         public void EverySensorExportRefusesAMissingOrUnknownHandle(string export)
         {

@@ -9,8 +9,8 @@ using Xunit;
 namespace LORVINOR.VsxProtocolDriver.Tests.Part002
 {
     /// <summary>
-    /// WriterFunctions saves data in the format its message type chooses, ReaderFunctions loads
-    /// images and containers back.
+    /// WriterFunctions saves an image message (type 2) as png, which ReaderFunctions loads back, and
+    /// leaves no file for a result that is no XML (containers: Device/Issue10/SaveAndUploadTests).
     /// </summary>
     public sealed class DataFileTests : IDisposable
     {
@@ -80,27 +80,5 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part002
             Assert.False(File.Exists(file + "2.xml"));
         }
 
-        [Fact]
-        public void Container_IsSavedAsZipWithIndexAndLoadedBack()
-        {
-            string file = Path.Combine(_folder, "container");
-            var container = new VsxDynamicContainerMessage(0);
-            container.Initialize(VsxDynamicContainerMessage.SpecificType.DATA_2D);
-            // Entries as a device sends them; entries the driver computes itself (the third item) are not loaded back.
-            container.IncludedMessages["Image"] = (true, new VsxImageMessage(0) { Image = TestImage() }, false);
-            container.IncludedMessages["DisparityDesc"] = (true, new VsxDisparityDescriptorMessage(0, true) { FocalLength = 1234.5, Baseline = 0.12 }, false);
-            container.IncludedMessages["Computed"] = (true, new VsxDisparityDescriptorMessage(0, true) { FocalLength = 1 }, true);
-
-            var (saved, _) = WriterFunctions.SaveData(file, container);
-            var (loaded, message, error) = ReaderFunctions.LoadData(file + ".zip", 3);
-
-            Assert.True(saved);
-            Assert.True(loaded, error.Message);
-            var loadedContainer = Assert.IsType<VsxDynamicContainerMessage>(message);
-            Assert.Equal(new[] { "DisparityDesc", "Image" }, loadedContainer.TagListOfContainedMessages.OrderBy(t => t));
-            AssertSameImage(TestImage(), ((VsxImageMessage)loadedContainer.IncludedMessages["Image"].Item2).Image);
-            var descriptor = (VsxDisparityDescriptorMessage)loadedContainer.IncludedMessages["DisparityDesc"].Item2;
-            Assert.Equal((1234.5, 0.12), (descriptor.FocalLength, descriptor.Baseline));
-        }
     }
 }

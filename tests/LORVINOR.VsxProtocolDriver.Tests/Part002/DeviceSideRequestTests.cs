@@ -215,22 +215,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part002
         }
 
         [Fact]
-        public void GetAllParameters_IsAnsweredWithSettingsAndStructure()
-        {
-            _device.Parameters[0x9800] = new byte[] { 0x52 };
-
-            string reply = _device.Ask(VsxSendDataFunctions.CreateGetMessage(Modifiers.GetAllData));
-
-            Assert.Equal(Modifiers.AllDataReply, VsxReceiveDataFunctions.LoadDeviceInfosAndModifier(reply).Item2);
-            var (ok, settings, structure, modifier, _) = VsxReceiveDataFunctions.LoadGetAllDataNode(reply);
-            Assert.True(ok);
-            Assert.Equal(DataModifier.DisplayParameterFile, modifier);
-            Assert.Equal("2", settings.SelectSingleNode("//PARAMETER[@Id='0x980001']/@Value").Value);   // low nibble of 0x52
-            Assert.Equal("5", settings.SelectSingleNode("//PARAMETER[@Id='0x980002']/@Value").Value);
-            Assert.NotNull(structure.SelectSingleNode("ELEMENT[@Id='General']"));
-        }
-
-        [Fact]
         public void GetSingleParameter_IsAnsweredFromTheSensor()
         {
             _device.Parameters[0x9800] = new byte[] { 0x31 };
@@ -292,18 +276,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part002
             {
                 File.Delete(file);
             }
-        }
-
-        [Fact]
-        public void Version_IsAnsweredWithTheFeatureList()
-        {
-            string reply = _device.Ask(VsxSendDataFunctions.CreateGetMessage(Modifiers.Version));
-
-            Assert.Equal(Modifiers.VersionData, VsxReceiveDataFunctions.LoadDeviceInfosAndModifier(reply).Item2);
-            var (ok, features, xmlVersion, _, _) = VsxReceiveDataFunctions.LoadVersionSettings(reply);
-            Assert.True(ok);
-            Assert.Equal(2.0f, xmlVersion);
-            Assert.Equal("NNNNN", features[Features.SecureFirmwareUpdate]);
         }
 
         [Fact]

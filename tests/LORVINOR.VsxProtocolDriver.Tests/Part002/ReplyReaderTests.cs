@@ -26,28 +26,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part002
 
         private static string Payload(VsxMessage message) => Encoding.Latin1.GetString(message.mData);
 
-        [Fact]
-        public void ParameterReply_GivesDeviceInfoSettingsAndStructure()
-        {
-            string reply = Payload(XmlMessageFactory.GetAllDataReply(Modifiers.GetAllData.ToString(), SensorXml));
-
-            var (ok, modifier, lastModifier, type, name, firmware, mac, _) = VsxReceiveDataFunctions.LoadDeviceInfosAndModifier(reply);
-            Assert.True(ok);
-            Assert.Equal((Modifiers.AllDataReply, Modifiers.GetAllData), (modifier, lastModifier));   // the case the factory dispatches
-            Assert.Equal(("PXV", "PXV-7", "1.2", ""), (type, name, firmware, mac));
-
-            var (nodesOk, settings, structure, dataModifier, _) = VsxReceiveDataFunctions.LoadGetAllDataNode(reply);
-            Assert.True(nodesOk);
-            Assert.Equal("3", settings.Attributes["Version"].Value);
-            Assert.Equal("2", settings.SelectSingleNode("CONFIGURATION/PARAMETER[@Id='0x980001']/@Value").Value);
-            Assert.Equal("Tab1", structure.SelectSingleNode("ELEMENT/@Id").Value);
-            Assert.Equal(DataModifier.DisplayParameterFile, dataModifier);
-        }
-
         [Theory]
-        [InlineData("GetAllData", DataModifier.DisplayParameterFile)]
-        [InlineData("LoadSensorSettingsState", DataModifier.Settings)]
-        [InlineData("LoadDefaultState", DataModifier.FactorySettingsFile)]
         [InlineData("SetData", DataModifier.SET_ALL_DATA)]
         [InlineData("TaughtInFactory", DataModifier.Undefined)]
         public void ParameterReply_TheRequestItAnswersNamesTheParameterSet(string reply, DataModifier expected)
@@ -68,17 +47,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part002
             Assert.NotNull(settings);
             Assert.Null(structure);
             Assert.Contains("STRUCTURE", error);
-        }
-
-        [Fact]
-        public void SingleParameterReply_GivesTheParameter()
-        {
-            string reply = Payload(XmlMessageFactory.GetSingleDataReply("<PARAMETER Id=\"0x980002\" Value=\"3\" ValueType=\"uint\"/>"));
-
-            Assert.Equal(Modifiers.GetData, VsxReceiveDataFunctions.LoadDeviceInfosAndModifier(reply).Item2);
-            var (ok, node, _) = VsxReceiveDataFunctions.LoadGetSingleOrConfigDataNode(reply);
-            Assert.True(ok);
-            Assert.Equal("3", node.SelectSingleNode("//PARAMETER[@Id='0x980002']/@Value").Value);
         }
 
         [Fact]
@@ -111,16 +79,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part002
             Assert.True(ok);
             Assert.Empty(features);
             Assert.Equal((1.0f, 100000u), (xmlVersion, linkSpeed));
-        }
-
-        [Fact]
-        public void ErrorReply_GivesIdTextAndTheFailedRequest()
-        {
-            string reply = Payload(XmlMessageFactory.GetErrorMsg(Modifiers.GetData, "7", "Parameter 0x990001 not found"));
-
-            var (_, modifier, lastModifier, _, _, _, _, _) = VsxReceiveDataFunctions.LoadDeviceInfosAndModifier(reply);
-            Assert.Equal((Modifiers.Error, Modifiers.GetData), (modifier, lastModifier));
-            Assert.Equal((true, "7", "Parameter 0x990001 not found", ""), VsxReceiveDataFunctions.LoadError(reply));
         }
 
         [Fact]
@@ -171,15 +129,13 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part002
                 device.DeviceConnectionsList[DeviceConnection.Id.Answer].TransportSecurityTypes);
         }
 
-        [Theory]
-        [InlineData("<SESSION Type=\"Login\" Status=\"Ok\" Time=\"300\" Text=\"\"/>", true, SessionTypes.Login, SessionStatus.Ok, 300u)]
-        [InlineData("<SESSION Type=\"SetPassword\" Status=\"Denied\" Text=\"wrong password\"/>", true, SessionTypes.SetPassword, SessionStatus.Error, 0u)]
-        [InlineData("<SESSION Type=\"Dance\" Status=\"Ok\"/>", false, SessionTypes.Login, SessionStatus.Error, 0u)]
-        public void SessionReply_StatusOtherThanOkIsAnError(string xml, bool ok, SessionTypes type, SessionStatus status, uint lifetime)
+        /// <summary>A session type the vocabulary does not name is refused (refusals by status: Device/Issue11/SessionTests).</summary>
+        [Fact]
+        public void SessionReply_OfAnUnknownTypeIsRefused()
         {
-            var result = VsxReceiveDataFunctions.LoadSessionMessageSettings(xml);
+            var result = VsxReceiveDataFunctions.LoadSessionMessageSettings("<SESSION Type=\"Dance\" Status=\"Ok\"/>");
 
-            Assert.Equal((ok, type, status, lifetime), (result.Item1, result.Item2, result.Item3, result.Item5));
+            Assert.Equal((false, SessionTypes.Login, SessionStatus.Error, 0u), (result.Item1, result.Item2, result.Item3, result.Item5));
         }
 
         [Fact]
@@ -199,7 +155,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part002
 
         [Theory]
         [InlineData("<Vsx Function=\"LogRequest\"><LogData Value=\"0x1F\"/></Vsx>", true, 31)]
-        [InlineData("<Vsx Function=\"LogRequest\" Reply=\"LogReply\"><LogData Value=\"5\"/></Vsx>", true, 5)]
         [InlineData("<Vsx Function=\"LogRequest\"><LogData/></Vsx>", false, 0)]
         public void LogReply_ValueInDecimalOrHex(string xml, bool ok, int value)
         {
@@ -208,16 +163,5 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part002
             Assert.Equal((ok, value), (result.Item1, result.Item2));
         }
 
-        [Fact]
-        public void TestSystemRequestAndReply_CarryCommandValueAndStatus()
-        {
-            XmlDocument request = new XmlDocument();
-            request.LoadXml(VsxSendDataFunctions.CreateSetTestSystemMessage("LedTest", "on"));
-            string reply = "<Vsx Function=\"TestSystem\"><TEST Command=\"LedTest\" OutputValue=\"42\" Status=\"OK\"/></Vsx>";
-
-            Assert.Equal("TestSystem", request.SelectSingleNode("//FUNCTION/@Modifier").Value);
-            Assert.Equal("on", request.SelectSingleNode("//TEST[@Command='LedTest']/@InputValue").Value);
-            Assert.Equal((true, "LedTest", "42", "OK", ""), VsxReceiveDataFunctions.LoadTestSystem(reply));
-        }
     }
 }

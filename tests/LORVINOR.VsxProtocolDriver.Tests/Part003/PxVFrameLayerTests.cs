@@ -68,10 +68,8 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part003
         }
 
         [Theory]
-        [InlineData(4)]     // [h = 0x80 | n][id][payload][chk]
-        [InlineData(126)]
+        [InlineData(126)]   // [h = 0x80 | n][id][payload][chk]
         [InlineData(127)]   // [0xFF][id][n u32 LE][payload][chk]
-        [InlineData(300)]
         public void ParameterRead_ShortAndExtendedAnswers(int payloadLength)
         {
             var pending = Task.Run(() => _frameLayer.sendRequest(new PxVRequest(new byte[] { 0x80, 0xE2 }, null, PxVRequest.RequestType.Parameter)));

@@ -1,11 +1,10 @@
 using System.Collections;
 using System.Reflection;
-using LORVINOR.VsxProtocolDriver.VsxFactory;
 
 namespace LORVINOR.VsxProtocolDriver.Tests.Part004
 {
     /// <summary>
-    /// Reaches the driver's private parts: the factory it owns, the table of pending requests, and
+    /// Reaches the driver's private parts: the package id counter, the table of pending requests, and
     /// the handlers the factory calls when a reply has been parsed.
     /// </summary>
     internal static class DriverProbe
@@ -28,11 +27,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part004
         public static int PendingRequests(VsxProtocolDriverImpl driver)
         {
             return ((ICollection)typeof(VsxProtocolDriverImpl).GetField("_taskCompletionList", Private)!.GetValue(driver)!).Count;
-        }
-
-        public static VsxProtocolFactory Factory(VsxProtocolDriverImpl driver)
-        {
-            return (VsxProtocolFactory)typeof(VsxProtocolDriverImpl).GetField("_vsxFactory", Private)!.GetValue(driver)!;
         }
 
         public static ushort NextPackageId(VsxProtocolDriverImpl driver, ushort current)

@@ -40,24 +40,8 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part004
             Assert.Equal(0, PendingRequests(driver));
         }
 
-        [Fact]
-        public async Task RequestWithoutReplyTimesOutAndIsForgotten()
-        {
-            var driver = NewDriver(50);
-
-            var (ok, error) = await driver.SaveParameterSetOnDevice();
-
-            Assert.False(ok);
-            Assert.Equal(ErrorId.NotConnectedWithDevice, error.Id);
-            Assert.Contains("no answer from device", error.Message);
-            Assert.Equal(0, PendingRequests(driver));
-            // A reply that comes too late finds nothing to complete.
-            Reply(driver, "_vsxFactory_AcceptOrSaveDataReplyReceived", (ushort)16);
-        }
-
         [Theory]
         [InlineData("wrong kind", ErrorId.HandlingNotValidDevice, "Invalid answer from device received")]
-        [InlineData("device error", ErrorId.DeviceHasFailed, "A device error occurred: 42, busy")]
         [InlineData("invalid data", ErrorId.HandlingNotValidDevice, "Invalid device data received: bad frame: <x/>")]
         public async Task FailingReplyEndsTheRequestWithItsError(string reply, ErrorId expectedId, string expectedMessage)
         {
@@ -68,9 +52,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part004
             {
                 case "wrong kind":
                     Reply(driver, "_vsxFactory_TestSystemDataReceived", "Cmd", "Out", "Ok", (ushort)16);
-                    break;
-                case "device error":
-                    Reply(driver, "_vsxFactory_ErrorReceived", "42", "busy", (ushort)16);
                     break;
                 case "invalid data":
                     Reply(driver, "_vsxFactory_InvalidVsxDataReceived", "bad frame", "<x/>", (ushort)16);

@@ -36,26 +36,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part004
         }
 
         [Fact]
-        public async Task ParameterListIsBuiltFromTheSettingsAndStructureOfTheReply()
-        {
-            var driver = NewDriver();
-            var request = driver.GetParameterList(); // package id 16
-
-            Reply(driver, "_vsxFactory_GetAllDataReceived", Node(Structure), Node(Settings), DataModifier.DisplayParameterFile, (ushort)16);
-            var (ok, parameters, _) = await request;
-
-            Assert.True(ok);
-            Assert.Equal(2, parameters.Count);
-            var exposure = parameters[0];
-            Assert.Equal(("Cam", "Exp", (ushort)3, (ushort)2), (exposure.ConfigId, exposure.ParameterId, exposure.SettingsVersion, exposure.ConfigVersion));
-            Assert.Equal(new object[] { 20L, 1L, 100L, 1 }, new[] { exposure.Value, exposure.Min, exposure.Max, exposure.Step });
-            Assert.Equal(("Tab one", "Sub one", "Group one"), (exposure.TabName, exposure.SubtabName, exposure.GroupName));
-            var mode = parameters[1];
-            Assert.Equal(new[] { "0:Off", "1:On" }, mode.Items.Select(i => i.Id + ":" + i.Name));
-            Assert.False(mode.Visible);
-        }
-
-        [Fact]
         public async Task ParameterReplyOfAnotherCommandIsRejected()
         {
             var driver = NewDriver();
@@ -79,15 +59,14 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part004
             Assert.Equal((tab, subtab, group), VsxProtocolDriverImpl.GetStructureNames(Node(Structure), location));
         }
 
-        [Theory]
-        [InlineData(nameof(Vsx.Modifiers.GetSensorStatus))]
-        [InlineData(nameof(Vsx.Modifiers.DeviceStatus))]
-        public async Task StatusReplyCompletesTheStatusRequest(string modifier)
+        /// <summary>A DeviceStatus reply also completes the request for all items (GetSensorStatus: Device/Issue11/StatusTests).</summary>
+        [Fact]
+        public async Task DeviceStatusReplyCompletesTheStatusRequest()
         {
             var driver = NewDriver();
             var request = driver.GetAllDeviceStatusData(); // package id 16
 
-            Reply(driver, "_vsxFactory_DeviceStatusDataReceived", Node(Status), Enum.Parse<Vsx.Modifiers>(modifier), Vsx.Modifiers.GetSensorStatus, (ulong)7, (ushort)16);
+            Reply(driver, "_vsxFactory_DeviceStatusDataReceived", Node(Status), Vsx.Modifiers.DeviceStatus, Vsx.Modifiers.GetSensorStatus, (ulong)7, (ushort)16);
             var (ok, items, _) = await request;
 
             Assert.True(ok);

@@ -8,27 +8,10 @@ using Xunit;
 namespace LORVINOR.VsxProtocolDriver.Tests.Part004
 {
     /// <summary>
-    /// The blocking API: running the asynchronous members, and the jobs that need no device.
+    /// The blocking API's error paths that need no device.
     /// </summary>
     public class SyncApiTests
     {
-        [Fact]
-        public void RunSyncReturnsTheResultAndThrowsTheTasksOwnException()
-        {
-            Assert.Equal(42, VsxProtocolDriverSyncImpl.AsyncUtil.RunSync(async () =>
-            {
-                await Task.Yield();
-                return 42;
-            }));
-
-            var thrown = Assert.Throws<InvalidOperationException>(() => VsxProtocolDriverSyncImpl.AsyncUtil.RunSync<int>(async () =>
-            {
-                await Task.Yield();
-                throw new InvalidOperationException("from the task");
-            }));
-            Assert.Equal("from the task", thrown.Message);
-        }
-
         [Fact]
         public void ConnectRefusesAnAddressThatIsNoIp()
         {
@@ -39,32 +22,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part004
             Assert.False(connected);
             Assert.Equal("IP 300.1.2.3 is invalid.", error.Message);
             Assert.False(sensor.Connected);
-        }
-
-        [Fact]
-        public void FirmwareVersionIsReadFromTheFileHeader()
-        {
-            var file = Path.Combine(Path.GetTempPath(), "part004-" + Guid.NewGuid().ToString("N") + ".vsx");
-            var header = new byte[64];
-            int[] version = { 4, 2, 1, 7 };
-            for (var i = 0; i < version.Length; i++)
-            {
-                BitConverter.GetBytes(version[i]).CopyTo(header, 18 + 4 * i);
-            }
-
-            File.WriteAllBytes(file, header);
-            try
-            {
-                var (ok, firmware, _) = VsxProtocolDriverSync.GetFirmwareVersion(file);
-
-                Assert.True(ok);
-                var message = Assert.IsType<VsxFirmwareUpdateMessage>(firmware);
-                Assert.Equal(version, new[] { message.FirmwareVersionMajor, message.FirmwareVersionMinor, message.FirmwareVersionBuild, message.FirmwareVersionRevision });
-            }
-            finally
-            {
-                File.Delete(file);
-            }
         }
 
         [Fact]

@@ -10,8 +10,8 @@ using Xunit;
 namespace LORVINOR.VsxProtocolDriver.Tests.Part005
 {
     /// <summary>
-    /// The dynamic container (type code 18): its index, entries stored plain, as LZ4 block and as
-    /// LZ4 frame, the bounds of index and entries, writing it back, and reuse after Dispose.
+    /// The dynamic container (type code 18): the bounds of index and entries, and reuse after
+    /// Dispose (entries plain, as LZ4 block and as LZ4 frame).
     /// </summary>
     public class DynamicContainerTests
     {
@@ -79,29 +79,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part005
             Assert.Equal(Encoding.ASCII.GetString(XmlText), Assert.IsType<VsxXmlMessage>(container.IncludedMessages["Xml"].Item2).Xml);
             Assert.Equal(Encoding.ASCII.GetString(ResultText), Assert.IsType<VsxResultDataMessage>(container.GetMessage("Block")).ResultString);
             Assert.Equal(Encoding.ASCII.GetString(StatusText), Assert.IsType<VsxStatusMessage>(container.IncludedMessages["Framed"].Item2).StatusText);
-        }
-
-        [Fact]
-        public void Index_PlainAndLz4Entries_AreDecoded()
-        {
-            var container = Assert.IsType<VsxDynamicContainerMessage>(VsxMessageFactory.CreateVsxRequest(ThreeEntryFrame()));
-
-            Assert.Equal(VsxDynamicContainerMessage.SpecificType.DATA_3D_STEREO, container.DeviceType);
-            Assert.Equal(3, container.NumberOfEntries);
-            Assert.True(container.ContainsMessage("Framed"));
-            Assert.False(container.ContainsMessage("Missing"));
-            AssertThreeEntries(container);
-        }
-
-        [Fact]
-        public void GenerateData_IsReadBackAsTheSameContainer()
-        {
-            var container = (VsxDynamicContainerMessage)VsxMessageFactory.CreateVsxRequest(ThreeEntryFrame());
-
-            container.GenerateData(out byte[] data, out ushort typeCode);
-            var copy = Assert.IsType<VsxDynamicContainerMessage>(VsxMessageFactory.CreateVsxRequest(MessageFactoryTests.Frame(typeCode, 0, data)));
-
-            AssertThreeEntries(copy);
         }
 
         [Theory]

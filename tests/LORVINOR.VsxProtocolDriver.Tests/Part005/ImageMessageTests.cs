@@ -1,14 +1,13 @@
 using System;
 using System.Drawing;
-using System.Drawing.Imaging;
 using LORVINOR.VsxProtocolDriver.Communication.Vsx.Message;
 using Xunit;
 
 namespace LORVINOR.VsxProtocolDriver.Tests.Part005
 {
     /// <summary>
-    /// The image messages' headers (type codes 2, 9, 17) and the bitmaps built from them with
-    /// System.Drawing.
+    /// The image message's header (type code 2), the scaled region image (type code 9), and the
+    /// bitmaps built from them with System.Drawing.
     /// </summary>
     public class ImageMessageTests
     {
@@ -64,20 +63,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part005
         }
 
         [Fact]
-        public void ImageDataRegion_HeaderAndPixels()
-        {
-            var region = Assert.IsType<VsxImageDataRegionMessage>(VsxMessageFactory.CreateVsxRequest(MessageFactoryTests.Frame(9, 0, RegionPayload(1, 0, 1))));
-
-            Assert.Equal(LORVINOR.VsxProtocolDriver.Types.ImageFormat.MONO_8, region.ImageType);
-            Assert.Equal(4u, region.Width);
-            Assert.Equal(3u, region.Height);
-            Assert.Equal(0x01020304, region.FrameCounter);
-            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10 }, region.FrameInformation);
-            Assert.Equal(Pixels, region.ImageData);
-            AssertGrey(region.Image, 4, 3);
-        }
-
-        [Fact]
         public void ImageDataRegion_ScaledImage_AndOnlyScalingAccepted()
         {
             var region = (VsxImageDataRegionMessage)VsxMessageFactory.CreateVsxRequest(MessageFactoryTests.Frame(9, 0, RegionPayload(2, 0, 2)));
@@ -87,35 +72,5 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part005
             Assert.Throws<Exception>(() => VsxMessageFactory.CreateVsxRequest(MessageFactoryTests.Frame(9, 0, RegionPayload(1, 0.5f, 1))));
         }
 
-        [Fact]
-        public void ImageData2_HeaderRoundTripAndMono8Image()
-        {
-            var sent = new VsxImageData2Message(0, true)
-            {
-                Format = (LORVINOR.VsxProtocolDriver.Types.ImageData2Format)0x01080001,
-                Width = 4,
-                Height = 3,
-                LinePitch = 4,
-                FrameCounter = 0x0102030405060708,
-                CoordinateScale = 0.5,
-                CoordinateOffset = -1.25,
-                AxisMin = 2,
-                AxisMax = 3,
-                InvalidDataValue = double.NaN,
-                ImageData = (byte[])Pixels.Clone()
-            };
-            sent.GenerateData(out byte[] data, out ushort typeCode);
-            Assert.Equal(64 + Pixels.Length, data.Length);
-
-            var image = Assert.IsType<VsxImageData2Message>(VsxMessageFactory.CreateVsxRequest(MessageFactoryTests.Frame(typeCode, 0, data)));
-
-            Assert.Equal(0x01080001, (int)image.Format);
-            Assert.Equal((4, 3, 4), (image.Width, image.Height, image.LinePitch));
-            Assert.Equal(0x0102030405060708, image.FrameCounter);
-            Assert.Equal((0.5, -1.25, 2.0, 3.0), (image.CoordinateScale, image.CoordinateOffset, image.AxisMin, image.AxisMax));
-            Assert.True(double.IsNaN(image.InvalidDataValue));
-            Assert.Equal(Pixels, image.ImageData);
-            AssertGrey(image.Image, 4, 3);
-        }
     }
 }

@@ -1,15 +1,14 @@
 using System;
 using System.Text;
-using System.Text.Json;
 using LORVINOR.VsxProtocolDriver.Communication.Vsx.Message;
 using Xunit;
 
 namespace LORVINOR.VsxProtocolDriver.Tests.Part005
 {
     /// <summary>
-    /// VsxMessageFactory: the type code of a frame chooses the message class; header fields and
-    /// header-less payloads; the type code each message writes leads back to its own class; the
-    /// firmware status JSON.
+    /// VsxMessageFactory: the type code of a frame chooses the message class (the types a device
+    /// sends in the end-to-end tests aside); header fields and header-less payloads; the type code
+    /// each message writes leads back to its own class.
     /// </summary>
     public class MessageFactoryTests
     {
@@ -28,15 +27,10 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part005
         }
 
         [Theory]
-        [InlineData(1, typeof(VsxXmlMessage))]
-        [InlineData(7, typeof(VsxLogMessage))]
-        [InlineData(8, typeof(VsxResultDataMessage))]
         [InlineData(10, typeof(VsxStatusMessage))]
         [InlineData(13, typeof(VsxPositionDataMessage))]
         [InlineData(14, typeof(VsxDrawDataMessage))]
         [InlineData(16, typeof(VsxRawDataMessage))]
-        [InlineData(23, typeof(VsxDeviceStatusDataMessage))]
-        [InlineData(25, typeof(VsxSessionMessage))]
         [InlineData(28, typeof(VsxApplicationResultDataMessage))]
         [InlineData(99, typeof(VsxDebugMessage))]
         public void TypeCode_ChoosesMessageClass(ushort type, Type expected)
@@ -93,17 +87,5 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part005
             Assert.Equal(sent.MessageType, received.MessageType);
         }
 
-        [Fact]
-        public void FirmwareStateJson_IsReadThroughTheCommunicationContext()
-        {
-            const string json = "{\"Status\":2,\"Msg\":\"Flashing\",\"Error\":5,\"LastResult\":1}";
-
-            FirmwareState state = JsonSerializer.Deserialize(json, VsxCommunicationJsonContext.Default.FirmwareState);
-
-            Assert.Equal(2, state.Status);
-            Assert.Equal("Flashing", state.Msg);
-            Assert.Equal(5, state.Error);
-            Assert.Equal(1, state.LastResult);
-        }
     }
 }

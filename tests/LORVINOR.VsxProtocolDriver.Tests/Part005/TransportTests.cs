@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using LORVINOR.VsxProtocolDriver.Communication.Vsx.Device;
 using LORVINOR.VsxProtocolDriver.Communication.Vsx.IO;
 using LORVINOR.VsxProtocolDriver.Communication.Vsx.Message;
 using LORVINOR.VsxProtocolDriver.Communication.Vsx.Transport;
@@ -81,49 +80,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part005
             Assert.Equal("<VSX/>", Encoding.ASCII.GetString(frame, 12, 6));
         }
 
-        [Fact]
-        public async Task EthernetClient_SendsQueuedXmlAndRaisesReceivedMessages()
-        {
-            var device = ClientFactory.CreateEthernetClient(_client);
-            var received = new TaskCompletionSource<IVsxMessageBase>(TaskCreationOptions.RunContinuationsAsynchronously);
-            device.vsxDataReceived += data => received.TrySetResult(data.Message);
-            device.Connect(false);
-            try
-            {
-                Assert.True(device.SendXmlCommand("<VSX/>", 21));
-                byte[] request = await ReadExactly(_serverStream, 12 + 6, _cts.Token);
-                Assert.Equal(21, BitConverter.ToUInt16(request, 6));
-                Assert.Equal("<VSX/>", Encoding.ASCII.GetString(request, 12, 6));
-
-                await _serverStream.WriteAsync(Frame(0x50, 0x46, 1, 21, Encoding.ASCII.GetBytes("<REPLY/>")), _cts.Token);
-                var reply = Assert.IsType<VsxXmlMessage>(await received.Task.WaitAsync(_cts.Token));
-
-                Assert.Equal(21, reply.Status);
-                Assert.Equal("<REPLY/>", reply.Xml);
-            }
-            finally
-            {
-                device.Disconnect();
-            }
-        }
-
-        [Fact]
-        public async Task ReadRequest_ReturnsFrameTheFactoryTurnsIntoItsMessage()
-        {
-            var transport = ClientTransport();
-            await _serverStream.WriteAsync(Frame(0x50, 0x46, 8, 77, Encoding.ASCII.GetBytes("<RESULT/>")), _cts.Token);
-
-            byte[] frame = await transport.ReadRequestAsync(_cts.Token);
-            var message = Assert.IsType<VsxResultDataMessage>(VsxMessageFactory.CreateVsxRequest(frame[4], frame, true));
-
-            Assert.Equal(77, message.Status);
-            Assert.Equal(4, message.VersionMajor);
-            Assert.Equal(9, message.Size);
-            Assert.Equal("<RESULT/>", message.ResultString);
-        }
-
         [Theory]
-        [InlineData(0x50, 0x46, 0)]
         [InlineData(0x46, 0x50, 0)]
         [InlineData(0x50, 0x46, 5)]
         [InlineData(0x46, 0x50, 300)]

@@ -115,6 +115,23 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part007
         }
 
         [Theory]
+        [InlineData("Boolean", Vsx.ValueTypes.Boolean)]
+        [InlineData("STRING", Vsx.ValueTypes.STRING)]
+        public void GetEnumFromStringWithExceptionReturnsTheNamedMember(string text, Vsx.ValueTypes expected)
+        {
+            Assert.Equal(expected, Vsx.GetEnumFromStringWithException<Vsx.ValueTypes>(text));
+        }
+
+        [Theory]
+        [InlineData("BOOLEAN")]   // names are case-sensitive
+        [InlineData("3")]         // a number is no name, unlike in GetEnumFromString
+        [InlineData(null)]
+        public void GetEnumFromStringWithExceptionThrowsOnTextThatNamesNoMember(string text)
+        {
+            Assert.ThrowsAny<ArgumentException>(() => Vsx.GetEnumFromStringWithException<Vsx.ValueTypes>(text));
+        }
+
+        [Theory]
         [InlineData("#FF00FF00", 255, 0, 255, 0)]
         [InlineData("#GGGGGGGG", 255, 128, 0, 128)]   // malformed hex: purple
         [InlineData("green", 255, 100, 197, 177)]

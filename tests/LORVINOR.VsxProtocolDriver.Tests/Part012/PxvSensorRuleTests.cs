@@ -87,14 +87,12 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
             Assert.Null(Value(position, "PgvQualityValue"));   // the description names no data matrix feature
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void PositionFrame_CheckByteIsNotChecked(bool badCheckByte)
+        [Fact]
+        public void PositionFrame_CheckByteIsNotChecked()
         {
             // PxVFrameLayer.ChecksumValid computes the XOR and returns true; the PGV worker has no
             // check of its own, so a frame with a wrong check byte is passed on like a good one.
-            using var sensor = badCheckByte ? new PxvStandIn("PGV", "--bad-measurement-checksum") : new PxvStandIn();
+            using var sensor = new PxvStandIn("PGV", "--bad-measurement-checksum");
 
             sensor.Send(Function("Measurement", "PgvStartRequest"));
             XmlDocument position = sensor.NextXml("position:");

@@ -118,13 +118,15 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
             return doc;
         }
 
-        /// <summary>Everything from the sensor until it has been quiet for the time given.</summary>
+        /// <summary>Everything from the sensor until it has been quiet for the time given (at most 10 s in all).</summary>
         public List<string> Drain(int quietMs)
         {
+            var watch = Stopwatch.StartNew();
             var taken = new List<string>();
             while (Xml.TryTake(out string xml, quietMs))
             {
                 taken.Add(xml);
+                Assert.True(watch.ElapsedMilliseconds < 10000, "the sensor did not go quiet");
             }
             return taken;
         }

@@ -28,7 +28,6 @@ namespace LORVINOR.Types
             Recipe_Editor,
             Parameter_Transmission_Protocol,
             Communication_Debug,
-            Ethernet,
             PxV_Serial_First,
             Serial,
             SerialProtocollSdrSonic,

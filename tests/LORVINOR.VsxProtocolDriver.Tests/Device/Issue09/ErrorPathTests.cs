@@ -13,7 +13,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
         [InlineData("TaughtInOriginal")]
         public void DeviceRefusing_GivesTheDevicesErrorAndChangesNothing(string refused)
         {
-            var driver = Connected();
+            var driver = ConnectDriver();
             Control("refuse " + refused);
 
             var (result, error) = refused switch
@@ -32,7 +32,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
         [Fact]
         public void RequestNotAnswered_FailsAfterWaitTimeout_AndTheNextRequestIsAnswered()
         {
-            var driver = Connected();
+            var driver = ConnectDriver();
             driver.WaitTimeout = 300;
             Control("silent on");
             var watch = Stopwatch.StartNew();
@@ -52,7 +52,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
         [Fact]
         public void ConnectionDroppedMidRequest_RaisesOnDisconnect_FailsTheRequest_AndTheNextOneAtOnce()
         {
-            var driver = Connected();
+            var driver = ConnectDriver();
             driver.WaitTimeout = 500;
             var events = new List<DisconnectEvent>();
             driver.OnDisconnect += (_, kind, _) =>

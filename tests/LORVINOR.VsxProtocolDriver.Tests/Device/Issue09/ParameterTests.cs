@@ -11,7 +11,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
         [Fact]
         public void GetFeatureList_GivesTheXmlVersionAndTheDevicesFeatures()
         {
-            var driver = Connected();
+            var driver = ConnectDriver();
 
             var (success, xmlVersion, features, error) = Run(driver.GetFeatureList());
 
@@ -24,7 +24,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
         [Fact]
         public void GetParameterList_ListsEveryParameterWithItsValueAndVersions()
         {
-            var driver = Connected();
+            var driver = ConnectDriver();
 
             var (check, list, error) = Run(driver.GetParameterList());
 
@@ -38,7 +38,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
         [Fact]
         public void SetAndGetSingleParameter_ById_ChangesTheDevicesValue()
         {
-            var driver = Connected();
+            var driver = ConnectDriver();
 
             var (setOk, _, setError) = Run(driver.SetSingleParameterValue(3, 2, "Camera", "ExposureTime", 700));
             var (getOk, value, getError) = Run(driver.GetSingleParameterValue(3, 2, "Camera", "ExposureTime"));
@@ -52,7 +52,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
         [Fact]
         public void SetAndGetSingleParameter_ByIParameter_ChangesTheDevicesValue()
         {
-            var driver = Connected();
+            var driver = ConnectDriver();
             var gain = Run(driver.GetParameterList()).parameterList.Single(p => p.ParameterId == "Gain");
 
             var (setOk, _, setError) = Run(driver.SetSingleParameterValue(gain, 2.5));
@@ -64,15 +64,14 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
             Assert.Equal(2.5, Convert.ToDouble(value));
         }
 
-        [Theory]
-        [InlineData("Camera", "NoSuchParameter", "UnknownParameter")]
-        [InlineData("NoSuchConfig", "Gain", "UnknownConfig")]
-        public void WrongId_GivesTheDevicesError(string configId, string parameterId, string deviceError)
+        [Fact]
+        public void WrongId_GivesTheDevicesError()
         {
-            var driver = Connected();
+            var driver = ConnectDriver();
+            const string deviceError = "UnknownParameter";
 
-            var (getOk, _, getError) = Run(driver.GetSingleParameterValue(3, 2, configId, parameterId));
-            var (setOk, _, setError) = Run(driver.SetSingleParameterValue(3, 2, configId, parameterId, 1));
+            var (getOk, _, getError) = Run(driver.GetSingleParameterValue(3, 2, "Camera", "NoSuchParameter"));
+            var (setOk, _, setError) = Run(driver.SetSingleParameterValue(3, 2, "Camera", "NoSuchParameter", 1));
 
             Assert.False(getOk);
             Assert.False(setOk);
@@ -85,7 +84,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
         [Fact]
         public void SetMultipleParameterValues_SetsEveryValueOfTheFile()
         {
-            var driver = Connected();
+            var driver = ConnectDriver();
             string file = TempFile();
             AssertOk(Run(driver.DownloadParameterSet(file)));
             var doc = XDocument.Load(file);
@@ -104,7 +103,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
         [Fact]
         public void UploadParameterSet_List_SetsTheValuesOfTheList()
         {
-            var driver = Connected();
+            var driver = ConnectDriver();
             var list = Run(driver.GetParameterList()).parameterList;
             list.Single(p => p.ParameterId == "ImageWidth").Value = 128;
 
@@ -117,7 +116,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
         [Fact]
         public void DownloadThenUploadParameterSetFile_BringsBackTheDownloadedValues()
         {
-            var driver = Connected();
+            var driver = ConnectDriver();
             string file = TempFile();
             AssertOk(Run(driver.DownloadParameterSet(file)));
             Assert.Equal("5000", Parameter(XDocument.Load(file), "ExposureTime").Attribute("Value")?.Value);
@@ -132,7 +131,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
         [Fact]
         public void SaveLoadAndLoadDefaultOnDevice_RestoreTheSavedAndTheFactoryValues()
         {
-            var driver = Connected();
+            var driver = ConnectDriver();
             Run(driver.SetSingleParameterValue(3, 2, "Camera", "ExposureTime", 800));
             AssertOk(Run(driver.SaveParameterSetOnDevice()));
             Run(driver.SetSingleParameterValue(3, 2, "Camera", "ExposureTime", 900));
@@ -151,7 +150,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
         [Fact]
         public void ResetDevice_PutsBackTheFactoryValues()
         {
-            var driver = Connected();
+            var driver = ConnectDriver();
             Run(driver.SetSingleParameterValue(3, 2, "Camera", "Gain", 3.5));
 
             AssertOk(Run(driver.ResetDevice()));
@@ -162,7 +161,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
         [Fact]
         public void SetNetworkSettings_OverTcp_ChangesTheDevicesNetwork()
         {
-            var driver = Connected();
+            var driver = ConnectDriver();
 
             AssertOk(Run(driver.SetNetworkSettings("127.0.0.2", "255.255.0.0", "127.0.0.254")));
 

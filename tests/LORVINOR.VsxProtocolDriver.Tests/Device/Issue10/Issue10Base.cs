@@ -14,27 +14,17 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue10
     {
         protected int Width, Height;
 
-        /// <summary>Starts the stand-in and connects a driver to its command port.</summary>
+        /// <summary>Starts the stand-in and connects a driver to it; takes the image size from the stand-in.</summary>
         protected IVsxProtocolDriver ConnectDriver()
         {
-            StartDevice();
-            var driver = VsxProtocolDriver.InitTcpDevice(Address, Device.CommandPort);
-            Track((IDisposable)driver);
-            driver.WaitTimeout = 3000;
-            var (connected, error) = driver.Connect(3000).Result;
-            Assert.True(connected, error?.Message);
+            var driver = base.ConnectDriver();
             Width = int.Parse(Param("ImageWidth"), CultureInfo.InvariantCulture);
             Height = int.Parse(Param("ImageHeight"), CultureInfo.InvariantCulture);
             return driver;
         }
 
         /// <summary>A camera parameter as the stand-in holds it.</summary>
-        protected string Param(string id)
-        {
-            string answer = Control("param Camera " + id);
-            Assert.StartsWith("OK ", answer);
-            return answer.Substring(3);
-        }
+        protected string Param(string id) => DeviceValue("Camera", id);
 
         /// <summary>Has the stand-in push one frame; returns its frame counter.</summary>
         protected long Push(string what)

@@ -63,7 +63,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
         {
             StartDevice(o => o.BroadcastPort = BroadcastPort);
 
-            Assert.Equal(0, CSetNetworkSettingsViaUdp(Utf8(mac), Utf8("127.0.0.9"), Utf8("255.255.255.0"), Utf8("127.0.0.1")));
+            Assert.Equal(0, Native.SetNetworkSettingsViaUdp(Utf8(mac), Utf8("127.0.0.9"), Utf8("255.255.255.0"), Utf8("127.0.0.1")));
 
             Assert.True(WaitFor(() => Reports.Any(r => r.StartsWith("udp: network settings"))));
             Assert.Contains(taken ? "ip=127.0.0.9 mask=255.255.255.0 gw=127.0.0.1" : "ip=127.0.0.1 mask=255.0.0.0 gw=0.0.0.0", Control("state"));

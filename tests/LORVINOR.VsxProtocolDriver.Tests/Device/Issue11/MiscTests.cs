@@ -11,10 +11,10 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
         {
             StartDevice();
             nint vsx = CSensor();
-            Assert.Equal(0, CConnect(vsx));
+            Assert.Equal(0, Native.Connect(vsx));
             const string xml = "<Vsx><FUNCTION Modifier=\"Custom\"><NOTE Text=\"\u00e4 42\"/></FUNCTION></Vsx>";
 
-            Assert.Equal(0, CSendXmlDataMessage(vsx, Utf8(xml)));
+            Assert.Equal(0, Native.SendXmlDataMessage(vsx, Utf8(xml)));
 
             Assert.True(WaitFor(() => Control("recorded") == "OK 1 " + xml));
         }
@@ -30,14 +30,14 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
         {
             StartDevice();
             nint vsx = CSensor();
-            Assert.Equal(0, CConnect(vsx));
+            Assert.Equal(0, Native.Connect(vsx));
             nint pOutput = Slot(), pStatus = Slot();
 
-            Assert.Equal(0, CTestSystem(vsx, Utf8(command), Utf8(input), pOutput, pStatus));
+            Assert.Equal(0, Native.TestSystem(vsx, Utf8(command), Utf8(input), pOutput, pStatus));
 
             Assert.Equal(output, Marshal.PtrToStringUTF8(Marshal.ReadIntPtr(pOutput)));
             Assert.Equal(status, Marshal.ReadInt32(pStatus));
-            Assert.Equal(0, CReleaseString(pOutput));
+            Assert.Equal(0, Native.ReleaseString(pOutput));
         }
     }
 }

@@ -45,13 +45,13 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
             while (CallbackCalls.TryDequeue(out _))
             {
             }
-            Assert.Equal(0, CConnect(vsx));
-            Assert.Equal(0, CRegisterOnSessionMessageReceived(vsx, (nint)(delegate* unmanaged<int, int, int, int>)&OnSessionMessage));
+            Assert.Equal(0, Native.Connect(vsx));
+            Assert.Equal(0, Native.RegisterOnSessionMessageReceived(vsx, (nint)(delegate* unmanaged<int, int, int, int>)&OnSessionMessage));
 
             // The admin password the device takes from the initialization authorizes the new operator password.
-            Assert.Equal(0, CInitializeDevice(vsx, Utf8("Init-42"), 2));
-            Assert.Equal(0, CSetPassword(vsx, Utf8("admin"), Utf8("Init-42"), Utf8("operator"), Utf8("Op&7<")));
-            Assert.Equal(0, CLogin(vsx, Utf8("operator"), Utf8("Op&7<")));
+            Assert.Equal(0, Native.InitializeDevice(vsx, Utf8("Init-42"), 2));
+            Assert.Equal(0, Native.SetPassword(vsx, Utf8("admin"), Utf8("Init-42"), Utf8("operator"), Utf8("Op&7<")));
+            Assert.Equal(0, Native.Login(vsx, Utf8("operator"), Utf8("Op&7<")));
 
             Assert.Contains("loggedin=1", Control("state"));
             Assert.Equal(new[] { 60000, 60000, 60000 }, CallbackCalls.ToArray());

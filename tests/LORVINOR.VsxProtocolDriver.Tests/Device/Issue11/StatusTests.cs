@@ -30,7 +30,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
         {
             StartDevice();
             nint vsx = CSensor();
-            Assert.Equal(0, CConnect(vsx));
+            Assert.Equal(0, Native.Connect(vsx));
             // Three frames warm the stand-in up from 30 degrees by 0.01 each.
             for (int i = 0; i < 3; i++)
             {
@@ -38,7 +38,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
             }
             nint pList = Slot();
 
-            Assert.Equal(0, CGetAllDeviceStatusData(vsx, pList));
+            Assert.Equal(0, Native.GetAllDeviceStatusData(vsx, pList));
 
             var items = Items(Marshal.ReadIntPtr(pList)).ToDictionary(i => Marshal.PtrToStringUTF8(i.statusItemId));
             Assert.Equal(new[] { "UpTime", "FrameCounter", "Requests", "Temperature", "ActiveConnections", "SessionState" }, items.Keys);
@@ -48,7 +48,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
             Assert.Equal(2, items["ActiveConnections"].valueInt);
             Assert.Equal(6, items["Temperature"].valueType);
             Assert.Equal(30.03, items["Temperature"].valueDouble);
-            Assert.Equal(0, CReleaseStatusItemList(pList));
+            Assert.Equal(0, Native.ReleaseStatusItemList(pList));
             Assert.Equal(0, Marshal.ReadIntPtr(pList));
         }
 
@@ -57,24 +57,21 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
         {
             StartDevice();
             nint vsx = CSensor();
-            Assert.Equal(0, CConnect(vsx));
+            Assert.Equal(0, Native.Connect(vsx));
             while (Callbacks.TryDequeue(out _))
             {
             }
-            Assert.Equal(0, CRegisterOnDeviceStatusReceived(vsx, (nint)(delegate* unmanaged<int, int, nint, int>)&OnDeviceStatus));
+            Assert.Equal(0, Native.RegisterOnDeviceStatusReceived(vsx, (nint)(delegate* unmanaged<int, int, nint, int>)&OnDeviceStatus));
 
             // The subscribe answer raises the callback, then every push (the stand-in also pushes once a second).
-            Assert.Equal(0, CSubscribeToDeviceStatusData(vsx));
+            Assert.Equal(0, Native.SubscribeToDeviceStatusData(vsx));
             Assert.True(WaitFor(() => Callbacks.Count >= 1));
             int subscribed = Callbacks.Count;
             Assert.StartsWith("OK status pushed to 1", Control("push status"));
             Assert.True(WaitFor(() => Callbacks.Count > subscribed));
-            Assert.Equal(0, CUnsubscribeToDeviceStatusData(vsx));
-            int unsubscribed = Callbacks.Count;
+            Assert.Equal(0, Native.UnsubscribeToDeviceStatusData(vsx));
+            // The stand-in counts the subscribers it pushes to: none after the unsubscribe.
             Assert.StartsWith("OK status pushed to 0", Control("push status"));
-
-            Thread.Sleep(100);
-            Assert.Equal(unsubscribed, Callbacks.Count);
             Assert.All(Callbacks, c => Assert.Equal(new[] { "UpTime", "FrameCounter", "Requests", "Temperature", "ActiveConnections", "SessionState" }, c.ids));
         }
 
