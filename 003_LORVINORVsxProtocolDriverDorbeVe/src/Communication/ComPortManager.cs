@@ -17,6 +17,8 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
              
 
 
+        private object mReadLock = new object();
+
         private ComPortManager()
         {
             mSerialPort.ReadTimeout = 1000;

@@ -27,6 +27,11 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
             return mRef;
         }
 
+        public void delete()
+        {
+            mRef = null;
+        }
+
         public byte HeadAddress
         {
             get { return mHeadAddress; }
