@@ -1,5 +1,5 @@
 // Part of the VSX device stand-in (stubs/VsxDevice): the listeners (TCP command, TLS, firmware, UDP lookup and broadcast,
-// HTTP getstatus.json during a rescue update, plain-text control port) and the handling of every request.
+// HTTP getstatus.json during a rescue update) and the handling of every request.
 using System.Buffers.Binary;
 using System.Globalization;
 using System.Net;
@@ -66,7 +66,6 @@ namespace VsxDeviceStandIn
         public int LookupPort { get; private set; }
         public int BroadcastPort { get; private set; }
         public int HttpPort { get; private set; }
-        public int ControlPort { get; private set; }
 
         /// <summary>Every line the stand-in reports (stdout in the console program).</summary>
         public event Action<string> Report;
@@ -75,7 +74,7 @@ namespace VsxDeviceStandIn
         private readonly List<Connection> _connections = new List<Connection>();
         private readonly List<IDisposable> _resources = new List<IDisposable>();
         private IPAddress _address;
-        private TcpListener _command, _tls, _firmware, _control;
+        private TcpListener _command, _tls, _firmware;
         private UdpClient _lookup, _broadcast, _broadcastSender;
         private X509Certificate2 _certificate;
         private int _connectionNumber;
@@ -131,12 +130,6 @@ namespace VsxDeviceStandIn
                 FirmwarePort = ((IPEndPoint)_firmware.LocalEndpoint).Port;
                 _ = AcceptLoop(_firmware, "firmware", ct);
             }
-            if (Options.ControlPort >= 0)
-            {
-                _control = Listen(Options.ControlPort);
-                ControlPort = ((IPEndPoint)_control.LocalEndpoint).Port;
-                _ = ControlLoop(_control, ct);
-            }
             if (Options.LookupPort >= 0)
             {
                 _lookup = new UdpClient(new IPEndPoint(_address, Options.LookupPort));
@@ -178,7 +171,7 @@ namespace VsxDeviceStandIn
             static string P(int option, int port) => option < 0 ? "off" : port.ToString(CultureInfo.InvariantCulture);
             return $"READY address={Options.Address} command={CommandPort} lookup={P(Options.LookupPort, LookupPort)} " +
                    $"broadcast={P(Options.BroadcastPort, BroadcastPort)} tls={P(Options.TlsPort, TlsPort)} firmware={P(Options.FirmwarePort, FirmwarePort)} " +
-                   $"http={P(Options.HttpPort, HttpPort)} control={P(Options.ControlPort, ControlPort)} mac={State.MacAddress}";
+                   $"http={P(Options.HttpPort, HttpPort)} mac={State.MacAddress}";
         }
 
         private TcpListener Listen(int port)
@@ -1091,46 +1084,7 @@ namespace VsxDeviceStandIn
             return all.Count;
         }
 
-        // ------------------------------------------------------------------ control port
-
-        private async Task ControlLoop(TcpListener listener, CancellationToken ct)
-        {
-            while (!ct.IsCancellationRequested)
-            {
-                TcpClient client;
-                try
-                {
-                    client = await listener.AcceptTcpClientAsync(ct);
-                }
-                catch
-                {
-                    return;
-                }
-                _ = Task.Run(async () =>
-                {
-                    using (client)
-                    {
-                        var stream = client.GetStream();
-                        using var reader = new StreamReader(stream, Encoding.UTF8);
-                        using var writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
-                        string line;
-                        try
-                        {
-                            while ((line = await reader.ReadLineAsync(ct)) != null)
-                            {
-                                await writer.WriteLineAsync(await ControlAsync(line));
-                            }
-                        }
-                        catch
-                        {
-                            // client went away
-                        }
-                    }
-                });
-            }
-        }
-
-        /// <summary>One control command (control port and stdin); the answer starts with OK or ERR.</summary>
+        /// <summary>One control command of a test hosting the stand-in; the answer starts with OK or ERR.</summary>
         public async Task<string> ControlAsync(string line)
         {
             var words = line.Trim().Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
@@ -1193,7 +1147,7 @@ namespace VsxDeviceStandIn
         {
             _cts.Cancel();
             _intervalTimer?.Dispose();
-            foreach (var l in new[] { _command, _tls, _firmware, _control, _http })
+            foreach (var l in new[] { _command, _tls, _firmware, _http })
             {
                 try
                 {

@@ -12,8 +12,6 @@ namespace VsxDeviceStandIn
         public int TlsPort = 50006;
         public int FirmwarePort = 50010;
         public int HttpPort = 80;
-        /// <summary>Plain-text control port for tests (push, drop, silent, refuse, recorded, ...); 0 = none, -1 = off.</summary>
-        public int ControlPort = 50020;
         public string DataFile = Path.Combine(AppContext.BaseDirectory, "device.xml");
         /// <summary>List the command connection as TLS (on the TLS port) instead of plain.</summary>
         public bool SecureCommand;
@@ -29,11 +27,11 @@ namespace VsxDeviceStandIn
 
         public static string Usage =>
             "VsxDevice [--address 127.0.0.1] [--port 50005] [--lookup-port 50004] [--broadcast-port 50005] [--tls-port 50006]\n" +
-            "          [--firmware-port 50010] [--http-port 80] [--control-port 50020]\n" +
+            "          [--firmware-port 50010] [--http-port 80]\n" +
             "          [--secure-command] [--no-answer] [--interval-ms 0] [--interval-kinds container,image,result,draw,log,region]\n" +
             "          [--rescue-firmware] [--session-lifetime 300]\n" +
             "Ports given as 0 are chosen by the system; the line 'READY ...' on stdout lists the ports in use.\n" +
-            "A port of -1 switches that service off (TLS, firmware, HTTP, control, lookup, broadcast).";
+            "A port of -1 switches that service off (TLS, firmware, HTTP, lookup, broadcast).";
 
         public static StandInOptions Parse(string[] args)
         {
@@ -52,7 +50,6 @@ namespace VsxDeviceStandIn
                     case "--tls-port": o.TlsPort = NextInt(); break;
                     case "--firmware-port": o.FirmwarePort = NextInt(); break;
                     case "--http-port": o.HttpPort = NextInt(); break;
-                    case "--control-port": o.ControlPort = NextInt(); break;
                     case "--secure-command": o.SecureCommand = true; break;
                     case "--no-answer": o.ListAnswer = false; break;
                     case "--interval-ms": o.IntervalMs = NextInt(); break;

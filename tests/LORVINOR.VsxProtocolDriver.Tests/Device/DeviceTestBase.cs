@@ -22,7 +22,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E
     /// Base of the end-to-end tests: starts the device stand-in (stubs/VsxDevice) in-process on 127.0.0.1 and
     /// disposes it, and every driver the test hands to <see cref="Track{T}"/>, at the end of the test.
     /// Defaults: command, TLS and firmware ports chosen by the system, the UDP lookup on 50004 (the driver asks there),
-    /// broadcast, HTTP and control port off (the control commands run in-process through <see cref="Control"/>).
+    /// broadcast and HTTP off (the control commands run in-process through <see cref="Control"/>).
     /// </summary>
     [Collection("VsxDevice")]
     public abstract class DeviceTestBase : IDisposable
@@ -58,7 +58,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E
             LookupPort = LookupPort,
             BroadcastPort = -1,
             HttpPort = -1,
-            ControlPort = -1,
             DataFile = Path.Combine(AppContext.BaseDirectory, "device.xml"),
         };
 
@@ -75,7 +74,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E
             return device;
         }
 
-        /// <summary>One control command of the stand-in (push, recorded, uploads, state, param, drop, drop-next, silent, refuse).</summary>
+        /// <summary>One control command of the stand-in (push, recorded, uploads, state, param, drop-next, silent, refuse).</summary>
         protected string Control(string line)
         {
             var answer = Device.ControlAsync(line);
