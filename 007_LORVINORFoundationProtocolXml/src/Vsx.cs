@@ -259,7 +259,10 @@ namespace LORVINOR.Foundation.Protocol.Xml {
         /// </summary>
         public enum SessionTypes
         {
-            Login, Logout, KeepAlive, Initialize, SetPassword, Busy, Timeout, NoCredential, AlreadyInitialized, InvalidSession
+            // The wrapper hands these to the C callback as (int): numbered as the C header's VsxSessionTypes where it
+            // names the same message, the others after its UNKNOWN.
+            Login = 2, SetPassword = 4, Timeout = 7, Logout = 8,
+            KeepAlive = 11, Initialize, Busy, NoCredential, AlreadyInitialized, InvalidSession
         };
 
         /// <summary>

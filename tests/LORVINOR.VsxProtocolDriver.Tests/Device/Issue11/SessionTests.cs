@@ -9,13 +9,13 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
     /// <summary>Sessions (type 25): the stand-in keeps users and Base64 passwords and answers with the session's lifetime.</summary>
     public unsafe class SessionTests : Issue11Base
     {
-        /// <summary>Session lifetimes (ms) the C callback received.</summary>
-        private static readonly ConcurrentQueue<int> CallbackCalls = new ConcurrentQueue<int>();
+        /// <summary>Session types and lifetimes (ms) the C callback received.</summary>
+        private static readonly ConcurrentQueue<(int, int)> CallbackCalls = new ConcurrentQueue<(int, int)>();
 
         [UnmanagedCallersOnly]
         private static int OnSessionMessage(int handle, int sessionType, int timeoutMs)
         {
-            CallbackCalls.Enqueue(timeoutMs);
+            CallbackCalls.Enqueue((sessionType, timeoutMs));
             return 0;
         }
 
@@ -54,7 +54,8 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
             Assert.Equal(0, Native.Login(vsx, Utf8("operator"), Utf8("Op&7<")));
 
             Assert.Contains("loggedin=1", Control("state"));
-            Assert.Equal(new[] { 60000, 60000, 60000 }, CallbackCalls.ToArray());
+            // C's VsxSessionTypes: SET_PASSWORD 4, LOGIN 2; the initialization has no C name.
+            Assert.Equal(new[] { ((int)Vsx.SessionTypes.Initialize, 60000), (4, 60000), (2, 60000) }, CallbackCalls.ToArray());
         }
 
         public static TheoryData<string, string> Refusals => new TheoryData<string, string>
