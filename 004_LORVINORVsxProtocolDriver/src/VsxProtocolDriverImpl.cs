@@ -1458,7 +1458,7 @@ namespace LORVINOR.VsxProtocolDriver
                 statusData.Value = SetValueType(statusData.ValueType, (string)r.Attribute(Vsx.Attributes.Value.ToString()));
 
                 statusData.Items = new List<IItemTuple>();
-                if (statusData.ValueType.ToString().ToUpper(CultureInfo.InvariantCulture) == Vsx.ValueTypes.Combo.ToString())
+                if (statusData.ValueType == Vsx.ValueTypes.Combo)
                 {
                     // Helpful for Status parameters like PersonsCountered
                     statusData.Items.AddRange(r.Descendants(Vsx.Elements.Item.ToString()).Select(s => new ItemTuple

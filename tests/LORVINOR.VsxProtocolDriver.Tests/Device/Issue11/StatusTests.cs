@@ -53,6 +53,18 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
         }
 
         [Fact]
+        public void GetAllDeviceStatusData_ComboItemCarriesTheDeviceItems()
+        {
+            var driver = ConnectDriver();
+
+            var (ok, items, error) = Run(driver.GetAllDeviceStatusData());
+
+            Assert.True(ok, error?.Message);
+            var combo = items.Single(i => i.StatusItemId == "SessionState");
+            Assert.Equal(new[] { ("0", "No session"), ("1", "Logged in") }, combo.Items.Select(i => (i.Id, i.Name)).ToArray());
+        }
+
+        [Fact]
         public void Subscribe_PushedStatusReachesTheCallbackUntilUnsubscribed()
         {
             StartDevice();
