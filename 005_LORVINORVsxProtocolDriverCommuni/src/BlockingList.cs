@@ -118,12 +118,15 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx
             switch (strategy)
             {
                 case global::LORVINOR.VsxProtocolDriver.Types.Strategy.Buffer:
-                    // A negative capacity gives an unbounded queue with BoundedCapacity -1, so the
+                    // A capacity below 1 gives an unbounded queue with BoundedCapacity -1, so the
                     // full check in Enqueue never matches.
-                    _blockingCollection = capacity >= 0 ? new BlockingCollection<T>(new ConcurrentQueue<T>(), capacity) : new BlockingCollection<T>(new ConcurrentQueue<T>());
+                    _blockingCollection = capacity > 0 ? new BlockingCollection<T>(new ConcurrentQueue<T>(), capacity) : new BlockingCollection<T>(new ConcurrentQueue<T>());
                     break;
                 case global::LORVINOR.VsxProtocolDriver.Types.Strategy.Drop:
-                    _blockingCollection = capacity >= 0 ? new BlockingCollection<T>(capacity) : new BlockingCollection<T>();
+                    _blockingCollection = capacity > 0 ? new BlockingCollection<T>(capacity) : new BlockingCollection<T>();
+                    break;
+                default:
+                    _blockingCollection = null;
                     break;
             }
             CurrentStrategy = strategy;

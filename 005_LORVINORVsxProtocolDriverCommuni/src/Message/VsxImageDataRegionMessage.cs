@@ -280,11 +280,11 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
 
         int Types.IVsxImage.Width
         {
-            get { return _width; }
+            get { return (int)Width; }
         }
         int Types.IVsxImage.Height
         {
-            get { return _height; }
+            get { return (int)Height; }
         }
         public Types.ImageFormat ImageType { get; set; }
         public UInt32 Width { get; set; }

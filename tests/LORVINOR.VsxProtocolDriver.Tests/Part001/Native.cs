@@ -15,6 +15,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests
         public static int ReleaseSensor(nint pVsx) => ((delegate* unmanaged<nint, int>)&VsxExports.ReleaseSensor)(pVsx);
         public static int ReleaseString(nint pString) => ((delegate* unmanaged<nint, int>)&VsxExports.ReleaseString)(pString);
         public static int Connect(nint vsx) => ((delegate* unmanaged<nint, int>)&VsxExports.Connect)(vsx);
+        public static int Disconnect(nint vsx) => ((delegate* unmanaged<nint, int>)&VsxExports.Disconnect)(vsx);
         public static int Login(nint vsx, nint user, nint pw) => ((delegate* unmanaged<nint, nint, nint, int>)&VsxExports.Login)(vsx, user, pw);
         public static int GetWaitTimeout(nint vsx, nint result) => ((delegate* unmanaged<nint, nint, int>)&VsxExports.GetWaitTimeout)(vsx, result);
         public static int SetNetworkSettings(nint vsx, nint ip, nint mask, nint gw) => ((delegate* unmanaged<nint, nint, nint, nint, int>)&VsxExports.SetNetworkSettings)(vsx, ip, mask, gw);

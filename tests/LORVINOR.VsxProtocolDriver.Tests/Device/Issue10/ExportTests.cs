@@ -81,6 +81,25 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue10
             Assert.Equal((int)ErrorId.Timeout, Native.GetDataContainer(vsx, Mem.Slot(), 100));
         }
 
+        /// <summary>A size below 1 gives a queue without limit; DropLatestValue keeps no queue, and no export fails on that.</summary>
+        [Fact]
+        public void GrabbersWithoutLimitOrWithDropLatestValueKeepTheExportsWorking()
+        {
+            ConnectSensor();
+            Assert.Equal(0, Native.ResetDynamicContainerGrabber(vsx, 0, (int)Strategy.Buffer));
+            Push("container");
+            Push("container");
+            Assert.True(WaitFor(() => Counter(Native.GetNumberOfCachedContainers) == 2));
+            Assert.Equal(-1, Counter(Native.GetDynamicContainerQueueSize));
+
+            Assert.Equal(0, Native.ResetDynamicContainerGrabber(vsx, 3, (int)Strategy.DropLatestValue));
+            Assert.Equal(0, Native.ResetLogMessageGrabber(vsx, 3, 0, (int)Strategy.DropLatestValue));
+            Push("container");
+            Assert.Equal((int)ErrorId.ConnectionError, Native.GetDataContainer(vsx, Mem.Slot(), 100));
+            Assert.Equal((0, 0), (Counter(Native.GetNumberOfCachedContainers), Counter(Native.GetDynamicContainerQueueSize)));
+            Assert.Equal(0, Native.Disconnect(vsx));
+        }
+
         [Fact]
         public void ContainerEntriesComeBackAsCStructs()
         {

@@ -34,6 +34,17 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue10
             Assert.Equal(fc.ToString(), (string)result.Attribute("FrameCounter"));
         }
 
+        [Fact]
+        public void PushedRegionImageGivesItsSizeThroughIVsxImage()
+        {
+            var driver = ConnectDriver();
+            Push("region");
+
+            var image = Assert.IsAssignableFrom<IVsxImage>(Next(driver).GetMessage("Image"));
+
+            Assert.Equal((Width, Height), (image.Width, image.Height));
+        }
+
         /// <summary>The LZ4 block (LeftRaw) and LZ4 frame (Confidence) entries come out as the device's pixels.</summary>
         [Theory]
         [InlineData("LeftRaw", ImageData2Format.Mono8)]
