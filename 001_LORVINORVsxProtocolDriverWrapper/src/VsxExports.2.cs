@@ -134,6 +134,23 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
             return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
         }
 
+        /// <summary>
+        /// Frees the strings AllocateDevice copied into the struct; the struct's own block is freed
+        /// by the caller.
+        /// </summary>
+        private static void FreeDevice(ref VsxDevice device)
+        {
+            Marshal.FreeHGlobal(device.ipAddress);
+            Marshal.FreeHGlobal(device.networkMask);
+            Marshal.FreeHGlobal(device.gateway);
+            Marshal.FreeHGlobal(device.macAddress);
+            Marshal.FreeHGlobal(device.firmwareVersion);
+            Marshal.FreeHGlobal(device.sensorType);
+            Marshal.FreeHGlobal(device.sensorName);
+            Marshal.FreeHGlobal(device.comPort);
+            Marshal.FreeHGlobal(device.headAddress);
+            device = default;
+        }
 
 
         #region private_helpers
@@ -990,6 +1007,30 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
 
             return parameter;
         }
+
+        /// <summary>
+        /// Copies the parameter's items (id and name) into one unmanaged block of consecutive
+        /// VsxParameterEnumItem entries. No items give (IntPtr.Zero, 0).
+        /// </summary>
+        private static (nint, int) AllocateParameterEnumItemList(IParameter currentParameter)
+        {
+            var items = currentParameter.Items;
+            if (items == null || items.Count == 0)
+                return (IntPtr.Zero, 0);
+
+            int itemSize = Marshal.SizeOf<VsxParameterEnumItem>();
+            nint enumItemList = Marshal.AllocHGlobal(itemSize * items.Count);
+            for (int i = 0; i < items.Count; i++)
+            {
+                var enumItem = new VsxParameterEnumItem
+                {
+                    id = MarshalHelper.StringToHGlobalUTF8(items[i].Id),
+                    name = MarshalHelper.StringToHGlobalUTF8(items[i].Name)
+                };
+                Marshal.StructureToPtr(enumItem, enumItemList + i * itemSize, false);
+            }
+            return (enumItemList, items.Count);
+        }
         #endregion
 
 
@@ -1025,6 +1066,31 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
             // again. A repeat release then returns NULL_POINTER_PARAMETER.
             Marshal.WriteIntPtr(pParameter, nint.Zero);
             return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
+        }
+
+        /// <summary>
+        /// Frees what AllocateParameter(IParameter) copied into the struct: its strings and the enum
+        /// item list with the strings of every item. The struct's own block is freed by the caller.
+        /// </summary>
+        private static void FreeParameter(ref VsxParameter parameter)
+        {
+            Marshal.FreeHGlobal(parameter.valueString);
+            Marshal.FreeHGlobal(parameter.name);
+            Marshal.FreeHGlobal(parameter.parameterId);
+            Marshal.FreeHGlobal(parameter.configId);
+
+            if (parameter.enumItemList != IntPtr.Zero)
+            {
+                int itemSize = Marshal.SizeOf<VsxParameterEnumItem>();
+                for (int i = 0; i < parameter.enumItemListLength; i++)
+                {
+                    var enumItem = Marshal.PtrToStructure<VsxParameterEnumItem>(parameter.enumItemList + i * itemSize);
+                    Marshal.FreeHGlobal(enumItem.id);
+                    Marshal.FreeHGlobal(enumItem.name);
+                }
+                Marshal.FreeHGlobal(parameter.enumItemList);
+            }
+            parameter = default;
         }
     }
 }

@@ -15,7 +15,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
 /// <summary>
     /// Collection of all exported functions of this plug-in.
     /// </summary>
-    public partial class VsxExports
+    public class VsxExports
     {        
         /// <summary>
         /// Releases a string allocated by the plug-in.
@@ -916,6 +916,43 @@ typedef void (*vsx_OnSessionMessageReceived) (int handle, VsxSessionTypes sessio
         public static int TestSystemEx([C99Type("VsxSystemHandle*")] nint vsx, [C99Type("const char*")] nint command, [C99Type("const char*")] nint inputValue, [C99Type("const char**")] nint outputValue, [C99Type("int32_t*")] nint status, int timeout_ms)
         {
             return TestSystemCommon(vsx, command, inputValue, outputValue, status, timeout_ms);
+        }
+
+        /// <summary>
+        /// Shared body of vsx_TestSystem and vsx_TestSystemEx. On success *outputValue receives the
+        /// device's output value as a string the caller releases with vsx_ReleaseString, and
+        /// *status the device's status.
+        /// </summary>
+        private static int TestSystemCommon(nint vsx, nint command, nint inputValue, nint outputValue, nint status, int timeout_ms)
+        {
+            (var vsxStatus, var sensor) = Helper.GetVsxProtocol(vsx);
+            if (vsxStatus != VsxStatusCode.VSX_STATUS_SUCCESS)
+                return (int)vsxStatus;
+
+            // check input
+            if (command == IntPtr.Zero)
+                return (int)VsxStatusCode.VSX_STATUS_ERROR_MISSING_PARAM_COMMAND;
+            if (outputValue == IntPtr.Zero)
+                return (int)VsxStatusCode.VSX_STATUS_ERROR_MISSING_PARAM_STRING_DOUBLE_POINTER;
+            if (status == IntPtr.Zero)
+                return (int)VsxStatusCode.VSX_STATUS_ERROR_MISSING_PARAM_RESULT;
+
+            // to string, the input value is optional
+            string commandString = Marshal.PtrToStringUTF8(command);
+            string inputValueString = inputValue == IntPtr.Zero ? "" : Marshal.PtrToStringUTF8(inputValue);
+
+            // call method
+            (var ok, _, var responseValue, var state, var result) = sensor.SendTestSystemCommand(commandString, inputValueString, timeout_ms);
+            if (!ok)
+                return Helper.ValidateErrorCode(ok, result);
+
+            // The status is parsed before anything is allocated, so a failure leaves nothing to free.
+            if (!int.TryParse(state, out var stateValue))
+                return (int)VsxStatusCode.VSX_WARNING_UNABLE_TO_CONVERT_DATA;
+
+            Marshal.WriteIntPtr(outputValue, MarshalHelper.StringToHGlobalUTF8(responseValue));
+            Marshal.WriteInt32(status, stateValue);
+            return Helper.ValidateErrorCode(ok, result);
         }
         
         /// <summary>

@@ -275,15 +275,20 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
     }
 
     /// <summary>
-    /// Undefined is 0, so an unassigned DataModifier field or default(DataModifier) reads as Undefined.
+    /// NONE is 0, so an unassigned DataModifier field or default(DataModifier) reads as NONE.
     /// </summary>
     public enum DataModifier
     {
-        Undefined = 0,
-        Settings = 1,
-        FactorySettingsFile = 2,
+        NONE = 0,
+        LOAD_DATA = 1,
+        LOAD_DEFAULT_DATA = 2,
         SET_ALL_DATA = 3,
-        DisplayParameterFile = 4,
+        GET_ALL_DATA = 4,
+        // the names part 004 uses
+        Undefined = NONE,
+        Settings = LOAD_DATA,
+        FactorySettingsFile = LOAD_DEFAULT_DATA,
+        DisplayParameterFile = GET_ALL_DATA,
     }
 
     #endregion

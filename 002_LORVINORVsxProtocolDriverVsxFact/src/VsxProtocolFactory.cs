@@ -2207,14 +2207,14 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
 
         case Modifiers.Version:
         case Modifiers.VersionData:
-          (bool BoolVersion, Hashtable? hashtable, float XmlVersion, uint LinkSpeed, string ErrorVersion) = VsxReceiveDataFunctions.LoadVersionSettings(xmlData);
+          (bool BoolVersion, Hashtable? hashtable, float LinkSpeed, uint FirmwareVersionNumber, string ErrorVersion) = VsxReceiveDataFunctions.LoadVersionSettings(xmlData);
           if (BoolVersion && hashtable != null)
           {
-            VersionReceived?.Invoke(XmlVersion, hashtable, packageId);
+            VersionReceived?.Invoke(LinkSpeed, hashtable, packageId);
 
             foreach (VsxDevice vsxClient in _vsxClientList.Values)
             {
-              vsxClient.LinkSpeed = LinkSpeed;
+              vsxClient.LinkSpeed = FirmwareVersionNumber;
             }
           }
           else

@@ -452,7 +452,7 @@ internal static class VsxReceiveDataFunctions
 
     private static (bool, XmlDocument doc, string error) Load(string xmlData)
     {
-        XmlDocument doc = new XmlDocument { XmlResolver = null };
+        XmlDocument doc = new XmlDocument();
         try
         {
             doc.LoadXml(xmlData);
@@ -467,7 +467,7 @@ internal static class VsxReceiveDataFunctions
 
     private static XmlElement LoadElement(string xmlData, Elements name)
     {
-        XmlDocument doc = new XmlDocument { XmlResolver = null };
+        XmlDocument doc = new XmlDocument();
         doc.LoadXml(xmlData);
         return doc.SelectSingleNode("//" + name) as XmlElement ?? throw new XmlException("No " + name + " node found.");
     }

@@ -255,7 +255,7 @@ internal static class VsxSendDataFunctions
     {
         try
         {
-            XmlDocument doc = new XmlDocument { XmlResolver = null };
+            XmlDocument doc = new XmlDocument();
             doc.Load(xmlFilePath);
             return (true, doc.DocumentElement!.OuterXml, string.Empty);
         }
@@ -322,7 +322,7 @@ internal static class VsxSendDataFunctions
 
     private static XmlDocument LoadDocument(Stream stream)
     {
-        XmlDocument doc = new XmlDocument { XmlResolver = null };
+        XmlDocument doc = new XmlDocument();
         doc.Load(stream);
         return doc;
     }

@@ -59,7 +59,6 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                             switch (((VsxImageData2Message)message).Format)
                             {
                                 case ImageData2Format.Mono8:
-                                case ImageData2Format.Confidence8:
                                 case ImageData2Format.RGB_888_packed:
                                     {
                                         if (extension != ".png")
@@ -70,7 +69,6 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                                         break;
                                     }
                                 case ImageData2Format.Mono12:
-                                case ImageData2Format.FORMAT_UINT_MONO_16:
                                 case ImageData2Format.Mono12_Packed:
                                 case ImageData2Format.Coord3D_A16:
                                 case ImageData2Format.Coord3D_B16:
@@ -162,7 +160,6 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                     case VsxMessageType.TransformationData:
                     case VsxMessageType.DisparityDescriptor:
                     case VsxMessageType.DisparityDescriptor2:
-                    case VsxMessageType.CaptureInformation:
                     case VsxMessageType.Olr2CaptureInformation:
                         if (extension != ".json")
                         { filename += ".json"; }
@@ -290,7 +287,6 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
 
                     break;
                 case ImageData2Format.Mono12:
-                case ImageData2Format.FORMAT_UINT_MONO_16:
                 case ImageData2Format.Mono12_Packed:
                 case ImageData2Format.Coord3D_A16:
                 case ImageData2Format.Coord3D_B16:
@@ -795,12 +791,10 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                                             switch ((msg.Value.Item2 as VsxImageData2Message)?.Format)
                                             {
                                                 case ImageData2Format.Mono8:
-                                                case ImageData2Format.Confidence8:
                                                 case ImageData2Format.RGB_888_packed:
                                                     imageExtension = ".png";
                                                     break;
                                                 case ImageData2Format.Mono12:
-                                                case ImageData2Format.FORMAT_UINT_MONO_16:
                                                 case ImageData2Format.Mono12_Packed:
                                                 case ImageData2Format.Coord3D_A16:
                                                 case ImageData2Format.Coord3D_B16:

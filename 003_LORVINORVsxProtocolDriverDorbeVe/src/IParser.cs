@@ -8,7 +8,6 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex
         void Destroy();
         int Read(byte[] buffer, int offset, int count);
         void Write(byte[] buffer, int offset, int count);
-        LangEnum Lang { get; set; }
         SensorEnum Sensor { get; set; }
         InterfaceEnum ConnectionInterface { get; set; }
         HeadAddressEnum HeadAddress { get; set; }

@@ -65,11 +65,6 @@ namespace LORVINOR.VsxProtocolDriver
         private const int DefaultConnId = 0;
         private const int ResultConnId = 1;
         private const int FirmwareConnId = 2;
-        /// <summary>
-        /// Wait in ms, during the rescue firmware update, for the device to restart (before the HTTP
-        /// status poll and again before the rediscovery).
-        /// </summary>
-        internal int RescueRestartWaitMs = 10000;
 
         /// <summary>
         /// Accepts one or more printable ASCII characters from '!' (0x21) to '~' (0x7E), which
@@ -2215,7 +2210,7 @@ namespace LORVINOR.VsxProtocolDriver
             _firmwareStateChannel.Writer.TryWrite(new FirmwareState(1, "Firmware file sent, waiting for device to flash file."));
 
             // 3) Wait for device to restart
-            Task.Delay(RescueRestartWaitMs).Wait();
+            Task.Delay(10000).Wait();
 
             // - Devices with reterminal(s) need more time until HTTP client is running
             try
@@ -2281,7 +2276,7 @@ namespace LORVINOR.VsxProtocolDriver
             _firmwareStateChannel.Writer.TryWrite(new FirmwareState(2, "Flashing file finished, rebooting device...", 0, 1));
 
             // (GDD200) could prepare or flash GDD380/GDD235 (up to 60s)
-            Task.Delay(RescueRestartWaitMs).Wait();
+            Task.Delay(10000).Wait();
 
             var connRes = false;
             // The device is found again by UDP discovery at the same IP address. It counts as the

@@ -192,7 +192,7 @@ namespace VsxDeviceStandIn
         /// Dynamic container (type 18, specific type 1 = 3D stereo): i16 specificType, i16 entryCount, 36-byte index entries
         /// (char[16] tag, i32 type, i32 compression, i32 offset from payload start, i32 stored length, i32 length), data.
         /// Entries: LeftRaw (mono8, LZ4 block), DisparityC (COORD3D_C16 disparities), DisparityDesc (type 22),
-        /// Transformation (type 20), CaptureInfo (type 21), Confidence (CONFIDENCE8, LZ4 frame), ResultData (type 8).
+        /// Transformation (type 20), CaptureInfo (type 21), Confidence (mono8, LZ4 frame), ResultData (type 8).
         /// </summary>
         public static byte[] Container(DeviceState s, long frameCounter)
         {
@@ -237,7 +237,7 @@ namespace VsxDeviceStandIn
             capture[57] = (byte)s.IntValue("Camera", "TriggerMode", 0);
             entries.Add(("CaptureInfo", TypeCode.CaptureInformation, 0, capture, capture.Length));
 
-            byte[] confidence = Image2(17301702, w, h, frameCounter);
+            byte[] confidence = Image2(17301505, w, h, frameCounter);
             entries.Add(("Confidence", TypeCode.Image2, 2, Lz4Frame(confidence), confidence.Length));
 
             byte[] result = Encoding.UTF8.GetBytes(Result(s, frameCounter));

@@ -158,7 +158,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
 
             try
             {           
-                if (mComDevice.Read(headerBuffer, 0, 1) == 0) throw new TimeoutException(); // a TCP link reports silence as 0 bytes
+                mComDevice.Read(headerBuffer, 0, 1);
                 if ((headerBuffer[0] & 0x7F) == 0x7F)
                 {
                     mComDevice.Read(headerBuffer, 1, 5);

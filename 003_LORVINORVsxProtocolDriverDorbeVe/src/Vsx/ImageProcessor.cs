@@ -135,8 +135,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 				if (valueBuffer != null)
 					currentResolution = valueBuffer[0] & 127;
 
-				// Before 0xE000 is cached (first read by GetAllData) the image parameters are 8 zero bytes, as its cache entry.
-				byte[] pcv_img_buffer = mSensor.GetImage(valueBuffer ?? new byte[8]);
+				byte[] pcv_img_buffer = mSensor.GetImage(valueBuffer);
 
 				if (pcv_img_buffer == null)
 				{

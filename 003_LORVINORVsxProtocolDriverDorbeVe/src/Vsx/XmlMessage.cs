@@ -69,8 +69,8 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
             Modifiers vModifierValue;
             try
             {
-                // An unknown name gives Unknown and any exception from the conversion Undefined;
-                // both are rejected at the end of Parse after no branch matches.
+                // Any exception from the conversion maps to Undefined, which is rejected at the
+                // end of Parse after no branch matches.
                 vModifierValue = Vsx.GetEnumFromString<Vsx.Modifiers>(vModifier);
             }
             catch
@@ -629,7 +629,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                 this.SendMessageToLayer(XmlMessageFactory.GetAllDataReply(Vsx.Modifiers.UploadRequest.ToString(), mVsxDoc.InnerXml));
             }
             else
-                if (vModifierValue == Vsx.Modifiers.Undefined || vModifierValue == Vsx.Modifiers.Unknown)
+                if (vModifierValue == Vsx.Modifiers.Undefined)
             {
                 throw new System.FormatException("modifier not parseable!");
             }

@@ -11,11 +11,6 @@ public class VsxHttpClient : VsxDevice
 {
     private bool toggleVar = true;
 
-    /// <summary>
-    /// HTTP port of the device's status service (getstatus.json); 80 unless the host sets another.
-    /// </summary>
-    public static int Port { get; set; } = 80;
-
     internal VsxHttpClient(ITransport transport) : base(transport)
     {
     }
@@ -29,7 +24,7 @@ public class VsxHttpClient : VsxDevice
         FirmwareState firmwareState = null;
 
         var httpMessage = new VsxRawDataMessage(0, false);
-        httpMessage.Initialize(Encoding.Default.GetBytes($"http://{ip}:{Port}/getstatus.json"));
+        httpMessage.Initialize(Encoding.Default.GetBytes($"http://{ip}/getstatus.json"));
 
         try
         {

@@ -21,7 +21,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
         public override void GenerateData(out byte[] data, out ushort typeCode)
         {
             data = Encoding.Default.GetBytes(ApplicationResultString);
-            typeCode = (ushort)VsxMessageType.APPLICATION_RESULT_DATA;
+            typeCode = 8;  // text
         }
 
         public override object Clone()

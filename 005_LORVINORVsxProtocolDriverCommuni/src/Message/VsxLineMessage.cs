@@ -47,15 +47,20 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
 
         public ILineMulti Lines { get; set; } = new LineMulti();
 
+        // Format and scales of the received frame, written again by GenerateData.
+        private int _format = 0x3F;
+        private float _scaleC = 1;
+        private float _scaleXYZ = 1;
+
         public override void Initialize(byte[] frame)
         {
             base.Initialize(frame);
 
-            int format = BitConverter.ToUInt16(frame, LineHeader.Format + HeaderOffset);
+            int format = _format = BitConverter.ToUInt16(frame, LineHeader.Format + HeaderOffset);
             Width = BitConverter.ToUInt16(frame, LineHeader.Width + HeaderOffset);
             CountLines = BitConverter.ToUInt16(frame, LineHeader.CountLines + HeaderOffset);
-            float scaleC = BitConverter.ToUInt16(frame, LineHeader.ScaleC + HeaderOffset);
-            float scaleXYZ = BitConverter.ToUInt16(frame, LineHeader.ScaleXYZ + HeaderOffset);
+            float scaleC = _scaleC = BitConverter.ToUInt16(frame, LineHeader.ScaleC + HeaderOffset);
+            float scaleXYZ = _scaleXYZ = BitConverter.ToUInt16(frame, LineHeader.ScaleXYZ + HeaderOffset);
             FrameCounter = BitConverter.ToUInt16(frame, LineHeader.FrameCounter + HeaderOffset);
 
             var lines = new LineMulti();
@@ -108,11 +113,39 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
         }
 
         /// <summary>
-        /// Lines only come from the device.
+        /// Writes the header and the lines in the layout Initialize reads, with the format and scales
+        /// of the received frame (0x3F and 1 for a message made here); MinX to MaxZ stay 0.
         /// </summary>
         public override void GenerateData(out byte[] data, out ushort typeCode)
         {
-            throw new NotImplementedException();
+            typeCode = VsxTypeCode.LineData;
+            data = new byte[LineHeader.HeaderLength + Lines.Lines.Count * Width * 6 * 2];
+            BitConverter.GetBytes((ushort)_format).CopyTo(data, LineHeader.Format);
+            BitConverter.GetBytes(Width).CopyTo(data, LineHeader.Width);
+            BitConverter.GetBytes((ushort)Lines.Lines.Count).CopyTo(data, LineHeader.CountLines);
+            BitConverter.GetBytes((ushort)_scaleC).CopyTo(data, LineHeader.ScaleC);
+            BitConverter.GetBytes((ushort)_scaleXYZ).CopyTo(data, LineHeader.ScaleXYZ);
+            BitConverter.GetBytes(FrameCounter).CopyTo(data, LineHeader.FrameCounter);
+            for (int l = 0; l < Lines.Lines.Count; l++)
+            {
+                int offsetForLine = LineHeader.HeaderLength + (l * (Width * 6 * 2));
+                for (int c = 0; c < Width; c++)
+                {
+                    ICoordinate point = Lines.Lines[l].Points[c];
+                    if (_format != 0x3F)
+                    {
+                        BitConverter.GetBytes((short)Math.Round(point.ImageCoordinate.X * _scaleC)).CopyTo(data, offsetForLine + (2 * c));
+                        continue;
+                    }
+                    int index = offsetForLine + (c * 6 * 2);
+                    BitConverter.GetBytes((ushort)Math.Round(point.ImageCoordinate.X * _scaleC)).CopyTo(data, index);
+                    BitConverter.GetBytes((short)Math.Round(point.WorldCoordinate.X * _scaleXYZ)).CopyTo(data, index + 2);
+                    BitConverter.GetBytes((short)Math.Round(point.WorldCoordinate.Y * _scaleXYZ)).CopyTo(data, index + 4);
+                    BitConverter.GetBytes((short)Math.Round(point.WorldCoordinate.Z * _scaleXYZ)).CopyTo(data, index + 6);
+                    BitConverter.GetBytes((short)point.Quality).CopyTo(data, index + 8);
+                    BitConverter.GetBytes((short)Math.Round(point.Intensity * 128f)).CopyTo(data, index + 10);
+                }
+            }
         }
 
         [JsonIgnore]

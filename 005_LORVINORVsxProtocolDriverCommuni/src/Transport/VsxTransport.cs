@@ -207,14 +207,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Transport
                     throw new IOException("VSX-Header: invalid frame length.");
 
                 if (frameLength > 10000000) //Read Timeout Response
-                {
-                    // The payload is read and dropped, so the next read starts at the next header.
-                    var skip = new byte[81920];
-                    for (int left = frameLength, bytes; left > 0; left -= bytes)
-                        if ((bytes = await StreamResource.ReadAsync(skip, 0, Math.Min(left, skip.Length), readCts)) == 0)
-                            throw new IOException("Read resulted in 0 bytes returned.");
                     return null;
-                }
                 
                 if (_messageFrame.Length != frameLength + 12)
                     _messageFrame = new byte[frameLength + 12];

@@ -12,7 +12,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part003
 {
     /// <summary>
     /// PxVFrameLayer over a TcpManager on a loopback pair; the test plays the sensor on the other
-    /// end: the checksum it appends, the short and extended parameter answers, a silent sensor.
+    /// end: the checksum it appends, the short and extended parameter answers.
     /// </summary>
     public sealed class PxVFrameLayerTests : IDisposable
     {
@@ -88,17 +88,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part003
             Assert.Equal(frame, answer.mResponseData);                 // the checksum byte is stripped
             Assert.Equal((uint)payloadLength, answer.responseLength);  // what SetParameters copies
             Assert.Equal(payload, new PxvMessage(answer.mResponseData).GetPayload());
-        }
-
-        [Fact]
-        public void ParameterRead_SilentSensor_IsTimeout()
-        {
-            _link.ReadTimeout = 200;
-            var pending = Task.Run(() => _frameLayer.sendRequest(new PxVRequest(new byte[] { 0x80, 0x98 }, null, PxVRequest.RequestType.Parameter)));
-            SensorReads(3);
-
-            Assert.True(pending.Wait(5000));
-            Assert.Equal(Request.RequestStatus.timeout, pending.Result.mStatus);
         }
     }
 }

@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using LORVINOR.VsxProtocolDriver.Types;
 using Xunit;
-using static LORVINOR.VsxProtocolDriver.Tests.Part004.DriverProbe;
 
 namespace LORVINOR.VsxProtocolDriver.Tests.Part004
 {
@@ -14,7 +13,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part004
         [Fact]
         public async Task GrabbersReportNoConnectionBeforeTheDriverIsConnected()
         {
-            var driver = NewDriver();
+            var driver = VsxProtocolDriverImpl.InitTcpDevice("127.0.0.1", 0);
             driver.ResetDynamicContainerGrabber(5, Strategy.Drop);
 
             var (ok, _, _, error) = await driver.GetDynamicContainer(20);

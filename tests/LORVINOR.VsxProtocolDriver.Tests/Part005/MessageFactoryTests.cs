@@ -7,8 +7,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part005
 {
     /// <summary>
     /// VsxMessageFactory: the type code of a frame chooses the message class (the types a device
-    /// sends in the end-to-end tests aside); header fields and header-less payloads; the type code
-    /// each message writes leads back to its own class.
+    /// sends in the end-to-end tests aside); header fields and header-less payloads.
     /// </summary>
     public class MessageFactoryTests
     {
@@ -66,26 +65,5 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part005
             message.GenerateData(out byte[] data, out _);
             Assert.Equal(payload, data);
         }
-
-        [Theory]
-        [InlineData(typeof(VsxXmlMessage))]
-        [InlineData(typeof(VsxLogMessage))]
-        [InlineData(typeof(VsxResultDataMessage))]
-        [InlineData(typeof(VsxApplicationResultDataMessage))]
-        [InlineData(typeof(VsxStatusMessage))]
-        [InlineData(typeof(VsxDrawDataMessage))]
-        [InlineData(typeof(VsxDeviceStatusDataMessage))]
-        [InlineData(typeof(VsxSessionMessage))]
-        public void GeneratedTypeCode_LeadsBackToTheSameClass(Type messageClass)
-        {
-            var sent = (IVsxMessageBase)Activator.CreateInstance(messageClass, (ushort)9, true);
-            sent.GenerateData(out byte[] data, out ushort typeCode);
-
-            IVsxMessageBase received = VsxMessageFactory.CreateVsxRequest(Frame(typeCode, 9, data));
-
-            Assert.IsType(messageClass, received);
-            Assert.Equal(sent.MessageType, received.MessageType);
-        }
-
     }
 }

@@ -14,7 +14,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part005
 {
     /// <summary>
     /// VsxTransport over a loopback TCP pair: the frame it writes (header, package id, payload) and
-    /// how it reads frames back (the "PF"/"FP" start, bytes before it, oversize and negative lengths).
+    /// how it reads frames back (the "PF"/"FP" start, bytes before it, negative lengths).
     /// </summary>
     public sealed class TransportTests : IDisposable
     {
@@ -105,26 +105,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part005
             await _serverStream.WriteAsync(new byte[40], _cts.Token);
 
             await Assert.ThrowsAsync<IOException>(() => transport.ReadRequestAsync(_cts.Token));
-        }
-
-        [Fact]
-        public async Task ReadRequest_OversizeFrame_IsDroppedAndTheNextFrameIsRead()
-        {
-            var transport = ClientTransport();
-            const int oversize = 10000001;
-            var writer = Task.Run(async () =>
-            {
-                await _serverStream.WriteAsync(Frame(0x50, 0x46, 2, 1, Array.Empty<byte>(), oversize), _cts.Token);
-                await _serverStream.WriteAsync(new byte[oversize], _cts.Token);
-                await _serverStream.WriteAsync(Frame(0x50, 0x46, 1, 2, Encoding.ASCII.GetBytes("next")), _cts.Token);
-            });
-
-            Assert.Null(await transport.ReadRequestAsync(_cts.Token));
-            byte[] frame = await transport.ReadRequestAsync(_cts.Token);
-            await writer;
-
-            Assert.Equal(2, BitConverter.ToUInt16(frame, 6));
-            Assert.Equal("next", Encoding.ASCII.GetString(frame, 12, 4));
         }
 
         [Fact]

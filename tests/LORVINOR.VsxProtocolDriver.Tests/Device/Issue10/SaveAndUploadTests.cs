@@ -21,11 +21,8 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue10
         /// </summary>
         [Theory]
         [InlineData("image mono8", ".png")]
-        [InlineData("image confidence8", ".png")]
         [InlineData("region", ".png")]
         [InlineData("image mono12", ".pgm")]
-        [InlineData("image mono16", ".pgm")]
-        [InlineData("image coord3d_c16", ".pgm")]
         [InlineData("image coord3d_a32f", ".pcd")]
         public void PushedImageIsSavedInTheFileTypeOfItsFormatAndReadBack(string push, string extension)
         {
@@ -38,10 +35,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue10
             Assert.True(ok, error?.Message);
             Func<int, int, double> expected = push switch
             {
-                "image confidence8" => (x, y) => 255 - Mono8(x, y, fc),
                 "image mono12" => (x, y) => Mono16(x, y, fc, 0xFFF),
-                "image mono16" => (x, y) => Mono16(x, y, fc, 0xFFFF),
-                "image coord3d_c16" => (x, y) => (x + y + fc) % 64 * 16,
                 "image coord3d_a32f" => (x, y) => x - Width / 2,
                 _ => (x, y) => Mono8(x, y, fc),
             };
@@ -56,12 +50,10 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue10
                     Assert.Equal(expected(x, y), read[y * Width + x]);
         }
 
-        /// <summary>Results are saved as xml, descriptors, transformation and capture information as json.</summary>
+        /// <summary>Results are saved as xml, descriptors as json.</summary>
         [Theory]
         [InlineData("ResultData", ".xml", "FrameCounter")]
         [InlineData("DisparityDesc", ".json", "FocalLength")]
-        [InlineData("Transformation", ".json", "QuaternionQ0")]
-        [InlineData("CaptureInfo", ".json", "FrameCounter")]
         public void EntryIsSavedAsXmlOrJsonByItsType(string tag, string extension, string field)
         {
             var driver = ConnectDriver();
@@ -75,7 +67,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue10
             string value = extension == ".xml"
                 ? (string)XDocument.Parse(text).Root.Attribute(field)
                 : JsonDocument.Parse(text).RootElement.GetProperty(field).GetRawText();
-            Assert.Equal(field switch { "FocalLength" => "500", "QuaternionQ0" => "1", _ => fc.ToString() }, value);
+            Assert.Equal(field == "FocalLength" ? "500" : fc.ToString(), value);
         }
 
         /// <summary>

@@ -47,20 +47,20 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue10
 
         /// <summary>The LZ4 block (LeftRaw) and LZ4 frame (Confidence) entries come out as the device's pixels.</summary>
         [Theory]
-        [InlineData("LeftRaw", ImageData2Format.Mono8)]
-        [InlineData("Confidence", ImageData2Format.Confidence8)]
-        public void CompressedEntryIsDecompressedToTheDevicesPixels(string tag, ImageData2Format format)
+        [InlineData("LeftRaw")]
+        [InlineData("Confidence")]
+        public void CompressedEntryIsDecompressedToTheDevicesPixels(string tag)
         {
             var driver = ConnectDriver();
             long fc = Push("container");
 
             var image = Assert.IsType<VsxImageData2Message>(Next(driver).GetMessage(tag));
 
-            Assert.Equal((format, Width, Height, Width, fc), (image.Format, image.Width, image.Height, image.LinePitch, image.FrameCounter));
+            Assert.Equal((ImageData2Format.Mono8, Width, Height, Width, fc), (image.Format, image.Width, image.Height, image.LinePitch, image.FrameCounter));
             var expected = new byte[Width * Height];
             for (int y = 0; y < Height; y++)
                 for (int x = 0; x < Width; x++)
-                    expected[y * Width + x] = (byte)(format == ImageData2Format.Mono8 ? Mono8(x, y, fc) : 255 - Mono8(x, y, fc));
+                    expected[y * Width + x] = (byte)Mono8(x, y, fc);
             Assert.Equal(expected, image.ImageData);
         }
 

@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using LORVINOR.VsxProtocolDriver.Communication.Vsx.Device;
 using LORVINOR.VsxProtocolDriver.Types;
 using Xunit;
 
@@ -9,7 +6,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
     /// <summary>
     /// Firmware: the version of a file made for the test, and SendFirmware on the single-file path (the stand-in checks
     /// the file's version fields and sends status frames) and on the rescue path (it drops the connections, serves
-    /// getstatus.json on the HTTP port the test gives it, then answers the lookup again with the same MAC).
+    /// getstatus.json on port 80, then answers the lookup again with the same MAC).
     /// </summary>
     public class FirmwareTests : Issue11Base
     {
@@ -69,24 +66,14 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
         [Fact]
         public void SendFirmware_RescuePath_FollowsHttpStatusAndFindsTheDeviceAgainByItsMac()
         {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int httpPort = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            var driver = ConnectDriver(o => { o.RescueFirmware = true; o.HttpPort = httpPort; });
-            // The restart waits (10 s each on a device) are cut short; the HTTP port is the stand-in's.
-            ((VsxProtocolDriverImpl)driver).RescueRestartWaitMs = 100;
-            VsxHttpClient.Port = httpPort;
-            try
-            {
-                var (ok, error) = Run(driver.SendFirmware(FirmwareFile(2, 5, 7, 11)));
+            // The device's status service on port 80 (in the test's own network namespace); the driver waits 10 s twice.
+            var driver = ConnectDriver(o => { o.RescueFirmware = true; o.HttpPort = 80; });
 
-                Assert.True(ok, error?.Message);
-            }
-            finally
-            {
-                VsxHttpClient.Port = 80;
-            }
+            var update = driver.SendFirmware(FirmwareFile(2, 5, 7, 11));
+            Assert.True(update.Wait(60000), "the update did not end within 60 s");
+            var (ok, error) = update.Result;
+
+            Assert.True(ok, error?.Message);
             Assert.Equal(new[]
             {
                 "0 Checking device",
