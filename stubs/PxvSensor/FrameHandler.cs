@@ -8,8 +8,7 @@ namespace PxvSensor
     {
         private const int FrameTimeoutMs = 500;
 
-        // Base bytes of the position, colour and lane requests; the head address is added to them.
-        private static readonly byte[] PositionRequests = { 0xC8, 0xD0, 0xA0 };
+        // Base bytes of the colour and lane requests; the head address is added to them.
         private static readonly byte[] ColourRequests = { 0xC4, 0x88, 0x90 };
         private static readonly byte[] LaneRequests = { 0xE8, 0xE4, 0xEC, 0xE0 };
 
@@ -256,7 +255,7 @@ namespace PxvSensor
             }
         }
 
-        /// <summary>b, ~b: mode entry, position, colour, lane (all with the head address added) and the counter.</summary>
+        /// <summary>b, ~b: mode entry, colour and lane (all with the head address added).</summary>
         private byte[] SingleByteRequest(byte b)
         {
             byte head = mSensor.HeadAddress;
@@ -274,15 +273,7 @@ namespace PxvSensor
             {
                 return null;
             }
-            if (b == 0xF4)
-            {
-                return mSensor.Counter();
-            }
             byte request = (byte)(b - head);
-            if (Array.IndexOf(PositionRequests, request) >= 0)
-            {
-                return mSensor.Position(request);
-            }
             if (Array.IndexOf(ColourRequests, request) >= 0)
             {
                 return mSensor.SelectColour(request);

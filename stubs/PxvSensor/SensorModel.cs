@@ -1,6 +1,5 @@
 // Part of the PxV sensor stand-in (stubs/PxvSensor), not of the sensor: what it holds (parameters,
-// mode, simulated code band position) and the answers it computes from that state.
-using System.Diagnostics;
+// mode, simulated code band) and the answers it computes from that state.
 using System.Globalization;
 using System.Text;
 using ZstdSharp;
@@ -33,24 +32,18 @@ namespace PxvSensor
         public readonly object Lock = new object();
         private readonly Dictionary<uint, Parameter> mParameters = new Dictionary<uint, Parameter>();
         private readonly Dictionary<string, int> mSettings = new Dictionary<string, int>();
-        private readonly bool mBadMeasurementChecksum;
-        private readonly Stopwatch mClock = Stopwatch.StartNew();
 
         public SensorMode Mode = SensorMode.Request;
 
         private long mXTenths;            // position along the code band in 0.1 mm
         private int mLane;                // 0 undefined, 1 left, 2 right, 3 first
-        private int mColour;              // 1 blue, 2 green, 3 red
-        private int mCounter;             // position frames answered
         private int mAdjustDistances;
         private bool mAdjustChecked;
         private int mActiveProfile;
-        private int mPreviousSharpness;
         private Dictionary<uint, byte[]> mFlash;
 
-        public SensorModel(string dataFile, bool badMeasurementChecksum, bool noDescription)
+        public SensorModel(string dataFile)
         {
-            mBadMeasurementChecksum = badMeasurementChecksum;
             string folder = Path.GetDirectoryName(Path.GetFullPath(dataFile));
             foreach (string rawLine in File.ReadAllLines(dataFile))
             {
@@ -77,12 +70,7 @@ namespace PxvSensor
                 p.Value = (byte[])p.Factory.Clone();
                 mParameters[p.Id] = p;
             }
-            if (noDescription)
-            {
-                mParameters.Remove(0xE200);
-            }
             mXTenths = Setting("sim.x0");
-            mColour = ColourFromMask(U(0x5F00));
             mFlash = Snapshot();
         }
 
@@ -125,8 +113,6 @@ namespace PxvSensor
             }
             return r;
         }
-
-        private static int ColourFromMask(uint mask) => mask == 4 ? 2 : mask == 8 ? 3 : 1;
 
         private Dictionary<uint, byte[]> Snapshot() => mParameters.Values.Where(p => !p.ReadOnly).ToDictionary(p => p.Id, p => (byte[])p.Value.Clone());
 
@@ -182,8 +168,7 @@ namespace PxvSensor
             {
                 return Reject(UnknownIndex);
             }
-            byte[] value = p.Kind != "live" ? p.Value : Sharpness();
-            return ParameterFrame(number, value);
+            return ParameterFrame(number, p.Value);
         }
 
         public byte[] Write(byte number, byte subIndex, byte[] data)
@@ -214,10 +199,6 @@ namespace PxvSensor
             var v = new byte[p.Kind == "str" ? p.Size : data.Length];
             Array.Copy(data, v, data.Length);
             p.Value = v;
-            if (p.Id == 0x5F00)
-            {
-                mColour = ColourFromMask(U(0x5F00));
-            }
             return Ack();
         }
 
@@ -235,7 +216,6 @@ namespace PxvSensor
                     {
                         p.Value = (byte[])p.Factory.Clone();
                     }
-                    mColour = ColourFromMask(U(0x5F00));
                     return Ack();
                 case 0x11:
                     mFlash = Snapshot();
@@ -301,13 +281,13 @@ namespace PxvSensor
             return ParameterFrame(0xFB, new[] { data[0], (byte)mActiveProfile, error });
         }
 
-        // ---------------------------------------------------------------- image, lines, sharpness
+        // ---------------------------------------------------------------- image, lines
 
         private int Brightness() => (int)Math.Clamp(U(0x2400) * U(0x3300) / 4000, 1, 255);
 
         private int LaneShiftPixels() => mLane == 1 ? -Setting("sim.y") / 10 : mLane == 2 ? Setting("sim.y") / 10 : 0;
 
-        /// <summary>Full-resolution grey image: background from exposure and LED current, a striped code band that moves with X.</summary>
+        /// <summary>Full-resolution grey image: background from exposure and LED current, a striped code band, its stripes placed by X (sim.x0).</summary>
         private byte[] FullImage(out int width, out int height)
         {
             width = Setting("image.width");
@@ -359,7 +339,7 @@ namespace PxvSensor
 
         /// <summary>
         /// 00 E5: the code band edges of the current image as two lines in the VSX line layout
-        /// (u16 format 0, width, line count, scale, 1, min/max column, min/max row, frame counter;
+        /// (u16 format 0, width, line count, scale, 1, min/max column, min/max row, frame counter 0;
         /// then per line width x 12 bytes, of which the first width i16 are the edge row x scale per column).
         /// </summary>
         public byte[] Lines()
@@ -369,7 +349,7 @@ namespace PxvSensor
             int h = Setting("image.height");
             int[] edges = { h / 2 - h / 8 + LaneShiftPixels(), h / 2 + h / 8 + LaneShiftPixels() - 1 };
             var payload = new byte[20 + edges.Length * w * 12];
-            ushort[] header = { 0, (ushort)w, (ushort)edges.Length, scale, 1, 0, (ushort)(w - 1), 0, (ushort)(h - 1), (ushort)mCounter };
+            ushort[] header = { 0, (ushort)w, (ushort)edges.Length, scale, 1, 0, (ushort)(w - 1), 0, (ushort)(h - 1), 0 };
             for (int i = 0; i < header.Length; i++)
             {
                 Array.Copy(BitConverter.GetBytes(header[i]), 0, payload, 2 * i, 2);
@@ -384,149 +364,13 @@ namespace PxvSensor
             return ParameterFrame(0xE5, payload);
         }
 
-        /// <summary>28 bytes: centre sharpness u32, trend, brightness statistics, 3x3 region means, edge length and distance (u32, 1/100).</summary>
-        private byte[] Sharpness()
-        {
-            byte[] img = FullImage(out int w, out int h);
-            var d = new byte[28];
-            int sharp = 0;
-            int edges = 0;
-            for (int r = h / 3; r < 2 * h / 3; r++)
-            {
-                for (int c = w / 3; c < 2 * w / 3 - 1; c++)
-                {
-                    int diff = Math.Abs(img[r * w + c + 1] - img[r * w + c]);
-                    sharp += diff;
-                    if (r == h / 2 && diff > 0)
-                    {
-                        edges++;
-                    }
-                }
-            }
-            double mean = img.Average(p => (double)p);
-            double dev = img.Average(p => Math.Abs(p - mean));
-            byte[] below = img.Where(p => p < mean).ToArray();
-            byte[] above = img.Where(p => p >= mean).ToArray();
-            Array.Copy(BitConverter.GetBytes(sharp), 0, d, 0, 4);
-            d[4] = (byte)(sbyte)Math.Sign(sharp - mPreviousSharpness);
-            mPreviousSharpness = sharp;
-            d[5] = (byte)mean;
-            d[6] = (byte)dev;
-            d[7] = (byte)img.Skip(h / 3 * w).Take(h / 3 * w).Average(p => (double)p);
-            d[8] = below.Length > 0 ? (byte)below.Average(p => Math.Abs(p - mean)) : (byte)0;
-            d[9] = above.Length > 0 ? (byte)above.Average(p => (double)p) : (byte)0;
-            d[10] = img.Max();
-            for (int col = 0; col < 3; col++)
-            {
-                for (int row = 0; row < 3; row++)
-                {
-                    double sum = 0;
-                    int count = 0;
-                    for (int r = row * h / 3; r < (row + 1) * h / 3; r++)
-                    {
-                        for (int c = col * w / 3; c < (col + 1) * w / 3; c++)
-                        {
-                            sum += img[r * w + c];
-                            count++;
-                        }
-                    }
-                    d[11 + col * 3 + row] = (byte)(sum / count);
-                }
-            }
-            Array.Copy(BitConverter.GetBytes(edges * 100), 0, d, 20, 4);
-            Array.Copy(BitConverter.GetBytes(Setting("sim.distance") * 100), 0, d, 24, 4);
-            return d;
-        }
-
         // ---------------------------------------------------------------- request mode answers
-
-        private static int Scale(long tenths, uint resolutionCode)
-        {
-            switch (resolutionCode)
-            {
-                case 1: return (int)(tenths / 10);
-                case 2: return (int)(tenths / 100);
-                case 3: return (int)(tenths * 10);
-                default: return (int)tenths;
-            }
-        }
-
-        private static void Put14(byte[] f, int at, int value)
-        {
-            f[at] = (byte)((value >> 7) & 0x7F);
-            f[at + 1] = (byte)(value & 0x7F);
-        }
-
-        private void PutX(byte[] f, int x, int colourBits)
-        {
-            f[2] = (byte)(((x >> 21) & 7) | colourBits);
-            f[3] = (byte)((x >> 14) & 0x7F);
-            f[4] = (byte)((x >> 7) & 0x7F);
-            f[5] = (byte)(x & 0x7F);
-        }
-
-        private void CloseFrame(byte[] f)
-        {
-            byte check = Xor(f, f.Length - 1);
-            f[f.Length - 1] = mBadMeasurementChecksum ? (byte)(check ^ 0x2A) : check;
-        }
-
-        /// <summary>Position frames A (0xC8, 21 B), Q (0xA0, 24 B), B (0xD0, 61 B); each one moves X on by sim.step.</summary>
-        public byte[] Position(byte request)
-        {
-            mXTenths += Setting("sim.step");
-            mCounter++;
-            int x = Scale(mXTenths, U(0x2100)) & 0xFFFFFF;
-            int yOffset = Scale(Setting("sim.y"), U(0xA000));
-            int yLeft = yOffset & 0x3FFF;
-            int yRight = -yOffset & 0x3FFF;
-            int angle = (int)(Setting("sim.angle") * U(0xAB00) / 3600) & 0x3FFF;
-            uint exposure = U(0x2400);
-            int warning = exposure < 100 ? 0x1000 : exposure > 5000 ? 0x2000 : 0;
-            int laneBits = mLane == 1 || mLane == 3 ? 0x02 : mLane == 2 ? 0x01 : 0x03;
-
-            if (request == 0xD0)
-            {
-                var b = new byte[61];
-                b[0] = (byte)(warning != 0 ? 0x04 : 0);
-                PutX(b, x, 0);
-                Put14(b, 6, mLane == 2 ? yRight : yLeft);
-                Put14(b, 8, angle);
-                Put14(b, 53, warning);
-                uint ms = (uint)mClock.ElapsedMilliseconds;
-                b[55] = (byte)((ms >> 28) & 0x0F);
-                b[56] = (byte)((ms >> 21) & 0x7F);
-                b[57] = (byte)((ms >> 14) & 0x7F);
-                b[58] = (byte)((ms >> 7) & 0x7F);
-                b[59] = (byte)(ms & 0x7F);
-                CloseFrame(b);
-                return b;
-            }
-
-            var f = new byte[request == 0xA0 ? 24 : 21];
-            Put14(f, 0, laneBits | (2 << 4));                  // code band bits, two lanes seen
-            PutX(f, x, (mColour << 3) | (mColour << 5));
-            bool single = (U(0x3900) & 1) == 0;
-            Put14(f, 6, single && mLane == 2 ? yRight : yLeft);
-            Put14(f, 8, yRight);
-            Put14(f, 10, angle);
-            Put14(f, 12, angle);
-            Put14(f, 14, (int)(mXTenths / 10000) & 0x3FF);       // metres along the band
-            Put14(f, 16, mCounter & 0x3FF);
-            Put14(f, 18, warning);
-            if (request == 0xA0)
-            {
-                f[21] = (byte)(7 - Math.Min(7, (int)Math.Abs((long)exposure - 1000) / 200)); // quality 0..7
-            }
-            CloseFrame(f);
-            return f;
-        }
 
         /// <summary>Colour selection (C4 blue, 88 green, 90 red): [colour index, check].</summary>
         public byte[] SelectColour(byte request)
         {
-            mColour = request == 0x88 ? 2 : request == 0x90 ? 3 : 1;
-            return new[] { (byte)mColour, (byte)mColour };
+            byte colour = request == 0x88 ? (byte)2 : request == 0x90 ? (byte)3 : (byte)1;
+            return new[] { colour, colour };
         }
 
         /// <summary>Lane selection (E8 left, E4 right, EC first, E0 undefined): [lane, lanes seen, check].</summary>
@@ -535,8 +379,5 @@ namespace PxvSensor
             mLane = request == 0xE8 ? 1 : request == 0xE4 ? 2 : request == 0xEC ? 3 : 0;
             return new[] { (byte)mLane, (byte)2, (byte)(mLane ^ 2) };
         }
-
-        /// <summary>F4: the number of position frames answered, 4 bytes little endian.</summary>
-        public byte[] Counter() => BitConverter.GetBytes(mCounter);
     }
 }

@@ -23,9 +23,8 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Data
     /// </code>
     /// A control attribute missing on the mapping is taken from the control's PARAMETER in the
     /// sensor description (Type, ValueType...). The measurement, sharpness and result descriptions
-    /// each hold a CONFIGURATION whose PARAMETER children (by Id) are the message templates; when
-    /// one of them is empty, the sensor description's CONFIGURATION with Id "Measurement",
-    /// "Sharpness" or "Results" stands for it. What no description holds is answered with null.
+    /// each hold a CONFIGURATION whose PARAMETER children (by Id) are the message templates. What
+    /// no description holds is answered with null.
     /// </summary>
     internal class XmlDAO : IParameterDAO
     {
@@ -56,9 +55,9 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Data
             XmlDocument masterDoc = Load(masterXml);
             mSensorXml = communicationXml;
             mSensorDoc = Load(communicationXml);
-            mMeasurementConfiguration = Configuration(Load(measurementXml), "Measurement");
-            mSharpnessConfiguration = Configuration(Load(sharpnessXml), "Sharpness");
-            mResultsConfiguration = Configuration(Load(resultXml), "Results");
+            mMeasurementConfiguration = Configuration(Load(measurementXml));
+            mSharpnessConfiguration = Configuration(Load(sharpnessXml));
+            mResultsConfiguration = Configuration(Load(resultXml));
 
             XmlNode version = mSensorDoc?.SelectSingleNode("/*/VERSION") ?? masterDoc?.SelectSingleNode("/*/VERSION");
             mVersionXml = version?.OuterXml;
@@ -246,16 +245,11 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Data
         }
 
         /// <summary>
-        /// The first CONFIGURATION of a description, or else the sensor description's
-        /// configuration of that Id.
+        /// The first CONFIGURATION of a description; null without a description.
         /// </summary>
-        private XmlNode Configuration(XmlDocument description, string id)
+        private static XmlNode Configuration(XmlDocument description)
         {
-            if (description != null)
-            {
-                return description.SelectSingleNode("//CONFIGURATION");
-            }
-            return FindById(mSensorDoc, "/*/SETTINGS/CONFIGURATION", id);
+            return description?.SelectSingleNode("//CONFIGURATION");
         }
 
         private ParameterMapping FindParameter(string pxvId, ParameterType type)

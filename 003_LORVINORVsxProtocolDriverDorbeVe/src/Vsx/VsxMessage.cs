@@ -36,7 +36,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
             GENERAL_REPLY = DrawData,  // DRAW elements
             DO_IMAGE = ImageDataregion,  // 44-byte header with frame counter and transformation (ImageProcessor.CalculateImage)
             XMLGRAPHIC = LineData,
-            PARAMCONTROLREPLY = ResultData,
+            PARAMCONTROLREPLY = DRIVERPARAMREPLY, // the sensor's answer bytes, read as raw data like the parameter set
             DRIVERPARAMREPLY = RawData, // parameter set bytes
         }
 

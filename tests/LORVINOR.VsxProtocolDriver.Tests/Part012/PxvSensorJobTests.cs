@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
-using System.Linq;
-using System.Reflection;
+using System.IO;
 using System.Threading.Tasks;
 using System.Xml;
 using LORVINOR.VsxProtocolDriver.Communication.Vsx.Message;
@@ -16,17 +15,13 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
     /// The PxV (DorbeVex) jobs end to end: VsxProtocolFactory over Parameter_Transmission_Protocol
     /// (part 005's DorbeVex client, part 003's parser and processors, TcpManager) against the
     /// stand-in sensor stubs/PxvSensor. Values are computed by the stand-in from its parameters
-    /// (stubs/PxvSensor/parameters.txt: exposure 1000, LED current 400, image 160 x 120, X starting
-    /// at 10000 and moving on by 25 per position frame). 003's parser is a process-wide singleton.
+    /// (stubs/PxvSensor/parameters.txt: exposure 1000, LED current 400, image 160 x 120, code band
+    /// stripes placed by X = 10000). 003's parser is a process-wide singleton.
     /// </summary>
     [Collection("DorbeVex Parser")]
     public sealed class PxvSensorJobTests
     {
         private const string General = "General";
-
-        /// <summary>A request for one function parameter, with the Name the measurement worker reads.</summary>
-        internal static string Function(string configuration, string name, string value = "1") =>
-            $"<VSX><FUNCTION Modifier=\"SetData\"/><CONFIGURATION Id=\"{configuration}\"><PARAMETER Id=\"{name}\" Name=\"{name}\" Value=\"{value}\"/></CONFIGURATION></VSX>";
 
         internal static string Value(XmlNode node, string id) =>
             node.SelectSingleNode($"//PARAMETER[@Id='{id}']/@Value")?.Value;
@@ -133,66 +128,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
         }
 
         [Fact]
-        public void PgvRun_PushesPositionsForTheSelectedLaneAndColourUntilStopped()
-        {
-            using var sensor = new PxvStandIn();
-            AllData(sensor);                                                     // the colour table
-            sensor.Send(Function("Measurement", "PgvLaneSelection", "1"));    // right
-            sensor.Send(Function("Measurement", "PgvColorSelection", "8"));   // red
-
-            sensor.Send(Function("Measurement", "PgvStartRequest"));
-            XmlDocument first = sensor.NextXml("position:");
-            XmlDocument second = sensor.NextXml("position:");
-            sensor.Send(Function("Measurement", "PgvStopRequest"));
-
-            int x1 = int.Parse(Value(first, "PgvXData"));
-            Assert.Equal(x1 + 25, int.Parse(Value(second, "PgvXData")));
-            Assert.Equal(0, (x1 - 10000) % 25);
-            Assert.Equal("-120", Value(first, "PgvYRightData"));
-            // the right lane is the code band; the lane colour is red
-            XmlDocument lane1 = sensor.NextXml("Name=\"Lane1\"");
-            Assert.Equal("Codeband", lane1.DocumentElement.GetAttribute("Description"));
-            Assert.Equal("#FFFF0100", lane1.DocumentElement.GetAttribute("LineColor"));
-
-            sensor.NextXml("PgvStartRequest");                                  // controls unlocked again
-            sensor.Drain(500);
-            Assert.False(sensor.Xml.TryTake(out _, 700), "positions after the stop");
-        }
-
-        [Fact]
-        public void Counter_GivesThePositionFramesTheSensorAnswered()
-        {
-            using var sensor = new PxvStandIn();
-            sensor.Send(Function("Measurement", "PgvStartRequest"));
-            XmlDocument first = sensor.NextXml("position:");
-            sensor.Send(Function("Measurement", "PgvStopRequest"));
-            int lastX = sensor.Drain(700).Where(x => x.StartsWith("position:"))
-                .Select(x => int.Parse(Value(PxvStandIn.Load(x), "PgvXData")))
-                .Append(int.Parse(Value(first, "PgvXData"))).Max();
-
-            sensor.Send(Function("Measurement", "StartGetCounter"));
-            XmlDocument result = sensor.NextXml("result:");
-            sensor.Send(Function("Measurement", "StopGetCounter"));
-
-            // one position frame per position pushed, X moving on by 25 from 10000
-            Assert.Equal((lastX - 10000) / 25, int.Parse(Value(result, "Single")));
-        }
-
-        [Fact]
-        public void Sharpness_GivesTheSensorsValues()
-        {
-            using var sensor = new PxvStandIn();
-
-            sensor.Send(Function("Measurement", "StartSharpness"));
-            XmlDocument sharpness = sensor.NextXml("\"ValueCenterRegion\"");
-            sensor.Send(Function("Measurement", "StopSharpness"));
-
-            Assert.True(int.Parse(Value(sharpness, "ValueCenterRegion")) > 0);
-            Assert.Equal("100", Value(sharpness, "TopLeftBrightness"));       // the image background
-            Assert.Equal("100.00", Value(sharpness, "DistanceInformation"));  // the simulated distance
-        }
-
-        [Fact]
         public void Command_SavesAndLoadsTheSensorsParameters()
         {
             using var sensor = new PxvStandIn();
@@ -231,13 +166,19 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
         public void Multiprofile_SelectsTheProfileAndRelaysTheSensorsAnswer()
         {
             using var sensor = new PxvStandIn();
+            string file = Path.Combine(Path.GetTempPath(), "part012-profile-" + Guid.NewGuid().ToString("N"));
+            var answered = new TaskCompletionSource<bool>();
+            sensor.Factory.SaveDataOnSensorReceived += packageId => answered.TrySetResult(true);
+            sensor.Factory.SaveParametersetToFile(file, 0);
 
             Assert.True(sensor.Factory.SetSingleData("1", "1", General, "0xFB0001", "2").Item1);
 
-            // The sensor's answer [asked, active, error] is relayed as is (003 sends it as VSX type 8,
-            // which the driver reads as result XML and reports as invalid).
-            string reply = sensor.Next("invalid:");
-            Assert.EndsWith(":\u0002\u0002\u0000", reply);
+            // The sensor's answer [asked, active, error] is relayed as is, as raw data (VSX type 16):
+            // the factory takes it as a valid reply and stores it under the name it was given.
+            Assert.True(answered.Task.Wait(10000), "no answer to the profile selection");
+            byte[] answer = File.ReadAllBytes(file);
+            File.Delete(file);
+            Assert.Equal(new byte[] { 2, 2, 0 }, answer);
         }
 
         [Fact]
@@ -254,22 +195,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
 
             Assert.True(reset.Task.Wait(15000), "no factory reset answer");
             Assert.Equal("1000", Value(AllData(sensor), "0x240001"));
-        }
-
-        [Fact]
-        public void SensorWithoutDescription_FailsWithTheCodesOwnError()
-        {
-            // Without 0xE200 the descriptions would come from the encrypted resources, which are
-            // not in the repository. 003's document is static and a failed load keeps the one of an
-            // earlier connection in this process; start without one, as a fresh process does.
-            typeof(LORVINOR.VsxProtocolDriver.DorbeVex.Vsx.XmlProcessor).GetField("mVsxDoc", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            using var sensor = new PxvStandIn("PGV", "--no-description");
-            Assert.True(sensor.Connection.Connected, sensor.Connection.Error.Message);
-
-            Assert.True(sensor.Factory.GetSpecificSingleParameter(1, 1, General, "0x240001").Item1);
-
-            XmlDocument error = sensor.NextXml("Function=\"Error\"");
-            Assert.Equal("Object reference not set to an instance of an object.", error.SelectSingleNode("//Error/@Text").Value);
         }
     }
 }

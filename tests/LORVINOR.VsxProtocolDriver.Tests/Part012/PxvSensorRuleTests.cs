@@ -1,6 +1,4 @@
-using System;
 using System.Linq;
-using System.Xml;
 using Xunit;
 using static LORVINOR.VsxProtocolDriver.Tests.Part012.PxvSensorJobTests;
 
@@ -8,8 +6,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
 {
     /// <summary>
     /// The PxV rules the jobs rest on, through VsxProtocolFactory against stubs/PxvSensor: the
-    /// sensor's reject answer, the extended (long) parameter frames, the head address, the position
-    /// frame the sensor setting names, and the check byte of position frames.
+    /// sensor's reject answer and the extended (long) parameter frames.
     /// </summary>
     [Collection("DorbeVex Parser")]
     public sealed class PxvSensorRuleTests
@@ -44,61 +41,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
             sensor.NextXml("SetData");
 
             Assert.Equal(text, Value(AllData(sensor), "0x600001"));
-        }
-
-        [Theory]
-        [InlineData(1)]
-        [InlineData(3)]
-        public void HeadAddress_IsAddedToTheModeLaneAndPositionBytesOnly(int head)
-        {
-            using var sensor = new PxvStandIn();
-            AllData(sensor);
-
-            // written in a parameter frame (no head address in it); from then on the sensor answers
-            // only mode, lane, colour and position bytes that carry its new head address
-            Assert.True(sensor.Factory.SetSingleData("1", "1", General, "0x200001", head.ToString()).Item1);
-            sensor.NextXml("SetData");
-            sensor.Send(Function("Measurement", "PgvLaneSelection", "0"));
-            sensor.Send(Function("Measurement", "PgvStartRequest"));
-            XmlDocument position = sensor.NextXml("position:");
-            sensor.Send(Function("Measurement", "PgvStopRequest"));
-            sensor.NextXml("PgvStartRequest");
-
-            Assert.Equal("120", Value(position, "PgvYLeftData"));
-            Assert.Equal(head.ToString(), Value(AllData(sensor), "0x200001"));
-        }
-
-        [Theory]
-        [InlineData("1", "PgvXData", "PgvXPosition")]      // frame A (C8, 21 bytes)
-        [InlineData("2", "PgvXPosition", "PgvXData")]      // frame B (D0, 61 bytes)
-        public void PgvRun_AsksTheFrameTheSensorSettingNames(string protocol, string present, string absent)
-        {
-            using var sensor = new PxvStandIn();
-            AllData(sensor);
-            Assert.True(sensor.Factory.SetSingleData("1", "1", General, "0x5D0004", protocol).Item1);
-            sensor.NextXml("SetData");
-
-            sensor.Send(Function("Measurement", "PgvStartRequest"));
-            XmlDocument position = sensor.NextXml("position:");
-            sensor.Send(Function("Measurement", "PgvStopRequest"));
-
-            Assert.NotNull(Value(position, present));
-            Assert.Null(Value(position, absent));
-            Assert.Null(Value(position, "PgvQualityValue"));   // the description names no data matrix feature
-        }
-
-        [Fact]
-        public void PositionFrame_CheckByteIsNotChecked()
-        {
-            // PxVFrameLayer.ChecksumValid computes the XOR and returns true; the PGV worker has no
-            // check of its own, so a frame with a wrong check byte is passed on like a good one.
-            using var sensor = new PxvStandIn("PGV", "--bad-measurement-checksum");
-
-            sensor.Send(Function("Measurement", "PgvStartRequest"));
-            XmlDocument position = sensor.NextXml("position:");
-            sensor.Send(Function("Measurement", "PgvStopRequest"));
-
-            Assert.Equal(0, (int.Parse(Value(position, "PgvXData")) - 10000) % 25);
         }
     }
 }

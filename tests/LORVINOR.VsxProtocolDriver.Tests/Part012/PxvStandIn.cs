@@ -15,8 +15,8 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
     /// <summary>
     /// The PxV sensor stand-in (stubs/PxvSensor) as a child process on a free loopback port, and a
     /// VsxProtocolFactory connected to it over the PxV path (Parameter_Transmission_Protocol).
-    /// Everything the factory passes on from the sensor is collected in <see cref="Xml"/> (positions,
-    /// results and invalid data marked "position:", "result:", "invalid:"), lines in <see cref="Lines"/>.
+    /// Everything the factory passes on from the sensor is collected in <see cref="Xml"/> (invalid data
+    /// marked "invalid:"), lines in <see cref="Lines"/>.
     /// </summary>
     public sealed class PxvStandIn : IDisposable
     {
@@ -28,7 +28,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
         public readonly BlockingCollection<ILineMulti> Lines = new BlockingCollection<ILineMulti>();
         public (bool Connected, Error Error) Connection;
 
-        public PxvStandIn(string sensorType = "PGV", params string[] options)
+        public PxvStandIn(string sensorType = "PGV")
         {
             // The resource manager unpacks into the application data folder; keep it in a temp folder.
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _configHome);
@@ -41,10 +41,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
             start.ArgumentList.Add(StandInPath());
             start.ArgumentList.Add("0");
             start.ArgumentList.Add("--exit-on-stdin-close");
-            foreach (string option in options)
-            {
-                start.ArgumentList.Add(option);
-            }
             _process = Process.Start(start);
             Task<string> firstLine = _process.StandardOutput.ReadLineAsync();
             Assert.True(firstLine.Wait(20000) && firstLine.Result != null, "the stand-in did not start");
@@ -57,8 +53,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
                     Xml.Add(xml);
                 }
             };
-            Factory.PositionDataReceived += node => Xml.Add("position:" + node.OuterXml);
-            Factory.ResultDataReceived += (node, _, _) => Xml.Add("result:" + node.OuterXml);
             Factory.InvalidVsxDataReceived += (error, xml, _) => Xml.Add("invalid:" + error + ":" + xml);
             Factory.LineDataReceived += (version, _, frame, lines) => Lines.Add(lines);
             Connection = Factory.ConnectEthernetDevice("127.0.0.1", Port, sensorType,
@@ -116,19 +110,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
             var doc = new XmlDocument();
             doc.LoadXml(xml.Substring(xml.IndexOf('<')));
             return doc;
-        }
-
-        /// <summary>Everything from the sensor until it has been quiet for the time given (at most 10 s in all).</summary>
-        public List<string> Drain(int quietMs)
-        {
-            var watch = Stopwatch.StartNew();
-            var taken = new List<string>();
-            while (Xml.TryTake(out string xml, quietMs))
-            {
-                taken.Add(xml);
-                Assert.True(watch.ElapsedMilliseconds < 10000, "the sensor did not go quiet");
-            }
-            return taken;
         }
 
         /// <summary>The next image the factory queued.</summary>
