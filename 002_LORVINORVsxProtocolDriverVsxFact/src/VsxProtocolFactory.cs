@@ -772,6 +772,28 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
     }
 
     /// <summary>
+    /// SendImage - Sends single image to device
+    /// </summary>
+    /// <param name="bitmap">Image to send</param>
+    /// <param name="packageId"></param>
+    /// <param name="connectionId"></param>
+    /// <returns></returns>
+    public (bool, Error) SendImage(System.Drawing.Bitmap bitmap, ushort packageId = 0, int connectionId = 0)
+    {
+      if (!Connected(connectionId))
+      {
+        return (false, new Error() { Id = ErrorId.ClientTypeNotSupported, Message = $"Connection id {connectionId} not found" });
+      }
+
+      if (!_vsxClientList[connectionId].SendImage(bitmap, packageId))
+      {
+        return (false, new Error() { Id = ErrorId.ClientTypeNotSupported, Message = "Device not connected" });
+      }
+
+      return (true, new Error());
+    }
+
+    /// <summary>
     /// Gets all parameters from active parameterset and each additional parameter for any connection id
     /// </summary>
     /// <returns>Result of sending</returns>

@@ -21,6 +21,10 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx
         public int Count => _blockingCollection?.Count ?? 0;
         public global::LORVINOR.VsxProtocolDriver.Types.Strategy CurrentStrategy { get; private set; }
         public int MissingFrames { get; private set; }
+        /// <summary>
+        /// Reports true after Dispose, so callers treat a disposed list as closed.
+        /// </summary>
+        public bool IsAddingCompleted => _blockingCollection?.IsAddingCompleted ?? true;
 
         public BlockingList(int capacity = 1, global::LORVINOR.VsxProtocolDriver.Types.Strategy strategy = global::LORVINOR.VsxProtocolDriver.Types.Strategy.Buffer)
         {

@@ -95,6 +95,13 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
                 return true;
             }
 
+            // The dimensions are checked before any read, because the loop reads ImageData by
+            // LinePitch and a short buffer would overrun.
+            if (!HasConsistentDimensions(imageData))
+            {
+                return true; // Nothing to do (yet)
+            }
+
             VsxImageData2Message newPointsX;
             if (container.ContainsMessage(DataTagNames.CalibratedA.ToString()) &&
                 container.IncludedMessages[DataTagNames.CalibratedA.ToString()].Item2 is VsxImageData2Message)
@@ -209,6 +216,30 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
             newPointsY.AxisMax = newPointsZ.AxisMax = newPointsX.AxisMax = double.NaN;
 
             return true;
+        }
+
+        private static bool HasConsistentDimensions(VsxImageData2Message image)
+        {
+            long width = image.Width;
+            long height = image.Height;
+            long pitch = image.LinePitch;
+            if (width < 0 || height < 0 || pitch < 0)
+            {
+                return false;
+            }
+            if (width == 0 || height == 0)
+            {
+                return true;
+            }
+            // A single-row image needs no pitch, since only width*2 bytes of it are read.
+            if (height > 1 && pitch < width * 2)
+            {
+                return false;
+            }
+            long length = image.ImageData?.LongLength ?? 0;
+            // The last row needs only width*2 bytes, not a full pitch. For example, with height 2,
+            // pitch 1300 and width 640, 1300 + 1280 = 2580 bytes are needed.
+            return (height - 1) * pitch + width * 2 <= length;
         }
     }
 }

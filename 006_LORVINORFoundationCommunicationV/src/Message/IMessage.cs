@@ -13,6 +13,10 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
         void GenerateData(out byte[] data, out UInt16 typeCode);
 
         void GenerateData(out string data);
+
+        void GenerateData(out string data, out char typeCode);
+
+        void GenerateData(string data, char typeCode);
     }
 
 }

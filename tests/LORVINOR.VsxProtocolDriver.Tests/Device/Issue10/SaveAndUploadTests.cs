@@ -132,6 +132,27 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue10
             Assert.Equal("OK 0 ", Control("uploads"));
         }
 
+        /// <summary>The factory's SendImage sends a bitmap as an 8-bit image frame (red channel), which the device reads.</summary>
+        [Fact]
+        public void FactorySendsAnImageToTheDevice()
+        {
+            StartDevice();
+            var factory = new VsxFactory.VsxProtocolFactory();
+            Track(new Release(() => factory.DisconnectAll()));
+            var (ok, error) = factory.ConnectEthernetDevice(Address, Device.CommandPort);
+            Assert.True(ok, error?.Message);
+            using var bitmap = new System.Drawing.Bitmap(3, 2);
+            for (int y = 0; y < 2; y++)
+                for (int x = 0; x < 3; x++)
+                    bitmap.SetPixel(x, y, System.Drawing.Color.FromArgb(1 + x + 10 * y, 0, 0));
+
+            (ok, error) = factory.SendImage(bitmap);
+
+            Assert.True(ok, error?.Message);
+            Assert.True(WaitFor(() => Control("uploads").StartsWith("OK 1 ")));
+            Assert.Equal("OK 1 image format 1 3x2 frame 0 pixelbytes 6 bytesum 42", Control("uploads"));
+        }
+
         /// <summary>The computed point cloud is saved as interleaved x y z floats (".pcd" is added to another name).</summary>
         [Fact]
         public void PointCloudIsSavedAsXyzPoints()
