@@ -101,8 +101,8 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
         public void GetImage_GivesTheSensorsMonoImage()
         {
             using var sensor = new PxvStandIn();
+            AllData(sensor);   // the image parameters (0xE000) the request sends
 
-            // the first request after connect: 0xE000 is not read yet
             Assert.True(sensor.Factory.SetSingleData("1", "1", General, "GetImage", "1").Item1);
 
             // 003 sends the image with the 44-byte region header (VSX type 9)
@@ -166,7 +166,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
         public void Multiprofile_SelectsTheProfileAndRelaysTheSensorsAnswer()
         {
             using var sensor = new PxvStandIn();
-            string file = Path.Combine(Path.GetTempPath(), "part012-profile-" + Guid.NewGuid().ToString("N"));
+            string file = Path.GetTempFileName();
             var answered = new TaskCompletionSource<bool>();
             sensor.Factory.SaveDataOnSensorReceived += packageId => answered.TrySetResult(true);
             sensor.Factory.SaveParametersetToFile(file, 0);
