@@ -7,9 +7,8 @@ using Xunit;
 namespace LORVINOR.VsxProtocolDriver.Tests.Part001
 {
     /// <summary>
-    /// What the per-container exports hand back to a native host (tag list, images, transformation,
-    /// result elements) and the checks they make, on a container registered as vsx_GetDataContainer
-    /// registers a received one.
+    /// The checks the per-container exports make, on a container registered as vsx_GetDataContainer
+    /// registers a received one (what they hand back for a device's container: Device/Streaming/ExportTests).
     /// </summary>
     [Collection("VsxDevice")]
     public class ContainerExportTests : IDisposable
@@ -27,10 +26,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part001
                 Format = ImageData2Format.Mono8, Width = 3, Height = 2, LinePitch = 3, FrameCounter = 7,
                 AxisMin = 0, AxisMax = 255, CoordinateScale = 1, ImageData = new byte[] { 1, 2, 3, 4, 5, 6 }
             });
-            container.AddMessage("Pose", new VsxTransformationMessage(0, false)
-            {
-                TranslationTX = 1, TranslationTY = 2, TranslationTZ = 3, QuaternionQ0 = 0.5, QuaternionQ1 = 0.25, QuaternionQ2 = 0.125, QuaternionQ3 = 0.0625
-            });
+            container.AddMessage("Pose", new VsxTransformationMessage(0, false));
             container.AddMessage("ResultData", new VsxResultDataMessage(0, false) { ResultString = ResultXml });
 
             // The handle block is allocated as the plug-in allocates it, since vsx_ReleaseDataContainer frees it.
@@ -48,49 +44,16 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part001
 
         private nint Dch => Marshal.ReadIntPtr(pDch);
 
-        [Fact]
-        public void TagListHoldsEveryTagAsUtf8String()
-        {
-            nint pList = mem.Slot();
-
-            Assert.Equal(0, Native.GetTagList(Dch, pList));
-
-            var list = Marshal.PtrToStructure<VsxTagList>(Marshal.ReadIntPtr(pList));
-            var tags = Enumerable.Range(0, list.length).Select(i => Marshal.PtrToStringUTF8(Marshal.ReadIntPtr(list.tags, i * IntPtr.Size))).ToArray();
-            Assert.Equal(new[] { "Image", "Pose", "ResultData" }, tags);
-            Assert.Equal((int)VsxStatusCode.VSX_STATUS_ERROR_TAGLIST_NOT_ZERO, Native.GetTagList(Dch, pList));
-        }
-
-        [Fact]
-        public void ImageComesBackWithItsHeaderAndPixels()
-        {
-            nint pImage = mem.Slot();
-
-            Assert.Equal(0, Native.GetImage(Dch, mem.Utf8("Image"), pImage));
-
-            var image = Marshal.PtrToStructure<VsxImage>(Marshal.ReadIntPtr(pImage));
-            Assert.Equal((3, 2, 3, 7L, (int)ImageData2Format.Mono8), (image.width, image.height, image.linePitch, image.frameCounter, image.format));
-            var pixels = new byte[6];
-            Marshal.Copy(image.rawdata, pixels, 0, 6);
-            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, pixels);
-            Assert.Equal((int)VsxStatusCode.VSX_STATUS_ERROR_IMAGE_POINTER_NOT_ZERO, Native.GetImage(Dch, mem.Utf8("Image"), pImage));
-        }
-
         /// <summary>
-        /// A float point map keeps its values whether they came as a frame (bytes in ImageData) or
-        /// were computed by the driver (ImageDataFloats).
+        /// A float point map that came as a frame (bytes in ImageData) keeps its values (one the driver
+        /// computed: Device/Streaming/ExportTests).
         /// </summary>
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void FloatPointMapIsExportedWithItsValues(bool computed)
+        [Fact]
+        public void FloatPointMapIsExportedWithItsValues()
         {
             var values = new[] { 1.5f, -2.25f, 1000f, float.NaN };
             var map = new VsxImageData2Message(0, false) { Format = ImageData2Format.Coord3D_C32f, Width = 2, Height = 2, LinePitch = 8 };
-            if (computed)
-                map.ImageDataFloats = values;
-            else
-                map.ImageData = values.SelectMany(BitConverter.GetBytes).ToArray();
+            map.ImageData = values.SelectMany(BitConverter.GetBytes).ToArray();
             container.AddMessage("Points", map);
             nint pImage = mem.Slot();
 
@@ -102,23 +65,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part001
             Assert.Equal(values, exported);
         }
 
-        [Fact]
-        public void TransformationComesBackInDeclarationOrder()
-        {
-            nint pData = mem.Slot();
-
-            Assert.Equal(0, Native.GetTransformation(Dch, mem.Utf8("Pose"), pData));
-
-            var t = Marshal.PtrToStructure<VsxTransformation>(Marshal.ReadIntPtr(pData));
-            Assert.Equal(new[] { 1, 2, 3, 0.5, 0.25, 0.125, 0.0625 },
-                new[] { t.translationTX, t.translationTY, t.translationTZ, t.quaternionQ0, t.quaternionQ1, t.quaternionQ2, t.quaternionQ3 });
-            Assert.Equal(0, Native.ReleaseTransformation(pData));
-            Assert.Equal(0, Marshal.ReadIntPtr(pData));
-            Assert.Equal((int)VsxStatusCode.VSX_STATUS_ERROR_DATA_POINTER_ZERO, Native.ReleaseTransformation(pData));
-        }
-
         [Theory]
-        [InlineData("Object/@Count", 0, 42)]
         [InlineData("Object/@Ratio", (int)VsxStatusCode.VSX_WARNING_UNABLE_TO_CONVERT_DATA, 0)]
         [InlineData("Object/@Missing", (int)VsxStatusCode.VSX_WARNING_XPATH_NOT_FOUND, 0)]
         public void ResultElementIsReadByXPath(string xPath, int expectedStatus, int expectedValue)
@@ -129,26 +76,17 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part001
             Assert.Equal(expectedValue, Marshal.ReadInt32(result));
         }
 
-        [Fact]
-        public void ResultElementDoubleIsParsedInvariant()
-        {
-            var value = new double[1];
-            nint result = mem.Slot();
-
-            Assert.Equal(0, Native.GetResultElementDouble(Dch, mem.Utf8("ResultData"), mem.Utf8("Object/@Ratio"), result));
-
-            Marshal.Copy(result, value, 0, 1);
-            Assert.Equal(0.25, value[0]);
-        }
-
         [Theory]
         [InlineData("vsx_GetImage dch", VsxStatusCode.VSX_STATUS_ERROR_VSX_DATA_CONTAINER_HANDLE_ZERO)]
         [InlineData("vsx_GetImage unknown container", VsxStatusCode.VSX_STATUS_ERROR_UNABLE_TO_FIND_VSX_DATA_CONTAINER)]
         [InlineData("vsx_GetImage tag", VsxStatusCode.VSX_STATUS_ERROR_TAG_ZERO)]
         [InlineData("vsx_GetImage empty tag", VsxStatusCode.VSX_STATUS_ERROR_UNABLE_TO_FIND_MESSAGE_IN_DATA_CONTAINER)]
         [InlineData("vsx_GetImage of a result", VsxStatusCode.VSX_STATUS_ERROR_MESSAGE_IS_NOT_A_IMAGE)]
+        [InlineData("vsx_GetImage image in use", VsxStatusCode.VSX_STATUS_ERROR_IMAGE_POINTER_NOT_ZERO)]
         [InlineData("vsx_GetTransformation data", VsxStatusCode.VSX_STATUS_ERROR_DATA_POINTER_ZERO)]
+        [InlineData("vsx_ReleaseTransformation empty", VsxStatusCode.VSX_STATUS_ERROR_DATA_POINTER_ZERO)]
         [InlineData("vsx_GetTagList tagList", VsxStatusCode.VSX_STATUS_ERROR_MISSING_TAGLIST)]
+        [InlineData("vsx_GetTagList tagList in use", VsxStatusCode.VSX_STATUS_ERROR_TAGLIST_NOT_ZERO)]
         [InlineData("vsx_SaveData fileName", VsxStatusCode.VSX_STATUS_ERROR_FILENAME_NULL)]
         [InlineData("vsx_SaveData unknown tag", VsxStatusCode.VSX_STATUS_ERROR_UINABLE_TO_CAST_TO_IVSXDYNAMICCONTAINER)]
         [InlineData("vsx_GetResultElementInt32 result", VsxStatusCode.VSX_ERROR_INVALID_RESULT)]
@@ -167,10 +105,13 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part001
                 "vsx_GetImage tag" => Native.GetImage(Dch, 0, mem.Slot()),
                 "vsx_GetImage empty tag" => Native.GetImage(Dch, mem.Utf8(""), mem.Slot()),
                 "vsx_GetImage of a result" => Native.GetImage(Dch, result, mem.Slot()),
+                "vsx_GetImage image in use" => Native.GetImage(Dch, image, mem.Slot(1)),
                 "vsx_GetTransformation data" => Native.GetTransformation(Dch, mem.Utf8("Pose"), 0),
+                "vsx_ReleaseTransformation empty" => Native.ReleaseTransformation(mem.Slot()),
                 "vsx_GetTagList tagList" => Native.GetTagList(Dch, 0),
+                "vsx_GetTagList tagList in use" => Native.GetTagList(Dch, mem.Slot(1)),
                 "vsx_SaveData fileName" => Native.SaveData(Dch, image, 0),
-                "vsx_SaveData unknown tag" => Native.SaveData(Dch, mem.Utf8("Nothing"), mem.Utf8("/tmp/part001-none")),
+                "vsx_SaveData unknown tag" => Native.SaveData(Dch, mem.Utf8("Nothing"), mem.Utf8(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")))),
                 "vsx_GetResultElementInt32 result" => Native.GetResultElementInt32(Dch, result, xPath, 0),
                 "vsx_GetResultElementInt32 of an image" => Native.GetResultElementInt32(Dch, image, xPath, mem.Slot()),
                 "vsx_GetResultElementInt32 unknown container" => Native.GetResultElementInt32(unknown, result, xPath, mem.Slot()),

@@ -30,30 +30,12 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part001
 
         private nint Vsx => Marshal.ReadIntPtr(pVsx);
 
-        /// <summary>
-        /// Calls one export with the given system handle and otherwise valid arguments (every sensor export
-        /// checks the handle through Helper.GetVsxProtocol; one export of each file).
-        /// </summary>
-        private int CallWithHandle(string export, nint vsx)
+        /// <summary>Every sensor export checks the handle through Helper.GetVsxProtocol.</summary>
+        [Fact]
+        public void SensorExportRefusesAMissingOrUnknownHandle()
         {
-            nint cid = mem.Utf8("Camera"), pid = mem.Utf8("ExposureTime");
-            switch (export)
-            {
-                case "vsx_Connect": return Native.Connect(vsx);
-                case "vsx_SetSingleParameterValueInt32": return Native.SetSingleParameterValueInt32(vsx, 3, cid, 2, pid, 1);
-                case "vsx_GetDataContainer": return Native.GetDataContainer(vsx, mem.Slot(), 0);
-                default: throw new ArgumentException(export);
-            }
-        }
-
-        [Theory]
-        [InlineData("vsx_Connect")]
-        [InlineData("vsx_SetSingleParameterValueInt32")]
-        [InlineData("vsx_GetDataContainer")]
-        public void EverySensorExportRefusesAMissingOrUnknownHandle(string export)
-        {
-            Assert.Equal((int)VsxStatusCode.VSX_STATUS_ERROR_VSX_SYSTEM_HANDLE_ZERO, CallWithHandle(export, 0));
-            Assert.Equal((int)VsxStatusCode.VSX_STATUS_ERROR_UNABLE_TO_FIND_VSX_SYSTEM, CallWithHandle(export, mem.Struct(new VsxSystemHandle { handle = 0x7EADBEEF })));
+            Assert.Equal((int)VsxStatusCode.VSX_STATUS_ERROR_VSX_SYSTEM_HANDLE_ZERO, Native.Connect(0));
+            Assert.Equal((int)VsxStatusCode.VSX_STATUS_ERROR_UNABLE_TO_FIND_VSX_SYSTEM, Native.Connect(mem.Struct(new VsxSystemHandle { handle = 0x7EADBEEF })));
         }
 
         [Theory]

@@ -6,7 +6,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part004
 {
     /// <summary>
     /// The container grabber before the driver is connected (the grabbers on a device's frames:
-    /// Device/Issue10/StreamingTests).
+    /// Device/Streaming/StreamingTests).
     /// </summary>
     public class GrabberTests
     {

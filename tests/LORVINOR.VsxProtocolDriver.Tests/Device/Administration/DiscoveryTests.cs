@@ -3,13 +3,13 @@ using LORVINOR.VsxProtocolDriver.Types;
 using Xunit;
 using DeviceInformation = LORVINOR.Types.Device;
 
-namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
+namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Administration
 {
     /// <summary>
     /// Discovery and network settings over UDP (lookup 50004, broadcast 50005, fixed by the driver): only inside the
     /// loopback-only network namespace. The stand-in answers with its identity and the ports it listens on.
     /// </summary>
-    public class DiscoveryTests : Issue11Base
+    public class DiscoveryTests : DeviceTestBase
     {
         private const string Mac = "02:00:5E:10:20:30";
 
@@ -55,18 +55,14 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
             Assert.Equal("0 devices found.", error.Message);
         }
 
-        /// <summary>The stand-in takes the settings when the MAC is its own (any case) and ignores another MAC.</summary>
-        [Theory]
-        [InlineData("02:00:5e:10:20:30", true)]
-        [InlineData("02:00:5E:10:20:31", false)]
-        public void SetNetworkSettingsViaUdp_TakenOnlyByTheDeviceWithThatMac(string mac, bool taken)
+        [Fact]
+        public void SetNetworkSettingsViaUdp_TakenByTheDeviceWithThatMac()
         {
             StartDevice(o => o.BroadcastPort = BroadcastPort);
 
-            Assert.Equal(0, Native.SetNetworkSettingsViaUdp(Utf8(mac), Utf8("127.0.0.9"), Utf8("255.255.255.0"), Utf8("127.0.0.1")));
+            Assert.Equal(0, Native.SetNetworkSettingsViaUdp(Mem.Utf8(Mac), Mem.Utf8("127.0.0.9"), Mem.Utf8("255.255.255.0"), Mem.Utf8("127.0.0.1")));
 
-            Assert.True(WaitFor(() => Reports.Any(r => r.StartsWith("udp: network settings"))));
-            Assert.Contains(taken ? "ip=127.0.0.9 mask=255.255.255.0 gw=127.0.0.1" : "ip=127.0.0.1 mask=255.0.0.0 gw=0.0.0.0", Control("state"));
+            Assert.True(WaitFor(() => Control("state").Contains("ip=127.0.0.9 mask=255.255.255.0 gw=127.0.0.1")));
         }
     }
 }

@@ -1,15 +1,33 @@
 using LORVINOR.VsxProtocolDriver.Types;
 using Xunit;
 
-namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
+namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Administration
 {
     /// <summary>
     /// Firmware: the version of a file made for the test, and SendFirmware on the single-file path (the stand-in checks
     /// the file's version fields and sends status frames) and on the rescue path (it drops the connections, serves
     /// getstatus.json on port 80, then answers the lookup again with the same MAC).
     /// </summary>
-    public class FirmwareTests : Issue11Base
+    public class FirmwareTests : DeviceTestBase
     {
+        /// <summary>A firmware file made for the test: 64 bytes, the four version int32s at offsets 18, 22, 26 and 30.</summary>
+        private static string FirmwareFile(int major, int minor, int build, int revision)
+        {
+            var bytes = new byte[64];
+            for (int i = 0; i < bytes.Length; i++)
+            {
+                bytes[i] = (byte)(i * 7);
+            }
+            int[] version = { major, minor, build, revision };
+            for (int i = 0; i < 4; i++)
+            {
+                BitConverter.GetBytes(version[i]).CopyTo(bytes, 18 + 4 * i);
+            }
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".up3");
+            File.WriteAllBytes(file, bytes);
+            return file;
+        }
+
         private static List<string> States(IVsxProtocolDriver driver)
         {
             var states = new List<string>();

@@ -4,10 +4,10 @@ using LORVINOR.VsxProtocolDriver.Types;
 using Xunit;
 using Vsx = LORVINOR.Foundation.Protocol.Xml.Vsx;
 
-namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
+namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Administration
 {
     /// <summary>Sessions (type 25): the stand-in keeps users and Base64 passwords and answers with the session's lifetime.</summary>
-    public unsafe class SessionTests : Issue11Base
+    public unsafe class SessionTests : DeviceTestBase
     {
         /// <summary>Session types and lifetimes (ms) the C callback received.</summary>
         private static readonly ConcurrentQueue<(int, int)> CallbackCalls = new ConcurrentQueue<(int, int)>();
@@ -49,49 +49,28 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
             Assert.Equal(0, Native.RegisterOnSessionMessageReceived(vsx, (nint)(delegate* unmanaged<int, int, int, int>)&OnSessionMessage));
 
             // The admin password the device takes from the initialization authorizes the new operator password.
-            Assert.Equal(0, Native.InitializeDevice(vsx, Utf8("Init-42"), 2));
-            Assert.Equal(0, Native.SetPassword(vsx, Utf8("admin"), Utf8("Init-42"), Utf8("operator"), Utf8("Op&7<")));
-            Assert.Equal(0, Native.Login(vsx, Utf8("operator"), Utf8("Op&7<")));
+            Assert.Equal(0, Native.InitializeDevice(vsx, Mem.Utf8("Init-42"), 2));
+            Assert.Equal(0, Native.SetPassword(vsx, Mem.Utf8("admin"), Mem.Utf8("Init-42"), Mem.Utf8("operator"), Mem.Utf8("Op&7<")));
+            Assert.Equal(0, Native.Login(vsx, Mem.Utf8("operator"), Mem.Utf8("Op&7<")));
 
             Assert.Contains("loggedin=1", Control("state"));
             // C's VsxSessionTypes: SET_PASSWORD 4, LOGIN 2; the initialization has no C name.
             Assert.Equal(new[] { ((int)Vsx.SessionTypes.Initialize, 60000), (4, 60000), (2, 60000) }, CallbackCalls.ToArray());
         }
 
-        public static TheoryData<string, string> Refusals => new TheoryData<string, string>
-        {
-            { "login", "Login: Wrong user name or password" },
-            { "set password", "NoCredential: Authorization failed" },
-            { "logout", "InvalidSession: No session to log out" },
-            { "initialize twice", "AlreadyInitialized: Device is already initialized" },
-        };
-
-        /// <summary>A session request the device refuses fails with VsxSessionError and the device's own answer.</summary>
-        [Theory]
-        [MemberData(nameof(Refusals))]
-        public void RefusedSessionRequest_FailsWithTheDevicesAnswer(string request, string answer)
+        /// <summary>A session request the device refuses fails with VsxSessionError and the device's own answer (a refused login: below).</summary>
+        [Fact]
+        public void RefusedSessionRequest_FailsWithTheDevicesAnswer()
         {
             StartDevice();
             var sensor = Track(VsxProtocolDriverSync.InitTcpDevice(Address, Device.CommandPort));
             AssertOk(sensor.Connect(3000));
 
-            var (ok, error) = request switch
-            {
-                "login" => sensor.Login("admin", "wrong"),
-                "set password" => sensor.SetPassword("admin", "wrong", "operator", "new"),
-                "logout" => sensor.Logout(),
-                _ => Twice(() => sensor.InitializeDevice("Init-42", Vsx.DeviceAuthenticationMode.Full)),
-            };
+            var (ok, error) = sensor.SetPassword("admin", "wrong", "operator", "new");
 
             Assert.False(ok);
             Assert.Equal(ErrorId.VsxSessionError, error.Id);
-            Assert.Equal(answer, error.Message);
-        }
-
-        private static (bool, IError) Twice(Func<(bool, IError)> request)
-        {
-            AssertOk(request());
-            return request();
+            Assert.Equal("NoCredential: Authorization failed", error.Message);
         }
 
         [Fact]

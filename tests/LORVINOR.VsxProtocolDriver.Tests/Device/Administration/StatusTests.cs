@@ -5,10 +5,10 @@ using LORVINOR.VsxProtocolDriver.Types;
 using LORVINOR.VsxProtocolDriver.Wrapper;
 using Xunit;
 
-namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
+namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Administration
 {
     /// <summary>Device status (type 23): the stand-in computes its status items from its state and pushes them to subscribers.</summary>
-    public unsafe class StatusTests : Issue11Base
+    public unsafe class StatusTests : DeviceTestBase
     {
         private static readonly ConcurrentQueue<(int scope, string[] ids)> Callbacks = new ConcurrentQueue<(int, string[])>();
 
@@ -36,7 +36,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
             {
                 Assert.StartsWith("OK ", Control("push result"));
             }
-            nint pList = Slot();
+            nint pList = Mem.Slot();
 
             Assert.Equal(0, Native.GetAllDeviceStatusData(vsx, pList));
 
@@ -75,7 +75,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue11
             }
             Assert.Equal(0, Native.RegisterOnDeviceStatusReceived(vsx, (nint)(delegate* unmanaged<int, int, nint, int>)&OnDeviceStatus));
 
-            // The subscribe answer raises the callback, then every push (the stand-in also pushes once a second).
+            // The subscribe answer raises the callback, then every push.
             Assert.Equal(0, Native.SubscribeToDeviceStatusData(vsx));
             Assert.True(WaitFor(() => Callbacks.Count >= 1));
             int subscribed = Callbacks.Count;

@@ -3,13 +3,13 @@ using LORVINOR.VsxProtocolDriver.Wrapper;
 using Xunit;
 using Vsx = LORVINOR.Foundation.Protocol.Xml.Vsx;
 
-namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
+namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Parameters
 {
     /// <summary>
     /// Device information and parameters through the plug-in's exports, as a native host calls them: the structs and
     /// values the plug-in allocates, and their release.
     /// </summary>
-    public class CExportTests : Issue09Base
+    public class CExportTests : DeviceTestBase
     {
         private nint ConnectSensor()
         {
@@ -27,7 +27,9 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
             Assert.Equal(0, Native.GetDeviceInformation(vsx, pDevice));
 
             var info = Marshal.PtrToStructure<VsxDevice>(Marshal.ReadIntPtr(pDevice));
-            Assert.Equal(("StandIn-1", "02:00:5E:10:20:30", "1.4.2", 4), (Marshal.PtrToStringUTF8(info.sensorName), Marshal.PtrToStringUTF8(info.macAddress),
+            Assert.Equal(("127.0.0.1", "255.0.0.0", "0.0.0.0", "02:00:5E:10:20:30"), (Marshal.PtrToStringUTF8(info.ipAddress),
+                Marshal.PtrToStringUTF8(info.networkMask), Marshal.PtrToStringUTF8(info.gateway), Marshal.PtrToStringUTF8(info.macAddress)));
+            Assert.Equal(("VSX-STANDIN", "StandIn-1", "1.4.2", 4), (Marshal.PtrToStringUTF8(info.sensorType), Marshal.PtrToStringUTF8(info.sensorName),
                 Marshal.PtrToStringUTF8(info.firmwareVersion), info.deviceVsxVersionMajor));
             Assert.Equal((int)VsxStatusCode.DEVICE_ALREADY_ALLOCATED, Native.GetDeviceInformation(vsx, pDevice));
             Assert.Equal(0, Native.ReleaseDevice(pDevice));
@@ -70,7 +72,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
             Assert.Equal(0, Marshal.ReadIntPtr(pOut));
         }
 
-        /// <summary>Releasing a sensor also closes its connection (slip 001-5).</summary>
+        /// <summary>Releasing a sensor also closes its connection.</summary>
         [Fact]
         public void ReleaseSensorClosesTheConnection()
         {

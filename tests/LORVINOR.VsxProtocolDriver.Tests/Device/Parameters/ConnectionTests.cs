@@ -1,10 +1,10 @@
 using LORVINOR.VsxProtocolDriver.Types;
 using Xunit;
 
-namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
+namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Parameters
 {
-    /// <summary>Issue 9, connection jobs through VsxProtocolDriverSync against the stand-in.</summary>
-    public class ConnectionTests : Issue09Base
+    /// <summary>Connection jobs through VsxProtocolDriverSync against the stand-in.</summary>
+    public class ConnectionTests : DeviceTestBase
     {
         private IVsxProtocolDriverSync Sync(int port)
         {
@@ -113,20 +113,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
             Assert.True(reconnected, reconnectError?.Message);
             Assert.True(driver.Connected);
             Assert.True(driver.GetDeviceInformation().success);
-        }
-
-        [Fact]
-        public void DeviceInformation_IsTheDevicesIdentityAndNetwork()
-        {
-            StartDevice();
-            var driver = Sync(Device.CommandPort);
-            Assert.True(driver.Connect(3000).connected);
-
-            var (success, info, error) = driver.GetDeviceInformation();
-
-            Assert.True(success, error?.Message);
-            Assert.Equal(("127.0.0.1", "255.0.0.0", "0.0.0.0", "02:00:5E:10:20:30"), (info.IpAddress, info.NetworkMask, info.Gateway, info.MacAddress));
-            Assert.Equal(("VSX-STANDIN", "StandIn-1", "1.4.2", 4), (info.SensorType, info.SensorName, info.FirmwareVersion, info.DeviceVsxVersionMajor));
         }
     }
 }

@@ -2,33 +2,11 @@ using System.Diagnostics;
 using LORVINOR.VsxProtocolDriver.Types;
 using Xunit;
 
-namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
+namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Parameters
 {
-    /// <summary>Issue 9, the error paths the jobs rest on: the device refusing, a request timing out, the connection dropping.</summary>
-    public class ErrorPathTests : Issue09Base
+    /// <summary>The error paths the jobs rest on: a request timing out, the connection dropping (the device's error: ParameterTests).</summary>
+    public class ErrorPathTests : DeviceTestBase
     {
-        [Theory]
-        [InlineData("SaveSensorSettingsState")]
-        [InlineData("SetNetworkSetting")]
-        [InlineData("TaughtInOriginal")]
-        public void DeviceRefusing_GivesTheDevicesErrorAndChangesNothing(string refused)
-        {
-            var driver = ConnectDriver();
-            Control("refuse " + refused);
-
-            var (result, error) = refused switch
-            {
-                "SaveSensorSettingsState" => Run(driver.SaveParameterSetOnDevice()),
-                "SetNetworkSetting" => Run(driver.SetNetworkSettings("127.0.0.3", "255.0.0.0", "0.0.0.0")),
-                _ => Run(driver.ResetDevice()),
-            };
-
-            Assert.False(result);
-            Assert.Equal(ErrorId.DeviceHasFailed, error.Id);
-            Assert.Contains("Refused", error.Message);
-            Assert.Contains("ip=127.0.0.1 ", Control("state"));
-        }
-
         [Fact]
         public void RequestNotAnswered_FailsAfterWaitTimeout_AndTheNextRequestIsAnswered()
         {

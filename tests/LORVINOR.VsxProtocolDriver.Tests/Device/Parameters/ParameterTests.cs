@@ -3,10 +3,10 @@ using LORVINOR.VsxProtocolDriver.Types;
 using Xunit;
 using Vsx = LORVINOR.Foundation.Protocol.Xml.Vsx;
 
-namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
+namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Parameters
 {
-    /// <summary>Issue 9, device and parameter jobs through IVsxProtocolDriver against the stand-in.</summary>
-    public class ParameterTests : Issue09Base
+    /// <summary>Device and parameter jobs through IVsxProtocolDriver against the stand-in (single parameters by id and as a struct: CExportTests).</summary>
+    public class ParameterTests : DeviceTestBase
     {
         [Fact]
         public void GetFeatureList_GivesTheXmlVersionAndTheDevicesFeatures()
@@ -33,35 +33,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
             var exposure = list.Single(p => p.ParameterId == "ExposureTime");
             Assert.Equal(("Camera", (ushort)3, (ushort)2, 5000), (exposure.ConfigId, exposure.SettingsVersion, exposure.ConfigVersion, Convert.ToInt32(exposure.Value)));
             Assert.Equal(1.5, Convert.ToDouble(list.Single(p => p.ParameterId == "Gain").Value));
-        }
-
-        [Fact]
-        public void SetAndGetSingleParameter_ById_ChangesTheDevicesValue()
-        {
-            var driver = ConnectDriver();
-
-            var (setOk, _, setError) = Run(driver.SetSingleParameterValue(3, 2, "Camera", "ExposureTime", 700));
-            var (getOk, value, getError) = Run(driver.GetSingleParameterValue(3, 2, "Camera", "ExposureTime"));
-
-            Assert.True(setOk, setError?.Message);
-            Assert.True(getOk, getError?.Message);
-            Assert.Equal("700", DeviceValue("Camera", "ExposureTime"));
-            Assert.Equal(700, Convert.ToInt32(value));
-        }
-
-        [Fact]
-        public void SetAndGetSingleParameter_ByIParameter_ChangesTheDevicesValue()
-        {
-            var driver = ConnectDriver();
-            var gain = Run(driver.GetParameterList()).parameterList.Single(p => p.ParameterId == "Gain");
-
-            var (setOk, _, setError) = Run(driver.SetSingleParameterValue(gain, 2.5));
-            var (getOk, value, getError) = Run(driver.GetSingleParameterValue(gain));
-
-            Assert.True(setOk, setError?.Message);
-            Assert.True(getOk, getError?.Message);
-            Assert.Equal("2.5", DeviceValue("Camera", "Gain"));
-            Assert.Equal(2.5, Convert.ToDouble(value));
         }
 
         [Fact]
@@ -167,6 +138,8 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue09
 
             Assert.Contains("ip=127.0.0.2 mask=255.255.0.0 gw=127.0.0.254", Control("state"));
         }
+
+        private static string TempFile() => Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xml");
 
         private static XElement Parameter(XDocument doc, string id) =>
             doc.Descendants().Single(e => e.Name.LocalName == "Parameter" && (string)e.Attribute("Id") == id);

@@ -5,7 +5,7 @@ using LORVINOR.VsxProtocolDriver.Types;
 using LORVINOR.VsxProtocolDriver.Wrapper;
 using Xunit;
 
-namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue10
+namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Streaming
 {
     /// <summary>
     /// What a native host gets from the plug-in's exports for the frames the stand-in pushes: containers from the
@@ -13,7 +13,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue10
     /// files written by the save exports. The sensor is made as vsx_InitTcpSensor makes it, only with the stand-in's
     /// port (vsx_InitTcpSensor always uses 50005), and connected through vsx_Connect.
     /// </summary>
-    public class ExportTests : Issue10Base
+    public class ExportTests : StreamingTestBase
     {
         private nint vsx;
 

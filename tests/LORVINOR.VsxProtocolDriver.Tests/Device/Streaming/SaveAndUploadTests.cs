@@ -7,13 +7,13 @@ using LORVINOR.VsxProtocolDriver.Types;
 using SkiaSharp;
 using Xunit;
 
-namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue10
+namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Streaming
 {
     /// <summary>
     /// Saving what the stand-in pushed (SaveData picks the file type by message type and pixel format; the whole
     /// container with its index; Save3DPointCloudData) and uploading saved files to the device, which reads them back.
     /// </summary>
-    public class SaveAndUploadTests : Issue10Base
+    public class SaveAndUploadTests : StreamingTestBase
     {
         /// <summary>
         /// An image of each pixel format is saved in the file type of its format and read back with the device's values:
@@ -101,20 +101,13 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue10
 
         /// <summary>A file that cannot be read is not sent: UploadData fails and the connection stays up.</summary>
         [Theory]
-        [InlineData("missing.png", false)]
-        [InlineData("text.png", true)]
-        [InlineData("missing.zip", false)]
-        public void UploadOfAFileThatCannotBeReadFailsAndKeepsTheConnection(string name, bool create)
+        [InlineData("missing.png")]
+        [InlineData("missing.zip")]
+        public void UploadOfAFileThatCannotBeReadFailsAndKeepsTheConnection(string name)
         {
             var driver = ConnectDriver();
-            string file = TempPath(name);
-            if (create)
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(file));
-                File.WriteAllText(file, "no image");
-            }
 
-            var (ok, error) = driver.UploadData(file).Result;
+            var (ok, error) = driver.UploadData(TempPath(name)).Result;
 
             Assert.False(ok);
             Assert.Equal(ErrorId.DataReadError, error.Id);

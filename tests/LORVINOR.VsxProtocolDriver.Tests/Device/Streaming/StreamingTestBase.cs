@@ -3,14 +3,14 @@ using System.Text.RegularExpressions;
 using LORVINOR.VsxProtocolDriver.Types;
 using Xunit;
 
-namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue10
+namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Streaming
 {
     /// <summary>
     /// Streaming, log and saving jobs against the device stand-in: a driver connected to it, pushes on request, and the
     /// values the stand-in computes its frames from (image size and camera parameters from its state, pixels from the
     /// position and the frame counter, as its Pushes.cs describes them), worked out here independently.
     /// </summary>
-    public abstract class Issue10Base : DeviceTestBase
+    public abstract class StreamingTestBase : DeviceTestBase
     {
         protected int Width, Height;
 
@@ -76,7 +76,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue10
         /// <summary>A file name in a fresh directory, removed at the end of the test.</summary>
         protected string TempPath(string name)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "issue10-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             _dirs.Add(dir);
             return Path.Combine(dir, name);
         }

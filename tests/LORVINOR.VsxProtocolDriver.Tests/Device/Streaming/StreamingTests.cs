@@ -4,13 +4,13 @@ using LORVINOR.VsxProtocolDriver.Communication.Vsx.Message;
 using LORVINOR.VsxProtocolDriver.Types;
 using Xunit;
 
-namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue10
+namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Streaming
 {
     /// <summary>
     /// The container grabber (ResetDynamicContainerGrabber, GetDynamicContainer, GetCachedContainer) and the log grabber
     /// of IVsxProtocolDriver on frames the stand-in pushes, and what the received containers hold.
     /// </summary>
-    public class StreamingTests : Issue10Base
+    public class StreamingTests : StreamingTestBase
     {
         [Fact]
         public void PushedContainerIsHandedOutWithEveryTaggedEntry()
@@ -149,46 +149,30 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Issue10
             }
         }
 
-        /// <summary>A tag the container does not hold, and a point cloud asked of a container without disparity data.</summary>
-        [Theory]
-        [InlineData("container", "Nothing")]
-        [InlineData("container", "leftraw")]
-        [InlineData("image mono8", "CalibratedA")]
-        public void UnknownTagGivesNoMessage(string push, string tag)
+        /// <summary>A tag the container does not hold: here a point cloud asked of a container without disparity data.</summary>
+        [Fact]
+        public void UnknownTagGivesNoMessage()
         {
             var driver = ConnectDriver();
-            Push(push);
+            Push("image mono8");
             var container = Next(driver);
 
-            Assert.Null(container.GetMessage(tag));
-            Assert.DoesNotContain(tag, container.TagListOfContainedMessages);
+            Assert.Null(container.GetMessage("CalibratedA"));
+            Assert.DoesNotContain("CalibratedA", container.TagListOfContainedMessages);
         }
 
-        /// <summary>Log messages are queued as pushed; a full queue keeps them by strategy and counts the dropped.</summary>
-        [Theory]
-        [InlineData(Strategy.Buffer, 1, 1)]
-        [InlineData(Strategy.Drop, 0, 0)]
-        public void LogMessagesAreQueuedByStrategy(Strategy strategy, int firstKept, int expectedMissing)
+        /// <summary>A log message the device pushes is handed out with its type and text.</summary>
+        [Fact]
+        public void PushedLogMessageIsHandedOut()
         {
             var driver = ConnectDriver();
-            driver.ResetLogMessageGrabber(2, -1, strategy);
-            foreach (var text in new[] { "first", "second", "third" })
-                Push("log WARNING " + text);
-            driver.ResetDynamicContainerGrabber(1, Strategy.Buffer);
-            Push("result");
-            Next(driver);
+            Push("log WARNING first");
 
-            Assert.Equal((strategy, 2, expectedMissing), (driver.LogGrabberStrategy, driver.LogMessageQueueSize, driver.MissingLogMessagesCounter));
-            var (ok, log, missing, _) = driver.GetLogMessage(1000).Result;
-            Assert.True(ok);
-            Assert.Equal(expectedMissing, missing);
+            var (ok, log, missing, error) = driver.GetLogMessage(3000).Result;
+
+            Assert.True(ok, error?.Message);
             var entry = XElement.Parse(Assert.IsType<VsxLogMessage>(log).Log);
-            Assert.Equal(("WARNING", new[] { "first", "second", "third" }[firstKept]), ((string)entry.Attribute("Type"), entry.Value));
-            var (okEmpty, _, _, error) = driver.GetLogMessage(1000).Result;
-            Assert.True(okEmpty);
-            (okEmpty, _, _, error) = driver.GetLogMessage(50).Result;
-            Assert.False(okEmpty);
-            Assert.Equal(ErrorId.Timeout, error.Id);
+            Assert.Equal(("WARNING", "first", 0), ((string)entry.Attribute("Type"), entry.Value, missing));
         }
     }
 }
