@@ -33,7 +33,6 @@ namespace VsxDeviceStandIn
         public readonly Dictionary<string, string> Users = new Dictionary<string, string>(StringComparer.Ordinal);
         private Dictionary<string, string> _factoryUsers;
         private (string ip, string mask, string gw) _factoryNetwork;
-        public bool Initialized;
         public string AuthenticationMode = "None";
 
         public long FrameCounter;
@@ -80,92 +79,13 @@ namespace VsxDeviceStandIn
 
         public ulong UpTimeMs => (ulong)_clock.ElapsedMilliseconds;
 
-        public XElement FindConfig(XElement settings, string configId) =>
-            settings.Elements("Config").FirstOrDefault(c => (string)c.Attribute("Id") == configId);
-
-        /// <summary>Finds a parameter by id; with a config id only inside that config. Error text when not found.</summary>
+        /// <summary>Finds a parameter by config id and id. Error text when not found.</summary>
         public (XElement config, XElement parameter, string errorId, string errorText) FindParameter(string configId, string parameterId)
         {
-            IEnumerable<XElement> configs = Settings.Elements("Config");
-            if (!string.IsNullOrEmpty(configId))
-            {
-                var config = FindConfig(Settings, configId);
-                if (config == null)
-                {
-                    return (null, null, "UnknownConfiguration", $"Configuration '{configId}' is unknown");
-                }
-                configs = new[] { config };
-            }
-            foreach (var c in configs)
-            {
-                var p = c.Elements("Parameter").FirstOrDefault(e => (string)e.Attribute("Id") == parameterId);
-                if (p != null)
-                {
-                    return (c, p, null, null);
-                }
-            }
-            return (null, null, "UnknownParameter", $"Parameter '{parameterId}' is unknown" + (string.IsNullOrEmpty(configId) ? string.Empty : $" in configuration '{configId}'"));
+            var config = Settings.Elements("Config").FirstOrDefault(c => (string)c.Attribute("Id") == configId);
+            var p = config?.Elements("Parameter").FirstOrDefault(e => (string)e.Attribute("Id") == parameterId);
+            return p != null ? (config, p, null, null) : (null, null, "UnknownParameter", $"Parameter '{parameterId}' is unknown in configuration '{configId}'");
         }
-
-        /// <summary>Checks a value against the parameter's value type, range and items; stores it in canonical form.</summary>
-        public (bool ok, string errorText) TrySetValue(XElement parameter, string value)
-        {
-            string id = (string)parameter.Attribute("Id");
-            string valueType = (string)parameter.Attribute("ValueType") ?? "String";
-            string canonical;
-            value ??= string.Empty;
-            switch (valueType.ToUpperInvariant())
-            {
-                case "BOOLEAN":
-                case "BOOL":
-                    if (value == "1" || value.Equals("true", StringComparison.OrdinalIgnoreCase)) canonical = "1";
-                    else if (value == "0" || value.Equals("false", StringComparison.OrdinalIgnoreCase)) canonical = "0";
-                    else return (false, $"'{value}' is not a Boolean value for {id}");
-                    break;
-                case "INT":
-                case "LONG":
-                case "UINT":
-                case "ULONG":
-                case "INT16":
-                    if (!long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out long l) &&
-                        !(double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double dl) && dl == Math.Floor(dl) && (l = (long)dl) == dl))
-                    {
-                        return (false, $"'{value}' is not an integer value for {id}");
-                    }
-                    if (valueType.StartsWith("U", StringComparison.OrdinalIgnoreCase) && l < 0)
-                    {
-                        return (false, $"{l} is negative for unsigned {id}");
-                    }
-                    if (TryBound(parameter, "Min", out double min) && l < min) return (false, $"{l} is below the minimum {min.ToString(CultureInfo.InvariantCulture)} of {id}");
-                    if (TryBound(parameter, "Max", out double max) && l > max) return (false, $"{l} is above the maximum {max.ToString(CultureInfo.InvariantCulture)} of {id}");
-                    canonical = l.ToString(CultureInfo.InvariantCulture);
-                    break;
-                case "FLOAT":
-                case "DOUBLE":
-                    if (!double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double d))
-                    {
-                        return (false, $"'{value}' is not a floating point value for {id}");
-                    }
-                    if (TryBound(parameter, "Min", out double dmin) && d < dmin) return (false, $"{value} is below the minimum of {id}");
-                    if (TryBound(parameter, "Max", out double dmax) && d > dmax) return (false, $"{value} is above the maximum of {id}");
-                    canonical = d.ToString("R", CultureInfo.InvariantCulture);
-                    break;
-                default:
-                    canonical = value;
-                    break;
-            }
-            string type = (string)parameter.Attribute("Type") ?? string.Empty;
-            var items = parameter.Elements("Item").Select(i => (string)i.Attribute("Id")).ToList();
-            if (items.Count > 0 && (type == "ComboBox" || type == "RadioButton" || type == "RadioButtons") && !items.Contains(canonical))
-            {
-                return (false, $"'{value}' is not an item of {id} ({string.Join(",", items)})");
-            }
-            parameter.SetAttributeValue("Value", canonical);
-            return (true, null);
-        }
-
-        private static bool TryBound(XElement p, string name, out double bound) =>
-            double.TryParse((string)p.Attribute(name), NumberStyles.Float, CultureInfo.InvariantCulture, out bound);
 
         public string Value(string configId, string parameterId, string fallback)
         {
@@ -201,7 +121,6 @@ namespace VsxDeviceStandIn
             {
                 Users[kv.Key] = kv.Value;
             }
-            Initialized = false;
         }
 
         /// <summary>Firmware version as one number (major*10000 + minor*100 + patch).</summary>

@@ -9,9 +9,6 @@ namespace VsxDeviceStandIn
     {
         public const int HeaderLength = 12;
 
-        /// <summary>Largest payload the stand-in accepts (firmware files may be large).</summary>
-        public const int MaxPayload = 256 * 1024 * 1024;
-
         public ushort Type;
         public ushort Id;
         public byte Major;
@@ -32,18 +29,10 @@ namespace VsxDeviceStandIn
             return frame;
         }
 
-        /// <summary>Parses one frame from a datagram; null when it is not a frame.</summary>
+        /// <summary>Parses one frame from a datagram.</summary>
         public static Frame Parse(byte[] data)
         {
-            if (data.Length < HeaderLength || !IsMagic(data[0], data[1]))
-            {
-                return null;
-            }
             int length = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(8));
-            if (length < 0 || length > data.Length - HeaderLength)
-            {
-                return null;
-            }
             return new Frame
             {
                 Major = data[2],
@@ -54,11 +43,7 @@ namespace VsxDeviceStandIn
             };
         }
 
-        private static bool IsMagic(byte a, byte b) => (a == 'P' && b == 'F') || (a == 'F' && b == 'P');
-
-        /// <summary>
-        /// Reads one frame; bytes before a "PF"/"FP" magic are skipped. Returns null at the end of the stream.
-        /// </summary>
+        /// <summary>Reads one frame. Returns null at the end of the stream.</summary>
         public static async Task<Frame> ReadAsync(Stream stream, CancellationToken ct)
         {
             var header = new byte[HeaderLength];
@@ -66,19 +51,7 @@ namespace VsxDeviceStandIn
             {
                 return null;
             }
-            while (!IsMagic(header[0], header[1]))
-            {
-                Array.Copy(header, 1, header, 0, HeaderLength - 1);
-                if (!await ReadExactlyAsync(stream, header, HeaderLength - 1, 1, ct))
-                {
-                    return null;
-                }
-            }
             int length = BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(8));
-            if (length < 0 || length > MaxPayload)
-            {
-                throw new InvalidDataException($"payload length {length} out of range");
-            }
             var payload = new byte[length];
             if (!await ReadExactlyAsync(stream, payload, 0, length, ct))
             {
@@ -120,10 +93,8 @@ namespace VsxDeviceStandIn
         public const ushort ImageRegion = 9;
         public const ushort Status = 10;
         public const ushort Firmware = 11;
-        public const ushort Draw = 14;
         public const ushort Image2 = 17;
         public const ushort Container = 18;
-        public const ushort DisparityDescriptor = 19;
         public const ushort Transformation = 20;
         public const ushort CaptureInformation = 21;
         public const ushort DisparityDescriptor2 = 22;

@@ -16,8 +16,7 @@
 //                                                 <STATUS Version Time><Config Class Version><StatusItem Id Timestamp Name ValueType Value/>
 //   unsubscribe       Function=UnsubscribeSensorStatus
 //   test system       Function=TestSystem <TEST Command InputValue OutputValue Status/>
-//   error             Function=Error Reply=<request> <Error Id Text/>   (Id UnknownParameter, UnknownConfiguration,
-//                                                 UnknownModifier, InvalidValue, InvalidXml, Refused)
+//   error             Function=Error Reply=<request> <Error Id Text/>   (Id UnknownParameter, UnknownModifier, Refused)
 // Session replies (type 25) are one <SESSION Type Status="Ok|Refused" Text Time/>, firmware status (type 10) one
 // <StatusData Type Device Product Version Category State>text</StatusData>, logs (type 7) one <LogData ...>text</LogData>.
 using System.Globalization;
@@ -32,7 +31,7 @@ namespace VsxDeviceStandIn
         public string Modifier = string.Empty;
         public readonly List<(string ConfigId, string ParameterId, string Value)> Parameters = new List<(string, string, string)>();
 
-        /// <summary>Every attribute and leaf element text, by name (no case); the first occurrence wins.</summary>
+        /// <summary>Every attribute, by name (no case); the first occurrence wins.</summary>
         public readonly Dictionary<string, string> Fields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public static Request Parse(string xml)
@@ -45,10 +44,6 @@ namespace VsxDeviceStandIn
                 {
                     r.Fields.TryAdd(a.Name.LocalName, a.Value);
                 }
-                if (!e.HasElements && !string.IsNullOrEmpty(e.Value))
-                {
-                    r.Fields.TryAdd(e.Name.LocalName, e.Value);
-                }
             }
             var modifier = root.DescendantsAndSelf().SelectMany(e => e.Attributes())
                 .FirstOrDefault(a => a.Name.LocalName.Equals("Modifier", StringComparison.OrdinalIgnoreCase));
@@ -60,8 +55,7 @@ namespace VsxDeviceStandIn
                 {
                     continue;
                 }
-                var config = p.Ancestors().FirstOrDefault(IsConfig);
-                r.Parameters.Add((config != null ? Attr(config, "Id") : null, id, Attr(p, "Value")));
+                r.Parameters.Add((Attr(p.Ancestors().First(IsConfig), "Id"), id, Attr(p, "Value")));
             }
             return r;
         }

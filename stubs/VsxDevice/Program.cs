@@ -4,7 +4,7 @@
 // It answers the UDP lookup (50004) and broadcasts (50005) with its connections list (command port, TLS port, firmware
 // port) and MAC, serves the TCP command connection (12-byte "PF" frames) and TLS on the listed port (self-signed
 // certificate made at start), holds a small parameter set loaded from device.xml and changes it on request, and pushes
-// images, results, draw data, logs, status and dynamic containers on a test's request or at an interval.
+// images, results, logs, status and dynamic containers on a test's request or at an interval.
 // Every answer is computed from what it received and what it holds. Arguments: see StandInOptions.Usage.
 using System.Text;
 

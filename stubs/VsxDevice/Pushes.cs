@@ -1,5 +1,5 @@
 // Part of the VSX device stand-in (stubs/VsxDevice): payloads of the frames the device pushes (images, region images,
-// results, draw data, logs, dynamic containers). Pixel values are computed from the position and the frame counter;
+// results, logs, dynamic containers). Pixel values are computed from the position and the frame counter;
 // the image size comes from the parameters Camera/ImageWidth and Camera/ImageHeight.
 using System.Buffers.Binary;
 using System.Globalization;
@@ -15,61 +15,32 @@ namespace VsxDeviceStandIn
         public static readonly Dictionary<string, int> Image2Formats = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
         {
             ["mono8"] = 17301505,
-            ["confidence8"] = 17301702,
             ["mono12"] = 17825797,
-            ["mono16"] = 17825799,
-            ["coord3d_a16"] = 17825974,
-            ["coord3d_b16"] = 17825975,
-            ["coord3d_c16"] = 17825976,
             ["coord3d_a32f"] = 18874557,
-            ["coord3d_b32f"] = 18874558,
-            ["coord3d_c32f"] = 18874559,
-        };
-
-        private static int BytesPerPixel(int format) => format switch
-        {
-            17301505 or 17301702 => 1,
-            18874557 or 18874558 or 18874559 => 4,
-            _ => 2
         };
 
         /// <summary>
         /// IMAGE_DATA_2: i32 format, width, height, linePitch; i64 frameCounter; f64 coordinateScale, coordinateOffset,
         /// axisMin, axisMax, invalidDataValue; pixels from 64.
-        /// Values: mono8 (x + 2y + fc) mod 256; mono12/16 (x*64 + y*16 + fc) masked to 12/16 bit; confidence8 255 - mono8;
-        /// COORD3D A/B/C: A = x - w/2, B = y - h/2, C = 800 + (x + y + fc) mod 64 (16-bit: raw = value*16, scale 1/16).
+        /// Values: mono8 (x + 2y + fc) mod 256; other 16-bit formats (mono12, mono16) (x*64 + y*16 + fc) masked to 12/16 bit;
+        /// COORD3D A 32F x - w/2.
         /// </summary>
         public static byte[] Image2(int format, int width, int height, long frameCounter)
         {
-            int bpp = BytesPerPixel(format);
+            bool coordA = format == 18874557;
+            int bpp = format == 17301505 ? 1 : coordA ? 4 : 2;
             int pitch = width * bpp;
             var data = new byte[64 + pitch * height];
             var span = data.AsSpan();
-            double scale = 1.0, offset = 0.0, axisMin = 0.0, axisMax = 0.0;
-            string axis = Axis(format);
-            if (axis != null)
-            {
-                offset = axis == "A" ? -(width / 2) : axis == "B" ? -(height / 2) : 800.0;
-                axisMin = offset;
-                axisMax = axis == "A" ? width - width / 2 - 1 : axis == "B" ? height - height / 2 - 1 : 863.0;
-                scale = bpp == 2 ? 1.0 / 16.0 : 1.0;
-                if (bpp == 4)
-                {
-                    offset = 0.0;
-                }
-            }
-            else
-            {
-                // Plain images: the value range of the pixels (8, 12 or 16 bit).
-                axisMax = bpp == 1 ? 255.0 : format == 17825797 ? 4095.0 : 65535.0;
-            }
+            // Scale 1, offset 0; the value range: of the x coordinate, or of the pixels (8, 12 or 16 bit).
+            double axisMin = coordA ? -(width / 2) : 0.0;
+            double axisMax = coordA ? width - width / 2 - 1 : bpp == 1 ? 255.0 : format == 17825797 ? 4095.0 : 65535.0;
             BinaryPrimitives.WriteInt32LittleEndian(span.Slice(0), format);
             BinaryPrimitives.WriteInt32LittleEndian(span.Slice(4), width);
             BinaryPrimitives.WriteInt32LittleEndian(span.Slice(8), height);
             BinaryPrimitives.WriteInt32LittleEndian(span.Slice(12), pitch);
             BinaryPrimitives.WriteInt64LittleEndian(span.Slice(16), frameCounter);
-            BinaryPrimitives.WriteDoubleLittleEndian(span.Slice(24), scale);
-            BinaryPrimitives.WriteDoubleLittleEndian(span.Slice(32), offset);
+            BinaryPrimitives.WriteDoubleLittleEndian(span.Slice(24), 1.0);
             BinaryPrimitives.WriteDoubleLittleEndian(span.Slice(40), axisMin);
             BinaryPrimitives.WriteDoubleLittleEndian(span.Slice(48), axisMax);
             BinaryPrimitives.WriteDoubleLittleEndian(span.Slice(56), 0.0);
@@ -78,22 +49,13 @@ namespace VsxDeviceStandIn
                 for (int x = 0; x < width; x++)
                 {
                     int pos = 64 + y * pitch + x * bpp;
-                    if (axis != null)
+                    if (coordA)
                     {
-                        double v = axis == "A" ? x - width / 2 : axis == "B" ? y - height / 2 : 800 + (x + y + frameCounter) % 64;
-                        if (bpp == 4)
-                        {
-                            BinaryPrimitives.WriteSingleLittleEndian(span.Slice(pos), (float)v);
-                        }
-                        else
-                        {
-                            BinaryPrimitives.WriteUInt16LittleEndian(span.Slice(pos), (ushort)Math.Round((v - offset) * 16));
-                        }
+                        BinaryPrimitives.WriteSingleLittleEndian(span.Slice(pos), x - width / 2);
                     }
                     else if (bpp == 1)
                     {
-                        byte v = (byte)((x + 2 * y + frameCounter) % 256);
-                        data[pos] = format == 17301702 ? (byte)(255 - v) : v;
+                        data[pos] = (byte)((x + 2 * y + frameCounter) % 256);
                     }
                     else
                     {
@@ -105,24 +67,15 @@ namespace VsxDeviceStandIn
             return data;
         }
 
-        private static string Axis(int format) => format switch
-        {
-            17825974 or 18874557 => "A",
-            17825975 or 18874558 => "B",
-            17825976 or 18874559 => "C",
-            _ => null
-        };
-
         /// <summary>
-        /// IMAGE_DATA_REGION: u16 format (1 MONO_8, 2 MONO_16), u16 width, u16 height, 10 bytes frame information,
+        /// IMAGE_DATA_REGION: u16 format (1 MONO_8), u16 width, u16 height, 10 bytes frame information,
         /// u32 frameCounter @16, 6 floats @20 (A11 A12 B1 A21 A22 B2: identity scaling), pixels from 44.
         /// </summary>
-        public static byte[] Region(int format, int width, int height, long frameCounter)
+        public static byte[] Region(int width, int height, long frameCounter)
         {
-            int bpp = format == 2 ? 2 : 1;
-            var data = new byte[44 + width * height * bpp];
+            var data = new byte[44 + width * height];
             var span = data.AsSpan();
-            BinaryPrimitives.WriteUInt16LittleEndian(span.Slice(0), (ushort)format);
+            BinaryPrimitives.WriteUInt16LittleEndian(span.Slice(0), 1);
             BinaryPrimitives.WriteUInt16LittleEndian(span.Slice(2), (ushort)width);
             BinaryPrimitives.WriteUInt16LittleEndian(span.Slice(4), (ushort)height);
             BinaryPrimitives.WriteUInt32LittleEndian(span.Slice(16), (uint)frameCounter);
@@ -132,15 +85,7 @@ namespace VsxDeviceStandIn
             {
                 for (int x = 0; x < width; x++)
                 {
-                    int pos = 44 + (y * width + x) * bpp;
-                    if (bpp == 1)
-                    {
-                        data[pos] = (byte)((x + 2 * y + frameCounter) % 256);
-                    }
-                    else
-                    {
-                        BinaryPrimitives.WriteUInt16LittleEndian(span.Slice(pos), (ushort)(x * 64 + y * 16 + frameCounter));
-                    }
+                    data[44 + y * width + x] = (byte)((x + 2 * y + frameCounter) % 256);
                 }
             }
             return data;
@@ -174,19 +119,6 @@ namespace VsxDeviceStandIn
 
         private static XElement Element(string id, string valueType, string value) =>
             new XElement("ELEMENT", new XAttribute("Id", id), new XAttribute("ValueType", valueType), new XAttribute("Value", value));
-
-        /// <summary>Draw data (type 14): a rectangle around the centre quarter of the image and the frame number as text.</summary>
-        public static string Draw(DeviceState s, long frameCounter)
-        {
-            int w = s.IntValue("Camera", "ImageWidth", 64), h = s.IntValue("Camera", "ImageHeight", 48);
-            var draw = new XElement("DRAW",
-                new XAttribute("FrameCounter", frameCounter.ToString(CultureInfo.InvariantCulture)),
-                new XElement("ELEMENT", new XAttribute("Id", "Roi"), new XAttribute("Type", "Rectangle"),
-                    new XAttribute("Position", $"{w / 4},{h / 4}"), new XAttribute("Width", w / 2), new XAttribute("Height", h / 2), new XAttribute("Color", "green")),
-                new XElement("ELEMENT", new XAttribute("Id", "Label"), new XAttribute("Type", "Text"),
-                    new XAttribute("Position", "2,2"), new XAttribute("Text", $"Frame {frameCounter}"), new XAttribute("Color", "yellow")));
-            return Replies.Text(draw);
-        }
 
         /// <summary>
         /// Dynamic container (type 18, specific type 1 = 3D stereo): i16 specificType, i16 entryCount, 36-byte index entries
@@ -334,8 +266,6 @@ namespace VsxDeviceStandIn
             var data = Image2(17825976, width, height, frameCounter);
             var span = data.AsSpan();
             BinaryPrimitives.WriteDoubleLittleEndian(span.Slice(24), 1.0 / 16.0);
-            BinaryPrimitives.WriteDoubleLittleEndian(span.Slice(32), 0.0);
-            BinaryPrimitives.WriteDoubleLittleEndian(span.Slice(40), 0.0);
             BinaryPrimitives.WriteDoubleLittleEndian(span.Slice(48), 4095.0);
             for (int y = 0; y < height; y++)
             {
@@ -351,14 +281,10 @@ namespace VsxDeviceStandIn
         /// <summary>Reads the index of a container the driver uploaded: tags, types and lengths.</summary>
         public static string DescribeContainer(byte[] payload)
         {
-            if (payload.Length < 4)
-            {
-                return "container too short";
-            }
             short type = BinaryPrimitives.ReadInt16LittleEndian(payload);
             short count = BinaryPrimitives.ReadInt16LittleEndian(payload.AsSpan(2));
             var parts = new List<string>();
-            for (int i = 0; i < count && 4 + (i + 1) * 36 <= payload.Length; i++)
+            for (int i = 0; i < count; i++)
             {
                 int pos = 4 + i * 36;
                 string tag = Encoding.Latin1.GetString(payload, pos, 16).TrimEnd('\0');
@@ -372,10 +298,6 @@ namespace VsxDeviceStandIn
         /// <summary>Reads an uploaded image (type 2: u16 format, u16 width, u16 height, u16 frameCounter, pixels).</summary>
         public static string DescribeImage(byte[] payload)
         {
-            if (payload.Length < 8)
-            {
-                return "image too short";
-            }
             int format = BinaryPrimitives.ReadUInt16LittleEndian(payload);
             int width = BinaryPrimitives.ReadUInt16LittleEndian(payload.AsSpan(2));
             int height = BinaryPrimitives.ReadUInt16LittleEndian(payload.AsSpan(4));

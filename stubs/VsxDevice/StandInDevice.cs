@@ -82,7 +82,6 @@ namespace VsxDeviceStandIn
         private volatile bool _silent;
         private volatile bool _dropNext;
         private volatile string _refuse;
-        private volatile bool _rescueActive;
         private int _rescueStep;
         private TcpListener _http;
         private Timer _intervalTimer;
@@ -93,21 +92,11 @@ namespace VsxDeviceStandIn
             State = DeviceState.Load(options.DataFile);
             if (options.RescueFirmware)
             {
-                SetFeature("SecureFirmwareUpdate", "WWWWW");
+                State.Features.Elements("FEATURE").Single(e => (string)e.Attribute("Id") == "SecureFirmwareUpdate").SetAttributeValue("ParameterAccess", "WWWWW");
             }
         }
 
         private void Say(string line) => Report?.Invoke(line);
-
-        private void SetFeature(string id, string value)
-        {
-            var f = State.Features.Elements("FEATURE").FirstOrDefault(e => (string)e.Attribute("Id") == id);
-            if (f == null)
-            {
-                State.Features.Add(f = new XElement("FEATURE", new XAttribute("Id", id)));
-            }
-            f.SetAttributeValue("ParameterAccess", value);
-        }
 
         public void Start()
         {
@@ -316,9 +305,6 @@ namespace VsxDeviceStandIn
                 case TypeCode.Firmware:
                     await HandleFirmware(conn, frame.Payload);
                     break;
-                default:
-                    Say($"connection {conn.Number}: type {frame.Type} ({frame.Payload.Length} bytes) ignored");
-                    break;
             }
         }
 
@@ -337,23 +323,7 @@ namespace VsxDeviceStandIn
         private async Task HandleXml(Connection conn, Frame frame)
         {
             string xml = Encoding.UTF8.GetString(frame.Payload).TrimEnd('\0');
-            Request req;
-            try
-            {
-                req = Request.Parse(xml);
-            }
-            catch (Exception e)
-            {
-                if (frame.Id == 0)
-                {
-                    Record(xml);
-                }
-                else
-                {
-                    await SendAsync(conn, frame.Type, frame.Id, Replies.Bytes(Replies.Error(State, "Unknown", "InvalidXml", "Request is not XML: " + e.Message)));
-                }
-                return;
-            }
+            var req = Request.Parse(xml);
             if (frame.Id == 0 && frame.Type == TypeCode.Xml)
             {
                 // Package id 0 on TCP: SendXmlDataMessage (fire and forget), recorded.
@@ -364,10 +334,6 @@ namespace VsxDeviceStandIn
             lock (State.Sync)
             {
                 reply = Dispatch(conn, req);
-            }
-            if (reply == null)
-            {
-                return;
             }
             Say($"connection {conn.Number}: {req.Modifier} (type {frame.Type}, id {frame.Id}) -> {(string)reply.Attribute("Function")}");
             await SendAsync(conn, frame.Type, frame.Id, Replies.Bytes(reply));
@@ -420,8 +386,8 @@ namespace VsxDeviceStandIn
             }
             if (req.Is("SetNetworkSetting"))
             {
-                var (ok, text) = ApplyNetwork(req);
-                return ok ? Replies.Vsx(s, "Accept", m) : Replies.Error(s, m, "InvalidValue", text);
+                ApplyNetwork(req);
+                return Replies.Vsx(s, "Accept", m);
             }
             if (req.Is("Version"))
             {
@@ -447,7 +413,10 @@ namespace VsxDeviceStandIn
             }
             if (req.Is("TestSystem"))
             {
-                return TestSystem(req);
+                // Test-system command: Reverse gives the input reversed, status 0; other commands status 2 (unknown).
+                string command = req.Get("Command"), input = req.Get("InputValue") ?? string.Empty;
+                bool reverse = command.Equals("Reverse", StringComparison.OrdinalIgnoreCase);
+                return Replies.TestSystem(s, m, command, input, reverse ? new string(input.Reverse().ToArray()) : string.Empty, reverse ? "0" : "2");
             }
             if (req.Is("GetData"))
             {
@@ -462,10 +431,6 @@ namespace VsxDeviceStandIn
 
         private XElement GetParameters(Request req)
         {
-            if (req.Parameters.Count == 0)
-            {
-                return Replies.Error(State, req.Modifier, "UnknownParameter", "No parameter given");
-            }
             var found = new List<(XElement, XElement)>();
             foreach (var (configId, parameterId, _) in req.Parameters)
             {
@@ -479,144 +444,38 @@ namespace VsxDeviceStandIn
             return Replies.SingleData(State, "GetData", req.Modifier, found);
         }
 
-        /// <summary>Applies all values or none: they are tried on a copy first; the first bad one gives the error.</summary>
+        /// <summary>Stores the values as received; an unknown parameter gives the error.</summary>
         private XElement SetParameters(Request req)
         {
-            var work = new XElement(State.Settings);
-            var changed = new List<(XElement, XElement)>();
-            var saved = State.Settings;
-            State.Settings = work;
-            try
+            foreach (var (configId, parameterId, value) in req.Parameters.Where(p => p.Value != null))
             {
-                foreach (var (configId, parameterId, value) in req.Parameters.Where(p => p.Value != null))
+                var (_, parameter, errorId, errorText) = State.FindParameter(configId, parameterId);
+                if (parameter == null)
                 {
-                    var (config, parameter, errorId, errorText) = State.FindParameter(configId, parameterId);
-                    if (parameter == null)
-                    {
-                        State.Settings = saved;
-                        return Replies.Error(State, req.Modifier, errorId, errorText);
-                    }
-                    var (ok, text) = State.TrySetValue(parameter, value);
-                    if (!ok)
-                    {
-                        State.Settings = saved;
-                        return Replies.Error(State, req.Modifier, "InvalidValue", text);
-                    }
-                    if (!changed.Any(c => c.Item2 == parameter))
-                    {
-                        changed.Add((config, parameter));
-                    }
+                    return Replies.Error(State, req.Modifier, errorId, errorText);
                 }
-            }
-            catch
-            {
-                State.Settings = saved;
-                throw;
-            }
-            if (changed.Count == 0)
-            {
-                State.Settings = saved;
-                return Replies.Error(State, req.Modifier, "UnknownParameter", "No parameter value given");
+                parameter.SetAttributeValue("Value", value);
             }
             // SetData is answered with the whole set, Reply SetData.
             return Replies.AllData(State, "SetData");
         }
 
-        private (bool ok, string text) ApplyNetwork(Request req)
+        private void ApplyNetwork(Request req)
         {
             string ip = req.Get("IPAddress");
             string mask = req.Get("Mask");
             string gw = req.Get("Gateway");
-            foreach (var (name, value) in new[] { ("address", ip), ("network mask", mask), ("gateway", gw) })
-            {
-                if (value == null || !IPAddress.TryParse(value, out var parsed) || parsed.AddressFamily != AddressFamily.InterNetwork)
-                {
-                    return (false, $"Invalid {name} '{value}'");
-                }
-            }
             State.IpAddress = ip;
             State.NetworkMask = mask;
             State.Gateway = gw;
             Say($"network settings now {ip} {mask} {gw}");
-            return (true, null);
-        }
-
-        /// <summary>Test-system commands by name or number (1..6, as a C host passes the test command number).</summary>
-        private static readonly string[] TestCommands = { "ECHO", "REVERSE", "UPPER", "LENGTH", "SUM", "GETPARAMETER" };
-
-        /// <summary>
-        /// Test-system commands, computed from command and input. The status is a number, as vsx_TestSystem reads it:
-        /// 0 ok, 1 invalid input, 2 unknown command, 3 unknown parameter.
-        /// </summary>
-        private XElement TestSystem(Request req)
-        {
-            string command = req.Get("Command") ?? string.Empty;
-            string input = req.Get("InputValue") ?? string.Empty;
-            string output, status = "0";
-            string name = int.TryParse(command, NumberStyles.Integer, CultureInfo.InvariantCulture, out int number) && number >= 1 && number <= TestCommands.Length
-                ? TestCommands[number - 1] : command.ToUpperInvariant();
-            switch (name)
-            {
-                case "ECHO":
-                    output = input;
-                    break;
-                case "REVERSE":
-                    output = new string(input.Reverse().ToArray());
-                    break;
-                case "UPPER":
-                    output = input.ToUpperInvariant();
-                    break;
-                case "LENGTH":
-                    output = input.Length.ToString(CultureInfo.InvariantCulture);
-                    break;
-                case "SUM":
-                    {
-                        double sum = 0;
-                        output = null;
-                        foreach (var part in input.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries))
-                        {
-                            if (!double.TryParse(part, NumberStyles.Float, CultureInfo.InvariantCulture, out double d))
-                            {
-                                output = string.Empty;
-                                status = "1";
-                                break;
-                            }
-                            sum += d;
-                        }
-                        output ??= sum.ToString(CultureInfo.InvariantCulture);
-                        break;
-                    }
-                case "GETPARAMETER":
-                    {
-                        var parts = input.Split('/');
-                        var (_, p, _, _) = parts.Length == 2 ? State.FindParameter(parts[0], parts[1]) : State.FindParameter(null, input);
-                        output = (string)p?.Attribute("Value") ?? string.Empty;
-                        status = p == null ? "3" : "0";
-                        break;
-                    }
-                default:
-                    output = string.Empty;
-                    status = "2";
-                    break;
-            }
-            return Replies.TestSystem(State, req.Modifier, command, input, output, status);
         }
 
         // ------------------------------------------------------------------ sessions (type 25)
 
         private async Task HandleSession(Connection conn, Frame frame)
         {
-            string xml = Encoding.UTF8.GetString(frame.Payload).TrimEnd('\0');
-            Request req;
-            try
-            {
-                req = Request.Parse(xml);
-            }
-            catch (Exception e)
-            {
-                await SendAsync(conn, TypeCode.Session, frame.Id, Replies.Bytes(Replies.Session("InvalidSession", false, "Not XML: " + e.Message, 0)));
-                return;
-            }
+            var req = Request.Parse(Encoding.UTF8.GetString(frame.Payload).TrimEnd('\0'));
             string type = req.Get("Type");
             XElement reply;
             lock (State.Sync)
@@ -627,21 +486,7 @@ namespace VsxDeviceStandIn
             await SendAsync(conn, TypeCode.Session, frame.Id, Replies.Bytes(reply));
         }
 
-        private static string DecodePassword(string base64)
-        {
-            if (base64 == null)
-            {
-                return null;
-            }
-            try
-            {
-                return Encoding.ASCII.GetString(Convert.FromBase64String(base64));
-            }
-            catch (FormatException)
-            {
-                return null;
-            }
-        }
+        private static string DecodePassword(string base64) => Encoding.ASCII.GetString(Convert.FromBase64String(base64));
 
         private XElement Session(Connection conn, Request req, string type)
         {
@@ -653,7 +498,7 @@ namespace VsxDeviceStandIn
                     {
                         string user = req.Get("User");
                         string password = DecodePassword(req.Get("Password"));
-                        if (user == null || password == null || !s.Users.TryGetValue(user, out var stored) || stored != password)
+                        if (!s.Users.TryGetValue(user, out var stored) || stored != password)
                         {
                             return Replies.Session("Login", false, "Wrong user name or password", 0);
                         }
@@ -666,60 +511,35 @@ namespace VsxDeviceStandIn
                         return Replies.Session("Login", true, $"User {user} logged in", life);
                     }
                 case "Logout":
-                    if (!conn.LoggedIn)
-                    {
-                        return Replies.Session("InvalidSession", false, "No session to log out", 0);
-                    }
                     conn.LoggedIn = false;
                     Interlocked.Decrement(ref s.LoggedInSessions);
                     return Replies.Session("Logout", true, $"User {conn.User} logged out", 0);
                 case "Initialize":
                     {
-                        if (s.Initialized)
-                        {
-                            return Replies.Session("AlreadyInitialized", false, "Device is already initialized", 0);
-                        }
-                        string password = DecodePassword(req.Get("Password"));
-                        if (string.IsNullOrEmpty(password))
-                        {
-                            return Replies.Session("NoCredential", false, "Password missing or not Base64", 0);
-                        }
-                        s.Users["admin"] = password;
-                        s.Initialized = true;
+                        s.Users["admin"] = DecodePassword(req.Get("Password"));
                         s.AuthenticationMode = req.Get("Mode") ?? s.AuthenticationMode;
                         return Replies.Session("Initialize", true, $"Initialized, authentication mode {s.AuthenticationMode}", life);
                     }
-                case "SetPassword":
+                default: // SetPassword
                     {
                         string authUser = req.Get("User");
                         string forUser = req.Get("ForUser");
                         string authPassword = DecodePassword(req.Get("Password"));
-                        string newPassword = DecodePassword(req.Get("NewPassword"));
-                        if (authUser == null || authPassword == null || !s.Users.TryGetValue(authUser, out var stored) || stored != authPassword)
+                        if (!s.Users.TryGetValue(authUser, out var stored) || stored != authPassword)
                         {
                             return Replies.Session("NoCredential", false, "Authorization failed", 0);
                         }
-                        if (string.IsNullOrEmpty(forUser) || string.IsNullOrEmpty(newPassword))
-                        {
-                            return Replies.Session("SetPassword", false, "User or new password missing", 0);
-                        }
-                        s.Users[forUser] = newPassword;
+                        s.Users[forUser] = DecodePassword(req.Get("NewPassword"));
                         return Replies.Session("SetPassword", true, $"Password of {forUser} set", life);
                     }
-                default:
-                    return Replies.Session("InvalidSession", false, $"Unknown session request '{type}'", 0);
             }
         }
 
         // ------------------------------------------------------------------ firmware (type 11) and HTTP status
 
-        /// <summary>Accepts a file of at least 34 bytes whose four int32 version fields (offsets 18, 22, 26, 30) lie in 0..9999, not all 0.</summary>
+        /// <summary>Accepts a file whose four int32 version fields (offsets 18, 22, 26, 30) lie in 0..9999.</summary>
         public static (bool ok, string reason, string version) CheckFirmware(byte[] file)
         {
-            if (file.Length < 34)
-            {
-                return (false, $"File too short ({file.Length} bytes)", null);
-            }
             var v = new int[4];
             for (int i = 0; i < 4; i++)
             {
@@ -728,10 +548,6 @@ namespace VsxDeviceStandIn
                 {
                     return (false, $"Version field {i} out of range ({v[i]})", null);
                 }
-            }
-            if (v.All(x => x == 0))
-            {
-                return (false, "Version fields are empty", null);
             }
             return (true, null, string.Join(".", v));
         }
@@ -774,29 +590,18 @@ namespace VsxDeviceStandIn
         {
             await Task.Delay(300);
             _rescueStep = 0;
-            _rescueActive = true;
             DropAll();
             if (Options.HttpPort >= 0)
             {
-                try
-                {
-                    _http = new TcpListener(_address, Options.HttpPort);
-                    _http.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                    _http.Start();
-                    HttpPort = ((IPEndPoint)_http.LocalEndpoint).Port;
-                    Say($"rescue: serving getstatus.json on port {HttpPort}");
-                    await HttpLoop(_http, version);
-                }
-                catch (Exception e)
-                {
-                    Say("rescue: HTTP error " + e.Message);
-                }
+                _http = Listen(Options.HttpPort);
+                HttpPort = ((IPEndPoint)_http.LocalEndpoint).Port;
+                Say($"rescue: serving getstatus.json on port {HttpPort}");
+                await HttpLoop(_http, version);
             }
             lock (State.Sync)
             {
                 State.Firmware = version;
             }
-            _rescueActive = false;
             Say($"rescue: firmware {version} installed, device back");
         }
 
@@ -826,23 +631,13 @@ namespace VsxDeviceStandIn
                     }
                 }
                 string requestLine = Encoding.ASCII.GetString(buffer, 0, n).Split("\r\n")[0];
-                string body, status;
-                if (requestLine.StartsWith("GET ", StringComparison.Ordinal) && requestLine.Contains("/getstatus.json"))
-                {
-                    int step = ++_rescueStep;
-                    // Status 1 installing, 2 finished; LastResult counts the answers.
-                    body = step < answers
-                        ? $"{{\"Status\":1,\"Msg\":\"Installing firmware {version}: {step * 100 / answers}%\",\"Error\":0,\"LastResult\":{step}}}"
-                        : $"{{\"Status\":2,\"Msg\":\"Firmware {version} installed, restarting\",\"Error\":0,\"LastResult\":{step}}}";
-                    status = "200 OK";
-                }
-                else
-                {
-                    body = "{}";
-                    status = "404 Not Found";
-                }
+                int step = ++_rescueStep;
+                // Status 1 installing, 2 finished; LastResult counts the answers.
+                string body = step < answers
+                    ? $"{{\"Status\":1,\"Msg\":\"Installing firmware {version}: {step * 100 / answers}%\",\"Error\":0,\"LastResult\":{step}}}"
+                    : $"{{\"Status\":2,\"Msg\":\"Firmware {version} installed, restarting\",\"Error\":0,\"LastResult\":{step}}}";
                 byte[] bodyBytes = Encoding.ASCII.GetBytes(body);
-                string head = $"HTTP/1.1 {status}\r\nContent-Type: application/json\r\nContent-Length: {bodyBytes.Length}\r\nConnection: close\r\n\r\n";
+                string head = $"HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: {bodyBytes.Length}\r\nConnection: close\r\n\r\n";
                 await stream.WriteAsync(Encoding.ASCII.GetBytes(head));
                 await stream.WriteAsync(bodyBytes);
                 Say($"rescue: {requestLine} -> {body}");
@@ -865,50 +660,24 @@ namespace VsxDeviceStandIn
                 {
                     return;
                 }
-                catch (SocketException)
-                {
-                    continue;
-                }
-                try
-                {
-                    await HandleDatagram(udp, broadcast, r);
-                }
-                catch (Exception e)
-                {
-                    Say($"udp: {e.Message}");
-                }
+                await HandleDatagram(udp, broadcast, r);
             }
         }
-
-        private static string NormalizeMac(string mac) =>
-            new string((mac ?? string.Empty).Where(Uri.IsHexDigit).Select(char.ToUpperInvariant).ToArray());
 
         private async Task HandleDatagram(UdpClient udp, bool broadcast, UdpReceiveResult r)
         {
             var frame = Frame.Parse(r.Buffer);
-            if (frame == null || frame.Type != TypeCode.Xml || _silent)
+            if (_silent)
             {
                 return;
             }
             var req = Request.Parse(Encoding.UTF8.GetString(frame.Payload).TrimEnd('\0'));
-            string mac = req.Get("MacAddress");
-            bool own = NormalizeMac(mac) == NormalizeMac(State.MacAddress);
             if (req.Is("SetNetworkSetting"))
             {
-                if (!own)
-                {
-                    Say($"udp: network settings for MAC {mac} ignored (own MAC {State.MacAddress})");
-                    return;
-                }
                 lock (State.Sync)
                 {
-                    var (ok, text) = ApplyNetwork(req);
-                    Say(ok ? "udp: network settings taken" : "udp: network settings refused: " + text);
+                    ApplyNetwork(req);
                 }
-                return;
-            }
-            if (_rescueActive)
-            {
                 return;
             }
             XElement reply;
@@ -978,32 +747,21 @@ namespace VsxDeviceStandIn
                     case "image":
                         {
                             string name = arg ?? "mono8";
-                            if (!Pushes.Image2Formats.TryGetValue(name, out int format))
-                            {
-                                return $"unknown image format {name}";
-                            }
+                            int format = Pushes.Image2Formats[name];
                             type = TypeCode.Image2;
                             payload = Pushes.Image2(format, w, h, fc);
                             description = $"image {name} ({format}) {w}x{h} frame {fc}";
                             break;
                         }
                     case "region":
-                        {
-                            int format = string.Equals(arg, "mono16", StringComparison.OrdinalIgnoreCase) ? 2 : 1;
-                            type = TypeCode.ImageRegion;
-                            payload = Pushes.Region(format, w, h, fc);
-                            description = $"region {(format == 2 ? "mono16" : "mono8")} {w}x{h} frame {fc}";
-                            break;
-                        }
+                        type = TypeCode.ImageRegion;
+                        payload = Pushes.Region(w, h, fc);
+                        description = $"region {w}x{h} frame {fc}";
+                        break;
                     case "result":
                         type = TypeCode.Result;
                         payload = Encoding.UTF8.GetBytes(Pushes.Result(State, fc));
                         description = $"result frame {fc}";
-                        break;
-                    case "draw":
-                        type = TypeCode.Draw;
-                        payload = Encoding.UTF8.GetBytes(Pushes.Draw(State, fc));
-                        description = $"draw frame {fc}";
                         break;
                     case "log":
                         {
@@ -1046,7 +804,7 @@ namespace VsxDeviceStandIn
             {
                 subscribed = _connections.Where(c => c.Subscribed && !c.Closed).ToList();
             }
-            if (subscribed.Count == 0 || _silent)
+            if (subscribed.Count == 0)
             {
                 return 0;
             }
@@ -1088,18 +846,10 @@ namespace VsxDeviceStandIn
         public async Task<string> ControlAsync(string line)
         {
             var words = line.Trim().Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
-            if (words.Length == 0)
-            {
-                return "ERR empty";
-            }
             switch (words[0].ToLowerInvariant())
             {
                 case "push":
                     {
-                        if (words.Length < 2)
-                        {
-                            return "ERR push <image|region|result|draw|log|container|status> [format|level|olr2] [text]";
-                        }
                         string result = await PushAsync(words[1], words.Length > 2 ? words[2] : null, words.Length > 3 ? words[3] : null);
                         return (result.StartsWith("unknown") || result.StartsWith("no ") || result.StartsWith("push failed") ? "ERR " : "OK ") + result;
                     }
@@ -1117,15 +867,11 @@ namespace VsxDeviceStandIn
                     lock (State.Sync)
                     {
                         return $"OK frame={State.FrameCounter} firmware={State.Firmware} ip={State.IpAddress} mask={State.NetworkMask} gw={State.Gateway} " +
-                               $"mac={State.MacAddress} connections={State.Connections} loggedin={State.LoggedInSessions} requests={State.Requests} rescue={_rescueActive}";
+                               $"mac={State.MacAddress} connections={State.Connections} loggedin={State.LoggedInSessions} requests={State.Requests}";
                     }
                 case "param":
                     lock (State.Sync)
                     {
-                        if (words.Length < 3)
-                        {
-                            return "ERR param <configId> <parameterId>";
-                        }
                         var (_, p, errorId, errorText) = State.FindParameter(words[1], words[2]);
                         return p == null ? $"ERR {errorId} {errorText}" : $"OK {(string)p.Attribute("Value")}";
                     }
@@ -1136,8 +882,8 @@ namespace VsxDeviceStandIn
                     _silent = words.Length > 1 && words[1].Equals("on", StringComparison.OrdinalIgnoreCase);
                     return $"OK silent {(_silent ? "on" : "off")}";
                 case "refuse":
-                    _refuse = words.Length > 1 && !words[1].Equals("off", StringComparison.OrdinalIgnoreCase) ? words[1] : null;
-                    return $"OK refuse {_refuse ?? "off"}";
+                    _refuse = words[1];
+                    return $"OK refuse {_refuse}";
                 default:
                     return $"ERR unknown command {words[0]}";
             }
@@ -1149,14 +895,7 @@ namespace VsxDeviceStandIn
             _intervalTimer?.Dispose();
             foreach (var l in new[] { _command, _tls, _firmware, _http })
             {
-                try
-                {
-                    l?.Stop();
-                }
-                catch
-                {
-                    // stopped
-                }
+                l?.Stop();
             }
             foreach (var r in _resources)
             {

@@ -28,7 +28,7 @@ namespace VsxDeviceStandIn
         public static string Usage =>
             "VsxDevice [--address 127.0.0.1] [--port 50005] [--lookup-port 50004] [--broadcast-port 50005] [--tls-port 50006]\n" +
             "          [--firmware-port 50010] [--http-port 80]\n" +
-            "          [--secure-command] [--no-answer] [--interval-ms 0] [--interval-kinds container,image,result,draw,log,region]\n" +
+            "          [--secure-command] [--no-answer] [--interval-ms 0] [--interval-kinds container,image,result,log,region]\n" +
             "          [--rescue-firmware] [--session-lifetime 300]\n" +
             "Ports given as 0 are chosen by the system; the line 'READY ...' on stdout lists the ports in use.\n" +
             "A port of -1 switches that service off (TLS, firmware, HTTP, lookup, broadcast).";
