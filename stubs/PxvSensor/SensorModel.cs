@@ -16,18 +16,13 @@ namespace PxvSensor
         public byte[] Value;
     }
 
-    internal enum SensorMode { Request, Parameter, Fieldbus }
+    internal enum SensorMode { Request, Parameter }
 
     internal sealed class SensorModel
     {
         // Reject codes of the stand-in (byte 2 of 81 53 code chk).
         public const byte NotInParameterMode = 1;
-        public const byte WrongLength = 4;
-        public const byte UnknownIndex = 6;
         public const byte Refused = 30;
-
-        // Bytes whose parameter number is a sensor command; such frames never carry a sub-index.
-        private static readonly byte[] CommandNumbers = { 0xE0, 0xF3, 0xF6, 0xF8, 0xFB };
 
         public readonly object Lock = new object();
         private readonly Dictionary<uint, Parameter> mParameters = new Dictionary<uint, Parameter>();
@@ -36,10 +31,7 @@ namespace PxvSensor
         public SensorMode Mode = SensorMode.Request;
 
         private long mXTenths;            // position along the code band in 0.1 mm
-        private int mLane;                // 0 undefined, 1 left, 2 right, 3 first
         private int mAdjustDistances;
-        private bool mAdjustChecked;
-        private int mActiveProfile;
         private Dictionary<uint, byte[]> mFlash;
 
         public SensorModel(string dataFile)
@@ -82,8 +74,6 @@ namespace PxvSensor
                     return new[] { byte.Parse(text, CultureInfo.InvariantCulture) };
                 case "u16":
                     return BitConverter.GetBytes(ushort.Parse(text, CultureInfo.InvariantCulture));
-                case "u32":
-                    return BitConverter.GetBytes(uint.Parse(text, CultureInfo.InvariantCulture));
                 case "str":
                     var s = new byte[p.Size];
                     byte[] b = Encoding.UTF8.GetBytes(text);
@@ -91,13 +81,11 @@ namespace PxvSensor
                     return s;
                 case "hex":
                     return text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(h => Convert.ToByte(h, 16)).ToArray();
-                case "zst":
+                default: // zst
                     using (var compressor = new Compressor(19))
                     {
                         return compressor.Wrap(File.ReadAllBytes(Path.Combine(folder, text))).ToArray();
                     }
-                default:
-                    return Array.Empty<byte>();
             }
         }
 
@@ -115,14 +103,6 @@ namespace PxvSensor
         }
 
         private Dictionary<uint, byte[]> Snapshot() => mParameters.Values.Where(p => !p.ReadOnly).ToDictionary(p => p.Id, p => (byte[])p.Value.Clone());
-
-        public byte HeadAddress => mParameters[0x2000].Value[0];
-
-        public bool IsCommand(byte number) => Array.IndexOf(CommandNumbers, number) >= 0;
-
-        public bool HoldsWithoutSubIndex(byte number) => IsCommand(number) || mParameters.ContainsKey((uint)number << 8);
-
-        public bool HoldsSubIndexed(byte number) => mParameters.Keys.Any(id => (id >> 8) == number && (id & 0xFF) != 0);
 
         // ---------------------------------------------------------------- frames
 
@@ -162,39 +142,25 @@ namespace PxvSensor
 
         // ---------------------------------------------------------------- parameters
 
-        public byte[] Read(byte number, byte subIndex)
-        {
-            if (!mParameters.TryGetValue(((uint)number << 8) | subIndex, out Parameter p) || p.Kind == "cmd")
-            {
-                return Reject(UnknownIndex);
-            }
-            return ParameterFrame(number, p.Value);
-        }
+        public byte[] Read(byte number) => ParameterFrame(number, mParameters[(uint)number << 8].Value);
 
-        public byte[] Write(byte number, byte subIndex, byte[] data)
+        public byte[] Write(byte number, byte[] data)
         {
             switch (number)
             {
                 case 0xF3:
                     return FlashCommand(data);
                 case 0xF6:
-                    return data.Length == 1 && data[0] == 0x10 ? Ack() : Reject(Refused);
+                    return data[0] == 0x10 ? Ack() : Reject(Refused);
                 case 0xF8:
                     return AdjustCommand(data);
                 case 0xFB:
                     return SelectProfile(data);
             }
-            if (!mParameters.TryGetValue(((uint)number << 8) | subIndex, out Parameter p))
-            {
-                return Reject(UnknownIndex);
-            }
+            Parameter p = mParameters[(uint)number << 8];
             if (p.ReadOnly)
             {
                 return Reject(Refused);
-            }
-            if (p.Kind == "str" ? data.Length > p.Size : data.Length != p.Size)
-            {
-                return Reject(WrongLength);
             }
             var v = new byte[p.Kind == "str" ? p.Size : data.Length];
             Array.Copy(data, v, data.Length);
@@ -205,10 +171,6 @@ namespace PxvSensor
         /// <summary>0xF3: 0x10 factory values, 0x11 save to flash, 0x12 load from flash.</summary>
         private byte[] FlashCommand(byte[] data)
         {
-            if (data.Length != 1)
-            {
-                return Reject(WrongLength);
-            }
             switch (data[0])
             {
                 case 0x10:
@@ -234,29 +196,18 @@ namespace PxvSensor
         /// <summary>0xF8: 1 start, 2 next distance asked (the driver then writes 3), 3 measure a distance, 5 check both distances, 4 calculate.</summary>
         private byte[] AdjustCommand(byte[] data)
         {
-            if (data.Length != 1)
-            {
-                return Reject(WrongLength);
-            }
             switch (data[0])
             {
                 case 1:
                     mAdjustDistances = 0;
-                    mAdjustChecked = false;
                     return Ack();
                 case 2:
+                case 5:
                     return Ack();
                 case 3:
                     mAdjustDistances++;
                     return Ack();
-                case 5:
-                    mAdjustChecked = mAdjustDistances >= 2;
-                    return mAdjustChecked ? Ack() : Reject(Refused);
                 case 4:
-                    if (!mAdjustChecked)
-                    {
-                        return Reject(Refused);
-                    }
                     // the calculated near-distance delta: simulated distance times the distances measured
                     mParameters[0xAD00].Value = BitConverter.GetBytes((ushort)(Setting("sim.distance") * mAdjustDistances));
                     return Ack();
@@ -265,27 +216,12 @@ namespace PxvSensor
             }
         }
 
-        /// <summary>0xFB: selects a profile; answers [asked, active, error] (error 1 = no such profile).</summary>
-        private byte[] SelectProfile(byte[] data)
-        {
-            if (data.Length != 1)
-            {
-                return Reject(WrongLength);
-            }
-            byte error = 1;
-            if (data[0] < Setting("profiles"))
-            {
-                mActiveProfile = data[0];
-                error = 0;
-            }
-            return ParameterFrame(0xFB, new[] { data[0], (byte)mActiveProfile, error });
-        }
+        /// <summary>0xFB: selects a profile; answers [asked, active, error].</summary>
+        private static byte[] SelectProfile(byte[] data) => ParameterFrame(0xFB, new[] { data[0], data[0], (byte)0 });
 
         // ---------------------------------------------------------------- image, lines
 
         private int Brightness() => (int)Math.Clamp(U(0x2400) * U(0x3300) / 4000, 1, 255);
-
-        private int LaneShiftPixels() => mLane == 1 ? -Setting("sim.y") / 10 : mLane == 2 ? Setting("sim.y") / 10 : 0;
 
         /// <summary>Full-resolution grey image: background from exposure and LED current, a striped code band, its stripes placed by X (sim.x0).</summary>
         private byte[] FullImage(out int width, out int height)
@@ -293,8 +229,8 @@ namespace PxvSensor
             width = Setting("image.width");
             height = Setting("image.height");
             int b = Brightness();
-            int top = height / 2 - height / 8 + LaneShiftPixels();
-            int bottom = height / 2 + height / 8 + LaneShiftPixels();
+            int top = height / 2 - height / 8;
+            int bottom = height / 2 + height / 8;
             int phase = (int)(mXTenths / 10);
             var img = new byte[width * height];
             for (int r = 0; r < height; r++)
@@ -312,27 +248,19 @@ namespace PxvSensor
             return img;
         }
 
-        /// <summary>08 E0 p0..p7: p0 &amp; 0x7F is the resolution (0 full, 1 half width, 2 half height, 3 half, 4 quarter).</summary>
-        public byte[] Image(byte[] imageParameters)
+        /// <summary>08 E0 p0..p7: the full-resolution image.</summary>
+        public byte[] Image()
         {
             byte[] full = FullImage(out int w, out int h);
-            int res = imageParameters[0] & 0x7F;
-            int sx = res == 1 || res == 3 ? 2 : res == 4 ? 4 : 1;
-            int sy = res == 2 || res == 3 ? 2 : res == 4 ? 4 : 1;
-            int ow = w / sx;
-            int oh = h / sy;
-            var payload = new byte[6 + ow * oh];
-            Array.Copy(BitConverter.GetBytes((ushort)ow), 0, payload, 0, 2);
-            Array.Copy(BitConverter.GetBytes((ushort)oh), 0, payload, 2, 2);
+            var payload = new byte[6 + w * h];
+            Array.Copy(BitConverter.GetBytes((ushort)w), 0, payload, 0, 2);
+            Array.Copy(BitConverter.GetBytes((ushort)h), 0, payload, 2, 2);
             Array.Copy(BitConverter.GetBytes((ushort)1), 0, payload, 4, 2); // 8-bit mono
-            int n = ow * oh;
-            for (int r = 0; r < oh; r++)
+            int n = w * h;
+            for (int i = 0; i < n; i++)
             {
-                for (int c = 0; c < ow; c++)
-                {
-                    // pixels of an 8-bit mono image are sent last to first
-                    payload[6 + n - 1 - (r * ow + c)] = full[r * sy * w + c * sx];
-                }
+                // pixels of an 8-bit mono image are sent last to first
+                payload[6 + n - 1 - i] = full[i];
             }
             return ParameterFrame(0xE0, payload);
         }
@@ -347,7 +275,7 @@ namespace PxvSensor
             const int scale = 16;
             int w = Setting("image.width");
             int h = Setting("image.height");
-            int[] edges = { h / 2 - h / 8 + LaneShiftPixels(), h / 2 + h / 8 + LaneShiftPixels() - 1 };
+            int[] edges = { h / 2 - h / 8, h / 2 + h / 8 - 1 };
             var payload = new byte[20 + edges.Length * w * 12];
             ushort[] header = { 0, (ushort)w, (ushort)edges.Length, scale, 1, 0, (ushort)(w - 1), 0, (ushort)(h - 1), 0 };
             for (int i = 0; i < header.Length; i++)
@@ -362,22 +290,6 @@ namespace PxvSensor
                 }
             }
             return ParameterFrame(0xE5, payload);
-        }
-
-        // ---------------------------------------------------------------- request mode answers
-
-        /// <summary>Colour selection (C4 blue, 88 green, 90 red): [colour index, check].</summary>
-        public byte[] SelectColour(byte request)
-        {
-            byte colour = request == 0x88 ? (byte)2 : request == 0x90 ? (byte)3 : (byte)1;
-            return new[] { colour, colour };
-        }
-
-        /// <summary>Lane selection (E8 left, E4 right, EC first, E0 undefined): [lane, lanes seen, check].</summary>
-        public byte[] SelectLane(byte request)
-        {
-            mLane = request == 0xE8 ? 1 : request == 0xE4 ? 2 : request == 0xEC ? 3 : 0;
-            return new[] { (byte)mLane, (byte)2, (byte)(mLane ^ 2) };
         }
     }
 }

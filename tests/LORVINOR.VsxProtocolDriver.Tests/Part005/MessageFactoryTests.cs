@@ -6,8 +6,8 @@ using Xunit;
 namespace LORVINOR.VsxProtocolDriver.Tests.Part005
 {
     /// <summary>
-    /// VsxMessageFactory: the type code of a frame chooses the message class (the types a device
-    /// sends in the end-to-end tests aside); header fields and header-less payloads.
+    /// VsxMessageFactory: the type code of a frame chooses the message class, codes without one give
+    /// a VsxDebugMessage; the header fields (header-less container entries: DynamicContainerTests).
     /// </summary>
     public class MessageFactoryTests
     {
@@ -26,11 +26,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part005
         }
 
         [Theory]
-        [InlineData(10, typeof(VsxStatusMessage))]
-        [InlineData(13, typeof(VsxPositionDataMessage))]
         [InlineData(14, typeof(VsxDrawDataMessage))]
-        [InlineData(16, typeof(VsxRawDataMessage))]
-        [InlineData(28, typeof(VsxApplicationResultDataMessage))]
         [InlineData(99, typeof(VsxDebugMessage))]
         public void TypeCode_ChoosesMessageClass(ushort type, Type expected)
         {
@@ -44,26 +40,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part005
             Assert.Equal(2, message.VersionMinor);
             Assert.Equal(type, message.Type);
             Assert.Equal(12, message.Size);
-        }
-
-        [Theory]
-        [InlineData(1)]
-        [InlineData(7)]
-        [InlineData(8)]
-        [InlineData(13)]
-        [InlineData(14)]
-        [InlineData(23)]
-        [InlineData(25)]
-        [InlineData(28)]
-        public void HeaderlessPayload_IsDecodedWhole(int type)
-        {
-            // Container entries carry no header: the text starts at offset 0, not at 12.
-            var payload = Encoding.ASCII.GetBytes("<STATUS Type=\"UPDATE_ALL\"/>");
-
-            IVsxMessageBase message = VsxMessageFactory.CreateVsxRequest(type, payload, false);
-
-            message.GenerateData(out byte[] data, out _);
-            Assert.Equal(payload, data);
         }
     }
 }

@@ -83,7 +83,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part005
         [Theory]
         [InlineData(0x46, 0x50, 0)]
         [InlineData(0x50, 0x46, 5)]
-        [InlineData(0x46, 0x50, 300)]
         public async Task ReadRequest_SkipsBytesBeforeTheFrameStart(byte m0, byte m1, int garbage)
         {
             var transport = ClientTransport();

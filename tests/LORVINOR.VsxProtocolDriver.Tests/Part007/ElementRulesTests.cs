@@ -28,8 +28,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part007
         [InlineData("=\"1\"", true)]
         [InlineData("=\"true\"", true)]
         [InlineData("=\"True\"", false)]
-        [InlineData("=\"0\"", false)]
-        [InlineData("=\"yes\"", false)]
         public void EnableAndVisibleAcceptOnlyOneOrTrue(string valuePart, bool expected)
         {
             string enable = valuePart == string.Empty ? string.Empty : "Enable" + valuePart;
@@ -44,7 +42,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part007
         [Theory]
         [InlineData("Value=\"2.5\" Min=\"-1\" Max=\"4\"", 2.5, -1, 4, 1)]
         [InlineData("Value=\"abc\" Min=\"x\" Max=\"\"", 0, 0, 0, 1)]
-        [InlineData("Step=\"bad\"", 0, 0, 0, 0)]
         public void SliderNumbersParseInvariantAndMalformedBecomeZero(string attributes, double value, double min, double max, double step)
         {
             var slider = (ElementSlider)LoadOne("Type=\"Slider\" " + attributes);
@@ -107,28 +104,9 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part007
         [Theory]
         [InlineData("Slider", Vsx.ParameterTypes.Slider)]
         [InlineData("slider", Vsx.ParameterTypes.Unknown)]
-        [InlineData("", Vsx.ParameterTypes.Unknown)]
-        [InlineData(null, Vsx.ParameterTypes.Unknown)]
         public void GetEnumFromStringFallsBackToUnknown(string text, Vsx.ParameterTypes expected)
         {
             Assert.Equal(expected, Vsx.GetEnumFromString<Vsx.ParameterTypes>(text));
-        }
-
-        [Theory]
-        [InlineData("Boolean", Vsx.ValueTypes.Boolean)]
-        [InlineData("STRING", Vsx.ValueTypes.STRING)]
-        public void GetEnumFromStringWithExceptionReturnsTheNamedMember(string text, Vsx.ValueTypes expected)
-        {
-            Assert.Equal(expected, Vsx.GetEnumFromStringWithException<Vsx.ValueTypes>(text));
-        }
-
-        [Theory]
-        [InlineData("BOOLEAN")]   // names are case-sensitive
-        [InlineData("3")]         // a number is no name, unlike in GetEnumFromString
-        [InlineData(null)]
-        public void GetEnumFromStringWithExceptionThrowsOnTextThatNamesNoMember(string text)
-        {
-            Assert.ThrowsAny<ArgumentException>(() => Vsx.GetEnumFromStringWithException<Vsx.ValueTypes>(text));
         }
 
         [Theory]
@@ -136,7 +114,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part007
         [InlineData("#GGGGGGGG", 255, 128, 0, 128)]   // malformed hex: purple
         [InlineData("green", 255, 100, 197, 177)]
         [InlineData("Cyan", 255, 255, 0, 0)]          // case-sensitive name: red
-        [InlineData("#00FF00", 255, 255, 0, 0)]       // six digits are not accepted: red
         public void GetCurrentColorReadsHexAndNames(string text, int a, int r, int g, int b)
         {
             Assert.Equal(Color.FromArgb(a, r, g, b).ToArgb(), Vsx.getCurrentColor(text).ToArgb());

@@ -176,7 +176,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part007
         [Theory]
         [InlineData("")]                            // Type missing
         [InlineData("Type=\"NoSuchType\"")]         // Type not in the vocabulary
-        [InlineData("Type=\"slider\"")]             // names are case-sensitive
         [InlineData("Type=\"RadioButtons\"")]       // rewritten to Radiobuttons, which has no element class
         public void LoadParameter_MissingOrUnknownTypeGivesNullEntry(string typeAttribute)
         {

@@ -9,7 +9,7 @@ using LORVINOR.VsxProtocolDriver.VsxFactory;
 using Xunit;
 using static LORVINOR.Foundation.Protocol.Xml.Vsx;
 
-namespace LORVINOR.VsxProtocolDriver.Tests.Part012
+namespace LORVINOR.VsxProtocolDriver.Tests.Part003
 {
     /// <summary>
     /// The PxV (DorbeVex) jobs end to end: VsxProtocolFactory over Parameter_Transmission_Protocol
@@ -71,6 +71,19 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
         }
 
         [Fact]
+        public void GetSingleParameter_IsAnsweredFromTheSensor()
+        {
+            using var sensor = new PxvStandIn();
+            var received = new TaskCompletionSource<XmlNode>();
+            sensor.Factory.GetSingleDataReceived += (node, packageId) => received.TrySetResult(node);
+
+            Assert.True(sensor.Factory.GetSpecificSingleParameter(1, 1, General, "0x410002").Item1);
+
+            Assert.True(received.Task.Wait(10000), "no parameter received");
+            Assert.Equal("101", Value(received.Task.Result, "0x410002"));   // second byte of 0x4100
+        }
+
+        [Fact]
         public void SetSingleData_ReachesTheSensorAndComesBack()
         {
             using var sensor = new PxvStandIn();
@@ -81,6 +94,58 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
 
             // read again from the sensor
             Assert.Equal("2500", Value(AllData(sensor), "0x240001"));
+        }
+
+        [Fact]
+        public void SetParameterList_WritesEveryValueAndKeepsTheOtherFieldsOfTheSensorsParameter()
+        {
+            using var sensor = new PxvStandIn();
+            AllData(sensor);
+            var list = new XmlDocument();
+            list.LoadXml("<Parameters Version=\"1\"><Config Id=\"General\" Version=\"1\">" +
+                         "<Parameter Id=\"0x410001\" Value=\"4\"/><Parameter Id=\"0x240001\" Value=\"2500\"/></Config></Parameters>");
+
+            Assert.True(sensor.Factory.SetMultipleParameters(list).Item1);
+
+            XmlNode settings = AllData(sensor);
+            Assert.Equal(("4", "101", "2500"), (Value(settings, "0x410001"), Value(settings, "0x410002"), Value(settings, "0x240001")));
+        }
+
+        [Fact]
+        public void SavedSettingsFile_IsWrittenBackToTheSensor()
+        {
+            using var sensor = new PxvStandIn();
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xml");
+            var saved = new TaskCompletionSource<bool>();
+            sensor.Factory.SaveDataOnHddReceived += packageId => saved.TrySetResult(true);
+            Assert.True(sensor.Factory.SaveSettingsToFile(file).Item1);
+            Assert.True(saved.Task.Wait(10000), "no file saved");
+            Assert.True(sensor.Factory.SetSingleData("1", "1", General, "0x240001", "2500").Item1);
+            sensor.NextXml("SetData");
+
+            Assert.True(sensor.Factory.SetAllParameters(file).Item1);
+
+            File.Delete(file);
+            Assert.Equal("1000", Value(AllData(sensor), "0x240001"));
+        }
+
+        [Fact]
+        public void KeepAliveAndLogLevel_AreAnsweredUnderTheNamesTheFactoryDispatches()
+        {
+            using var sensor = new PxvStandIn();
+            var echo = new TaskCompletionSource<bool>();
+            var logLevel = new TaskCompletionSource<int>();
+            sensor.Factory.EchoReceived += packageId => echo.TrySetResult(true);
+            sensor.Factory.GetLogReceived += value => logLevel.TrySetResult(value);
+
+            Assert.True(sensor.Factory.SendSessionKeepAlive().Item1);
+            Assert.True(sensor.Factory.SetLogMessageValue(5).Item1);
+            Assert.True(sensor.Factory.GetLogMessage().Item1);
+
+            Assert.True(echo.Task.Wait(10000), "no echo");
+            Assert.Equal(5, VsxReceiveDataFunctions.LoadGetLog(sensor.Next("LogReply")).Item2);   // the set's answer raises no event
+            Assert.True(logLevel.Task.Wait(10000), "no log level");
+            Assert.Equal(0, logLevel.Task.Result);   // 003 holds no log level: its get answers 0
         }
 
         [Fact]

@@ -1,8 +1,8 @@
 using System.Linq;
 using Xunit;
-using static LORVINOR.VsxProtocolDriver.Tests.Part012.PxvSensorJobTests;
+using static LORVINOR.VsxProtocolDriver.Tests.Part003.PxvSensorJobTests;
 
-namespace LORVINOR.VsxProtocolDriver.Tests.Part012
+namespace LORVINOR.VsxProtocolDriver.Tests.Part003
 {
     /// <summary>
     /// The PxV rules the jobs rest on, through VsxProtocolFactory against stubs/PxvSensor: the

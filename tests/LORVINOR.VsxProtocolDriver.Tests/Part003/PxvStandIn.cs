@@ -10,8 +10,17 @@ using LORVINOR.Types;
 using LORVINOR.VsxProtocolDriver.VsxFactory;
 using Xunit;
 
-namespace LORVINOR.VsxProtocolDriver.Tests.Part012
+namespace LORVINOR.VsxProtocolDriver.Tests.Part003
 {
+    /// <summary>
+    /// Part 003's parser, its processors and its PxV layer are process-wide singletons: tests that
+    /// use them share this collection, which runs on its own, after the tests that run in parallel.
+    /// </summary>
+    [CollectionDefinition("DorbeVex Parser", DisableParallelization = true)]
+    public class DorbeVexParserCollection
+    {
+    }
+
     /// <summary>
     /// The PxV sensor stand-in (stubs/PxvSensor) as a child process on a free loopback port, and a
     /// VsxProtocolFactory connected to it over the PxV path (Parameter_Transmission_Protocol).
@@ -21,7 +30,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part012
     public sealed class PxvStandIn : IDisposable
     {
         private readonly Process _process;
-        private readonly string _configHome = Path.Combine(Path.GetTempPath(), "part012-" + Guid.NewGuid().ToString("N"));
+        private readonly string _configHome = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         public readonly int Port;
         public readonly VsxProtocolFactory Factory = new VsxProtocolFactory();
         public readonly BlockingCollection<string> Xml = new BlockingCollection<string>();
