@@ -10,7 +10,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part002
 {
     /// <summary>
     /// WriterFunctions saves an image message (type 2) as png, which ReaderFunctions loads back, and
-    /// leaves no file for a result that is no XML (containers: Device/Issue10/SaveAndUploadTests).
+    /// leaves no file for a result that is no XML (containers: Device/Streaming/SaveAndUploadTests).
     /// </summary>
     public sealed class DataFileTests : IDisposable
     {

@@ -129,7 +129,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part002
                 device.DeviceConnectionsList[DeviceConnection.Id.Answer].TransportSecurityTypes);
         }
 
-        /// <summary>A session type the vocabulary does not name is refused (refusals by status: Device/Issue11/SessionTests).</summary>
+        /// <summary>A session type the vocabulary does not name is refused (refusals by status: Device/Administration/SessionTests).</summary>
         [Fact]
         public void SessionReply_OfAnUnknownTypeIsRefused()
         {

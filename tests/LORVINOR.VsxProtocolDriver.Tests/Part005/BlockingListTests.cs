@@ -7,7 +7,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part005
 {
     /// <summary>
     /// BlockingList, the frame and log queue: the error ids of the wait, and a reset with other
-    /// settings (full queues, timeout and cancel on a device's frames: Device/Issue10/StreamingTests).
+    /// settings (full queues, timeout and cancel on a device's frames: Device/Streaming/StreamingTests).
     /// </summary>
     public class BlockingListTests
     {

@@ -7,33 +7,12 @@ using Xunit;
 namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Streaming
 {
     /// <summary>
-    /// The container grabber (ResetDynamicContainerGrabber, GetDynamicContainer, GetCachedContainer) and the log grabber
-    /// of IVsxProtocolDriver on frames the stand-in pushes, and what the received containers hold.
+    /// The container grabber (ResetDynamicContainerGrabber, GetDynamicContainer) and the log grabber of
+    /// IVsxProtocolDriver on frames the stand-in pushes, and what the received containers hold (the entries as a
+    /// native host reads them, and the cached containers: ExportTests).
     /// </summary>
     public class StreamingTests : StreamingTestBase
     {
-        [Fact]
-        public void PushedContainerIsHandedOutWithEveryTaggedEntry()
-        {
-            var driver = ConnectDriver();
-            driver.ResetDynamicContainerGrabber(4, Strategy.Buffer);
-            long fc = Push("container");
-
-            var (ok, container, missing, _) = driver.GetDynamicContainer(3000).Result;
-
-            Assert.True(ok);
-            Assert.Equal(0, missing);
-            Assert.Equal(new[] { "LeftRaw", "DisparityC", "DisparityDesc", "Transformation", "CaptureInfo", "Confidence", "ResultData" },
-                container.TagListOfContainedMessages);
-            var disparity = Assert.IsType<VsxImageData2Message>(container.GetMessage("DisparityC"));
-            Assert.Equal((ImageData2Format.Coord3D_C16, Width, Height, fc), (disparity.Format, disparity.Width, disparity.Height, disparity.FrameCounter));
-            Assert.Equal(Disparity(Width - 1, fc), BitConverter.ToUInt16(disparity.ImageData, (Width - 1) * 2) * disparity.CoordinateScale);
-            var capture = Assert.IsType<VsxCaptureInformationMessage>(container.GetMessage("CaptureInfo"));
-            Assert.Equal(((ulong)fc, uint.Parse(Param("ExposureTime"))), (capture.FrameCounter, capture.ExposureTime));
-            var result = XElement.Parse(Assert.IsType<VsxResultDataMessage>(container.GetMessage("ResultData")).ResultString);
-            Assert.Equal(fc.ToString(), (string)result.Attribute("FrameCounter"));
-        }
-
         [Fact]
         public void PushedRegionImageGivesItsSizeThroughIVsxImage()
         {
@@ -104,21 +83,6 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Streaming
             Assert.Null(container);
             Assert.Equal(expected, error.Id);
             Assert.InRange(watch.ElapsedMilliseconds, 100, 2500);
-        }
-
-        [Fact]
-        public void CachedContainersAreReadOldestFirstWithoutTakingThem()
-        {
-            var driver = ConnectDriver();
-            driver.ResetDynamicContainerGrabber(3, Strategy.Buffer);
-            long first = Push("image mono8"), second = Push("result");
-            Settle(driver, () => Control("push log INFO settle"));
-
-            Assert.Equal(first, ((VsxImageData2Message)driver.GetCachedContainer(0).GetMessage("Image")).FrameCounter);
-            Assert.Contains($"FrameCounter=\"{second}\"", ((VsxResultDataMessage)driver.GetCachedContainer(1).GetMessage("ResultData")).ResultString);
-            Assert.Null(driver.GetCachedContainer(2));
-            Assert.Equal(2, driver.NumberOfCachedContainers);
-            Assert.Same(driver.GetCachedContainer(0), Next(driver));
         }
 
         /// <summary>
