@@ -26,9 +26,14 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Streaming
         /// <summary>A camera parameter as the stand-in holds it.</summary>
         protected string Param(string id) => DeviceValue("Camera", id);
 
-        /// <summary>Has the stand-in push one frame; returns its frame counter.</summary>
+        /// <summary>
+        /// Has the stand-in push one frame; returns its frame counter. The stand-in pushes on the driver's answer (TLS)
+        /// connection once it holds it, so the push waits for that connection: a frame sent on the command connection
+        /// meanwhile would be handled beside, not in order with, the later ones.
+        /// </summary>
         protected long Push(string what)
         {
+            Assert.True(WaitFor(() => Reports.Any(r => r.Contains("(tls) from"))), "the answer connection did not open");
             string answer = Control("push " + what);
             Assert.StartsWith("OK ", answer);
             var m = Regex.Match(answer, @"frame (\d+)");
