@@ -10,11 +10,12 @@
 //
 // Frames answered (chk = XOR of the preceding bytes; the stand-in reads it without checking it):
 //   00 FE FE probe, 00 FD FD, 00 FF FF, A8 57 (parameter mode)     -> 4 bytes (81 AC 00 2D or 81 53 01 chk)
-//   80 PP chk (read)                                                -> [80|n] PP data chk, or FF PP len32 data chk
+//   80 PP chk (read)                                                -> [80|n] PP data chk, FF PP len32 data chk or reject
 //   n PP data chk / 7F PP len32 data chk (write)                    -> 81 AC 00 2D or reject 81 53 code chk
 //   08 E0 p0..p7 chk (image)  00 E5 E5 (lines)
 //   writes of F3 (factory/save/load), F6, F8 (adjust), FB (profile) are commands
-// Reject codes of the stand-in: 1 not in parameter mode (probe), 30 refused (read-only parameter, unknown command value).
+// Reject codes of the stand-in: 1 not in parameter mode (probe), 30 refused (a parameter it does not hold, read-only
+// parameter, unknown command value).
 using System.Net;
 using System.Net.Sockets;
 

@@ -142,7 +142,7 @@ namespace PxvSensor
 
         // ---------------------------------------------------------------- parameters
 
-        public byte[] Read(byte number) => ParameterFrame(number, mParameters[(uint)number << 8].Value);
+        public byte[] Read(byte number) => mParameters.TryGetValue((uint)number << 8, out Parameter p) ? ParameterFrame(number, p.Value) : Reject(Refused);
 
         public byte[] Write(byte number, byte[] data)
         {
@@ -157,8 +157,7 @@ namespace PxvSensor
                 case 0xFB:
                     return SelectProfile(data);
             }
-            Parameter p = mParameters[(uint)number << 8];
-            if (p.ReadOnly)
+            if (!mParameters.TryGetValue((uint)number << 8, out Parameter p) || p.ReadOnly)
             {
                 return Reject(Refused);
             }

@@ -537,9 +537,13 @@ namespace VsxDeviceStandIn
 
         // ------------------------------------------------------------------ firmware (type 11) and HTTP status
 
-        /// <summary>Accepts a file whose four int32 version fields (offsets 18, 22, 26, 30) lie in 0..9999.</summary>
+        /// <summary>Accepts a file that holds four int32 version fields (offsets 18, 22, 26, 30) in 0..9999.</summary>
         public static (bool ok, string reason, string version) CheckFirmware(byte[] file)
         {
+            if (file.Length < 34)
+            {
+                return (false, $"File too short for the version fields ({file.Length} bytes)", null);
+            }
             var v = new int[4];
             for (int i = 0; i < 4; i++)
             {
@@ -676,7 +680,11 @@ namespace VsxDeviceStandIn
             {
                 lock (State.Sync)
                 {
-                    ApplyNetwork(req);
+                    // A broadcast setting is meant for the device whose MAC address it names.
+                    if (string.Equals(req.Get("MacAddress"), State.MacAddress, StringComparison.OrdinalIgnoreCase))
+                    {
+                        ApplyNetwork(req);
+                    }
                 }
                 return;
             }
