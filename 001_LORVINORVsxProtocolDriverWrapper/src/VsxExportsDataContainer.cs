@@ -570,8 +570,8 @@ typedef struct _VsxImage{
             destImage.frameCounter = frameCounter;
             destImage.width = srcImage.Width;
             destImage.height = srcImage.Height;
-            // This copy assumes one byte per pixel and no row padding, so the line pitch is set
-            // equal to the width.
+            // The copy below writes one byte per pixel without row padding, so the line pitch is
+            // set equal to the width.
             destImage.linePitch = srcImage.Width;
             destImage.axisMin = 0;
             destImage.axisMax = 255;
@@ -582,8 +582,8 @@ typedef struct _VsxImage{
             destImage.coordinateScale = 1.0;
 
             // This is the byte count for one byte per pixel, for example 640 * 480 = 307200 bytes.
-            // The copy reads this many bytes from the start of the locked bitmap, so any row
-            // stride larger than the width would shift rows.
+            // The copy walks the locked bitmap row by row using its stride, taking the first byte
+            // of each pixel.
             int length = srcImage.Width * srcImage.Height;
             destImage.rawdata = Marshal.AllocHGlobal(length);
 
@@ -593,7 +593,18 @@ typedef struct _VsxImage{
                 // the bitmap's own pixel format, so the bytes are taken without any conversion.
                 var bmd = srcImage.LockBits(new System.Drawing.Rectangle(0, 0, srcImage.Width, srcImage.Height),
                               System.Drawing.Imaging.ImageLockMode.ReadOnly, srcImage.PixelFormat);
-                Buffer.MemoryCopy(bmd.Scan0.ToPointer(), destImage.rawdata.ToPointer(), length, length);
+                int bytesPerPixel = Math.Max(1, System.Drawing.Image.GetPixelFormatSize(srcImage.PixelFormat) / 8);
+                byte* src = (byte*)bmd.Scan0.ToPointer();
+                byte* dst = (byte*)destImage.rawdata.ToPointer();
+                for (int y = 0; y < srcImage.Height; y++)
+                {
+                    byte* row = src + (long)y * bmd.Stride;
+                    byte* dstRow = dst + (long)y * srcImage.Width;
+                    for (int x = 0; x < srcImage.Width; x++)
+                    {
+                        dstRow[x] = row[x * bytesPerPixel];
+                    }
+                }
                 // UnlockBits must follow the copy. If it is skipped, the bitmap stays locked and
                 // later LockBits calls on it fail.
                 srcImage.UnlockBits(bmd);

@@ -76,6 +76,27 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part001
             Assert.Equal(expectedValue, Marshal.ReadInt32(result));
         }
 
+        [Fact]
+        public void RegionImageWhoseWidthIsNoMultipleOfFourIsExportedRowByRow()
+        {
+            // 8-bit bitmap rows are padded to four bytes: 5 pixels a row, stride 8
+            var bitmap = new System.Drawing.Bitmap(5, 2, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
+            var bits = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, 5, 2), System.Drawing.Imaging.ImageLockMode.WriteOnly, bitmap.PixelFormat);
+            for (int y = 0; y < 2; y++)
+                Marshal.Copy(Enumerable.Range(5 * y + 1, 5).Select(v => (byte)v).ToArray(), 0, bits.Scan0 + y * bits.Stride, 5);
+            bitmap.UnlockBits(bits);
+            container.AddMessage("Region", new VsxImageDataRegionMessage(0, false) { Image = bitmap, FrameCounter = 1 });
+            nint pImage = mem.Slot();
+
+            Assert.Equal(0, Native.GetImage(Dch, mem.Utf8("Region"), pImage));
+
+            var image = Marshal.PtrToStructure<VsxImage>(Marshal.ReadIntPtr(pImage));
+            var exported = new byte[10];
+            Marshal.Copy(image.rawdata, exported, 0, 10);
+            Assert.Equal((5, 5), (image.width, image.linePitch));
+            Assert.Equal(Enumerable.Range(1, 10).Select(v => (byte)v), exported);
+        }
+
         [Theory]
         [InlineData("vsx_GetImage dch", VsxStatusCode.VSX_STATUS_ERROR_VSX_DATA_CONTAINER_HANDLE_ZERO)]
         [InlineData("vsx_GetImage unknown container", VsxStatusCode.VSX_STATUS_ERROR_UNABLE_TO_FIND_VSX_DATA_CONTAINER)]
