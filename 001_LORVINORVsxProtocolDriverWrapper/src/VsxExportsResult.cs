@@ -23,9 +23,17 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
             if(retVal != (int)VsxStatusCode.VSX_STATUS_SUCCESS) { 
                 return retVal;
             }
-            XmlDocument xmlDocument = new XmlDocument();
-            xmlDocument.LoadXml(resultXmlData);
-            var node = xmlDocument.DocumentElement.SelectSingleNode(xPathString);
+            XmlNode node;
+            try
+            {
+                XmlDocument xmlDocument = new XmlDocument();
+                xmlDocument.LoadXml(resultXmlData);
+                node = xmlDocument.DocumentElement.SelectSingleNode(xPathString);
+            }
+            catch (Exception)
+            {
+                return (int)VsxStatusCode.VSX_ERROR_UNEXPECTED;
+            }
 
             if (node == null)
             {

@@ -68,6 +68,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part001
         [Theory]
         [InlineData("Object/@Ratio", (int)VsxStatusCode.VSX_WARNING_UNABLE_TO_CONVERT_DATA, 0)]
         [InlineData("Object/@Missing", (int)VsxStatusCode.VSX_WARNING_XPATH_NOT_FOUND, 0)]
+        [InlineData("Object[", (int)VsxStatusCode.VSX_ERROR_UNEXPECTED, 0)]   // malformed: an error code, no exception out of the export
         public void ResultElementIsReadByXPath(string xPath, int expectedStatus, int expectedValue)
         {
             nint result = mem.Slot();
