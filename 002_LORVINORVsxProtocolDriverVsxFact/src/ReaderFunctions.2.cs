@@ -247,12 +247,13 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
             int x = int.Parse(strDim[0]);
             int y = int.Parse(strDim[1]);
             int maxValue = int.Parse(NextNonCommentLine(br));
-            if (x < 0 || y < 0 || (long)x * y > Array.MaxLength)
+            int bytesPerPixel = maxValue > 255 ? 2 : 1;
+            if (x < 0 || y < 0 || (long)x * y * bytesPerPixel > Array.MaxLength)
             {
                 throw new InvalidDataException("Invalid PGM image dimensions.");
             }
 
-            int length = x * y;
+            int length = x * y * bytesPerPixel;
             using MemoryStream pixels = new MemoryStream();
             byte[] buffer = new byte[4096];
             while (pixels.Length < length)
