@@ -168,8 +168,8 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                     case VsxMessageType.Status:
                     case VsxMessageType.ImageDataPreview:
                     case VsxMessageType.GroundSpeed:
-                        // Text is routed here, but SaveToJson writes nothing for Text and still
-                        // reports success, leaving an empty file.
+                        // All of these types, Text included, are serialized to JSON by
+                        // SaveToJson.
                         if (extension != ".json") { filename += ".json"; }
                         {
                             (bool, Error) res;
@@ -1051,9 +1051,10 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
         /// <returns></returns>
         private static (bool, Error) SaveToJson(Stream fileStream, IVsxMessageBase msg)
         {
-            // Only these types are serialized. Anything else, e.g. Text, writes nothing and still
-            // returns success.
-            if (msg.MessageType == VsxMessageType.Info ||
+            // Only these types are serialized. Anything else writes nothing and still returns
+            // success.
+            if (msg.MessageType == VsxMessageType.Text ||
+                msg.MessageType == VsxMessageType.Info ||
                 msg.MessageType == VsxMessageType.Statistics ||
                 msg.MessageType == VsxMessageType.Message ||
                 msg.MessageType == VsxMessageType.Status ||
