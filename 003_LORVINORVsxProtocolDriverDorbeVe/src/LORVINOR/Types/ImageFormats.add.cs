@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
@@ -20,7 +21,13 @@ namespace LORVINOR.Types
             byte[] imageData = ImageToByteArray(originalBitmap);
             try
             {
-                return ImageFormats.CreateBayerImage(imageData, originalBitmap.Width, originalBitmap.Height);
+                int stride = imageData.Length / originalBitmap.Height;
+                byte[] packedData = new byte[originalBitmap.Width * originalBitmap.Height];
+                for (int row = 0; row < originalBitmap.Height; row++)
+                {
+                    Array.Copy(imageData, row * stride, packedData, row * originalBitmap.Width, originalBitmap.Width);
+                }
+                return ImageFormats.CreateBayerImage(packedData, originalBitmap.Width, originalBitmap.Height);
             }
             catch
             {
@@ -74,7 +81,7 @@ namespace LORVINOR.Types
             Bitmap bmpOut = new Bitmap(width, height, pixelFormat);
 
             // Main loop, process a block of two by two pixel in each run
-            for (int y = 1; y < height - 1; y += 2)
+            for (int y = 1; y < height - 2; y += 2)
             {
                 // Blocks start at (1,1) in steps of two. Each block reads up to column x+2 and row
                 // y+2. Row 0 and column 0 are never interpolated here, which is why the border
@@ -108,7 +115,7 @@ namespace LORVINOR.Types
             Bitmap bmpOut = new Bitmap(width, height, pixelFormat);
 
             // Main loop, process a block of two by two pixel in each run
-            for (int y = 1; y < height - 1; y += 2)
+            for (int y = 1; y < height - 2; y += 2)
             {
                 for (int x = 1; x < width - 1; x += 2)
                 {
