@@ -117,7 +117,14 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 						using (var ms = new MemoryStream())
 						{
 							testImage.Save(ms, ImageFormat.Bmp);
-							_currentImageBuffer = ms.ToArray();
+							var bmpBytes = ms.ToArray();
+							var imageBuffer = new byte[PcvHeaderLength + bmpBytes.Length];
+							imageBuffer[1] = 0xE0;
+							Array.Copy(BitConverter.GetBytes((ushort)testImage.Width), 0, imageBuffer, 6, 2);
+							Array.Copy(BitConverter.GetBytes((ushort)testImage.Height), 0, imageBuffer, 8, 2);
+							Array.Copy(BitConverter.GetBytes((ushort)ImageTypePCV.standardfile), 0, imageBuffer, 10, 2);
+							Array.Copy(bmpBytes, 0, imageBuffer, PcvHeaderLength, bmpBytes.Length);
+							_currentImageBuffer = imageBuffer;
 							_currentImageResolution = 0;
 						}
 					}
@@ -393,6 +400,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
             {
 				if (pcvImageType == ImageTypePCV.sw8bit)
 				{
+					pcv_img_buffer = (byte[])pcv_img_buffer.Clone();
 					Array.Reverse(pcv_img_buffer, PcvHeaderLength, pcv_img_buffer.Length - PcvHeaderLength);
 				}
 			}

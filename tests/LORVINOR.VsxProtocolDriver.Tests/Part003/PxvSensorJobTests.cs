@@ -176,6 +176,11 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part003
             // background: exposure 1000 x LED current 400 / 4000; the code band's dark stripe in the middle
             Assert.Equal(100, image.ImageData[0]);
             Assert.Equal(25, image.ImageData[60 * 160]);
+
+            // a refresh draws the image it holds again, the same way up
+            Assert.True(sensor.Factory.SetSingleData("1", "1", General, "RefreshOverlay", "1").Item1);
+            var refreshed = Assert.IsType<VsxImageDataRegionMessage>(sensor.NextImage());
+            Assert.Equal(25, refreshed.ImageData[60 * 160]);
         }
 
         [Fact]
