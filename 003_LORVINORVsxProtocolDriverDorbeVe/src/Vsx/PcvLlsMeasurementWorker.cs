@@ -94,13 +94,16 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
         public static void ResetCounter()
         {
             Interlocked.Exchange(ref _measurementCounter, 0);
+            Interlocked.Exchange(ref _failureCounter, 0);
         }
 
         public static Boolean GetMeasurement( LORVINOR.VsxProtocolDriver.DorbeVex.Communication.PxV_Sensor mSensor, IParameterDAO mDAO, ref XmlNode measurementNode, ref List<XmlNode> drawNodes, ref bool continueMeasurement)
         {
-            // If the sensor read fails, the counter and the output nodes stay untouched.
+            // If the sensor read fails, the reading and the failure are counted and the output nodes stay untouched.
             if (mSensor.GetMeasurement(mMeasurement, out Byte[] result) == false)
             {
+                Interlocked.Increment(ref _measurementCounter);
+                Interlocked.Increment(ref _failureCounter);
                 return false;
             }
 
