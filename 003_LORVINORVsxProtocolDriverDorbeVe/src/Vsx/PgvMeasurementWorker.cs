@@ -668,7 +668,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                         // bits of one byte with the top bits of the next, so 8 packed bytes give 7
                         // characters. Example: packed 0x20, 0x50 give (0x20 << 1) | (0x50 >> 6) =
                         // 0x41.
-                        for (var i = 0; i < TagLength; i++)
+                        for (var i = 0; i < TagLength && i2 + 1 < maxBytes; i++)
                         {
                             unpackeddata[j++] = (byte)((tempdata[i2] << shift) | (tempdata[i2 + 1] >> rightshift));
                             shift += 1;
