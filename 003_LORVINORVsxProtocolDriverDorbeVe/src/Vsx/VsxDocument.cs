@@ -56,9 +56,9 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
             SortedList<string, string> controlValues = ParameterDataToControlStrings(defaultParameterToUpdate, ParameterType.Default);
             bool switched = UpdateControls(controlValues);
             controlValues = ParameterDataToControlStrings(fieldbusParameterToUpdate, ParameterType.Fieldbus);
-            // The non-short-circuit & makes the fieldbus update run even when the default update
-            // returned false. The result is true only if both calls switched controls.
-            return switched & UpdateControls(controlValues);
+            // The non-short-circuit | makes the fieldbus update run even when the default update
+            // returned true. The result is true if either call switched controls.
+            return switched | UpdateControls(controlValues);
         }
 
         public bool ResetFunctionCallValues(IList<string> updatedControls)
@@ -985,10 +985,16 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
             else
             {
                 Byte result = 0;
-                // Decimal text outside 0..255, including negatives, gives 0.
+                // Negative decimal text from -127 to -1 maps to 128 minus the value, the inverse
+                // of the int8 read in BytesToValueString. Other text outside 0..255 gives 0.
                 if (Byte.TryParse(number, out result))
                 {
                     return result;
+                }
+                Int16 negative;
+                if (Int16.TryParse(number, out negative) && negative < 0 && negative > -128)
+                {
+                    return (byte)(128 - negative);
                 }
                 return 0;
             }
@@ -1215,9 +1221,9 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
             if (parameterAttribute.MoveNext())
             {
                 string itemId = parameterAttribute.Current.Value;
-                // The item id stored in Value is searched from the document root. The first ITEM
-                // with that id anywhere wins, not only one under this parameter.
-                XPathNavigator itemName = parameterAttribute.Current.SelectSingleNode("//ITEM[@Id='" + itemId + "']/@Name"); // selectattribute
+                // The item id stored in Value is searched among the ITEM children of this
+                // parameter only.
+                XPathNavigator itemName = parameterAttribute.Current.SelectSingleNode("../ITEM[@Id='" + itemId + "']/@Name"); // selectattribute
                 if (itemName != null)
                 {
                     return itemName.Value;

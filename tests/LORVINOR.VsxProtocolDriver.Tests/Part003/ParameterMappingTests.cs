@@ -40,13 +40,15 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part003
             _cache[0x0300] = Encoding.UTF8.GetBytes("PGV-7".PadRight(32, '\0'));
             _cache[0x5D00] = new byte[] { 0x02 };
 
-            _doc.UpdateDocumentFromParameter(new uint[] { 0x3900, 0x0300, 0x5D00 }, new uint[0]);
+            // true: the switch on 0x5D00 changed which controls are visible
+            Assert.True(_doc.UpdateDocumentFromParameter(new uint[] { 0x3900, 0x0300, 0x5D00 }, new uint[0]));
 
             Assert.Equal("0", Value("0x390001"));                      // bit 0
             Assert.Equal("1", Value("0x390002"));                      // bit 1
             Assert.Equal("PGV-7", Value("0x030001"));
             Assert.Equal("PGV-7", _doc.GetSensorNode().Attributes["Name"].Value);
             Assert.Equal("0", _doc.GetParameterAttributeValue("General", "0x390001", "Visible")); // case "2"
+            Assert.Equal("0.1 mm", _doc.GetCurrentItemName("General", "0x210001"));  // its own item 0, not the first in the document
         }
     }
 }
