@@ -75,6 +75,9 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
             // "//PARAMETER" selects matching nodes anywhere in the document, not only below navi.
             while (iter.MoveNext())
             {
+                id = null;
+                subId = string.Empty;
+                value = null;
                 //Get first attribute
                 hasAttributes = iter.Current.MoveToFirstAttribute();
                 //Does the node hat attributes ?
@@ -136,6 +139,9 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
             XPathNodeIterator iter = navi.Select("//CONFIGURATION[@Type='Fieldbus']");
             while (iter.MoveNext())
             {
+                id = null;
+                subId = string.Empty;
+                value = null;
                 //Get first attribute
                 hasAttributes = iter.Current.MoveToFirstAttribute();
                 //Does the node hat attributes ?
