@@ -2221,7 +2221,7 @@ internal class VsxProtocolDriverImpl : IVsxProtocolDriver, IDisposable
             // List entries are read only for string-typed items; an entry without an id or name
             // throws.
             if (s.ValueType.ToString().ToUpper(CultureInfo.InvariantCulture) ==
-                Vsx.ValueTypes.String.ToString())
+                Vsx.ValueTypes.String.ToString().ToUpper(CultureInfo.InvariantCulture))
             {
                 s.Items.AddRange((from x in r.Descendants(Vsx.Elements.ListEntry.ToString())
                                   select new ItemTuple
