@@ -132,10 +132,9 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx
                 return default;
             }
 
-            // GetConsumingEnumerable removes items as it enumerates and, unless adding is
-            // completed, blocks waiting for more, so this call drains the queue and does not
-            // return while producers may still add.
-            var sourceList = _blockingCollection.GetConsumingEnumerable().ToArray();
+            // ToArray takes a snapshot of the queued items without removing them and returns
+            // at once, even while producers may still add.
+            var sourceList = _blockingCollection.ToArray();
             if (pos >= 0 && pos < sourceList.Length)
             {
                 return sourceList[pos];
@@ -151,9 +150,9 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx
             if (_blockingCollection != null && _blockingCollection.BoundedCapacity == capacity &&
                 CurrentStrategy == strategy)
             {
-                while (_blockingCollection?.Count > 0)
+                while (_blockingCollection.TryTake(out var taken))
                 {
-                    var old = _blockingCollection.Take() as IDisposable;
+                    var old = taken as IDisposable;
                     old?.Dispose();
                 }
                 return;
@@ -161,9 +160,9 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx
             // Adding is completed first so no producer can refill the collection while it is
             // drained and disposed.
             _blockingCollection?.CompleteAdding();
-            while (_blockingCollection?.Count > 0)
+            while (_blockingCollection != null && _blockingCollection.TryTake(out var taken))
             {
-                var old = _blockingCollection.Take() as IDisposable;
+                var old = taken as IDisposable;
                 old?.Dispose();
             }
             _blockingCollection?.Dispose();
@@ -190,9 +189,9 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx
             var backup = _blockingCollection;
             _blockingCollection = null;
             backup?.CompleteAdding();
-            while (backup?.Count > 0)
+            while (backup != null && backup.TryTake(out var taken))
             {
-                var old = backup.Take() as IDisposable;
+                var old = taken as IDisposable;
                 old?.Dispose();
             }
 
