@@ -107,16 +107,16 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx
             // reset on this path.
             if (_blockingCollection != null && _blockingCollection.BoundedCapacity == capacity && CurrentStrategy == strategy)
             {
-                while (_blockingCollection?.Count > 0)
-                    (_blockingCollection.Take() as IDisposable)?.Dispose();
+                while (_blockingCollection.TryTake(out var item))
+                    (item as IDisposable)?.Dispose();
                 return;
             }
 
             // Stops new adds before draining, so Enqueue cannot refill the collection that is
             // about to be disposed.
             _blockingCollection?.CompleteAdding();
-            while (_blockingCollection?.Count > 0)
-                (_blockingCollection.Take() as IDisposable)?.Dispose();
+            while (_blockingCollection != null && _blockingCollection.TryTake(out var old))
+                (old as IDisposable)?.Dispose();
 
             _blockingCollection?.Dispose();
             switch (strategy)
@@ -144,8 +144,8 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx
             var local = _blockingCollection;
             _blockingCollection = null;
             local?.CompleteAdding();
-            while (local?.Count > 0)
-                (local.Take() as IDisposable)?.Dispose();
+            while (local != null && local.TryTake(out var old))
+                (old as IDisposable)?.Dispose();
 
             local?.Dispose();
             MissingFrames = 0;
