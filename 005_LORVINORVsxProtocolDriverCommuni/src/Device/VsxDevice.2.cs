@@ -71,6 +71,11 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Device
             if (Transport.Connected)
             {
                 // start the listener
+                if (_cancellationToken.IsCancellationRequested)
+                {
+                    _cancellationToken = new CancellationTokenSource();
+                }
+
                 _sendTask = Task.Run(() => { ListenSendQueue(sendOnePackage); });
             }
         }
@@ -94,8 +99,11 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Device
             }
 
             _autoResetEventSend.Set();
-            _sendTask?.Wait();
-            _sendTask?.Dispose();
+            if (_sendTask != null && Task.CurrentId != _sendTask.Id)
+            {
+                _sendTask.Wait();
+                _sendTask.Dispose();
+            }
         }
 
         protected void ProcessMessage(IVsxMessageBase message, CancellationToken cancelToken)
