@@ -53,6 +53,10 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Device
             Transport.Connect();
             if (Transport.Connected)
             {
+                if (_cancellationToken.IsCancellationRequested)
+                {
+                    _cancellationToken = new CancellationTokenSource();
+                }
                 _sendTask = Task.Run(() => { this.ListenSendQueue(sendOnePackage); });
             }
         }
@@ -283,6 +287,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Device
                     }
                     catch (System.Exception e)
                     {
+                        _sendTask = null;
                         Disconnect();
                         SendDisconnectedEvent(e.Message);
                         return;
