@@ -28,7 +28,11 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Device
             base.Connect(sendOnePackage);
 
             if (Transport.Connected)
+            {
+                if (_cancellationToken.IsCancellationRequested)
+                    _cancellationToken = new CancellationTokenSource();
                 _listenTask = Task.Run(Listen);
+            }
         }
 
         /// <summary>
