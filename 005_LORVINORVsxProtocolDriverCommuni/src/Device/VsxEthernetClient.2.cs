@@ -12,7 +12,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Device
     public class VsxEthernetClient : VsxDevice
     {
         private Thread _listenThread;
-        private readonly CancellationTokenSource _cancellationToken;
+        private CancellationTokenSource _cancellationToken;
         public int BufferQueueSize { get; set; }
 
         public int HeaderPositionTolerance
@@ -43,6 +43,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Device
             }
 
             // start the listener
+            _cancellationToken = new CancellationTokenSource();
             _listenThread = new Thread(Listen)
             {
                 Name = "Listen",
@@ -69,19 +70,20 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Device
         /// </summary>
         private void Listen()
         {
-            while (!_cancellationToken.Token.IsCancellationRequested)
+            var token = _cancellationToken.Token;
+            while (!token.IsCancellationRequested)
             {
                 try
                 {
                     try
                     {
                         var rcvBytes =
-                            Transport.ReadRequestAsync(_cancellationToken.Token)
-                                .Result;
+                            Transport.ReadRequestAsync(token)
+                                .GetAwaiter().GetResult();
                         // The byte at index 4 of the frame is passed as the message type, matching
                         // the header's message type field at bytes 04-05.
                         var message = VsxMessageFactory.CreateVsxRequest(rcvBytes[4], rcvBytes, true);
-                        ProcessMessage(message, _cancellationToken.Token);
+                        ProcessMessage(message, token);
                     }
                     catch (TimeoutException)
                     {
