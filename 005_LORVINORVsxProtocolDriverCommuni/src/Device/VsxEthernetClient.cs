@@ -12,7 +12,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Device
     public class VsxEthernetClient : VsxDevice
     {
         private System.Threading.Thread _listenThread;
-        private readonly CancellationTokenSource _cancellationToken;
+        private CancellationTokenSource _cancellationToken;
 
         public int BufferQueueSize { get; set; }
         public int HeaderPositionTolerance { get => Transport.HeaderPositionTolerance; set => Transport.HeaderPositionTolerance = value; }
@@ -33,7 +33,9 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Device
 
             if (Transport.Connected)
             {
-                // A dedicated thread at highest priority. Each read blocks it on .Result.
+                if (_cancellationToken.IsCancellationRequested)
+                    _cancellationToken = new CancellationTokenSource();
+                // A dedicated thread at highest priority. Each read blocks it until the result arrives.
                 _listenThread = new System.Threading.Thread(Listen)
                 {
                     Name = "Listen",
@@ -58,7 +60,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Device
                 {
                     try
                     {
-                        var requestData = Transport.ReadRequestAsync(_cancellationToken.Token).Result;
+                        var requestData = Transport.ReadRequestAsync(_cancellationToken.Token).GetAwaiter().GetResult();
 
                         if (requestData != null)
                         {

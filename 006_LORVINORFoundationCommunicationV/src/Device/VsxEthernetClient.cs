@@ -37,8 +37,13 @@ namespace LORVINOR.Foundation.Communication.Vsx.Device
             // The listener is stopped before base.Disconnect tears down the send loop and the
             // transport.
             _cancellationToken?.Cancel();
-            _listenTask?.Wait();
-            _listenTask?.Dispose();
+            // Called from the listener itself (ProcessMessage, a disconnect handler), it would
+            // wait for itself, so the wait is skipped there.
+            if (!_onListener.Value)
+            {
+                _listenTask?.Wait();
+                _listenTask?.Dispose();
+            }
 
             base.Disconnect();
         }
@@ -62,9 +67,11 @@ namespace LORVINOR.Foundation.Communication.Vsx.Device
 
         private readonly Task _listenTask;
         private readonly CancellationTokenSource _cancellationToken;
+        private readonly AsyncLocal<bool> _onListener = new AsyncLocal<bool>();
 
         private async void Listen()
         {
+            _onListener.Value = true;
             var transport = (Transport as VsxTransport);
             while (!_cancellationToken.Token.IsCancellationRequested)
             {
