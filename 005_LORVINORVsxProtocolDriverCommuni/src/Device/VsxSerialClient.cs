@@ -12,7 +12,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Device
     public class VsxSerialClient : VsxDevice
     {
         private System.Threading.Thread _listenThread;
-        private readonly CancellationTokenSource _cancellationToken;
+        private CancellationTokenSource _cancellationToken;
 
         public int BufferQueueSize { get; set; }
         public int HeaderPositionTolerance { get => Transport.HeaderPositionTolerance; set => Transport.HeaderPositionTolerance = value; }
@@ -37,6 +37,8 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Device
 
             if (Transport.Connected)
             {
+                if (_cancellationToken.IsCancellationRequested)
+                    _cancellationToken = new CancellationTokenSource();
                 _listenThread = new System.Threading.Thread(Listen)
                 {
                     Name = "Listen",
@@ -55,23 +57,25 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Device
 
         private void Listen()
         {
-            while (!_cancellationToken.Token.IsCancellationRequested)
+            CancellationToken token = _cancellationToken.Token;
+            while (!token.IsCancellationRequested)
             {
                 try
                 {
                     try
                     {
-                        byte[] requestData = Transport.ReadRequestAsync(_cancellationToken.Token).Result;
+                        byte[] requestData = Transport.ReadRequestAsync(token).Result;
                         if (requestData != null)
                         {
                             // The message type is taken from byte 4, so each request must be at
                             // least five bytes long.
                             IVsxMessageBase messageCommand = VsxMessageFactory.CreateVsxRequest(requestData[4], requestData, true);
-                            ProcessMessage(messageCommand, _cancellationToken.Token);
+                            ProcessMessage(messageCommand, token);
                         }
 
                     }
                     catch (TimeoutException) { }
+                    catch (AggregateException ae) when (ae.InnerException is TimeoutException) { }
                     catch (System.Exception ex)
                     {
                         // Any other failure disconnects, reports the error text and ends this
