@@ -201,7 +201,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
                 {
                     _mParser.Sensor = SensorEnum.SENSOR_PGV;
                 }
-                else if (_sensorType == "SMARTRUNNER")
+                else if (_sensorType == "SMARTRUNNER" || _sensorType == SensorEnum.SENSOR_SMART_RUNNER.ToString())
                 {
                     _mParser.Sensor = SensorEnum.SENSOR_SMART_RUNNER;
                     _sensorType = _mParser.Sensor.ToString();
