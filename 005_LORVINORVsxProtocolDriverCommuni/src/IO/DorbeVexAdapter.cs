@@ -112,7 +112,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
                     _mParser.Sensor = SensorEnum.PGV_SIL;
                 else if (_sensorType.StartsWith("PGV"))
                     _mParser.Sensor = SensorEnum.PGV;
-                else if (_sensorType == "SMARTRUNNER")
+                else if (string.Equals(_sensorType, "SMARTRUNNER", StringComparison.OrdinalIgnoreCase))
                 {
                     _mParser.Sensor = SensorEnum.SmartRunner;
                     _sensorType = _mParser.Sensor.ToString();
