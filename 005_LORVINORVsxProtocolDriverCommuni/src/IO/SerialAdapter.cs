@@ -24,7 +24,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
             _serialPort.WriteBufferSize = 4096;
         }
 
-        public int InfiniteTimeout => 0;
+        public int InfiniteTimeout => SerialPort.InfiniteTimeout;
 
         public int ReadTimeout
         {
