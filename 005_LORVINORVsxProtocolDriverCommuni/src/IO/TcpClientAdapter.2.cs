@@ -22,7 +22,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
 
         private int _keepAliveTime;
 
-        private const int InfiniteTimeoutValue = 0;
+        private const int InfiniteTimeoutValue = Timeout.Infinite;
 
         #region Keepalive Settings:
 
@@ -45,7 +45,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
         /// disables the keep-alive mechanism.</remarks>
         public bool RunKeepAlive
         {
-            set => KeepAliveTime = value ? 18 : InfiniteTimeout;
+            set => KeepAliveTime = value ? 18 : 0;
         }
 
         /// <summary>
@@ -106,8 +106,9 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
                     _networkStream.Write(buffer, offset, size);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw new Exception($"Error writing to device: {ex.Message}");
             }
         }
 
