@@ -61,8 +61,9 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
                     this._networkStream.Write(buffer, offset, size);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw new Exception("Error writing to device: " + ex.Message);
             }
         }
 
@@ -132,6 +133,11 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
         public void DiscardInBuffer()
         {
             this._networkStream.Flush();
+            var discard = new byte[1024];
+            while (this._networkStream.DataAvailable)
+            {
+                this._networkStream.Read(discard, 0, discard.Length);
+            }
         }
 
         public bool Connected => this._tcpClient.Connected;
