@@ -134,6 +134,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -231,9 +232,16 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
         }
 
         /// <summary>
-        /// Flushes the SSL stream.
+        /// Flushes the SSL stream and discards received data that is pending.
         /// </summary>
-        public void DiscardInBuffer() => _sslStream.Flush();
+        public void DiscardInBuffer()
+        {
+            _sslStream.Flush();
+            var discard = new byte[4096];
+            while (_tcpClient.Available > 0 && _sslStream.Read(discard, 0, discard.Length) > 0)
+            {
+            }
+        }
 
         /// <summary>
         /// Gets a value indicating whether the TCP client is currently connected to a remote host.
@@ -241,9 +249,9 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
         public bool Connected => _tcpClient.Connected;
 
         /// <summary>
-        /// Gets a value indicating whether the SSL stream can be read.
+        /// Gets a value indicating whether received data is available to be read.
         /// </summary>
-        public bool DataAvailable => _sslStream.CanRead;
+        public bool DataAvailable => _tcpClient.Available > 0;
 
         /// <summary>
         /// Configures keep-alive settings for the specified socket, enabling or disabling keep-alive probes on a TCP
