@@ -82,8 +82,9 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
                     this._sslStream.Write(buffer, offset, size);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw new Exception("Error writing to device: " + ex.Message);
             }
         }
 
@@ -151,7 +152,9 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
 
         public void DiscardInBuffer()
         {
-            this._sslStream?.Flush();
+            var discard = new byte[4096];
+            while (this._sslStream != null && this._tcpClient.Available > 0)
+                this._sslStream.Read(discard, 0, discard.Length);
         }
 
         public bool Connected => this._tcpClient.Connected;
