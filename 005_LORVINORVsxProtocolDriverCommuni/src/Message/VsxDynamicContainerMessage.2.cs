@@ -125,6 +125,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
                     tuple.Item1 = true;
                     tuple.Item3 = false;
                     tuple.Item2.Initialize(this.Decompress(indexEntry, frame, 12 + indexEntry.Offset));
+                    IncludedMessages[key] = tuple;
                 }
                 else
                 {
@@ -153,7 +154,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
             }
             else
             {
-                this.IncludedMessages.Add(tag, (true, message, true));
+                this.IncludedMessages[tag] = (true, message, true);
 
                 this.NumberOfEntries++;
             }
@@ -264,17 +265,24 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
         {
             typeCode = (ushort)VsxMessageType.DYNAMIC_CONTAINER_DATA;
 
-            int indexEntryPos = (this.NumberOfEntries * IndexEntry.IndexEntryHeader.HeaderLength) + DynamicContainerHeader.Entry0Pos;
+            short entryCount = (short)this.IncludedMessages.Count(e => e.Value.Item1);
+
+            int indexEntryPos = (entryCount * IndexEntry.IndexEntryHeader.HeaderLength) + DynamicContainerHeader.Entry0Pos;
 
             MemoryStream payloadStream = new MemoryStream();
             MemoryStream headerStream = new MemoryStream();
 
             headerStream.Write(BitConverter.GetBytes((short)this.DeviceType), 0, sizeof(short));
-            headerStream.Write(BitConverter.GetBytes(this.NumberOfEntries), 0, sizeof(short));
+            headerStream.Write(BitConverter.GetBytes(entryCount), 0, sizeof(short));
 
             for (int i = 0; i < this.IncludedMessages.Count; ++i)
             {
                 var pair = this.IncludedMessages.ElementAt(i);
+
+                if (!pair.Value.Item1)
+                {
+                    continue;
+                }
 
                 byte[] tag = new byte[16];
                 Array.Copy(Encoding.GetEncoding("ISO-8859-1").GetBytes(pair.Key), tag, Encoding.GetEncoding("ISO-8859-1").GetBytes(pair.Key).Length);
@@ -326,11 +334,12 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
 
         protected virtual void Dispose(bool disposing)
         {
-            foreach (string key in this.IncludedMessages.Keys)
+            foreach (string key in this.IncludedMessages.Keys.ToList())
             {
                 var _tuple = this.IncludedMessages[key];
 
                 _tuple.Item1 = false;
+                this.IncludedMessages[key] = _tuple;
 
                 if (disposing)
                 {
