@@ -56,7 +56,10 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
                 FileStatus = this.FileStatus,
                 PathLength = this.PathLength,
                 MimeTypeLength = this.MimeTypeLength,
-                ContentsLength = this.ContentsLength
+                ContentsLength = this.ContentsLength,
+                Path = this.Path,
+                MimeType = this.MimeType,
+                Contents = this.Contents
             };
 
             this.CloneHeader();
