@@ -61,6 +61,9 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
             temp.PathLength = PathLength;
             temp.MimeTypeLength = MimeTypeLength;
             temp.ContentsLength = ContentsLength;
+            temp.Path = Path;
+            temp.MimeType = MimeType;
+            temp.Contents = Contents;
             _cloneMessage = temp;
             CloneHeader();
             return _cloneMessage;
