@@ -35,7 +35,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
             data = new byte[FirmwareCommonHeader.HeaderLength + filelen];
 
             string[] strArray = FileName.Split('.');
-            if (strArray.Length < 2) { return; }
+            if (strArray.Length < 2) { throw new InvalidDataException("Firmware file name does not contain a type part."); }
             string strType = strArray[strArray.Length - 2];
             byte[] typeTemp = new byte[FirmwareCommonHeader.Size];
             Array.Copy(Encoding.Default.GetBytes(strType), typeTemp, Encoding.Default.GetBytes(strType).Length);
