@@ -131,13 +131,12 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
 
                             break;
                         case MultiLineDataTypes.ST_ModBusData:
-                            // lineDataLength is a byte count, yet it sizes a ushort array and is
-                            // passed as an element count to Array.Copy from a byte array.
-                            _drawResults.ModBusData = new ushort[lineDataLength];
-                            Array.Copy(frame, VariableHeader.HeaderLength + offset,
+                            // lineDataLength is a byte count; each pair of bytes forms one ushort word.
+                            _drawResults.ModBusData = new ushort[lineDataLength / 2];
+                            Buffer.BlockCopy(frame, VariableHeader.HeaderLength + offset,
                                 _drawResults.ModBusData,
                                 0,
-                                lineDataLength);
+                                _drawResults.ModBusData.Length * 2);
                             break;
                     }
 
