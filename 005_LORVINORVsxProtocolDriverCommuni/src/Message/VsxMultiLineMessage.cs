@@ -211,10 +211,10 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
                                 {
                                     throw new ArgumentOutOfRangeException(nameof(frame));
                                 }
-                                _drawResults.ModBusData = new ushort[tmp];
-                                // Array.Copy widens each byte into its own ushort, so ModBusData
-                                // holds tmp elements.
-                                Array.Copy(frame, VariableHeader.HeaderLength + offset, _drawResults.ModBusData, 0, tmp);
+                                _drawResults.ModBusData = new ushort[tmp / 2];
+                                // Buffer.BlockCopy packs each pair of bytes into one ushort, so
+                                // ModBusData holds tmp / 2 elements.
+                                Buffer.BlockCopy(frame, VariableHeader.HeaderLength + offset, _drawResults.ModBusData, 0, tmp / 2 * 2);
                                 continue;
                         }
 
@@ -373,6 +373,8 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
             {
             }
 
+            int xPDefault = xP, yPDefault = yP, xCDefault = xC, yCDefault = yC, zDefault = z;
+
             // Each point takes 2 bytes per bit set in lineFormat. For example, X|Z (0x0A) with
             // width 640 takes 2560 bytes.
             for (var count_ = 0; count_ < lineWidth; count_++)
@@ -380,13 +382,13 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
                 // A field missing from lineFormat keeps its default value through this clone.
                 Coordinate cd = (Coordinate)master.Clone();
                 // These are reset for every point. Once X, Y or Z is present, the world coordinate
-                // is rebuilt from these, so a component missing from lineFormat becomes 0, not its
+                // is rebuilt from these, so a component missing from lineFormat keeps its
                 // default.
-                xP = 0;
-                yP = 0;
-                xC = 0;
-                yC = 0;
-                z = 0;
+                xP = xPDefault;
+                yP = yPDefault;
+                xC = xCDefault;
+                yC = yCDefault;
+                z = zDefault;
                 // A failed read leaves this point partly filled. It is still added below.
                 try
                 {
