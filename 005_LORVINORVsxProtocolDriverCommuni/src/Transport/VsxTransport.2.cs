@@ -216,10 +216,21 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Transport
             // matches GenerateHeader on the same platform.
             var frameLength = BitConverter.ToInt32(_headerBytes, 8);
 
-            // Frames announced as over 10,000,000 bytes return null without reading the payload,
-            // so those bytes stay in the stream for the next read.
+            // Frames announced as over 10,000,000 bytes return null; their payload is read and
+            // discarded so the next read starts at a header.
             if (frameLength > 10000000)
             {
+                var discard = new byte[4096];
+                var remaining = frameLength;
+                while (remaining > 0)
+                {
+                    var n = await StreamResource.ReadAsync(discard, 0, Math.Min(discard.Length, remaining), readCts);
+                    if (n == 0)
+                    {
+                        throw new IOException("Read resulted in 0 bytes returned.");
+                    }
+                    remaining -= n;
+                }
                 return null;
             }
 
