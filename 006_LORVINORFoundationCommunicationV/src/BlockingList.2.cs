@@ -38,9 +38,11 @@ namespace LORVINOR.Foundation.Communication.Vsx
                 return;
             lock (this)
             {
-                // With DROP_WRITE the element is still added once full, so the list grows past
-                // maxSize.
-                if (maxSize <= 0 || this.list.Count < maxSize || this.strategy == Strategy.DROP_WRITE)
+                if (disposed == true)
+                    return;
+                // With DROP_WRITE the new element is discarded once full, so the list stays
+                // within maxSize.
+                if (maxSize <= 0 || this.list.Count < maxSize)
                 {
                     this.list.Enqueue(element);
                     // Readers are signalled only on the empty-to-one transition; Dequeue
@@ -50,7 +52,7 @@ namespace LORVINOR.Foundation.Communication.Vsx
                         this.readerEvent.Set();
                     }
                 }
-                else // max size exceeded
+                else if (this.strategy == Strategy.DROP_OLDEST) // max size exceeded
                 {
                     // Full under DROP_OLDEST: the oldest entry is discarded, so Count stays at
                     // maxSize.
@@ -65,26 +67,35 @@ namespace LORVINOR.Foundation.Communication.Vsx
             if (disposed == true)
                 return default(T);
             T elem = default(T);
+            bool found = false;
             // Loops on null, so enqueued null elements never end the wait. Returns default(T)
             // after disposal.
-            while (elem == null && !disposed)
+            while (!found && !disposed)
             {
                 lock (this)
                 {
                     if (this.list.Count > 0)
                     {
                         elem = this.list.Dequeue();
+                        found = elem != null;
                     }
                     if (this.list.Count > 0)
                     {
                         this.readerEvent.Set();
                     }
                 }
-                if (elem == null)
+                if (!found)
                 {
                     // The 1 second timeout makes the loop re-check disposed even when no signal
                     // comes.
-                    this.readerEvent.WaitOne(1000);
+                    try
+                    {
+                        this.readerEvent.WaitOne(1000);
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        break;
+                    }
                 }
             }
             return elem;
@@ -116,19 +127,22 @@ namespace LORVINOR.Foundation.Communication.Vsx
         // Protected implementation of Dispose pattern.
         protected virtual void Dispose(bool disposing)
         {
-            if (disposed == true)
-                return;
-            if (disposing)
+            lock (this)
             {
-                // Free any other managed objects here.
-                if (readerEvent != null)
+                if (disposed == true)
+                    return;
+                if (disposing)
                 {
-                    readerEvent.Dispose();
+                    // Free any other managed objects here.
+                    if (readerEvent != null)
+                    {
+                        readerEvent.Dispose();
+                    }
                 }
+                // Free any unmanaged objects here.
+                list.Clear();
+                disposed = true;
             }
-            // Free any unmanaged objects here.
-            list.Clear();
-            disposed = true;
         }
 
         private bool disposed = false;
