@@ -16,10 +16,10 @@ namespace LORVINOR.Foundation.Communication.Vsx.Device
     public class LrSerialClientStandard : LrClient
     {
         /// <summary>
-        /// Static, so one value is shared by every instance; once set it stays true for the
-        /// process, and every later Disconnect takes the Disconnected-command path.
+        /// Set per instance when the client is created over a 3964 adapter; only then does
+        /// Disconnect take the Disconnected-command path.
         /// </summary>
-        private static bool _is3964Connection;
+        private bool _is3964Connection;
         /// 
         /// This event is executed if new data receive.
         /// 
@@ -70,10 +70,10 @@ namespace LORVINOR.Foundation.Communication.Vsx.Device
                 throw new ArgumentNullException("streamResource");
             };
             //3964 prozedur beihaltet Stop-Wort
-            if (streamResource is SerialPortAdapter3964)
-                _is3964Connection = true;
+            LrSerialClientStandard client = new LrSerialClientStandard(new LrTransport(streamResource));
+            client._is3964Connection = streamResource is SerialPortAdapter3964;
 
-            return new LrSerialClientStandard(new LrTransport(streamResource));
+            return client;
         }
 
         /// 
