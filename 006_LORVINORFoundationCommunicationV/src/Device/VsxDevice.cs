@@ -56,6 +56,11 @@ namespace LORVINOR.Foundation.Communication.Vsx.Device
             // older unread one is replaced.
             ContainerMessageList = new BlockingList<IVsxDynamicContainer>(1, Strategy.DROP_OLDEST);
             LogMessageList = new BlockingList<VsxLogMessage>(1, Strategy.DROP_OLDEST);
+            if (_cancellationToken.IsCancellationRequested)
+            {
+                _cancellationToken = new CancellationTokenSource();
+                _sendTask = Task.Run(() => ListenSendQueue());
+            }
             Transport.Connect();
         }
 
@@ -74,10 +79,13 @@ namespace LORVINOR.Foundation.Communication.Vsx.Device
                 _sendMessagesQueue.Clear();
             }
             _autoResetEventSend.Set();
-            // Wait returns when the loop method returns control, which can be at its first await
-            // rather than when it has fully finished.
-            _sendTask?.Wait();
-            _sendTask?.Dispose();
+            // Wait returns when the send loop has fully finished; it is skipped when called from
+            // the send loop itself.
+            if (Task.CurrentId != _sendTask?.Id)
+            {
+                _sendTask?.Wait();
+                _sendTask?.Dispose();
+            }
             ContainerMessageList?.Dispose();
             LogMessageList?.Dispose();
             Transport.Disconnect();
@@ -224,7 +232,7 @@ namespace LORVINOR.Foundation.Communication.Vsx.Device
 
         private readonly Queue<IVsxMessage> _sendMessagesQueue;
         private readonly AutoResetEvent _autoResetEventSend;
-        private readonly Task _sendTask;
+        private Task _sendTask;
         private CancellationTokenSource _cancellationToken;
 
         #endregion SendData
@@ -315,7 +323,7 @@ namespace LORVINOR.Foundation.Communication.Vsx.Device
                                     // Firmware updates need the concrete VsxTransport; any other
                                     // transport type makes this call fail and ends in the catch
                                     // below.
-                                    await (Transport as VsxTransport).SendFirmwareFile(messageToSend as VsxFirmwareUpdateMessage, _cancellationToken.Token);
+                                    (Transport as VsxTransport).SendFirmwareFile(messageToSend as VsxFirmwareUpdateMessage, _cancellationToken.Token).GetAwaiter().GetResult();
                                     break;
                                 default:
                                     Transport.SendMessage(messageToSend);
