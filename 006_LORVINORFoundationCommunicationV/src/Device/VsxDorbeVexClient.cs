@@ -26,9 +26,12 @@ namespace LORVINOR.Foundation.Communication.Vsx.Device
         public override void Disconnect()
         {
             _cancellationToken?.Cancel();
-            // Waits at most 15 seconds for the listener, then disposes the task regardless.
-            _listenTask?.Wait(15000);
-            _listenTask?.Dispose();
+            // Unless called from the listener task itself, waits at most 15 seconds for the listener, then disposes the task.
+            if (_listenTask != null && Task.CurrentId != _listenTask.Id)
+            {
+                _listenTask.Wait(15000);
+                _listenTask.Dispose();
+            }
 
             base.Disconnect();
         }
