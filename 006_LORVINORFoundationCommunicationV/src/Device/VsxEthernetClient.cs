@@ -69,7 +69,7 @@ namespace LORVINOR.Foundation.Communication.Vsx.Device
         private readonly CancellationTokenSource _cancellationToken;
         private readonly AsyncLocal<bool> _onListener = new AsyncLocal<bool>();
 
-        private async void Listen()
+        private async Task Listen()
         {
             _onListener.Value = true;
             var transport = (Transport as VsxTransport);
@@ -91,7 +91,11 @@ namespace LORVINOR.Foundation.Communication.Vsx.Device
                     }
                     catch (Exception e)
                     {
-                        Disconnect();
+                        if (!_cancellationToken.IsCancellationRequested)
+                        {
+                            _cancellationToken.Cancel();
+                            base.Disconnect();
+                        }
                         SendDisconnectedEvent(e.Message);
                         break;
                     }
