@@ -194,7 +194,7 @@ namespace LORVINOR.Foundation.Communication.Vsx.IO
                 {
                     _mParser.Sensor = SensorEnum.SilPGV;
                 }
-                else if (_sensorType == "SMARTRUNNER")
+                else if (string.Equals(_sensorType, "SMARTRUNNER", StringComparison.OrdinalIgnoreCase))
                 {
                     _mParser.Sensor = SensorEnum.SmartRunner;
                     // Writes the enum name back to the shared sensor type, which later Connect
