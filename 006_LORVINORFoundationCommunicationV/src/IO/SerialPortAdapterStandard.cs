@@ -143,6 +143,7 @@ namespace LORVINOR.Foundation.Communication.Vsx.IO
             catch (Exception)
             {
                 /* other exceptions will be catch in transport layer */ 
+                throw;
             }
         }
 
