@@ -58,8 +58,8 @@ namespace LORVINOR.Foundation.Communication.Vsx.IO
         }
 
         /// <summary>
-        /// Exceptions are swallowed and a non-writable stream is skipped, so the caller gets no
-        /// sign that nothing was sent.
+        /// Every failure, a non-writable stream included, is rethrown as a plain Exception
+        /// carrying only the message.
         /// </summary>
         public void Write(byte[] buffer, int offset, int size)
         {
@@ -69,9 +69,14 @@ namespace LORVINOR.Foundation.Communication.Vsx.IO
                 {
                     _networkStream.Write(buffer, offset, size);
                 }
+                else
+                {
+                    throw new Exception("Error writing to device");
+                }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw new Exception("Error writing to device: " + ex.Message);
             }
         }
 
@@ -173,6 +178,11 @@ namespace LORVINOR.Foundation.Communication.Vsx.IO
         public void DiscardInBuffer()
         {
             _networkStream.Flush();
+            while (_networkStream.DataAvailable)
+            {
+                byte[] discard = new byte[Math.Max(1, _tcpClient.Available)];
+                _networkStream.Read(discard, 0, discard.Length);
+            }
         }
 
         public bool Connected => _tcpClient.Connected;
