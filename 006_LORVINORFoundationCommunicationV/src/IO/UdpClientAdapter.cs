@@ -68,6 +68,8 @@ namespace LORVINOR.Foundation.Communication.Vsx.IO
                 }
             }
 
+            try
+            {
             for (int i = 0; i < NumberOfUDPChallenges; i++)
             {
                 foreach (UdpClient udpClient in udpClientList)
@@ -85,6 +87,9 @@ namespace LORVINOR.Foundation.Communication.Vsx.IO
 
             //After a delay, signal the thread to exit
             Thread.Sleep(1500);
+            }
+            finally
+            {
             // The flag is cleared before the sockets close, so the Receive failure caused by Close
             // ends each listener loop. Write blocks for at least 1.5 s.
             _doThreadRun = false;
@@ -93,6 +98,7 @@ namespace LORVINOR.Foundation.Communication.Vsx.IO
             foreach (UdpClient udpClient in udpClientList)
             {
                 udpClient.Close();
+            }
             }
         }
 
