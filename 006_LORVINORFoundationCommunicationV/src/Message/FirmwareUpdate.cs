@@ -88,7 +88,14 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
                         remFileSize -= dataRead;
                         bufferPos += dataRead;
                     }
-                    _fileStream.Close();
+                    if ( _fileName != string.Empty )
+                    {
+                        _fileStream.Close();
+                    }
+                    else
+                    {
+                        _fileStream.Seek( 0, SeekOrigin.Begin );
+                    }
                 }
                 else if(_data!=null)
                 {
@@ -208,7 +215,9 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
 
         public object Clone()
         {
-            VsxFirmwareUpdateMessage firmwareUpdateMessage = new VsxFirmwareUpdateMessage(string.Empty);
+            VsxFirmwareUpdateMessage firmwareUpdateMessage = new VsxFirmwareUpdateMessage(_fileName);
+            firmwareUpdateMessage._data = _data;
+            firmwareUpdateMessage._fileStream = _fileStream;
             return firmwareUpdateMessage;
         }
 
