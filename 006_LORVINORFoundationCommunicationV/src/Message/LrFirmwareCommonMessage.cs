@@ -46,37 +46,39 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
             int position = 0;
             typeCode = 6;
 
-            FileStream fs = new FileStream(_fileName, FileMode.Open, FileAccess.Read);
-            size = fs.Length;
-
-            data = new byte[FirmwareCommonHeader.HeaderLength + size];
-
-            string type;
-            string[] split = _fileName.Split('.');
-            if (split.Length < 2)
-                return;
-
-            // The second-to-last dot segment: "image.dsp.bin" gives "dsp", "app.bin" gives "app".
-            type = split[split.Length - 2];
-
-            //generate type string (important to overwrite with zeros ==> memcopy is using)
-            byte[] empty = new byte[8];
-            byte[] typeEmpty = empty;
-            // Names longer than eight bytes make Array.Copy throw; Encoding.Default is the
-            // machine's ANSI code page, so non-ASCII names encode differently per machine.
-            Array.Copy(Encoding.Default.GetBytes(type), typeEmpty, Encoding.Default.GetBytes(type).Length);
-            Array.Copy(typeEmpty, 0, data, FirmwareCommonHeader.Type, typeEmpty.Length);
-            //generate size
-            Array.Copy(BitConverter.GetBytes((UInt32)size), 0, data, FirmwareCommonHeader.Size, 4);
-
-            position = FirmwareCommonHeader.HeaderLength;
-            // FileStream.Read may return fewer bytes than requested, so reading repeats until the
-            // whole file sits after the header.
-            while (size > 0)
+            using (FileStream fs = new FileStream(_fileName, FileMode.Open, FileAccess.Read))
             {
-                numberRead = fs.Read(data, position, (int)size);
-                size -= numberRead;
-                position += numberRead;
+                size = fs.Length;
+
+                data = new byte[FirmwareCommonHeader.HeaderLength + size];
+
+                string type;
+                string[] split = _fileName.Split('.');
+                if (split.Length < 2)
+                    return;
+
+                // The second-to-last dot segment: "image.dsp.bin" gives "dsp", "app.bin" gives "app".
+                type = split[split.Length - 2];
+
+                //generate type string (important to overwrite with zeros ==> memcopy is using)
+                byte[] empty = new byte[8];
+                byte[] typeEmpty = empty;
+                // Names longer than eight bytes make Array.Copy throw; Encoding.Default is the
+                // machine's ANSI code page, so non-ASCII names encode differently per machine.
+                Array.Copy(Encoding.Default.GetBytes(type), typeEmpty, Encoding.Default.GetBytes(type).Length);
+                Array.Copy(typeEmpty, 0, data, FirmwareCommonHeader.Type, typeEmpty.Length);
+                //generate size
+                Array.Copy(BitConverter.GetBytes((UInt32)size), 0, data, FirmwareCommonHeader.Size, 4);
+
+                position = FirmwareCommonHeader.HeaderLength;
+                // FileStream.Read may return fewer bytes than requested, so reading repeats until the
+                // whole file sits after the header.
+                while (size > 0)
+                {
+                    numberRead = fs.Read(data, position, (int)size);
+                    size -= numberRead;
+                    position += numberRead;
+                }
             }
         }
 
