@@ -104,8 +104,11 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
             // Get the address of the first line.
             IntPtr ptr = bmpData.Scan0;
 
-            // Copy the RGB values from the image raw data into the bitmap, assume no padding is required
-            Marshal.Copy(data, offset, ptr, width * height);
+            // Copy the RGB values from the image raw data into the bitmap, one row at a time to honour the stride
+            for (int row = 0; row < height; row++)
+            {
+                Marshal.Copy(data, offset + row * width, new IntPtr(ptr.ToInt64() + (long)row * bmpData.Stride), width);
+            }
 
             // Unlock the bits.
             bmp.UnlockBits(bmpData);
