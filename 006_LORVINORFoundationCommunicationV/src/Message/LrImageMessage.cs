@@ -95,7 +95,7 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
             // Get a copy of the palette
             ColorPalette tempPalette = bmp.Palette;
             var pal = tempPalette.Entries;
-            for (int i = 0; i < p; i++)
+            for (int i = 0; i < p && i < pal.Length; i++)
             {
                 pal[i] = Color.FromArgb(
                     255, i, i, i);
@@ -114,8 +114,12 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
             BitmapData bmd = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height),
                 ImageLockMode.WriteOnly, bmp.PixelFormat);
 
-            // Copy the raw bytes
-            Marshal.Copy(data, offset, bmd.Scan0, width * height);
+            // Copy the raw bytes row by row, honouring the stride
+            int rowBytes = width * (System.Drawing.Image.GetPixelFormatSize(bmp.PixelFormat) / 8);
+            for (int y = 0; y < height; y++)
+            {
+                Marshal.Copy(data, offset + y * rowBytes, new IntPtr(bmd.Scan0.ToInt64() + (long)y * bmd.Stride), rowBytes);
+            }
 
             // Ask the memory block to be put back
             bmp.UnlockBits(bmd);
