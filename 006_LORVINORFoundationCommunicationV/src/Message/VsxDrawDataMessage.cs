@@ -28,12 +28,12 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
         #region IVsxMessage        
 
         /// <summary>
-        /// The size is always read from offset 8, but the text starts at headerOffset, not 12. With
+        /// With a header the size is read from offset 8; without one the whole frame is text. With
         /// hasHeader true it begins at byte 12 and must fit within the frame.
         /// </summary>
         public void Initialize(byte[] frame)
         {
-            int size = BitConverter.ToInt32(frame, 8);
+            int size = headerOffset > 0 ? BitConverter.ToInt32(frame, 8) : frame.Length;
             // Encoding.Default depends on the platform, so both sides must use the same code page.
             DrawString = Encoding.Default.GetString(frame, headerOffset, size);
         }
