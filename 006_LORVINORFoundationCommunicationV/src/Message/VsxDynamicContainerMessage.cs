@@ -165,6 +165,7 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
                     item.Contained = true;
                     item.Added = false;
                     item.Message.Initialize(Decompress( entryData,frame,VsxMessageFactory.VSX_HEADER_SIZE + entryData.Offset ) );
+                    IncludedMessages[tag] = item;
                 }
                 else
                 {
@@ -189,7 +190,7 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
             if(ContainsMessage(tag))
                 return false;
 
-            IncludedMessages.Add(tag, (true , message, true ));
+            IncludedMessages[tag] = (true , message, true );
             NumberOfEntries++;
 
             return true;
@@ -254,16 +255,19 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
         {
             typeCode = (ushort)VsxMessageType.DYNAMIC_CONTAINER_DATA;
 
-            int bufferPos = NumberOfEntries * IndexEntry.IndexEntryHeader.HeaderLength + DynamicContainerHeader.NumberEntriesPos + 2; // measures header beginnings and available space for headers
+            short entryCount = (short)IncludedMessages.Count(m => m.Value.Contained);
+            int bufferPos = entryCount * IndexEntry.IndexEntryHeader.HeaderLength + DynamicContainerHeader.NumberEntriesPos + 2; // measures header beginnings and available space for headers
             MemoryStream payload = new MemoryStream();
             MemoryStream header = new MemoryStream();
 
             header.Write(BitConverter.GetBytes((short)Type), 0, 2);
-            header.Write(BitConverter.GetBytes(NumberOfEntries), 0, 2);
+            header.Write(BitConverter.GetBytes(entryCount), 0, 2);
 
             for (int i = 0; i < IncludedMessages.Count; i++)
             {
                 KeyValuePair<string, (bool Contained, IVsxMessage Message, bool Added)> msgSection = IncludedMessages.ElementAt(i);
+                if (!msgSection.Value.Contained)
+                    continue;
 
                 byte[] tag = new byte[16];
                 Array.Copy(System.Text.Encoding.GetEncoding("ISO-8859-1").GetBytes(msgSection.Key), tag, System.Text.Encoding.GetEncoding("ISO-8859-1").GetBytes(msgSection.Key).Length);
@@ -310,10 +314,11 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
 
         protected virtual void Dispose(bool disposing)
         {
-            foreach (var key in IncludedMessages.Keys)
+            foreach (var key in IncludedMessages.Keys.ToList())
             {
                 var item = IncludedMessages[key];
                 item.Contained = false;
+                IncludedMessages[key] = item;
                 if (disposing)
                     IncludedMessages[key].Message.Dispose();
             }
