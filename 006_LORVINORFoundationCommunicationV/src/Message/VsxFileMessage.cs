@@ -75,7 +75,10 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
                 Status = Status,
                 PathLength = PathLength,
                 MimeTypeLength = MimeTypeLength,
-                ContentsLength = ContentsLength
+                ContentsLength = ContentsLength,
+                Path = Path,
+                MimeType = MimeType,
+                Contents = Contents
             };
             return fileMessage;
         }
