@@ -49,12 +49,14 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
 
             if (fileNameinfo.Length < 2)
             {
+                fs.Dispose();
                 return;
             }
 
-            string fileName = fileNameinfo[(fileNameinfo.Length - 2)]; // - 2 because is the '*' file name
+            string fileName = Path.GetFileName(fileNameinfo[(fileNameinfo.Length - 2)]); // - 2 because is the '*' file name
             byte[] firmFileName = new byte[8];
-            Array.Copy(System.Text.Encoding.Default.GetBytes(fileName), firmFileName, System.Text.Encoding.Default.GetBytes(fileName).Length);
+            byte[] fileNameBytes = System.Text.Encoding.Default.GetBytes(fileName);
+            Array.Copy(fileNameBytes, firmFileName, Math.Min(fileNameBytes.Length, firmFileName.Length));
 
             Array.Copy(firmFileName, 0, data, FirmwareCommonHeader.Type, firmFileName.Length);
             Array.Copy(BitConverter.GetBytes(TotalSize), 0, data, FirmwareCommonHeader.Size, sizeof(UInt32));
@@ -65,6 +67,7 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
                 TotalSize -= dataRead;
                 bufferIndex += dataRead;
             }
+            fs.Dispose();
         }
 
         public void GenerateData(out string data, out char typeCode)
