@@ -210,8 +210,8 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
 
         private Bitmap CopyDataToImage()
         {
-            // Images with 16 bit per pixel are not supported
-            if ((((int)Format) & 0x00FF0000) >> 19 == 2)
+            // Only images with 8 bit per pixel are supported
+            if ((((int)Format) & 0x00FF0000) >> 19 != 1)
             { 
                 return null;
             }
@@ -233,7 +233,10 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
             }
             else
             {
-                throw new Exception("Not Tested or verified");
+                for (int y = 0; y < Height; y++)
+                {
+                    Marshal.Copy(ImageData, y * LinePitch, IntPtr.Add(bitmapData.Scan0, y * bitmapData.Stride), LinePitch);
+                }
             }
 
             bitmap.UnlockBits(bitmapData);
