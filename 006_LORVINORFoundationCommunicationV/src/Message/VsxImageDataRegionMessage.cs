@@ -132,6 +132,7 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
                 return unscaledBmp;
             }
 
+            using (unscaledBmp)
             using (Bitmap bm = new Bitmap(unscaledBmp, new Size(
                 ((int)(unscaledBmp.Width * TransformationMatrix.Elements[0])),
                 ((int)(unscaledBmp.Height * TransformationMatrix.Elements[3])))))
@@ -286,6 +287,9 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
             Array.Copy(BitConverter.GetBytes((Int16)temp.Height), 0, data, ImageHeader.HeightPos, 2);
             
             Array.Copy(BitConverter.GetBytes((UInt32)this.FrameCounter), 0, data,ImageHeader.FrameCounterPos, 4);
+            Array.Copy(BitConverter.GetBytes((UInt16)VsxImageMessage.ImageFormat.SW8bit), 0, data, ImageHeader.FormatPos, 2);
+            Array.Copy(BitConverter.GetBytes(1f), 0, data, ImageHeader.TransformationPos, 4);
+            Array.Copy(BitConverter.GetBytes(1f), 0, data, ImageHeader.TransformationPos + 16, 4);
         }
 
         public void GenerateData(out string data, out char typeCode) {
