@@ -84,8 +84,8 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
               }
               break;
             case MultiLineDataTypes.ST_ModBusData:
-              _drawResults.ModBusData = new ushort[dataLength];
-              Array.Copy(frame, VariableHeader.HeaderLength + offset, _drawResults.ModBusData, 0, dataLength);
+              _drawResults.ModBusData = new ushort[dataLength / 2];
+              Buffer.BlockCopy(frame, VariableHeader.HeaderLength + offset, _drawResults.ModBusData, 0, (dataLength / 2) * 2);
               break;
           }          
         }
@@ -245,11 +245,11 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
         // Each point starts as a copy of the default value, and fields present in the point format
         // overwrite it.
         Coordinate value = (Coordinate)defaultValue.Clone();
-        int c = 0, r = 0;
-        // Point components start at 0, not at the defaults. Once any of X, Y or Z is present, the
-        // whole world coordinate is rebuilt and the absent axes become 0. C and R behave the same
-        // way for the image coordinate.
-        int x = 0, y = 0, z = 0;
+        int c = defaultC, r = defaultR;
+        // Point components start at the defaults. Once any of X, Y or Z is present, the
+        // whole world coordinate is rebuilt and the absent axes keep their default values. C and R
+        // behave the same way for the image coordinate.
+        int x = defaultX, y = defaultY, z = defaultZ;
         try
         {
           if ((format & (int)ContentPosition.C) == (int)ContentPosition.C)
