@@ -63,7 +63,7 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
 
     public Object Clone()
     {
-      return new VsxPositionDataMessage(false)
+      return new VsxPositionDataMessage(true)
       {
         PositionData = this.PositionData
       };
