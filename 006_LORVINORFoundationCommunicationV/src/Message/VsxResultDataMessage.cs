@@ -37,10 +37,10 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
       }
     }
 
-    public string ResultString { get; set; }
+    public string ResultString { get => _resultString; set => _resultString = value; }
     public void GenerateData(out byte[] data, out ushort typeCode)
     {
-      // Encodes _resultString, which is set by the string constructor, not ResultString.
+      // Encodes _resultString, which backs ResultString and is also set by the string constructor.
       data = Encoding.Default.GetBytes(_resultString);
       typeCode = (ushort)VsxDataContentType.CIS_JSON;
     }
