@@ -57,7 +57,7 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
 
     public Object Clone()
     {
-      return new VsxStatusMessage(false)
+      return new VsxStatusMessage(this.Status)
       {
         Status = this.Status
       };
