@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.Xml;
 
 namespace LORVINOR.Foundation.Protocol.Xml
@@ -46,7 +47,7 @@ namespace LORVINOR.Foundation.Protocol.Xml
                 // Serialises the world points rather than PointList, as "x,y;x,y;x,y;x,y".
                 for (int i = 0; i < WorldCoordinates.Length; i++)
                 {
-                    retVal += WorldCoordinates[i].X + "," + WorldCoordinates[i].Y;
+                    retVal += WorldCoordinates[i].X.ToString(CultureInfo.InvariantCulture) + "," + WorldCoordinates[i].Y.ToString(CultureInfo.InvariantCulture);
                     if (i < WorldCoordinates.Length - 1)
                         retVal += ";";
                 }

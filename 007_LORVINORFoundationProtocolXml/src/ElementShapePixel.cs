@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.Xml;
 
 namespace LORVINOR.Foundation.Protocol.Xml
@@ -24,7 +25,7 @@ namespace LORVINOR.Foundation.Protocol.Xml
         {
             get
             {
-                return DefaultLocation.X + "," + DefaultLocation.Y;
+                return DefaultLocation.X.ToString(CultureInfo.InvariantCulture) + "," + DefaultLocation.Y.ToString(CultureInfo.InvariantCulture);
             }
             set
             {
@@ -35,8 +36,8 @@ namespace LORVINOR.Foundation.Protocol.Xml
                 {
                     float x;
                     float y;
-                    float.TryParse(split[0], out x);
-                    float.TryParse(split[1], out y);
+                    float.TryParse(split[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out x);
+                    float.TryParse(split[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out y);
                     DefaultLocation = new PointF(x, y);
                 }
             }
@@ -49,7 +50,7 @@ namespace LORVINOR.Foundation.Protocol.Xml
         {
             get
             {
-                return ShapeLocation.X + "," + ShapeLocation.Y;
+                return ShapeLocation.X.ToString(CultureInfo.InvariantCulture) + "," + ShapeLocation.Y.ToString(CultureInfo.InvariantCulture);
             }
             set
             {
@@ -58,8 +59,8 @@ namespace LORVINOR.Foundation.Protocol.Xml
                 {
                     float x;
                     float y;
-                    float.TryParse(split[0], out x);
-                    float.TryParse(split[1], out y);
+                    float.TryParse(split[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out x);
+                    float.TryParse(split[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out y);
                     ShapeLocation = new PointF(x, y);
                 }
             }
