@@ -175,8 +175,8 @@ namespace LORVINOR.Foundation.Protocol.Xml
             if (attribute != null)
             {
                 // The constraint text is resolved against the parent node and parsed with the
-                // current culture; if it does not parse, the limit stays as it is.
-                if (Double.TryParse(getConstrainValue(node.ParentNode, attribute.Value), out min0))
+                // invariant culture; if it does not parse, the limit stays as it is.
+                if (Double.TryParse(getConstrainValue(node.ParentNode, attribute.Value), NumberStyles.Any, CultureInfo.InvariantCulture, out min0))
                 {
                     _min = Math.Max(min0, _min);
                 }
@@ -184,7 +184,7 @@ namespace LORVINOR.Foundation.Protocol.Xml
             attribute = node.Attributes.GetNamedItem(Vsx.Attributes.ConstrainLE.ToString());
             if (attribute != null)
             {
-                if (Double.TryParse(getConstrainValue(node.ParentNode, attribute.Value), out max0))
+                if (Double.TryParse(getConstrainValue(node.ParentNode, attribute.Value), NumberStyles.Any, CultureInfo.InvariantCulture, out max0))
                 {
                     _max = Math.Min(max0, _max);
                 }
@@ -194,7 +194,7 @@ namespace LORVINOR.Foundation.Protocol.Xml
             {
                 // The strict bound adds one on top of the tighter limit, which assumes
                 // whole-number steps: a constraint of 5 with Min 0 gives Min 6.
-                if (Double.TryParse(getConstrainValue(node.ParentNode, attribute.Value), out min0))
+                if (Double.TryParse(getConstrainValue(node.ParentNode, attribute.Value), NumberStyles.Any, CultureInfo.InvariantCulture, out min0))
                 {
                     _min = Math.Max(min0, _min) + 1;
                 }
@@ -202,7 +202,7 @@ namespace LORVINOR.Foundation.Protocol.Xml
             attribute = node.Attributes.GetNamedItem(Vsx.Attributes.ConstrainLT.ToString());
             if (attribute != null)
             {
-                if (Double.TryParse(getConstrainValue(node.ParentNode, attribute.Value), out max0))
+                if (Double.TryParse(getConstrainValue(node.ParentNode, attribute.Value), NumberStyles.Any, CultureInfo.InvariantCulture, out max0))
                 {
                     // The strict upper bound subtracts one in the same way: a constraint of 10
                     // with Max 20 gives Max 9.
