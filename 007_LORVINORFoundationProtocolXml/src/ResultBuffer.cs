@@ -45,13 +45,12 @@ namespace LORVINOR.Foundation.Protocol.Xml
         public void addImage(UInt32 frameCounter, Bitmap image)
         {
             // Creates the frame entry first, and may evict the oldest frame, so the indexer below
-            // always finds the key. setBuffer takes the same lock in its own step, so another
-            // thread can evict this frame between the two locks once ten newer frames have
-            // arrived.
-            setBuffer(frameCounter);
-
+            // always finds the key. setBuffer runs inside the same (reentrant) lock, so no other
+            // thread can evict this frame before the image is stored.
             lock (_bufferListProtection)
             {
+                setBuffer(frameCounter);
+
                 // Replaces any earlier image for this frame; the previous Bitmap is dropped
                 // without being disposed here.
                 _bufferList[frameCounter].ResultImage = image;
@@ -67,10 +66,10 @@ namespace LORVINOR.Foundation.Protocol.Xml
         /// <param name="result">result</param>
         public void addResult(UInt32 frameCounter, ElementResult result)
         {
-            setBuffer(frameCounter);
-
             lock (_bufferListProtection)
             {
+                setBuffer(frameCounter);
+
                 // Results are keyed as ConfigId, a backslash, then ParameterId, e.g. "3\Width".
                 // getResult and existsResult expect an id in this same form.
                 if (_bufferList[frameCounter].ResultElements.ContainsKey(result.ConfigId + @"\" + result.ParameterId))
@@ -95,10 +94,10 @@ namespace LORVINOR.Foundation.Protocol.Xml
         /// <param name="shape">shape</param>
         public void addShape(UInt32 frameCounter, ElementShapeBase shape)
         {
-            setBuffer(frameCounter);
-
             lock (_bufferListProtection)
             {
+                setBuffer(frameCounter);
+
                 // Shapes are keyed only by their Id, so a later shape with the same Id in the same
                 // frame replaces the earlier one.
                 if (_bufferList[frameCounter].ShapeElements.ContainsKey(shape.Id))
@@ -205,10 +204,9 @@ namespace LORVINOR.Foundation.Protocol.Xml
             {
                 if (_bufferList.ContainsKey(frameCounter))
                 {
-                    // Returns the live Values collection of the inner SortedList, not a copy. It
-                    // is read outside the lock, and later adds to the same frame show through it.
-                    // Calling Add on it throws.
-                    result = _bufferList[frameCounter].ResultElements.Values;
+                    // Returns a copy of the inner SortedList's values taken under the lock, so
+                    // later adds to the same frame do not show through it.
+                    result = new List<ElementResult>(_bufferList[frameCounter].ResultElements.Values);
                 }
             }
 
@@ -247,8 +245,8 @@ namespace LORVINOR.Foundation.Protocol.Xml
             {
                 if (_bufferList.ContainsKey(frameCounter))
                 {
-                    // Live, read-only view of the frame's shapes, as with getResultList.
-                    result = _bufferList[frameCounter].ShapeElements.Values;
+                    // Copy of the frame's shapes taken under the lock, as with getResultList.
+                    result = new List<ElementShapeBase>(_bufferList[frameCounter].ShapeElements.Values);
                 }
             }
 
