@@ -4,7 +4,7 @@ namespace LORVINOR.Foundation.Protocol.Xml
 {
     /// <summary>
     /// Creates the element class for a parameter type. Types without an element class give null,
-    /// which XmlParser passes on as it is.
+    /// which XmlParser leaves out of its lists.
     /// </summary>
     public static class ElementFactory
     {

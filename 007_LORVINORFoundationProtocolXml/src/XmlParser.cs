@@ -39,11 +39,11 @@ namespace LORVINOR.Foundation.Protocol.Xml
             {
                 settings.LoadAttributesAndValue(nodeElement);
 
-                // Casting each child to XmlElement throws on comments or text nodes, which ends
-                // the loop at that point.
-                foreach (XmlElement eConfiguration in nodeElement.ChildNodes)
+                // Children that are not elements, such as comments or text nodes, are skipped.
+                foreach (XmlNode eConfiguration in nodeElement.ChildNodes)
                 {
-                    settings.ConfigurationList.Add(LoadSettingConfiguration(eConfiguration));
+                    if (eConfiguration is XmlElement)
+                        settings.ConfigurationList.Add(LoadSettingConfiguration((XmlElement)eConfiguration));
                 }
             }
             catch (Exception)
@@ -108,7 +108,12 @@ namespace LORVINOR.Foundation.Protocol.Xml
             {
                 foreach (XmlNode eParameter in nodeElement.ChildNodes)
                 {
-                    elements.Add(LoadParameter(eParameter));
+                    if (eParameter is XmlElement)
+                    {
+                        IElement element = LoadParameter(eParameter);
+                        if (element != null)
+                            elements.Add(element);
+                    }
                 }
             }
             catch (Exception)
@@ -121,7 +126,7 @@ namespace LORVINOR.Foundation.Protocol.Xml
 
         /// <summary>
         /// A parameter without a Type attribute becomes Unknown; the factory may return null, and
-        /// that null is still added to the list.
+        /// that null is not added to the list.
         /// </summary>
         public IElement LoadParameter(XmlNode node)
         {
@@ -155,9 +160,10 @@ namespace LORVINOR.Foundation.Protocol.Xml
 
             try
             {
-                foreach (XmlElement eConfiguration in nodeElement.ChildNodes)
+                foreach (XmlNode eConfiguration in nodeElement.ChildNodes)
                 {
-                    structureList.Add(LoadConfiguration(eConfiguration));
+                    if (eConfiguration is XmlElement)
+                        structureList.Add(LoadConfiguration((XmlElement)eConfiguration));
                 }
             }
             catch (Exception)
@@ -184,7 +190,7 @@ namespace LORVINOR.Foundation.Protocol.Xml
         }
 
         /// <summary>
-        /// Children without a Type attribute are skipped.
+        /// Children without a Type attribute, or of a type without an element class, are skipped.
         /// </summary>
         private List<IElement> LoadAllElements(XmlElement nodeElement)
         {
@@ -194,10 +200,14 @@ namespace LORVINOR.Foundation.Protocol.Xml
             {
                 foreach (XmlNode eParameter in nodeElement.ChildNodes)
                 {
+                    if (eParameter.Attributes == null)
+                        continue;
                     XmlNode attribute = eParameter.Attributes.GetNamedItem(Vsx.Attributes.Type.ToString());
                     if (attribute != null)
                     {
-                        elements.Add(LoadGroup(eParameter, attribute.Value));
+                        IElement element = LoadGroup(eParameter, attribute.Value);
+                        if (element != null)
+                            elements.Add(element);
                     }
 
                 }

@@ -157,7 +157,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part007
         }
 
         [Fact]
-        public void GetXmlStructure_SkipsElementsWithoutTypeAndKeepsNullForTypesWithoutClass()
+        public void GetXmlStructure_SkipsElementsWithoutTypeOrWithoutClass()
         {
             const string xml =
                 "<STRUCTURE><CONFIGURATION Id=\"C\">" +
@@ -168,16 +168,14 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part007
 
             var elements = new XmlParser().GetXmlStructure(Root(xml))[0].ElementList;
 
-            Assert.Equal(2, elements.Count);
-            Assert.Null(elements[0]);
-            Assert.IsType<ElementTab>(elements[1]);
+            Assert.IsType<ElementTab>(Assert.Single(elements));
         }
 
         [Theory]
         [InlineData("")]                            // Type missing
         [InlineData("Type=\"NoSuchType\"")]         // Type not in the vocabulary
         [InlineData("Type=\"RadioButtons\"")]       // rewritten to Radiobuttons, which has no element class
-        public void LoadParameter_MissingOrUnknownTypeGivesNullEntry(string typeAttribute)
+        public void LoadParameter_MissingOrUnknownTypeIsLeftOut(string typeAttribute)
         {
             string xml = "<SETTINGS><CONFIGURATION Id=\"C\">" +
                          "<PARAMETER Id=\"A\" " + typeAttribute + " Value=\"1\" />" +
@@ -186,13 +184,11 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part007
 
             var elements = new XmlParser().GetXmlSettings(Root(xml)).ConfigurationList[0].ElementList;
 
-            Assert.Equal(2, elements.Count);
-            Assert.Null(elements[0]);
-            Assert.Equal("x", elements[1].ValueString);
+            Assert.Equal("x", Assert.Single(elements).ValueString);
         }
 
         [Fact]
-        public void GetXmlSettings_StopsAtNonElementChild()
+        public void GetXmlSettings_SkipsNonElementChild()
         {
             const string xml = "<SETTINGS Version=\"1\">" +
                                "<CONFIGURATION Id=\"A\" />" +
@@ -203,7 +199,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part007
             Settings settings = new XmlParser().GetXmlSettings(Root(xml));
 
             Assert.Equal("1", settings.Version);
-            Assert.Equal("A", Assert.Single(settings.ConfigurationList).Id);
+            Assert.Equal(new[] { "A", "B" }, settings.ConfigurationList.Select(c => c.Id));
         }
 
         [Fact]
