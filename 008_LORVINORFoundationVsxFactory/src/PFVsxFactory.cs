@@ -408,6 +408,7 @@ namespace LORVINOR.Foundation.VsxFactory
 					_vsxClient.Connect();
 				}
 				else if ((_connectionType == TheSensor.ConnectionType.RS485) ||
+					(_connectionType == TheSensor.ConnectionType.SERIAL) ||
 					(_connectionType == TheSensor.ConnectionType.USBSSI) ||
 					(_connectionType == TheSensor.ConnectionType.PROFINET) ||
 					(_connectionType == TheSensor.ConnectionType.ETHERNET_IP) ||
