@@ -1538,9 +1538,9 @@ namespace LORVINOR.Foundation.VsxFactory
 
             if (attributeNode != null)
             {
-                // float.TryParse uses the current culture, and on failure sets the version to 0,
+                // float.TryParse uses the invariant culture, and on failure sets the version to 0,
                 // not 1.0.
-                float.TryParse(attributeNode.Value, out xmlVersion);
+                float.TryParse(attributeNode.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out xmlVersion);
             }
 
             // This version decides elsewhere whether newer XML requests are used.
