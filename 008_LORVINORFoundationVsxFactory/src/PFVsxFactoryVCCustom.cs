@@ -418,15 +418,15 @@ namespace LORVINOR.Foundation.VsxFactory
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.LoadXml(drawDataMessage.DrawString);
-                XmlNode node = doc.FirstChild;
-                // Attributes are read from the first child before the null test below, so a
-                // document without any node throws here instead of being skipped.
-                XmlNode attrNode = node.Attributes.GetNamedItem(Attributes.Type.ToString());
+                XmlNode node = doc.DocumentElement;
+                // Attributes are read from the root element; a missing element or type attribute
+                // leaves no shape.
+                XmlNode attrNode = node == null ? null : node.Attributes.GetNamedItem(Attributes.Type.ToString());
 
                 ElementShapeBase shape = null;
                 // Only ImageDraw and ClearShapes produce a shape; other draw types are dropped
                 // without an event.
-                if (node != null)
+                if (node != null && attrNode != null)
                 {
                     ParameterTypes paramType = GetEnumFromString<ParameterTypes>(attrNode.Value);
                     if(paramType == ParameterTypes.ImageDraw)
@@ -1006,11 +1006,14 @@ namespace LORVINOR.Foundation.VsxFactory
                                 if (!hasShape)
                                 {
                                     /// Get frame counter
-                                    if (!ushort.TryParse((rootNode as XmlElement).GetAttribute(Attributes.FrameCounter.ToString()), out frameCounter))
+                                    uint rawFrameCounter;
+                                    if (!uint.TryParse((rootNode as XmlElement).GetAttribute(Attributes.FrameCounter.ToString()), out rawFrameCounter))
                                     {
                                         /// No valid frame counter was transmitted
                                         return;
                                     }
+                                    /// Answer is 16 Bit data!
+                                    frameCounter = (ushort)(rawFrameCounter % 0x10000);
 
                                     hasShape = true;
                                 }
