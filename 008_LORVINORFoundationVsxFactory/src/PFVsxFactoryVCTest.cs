@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Xml;
 using System.Collections;
 using System.Runtime.Serialization.Formatters;
+using System.Globalization;
 
 
 using LORVINOR.Types;
@@ -496,7 +497,7 @@ namespace LORVINOR.Foundation.VsxFactory
             {
                 // On a parse failure TryParse sets xmlVersion to 0, not to the 1.0 default. The
                 // default applies only when the version attribute is absent.
-                float.TryParse(node.Value, out xmlVersion);
+                float.TryParse(node.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out xmlVersion);
             }
 
             // Stored before the version check, so the sensor's version is kept even when the check
