@@ -171,8 +171,7 @@ namespace LORVINOR.Foundation.VsxFactory
                     case VsxMessageType.CodeResult:
                     case VsxMessageType.CodeResultContainer:
                     case VsxMessageType.CodeResultContainer2:
-                    // CodeResult2 is given a ".json" file here, but SaveToJson does not list it,
-                    // so the file is created empty and success is reported.
+                    // CodeResult2 is written as JSON like the other code result types.
                     case VsxMessageType.CodeResult2:
                     case VsxMessageType.CodeResultWithDetails:
                         if (extension != ".json")
@@ -971,9 +970,10 @@ namespace LORVINOR.Foundation.VsxFactory
 
         private static (bool, Error) SaveToJson(Stream fileStream, IVsxMessage msg)
         {
-            // Only these four types are written. Any other type returns success without writing
+            // Only these five types are written. Any other type returns success without writing
             // anything.
             if (msg.MessageType == VsxMessageType.CodeResult
+                || msg.MessageType == VsxMessageType.CodeResult2
                 || msg.MessageType == VsxMessageType.CodeResultContainer
                 || msg.MessageType == VsxMessageType.CodeResultContainer2
                 || msg.MessageType == VsxMessageType.CodeResultWithDetails)
