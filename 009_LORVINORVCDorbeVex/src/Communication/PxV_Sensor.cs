@@ -1315,7 +1315,7 @@ namespace LORVINOR.VC_DorbeVex.Communication
             }
             catch (Exception)
             {
-                return false;
+                failedParameters = null;
             }
 
             comPort.Disconnect();
@@ -1325,7 +1325,7 @@ namespace LORVINOR.VC_DorbeVex.Communication
             comPort.Connect();
 
             // The original port settings are reapplied on this path before the result is reported.
-            return failedParameters.Count == 0;
+            return failedParameters != null && failedParameters.Count == 0;
         }
 
         public bool SendRandomData(string parameterString)
