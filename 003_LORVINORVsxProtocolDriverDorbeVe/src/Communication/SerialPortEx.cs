@@ -18,7 +18,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
             }
             catch
             {
-
+                throw;
             }
         }
 
