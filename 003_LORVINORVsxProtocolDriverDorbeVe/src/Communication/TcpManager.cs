@@ -58,6 +58,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
             }
             catch (Exception e)
             {
+                throw;
             }
         }
 
