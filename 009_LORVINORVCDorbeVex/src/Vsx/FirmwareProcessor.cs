@@ -90,7 +90,7 @@ namespace LORVINOR.VC_DorbeVex.Vsx
 
                     // Splits the image into about 100 chunks. Example: 1055 bytes give packageSize
                     // 10, so 105 chunks of 10 and a last one of 5.
-                    int packageSize = data.Length / 100;
+                    int packageSize = Math.Max(1, data.Length / 100);
                     int currentByte = 0;
                     int updateSize = 0;
                     do
@@ -103,7 +103,7 @@ namespace LORVINOR.VC_DorbeVex.Vsx
                         {
                             // Progress uses the chunk's start offset, so it starts at 0% and tops
                             // out at 99% (1050 × 100 / 1055). Completion is reported separately.
-                            this.SendMessageToLayer(XmlMessageFactory.GetStatusDataMsg("UPDATE", "DSP", name, version, "Run Update", VSXStateEnum.BUSY, ((currentByte * 100) / data.Length).ToString() + "%"));
+                            this.SendMessageToLayer(XmlMessageFactory.GetStatusDataMsg("UPDATE", "DSP", name, version, "Run Update", VSXStateEnum.BUSY, ((currentByte * 100) / Math.Max(1, data.Length)).ToString() + "%"));
                         }
                         else
                         {
