@@ -92,7 +92,14 @@ namespace LORVINOR.VC_DorbeVex.Vsx
                         using (MemoryStream ms = new MemoryStream())
                         {
                             image.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
-                            _currentImageBuffer = ms.ToArray();
+                            byte[] bmp = ms.ToArray();
+                            byte[] pcv = new byte[PcvHeaderLength + bmp.Length];
+                            pcv[1] = 0xE0;
+                            Array.Copy(BitConverter.GetBytes((ushort)image.Width), 0, pcv, 6 + 0, 2);
+                            Array.Copy(BitConverter.GetBytes((ushort)image.Height), 0, pcv, 6 + 2, 2);
+                            Array.Copy(BitConverter.GetBytes((ushort)ImageTypePCV.standardfile), 0, pcv, 6 + 4, 2);
+                            Array.Copy(bmp, 0, pcv, PcvHeaderLength, bmp.Length);
+                            _currentImageBuffer = pcv;
                             _currentImageResolution = 0;
                         }
                     }
@@ -307,7 +314,7 @@ namespace LORVINOR.VC_DorbeVex.Vsx
             if (pcv_img_buffer == null || currentResolution == -1)
                 return;
                 
-            _currentImageBuffer = pcv_img_buffer;
+            _currentImageBuffer = (byte[])pcv_img_buffer.Clone();
             _currentImageResolution = currentResolution;
 
             PxV_Sensor.ImageResolution imageResolution = (PxV_Sensor.ImageResolution)(byte)currentResolution;
