@@ -13,8 +13,9 @@ namespace LORVINOR.VC_DorbeVex.Vsx
 {
     /// <summary>
     /// Singleton that runs at most one background measurement loop at a time and forwards its
-    /// results to the layer. mThreadRunning is both the start guard and the loop condition, so each
-    /// start case must set it before starting the thread, and stop paths only clear it.
+    /// results to the layer. mThreadRunning is the loop condition and, together with the liveness of
+    /// the previous thread, the start guard, so each start case must set it before starting the
+    /// thread, and stop paths only clear it.
     /// </summary>
     internal sealed class MeasurementWorker : XmlProcessor
     {
@@ -127,7 +128,7 @@ namespace LORVINOR.VC_DorbeVex.Vsx
 
 
                         // if a thread is already running, we do nothing (or wa want to stop?)
-                        if (mThreadRunning)
+                        if (mThreadRunning || (mWorkerThread != null && mWorkerThread.IsAlive))
                             return;
 
                         // create the template xml string for the upcoming results
@@ -156,7 +157,7 @@ namespace LORVINOR.VC_DorbeVex.Vsx
                 case "PcvStartRequest":
                     {
                         // if a thread is already running, we do nothing (or wa want to stop?)
-                        if (mThreadRunning)
+                        if (mThreadRunning || (mWorkerThread != null && mWorkerThread.IsAlive))
                             return;
 
                         // select the right instance
@@ -215,7 +216,7 @@ namespace LORVINOR.VC_DorbeVex.Vsx
                 case "StartSharpness":
                     {
                         // if a thread is already running, we do nothing (or wa want to stop?)
-                        if (mThreadRunning)
+                        if (mThreadRunning || (mWorkerThread != null && mWorkerThread.IsAlive))
                             return;
 
 
@@ -245,7 +246,7 @@ namespace LORVINOR.VC_DorbeVex.Vsx
                     {
 
                         // if a thread is already running, we do nothing (or wa want to stop?)
-                        if (mThreadRunning)
+                        if (mThreadRunning || (mWorkerThread != null && mWorkerThread.IsAlive))
                             return;
 
 
@@ -274,7 +275,7 @@ namespace LORVINOR.VC_DorbeVex.Vsx
                 case "SrStartRequest":
                     {
                         // if a thread is already running, we do nothing (or wa want to stop?)
-                        if (mThreadRunning)
+                        if (mThreadRunning || (mWorkerThread != null && mWorkerThread.IsAlive))
                             return;
 
                         // select the right instance
