@@ -148,7 +148,7 @@ namespace LORVINOR.VC_DorbeVex.Vsx
 
             element = mDAO.GetMeasurement(LORVINOR.Foundation.Protocol.Xml.Vsx.PcvMeasurement.ErrorRate.ToString()).CloneNode(false) as XmlElement;
             // The zero test avoids dividing by zero before the first counted frame.
-            element.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = System.Threading.Interlocked.Read(ref _measurementCounter) == 0 ? "0" : (System.Threading.Interlocked.Read(ref _failureCounter) / System.Threading.Interlocked.Read(ref _measurementCounter) * 100).ToString();
+            element.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = System.Threading.Interlocked.Read(ref _measurementCounter) == 0 ? "0" : (System.Threading.Interlocked.Read(ref _failureCounter) * 100 / System.Threading.Interlocked.Read(ref _measurementCounter)).ToString();
             measurementNode.AppendChild(element);
 
             element = mDAO.GetMeasurement(LORVINOR.Foundation.Protocol.Xml.Vsx.PcvMeasurement.NoPosition.ToString()).CloneNode(false) as XmlElement;
