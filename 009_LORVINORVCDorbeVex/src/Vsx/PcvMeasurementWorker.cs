@@ -148,6 +148,7 @@ namespace LORVINOR.VC_DorbeVex.Vsx
         public static void ResetCounter()
         {
             System.Threading.Interlocked.Exchange(ref PcvMeasurementWorker._measurementCounter, 0);
+            System.Threading.Interlocked.Exchange(ref PcvMeasurementWorker._failureCounter, 0);
         }
 
         public static bool GetMeasurement(bool refreshValues, LORVINOR.VC_DorbeVex.Communication.PxV_Sensor mSensor, IParameterDAO mDAO, ref XmlNode measurementNode, ref List<XmlNode> drawNodes, ref bool continueMeasurement)
@@ -170,6 +171,8 @@ namespace LORVINOR.VC_DorbeVex.Vsx
 
                 // Increment counters
                 System.Threading.Interlocked.Increment(ref _measurementCounter);
+                if (!dataMessage.FrameValid)
+                    System.Threading.Interlocked.Increment(ref _failureCounter);
 
                 // Create XML data
                 measurementNode = mDAO.GetMeasurementConfiguration().CloneNode(false);
@@ -197,7 +200,7 @@ namespace LORVINOR.VC_DorbeVex.Vsx
 
             element = mDAO.GetMeasurement(LORVINOR.Foundation.Protocol.Xml.Vsx.PcvMeasurement.ErrorRate.ToString()).CloneNode(false) as XmlElement;
             // The zero test avoids dividing by zero before the first counted frame.
-            element.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = System.Threading.Interlocked.Read(ref _measurementCounter) == 0 ? "0" : (System.Threading.Interlocked.Read(ref _failureCounter) / System.Threading.Interlocked.Read(ref _measurementCounter) * 100).ToString();
+            element.Attributes[LORVINOR.Foundation.Protocol.Xml.Vsx.Attributes.Value.ToString()].Value = System.Threading.Interlocked.Read(ref _measurementCounter) == 0 ? "0" : (System.Threading.Interlocked.Read(ref _failureCounter) * 100 / System.Threading.Interlocked.Read(ref _measurementCounter)).ToString();
             measurementNode.AppendChild(element);
 
             element = mDAO.GetMeasurement(LORVINOR.Foundation.Protocol.Xml.Vsx.PcvMeasurement.Event.ToString()).CloneNode(false) as XmlElement;
@@ -330,6 +333,7 @@ namespace LORVINOR.VC_DorbeVex.Vsx
             private bool _yNegativeSign;
            
             private bool _checksumError;
+            private bool _frameValid;
             #endregion
 
                 
@@ -459,6 +463,7 @@ namespace LORVINOR.VC_DorbeVex.Vsx
                     default:
                         break;
                 }
+                _frameValid = !_checksumError;
             }
             #endregion
 
@@ -513,6 +518,8 @@ namespace LORVINOR.VC_DorbeVex.Vsx
             }
 
             public bool ChecksumError { get { return _checksumError; } }
+
+            public bool FrameValid { get { return _frameValid; } }
         }
         #endregion
         #endregion
