@@ -127,11 +127,11 @@ namespace LORVINOR.VC_DorbeVex.Vsx
 						else if (relative && rightPosCode)
 						{
 							newValue = mDAO.GetMeasurement(PgvMeasurement.PGV_RightY.ToString()).CloneNode(false) as XmlElement;
-							newValue.Attributes[Attributes.Value.ToString()].Value = yDataLeftValue.ToString();
+							newValue.Attributes[Attributes.Value.ToString()].Value = yDataRightValue.ToString();
 							measurementNode.AppendChild(newValue);
 
 							newValue = mDAO.GetMeasurement(PgvMeasurement.PGV_RightAngle.ToString()).CloneNode(false) as XmlElement;
-							newValue.Attributes[Attributes.Value.ToString()].Value = dataObject.AngleLeftData.ToString();
+							newValue.Attributes[Attributes.Value.ToString()].Value = dataObject.AngleRightData.ToString();
 							measurementNode.AppendChild(newValue);
 						}
 						else if (!relative)
