@@ -72,10 +72,11 @@ namespace LORVINOR.VC_DorbeVex.Vsx {
 		}
 
 		/// <summary>
-		/// Only the total is cleared. The failure count keeps its value.
+		/// The total and the failure count are both cleared.
 		/// </summary>
 		public static void ResetCounter() {
 			Interlocked.Exchange(ref _measurementCounter, 0);
+			Interlocked.Exchange(ref _failureCounter, 0);
 		}
 
 		/// <summary>
@@ -630,10 +631,10 @@ namespace LORVINOR.VC_DorbeVex.Vsx {
 						_positionValid = _positionValid && ((byte)((ypos1 + ((10 * xpos1[0]) + xpos1[1]) + ((10 * xpos1[2]) + xpos1[3]) + ((10 * xpos1[4]) + xpos1[5]) - 1193) % 127 + 1) == poschecksum1);
 
 						_timestamp = data[0x0D] & 0x7F;
-						_timestamp = _timestamp * 256 + (data[0x0E] & 0x7F);
-						_timestamp = _timestamp * 256 + (data[0x0F] & 0x7F);
-						_timestamp = _timestamp * 256 + (data[0x10] & 0x7F);
-						_timestamp = _timestamp * 256 + (data[0x11] & 0x7F);
+						_timestamp = _timestamp * 128 + (data[0x0E] & 0x7F);
+						_timestamp = _timestamp * 128 + (data[0x0F] & 0x7F);
+						_timestamp = _timestamp * 128 + (data[0x10] & 0x7F);
+						_timestamp = _timestamp * 16 + (data[0x11] & 0x78) / 8;
 
 						_valid = (data[0x11] & 0x02) == 0x02;
 						_reedSolomon = (data[0x11] & 0x01) == 0x01;
