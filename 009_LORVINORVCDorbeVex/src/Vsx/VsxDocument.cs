@@ -128,9 +128,9 @@ namespace LORVINOR.VC_DorbeVex.Vsx
             if (iterator.MoveNext())
             {
                 string value = iterator.Current.Value;
-                // A path starting with // searches from the document root, so the ITEM is looked
-                // up across the whole document, not only under this parameter.
-                XPathNavigator nav = iterator.Current.SelectSingleNode("//ITEM[@Id='" + value + "']/@Name");
+                // The path starts at the parent of the Value attribute, so the ITEM is looked up
+                // only under this parameter.
+                XPathNavigator nav = iterator.Current.SelectSingleNode("..//ITEM[@Id='" + value + "']/@Name");
                 if (nav != null)
                 {
                     return nav.Value;
@@ -270,9 +270,9 @@ namespace LORVINOR.VC_DorbeVex.Vsx
             bool retValDefault = UpdateControls(valLstUpdate);
             valLstUpdate = ParameterDataToControlStrings(fieldbusParameterToUpdate, ParameterType.Fieldbus);
             bool retValfieldbus = UpdateControls(valLstUpdate);
-            // Both updates have already run. The result is true only if both reported visibility
+            // Both updates have already run. The result is true if either reported visibility
             // switches.
-            return retValDefault & retValfieldbus;
+            return retValDefault | retValfieldbus;
         }
 
         /// <summary>
@@ -863,7 +863,8 @@ namespace LORVINOR.VC_DorbeVex.Vsx
                     {
                         // Drops the last character to remove one trailing terminator, e.g. bytes
                         // "AB\0" give "AB".
-                        return Encoding.UTF8.GetString(buffer).Remove(buffer.Length - 1);
+                        string retValue = Encoding.UTF8.GetString(buffer);
+                        return retValue.Remove(retValue.Length - 1);
                     }
 
                 case "hexstring":
@@ -986,7 +987,7 @@ namespace LORVINOR.VC_DorbeVex.Vsx
                         ret = new byte[value.Length + 1];
                         // A NUL terminator is appended, which BytesToValueString strips again.
                         string temp2 = value + '\0';
-                        ret = Encoding.Default.GetBytes(temp2);
+                        ret = Encoding.UTF8.GetBytes(temp2);
                         break;
                     }
 
@@ -1172,10 +1173,10 @@ namespace LORVINOR.VC_DorbeVex.Vsx
 
         float StrToFloat(string number)
         {
-            // Parses with the current culture, while BytesToValueString writes floats with the
+            // Parses with the invariant culture, as BytesToValueString writes floats with the
             // invariant culture.
             double retValue = 0;
-            Double.TryParse(number, out retValue);
+            Double.TryParse(number, NumberStyles.Float, CultureInfo.InvariantCulture, out retValue);
             return (float)retValue;
         }
 
