@@ -347,9 +347,9 @@ namespace LORVINOR.VC_DorbeVex.Vsx
 		
 		private static byte[] XmlDocToBytes(XmlDocument doc)
 		{
-			// The markup string is turned into bytes with the runtime's default encoding. No XML
+			// The markup string is turned into bytes as ISO-8859-1, which the reader decodes. No XML
 			// declaration is created, so the bytes carry no encoding name.
-			return System.Text.Encoding.Default.GetBytes(doc.InnerXml);
+			return System.Text.Encoding.GetEncoding("ISO-8859-1").GetBytes(doc.InnerXml);
 		}
 		#endregion
 	}
