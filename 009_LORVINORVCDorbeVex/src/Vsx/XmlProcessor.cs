@@ -67,6 +67,9 @@ namespace LORVINOR.VC_DorbeVex.Vsx
 
             while (parameters.MoveNext())
             {
+                id = null;
+                subId = string.Empty;
+                value = null;
                 doesHaveAttributes = parameters.Current.MoveToFirstAttribute();
                 do
                 {
@@ -140,6 +143,10 @@ namespace LORVINOR.VC_DorbeVex.Vsx
 
             while (parameters.MoveNext())
             {
+                id = null;
+                subId = string.Empty;
+                configType = string.Empty;
+                value = null;
                 doesHaveAttributes = parameters.Current.MoveToFirstAttribute();
                 do
                 {
