@@ -94,7 +94,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 
                     // Lane and color have already been sent to the sensor at this point, even when
                     // a run is active. Only the parse and the thread start are skipped.
-                    if (!mThreadRunning)
+                    if (!mThreadRunning && (mWorkerThread == null || !mWorkerThread.IsAlive))
 					{
                         //Parses PGV Input
                         PgvMeasurementWorker.Parse(requestedParam, data, mVsxDoc, colorValue, hasTestQuality);
@@ -113,7 +113,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                     }
 					break;					
 				case "PcvStartRequest":
-                    if (!mThreadRunning)
+                    if (!mThreadRunning && (mWorkerThread == null || !mWorkerThread.IsAlive))
                     {
                         //Determine if quality values should be read
                         bool hasQualityReading = false;
@@ -171,7 +171,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 				
                 case "StartSharpness":
                     
-                    if (!mThreadRunning)
+                    if (!mThreadRunning && (mWorkerThread == null || !mWorkerThread.IsAlive))
                     {
                         SharpnessWorker.Parse(requestedParam, data, mVsxDoc);
                         mWorkerThread = new Thread(new ThreadStart(delegate
@@ -189,7 +189,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 
                 case "StartGetCounter":
                     
-                    if (!mThreadRunning)
+                    if (!mThreadRunning && (mWorkerThread == null || !mWorkerThread.IsAlive))
                     {
                         mWorkerThread = new Thread(new ThreadStart(delegate
                         {
@@ -206,7 +206,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 
                 case "SrStartRequest":
 
-                    if (!mThreadRunning)
+                    if (!mThreadRunning && (mWorkerThread == null || !mWorkerThread.IsAlive))
                     {
                         SrResultWorker.Parse(mVsxDoc);
                         mWorkerThread = new Thread(new ThreadStart(delegate
