@@ -123,11 +123,12 @@ internal static class PxvSilMeasurementWorker
     }
 
     /// <summary>
-    /// Only the total is cleared. The failure count keeps its value.
+    /// The total and the failure count are both cleared.
     /// </summary>
     public static void ResetCounter()
     {
         Interlocked.Exchange(ref _measurementCounter, 0);
+        Interlocked.Exchange(ref _failureCounter, 0);
     }
 
     public static bool GetMeasurement(
@@ -672,13 +673,13 @@ internal static class PxvSilMeasurementWorker
                     // The same inner checksum as in the bbh and sil layouts, but here the expected
                     // value comes from a single 7-bit byte.
                     PositionValid &= ((byte)((YPosition + (10 * value6_2) + (value5_2) + (10 * value4_2) + (value3_2) + (10 * value2_2) + (value1_2) - 1193) % 127 + 1) == xyposCheckSum2);
-                    // Each step shifts by 8 bits but takes only 7. Five steps reach about 40 bits,
-                    // which decimal holds without overflow.
+                    // Four 7-bit groups and then bits 3-6 of the fifth byte give a 32-bit count, as
+                    // in the bbh and sil layouts.
                     Timestamp = (data[(int)HicoreDataPositions.Timestamp] & 0x7f);
-                    Timestamp = (Timestamp * 256) + (data[(int)HicoreDataPositions.Timestamp + 1] & 0x7f);
-                    Timestamp = (Timestamp * 256) + (data[(int)HicoreDataPositions.Timestamp + 2] & 0x7f);
-                    Timestamp = (Timestamp * 256) + (data[(int)HicoreDataPositions.Timestamp + 3] & 0x7f);
-                    Timestamp = (Timestamp * 256) + (data[(int)HicoreDataPositions.Timestamp + 4] & 0x7f);
+                    Timestamp = (Timestamp * 128) + (data[(int)HicoreDataPositions.Timestamp + 1] & 0x7f);
+                    Timestamp = (Timestamp * 128) + (data[(int)HicoreDataPositions.Timestamp + 2] & 0x7f);
+                    Timestamp = (Timestamp * 128) + (data[(int)HicoreDataPositions.Timestamp + 3] & 0x7f);
+                    Timestamp = (Timestamp * 16) + ((data[(int)HicoreDataPositions.Timestamp + 4] & 0x78)/8);
                     Valid = (data[(int)HicoreDataPositions.State] & 0x02) == 0x02;
                     ReedSolomon = (data[(int)HicoreDataPositions.State] & 0x01) == 0x01;
                     Color = 0x7f & data[(int)HicoreDataPositions.Color];
