@@ -55,6 +55,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
             int _yPosition = 0;
             bool _yNegativeSign = false;
             bool _checksumError = false;
+            bool _frameValid = false;
 
             public DataMessage(byte[] data, PxV_Sensor.MeasurementRequest protocolType)
             {
@@ -192,6 +193,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                     default:
                         break;
                 }
+                _frameValid = !_checksumError;
             }
 
             /// <summary>
@@ -227,6 +229,8 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
             public bool YNegativeSign { get => _yNegativeSign; set => _yNegativeSign = value; }
 
             public bool ChecksumError { get => _checksumError; }
+
+            public bool FrameValid { get => _frameValid; }
         }
 
         /// <summary>
@@ -347,6 +351,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
         public static void ResetCounter()
         {
             Interlocked.Exchange(ref _measurementCounter, 0);
+            Interlocked.Exchange(ref _failureCounter, 0);
         }
 
         /// <summary>
@@ -365,6 +370,8 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                 dataMessage = new DataMessage(data, mMeasurement);
 
                 Interlocked.Increment(ref _measurementCounter);
+                if (!dataMessage.FrameValid)
+                    Interlocked.Increment(ref _failureCounter);
 
                 // A shallow clone carries no children, so each refresh starts an empty result node
                 // and appends only the nodes added below.
