@@ -1601,7 +1601,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
             }
             catch
             {
-                return false;
+                failList = null;
             }
 
             cpm.Disconnect();
@@ -1612,7 +1612,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
 
             cpm.Connect();           
 
-            return failList.Count == 0;
+            return failList != null && failList.Count == 0;
         }
 
         /// <summary>
