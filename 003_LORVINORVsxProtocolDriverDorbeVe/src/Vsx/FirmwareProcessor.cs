@@ -114,7 +114,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                         {
                             // The percentage is the start offset of the chunk just written, so it
                             // never shows 100. For 25050 bytes the last report is 99%.
-                            SendMessageToLayer(XmlMessageFactory.GetStatusDataMsg("UPDATE", "DSP", state, newState, "Run Update", VSXStateEnum.BUSY, (iStart * 100 / data.Length).ToString() + "%"));
+                            SendMessageToLayer(XmlMessageFactory.GetStatusDataMsg("UPDATE", "DSP", state, newState, "Run Update", VSXStateEnum.BUSY, (iStart * 100 / Math.Max(1, data.Length)).ToString() + "%"));
                         }
                         else
                         {
