@@ -8,7 +8,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
 
     internal class TcpClientAdapter : StreamAdapter, IVsxStreamResource, ITcpClientAdapter
     {
-        private const int InfiniteTimeoutValue = 0;
+        private const int InfiniteTimeoutValue = Timeout.Infinite;
 
         private readonly NetworkStream _networkStream;
         private readonly TcpClient _tcpClient;

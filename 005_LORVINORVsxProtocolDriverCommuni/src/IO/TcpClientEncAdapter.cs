@@ -10,7 +10,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
 
     internal class TcpClientEncAdapter : StreamAdapter, IVsxStreamResource, ITcpClientAdapter
     {
-        private const int InfiniteTimeoutValue = 0;
+        private const int InfiniteTimeoutValue = Timeout.Infinite;
 
         private readonly TcpClient _tcpClient; 
         private readonly SslStream? _sslStream;
