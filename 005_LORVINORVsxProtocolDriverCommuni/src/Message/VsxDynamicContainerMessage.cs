@@ -155,7 +155,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
             {
                 return false;
             }
-            IncludedMessages.Add(tag, (true, message, true));
+            IncludedMessages[tag] = (true, message, true);
             NumberOfEntries++;
             return true;
         }
@@ -245,16 +245,21 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
         public override void GenerateData(out byte[] data, out ushort typeCode)
         {
             typeCode = 0x12;
-            int offset = (NumberOfEntries * IndexEntry.IndexEntryHeader.HeaderLength) + 4;
+            short entryCount = (short)IncludedMessages.Count(e => e.Value.Item1);
+            int offset = (entryCount * IndexEntry.IndexEntryHeader.HeaderLength) + 4;
 
             MemoryStream entries = new MemoryStream();
             MemoryStream payloads = new MemoryStream();
 
             entries.Write(BitConverter.GetBytes((Int16)DeviceType), 0, 2);
-            entries.Write(BitConverter.GetBytes(NumberOfEntries), 0, 2);
+            entries.Write(BitConverter.GetBytes(entryCount), 0, 2);
             for (int i = 0; i < IncludedMessages.Count; ++i)
             {
                 var element = IncludedMessages.ElementAt(i);
+                if (!element.Value.Item1)
+                {
+                    continue;
+                }
                 byte[] tag = new byte[16];
                 Array.Copy(Encoding.GetEncoding("ISO-8859-1").GetBytes(element.Key), tag,
                      Encoding.GetEncoding("ISO-8859-1").GetBytes(element.Key).Length);
