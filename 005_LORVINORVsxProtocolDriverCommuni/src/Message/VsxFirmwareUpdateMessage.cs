@@ -60,7 +60,14 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
                         byteToRead = byteToRead - byteRead;
                         readPosition = byteRead + readPosition;
                     }
-                    FileStream.Close();
+                    if (FileName != string.Empty)
+                    {
+                        FileStream.Close();
+                    }
+                    else
+                    {
+                        FileStream.Seek(0, SeekOrigin.Begin);
+                    }
                 }
                 else
                 {
@@ -173,7 +180,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
 
         public override Object Clone()
         {
-            VsxFirmwareUpdateMessage temp = new(Status, HeaderOffset > 0);
+            VsxFirmwareUpdateMessage temp = new(Status, HeaderOffset > 0) { Data = Data, FileStream = FileStream, FileName = FileName };
             _cloneMessage = temp;
             CloneHeader();
             return _cloneMessage;

@@ -104,7 +104,8 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
 
         private Bitmap CopyDataToImage()
         {
-            if ((((int)Format & 0xFF0000) >> 19) == 2)
+            int bytesPerPixel = ((int)Format & 0xFF0000) >> 19;
+            if (bytesPerPixel == 2 || bytesPerPixel == 4)
                 return null;
 
             var bmp = new System.Drawing.Bitmap(LinePitch, Height, PixelFormat.Format8bppIndexed);
@@ -124,7 +125,10 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
             }
             else
             {
-                throw new Exception("Not Tested or verified");
+                for (int y = 0; y < Height; y++)
+                {
+                    Marshal.Copy(ImageData, y * LinePitch, IntPtr.Add(bmpData.Scan0, y * bmpData.Stride), LinePitch);
+                }
             }
             bmp.UnlockBits(bmpData);
             return bmp;

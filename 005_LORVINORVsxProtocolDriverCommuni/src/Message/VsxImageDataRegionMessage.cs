@@ -144,6 +144,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
             if (unscaledBmp.PixelFormat == PixelFormat.Format24bppRgb)
                 return unscaledBmp;
 
+            using (unscaledBmp)
             using (Bitmap scaledbmp = new Bitmap(unscaledBmp, new Size((Int32)((Single)unscaledBmp.Width * TransformationMatrix.Elements[0]),
                                                                        (Int32)((Single)unscaledBmp.Height * TransformationMatrix.Elements[3]))))
             {
@@ -309,6 +310,9 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
             Array.Copy(BitConverter.GetBytes((Int16)bmp.Width), 0, data, ImageHeader.WidthPos, 2);
             Array.Copy(BitConverter.GetBytes((Int16)bmp.Height), 0, data, ImageHeader.HeightPos, 2);
             Array.Copy(BitConverter.GetBytes((UInt32)FrameCounter), 0, data, ImageHeader.FrameCounterPos, 4);
+            Array.Copy(BitConverter.GetBytes((UInt16)Types.ImageFormat.MONO_8), 0, data, ImageHeader.FormatPos, 2);
+            Array.Copy(BitConverter.GetBytes(1f), 0, data, ImageHeader.TransformationPos, 4);
+            Array.Copy(BitConverter.GetBytes(1f), 0, data, ImageHeader.TransformationPos + 16, 4);
         }
         #endregion
 

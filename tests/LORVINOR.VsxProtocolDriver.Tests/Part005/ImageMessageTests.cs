@@ -46,6 +46,18 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part005
             Assert.Equal(payload, data);
         }
 
+        [Fact]
+        public void ImageData2_LinePitchNoMultipleOfFour_IsCopiedRowByRow()
+        {
+            // bitmap rows are padded to 8 bytes, the image's to 6
+            var image = new VsxImageData2Message(0, false)
+            {
+                Format = LORVINOR.VsxProtocolDriver.Types.ImageData2Format.Mono8, Width = 6, Height = 2, LinePitch = 6, ImageData = Pixels
+            };
+
+            AssertGrey(image.Image, 6, 2);
+        }
+
         private static byte[] RegionPayload(float a11, float a12, float a22)
         {
             var payload = new byte[44 + Pixels.Length];
