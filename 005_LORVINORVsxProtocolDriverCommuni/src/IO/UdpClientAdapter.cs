@@ -107,6 +107,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
             }
             catch
             {
+                udpClient.Close();
                 return false;
             }
 
@@ -156,29 +157,34 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
                 }
             }
 
-            // Each round sends once on every socket and then waits the delay before the next
-            // round.
-            for (int i = 0; i < NumberOfUDPChallenges; i++)
+            try
             {
+                // Each round sends once on every socket and then waits the delay before the next
+                // round.
+                for (int i = 0; i < NumberOfUDPChallenges; i++)
+                {
+                    foreach (var udpClient in socketList)
+                    {
+                        await udpClient.SendAsync(buffer, size, udpDiscoveryBroadcastAddress);
+                    }
+
+                    if (i < NumberOfUDPChallenges - 1)
+                    {
+                        await Task.Delay(_delayBetweenUdpChallengesMs);
+                    }
+                }
+
+                // wait for potential answer, as soon as time up close the sockets and return 
+                await Task.Delay(1500);
+            }
+            finally
+            {
+                // Closing each socket faults its pending receive, which is the only way its Listen
+                // loop stops.
                 foreach (var udpClient in socketList)
                 {
-                    await udpClient.SendAsync(buffer, size, udpDiscoveryBroadcastAddress);
+                    udpClient.Close();
                 }
-
-                if (i < NumberOfUDPChallenges - 1)
-                {
-                    await Task.Delay(_delayBetweenUdpChallengesMs);
-                }
-            }
-
-            // wait for potential answer, as soon as time up close the sockets and return 
-            await Task.Delay(1500);
-
-            // Closing each socket faults its pending receive, which is the only way its Listen
-            // loop stops.
-            foreach (var udpClient in socketList)
-            {
-                udpClient.Close();
             }
 
             foreach (var task in listenTasks)
@@ -242,35 +248,40 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
                 }
             }
 
-            // it looks like some devices need a few ms to become ready
-            await Task.Delay(500);
-            // Here the delay sits inside the socket loop. With 3 sockets and 2 challenges, round
-            // one waits 3 × 5 ms and round two not at all.
-            for (int i = 0; i < NumberOfUDPChallenges; i++)
+            try
+            {
+                // it looks like some devices need a few ms to become ready
+                await Task.Delay(500);
+                // Here the delay sits inside the socket loop. With 3 sockets and 2 challenges, round
+                // one waits 3 × 5 ms and round two not at all.
+                for (int i = 0; i < NumberOfUDPChallenges; i++)
+                {
+                    foreach (var udpClient in socketListTransmitter)
+                    {
+
+                        await udpClient.SendAsync(buffer, size, udpDiscoveryBroadcastAddress);
+                        if (i < NumberOfUDPChallenges - 1)
+                        {
+                            await Task.Delay(_delayBetweenUdpChallengesMs);
+                        }
+                    }
+                }
+
+                // wait for potential answer, as soon as time up close the sockets and return 
+                await Task.Delay(1500);
+            }
+            finally
             {
                 foreach (var udpClient in socketListTransmitter)
                 {
-
-                    await udpClient.SendAsync(buffer, size, udpDiscoveryBroadcastAddress);
-                    if (i < NumberOfUDPChallenges - 1)
-                    {
-                        await Task.Delay(_delayBetweenUdpChallengesMs);
-                    }
+                    udpClient.Close();
                 }
-            }
 
-            // wait for potential answer, as soon as time up close the sockets and return 
-            await Task.Delay(1500);
-
-            foreach (var udpClient in socketListTransmitter)
-            {
-                udpClient.Close();
-            }
-
-            // Closing the receivers is what ends their Listen tasks.
-            foreach (var udpClient in socketListReceiver)
-            {
-                udpClient.Close();
+                // Closing the receivers is what ends their Listen tasks.
+                foreach (var udpClient in socketListReceiver)
+                {
+                    udpClient.Close();
+                }
             }
 
             foreach (var task in listenTasks)
