@@ -177,9 +177,9 @@ namespace LORVINOR.Foundation.Communication.Vsx
                 // Completing adding first stops producers from refilling the list while it is
                 // drained and disposed.
                 _blockingCollection?.CompleteAdding();
-                while (_blockingCollection?.Count > 0)
+                while (_blockingCollection != null && _blockingCollection.TryTake(out var old))
                 {
-                    (_blockingCollection.Take() as IDisposable)?.Dispose();
+                    (old as IDisposable)?.Dispose();
                 }
                 _blockingCollection?.Dispose();
                 switch (strategy)
@@ -202,9 +202,9 @@ namespace LORVINOR.Foundation.Communication.Vsx
             }
             else
             {
-                while (_blockingCollection?.Count > 0)
+                while (_blockingCollection != null && _blockingCollection.TryTake(out var old))
                 {
-                    (_blockingCollection.Take() as IDisposable)?.Dispose();
+                    (old as IDisposable)?.Dispose();
                 }
             }
         }
@@ -217,9 +217,9 @@ namespace LORVINOR.Foundation.Communication.Vsx
             // Drains and disposes every remaining element, so items still queued at Dispose are
             // not handed to any consumer.
             _blockingCollection?.CompleteAdding();
-            while (_blockingCollection?.Count > 0)
+            while (_blockingCollection != null && _blockingCollection.TryTake(out var old))
             {
-                (_blockingCollection.Take() as IDisposable)?.Dispose();
+                (old as IDisposable)?.Dispose();
             }
             _blockingCollection?.Dispose();
             _blockingCollection = null;
