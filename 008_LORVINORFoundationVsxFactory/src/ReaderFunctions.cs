@@ -244,8 +244,8 @@ namespace LORVINOR.Foundation.VsxFactory
                 var width = int.Parse(cols[0]);
                 var height = int.Parse(cols[1]);
                 var axisMax = int.Parse(NextNonCommentLine(br));
-                result.ImageData = new byte[width * height];
-                // Reads exactly width*height bytes, one byte per pixel, so only 8-bit samples fit;
+                result.ImageData = new byte[width * height * (axisMax > 255 ? 2 : 1)];
+                // Reads width*height samples, two bytes each when the maximum value exceeds 255;
                 // running out of data throws EndOfStreamException, which becomes an error result.
                 for (var y = 0; y < result.ImageData.Length; y++)
                 {
