@@ -29,6 +29,8 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Device
             if (Transport.Connected)
             {
                 // start the listener
+                if (_cancellationToken.IsCancellationRequested)
+                    _cancellationToken = new CancellationTokenSource();
                 _listenTask = Task.Run(Listen);
             }
         }
