@@ -10,7 +10,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
 
     internal class TcpClientEncAdapter : StreamAdapter, IVsxStreamResource, ITcpClientAdapter
     {
-        private const int InfiniteTimeoutValue = 0;
+        private const int InfiniteTimeoutValue = Timeout.Infinite;
 
         private readonly TcpClient _tcpClient; 
         private readonly SslStream? _sslStream;
@@ -82,8 +82,9 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
                     this._sslStream.Write(buffer, offset, size);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw new Exception("Error writing to device: " + ex.Message);
             }
         }
 
@@ -151,7 +152,9 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
 
         public void DiscardInBuffer()
         {
-            this._sslStream?.Flush();
+            var discard = new byte[4096];
+            while (this._sslStream != null && this._tcpClient.Available > 0)
+                this._sslStream.Read(discard, 0, discard.Length);
         }
 
         public bool Connected => this._tcpClient.Connected;
