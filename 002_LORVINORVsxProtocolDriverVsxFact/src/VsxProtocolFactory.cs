@@ -2229,14 +2229,14 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
 
         case Modifiers.Version:
         case Modifiers.VersionData:
-          (bool BoolVersion, Hashtable? hashtable, float LinkSpeed, uint FirmwareVersionNumber, string ErrorVersion) = VsxReceiveDataFunctions.LoadVersionSettings(xmlData);
+          (bool BoolVersion, Hashtable? hashtable, float xmlVersion, uint linkSpeed, string ErrorVersion) = VsxReceiveDataFunctions.LoadVersionSettings(xmlData);
           if (BoolVersion && hashtable != null)
           {
-            VersionReceived?.Invoke(LinkSpeed, hashtable, packageId);
+            VersionReceived?.Invoke(xmlVersion, hashtable, packageId);
 
             foreach (VsxDevice vsxClient in _vsxClientList.Values)
             {
-              vsxClient.LinkSpeed = FirmwareVersionNumber;
+              vsxClient.LinkSpeed = linkSpeed;
             }
           }
           else
