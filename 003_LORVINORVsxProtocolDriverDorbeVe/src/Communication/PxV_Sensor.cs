@@ -441,8 +441,8 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
                 throw;
             }
 
-            byte[] request;
-            byte[] response;
+            byte[] idBytes;
+            byte[] requestFrame;
             PxVRequest pxvrequest = null;
             SortedList<uint, byte[]> parameterList;
 
@@ -458,14 +458,14 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
             int retryCounter = 0;
             for (int i = 0; i < parameterToGet.Length; i++)
             {
-                // BitConverter.GetBytes is little-endian on the usual hosts, so request[0] is the
-                // sub-index and request[1] the parameter number. For example, 768 = 0x0300 gives
+                // BitConverter.GetBytes is little-endian on the usual hosts, so idBytes[0] is the
+                // sub-index and idBytes[1] the parameter number. For example, 768 = 0x0300 gives
                 // sub-index 0 and parameter 3, and is sent as {128, 0x03}.
-                request = BitConverter.GetBytes(parameterToGet[i]);
+                idBytes = BitConverter.GetBytes(parameterToGet[i]);
                 // Ids whose byte 1 is a Commands value are never sent; they only get a placeholder
                 // entry. CMD_UNKNOWN is 0x00, so every id below 256 lands here too. Only the two
                 // low bytes of an id reach the wire.
-                if (Enum.IsDefined(typeof(Commands), request[1]))
+                if (Enum.IsDefined(typeof(Commands), idBytes[1]))
                 {
                     if (!parameterList.ContainsKey(parameterToGet[i]))
                     {
@@ -487,36 +487,36 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
                         // Read frames have bit 7 set in the first byte: {130, 0x3F, sub, 0} for
                         // parameter 0x3F, {128, param} for sub-index 0, and {132, param, sub, 0,
                         // 0, 0} otherwise.
-                        if (request[1] == 0x3F)
+                        if (idBytes[1] == 0x3F)
                         {
-                            response = new byte[4];
-                            response[0] = 130;
-                            response[1] = request[1];
-                            response[2] = request[0];
-                            response[3] = 0;
+                            requestFrame = new byte[4];
+                            requestFrame[0] = 130;
+                            requestFrame[1] = idBytes[1];
+                            requestFrame[2] = idBytes[0];
+                            requestFrame[3] = 0;
                         }
-                        else if (request[0] == 0)
+                        else if (idBytes[0] == 0)
                         {
-                            response = new byte[2];
-                            response[0] = 128;
-                            response[1] = request[1];
+                            requestFrame = new byte[2];
+                            requestFrame[0] = 128;
+                            requestFrame[1] = idBytes[1];
                         }
                         else
                         {
-                            response = new byte[6];
-                            response[0] = 132;
-                            response[1] = request[1];
-                            response[2] = request[0];
-                            response[3] = 0;
-                            response[4] = 0;
-                            response[5] = 0;
+                            requestFrame = new byte[6];
+                            requestFrame[0] = 132;
+                            requestFrame[1] = idBytes[1];
+                            requestFrame[2] = idBytes[0];
+                            requestFrame[3] = 0;
+                            requestFrame[4] = 0;
+                            requestFrame[5] = 0;
                         }
 
-                        pxvrequest = this.mPxVFrameLayer.sendRequest(new PxVRequest(response, null, PxVRequest.RequestType.Parameter));
+                        pxvrequest = this.mPxVFrameLayer.sendRequest(new PxVRequest(requestFrame, null, PxVRequest.RequestType.Parameter));
                         // After any 0x3F request the id is replaced by 16128 (0x3F00). The result
                         // is cached under that key whatever the sub-index was, and the caller's
                         // array is changed in place.
-                        if (request.Length > 1 && request[1] == 0x3F)
+                        if (idBytes.Length > 1 && idBytes[1] == 0x3F)
                         {
                             parameterToGet[i] = 16128;
                         }
@@ -599,8 +599,8 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
                 throw;
             }
 
-            byte[] request;
-            byte[] response;
+            byte[] idBytes;
+            byte[] requestFrame;
             PxVRequest pxvrequest = null;
             SortedList<uint, byte[]> parameterList;
 
@@ -614,8 +614,8 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
             }
 
             int retryCounter = 0;
-            request = BitConverter.GetBytes(parameterToGet);
-            if (Enum.IsDefined(typeof(Commands), request[1]))
+            idBytes = BitConverter.GetBytes(parameterToGet);
+            if (Enum.IsDefined(typeof(Commands), idBytes[1]))
             {
                 if (!parameterList.ContainsKey(parameterToGet))
                 {
@@ -634,33 +634,33 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
                 retryCounter = 0;
                 do
                 {
-                    if (request[1] == 0x3F)
+                    if (idBytes[1] == 0x3F)
                     {
-                        response = new byte[4];
-                        response[0] = 130;
-                        response[1] = request[1];
-                        response[2] = request[0];
-                        response[3] = 0;
+                        requestFrame = new byte[4];
+                        requestFrame[0] = 130;
+                        requestFrame[1] = idBytes[1];
+                        requestFrame[2] = idBytes[0];
+                        requestFrame[3] = 0;
                     }
-                    else if (request[0] == 0)
+                    else if (idBytes[0] == 0)
                     {
-                        response = new byte[2];
-                        response[0] = 128;
-                        response[1] = request[1];
+                        requestFrame = new byte[2];
+                        requestFrame[0] = 128;
+                        requestFrame[1] = idBytes[1];
                     }
                     else
                     {
-                        response = new byte[6];
-                        response[0] = 132;
-                        response[1] = request[1];
-                        response[2] = request[0];
-                        response[3] = 0;
-                        response[4] = 0;
-                        response[5] = 0;
+                        requestFrame = new byte[6];
+                        requestFrame[0] = 132;
+                        requestFrame[1] = idBytes[1];
+                        requestFrame[2] = idBytes[0];
+                        requestFrame[3] = 0;
+                        requestFrame[4] = 0;
+                        requestFrame[5] = 0;
                     }
 
-                    pxvrequest = this.mPxVFrameLayer.sendRequest(new PxVRequest(response, null, PxVRequest.RequestType.Parameter));
-                    if (request.Length > 1 && request[1] == 0x3F)
+                    pxvrequest = this.mPxVFrameLayer.sendRequest(new PxVRequest(requestFrame, null, PxVRequest.RequestType.Parameter));
+                    if (idBytes.Length > 1 && idBytes[1] == 0x3F)
                     {
                         parameterToGet = 16128;
                     }
@@ -733,8 +733,8 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
                 this.mSensorStatus = this.ChangeSensorStatus(SensorStatus.parameterModus);
             }
 
-            byte[] request;
-            byte[] response;
+            byte[] idBytes;
+            byte[] requestFrame;
             PxVRequest pxvrequest = null;
 
             int retryCounter = 0;
@@ -757,13 +757,13 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
                 retryCounter = 0;
                 do
                 {
-                    request = BitConverter.GetBytes(value);
+                    idBytes = BitConverter.GetBytes(value);
 
                     try
                     {
                         // Inside do/while, continue jumps to the condition. With retryCounter at 3
                         // this leaves the loop and skips the id.
-                        if (request.Length == 0 || localList[value] == null)
+                        if (idBytes.Length == 0 || localList[value] == null)
                         {
                             retryCounter = 3;
                             continue;
@@ -776,43 +776,43 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
                     // values over 127 bytes, the first byte is 127 and a 4-byte little-endian
                     // length follows: a 200-byte value gives {127, param, C8 00 00 00, value...},
                     // 206 bytes in all.
-                    if (request[0] == 0)
+                    if (idBytes[0] == 0)
                     {
                         if (localList[value].Length > 127)
                         {
-                            response = new byte[localList[value].Length + 6];
-                            response[0] = 127;
-                            response[1] = request[1];
+                            requestFrame = new byte[localList[value].Length + 6];
+                            requestFrame[0] = 127;
+                            requestFrame[1] = idBytes[1];
 
-                            Array.Copy(BitConverter.GetBytes(localList[value].Length), 0, response, 2, 4);
-                            Array.Copy(localList[value], 0, response, 6, localList[value].Length);
+                            Array.Copy(BitConverter.GetBytes(localList[value].Length), 0, requestFrame, 2, 4);
+                            Array.Copy(localList[value], 0, requestFrame, 6, localList[value].Length);
                         }
                         else
                         {
-                            response = new byte[localList[value].Length + 2];
-                            response[0] = (byte)(localList[value].Length);
-                            response[1] = request[1];
+                            requestFrame = new byte[localList[value].Length + 2];
+                            requestFrame[0] = (byte)(localList[value].Length);
+                            requestFrame[1] = idBytes[1];
 
-                            Array.Copy(localList[value], 0, response, 2, localList[value].Length);
+                            Array.Copy(localList[value], 0, requestFrame, 2, localList[value].Length);
                         }
                     }
                     else
                     {
-                        response = new byte[localList[value].Length + 3];
-                        response[0] = (byte)(localList[value].Length);
-                        response[1] = request[1];
-                        response[2] = request[0];
+                        requestFrame = new byte[localList[value].Length + 3];
+                        requestFrame[0] = (byte)(localList[value].Length);
+                        requestFrame[1] = idBytes[1];
+                        requestFrame[2] = idBytes[0];
 
-                        Array.Copy(localList[value], 0, response, 3, localList[value].Length);
+                        Array.Copy(localList[value], 0, requestFrame, 3, localList[value].Length);
                     }
 
-                    pxvrequest = this.mPxVFrameLayer.sendRequest(new PxVRequest(response, null, PxVRequest.RequestType.Parameter));
+                    pxvrequest = this.mPxVFrameLayer.sendRequest(new PxVRequest(requestFrame, null, PxVRequest.RequestType.Parameter));
 
                     // No response is recorded with code 18. This code comes from this method, not
                     // from the sensor.
                     if (pxvrequest.mResponseData == null)
                     {
-                        failList.Add(new KeyValuePair<uint, byte>(response[1], 18));
+                        failList.Add(new KeyValuePair<uint, byte>(requestFrame[1], 18));
                         retryCounter = 3;
                     }
                     else if (pxvrequest.mResponseData[1] == 0x53)
@@ -1303,15 +1303,15 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Communication
                         cpm.BaudRate = 460800;
                     }
 
-                    // -1 is the serial port's infinite timeout, so large firmware writes do not
-                    // time out.
-                    cpm.WriteTimeout = -1;
+                    // The serial port's infinite timeout, so large firmware writes do not time
+                    // out.
+                    cpm.WriteTimeout = cpm.InfiniteTimeout;
                     cpm.Connect();
                 }
                 else
                 {
                     this.mSensorSettings.writeTimeout = cpm.WriteTimeout;
-                    cpm.WriteTimeout = -1;
+                    cpm.WriteTimeout = cpm.InfiniteTimeout;
                 }
 
                 cpm.Write(new[] { (byte)0xAA, (byte)0x55 }, 0, 2);
