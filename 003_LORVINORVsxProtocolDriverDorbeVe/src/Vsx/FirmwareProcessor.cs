@@ -47,8 +47,8 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
             bool resOk = true;
             // Both values are read from the document once, before any update, and reused unchanged
             // in every status message.
-            string state = mVsxDoc.GetParameterAttributeValue("General", "0x030001", "Value");
-            string newState = mVsxDoc.GetParameterAttributeValue("General", "0x070001", "Value");
+            string productName = mVsxDoc.GetParameterAttributeValue("General", "0x030001", "Value");
+            string firmwareVersion = mVsxDoc.GetParameterAttributeValue("General", "0x070001", "Value");
             switch (fwType)
             {
                 case FirmwareTypeEnum.AtmelFlash:
@@ -63,11 +63,11 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                     }
                     catch
                     {
-                        SendMessageToLayer(XmlMessageFactory.GetStatusDataMsg("UPDATE", "FLASH", state, "", "Run Update", VSXStateEnum.ERROR, "Update failed."));
+                        SendMessageToLayer(XmlMessageFactory.GetStatusDataMsg("UPDATE", "FLASH", productName, "", "Run Update", VSXStateEnum.ERROR, "Update failed."));
                         break;
                     }
 
-                    SendMessageToLayer(XmlMessageFactory.GetStatusDataMsg("UPDATE", "FLASH", state, "", "Run Update", VSXStateEnum.OK, "Update finished."));
+                    SendMessageToLayer(XmlMessageFactory.GetStatusDataMsg("UPDATE", "FLASH", productName, "", "Run Update", VSXStateEnum.OK, "Update finished."));
                     break;
 
                 case FirmwareTypeEnum.DSP:
@@ -89,7 +89,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                         return;
                     }
 
-                    SendMessageToLayer(XmlMessageFactory.GetStatusDataMsg("UPDATE", "DSP", state, newState, "Run Update", VSXStateEnum.BUSY, "Update running."));
+                    SendMessageToLayer(XmlMessageFactory.GetStatusDataMsg("UPDATE", "DSP", productName, firmwareVersion, "Run Update", VSXStateEnum.BUSY, "Update running."));
 
                     // Splits the data into chunks of about a hundredth of its length. For example,
                     // 25050 bytes give chunks of 250, which is 100 full chunks and a last one of
@@ -114,7 +114,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                         {
                             // The percentage is the start offset of the chunk just written, so it
                             // never shows 100. For 25050 bytes the last report is 99%.
-                            SendMessageToLayer(XmlMessageFactory.GetStatusDataMsg("UPDATE", "DSP", state, newState, "Run Update", VSXStateEnum.BUSY, (iStart * 100 / Math.Max(1, data.Length)).ToString() + "%"));
+                            SendMessageToLayer(XmlMessageFactory.GetStatusDataMsg("UPDATE", "DSP", productName, firmwareVersion, "Run Update", VSXStateEnum.BUSY, (iStart * 100 / Math.Max(1, data.Length)).ToString() + "%"));
                         }
                         else
                         {
@@ -131,7 +131,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 
                     if (resOk)
                     {
-                        SendMessageToLayer(XmlMessageFactory.GetStatusDataMsg("UPDATE", "DSP", state, newState, "Run Update", VSXStateEnum.BUSY, "Write data to flash."));
+                        SendMessageToLayer(XmlMessageFactory.GetStatusDataMsg("UPDATE", "DSP", productName, firmwareVersion, "Run Update", VSXStateEnum.BUSY, "Write data to flash."));
                         resOk &= mSensor.WriteToFlash();
                     }
                     else
@@ -144,7 +144,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                     {
                         // Called only after the flash write succeeded.
                         mSensor.FinishUpdateDSP();
-                        SendMessageToLayer(XmlMessageFactory.GetStatusDataMsg("UPDATE", "DSP", state, newState, "Run Update", VSXStateEnum.OK, "Update finished."));
+                        SendMessageToLayer(XmlMessageFactory.GetStatusDataMsg("UPDATE", "DSP", productName, firmwareVersion, "Run Update", VSXStateEnum.OK, "Update finished."));
                     }
                     else
                     {
@@ -155,11 +155,11 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                 // No Sensor Update (show current version)
                 case FirmwareTypeEnum.SensorVersion:
                     SendMessageToLayer(XmlMessageFactory.GetStatusDataMsg(VSXStateEnum.OK, "Show current version."));
-                    SendMessageToLayer(XmlMessageFactory.GetStatusDataMsg("UPDATE", "Sensor", state, newState, "Version", VSXStateEnum.OK, "Show version."));
+                    SendMessageToLayer(XmlMessageFactory.GetStatusDataMsg("UPDATE", "Sensor", productName, firmwareVersion, "Version", VSXStateEnum.OK, "Show version."));
                     // Shows the version and returns without sending the final status.
                     return;
                 default:
-                    SendMessageToLayer(XmlMessageFactory.GetStatusDataMsg("UPDATE", "DSP", state, newState, "Check Update", VSXStateEnum.ERROR, "Error, could not identify the firmware."));
+                    SendMessageToLayer(XmlMessageFactory.GetStatusDataMsg("UPDATE", "DSP", productName, firmwareVersion, "Check Update", VSXStateEnum.ERROR, "Error, could not identify the firmware."));
                     return;
             }
 

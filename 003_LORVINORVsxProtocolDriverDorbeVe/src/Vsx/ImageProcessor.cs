@@ -119,7 +119,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 							testImage.Save(ms, ImageFormat.Bmp);
 							var bmpBytes = ms.ToArray();
 							var imageBuffer = new byte[PcvHeaderLength + bmpBytes.Length];
-							imageBuffer[1] = 0xE0;
+							imageBuffer[1] = (byte)PxV_Sensor.Commands.CMD_SENDIMAGE;
 							Array.Copy(BitConverter.GetBytes((ushort)testImage.Width), 0, imageBuffer, 6, 2);
 							Array.Copy(BitConverter.GetBytes((ushort)testImage.Height), 0, imageBuffer, 8, 2);
 							Array.Copy(BitConverter.GetBytes((ushort)ImageTypePCV.standardfile), 0, imageBuffer, 10, 2);
@@ -381,7 +381,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 
 			#region check for valid img
 
-			if(pcv_img_buffer.Length < PcvHeaderLength || pcv_img_buffer[1] != 0xE0)
+			if(pcv_img_buffer.Length < PcvHeaderLength || pcv_img_buffer[1] != (byte)PxV_Sensor.Commands.CMD_SENDIMAGE)
 			{
 				throw new Exception("Corrupt Imagedata.");
 			}

@@ -214,22 +214,22 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
             try
             {
                 // Parameter 0xE200 carries the device's own description as zstd-compressed XML.
-                byte[] version = mSensor.GetParameterValue(0xE200, ParameterType.Default);
+                byte[] compressedDescription = mSensor.GetParameterValue(0xE200, ParameterType.Default);
                 using (var decomp = new Decompressor())
                 {
                     // The decompressed size is capped at int.MaxValue bytes.
-                    var result = decomp.Unwrap(version, 0x7fffffff);
+                    var result = decomp.Unwrap(compressedDescription, int.MaxValue);
                     // Encoding.Default is UTF-8 on .NET 8.
-                    var versionXml = Encoding.Default.GetString(result);
-                    var versionDoc = new XmlDocument();
-                    versionDoc.LoadXml(versionXml);
-                    root = versionDoc.DocumentElement;
+                    var descriptionXml = Encoding.Default.GetString(result);
+                    var descriptionDoc = new XmlDocument();
+                    descriptionDoc.LoadXml(descriptionXml);
+                    root = descriptionDoc.DocumentElement;
                     // Two separate clones leave root unchanged. masterNode is cloned before
                     // MAPPINGS is removed, so masterXml keeps MAPPINGS and loses SETTINGS,
                     // STRUCTURE and VERSION. commXml keeps those three and loses only MAPPINGS.
                     // Only the first direct child of each name is removed.
-                    var masterXmlNode = root?.Clone();
-                    var masterNode = masterXmlNode?.Clone();
+                    var commNode = root?.Clone();
+                    var masterNode = commNode?.Clone();
                     if (masterNode != null)
                     {
                         var n = masterNode.SelectSingleNode("SETTINGS");
@@ -249,15 +249,15 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                         }
                         masterXml = masterNode.OuterXml;
                     }
-                    if (masterXmlNode != null)
+                    if (commNode != null)
                     {
-                        var n = masterXmlNode.SelectSingleNode("MAPPINGS");
+                        var n = commNode.SelectSingleNode("MAPPINGS");
                         if (n != null)
                         {
-                            masterXmlNode.RemoveChild(n);
+                            commNode.RemoveChild(n);
                         }
 
-                        commXml = masterXmlNode.OuterXml;
+                        commXml = commNode.OuterXml;
 
 
                         // The match is exact and case-sensitive. Any other Type keeps the sensor
