@@ -238,8 +238,8 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
 
                 // Zeiten in s
                 sock.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveTime, time);
-                sock.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.BlockSource, 1);
-                sock.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.DontRoute, 5);
+                sock.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveInterval, 1);
+                sock.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveRetryCount, 5);
             }
             catch (Exception)
             {
