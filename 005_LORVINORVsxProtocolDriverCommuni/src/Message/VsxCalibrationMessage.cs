@@ -44,7 +44,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
         /// <param name="typeCode">typeCode defined by message type</param>
         public override void GenerateData(out byte[] data, out ushort typeCode)
         {
-            typeCode = 4;
+            typeCode = VsxTypeCode.CalibrationData;
             if (Lut == null)
             {
                 data = Array.Empty<byte>();

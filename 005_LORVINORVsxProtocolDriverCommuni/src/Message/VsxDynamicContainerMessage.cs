@@ -244,7 +244,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
 
         public override void GenerateData(out byte[] data, out ushort typeCode)
         {
-            typeCode = 0x12;
+            typeCode = VsxTypeCode.DynamicContainer;
             short entryCount = (short)IncludedMessages.Count(e => e.Value.Item1);
             int offset = (entryCount * IndexEntry.IndexEntryHeader.HeaderLength) + 4;
 

@@ -51,7 +51,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
         public override void GenerateData(out byte[] data, out ushort typeCode)
         {
             data = Array.Empty<byte>();
-            typeCode = 0x18;
+            typeCode = VsxTypeCode.File;
         }
 
         public override object Clone()

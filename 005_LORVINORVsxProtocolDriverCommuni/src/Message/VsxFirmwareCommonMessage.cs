@@ -28,7 +28,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
             long filelen = 0;
             int byteRead;
             int totalBytesRead = 0;
-            typeCode = 0x06;
+            typeCode = VsxTypeCode.FirmwareFpgaData;
 
             using FileStream fileStream = new(FileName, FileMode.Open, FileAccess.Read);
             filelen = fileStream.Length;

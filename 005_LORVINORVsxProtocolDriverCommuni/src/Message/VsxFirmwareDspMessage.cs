@@ -20,7 +20,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
             long filelen = 0;
             int byteRead;
             int totalBytesRead = 0;
-            typeCode = 0x05;
+            typeCode = VsxTypeCode.FirmwareDspData;
 
             FileStream fileStream = new(FileName, FileMode.Open, FileAccess.Read);
             filelen = fileStream.Length;

@@ -105,7 +105,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
         {
             int byteRead = 0;
 
-            typeCode = 0x0B;
+            typeCode = VsxTypeCode.FirmwareUpdateData;
 
             try
             {
@@ -149,7 +149,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
 
         public bool GenerateData(out FileStream fileStream, out ushort typeCode, out string errorDesc)
         {
-            typeCode = 0x0B;
+            typeCode = VsxTypeCode.FirmwareUpdateData;
             if (FileName == string.Empty)
             {
                 fileStream = null;

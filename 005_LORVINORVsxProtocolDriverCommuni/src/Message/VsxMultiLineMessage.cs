@@ -546,7 +546,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
         {   // not supported
             // Returns an empty body but still reports type code 0x0F.
             data = Array.Empty<byte>();
-            typeCode = 0x0F;
+            typeCode = VsxTypeCode.MultiLineData;
         }
 
         /// <summary>

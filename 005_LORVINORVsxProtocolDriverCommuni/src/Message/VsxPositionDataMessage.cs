@@ -38,7 +38,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
         {
             // No terminator or length prefix is added. The string bytes are the whole body.
             data = System.Text.Encoding.Default.GetBytes(PositionData);
-            typeCode = 0x0D;
+            typeCode = VsxTypeCode.PositionData;
         }
 
         /// <summary>

@@ -41,7 +41,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
             data = new byte[RawData.Length];
             Array.Copy(RawData, data, RawData.Length);
 
-            typeCode = 0x10;
+            typeCode = VsxTypeCode.RawData;
         }
 
         /// <summary>

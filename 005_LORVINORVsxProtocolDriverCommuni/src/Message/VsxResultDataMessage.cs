@@ -41,7 +41,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
         {
             // The body is only the string bytes, with no terminator.
             data = System.Text.Encoding.Default.GetBytes(ResultString);
-            typeCode = 0x08;
+            typeCode = VsxTypeCode.ResultData;
         }
 
         /// <summary>

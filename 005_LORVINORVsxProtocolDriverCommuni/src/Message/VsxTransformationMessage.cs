@@ -73,7 +73,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
 
         public override void GenerateData(out byte[] data, out UInt16 typeCode)
         {
-            typeCode = 20;
+            typeCode = VsxTypeCode.Transformation;
             data = new byte[TransformationDataPosition.DataLength];
 
             Array.Copy(BitConverter.GetBytes(TranslationTX), 0, data, TransformationDataPosition.TranslationTXPos, 8);

@@ -53,7 +53,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
         public override void GenerateData(out byte[] data, out ushort typeCode)
         {
             data = Encoding.Default.GetBytes(this.Xml);
-            typeCode = 1;
+            typeCode = VsxTypeCode.XmlData;
         }
 
         public override void Initialize(byte[] frame)
