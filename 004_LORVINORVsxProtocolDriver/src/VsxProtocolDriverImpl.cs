@@ -1258,7 +1258,8 @@ namespace LORVINOR.VsxProtocolDriver
                         break;
                 }
 
-                // Fixing VSX Issue: Sometimes there is no step value. Default value to this 0.1
+                // The device may send an Edit or Slider parameter without a step: 0.1 for Float and
+                // Double, 1 otherwise.
                 if (((parameter.Type == Vsx.ParameterTypes.Edit) || (parameter.Type == Vsx.ParameterTypes.Slider)) && (parameter.Step == null))
                 {
                     switch (parameter.ValueType)
@@ -2329,11 +2330,11 @@ namespace LORVINOR.VsxProtocolDriver
         private async Task<(bool check, Error error)> SendFirmwareWithoutRescue(string filename)
         {
             // 1) Connect with port 50010 to sensor to update file
-            var connectionIndex = 0;
+            var connectionIndex = DefaultConnId;
             if (_vsxFactory.CurrentDeviceInformation.DeviceConnectionsList.ContainsKey(DeviceConnection.Id.Firmware))
             {
                 // HTTP Rescue port 50010 supported. Connect to use for firmware update.
-                var (firwwareConnRes, firmwareConnError) = _vsxFactory.ConnectEthernetDevice(DeviceConnection.Id.Firmware, 2, 1000);
+                var (firwwareConnRes, firmwareConnError) = _vsxFactory.ConnectEthernetDevice(DeviceConnection.Id.Firmware, FirmwareConnId, 1000);
                 if (!firwwareConnRes)
                 {
                     return (firwwareConnRes, firmwareConnError);
