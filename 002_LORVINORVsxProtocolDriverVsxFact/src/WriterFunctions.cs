@@ -332,12 +332,12 @@ namespace LORVINOR.VsxProtocolDriver.VsxFactory
                                 // Each two-byte sample is written with its bytes swapped: source
                                 // bytes 0x12, 0x34 go out as 0x34, 0x12. PGM requires the most
                                 // significant byte first when the maximum value exceeds 255.
-                                byte hi = msg.ImageData[line];
-                                line++;
                                 byte low = msg.ImageData[line];
                                 line++;
+                                byte high = msg.ImageData[line];
+                                line++;
+                                writer.Write(high);
                                 writer.Write(low);
-                                writer.Write(hi);
                             }
                         }
                     }
