@@ -33,22 +33,22 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
         public static int ResetDynamicContainerGrabber(
             [C99Type("VsxSystemHandle*")] IntPtr vsx, int bufferSize, [C99Type("VsxStrategy")] int strategy)
         {
-            var statusAndSocket = Helper.GetVsxProtocol(vsx);
-            var statusCode = statusAndSocket.Item1;
-            var socket = statusAndSocket.Item2;
+            var statusAndSensor = Helper.GetVsxProtocol(vsx);
+            var statusCode = statusAndSensor.Item1;
+            var sensor = statusAndSensor.Item2;
             if (statusCode != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)statusCode;
             }
 
             // The raw int from C is checked against the managed enum, so an undefined value is
-            // rejected before it is cast and handed to the socket.
+            // rejected before it is cast and handed to the sensor.
             if (!Enum.IsDefined(typeof(Strategy), strategy))
                 return (int)VsxStatusCode.VSX_STATUS_ERROR_BAD_STRATEGY;
 
             // bufferSize is passed through unchecked. Per the summary above, values below 1 switch
             // off pool blocking.
-            socket.ResetDynamicContainerGrabber(bufferSize, (Strategy)strategy);
+            sensor.ResetDynamicContainerGrabber(bufferSize, (Strategy)strategy);
             return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
         }
 
@@ -80,9 +80,9 @@ typedef struct _VsxDataContainerHandle
             ([C99Type("VsxSystemHandle*")] IntPtr vsx,
             [C99Type("VsxDataContainerHandle**")] IntPtr pDch, int timeout_ms)
         {
-            var statusAndSocket = Helper.GetVsxProtocol(vsx);
-            var statusCode = statusAndSocket.Item1;
-            var socket = statusAndSocket.Item2;
+            var statusAndSensor = Helper.GetVsxProtocol(vsx);
+            var statusCode = statusAndSensor.Item1;
+            var sensor = statusAndSensor.Item2;
             if (statusCode != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)statusCode;
@@ -98,7 +98,7 @@ typedef struct _VsxDataContainerHandle
             int numberOfDroppedContainers;
             IError e;
 
-            (bSuccess, dynamicContainer, numberOfDroppedContainers, e) = socket.GetDynamicContainer(timeout_ms, null);
+            (bSuccess, dynamicContainer, numberOfDroppedContainers, e) = sensor.GetDynamicContainer(timeout_ms, null);
 
             if (bSuccess)
             {
@@ -147,9 +147,9 @@ typedef struct _VsxDataContainerHandle
             ([C99Type("VsxSystemHandle*")] IntPtr vsx, 
             [C99Type("VsxDataContainerHandle**")] IntPtr pDch, int position)
         {
-            var statusAndSocket = Helper.GetVsxProtocol(vsx);
-            var statusCode = statusAndSocket.Item1;
-            var socket = statusAndSocket.Item2;
+            var statusAndSensor = Helper.GetVsxProtocol(vsx);
+            var statusCode = statusAndSensor.Item1;
+            var sensor = statusAndSensor.Item2;
             if (statusCode != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)statusCode;
@@ -164,7 +164,7 @@ typedef struct _VsxDataContainerHandle
             // cached. Both map to a single status code.
             // A copy is handed out: vsx_ReleaseDataContainer disposes what it releases, and the cached
             // container stays in the queue for vsx_GetDataContainer.
-            var dynamicContainer = socket.GetCachedContainer(position)?.Clone() as IVsxDynamicContainer;
+            var dynamicContainer = sensor.GetCachedContainer(position)?.Clone() as IVsxDynamicContainer;
 
             if (dynamicContainer != null)
             {
@@ -1261,9 +1261,9 @@ typedef struct _VsxTagList{
         public static int GetMissingContainerFramesCounter
             ([C99Type("VsxSystemHandle*")] IntPtr vsx, [C99Type("int32_t*")] IntPtr result)
         {
-            var statusAndSocket = Helper.GetVsxProtocol(vsx);
-            var statusCode = statusAndSocket.Item1;
-            var socket = statusAndSocket.Item2;
+            var statusAndSensor = Helper.GetVsxProtocol(vsx);
+            var statusCode = statusAndSensor.Item1;
+            var sensor = statusAndSensor.Item2;
             if (statusCode != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)statusCode;
@@ -1277,7 +1277,7 @@ typedef struct _VsxTagList{
             }
 
             // Counters are written as 32-bit ints to match the int32_t* declared for C callers.
-            Marshal.WriteInt32(result, socket.MissingContainerFramesCounter);
+            Marshal.WriteInt32(result, sensor.MissingContainerFramesCounter);
 
             return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
         }
@@ -1296,9 +1296,9 @@ typedef struct _VsxTagList{
         public static int GetDynamicContainerQueueSize
             ([C99Type("VsxSystemHandle*")] IntPtr vsx, [C99Type("int32_t*")] IntPtr result)
         {
-            var statusAndSocket = Helper.GetVsxProtocol(vsx);
-            var statusCode = statusAndSocket.Item1;
-            var socket = statusAndSocket.Item2;
+            var statusAndSensor = Helper.GetVsxProtocol(vsx);
+            var statusCode = statusAndSensor.Item1;
+            var sensor = statusAndSensor.Item2;
             if (statusCode != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)statusCode;
@@ -1309,7 +1309,7 @@ typedef struct _VsxTagList{
                 return (int)VsxStatusCode.VSX_STATUS_ERROR_PROPERTY_NULLPTR;
             }
 
-            Marshal.WriteInt32(result, socket.DynamicContainerQueueSize);
+            Marshal.WriteInt32(result, sensor.DynamicContainerQueueSize);
 
             return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
         }
@@ -1327,9 +1327,9 @@ typedef struct _VsxTagList{
         public static int GetNumberOfCachedContainers
             ([C99Type("VsxSystemHandle*")] IntPtr vsx, [C99Type("int32_t*")] IntPtr result)
         {
-            var statusAndSocket = Helper.GetVsxProtocol(vsx);
-            var statusCode = statusAndSocket.Item1;
-            var socket = statusAndSocket.Item2;
+            var statusAndSensor = Helper.GetVsxProtocol(vsx);
+            var statusCode = statusAndSensor.Item1;
+            var sensor = statusAndSensor.Item2;
             if (statusCode != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)statusCode;
@@ -1340,7 +1340,7 @@ typedef struct _VsxTagList{
                 return (int)VsxStatusCode.VSX_STATUS_ERROR_PROPERTY_NULLPTR;
             }
 
-            Marshal.WriteInt32(result, socket.NumberOfCachedContainers);
+            Marshal.WriteInt32(result, sensor.NumberOfCachedContainers);
 
             return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
         }

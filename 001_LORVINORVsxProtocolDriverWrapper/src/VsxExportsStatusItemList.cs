@@ -68,8 +68,8 @@ typedef struct _VsxStatusItemList{
         {
             bool success;
             VsxStatusCode validateResult;
-            IVsxProtocolDriverSync httpDemo;
-            (validateResult, httpDemo) = Helper.GetVsxProtocol(vsx);
+            IVsxProtocolDriverSync sensor;
+            (validateResult, sensor) = Helper.GetVsxProtocol(vsx);
             if (validateResult != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)validateResult;
@@ -84,7 +84,7 @@ typedef struct _VsxStatusItemList{
 
             System.Collections.Generic.List<Types.IStatusItem> statusItems;
             Types.IError error;
-            (success, statusItems, error) = httpDemo.GetAllDeviceStatusData();
+            (success, statusItems, error) = sensor.GetAllDeviceStatusData();
 
 
             if (success)
@@ -276,8 +276,8 @@ typedef struct _VsxStatusItemList{
         public static int RegisterOnDeviceStatusReceived([C99Type("VsxSystemHandle*")] IntPtr vsx, [C99Type("vsx_OnDeviceStatusReceived")] IntPtr fptr)
         {
             VsxStatusCode validateResult;
-            IVsxProtocolDriverSync httpDemo;
-            (validateResult, httpDemo) = Helper.GetVsxProtocol(vsx);
+            IVsxProtocolDriverSync sensor;
+            (validateResult, sensor) = Helper.GetVsxProtocol(vsx);
             if (validateResult != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)validateResult;
@@ -294,7 +294,7 @@ typedef struct _VsxStatusItemList{
 
             // Registering again for the same handle replaces the table entry, but the earlier
             // delegate stays subscribed to the event, and Deregister can no longer reach it.
-            httpDemo.OnDeviceStatusReceived += CallbackHelperDeviceStatus.Register(handle.handle,fptr);
+            sensor.OnDeviceStatusReceived += CallbackHelperDeviceStatus.Register(handle.handle,fptr);
 
             return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
         }
@@ -304,8 +304,8 @@ typedef struct _VsxStatusItemList{
         public static int DeregisterOnDeviceStatusReceived([C99Type("VsxSystemHandle*")] IntPtr vsx)
         {
             VsxStatusCode validateResult;
-            IVsxProtocolDriverSync httpDemo;
-            (validateResult, httpDemo) = Helper.GetVsxProtocol(vsx);
+            IVsxProtocolDriverSync sensor;
+            (validateResult, sensor) = Helper.GetVsxProtocol(vsx);
             if (validateResult != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)validateResult;
@@ -315,7 +315,7 @@ typedef struct _VsxStatusItemList{
             // leaves it unchanged, so deregistering twice still reports success.
             var handle = Marshal.PtrToStructure<VsxSystemHandle>(vsx);
 
-            httpDemo.OnDeviceStatusReceived -= CallbackHelperDeviceStatus.Deregister(handle.handle);
+            sensor.OnDeviceStatusReceived -= CallbackHelperDeviceStatus.Deregister(handle.handle);
 
             return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
         }
@@ -326,15 +326,15 @@ typedef struct _VsxStatusItemList{
         {
             bool success;
             VsxStatusCode validateResult;
-            IVsxProtocolDriverSync httpDemo;
-            (validateResult, httpDemo) = Helper.GetVsxProtocol(vsx);
+            IVsxProtocolDriverSync sensor;
+            (validateResult, sensor) = Helper.GetVsxProtocol(vsx);
             if (validateResult != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)validateResult;
             }
 
             Types.IError error;
-            (success, error) = httpDemo.SubscribeToDeviceStatusData();
+            (success, error) = sensor.SubscribeToDeviceStatusData();
 
             // Subscribing only starts the updates. Delivery to C also needs a callback registered
             // through vsx_RegisterOnDeviceStatusReceived.
@@ -347,15 +347,15 @@ typedef struct _VsxStatusItemList{
         {
             bool success;
             VsxStatusCode validateResult;
-            IVsxProtocolDriverSync httpDemo;
-            (validateResult, httpDemo) = Helper.GetVsxProtocol(vsx);
+            IVsxProtocolDriverSync sensor;
+            (validateResult, sensor) = Helper.GetVsxProtocol(vsx);
             if (validateResult != VsxStatusCode.VSX_STATUS_SUCCESS)
             {
                 return (int)validateResult;
             }
 
             Types.IError error;
-            (success, error) = httpDemo.UnsubscribeToDeviceStatusData();
+            (success, error) = sensor.UnsubscribeToDeviceStatusData();
 
             return Helper.ValidateErrorCode(success, error);
         }
