@@ -154,7 +154,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
                 return (int)VsxStatusCode.VSX_STATUS_ERROR_MISSING_PARAM_SENSOR_DOUBLE_POINTER;
             if (serialPort == IntPtr.Zero)
                 return (int)VsxStatusCode.VSX_STATUS_ERROR_MISSING_PARAM_SERIAL_PORT;
-            if (!Enum.IsDefined(typeof(SerialConnectionType), (int)connectionType))
+            if (!Enum.IsDefined(typeof(SerialConnectionType), connectionType))
                 return (int)VsxStatusCode.VSX_STATUS_ERROR_UNKNOWN_CONNECTION_TYPE;
 
             // get strings
@@ -319,7 +319,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
                 return (int)status;
             if (serialPort == IntPtr.Zero)
                 return (int)VsxStatusCode.VSX_STATUS_ERROR_MISSING_PARAM_SERIAL_PORT;
-            if (!Enum.IsDefined(typeof(SerialConnectionType), (int)connectionType))
+            if (!Enum.IsDefined(typeof(SerialConnectionType), connectionType))
                 return (int)VsxStatusCode.VSX_STATUS_ERROR_UNKNOWN_CONNECTION_TYPE;
 
             // to string

@@ -38,7 +38,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
             }
 
             string valueData = Marshal.PtrToStringUTF8(value)!;
-            return (int)SetSingleParameterValueData(vsx, settingsVersion,
+            return SetSingleParameterValueData(vsx, settingsVersion,
                 configurationId, configurationVersion, parameterId, valueData);
         }
 
@@ -64,7 +64,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
             // The invariant culture always uses '.' as the decimal separator. For example, 2.5
             // becomes "2.5" on every machine and never "2,5".
             string valueData = value.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            return (int)SetSingleParameterValueData(vsx, settingsVersion,
+            return SetSingleParameterValueData(vsx, settingsVersion,
                 configurationId, configurationVersion, parameterId, valueData);
         }
 
@@ -90,7 +90,7 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
             // Integers are sent as invariant text, so the shared setter takes one string form for
             // every type.
             string valueData = value.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            return (int)SetSingleParameterValueData(vsx, settingsVersion,
+            return SetSingleParameterValueData(vsx, settingsVersion,
                 configurationId, configurationVersion, parameterId, valueData);
         }
 

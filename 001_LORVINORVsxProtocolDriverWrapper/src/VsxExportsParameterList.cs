@@ -231,16 +231,16 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
                     myValue = (Int64)currentParameter.valueInt;
                     break;
                 case ValueTypes.Float32:
-                    myValue = (double)currentParameter.valueDouble;
+                    myValue = currentParameter.valueDouble;
                     break;
                 case ValueTypes.Float64:
-                    myValue = (double)currentParameter.valueDouble;
+                    myValue = currentParameter.valueDouble;
                     break;
                 case ValueTypes.String:
-                    myValue = (string)Marshal.PtrToStringUTF8(currentParameter.valueString)!;
+                    myValue = Marshal.PtrToStringUTF8(currentParameter.valueString)!;
                     break;
                 case ValueTypes.Enum:
-                    myValue = (string)Marshal.PtrToStringUTF8(currentParameter.valueString)!;
+                    myValue = Marshal.PtrToStringUTF8(currentParameter.valueString)!;
                     break;
                 default:
                     myValue = null;

@@ -53,15 +53,15 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
             base.Initialize(frame);
 
             Format = (ImageData2Format)BitConverter.ToInt32(frame, HeaderOffset + ImageData2Header.FormatPos);
-            Width = (Int32)BitConverter.ToInt32(frame, HeaderOffset + ImageData2Header.WidthPos);
-            Height = (Int32)BitConverter.ToInt32(frame, HeaderOffset + ImageData2Header.HeightPos);
-            LinePitch = (Int32)BitConverter.ToInt32(frame, HeaderOffset + ImageData2Header.LinePitchPos);
-            FrameCounter = (Int64)BitConverter.ToInt64(frame, HeaderOffset + ImageData2Header.FrameCounterPos);
-            CoordinateScale = (Double)BitConverter.ToDouble(frame, HeaderOffset + ImageData2Header.CoordinateScalePos);
-            CoordinateOffset = (Double)BitConverter.ToDouble(frame, HeaderOffset + ImageData2Header.CoordinateOffsetPos);
-            AxisMin = (Double)BitConverter.ToDouble(frame, HeaderOffset + ImageData2Header.AxisMinPos);
-            AxisMax = (Double)BitConverter.ToDouble(frame, HeaderOffset + ImageData2Header.AxisMaxPos);
-            InvalidDataValue = (Double)BitConverter.ToDouble(frame, HeaderOffset + ImageData2Header.InvalidDataValuePos);
+            Width = BitConverter.ToInt32(frame, HeaderOffset + ImageData2Header.WidthPos);
+            Height = BitConverter.ToInt32(frame, HeaderOffset + ImageData2Header.HeightPos);
+            LinePitch = BitConverter.ToInt32(frame, HeaderOffset + ImageData2Header.LinePitchPos);
+            FrameCounter = BitConverter.ToInt64(frame, HeaderOffset + ImageData2Header.FrameCounterPos);
+            CoordinateScale = BitConverter.ToDouble(frame, HeaderOffset + ImageData2Header.CoordinateScalePos);
+            CoordinateOffset = BitConverter.ToDouble(frame, HeaderOffset + ImageData2Header.CoordinateOffsetPos);
+            AxisMin = BitConverter.ToDouble(frame, HeaderOffset + ImageData2Header.AxisMinPos);
+            AxisMax = BitConverter.ToDouble(frame, HeaderOffset + ImageData2Header.AxisMaxPos);
+            InvalidDataValue = BitConverter.ToDouble(frame, HeaderOffset + ImageData2Header.InvalidDataValuePos);
 
             if (ImageData.Length != (Height * LinePitch))
             {
@@ -74,15 +74,15 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
         public void InitializeHeader(byte[] headerFrame)
         {
             Format = (ImageData2Format)BitConverter.ToInt32(headerFrame, HeaderOffset + ImageData2Header.FormatPos);
-            Width = (Int32)BitConverter.ToInt32(headerFrame, HeaderOffset + ImageData2Header.WidthPos);
-            Height = (Int32)BitConverter.ToInt32(headerFrame, HeaderOffset + ImageData2Header.HeightPos);
-            LinePitch = (Int32)BitConverter.ToInt32(headerFrame, HeaderOffset + ImageData2Header.LinePitchPos);
-            FrameCounter = (Int64)BitConverter.ToInt64(headerFrame, HeaderOffset + ImageData2Header.FrameCounterPos);
-            CoordinateScale = (Double)BitConverter.ToDouble(headerFrame, HeaderOffset + ImageData2Header.CoordinateScalePos);
-            CoordinateOffset = (Double)BitConverter.ToDouble(headerFrame, HeaderOffset + ImageData2Header.CoordinateOffsetPos);
-            AxisMin = (Double)BitConverter.ToDouble(headerFrame, HeaderOffset + ImageData2Header.AxisMinPos);
-            AxisMax = (Double)BitConverter.ToDouble(headerFrame, HeaderOffset + ImageData2Header.AxisMaxPos);
-            InvalidDataValue = (Double)BitConverter.ToDouble(headerFrame, HeaderOffset + ImageData2Header.InvalidDataValuePos);
+            Width = BitConverter.ToInt32(headerFrame, HeaderOffset + ImageData2Header.WidthPos);
+            Height = BitConverter.ToInt32(headerFrame, HeaderOffset + ImageData2Header.HeightPos);
+            LinePitch = BitConverter.ToInt32(headerFrame, HeaderOffset + ImageData2Header.LinePitchPos);
+            FrameCounter = BitConverter.ToInt64(headerFrame, HeaderOffset + ImageData2Header.FrameCounterPos);
+            CoordinateScale = BitConverter.ToDouble(headerFrame, HeaderOffset + ImageData2Header.CoordinateScalePos);
+            CoordinateOffset = BitConverter.ToDouble(headerFrame, HeaderOffset + ImageData2Header.CoordinateOffsetPos);
+            AxisMin = BitConverter.ToDouble(headerFrame, HeaderOffset + ImageData2Header.AxisMinPos);
+            AxisMax = BitConverter.ToDouble(headerFrame, HeaderOffset + ImageData2Header.AxisMaxPos);
+            InvalidDataValue = BitConverter.ToDouble(headerFrame, HeaderOffset + ImageData2Header.InvalidDataValuePos);
         }
 
         public override void GenerateData(out Byte[] data, out ushort typeCode)
