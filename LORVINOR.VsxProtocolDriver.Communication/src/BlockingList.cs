@@ -107,16 +107,14 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx
             // reset on this path.
             if (_blockingCollection != null && _blockingCollection.BoundedCapacity == capacity && CurrentStrategy == strategy)
             {
-                while (_blockingCollection.TryTake(out var item))
-                    (item as IDisposable)?.Dispose();
+                DisposeQueued(_blockingCollection);
                 return;
             }
 
             // Stops new adds before draining, so Enqueue cannot refill the collection that is
             // about to be disposed.
             _blockingCollection?.CompleteAdding();
-            while (_blockingCollection != null && _blockingCollection.TryTake(out var old))
-                (old as IDisposable)?.Dispose();
+            DisposeQueued(_blockingCollection);
 
             _blockingCollection?.Dispose();
             switch (strategy)
@@ -137,6 +135,16 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx
             MissingFrames = 0;
         }
 
+        /// <summary>
+        /// Takes and disposes every queued item. TryTake, not Count and Take, so a consumer taking
+        /// the last item meanwhile cannot make the drain block or throw.
+        /// </summary>
+        private static void DisposeQueued(BlockingCollection<T> collection)
+        {
+            while (collection != null && collection.TryTake(out var item))
+                (item as IDisposable)?.Dispose();
+        }
+
         public void Dispose()
         {
             // The field is cleared first so that concurrent calls return early instead of touching
@@ -144,8 +152,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx
             var local = _blockingCollection;
             _blockingCollection = null;
             local?.CompleteAdding();
-            while (local != null && local.TryTake(out var old))
-                (old as IDisposable)?.Dispose();
+            DisposeQueued(local);
 
             local?.Dispose();
             MissingFrames = 0;
