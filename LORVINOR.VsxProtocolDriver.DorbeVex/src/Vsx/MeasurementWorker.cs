@@ -24,6 +24,12 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
         private bool mThreadRunning = false;
         private Thread mWorkerThread = null;
 
+        /// <summary>
+        /// A start is taken only when no run is flagged and the thread of a stopped run has ended,
+        /// so its finally block cannot unlock the controls during the new run.
+        /// </summary>
+        private bool CanStart => !mThreadRunning && (mWorkerThread == null || !mWorkerThread.IsAlive);
+
 
         /// <summary>
         /// Only clears the flag. The loop ends after its current pass, and its finally block then
@@ -94,7 +100,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 
                     // Lane and color have already been sent to the sensor at this point, even when
                     // a run is active. Only the parse and the thread start are skipped.
-                    if (!mThreadRunning && (mWorkerThread == null || !mWorkerThread.IsAlive))
+                    if (CanStart)
 					{
                         //Parses PGV Input
                         PgvMeasurementWorker.Parse(requestedParam, data, mVsxDoc, colorValue, hasTestQuality);
@@ -113,7 +119,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                     }
 					break;					
 				case "PcvStartRequest":
-                    if (!mThreadRunning && (mWorkerThread == null || !mWorkerThread.IsAlive))
+                    if (CanStart)
                     {
                         //Determine if quality values should be read
                         bool hasQualityReading = false;
@@ -171,7 +177,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 				
                 case "StartSharpness":
                     
-                    if (!mThreadRunning && (mWorkerThread == null || !mWorkerThread.IsAlive))
+                    if (CanStart)
                     {
                         SharpnessWorker.Parse(requestedParam, data, mVsxDoc);
                         mWorkerThread = new Thread(new ThreadStart(delegate
@@ -189,7 +195,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 
                 case "StartGetCounter":
                     
-                    if (!mThreadRunning && (mWorkerThread == null || !mWorkerThread.IsAlive))
+                    if (CanStart)
                     {
                         mWorkerThread = new Thread(new ThreadStart(delegate
                         {
@@ -206,7 +212,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
 
                 case "SrStartRequest":
 
-                    if (!mThreadRunning && (mWorkerThread == null || !mWorkerThread.IsAlive))
+                    if (CanStart)
                     {
                         SrResultWorker.Parse(mVsxDoc);
                         mWorkerThread = new Thread(new ThreadStart(delegate
