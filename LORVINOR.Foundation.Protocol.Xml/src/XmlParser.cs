@@ -247,8 +247,8 @@ namespace LORVINOR.Foundation.Protocol.Xml
         #region Save
 
         /// <summary>
-        /// Writes FUNCTION, SENSOR, SETTINGS and STRUCTURE; any exception is swallowed and the
-        /// document may stay partly written.
+        /// Writes FUNCTION, SENSOR, SETTINGS and STRUCTURE; any exception is passed on to the
+        /// caller, and the document may stay partly written.
         /// </summary>
         public void SaveSettings(XmlDocument doc, List<IConfiguration> structureList, Settings settingsElement)
         {
@@ -290,6 +290,7 @@ namespace LORVINOR.Foundation.Protocol.Xml
             }
             catch (Exception)
             {
+                throw;
             }
         }
 

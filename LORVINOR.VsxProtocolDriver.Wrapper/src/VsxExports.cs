@@ -717,6 +717,7 @@ typedef void (*vsx_OnDisconnect) (int handle, const char* ipAddress, VsxDisconne
 
             // get sensor handle
             var vsxHandle = Marshal.PtrToStructure<VsxSystemHandle>(vsx);            
+            sensor.OnDisconnect -= CallbackHelperConnection.Deregister(vsxHandle.handle);
             sensor.OnDisconnect += CallbackHelperConnection.Register(vsxHandle.handle, fptr);
 
             return (int)VsxStatusCode.VSX_STATUS_SUCCESS;
@@ -831,6 +832,7 @@ typedef void (*vsx_OnSessionMessageReceived) (int handle, VsxSessionTypes sessio
 
             // get sensor handle
             var vsxHandle = Marshal.PtrToStructure<VsxSystemHandle>(vsx);
+            sensor.OnSessionMessageReceived -= CallbackHelperSessionMessageReceived.Deregister(vsxHandle.handle);
             sensor.OnSessionMessageReceived += CallbackHelperSessionMessageReceived.Register(vsxHandle.handle, fptr);
 
             return (int)VsxStatusCode.VSX_STATUS_SUCCESS;

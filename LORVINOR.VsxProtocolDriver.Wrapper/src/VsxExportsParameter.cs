@@ -176,11 +176,10 @@ namespace LORVINOR.VsxProtocolDriver.Wrapper
             // A one-element array is used because Marshal.Copy writes doubles only from an array.
             // This puts exactly 8 bytes into the caller's double.
             double[] doubleArray = new double[] { 0 };
-            // NumberStyles.Number allows a sign, a decimal point and thousands separators, but not
-            // exponents. For example, "1,234.5" parses, while "1e3" returns
-            // VSX_WARNING_UNABLE_TO_CONVERT_DATA.
+            // NumberStyles.Number allows a sign, a decimal point and thousands separators; with
+            // AllowExponent, "1E-05" as the invariant culture writes small values parses too.
             if (!double.TryParse(valueData, 
-                System.Globalization.NumberStyles.Number,  
+                System.Globalization.NumberStyles.Number | System.Globalization.NumberStyles.AllowExponent,  
                 System.Globalization.CultureInfo.InvariantCulture, 
                 out doubleArray[0]))
             {

@@ -292,8 +292,9 @@ typedef struct _VsxStatusItemList{
             // one callback per handle.
             var handle = Marshal.PtrToStructure<VsxSystemHandle>(vsx);
 
-            // Registering again for the same handle replaces the table entry, but the earlier
-            // delegate stays subscribed to the event, and Deregister can no longer reach it.
+            // Registering again for the same handle first takes the earlier delegate off the event,
+            // then replaces the table entry.
+            sensor.OnDeviceStatusReceived -= CallbackHelperDeviceStatus.Deregister(handle.handle);
             sensor.OnDeviceStatusReceived += CallbackHelperDeviceStatus.Register(handle.handle,fptr);
 
             return (int)VsxStatusCode.VSX_STATUS_SUCCESS;

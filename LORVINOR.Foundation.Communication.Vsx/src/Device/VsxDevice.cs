@@ -198,13 +198,13 @@ namespace LORVINOR.Foundation.Communication.Vsx.Device
         }
         
         /// <summary>
-        /// Queues the file and then disconnects at once, so the queued message is cleared and never
-        /// sent; the firmware state call in between has an empty body.
+        /// Sends the file through the transport at once, the way the send loop sends an update,
+        /// and only then disconnects; the firmware state call in between has an empty body.
         /// </summary>
         public void SendFirmwareupdateSmart(string fileName)
         {
             var message = new VsxFirmwareUpdateMessage(fileName);
-            SendMessage(message);
+            (Transport as VsxTransport).SendFirmwareFile(message, _cancellationToken.Token).GetAwaiter().GetResult();
             Disconnect();
             GetSensorFirmwareState();
             Connect();

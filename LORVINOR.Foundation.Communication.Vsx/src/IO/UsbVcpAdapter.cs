@@ -153,7 +153,8 @@ namespace LORVINOR.Foundation.Communication.Vsx.IO
                     WriteByteUnescaped(SerialProtocolMarker);
                     WriteByte(VersionByte);
                     WriteHeader(Headertype.None);
-                    WriteData(chunk);
+                    if (!WriteData(chunk))
+                        throw new Exception("Error writing to device");
 
                     WriteByteUnescaped(SerialProtocolMarker);
 
@@ -196,8 +197,7 @@ namespace LORVINOR.Foundation.Communication.Vsx.IO
                 // framed.
                 WriteByteArray(new byte[] { 0xAC, (byte)83 }, 0, 2);
 
-                // On timeout this sends a bare RST header byte and closes the port. It then still
-                // carries on to the SYN step below against the closed port.
+                // On timeout this sends a bare RST header byte, closes the port and gives up.
                 if (!_autoResetWaitForResponse.WaitOne(3000))
                 {
                     lock (_writeLock)
@@ -214,6 +214,7 @@ namespace LORVINOR.Foundation.Communication.Vsx.IO
                     }
                     _synced = false;
                     _otherBufferCapacity = 0;
+                    return;
                 }
 
                 // The id must stay within 0..65535, because WriteConnectionId silently writes
@@ -487,9 +488,10 @@ namespace LORVINOR.Foundation.Communication.Vsx.IO
             {
                 try
                 {
-                    // Read may return fewer than 7 bytes, and its return value is not checked.
+                    // Read may return fewer than 7 bytes, so it is repeated until all 7 are in.
                     Byte[] tempByteArray = new Byte[7];
-                    _serialPort.Read(tempByteArray, 0, 7);
+                    for (int read = 0; read < 7; )
+                        read += _serialPort.Read(tempByteArray, read, 7 - read);
                     if (tempByteArray[0] == SerialProtocolMarker && tempByteArray[1] == VersionByte && tempByteArray[2] == 0x81 && tempByteArray[3] == 0xAC && tempByteArray[4] == 0x00 && tempByteArray[5] == 0x2D && tempByteArray[6] == SerialProtocolMarker)
                     {
                         _synced = true;
@@ -506,7 +508,7 @@ namespace LORVINOR.Foundation.Communication.Vsx.IO
 
             try
             {
-                while (_serialPort.BytesToRead > 0)
+                while (_serialPort.IsOpen && _serialPort.BytesToRead > 0)
                 {
                     Packet packet = ReadPacket();
                     InterpretPacket(packet);
@@ -630,22 +632,22 @@ namespace LORVINOR.Foundation.Communication.Vsx.IO
         }
 
         /// <summary>
-        /// Converts with Encoding.Default, so bytes round-trip only where that code page maps every
-        /// byte value. Every exception is swallowed.
+        /// Converts with Latin-1, which maps every byte value to one character and back. Every
+        /// exception is passed on to the transport layer.
         /// </summary>
         public void Write(byte[] buffer, int offset, int count)
         {
             try
             {
-                Write(Encoding.Default.GetString(buffer, offset, count));
+                Write(Encoding.Latin1.GetString(buffer, offset, count));
             }
             catch (TimeoutException)
             {
-                return;
+                throw;
             }
             catch (Exception)
             {
-                return;
+                throw;
             }
         }
 
@@ -824,8 +826,9 @@ namespace LORVINOR.Foundation.Communication.Vsx.IO
             WriteData_Counter = WriteData_Counter+1;
             try
             {
-                Byte[] tempByteArray = Encoding.Default.GetBytes(data);
-                WriteByteArray(tempByteArray, 0, tempByteArray.Length);
+                Byte[] tempByteArray = Encoding.Latin1.GetBytes(data);
+                if (!WriteByteArray(tempByteArray, 0, tempByteArray.Length))
+                    return false;
             }
             catch (Exception)
             {

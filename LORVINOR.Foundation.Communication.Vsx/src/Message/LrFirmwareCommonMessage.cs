@@ -55,7 +55,7 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
                 string type;
                 string[] split = _fileName.Split('.');
                 if (split.Length < 2)
-                    return;
+                    throw new InvalidDataException("Firmware file name does not contain a type part.");
 
                 // The second-to-last dot segment: "image.dsp.bin" gives "dsp", "app.bin" gives "app".
                 type = split[split.Length - 2];

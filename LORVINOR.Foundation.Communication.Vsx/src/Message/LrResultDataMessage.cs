@@ -38,7 +38,7 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
         {
             // Encode our data
             data = Encoding.Default.GetBytes(_log);
-            typeCode = (ushort)LrTypeCode.LogData;
+            typeCode = (ushort)LrTypeCode.ResultData;
         }
 
         public void GenerateData(out string data, out char typeCode)

@@ -50,7 +50,7 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
             if (fileNameinfo.Length < 2)
             {
                 fs.Dispose();
-                return;
+                throw new InvalidDataException("Firmware file name does not contain a type part.");
             }
 
             string fileName = Path.GetFileName(fileNameinfo[(fileNameinfo.Length - 2)]); // - 2 because is the '*' file name

@@ -429,7 +429,7 @@ namespace LORVINOR.Foundation.Communication.Vsx.Message
 
     public Object Clone()
     {
-      return new VsxMultiLineMessage(false);
+      return new VsxMultiLineMessage();
     }
 
     [JsonIgnore]

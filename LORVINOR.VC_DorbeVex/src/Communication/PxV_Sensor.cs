@@ -1365,8 +1365,6 @@ namespace LORVINOR.VC_DorbeVex.Communication
         {
             value = string.Empty;
 
-            parameterString = "3;232;23";
-
             ChangeSensorStatus(SensorStatus.requestModus);
 
             // Load user query in readable format

@@ -115,6 +115,7 @@ namespace LORVINOR.VC_DorbeVex.Vsx
         public static void ResetCounter()
         {
             System.Threading.Interlocked.Exchange(ref PcvLlsMeasurementWorker._measurementCounter, 0);
+            System.Threading.Interlocked.Exchange(ref PcvLlsMeasurementWorker._failureCounter, 0);
         }
 
         public static bool GetMeasurement(LORVINOR.VC_DorbeVex.Communication.PxV_Sensor mSensor, IParameterDAO mDAO, ref XmlNode measurementNode, ref List<XmlNode> drawNodes, ref bool continueMeasurement)
@@ -122,7 +123,7 @@ namespace LORVINOR.VC_DorbeVex.Vsx
             //refreshing is done outside; this method do not refresh the values
             byte[] measurementBuffer;
             // This returns false only when the sensor read fails. The counter below counts every
-            // frame read, including frames DataMessage rejects.
+            // frame read, and a frame DataMessage rejects is counted as a failure too.
             if (mSensor.GetMeasurement(mMeasurement, out measurementBuffer) == false)
                 return false;
             // parse data and generate mesaage
@@ -130,6 +131,8 @@ namespace LORVINOR.VC_DorbeVex.Vsx
 
             // Increment counters
             System.Threading.Interlocked.Increment(ref _measurementCounter);
+            if (!dataMessage.FrameValid)
+                System.Threading.Interlocked.Increment(ref _failureCounter);
 
             // Create XML data
             measurementNode = mDAO.GetMeasurementConfiguration().CloneNode(false);
@@ -250,6 +253,7 @@ namespace LORVINOR.VC_DorbeVex.Vsx
             private int _xPosition;
             private int _markerNo;
             private int _speed;
+            private bool _frameValid;
            
             #endregion
 
@@ -341,6 +345,7 @@ namespace LORVINOR.VC_DorbeVex.Vsx
                     default:
                         break;
                 }
+                _frameValid = true;
             }
 
 
@@ -371,6 +376,8 @@ namespace LORVINOR.VC_DorbeVex.Vsx
             /// Signal speed
             /// </summary>
             public int Speed { get { return _speed; } }
+
+            public bool FrameValid { get { return _frameValid; } }
 
         }
         #endregion

@@ -159,7 +159,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.IO
 
         public bool Connected => this._tcpClient.Connected;
 
-        public bool DataAvailable => _sslStream?.CanRead ?? false;
+        public bool DataAvailable => this._tcpClient.Available > 0;
 
         private bool setKeepAlive(Socket sock, int time)
         {

@@ -227,7 +227,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
                         {
                             using (var stream = LZ4Stream.Decode(ms))
                             {
-                                stream.Read(payload, 0, indexEntry.PayloadLength);
+                                stream.ReadExactly(payload, 0, indexEntry.PayloadLength);
                             }                            
                         }
                         break;

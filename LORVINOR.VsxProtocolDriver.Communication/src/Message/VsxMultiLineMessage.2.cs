@@ -259,7 +259,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
                 if ((defaultValueFormat & 0b100000) == 0b100000)
                 {
                     coordinateDefault.Intensity =
-                        (float) BitConverter.ToUInt16(frame, defaultValueOffset) / (1 << (16 - width));
+                        (float) BitConverter.ToUInt16(frame, defaultValueOffset) / 128;
                     defaultValueOffset += CONTENT_TAG_LENGTH;
                 }
 
@@ -390,7 +390,7 @@ namespace LORVINOR.VsxProtocolDriver.Communication.Vsx.Message
                     if ((format & 0b100000) == 0b100000)
                     {
                         i = BitConverter.ToUInt16(frame, offsetTmp);
-                        coordinate.Intensity = (float)BitConverter.ToUInt16(frame, offsetTmp) / (1 << (16 - width));
+                        coordinate.Intensity = (float)BitConverter.ToUInt16(frame, offsetTmp) / 128;
                         offsetTmp += CONTENT_TAG_LENGTH;
                     }
 

@@ -112,6 +112,8 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
             // The counter is incremented before the nodes are built, so Count includes this
             // reading.
             Interlocked.Increment(ref _measurementCounter);
+            if (!dataMessage.FrameValid)
+                Interlocked.Increment(ref _failureCounter);
 
             measurementNode = mDAO.GetMeasurementConfiguration().CloneNode(false);
 
@@ -215,6 +217,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
             private Int32 _xPosition = 0;
             private Int32 _markerNo  = 0;
             private Int32 _speed     = 0;
+            private Boolean _frameValid = false;
 
 
             /// <summary>
@@ -293,6 +296,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
                     default:
                         break;
                 }
+                _frameValid = true;
             }
 
             public Boolean Error        {get{return _error;}}
@@ -301,6 +305,7 @@ namespace LORVINOR.VsxProtocolDriver.DorbeVex.Vsx
             public Int32 XPosition      {get{return _xPosition;}}
             public Int32 MarkerNo       {get{return _markerNo;}}
             public Int32 Speed          {get { return _speed; } }
+            public Boolean FrameValid   {get { return _frameValid; } }
 
 
             private Boolean checkXOR( Byte [] data )

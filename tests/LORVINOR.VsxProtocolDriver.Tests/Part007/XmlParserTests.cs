@@ -114,6 +114,9 @@ namespace LORVINOR.VsxProtocolDriver.Tests.Part007
             Assert.Equal(("abc", 8, "RRWWW"), (textbox.ValueString, textbox.MaxLength, textbox.UserLevel));
             var gain = (ElementSlider)reread.ConfigurationList[1].CategoryList[0].ElementList[0];
             Assert.Equal((Vsx.ParameterTypes.Spinbox, 4.0, "IoOutGain"), (gain.Type, gain.Value, gain.AbsoluteLocation));
+
+            // A save that cannot be built is reported, not shown as done.
+            Assert.ThrowsAny<Exception>(() => parser.SaveSettings(new XmlDocument(), new System.Collections.Generic.List<IConfiguration>(), null));
         }
 
         [Fact]

@@ -19,6 +19,15 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Administration
             return 0;
         }
 
+        private static int replacedCalls;
+
+        [UnmanagedCallersOnly]
+        private static int OnReplacedDeviceStatus(int handle, int scope, nint statusItems)
+        {
+            Interlocked.Increment(ref replacedCalls);
+            return 0;
+        }
+
         private static VsxStatusItem[] Items(nint list)
         {
             var l = Marshal.PtrToStructure<VsxStatusItemList>(list);
@@ -73,6 +82,8 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Administration
             while (Callbacks.TryDequeue(out _))
             {
             }
+            // A second registration for the handle replaces the first one.
+            Assert.Equal(0, Native.RegisterOnDeviceStatusReceived(vsx, (nint)(delegate* unmanaged<int, int, nint, int>)&OnReplacedDeviceStatus));
             Assert.Equal(0, Native.RegisterOnDeviceStatusReceived(vsx, (nint)(delegate* unmanaged<int, int, nint, int>)&OnDeviceStatus));
 
             // The subscribe answer raises the callback, then every push.
@@ -84,6 +95,7 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Administration
             Assert.Equal(0, Native.UnsubscribeToDeviceStatusData(vsx));
             // The stand-in counts the subscribers it pushes to: none after the unsubscribe.
             Assert.StartsWith("OK status pushed to 0", Control("push status"));
+            Assert.Equal(0, replacedCalls);
             Assert.All(Callbacks, c => Assert.Equal(new[] { "UpTime", "FrameCounter", "Requests", "Temperature", "ActiveConnections", "SessionState" }, c.ids));
         }
 

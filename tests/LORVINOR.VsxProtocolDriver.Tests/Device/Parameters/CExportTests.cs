@@ -50,6 +50,10 @@ namespace LORVINOR.VsxProtocolDriver.Tests.DeviceE2E.Parameters
             Assert.Equal(700, Marshal.ReadInt32(value));
             Assert.Equal(0, Native.GetSingleParameterValueDouble(vsx, 3, cid, 2, Mem.Utf8("Gain"), value));
             Assert.Equal(1.5, BitConverter.Int64BitsToDouble(Marshal.ReadInt64(value)));
+            // A small value is written in exponent form and still read back.
+            Assert.Equal(0, Native.SetSingleParameterValueDouble(vsx, 3, cid, 2, Mem.Utf8("Gain"), 1e-5));
+            Assert.Equal(0, Native.GetSingleParameterValueDouble(vsx, 3, cid, 2, Mem.Utf8("Gain"), value));
+            Assert.Equal(1e-5, BitConverter.Int64BitsToDouble(Marshal.ReadInt64(value)));
         }
 
         /// <summary>The driver's integer types (Int here) are carried in valueInt both ways.</summary>
