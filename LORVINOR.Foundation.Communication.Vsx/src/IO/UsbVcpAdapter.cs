@@ -480,7 +480,7 @@ namespace LORVINOR.Foundation.Communication.Vsx.IO
         /// <summary>
         /// The first pass expects the exact 7-byte sync reply. If the bytes do not match, _synced
         /// stays false and the same check runs on the next event. Any error while parsing packets
-        /// clears all queued input without notice.
+        /// closes the connection, and input queued before it can still be read.
         /// </summary>
         public void ReadSome()
         {
@@ -531,10 +531,8 @@ namespace LORVINOR.Foundation.Communication.Vsx.IO
             }
             catch (Exception)
             {
-                lock (_inputBufferLock)
-                {
-                    _inputBuffer.Clear();
-                }
+                // A broken frame ends the connection; input queued before it stays readable.
+                Disconnect();
                 return;
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Text;
 using LORVINOR.Foundation.Communication.Vsx.Device;
 using System.IO.Ports;
@@ -109,13 +110,13 @@ namespace LORVINOR.Foundation.Communication.Vsx.Transport
             return ReadRequestResponse(StreamResource);
         }
 
-        internal override List<byte[]> UdpDeviceRequest()
+        internal override List<Tuple<IPAddress, int, byte[]>> UdpDeviceRequest()
         {
 
             if (StreamResource is UdpClientAdapter)
                 return ((UdpClientAdapter)StreamResource).UdpDeviceList;
             else
-                return new List<byte[]>(0);
+                return new List<Tuple<IPAddress, int, byte[]>>(0);
         }
 
         private void LrTransport_serialDataReceived(byte[] data)
